@@ -1,0 +1,71 @@
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using ViewerControlLayout.ROIModels;
+using ViewerControlLayout.ViewModels;
+
+namespace ViewerControlLayout.Interactors
+{
+    /// <summary>
+    /// Mouse tool that places an arrow mark; only the left-button press does anything.
+    /// </summary>
+    internal class FusionArrowInteractor: FusionInteractor
+    {
+        public override void WorkSpace_MouseWheel(object sender, MouseWheelEventArgs e)
+        {
+
+        }
+
+        public override void WorkSpace_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+
+        }
+
+        public override void WorkSpace_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            // Only clicks on the bare canvas or image start an arrow, leaving existing mark
+            // visuals their own clicks.
+            if (e.OriginalSource is Canvas || e.OriginalSource is Image)
+            {
+                var interactor = sender as Canvas;
+                FusionScene scene = null;
+                //观察者模式需要获取底层正在鼠标左键绘制的scene；点击视图的MouseLeftButton时，其interactor还未挂上Mouse事件，只能拿到scene用于锚点配准功能
+                if (GetVM(sender) != null)
+                {
+                    scene = GetVM(sender).ViewerLayoutMgr.GetScene(interactor);
+                }
+                else
+                {
+                    var mapPanel = sender as FrameworkElement;
+                    scene = mapPanel.Tag as FusionScene;
+                }
+
+                if (scene != null)
+                {
+                    var hitPoint = scene.GetHitPoint(e.GetPosition(interactor));
+                    // The arrow is kept from CreateSceneObj's return value instead of being read
+                    // back from SceneObjList.
+                    var arrow=scene.CreateSceneObj<FusionSceneArrow>(new System.Windows.Vector(hitPoint.X, hitPoint.Y));
+                    // AttachTo runs before the null check below, so that check does not guard this
+                    // call.
+                    arrow.AttachTo(interactor);
+                    if(arrow!=null&&arrow.IsDrawing)
+                    {
+                        // Capturing the last corner handle keeps the drag going outside the
+                        // canvas.
+                        var handle = arrow.Visuals.LastOrDefault(v => v.VisualElement is EllipseCorner);
+                        if (handle != null)
+                        {
+                            (handle.VisualElement as EllipseCorner).CaptureMouse();
+                        }
+                    }
+                }
+            }
+        }
+
+        public override void WorkSpace_MouseMove(object sender, MouseEventArgs e)
+        {
+        }
+    }
+}
