@@ -1,4 +1,4 @@
-using MinFoundRenderer;
+using MelveVanRenderer;
 using System.IO;
 using System.Windows.Media.Imaging;
 using Dicom;

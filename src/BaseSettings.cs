@@ -1,4 +1,4 @@
-using MinFoundRenderer;
+using MelveVanRenderer;
 using System.Collections.Generic;
 using System.Windows;
 
@@ -76,9 +76,9 @@ namespace ViewerControlLayout
         public static DicomImageDto ReadFrom(Dicom.DicomDataset dataset)
         {
             double pixelSpacingRow = 0;
-            // If the tag is missing or cannot be read, the spacing stays 0, so callers must treat
-            // 0 as unknown.
-            dataset.TryGetSingleValue(Dicom.DicomTag.PixelSpacing, out pixelSpacingRow);
+            // The first of the two Pixel Spacing values (row spacing). If the tag is missing or
+            // cannot be read, the spacing stays 0, so callers must treat 0 as unknown.
+            dataset.TryGetValue(Dicom.DicomTag.PixelSpacing, 0, out pixelSpacingRow);
             DicomImageDto result = new DicomImageDto
             {
                 PixelSpacingRow = pixelSpacingRow,

@@ -2,8 +2,6 @@ namespace ViewerControlLayout
 {
     using System;
 
-    using FMI;
-
     public static class Extensions
     {
         private const double Epsilon = 0.0000000001;

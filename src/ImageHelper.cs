@@ -13,8 +13,6 @@ namespace ViewerControlLayout
     using Dicom;
     using Dicom.Imaging;
 
-using FMI;
-
     using Size = System.Windows.Size;
 
     /// <summary>

@@ -1,4 +1,4 @@
-using Minfound.WS.Model.Mvvm;
+using Melvevan.WS.Model.Mvvm;
 using System;
 
 namespace ViewerControlLayout

@@ -1,8 +1,6 @@
 using ConsWinSubDicomDisplayUC;
-using FusionSubstrate;
 using MelveVanRenderer;
 using Melvevan.WS.Model;
-using MelveVanRenderer.Tags;
 using System;
 using System.Linq;
 using System.Windows;
@@ -10,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
-using TcvFunction;
 
 namespace ViewerControlLayout
 {

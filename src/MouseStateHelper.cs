@@ -6,21 +6,21 @@ namespace ViewerControlLayout
     /// Each check needs the named buttons pressed and the remaining left, middle and right buttons
     /// released. A chord therefore never matches a single-button check. X buttons are ignored.
     /// </summary>
-    public class MouseStateHelper
+    public static class MouseStateHelper
     {
-        public static bool IsRightButtonPressed(MouseEventArgs e)
+        public static bool IsRightButtonPressed(this MouseEventArgs e)
         {
             return e.LeftButton == MouseButtonState.Released && e.MiddleButton == MouseButtonState.Released &&
                    e.RightButton == MouseButtonState.Pressed;
         }
 
-        public static bool IsMiddleButtonPressed(MouseEventArgs e)
+        public static bool IsMiddleButtonPressed(this MouseEventArgs e)
         {
             return e.LeftButton == MouseButtonState.Released && e.MiddleButton == MouseButtonState.Pressed &&
                    e.RightButton == MouseButtonState.Released;
         }
 
-        public static bool IsLeftButtonPressed(MouseEventArgs e)
+        public static bool IsLeftButtonPressed(this MouseEventArgs e)
         {
             return e.LeftButton == MouseButtonState.Pressed && e.MiddleButton == MouseButtonState.Released &&
                    e.RightButton == MouseButtonState.Released;
@@ -29,7 +29,7 @@ namespace ViewerControlLayout
         /// <summary>
         /// The middle button must be released, so pressing all three buttons does not count.
         /// </summary>
-        public static bool IsLeftAndRightButtonPressed(MouseEventArgs e)
+        public static bool IsLeftAndRightButtonPressed(this MouseEventArgs e)
         {
             return e.LeftButton == MouseButtonState.Pressed && e.MiddleButton == MouseButtonState.Released &&
                    e.RightButton == MouseButtonState.Pressed;

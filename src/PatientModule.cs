@@ -1,5 +1,5 @@
-using Minfound.WS.Model;
-using Minfound.WS.Model.Mvvm;
+using Melvevan.WS.Model;
+using Melvevan.WS.Model.Mvvm;
 
 namespace ViewerControlLayout
 {

@@ -71,7 +71,7 @@ namespace ViewerControlLayout
         ///////////////////////////////////////////////////////////////
         //Scene::CreateSceneObj()
         // 
-        public T CreateSceneObj<T>(object[] args) where T : SceneObj
+        public T CreateSceneObj<T>(params object[] args) where T : SceneObj
         {
             T obj = (T)Activator.CreateInstance(typeof(T), args);
 
@@ -1038,7 +1038,7 @@ namespace ViewerControlLayout
                 if (OrientationInfoList.Count > 0)
                 {
                     SetPositionVisible(true);
-                    sImg.SetPositionInfo(OrientationInfoList[0], OrientationInfoList[1], OrientationInfoList[2], OrientationInfoList[3]);
+                    sImg.SetPositionInfo(OrientationInfoList[0], OrientationInfoList[3], OrientationInfoList[1], OrientationInfoList[2]);
                 }
             }
         }

@@ -94,6 +94,7 @@ namespace ViewerControlLayout
         /// <param name="parent">canvas</param>
         public virtual void AttachTo(Canvas parent)
         {
+            BeforeAttachTo?.Invoke(parent);
             // Elements go onto the canvas in Visuals order. Adding one that already has a parent
             // makes WPF throw.
             foreach (var visual in Visuals)
@@ -674,6 +675,11 @@ namespace ViewerControlLayout
         }
 
         public bool IsValid { get; set; }
+        public abstract double X { get; }
+        public abstract double Y { get; }
+        public abstract double Width { get; }
+        public abstract double Height { get; }
+        public abstract int LayerNumber { get; }
 
         public virtual object Clone()
         {

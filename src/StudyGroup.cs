@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Minfound.WS.Model;
+using Melvevan.WS.Model;
 
 namespace ViewerControlLayout
 {

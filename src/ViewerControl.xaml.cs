@@ -7,11 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
-using MinFound.WS.Service;
-using MinFound.WS.Model;
-using MinFound.WS.Util;
-using MinFoundRenderer;
-using CoreWinSubDicomDisplayUC;
+using MelveVanRenderer;
 
 namespace ViewerControlLayout
 {

@@ -102,7 +102,11 @@ namespace ViewerControlLayout
         /// <summary>
         /// 容积再现成像
         /// </summary>
-        PVR
+        PVR,
+        /// <summary>
+        /// No volume: the empty view
+        /// </summary>
+        None
     }
 
     #endregion

@@ -1,4 +1,3 @@
-using FMIControlLib.Controls;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
@@ -8,9 +7,9 @@ using System.Windows.Shapes;
 
 namespace ViewerControlLayout
 {
-    public class VisualUtilities
+    public static class VisualUtilities
     {
-        public static IEnumerable<T> FindVisualChildren<T>(DependencyObject depObj)
+        public static IEnumerable<T> FindVisualChildren<T>(this DependencyObject depObj)
           where T : DependencyObject
         {
             if (depObj != null)
@@ -43,7 +42,7 @@ namespace ViewerControlLayout
             else
                 return FindVisualParent<T>(parentObject);
         }
-        public static T FindLogicParent<T>(DependencyObject child) where T : DependencyObject
+        public static T FindLogicParent<T>(this DependencyObject child) where T : DependencyObject
         {
             // Walks the logical tree rather than the visual tree, so elements created by templates
             // are not reached.

@@ -24,9 +24,9 @@ namespace ViewerControlLayout
             _mipImage = new FusionMipVolume(volume, frameWidth, frameHeight);
             _vrtImage = new FusionVrtVolume(volume, frameWidth, frameHeight, winLevel, winWidth, vrtLut);
             _emptyImage = new FusionEmptyVolume(volume);
-            // Surface rendering exists only for CT, so Change3DType(SSD) returns null for other
-            // modalities.
-            if (volModality == VolumeModality.CT)
+            // Surface rendering is of the anatomical volume only (the fusion view model passes it
+            // as MR), so Change3DType(SSD) returns null for a PT volume.
+            if (volModality != VolumeModality.PT)
             {
                 _ssdImage = new FusionSsdVolume(volume, frameWidth, frameHeight);
             }
@@ -58,8 +58,8 @@ namespace ViewerControlLayout
                     return _mipImage;
                 case Volume3DType.SSD:
                     return _ssdImage;
-                // NONE and any unknown type fall back to the blank view.
-                case Volume3DType.NONE:
+                // None and any unknown type fall back to the blank view.
+                case Volume3DType.None:
                 default:
                     return _emptyImage;
             }

@@ -9,10 +9,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
-using FMIControlLib.FMIMessageBox.Args;
 using FMIControlLib.FMIMessageBox.Views;
-using Minfound.WS.Model;
-using Minfound.WS.Model.Mvvm;
+using LocalizationHelper;
+using Melvevan.WS.Model.Mvvm;
 
 namespace ViewerControlLayout
 {

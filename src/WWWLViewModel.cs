@@ -1,5 +1,6 @@
 using DRARONIAControlLib.DRARONIAMessageBox.Views;
 using Melvevan.WS.Model;
+using LocalizationHelper;
 using Melvevan.WS.Model.Mvvm;
 using NLog;
 using System;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using ViewerControlLayout;
-using LocalizationHelper;
 
 namespace ViewerControlLayout
 {

@@ -1,5 +1,4 @@
 using System;
-using ViewerControlLayout.ROIModels;
 
 namespace ViewerControlLayout.Events
 {

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using VCL.Helpers;
 using ViewerControlLayout.Helpers;
 using ViewerControlLayout.ROIModels;
 using ViewerControlLayout.ViewModels;

@@ -1,5 +1,4 @@
 using MelveVanRenderer;
-using VCL.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

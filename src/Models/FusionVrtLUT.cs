@@ -1,4 +1,5 @@
 using Melvevan.WS.Model;
+using LocalizationHelper;
 using Melvevan.WS.Model.Mvvm;
 using System;
 using System.IO;

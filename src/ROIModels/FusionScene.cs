@@ -19,7 +19,7 @@ namespace ViewerControlLayout.ROIModels
             DicomInfo = new DicomInfo();
         }
 
-        public T CreateSceneObj<T>(object[] args) where T : FusionSceneObj
+        public T CreateSceneObj<T>(params object[] args) where T : FusionSceneObj
         {
             // args must match a constructor of T, or Activator throws.
             T sceneObj = (T)Activator.CreateInstance(typeof(T), args);

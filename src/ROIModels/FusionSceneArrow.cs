@@ -1,4 +1,5 @@
 using Melvevan.WS.Model;
+using LocalizationHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;

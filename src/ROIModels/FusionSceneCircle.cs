@@ -8,7 +8,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using ClipperLib;
 using System.Text.RegularExpressions;
-using Melvevan.WS.Service;
+using LocalizationHelper;
 using Melvevan.WS.Model;
 namespace ViewerControlLayout.ROIModels
 {

@@ -10,6 +10,7 @@ using ClipperLib;
 using Dicom.IO.Buffer;
 using FusionSubstrate.Fuser;
 using Melvevan.WS.Model;
+using LocalizationHelper;
 
 namespace ViewerControlLayout.ROIModels
 {

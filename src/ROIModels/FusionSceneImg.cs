@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ViewerControlLayout.Helpers;
 using FusionSubstrate.Fuser;
-using FusionSubstrate.MultiThread;
 
 namespace ViewerControlLayout.ROIModels {
     public class FusionSceneImg : FusionSceneObj {

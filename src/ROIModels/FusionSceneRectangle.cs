@@ -1,13 +1,9 @@
 using ClipperLib;
 using Dicom;
 using FMIControlLib.FMIMessageBox.Views;
-using FusionFusionInterface.Datascene.Data.Information;
-using FusionSubstrate;
-using FusionSubstrate.DicomTrans;
 using FusionSubstrate.Fuser;
-using FusionUtil.Language;
+using LocalizationHelper;
 using MelveVanRenderer;
-using Melvevan.Util.Log.Static;
 using Melvevan.WS.Model;
 using System;
 using System.Collections.Generic;
@@ -931,15 +927,15 @@ namespace ViewerControlLayout.ROIModels
                     // that value at 0.
                     double Max = 0, Min = 0, Mean = 0, SD = 0;
                     double suValue = 0;
-                    // suValue is shared across the four calls. A failed call does not assign its
-                    // target, so the older suValue is never copied by mistake.
-                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), MaxValueOfPixelInRectangle, ref suValue))
+                    // suValue is shared across the four calls. A failed call returns false, so its
+                    // suValue is never copied.
+                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), MaxValueOfPixelInRectangle, out suValue))
                         Max = suValue;
-                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), MinValueOfPixelInRectangle, ref suValue))
+                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), MinValueOfPixelInRectangle, out suValue))
                         Min = suValue;
-                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), MeanValueOfPixelInRectangle, ref suValue))
+                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), MeanValueOfPixelInRectangle, out suValue))
                         Mean = suValue;
-                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), SDOfPixelInRectangle, ref suValue))
+                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), SDOfPixelInRectangle, out suValue))
                         SD = suValue;
 
                     con = "Area: " + AreaOfPixelInRectangle.ToString("0.00") + "mm²\r\n";

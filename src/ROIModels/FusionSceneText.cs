@@ -10,7 +10,7 @@ using Autofac;
 using Melvevan.WS.Model;
 using MelveVanRenderer;
 using ViewerControlLayout.Interactors;
-using ViewerControlLayout.Localization;
+using LocalizationHelper;
 
 namespace ViewerControlLayout.ROIModels
 {

@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Linq;
 using Melvevan.WS.Model;
+using LocalizationHelper;
 using System.Windows.Threading;
 using ClipperLib;
 

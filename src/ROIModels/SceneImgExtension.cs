@@ -81,7 +81,7 @@ namespace ViewerControlLayout.ROIModels
                 pix = orignalImage[outY * column + outX];
 
                 double suv = 0;
-                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(pSceneImg.GetDatasetByRef()), pix, ref suv))
+                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(pSceneImg.GetDatasetByRef()), pix, out suv))
                     pSuv = suv;
 
             }

@@ -1,8 +1,6 @@
 using ConsWinSubDicomDisplayUC;
 using Dicom;
-using Dicom.Imaging.LUT;
 using DRARONIAControlLib.DRARONIAMessageBox.Views;
-using FusionSubstrate.Controls;
 using FusionSubstrate.Fuser;
 using FusionSubstrate.Fuser.RenderActions;
 using FusionSubstrate.Fuser.ROITools;
@@ -11,7 +9,6 @@ using LitJson;
 using LocalizationHelper;
 using Melvevan.WS.Model;
 using MelveVanRenderer;
-using MelveVanRenderer.USER_3D_CONTROL;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -444,7 +441,8 @@ namespace ViewerControlLayout.ViewModels {
                                     _image3D.Render(cell);
                                     cell.GetViewer()?.UpdateWWWL(mSVal2, mSVal);
                                     // The slider drives the isosurface value, but only while the
-                                    // volume is an SsdVolume.
+                                    // volume is a FusionSsdVolume.
+                                    cell.GetViewer().GetSlider().ValueChanged -= SsdSlider_ValueChanged;
                                     cell.GetViewer().GetSlider().ValueChanged += SsdSlider_ValueChanged;
                                 }
                             }
@@ -601,11 +599,12 @@ namespace ViewerControlLayout.ViewModels {
             #endregion
         }
         private void SsdSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
-            if (!(_image3D is SsdVolume))
+            if (!(_image3D is FusionSsdVolume))
                 return;
 
-            var ssdVol = _image3D as SsdVolume;
+            var ssdVol = _image3D as FusionSsdVolume;
             ssdVol.SetIsosurfaceValue((int)e.NewValue);
+            RefreshVolume();
         }
         /// <summary>
         /// Rebuilds every cell control for the new grid. Scene translations are scaled by the
@@ -699,6 +698,7 @@ namespace ViewerControlLayout.ViewModels {
                     ViewerLayoutMgr.DisplayedCells[0].ViewerControl.OnFusionViewRatioUpdated += UpdateFuserViewByScrollRatio;
                 } else {
                     ViewerLayoutMgr.DisplayedCells[0].ViewerControl.OnFusionViewDeltaRatioUpdated += UpdateVolumeViewByScrollDeltaRatio;
+                    ViewerLayoutMgr.DisplayedCells[0].GetViewer().GetSlider().ValueChanged += SsdSlider_ValueChanged;
                 }
             } else {
                 FusionLayoutLUT.FetchLayoutRank(CurrentLayout, out int tmpRow, out int tmpCol);
@@ -876,6 +876,7 @@ namespace ViewerControlLayout.ViewModels {
                     cell.ViewerControl.OnFusionViewRatioUpdated += UpdateFuserViewByScrollRatio;
                 } else {
                     cell.ViewerControl.OnFusionViewDeltaRatioUpdated += UpdateVolumeViewByScrollDeltaRatio;
+                    cell.GetViewer().GetSlider().ValueChanged += SsdSlider_ValueChanged;
                 }
             }
         }
@@ -979,7 +980,7 @@ namespace ViewerControlLayout.ViewModels {
                 Vector center = new Vector(another0.X, another0.Y);
                 #endregion 获取相交点
 
-                Point currentPt = e.GetPosition((Canvas)line.Parent as IInputElement);
+                Point currentPt = e.GetPosition(sender as IInputElement);
                 if (_lineStatus == CrossStatus.Rotate) {
                     var hitScene = (ViewerLayoutMgr.DisplayedCells.FirstOrDefault().ActiveScene.SceneObjList.Last(i => i is FusionSceneImg));
                     Vector origin = new Vector(hitScene.X + hitScene.Width * 0.5, hitScene.Y + hitScene.Height * 0.5);
@@ -1012,7 +1013,7 @@ namespace ViewerControlLayout.ViewModels {
 
         protected override void LayoutView_MouseWheel(object sender, MouseWheelEventArgs e) {
             try {
-                var cell = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.GetViewer() == e.Source);
+                var cell = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.GetViewer().IsMouseOver);
 
                 if (cell != null) {
                     if (cell.PlanTypeIns == DicomPlanes.PLANE_VOL) {
@@ -1099,6 +1100,8 @@ namespace ViewerControlLayout.ViewModels {
 
                     anImgViewer.ActiveScene.DisplayImageSource(tmpImgSrc);
                     ViewerLayoutMgr.DisplayedCells[i].ViewerControl.OnFusionViewRatioChangedCallback(pScrollRatio);
+                    var dcmInfoViewModel = ViewerLayoutMgr.DisplayedCells[i].GetViewer().GetDicomInfoView().DataContext as FusionDicomInformationViewModel;
+                    dcmInfoViewModel.InstanceNumberText = (_fuser.GetCurrentPlaneIndex(ViewerLayoutMgr.DisplayedCells[i].PlanTypeIns) + 1).ToString();
                 }
             }
 
@@ -1442,7 +1445,7 @@ namespace ViewerControlLayout.ViewModels {
                             // Level ± width/2 gives the pixel bounds. Example: level 500, width
                             // 1000 gives 0 to 1000, which are turned into SUV. If either
                             // conversion fails the range is left alone.
-                            if (FuseStatics.CalculateSUValueFromPixel(_fuser.gpFirstSliceInfo, pWinLevel - pWinWidth / 2, ref lowVal) && FuseStatics.CalculateSUValueFromPixel(_fuser.gpFirstSliceInfo, pWinLevel + pWinWidth / 2, ref highVal)) {
+                            if (FuseStatics.CalculateSUValueFromPixel(_fuser.gpFirstSliceInfo, pWinLevel - pWinWidth / 2, out lowVal) && FuseStatics.CalculateSUValueFromPixel(_fuser.gpFirstSliceInfo, pWinLevel + pWinWidth / 2, out highVal)) {
                                 if (_fuser.SetSuvRange(lowVal, highVal)) {
                                     var tmpImgSrc = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[tmpSceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.SUV_RANGE);
                                     cell.ActiveScene.DisplayImageSource(tmpImgSrc);

@@ -1,0 +1,34 @@
+using MelveVanRenderer;
+using ViewerControlLayout.ROIModels;
+
+namespace ViewerControlLayout
+{
+    /// <summary>
+    /// A volume rendering shown in the fusion volume cell (MIP/MinIP, VRT, SSD or empty), as made
+    /// by VolumeFactoryForFusion.
+    /// </summary>
+    public interface FusionIVolume
+    {
+        Volume Data { get; }
+
+        void ApplyWindowing(double windowWidth, double windowLevel);
+
+        void Render(FusionViewerCell vc);
+
+        void Rotate(float fFrmX, float fFrmY, float fToX, float fToY);
+
+        void Rotate(float xx, float xy, float xz, float xw,
+            float yx, float yy, float yz, float yw,
+            float zx, float zy, float zz, float zw,
+            float wx, float wy, float wz, float ww);
+
+        void Scale(float xx, float xy, float xz, float xw,
+            float yx, float yy, float yz, float yw,
+            float zx, float zy, float zz, float zw,
+            float wx, float wy, float wz, float ww);
+
+        void SetPlaneCount(int count);
+
+        void SetResolution(Resolution rl);
+    }
+}

@@ -1,0 +1,63 @@
+using System.Windows;
+using Dicom;
+using Melvevan.WS.Model.Mvvm;
+using ViewerControlLayout.ROIModels;
+
+namespace ViewerControlLayout.ViewModels
+{
+    /// <summary>
+    /// Corner information of one fusion cell, bound by FusionDicomInformationView: window, slice
+    /// number, orientation letters, zoom and the slice's DICOM values.
+    /// </summary>
+    public class FusionDicomInformationViewModel : BindableObject
+    {
+        private int textWWValue;
+        private int textWLValue;
+        private string leftPosition = string.Empty;
+        private string bottomPosition = string.Empty;
+        private Visibility isInstanceNumberShow = Visibility.Hidden;
+        private string instanceNumberText = string.Empty;
+        private string zoomText = string.Empty;
+        private string dicomInstanceNumber = string.Empty;
+        private string sliceLocation = string.Empty;
+        private string sliceThickness = string.Empty;
+        private string reconFOV = string.Empty;
+
+        public int TextWWValue { get { return textWWValue; } set { textWWValue = value; RaisePropertyChanged("TextWWValue"); } }
+        public int TextWLValue { get { return textWLValue; } set { textWLValue = value; RaisePropertyChanged("TextWLValue"); } }
+        public string LeftPosition { get { return leftPosition; } set { leftPosition = value; RaisePropertyChanged("LeftPosition"); } }
+        public string BottomPosition { get { return bottomPosition; } set { bottomPosition = value; RaisePropertyChanged("BottomPosition"); } }
+        public Visibility IsInstanceNumberShow { get { return isInstanceNumberShow; } set { isInstanceNumberShow = value; RaisePropertyChanged("IsInstanceNumberShow"); } }
+        /// <summary>
+        /// The 1-based slice number of the cell's plane.
+        /// </summary>
+        public string InstanceNumberText { get { return instanceNumberText; } set { instanceNumberText = value; RaisePropertyChanged("InstanceNumberText"); } }
+        public string ZoomText { get { return zoomText; } set { zoomText = value; RaisePropertyChanged("ZoomText"); } }
+        public string DicomInstanceNumber { get { return dicomInstanceNumber; } set { dicomInstanceNumber = value; RaisePropertyChanged("DicomInstanceNumber"); } }
+        public string SliceLocation { get { return sliceLocation; } set { sliceLocation = value; RaisePropertyChanged("SliceLocation"); } }
+        public string SliceThickness { get { return sliceThickness; } set { sliceThickness = value; RaisePropertyChanged("SliceThickness"); } }
+        public string ReconFOV { get { return reconFOV; } set { reconFOV = value; RaisePropertyChanged("ReconFOV"); } }
+
+        /// <summary>
+        /// Shows the scene's zoom as a percentage, e.g. scale 1.5 gives "150%".
+        /// </summary>
+        public void SetZoomRatio(FusionScene pScene)
+        {
+            if (pScene == null) return;
+            ZoomText = string.Format("{0:0}%", pScene.Scale * 100);
+        }
+
+        /// <summary>
+        /// Takes the instance number, slice location, thickness and reconstruction diameter of the
+        /// dataset the scene image was made from; a missing tag shows as empty.
+        /// </summary>
+        public void SetDicomInfo(DicomDataset pDataset)
+        {
+            if (pDataset == null) return;
+            DicomInstanceNumber = pDataset.GetSingleValueOrDefault(DicomTag.InstanceNumber, string.Empty);
+            SliceLocation = pDataset.GetSingleValueOrDefault(DicomTag.SliceLocation, string.Empty);
+            SliceThickness = pDataset.GetSingleValueOrDefault(DicomTag.SliceThickness, string.Empty);
+            ReconFOV = pDataset.GetSingleValueOrDefault(DicomTag.ReconstructionDiameter, string.Empty);
+        }
+    }
+}

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using ViewerControlLayout.Models;
+using Xunit;
+
+namespace ViewerControlLayout.Tests
+{
+    public class VrPresetTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "vrpreset_" + Guid.NewGuid().ToString("N"));
+
+        // Two opacity pairs (stored Y, X) and two colour points (r, g, b, a, position).
+        private static readonly float[] Ttf = { 2, 0f, 1000f, 1f, 2024f, 2, 1f, 0f, 0f, 1f, 1024f, 0f, 0f, 1f, 0.5f, 3024f };
+        private static readonly float[] Light = { 10, 20, 30, 9, 0.3f, 0.3f, 0.3f, 9, 0.6f, 0.6f, 0.6f, 9, 0.2f, 0.2f, 0.2f, 9 };
+
+        public VrPresetTests() { Directory.CreateDirectory(_dir); }
+
+        public void Dispose() { Directory.Delete(_dir, true); }
+
+        private string Write(string name, float[] values)
+        {
+            var path = Path.Combine(_dir, name);
+            using (var bw = new BinaryWriter(File.Create(path)))
+                foreach (var v in values) bw.Write(v);
+            return path;
+        }
+
+        [Fact]
+        public void TtfLoadEditSaveRoundTrip()
+        {
+            var ttf = VrtTTF.Load(Write("a.ttf", Ttf));
+            ttf.SetRGBAPoint(1, 0f, 1f, 0f, 1f, 2000f);
+            ttf.InsertRgbPoint(2, 1f, 1f, 1f, 4000f);
+            var saved = Path.Combine(_dir, "b.ttf");
+            ttf.Save(saved);
+
+            var back = VrtTTF.Load(saved);
+            Assert.Equal(new float[] { 2, 0f, 1000f, 1f, 2024f, 3, 1f, 0f, 0f, 1f, 1024f, 0f, 1f, 0f, 1f, 2000f, 1f, 1f, 1f, 1f, 4000f }, back.TTFP);
+        }
+
+        [Fact]
+        public void Ttfp2ShiftsValuesBy1024AndGivesColoursAsHsv()
+        {
+            var ttf = VrtTTF.Load(Write("a.ttf", Ttf));
+            // Red is hue 0, full saturation and value; the second colour (0,0,1, alpha 0.5) is hue 240.
+            Assert.Equal(new float[] { 2, 0f, -24f, 1f, 1000f, 2, 0f, 1f, 1f, 0f, 240f / 360, 1f, 1f, 2000f }, ttf.TTFP2.ToArray());
+        }
+
+        [Fact]
+        public void RemovingAPairOrAColourKeepsTheCountsInStep()
+        {
+            var ttf = VrtTTF.Load(Write("a.ttf", Ttf));
+            ttf.RemovePoint(0);
+            ttf.RemoveAt(0);
+            Assert.Equal(new float[] { 1, 1f, 2024f, 1, 0f, 0f, 1f, 0.5f, 3024f }, ttf.TTFP);
+            Assert.Equal(new float[] { 0f, 0f, 1f, 0.5f, 3024f }, ttf.GetRGBAPoint(0).ToArray());
+        }
+
+        [Fact]
+        public void SavingAShorterCurveOverALongerFileStillLoadsTheShorterCurve()
+        {
+            var path = Write("a.ttf", Ttf);
+            var ttf = VrtTTF.Load(path);
+            ttf.RemoveAt(1);
+            ttf.Save(path);
+            Assert.Equal(ttf.TTFP, VrtTTF.Load(path).TTFP);
+        }
+
+        [Fact]
+        public void TruncatedTtfOrLightFileThrows()
+        {
+            Assert.Throws<EndOfStreamException>(() => VrtTTF.Load(Write("t.ttf", new float[] { 2, 0f, 1000f })));
+            Assert.Throws<EndOfStreamException>(() => VrtLight.Load(Write("t.lightp", new float[] { 1, 2, 3 })));
+        }
+
+        [Fact]
+        public void LightLoadFixesTheSpareSlotsAndSavesEdits()
+        {
+            var light = VrtLight.Load(Write("a.lightp", Light));
+            Assert.Equal(new float[] { 10, 20, 30, 1, 0.3f, 0.3f, 0.3f, 1, 0.6f, 0.6f, 0.6f, 1, 0.2f, 0.2f, 0.2f, 8 }, light.LightP);
+
+            light.Ambient = 0.5f;
+            light.Diffuse = 0.7f;
+            light.Specular = 0.1f;
+            light.Z = 40;
+            var saved = Path.Combine(_dir, "b.lightp");
+            light.Save(saved);
+            Assert.Equal(new float[] { 10, 20, 40, 1, 0.5f, 0.5f, 0.5f, 1, 0.7f, 0.7f, 0.7f, 1, 0.1f, 0.1f, 0.1f, 8 }, VrtLight.Load(saved).LightP);
+        }
+
+        [Fact]
+        public void FusionPresetShiftsBy32768()
+        {
+            var ttf = FusionVrtTTF.Load(Write("f.ttf", new float[] { 1, 0.5f, 33768f, 1, 0f, 1f, 0f, 1f, 32768f }));
+            Assert.Equal(new float[] { 1, 0.5f, 1000f, 1, 120f / 360, 1f, 1f, 0f }, ttf.TTFP2.ToArray());
+            Assert.Equal(8f, FusionVrtLight.Load(Write("f.lightp", Light)).LightP[15]);
+        }
+    }
+}
