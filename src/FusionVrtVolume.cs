@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Media.Imaging;
 using MelveVanRenderer;
-using Melvevan.WS.Model;
 using ViewerControlLayout.ROIModels;
 
 namespace ViewerControlLayout

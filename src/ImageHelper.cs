@@ -163,6 +163,7 @@ namespace ViewerControlLayout
                 case "PNG":
                     encoder = new PngBitmapEncoder();
                     break;
+                case "TIF":
                 case "TIFF":
                     encoder = new TiffBitmapEncoder();
                     break;

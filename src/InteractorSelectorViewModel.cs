@@ -57,6 +57,9 @@ namespace ViewerControlLayout
             _map.Add(nameof(IsCheckedDiretion), MouseEventState.DiretionState);    //方位
             _map.Add(nameof(IsCheckedNormal), MouseEventState.NormalState);        //正常
             _map.Add(nameof(IsCheckedTurnThePage), MouseEventState.TurnThePageState);        //翻页
+            _map.Add(nameof(IsCheckedCircle), MouseEventState.EllipseState);       //圆
+            _map.Add(nameof(IsCheckedPolygon), MouseEventState.PolylineState);     //多边形
+            _map.Add(nameof(IsCheckedCurve), MouseEventState.FreehandZeroState);   //曲线
         }
 
         /// <summary>

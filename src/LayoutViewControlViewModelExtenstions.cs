@@ -1,6 +1,5 @@
 using ConsWinSubDicomDisplayUC;
 using MelveVanRenderer;
-using Melvevan.WS.Model;
 using System;
 using System.Linq;
 using System.Windows;

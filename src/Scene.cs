@@ -1,5 +1,4 @@
 using ConsWinSubDicomDisplayUC;
-using ConsWinSubFilm;
 using Dicom;
 using MelveVanRenderer;
 using System;

@@ -1,4 +1,3 @@
-using Melvevan.WS.Model;
 using Melvevan.WS.Model.Mvvm;
 
 namespace ViewerControlLayout

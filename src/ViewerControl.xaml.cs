@@ -149,7 +149,7 @@ namespace ViewerControlLayout
             // three leave strokes unchanged.
             List<Line> cenLines = GetCenterLines();
             List<Line> spaceLines = GetSpaceLines();
-            if (planeType == DicomPlanes.Axial)
+            if (planeType == DicomPlanes.Transverse)
             {
                 foreach (Line line in spaceLines)
                 {

@@ -1,5 +1,4 @@
 using FusionSubstrate.Models;
-using Melvevan.WS.Model;
 using MelveVanRenderer;
 using System.Collections.Generic;
 using System.Windows;
@@ -24,12 +23,9 @@ namespace ViewerControlLayout
             _mipImage = new FusionMipVolume(volume, frameWidth, frameHeight);
             _vrtImage = new FusionVrtVolume(volume, frameWidth, frameHeight, winLevel, winWidth, vrtLut);
             _emptyImage = new FusionEmptyVolume(volume);
-            // Surface rendering is of the anatomical volume only (the fusion view model passes it
-            // as MR), so Change3DType(SSD) returns null for a PT volume.
-            if (volModality != VolumeModality.PT)
-            {
-                _ssdImage = new FusionSsdVolume(volume, frameWidth, frameHeight);
-            }
+            // Surface rendering is built for every volume: the fusion view model passes the
+            // anatomical volume as MR and the functional one as PT, never CT.
+            _ssdImage = new FusionSsdVolume(volume, frameWidth, frameHeight);
         }
 
         private Volume3DType vr_type = Volume3DType.MIP;

@@ -35,12 +35,11 @@ namespace ViewerControlLayout
 
         public Func<ImageSource> FetchLUTImage;
         /// <summary>
-        /// The pattern is a regex, so "." matches any character; the case-insensitive match also
-        /// replaces ".jpg".
+        /// Only the ".JPG" extension, in any letter case, is replaced.
         /// </summary>
-        private string _ttfPath { get { return Regex.Replace(this._imagePath, ".JPG", ".ttf", RegexOptions.IgnoreCase); } }
+        private string _ttfPath { get { return Regex.Replace(this._imagePath, @"\.JPG$", ".ttf", RegexOptions.IgnoreCase); } }
 
-        private string _lightPath { get { return Regex.Replace(this._imagePath, ".JPG", ".lightp", RegexOptions.IgnoreCase); } }
+        private string _lightPath { get { return Regex.Replace(this._imagePath, @"\.JPG$", ".lightp", RegexOptions.IgnoreCase); } }
 
         private ImageSource image;
         private Task loadingTask;
@@ -63,7 +62,7 @@ namespace ViewerControlLayout
                         // cross from the worker thread.
                         imageSource.DecodePixelWidth = 64;
                         imageSource.CacheOption = BitmapCacheOption.OnLoad;
-                        imageSource.UriSource = new Uri(_imagePath, UriKind.Relative);
+                        imageSource.UriSource = new Uri(_imagePath, UriKind.RelativeOrAbsolute);
                         imageSource.EndInit();
                         imageSource.Freeze();
                         return imageSource;

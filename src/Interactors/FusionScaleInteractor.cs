@@ -9,7 +9,6 @@ using ViewerControlLayout.Helpers;
 using ViewerControlLayout.ROIModels;
 using ViewerControlLayout.ViewModels;
 using static ViewerControlLayout.Interactors.FusionInteractorMgr;
-using static ViewerControlLayout.Models.Enums;
 
 
 namespace ViewerControlLayout.Interactors
@@ -130,9 +129,9 @@ namespace ViewerControlLayout.Interactors
                         {
                             // The factor is gathered for all scenes even in independent mode.
                             SetDeltaScale(LayoutViewModel, LayoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(), delta.Y > 0 ? 0.99 : 1.01);
-                            // In DICOM and film tabs, the cells that scale are the selected ones
+                            // In the 2D (DICOM) and film tabs, the cells that scale are the selected ones
                             // on the current page.
-                            if (LayoutViewModel.CDMType == DisplayTabType.DTT_DICOM || LayoutViewModel.CDMType == DisplayTabType.DTT_FILM)
+                            if (LayoutViewModel.CDMType == DisplayTabType.DTT_2D || LayoutViewModel.CDMType == DisplayTabType.DTT_FILM)
                             {
                                 var viewerCells = LayoutViewModel.ViewerLayoutMgr.DisplayedCells;
                                 int canvasSize = viewerCells.Count;
@@ -226,12 +225,10 @@ namespace ViewerControlLayout.Interactors
                     {
                         // With no view model, the scene is taken from the canvas Tag and only that
                         // scene zooms.
-                        Scene scene = (sender as FrameworkElement).Tag as Scene;
+                        FusionScene scene = (sender as FrameworkElement).Tag as FusionScene;
                         if (scene != null)
                         {
                             scene.DoScale(delta.Y > 0 ? 0.99 : 1.01);
-                            ViewerControl viewerControl = (sender as Canvas).FindLogicParent<ViewerControl>();
-                            ViewerControlViewModel vControlViewModel = viewerControl.DataContext as ViewerControlViewModel;
                         }
                     }
                     // Advanced only after a vertical step, so small horizontal jitter is not lost

@@ -47,9 +47,11 @@ namespace ViewerControlLayout.Interactors
                     var mainPoint = e.GetPosition(Application.Current.MainWindow);
 
                     var textObject = scene.CreateSceneObj<FusionSceneText>(new Vector(point.X, point.Y), new Vector(mainPoint.X, mainPoint.Y));
-                    // If the object is not valid, it is not added to the canvas.
+                    // A text left empty is not put on the canvas and leaves the scene.
                     if (textObject.IsValid)
                         textObject.AttachTo(canvas);
+                    else
+                        scene.SceneObjList.Remove(textObject);
                 }
             }
         }

@@ -157,7 +157,7 @@ namespace ViewerControlLayout.Interactors
         /// <summary>
         /// 设置单个Scene的窗宽窗位
         /// </summary>
-        public static void SetDeltaWWWL(double newWW, double newWL, ViewerControlLayout.ROIModels.Scene se)
+        public static void SetDeltaWWWL(double newWW, double newWL, FusionScene se)
         {
             se.WindowWidth = newWW;
             se.WindowLevel = newWL;

@@ -1,4 +1,3 @@
-using Melvevan.WS.Model;
 using LocalizationHelper;
 using Melvevan.WS.Model.Mvvm;
 using System;
@@ -32,12 +31,11 @@ namespace ViewerControlLayout.Models
         public string Name { get; private set; }
 
         /// <summary>
-        /// The sibling path comes from replacing ".JPG" in any letter case; the dot is a regex
-        /// wildcard, so any character followed by JPG also matches.
+        /// The sibling path comes from replacing the ".JPG" extension in any letter case.
         /// </summary>
-        private string _ttfPath => Regex.Replace(_imagePath, ".JPG", ".ttf", RegexOptions.IgnoreCase);
+        private string _ttfPath => Regex.Replace(_imagePath, @"\.JPG$", ".ttf", RegexOptions.IgnoreCase);
 
-        private string _lightPath => Regex.Replace(_imagePath, ".JPG", ".lightp", RegexOptions.IgnoreCase);
+        private string _lightPath => Regex.Replace(_imagePath, @"\.JPG$", ".lightp", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// 用于保存提示框显示
@@ -63,7 +61,7 @@ namespace ViewerControlLayout.Models
                             // Decoding at 64 pixels wide keeps preset thumbnails small.
                             btimg.DecodePixelWidth = 64;
                             btimg.CacheOption = BitmapCacheOption.OnLoad;
-                            btimg.UriSource = new Uri(_imagePath, UriKind.Relative);
+                            btimg.UriSource = new Uri(_imagePath, UriKind.RelativeOrAbsolute);
                             btimg.EndInit();
                             // Freezing is needed so the bitmap made on a worker thread can be used
                             // on the UI thread.

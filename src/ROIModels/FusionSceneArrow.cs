@@ -1,4 +1,3 @@
-using Melvevan.WS.Model;
 using LocalizationHelper;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using System.Windows.Shapes;
 using ClipperLib;
 using System.Text.RegularExpressions;
 using LocalizationHelper;
-using Melvevan.WS.Model;
 namespace ViewerControlLayout.ROIModels
 {
     public class FusionSceneCircle : FusionSceneObj

@@ -9,7 +9,6 @@ using System.Windows.Shapes;
 using ClipperLib;
 using Dicom.IO.Buffer;
 using FusionSubstrate.Fuser;
-using Melvevan.WS.Model;
 using LocalizationHelper;
 
 namespace ViewerControlLayout.ROIModels

@@ -4,7 +4,6 @@ using FMIControlLib.FMIMessageBox.Views;
 using FusionSubstrate.Fuser;
 using LocalizationHelper;
 using MelveVanRenderer;
-using Melvevan.WS.Model;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -184,7 +183,7 @@ namespace ViewerControlLayout.ROIModels
 
                 if (Visuals.Count() != 0)
                 {
-                    ((Visuals.Where(ele => ele.VisualElement is System.Windows.Shapes.Rectangle).First().VisualElement as System.Windows.Shapes.Rectangle).Stroke = SelectedGraphicColor);
+                    (Visuals.Where(ele => ele.VisualElement is System.Windows.Shapes.Rectangle).First().VisualElement as System.Windows.Shapes.Rectangle).Stroke = SelectedGraphicColor;
                     (Visuals.Where(ele => ele.VisualElement is System.Windows.Shapes.Rectangle).First().VisualElement as System.Windows.Shapes.Rectangle).StrokeThickness = SelectedGraphicWidth;
                 }
 
@@ -205,7 +204,7 @@ namespace ViewerControlLayout.ROIModels
                 MTextBlock m = e.Source as MTextBlock;
                 m.Foreground = RelateGraphicColor;
 
-                ((Visuals.Where(ele => ele.VisualElement is System.Windows.Shapes.Rectangle).First().VisualElement as System.Windows.Shapes.Rectangle).Stroke = RelateGraphicColor);
+                (Visuals.Where(ele => ele.VisualElement is System.Windows.Shapes.Rectangle).First().VisualElement as System.Windows.Shapes.Rectangle).Stroke = RelateGraphicColor;
                 (Visuals.Where(ele => ele.VisualElement is System.Windows.Shapes.Rectangle).First().VisualElement as System.Windows.Shapes.Rectangle).StrokeThickness = SelectedGraphicWidth + 2;
 
                 Keyboard.Focus(m);

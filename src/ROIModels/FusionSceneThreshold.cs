@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Linq;
-using Melvevan.WS.Model;
 using LocalizationHelper;
 using System.Windows.Threading;
 using ClipperLib;
@@ -705,7 +704,7 @@ namespace ViewerControlLayout.ROIModels
             int pixelRepresentation = (int)origalImageDto.PixelRepresentation;
             double RescaleIntercept = origalImageDto.RescaleIntercept;
             double RescaleSlope = origalImageDto.RescaleSlope;
-            double imageScale = image.GetUserControlForScene().Width / origalImageDto.Width;
+            double imageScale = image.GetUserControl().Width / origalImageDto.Width;
              // The Clipper area and perimeter are in view units. Dividing by imageScale (area by
              // its square) converts them to source-pixel units. Example: imageScale 2 turns a view
              // area of 400 into 100.

@@ -1,4 +1,3 @@
-using ConsWinSubDicomDisplayUC;
 using Dicom;
 using DRARONIAControlLib.DRARONIAMessageBox.Views;
 using FusionSubstrate.Fuser;
@@ -648,9 +647,9 @@ namespace ViewerControlLayout.ViewModels {
                 };
             }
 
-            // Plane types and line events are assigned only for grids with more than one row and
-            // column. Going to 1x1 leaves that to ChangeCell.
-            if (row > 1 && col > 1) {
+            // Plane types and line events are assigned here for any grid but 1x1, and for a layout
+            // of a single cell. Enlarging one cell of a grid to 1x1 leaves that to ChangeCell.
+            if (row * col > 1 || LayoutInfoList.Count == 1) {
                 for (int i = 0; i < ViewerLayoutMgr.DisplayedCells.Count; i++) {
                     ViewerLayoutMgr.DisplayedCells[i].SetPlaneType(LayoutInfoList.First(t => t.Item1 == i).Item3);
                 }
@@ -808,6 +807,7 @@ namespace ViewerControlLayout.ViewModels {
 
             foreach (var cell in needResetCells) {
                 cell.ActiveScene?.DoScale(cell.ActiveScene.DeltaScale);
+                cell.UpdateZoomRatioInfo();
 
                 if (cell.PlanTypeIns != DicomPlanes.PLANE_VOL) {
                     ResetCenterLines(cell);

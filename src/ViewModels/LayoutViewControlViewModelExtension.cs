@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using ViewerControlLayout.Interactors;
 using FusionSubstrate.Fuser;
-using DicomDisplayUC;
 using ViewerControlLayout.ROIModels;
 
 namespace ViewerControlLayout.ViewModels

@@ -1,7 +1,5 @@
 using Autofac;
-using Autofac.Core.Registration;
 using ConsWinSubDicomDisplayUC;
-using ConsWinSubFilm;
 using Dicom;
 using DRARONIAControlLib.DRARONIAMessageBox.Views;
 using LitJson;
@@ -34,7 +32,6 @@ using Media = System.Windows.Media;
 using Melvevan.WS.Model.Mvvm;
 using ViewerControlLayout.Events;
 using ViewerControlLayout.Helper;
-using DataFormats= ConsWinSubDicomDisplayUC.DataFormats;
 
 namespace ViewerControlLayout.ViewModels
 {
@@ -909,6 +906,7 @@ namespace ViewerControlLayout.ViewModels
                 {
                     this.CanDrawMask = false;
                 }
+                _isInternaAreaCutting = value;
                 RaisePropertyChanged("IsInternaAreaCutting");
             }
         }
@@ -931,6 +929,7 @@ namespace ViewerControlLayout.ViewModels
                 {
                     CanDrawMask = false;
                 }
+                _isExternalAreaCutting = value;
                 RaisePropertyChanged("IsExternalAreaCutting");
             }
         }
@@ -1114,7 +1113,7 @@ namespace ViewerControlLayout.ViewModels
 
         private void InternaAreaCuttingMask()
         {
-            this.IsExternalAreaCutting = true;
+            this.IsInternaAreaCutting = true;
             this.LayoutViewModel.SetInternaAreaCuttingFlag(true);
             this.CanDrawMask = true;
         }
@@ -2084,7 +2083,7 @@ namespace ViewerControlLayout.ViewModels
                 LayoutViewControl3DViewModel layoutViewModel = layoutView.DataContext as LayoutViewControl3DViewModel;
                 if (layoutViewModel == null) return;
 
-                hitPoint = e.GetPosition(sender as Canvas);
+                hitPoint = e.GetPosition(sender as IInputElement);
                 // The mouse is captured so that moves outside the cell still reach the move
                 // handler until the button is released.
                 Mouse.Capture(e.Source as UIElement);
@@ -2182,7 +2181,7 @@ namespace ViewerControlLayout.ViewModels
                         && layoutViewModel.VolumeType != Volume3DType.MPR
                         && layoutViewModel.VolumeType != Volume3DType.CPR)
                     {
-                        layoutViewModel.SetRevolution(Resolution.Low);
+                        layoutViewModel.SetRevolution(Resolution.High);
                         layoutViewModel.RefreshVolume();
                     }
                 }
@@ -2215,7 +2214,7 @@ namespace ViewerControlLayout.ViewModels
                 if (hitDown)
                 {
                     LayoutViewControl layoutView = sender as LayoutViewControl;
-                    Point p = e.GetPosition(sender as Canvas);
+                    Point p = e.GetPosition(sender as IInputElement);
                     Vector move = p - hitPoint;
 
                     Vector3D vPreHitPoint;
@@ -2782,7 +2781,7 @@ namespace ViewerControlLayout.ViewModels
         {
             try
             {
-                Point p = e.GetPosition(sender as Canvas);
+                Point p = e.GetPosition(sender as IInputElement);
                 Vector move = p - hitPoint;
                 if (e.LeftButton == MouseButtonState.Pressed &&
                     e.RightButton == MouseButtonState.Released &&

@@ -1,6 +1,6 @@
 // Stand-in for fo-dicom 4 (not served by any registry): DicomTag (the tags the callers use, with
 // their VR from the DICOM standard, so implicit VR files can be read), DicomVR, DicomUID,
-// DicomTransferSyntax and DicomDataException.
+// the little endian transfer syntaxes and DicomDataException.
 using System;
 using System.Collections.Generic;
 using System.Numerics;
@@ -106,6 +106,7 @@ namespace Dicom
         public static readonly DicomTag ImplementationClassUID = Known(0x0002, 0x0012, DicomVR.UI);
         public static readonly DicomTag ImplementationVersionName = Known(0x0002, 0x0013, DicomVR.SH);
 
+        public static readonly DicomTag SpecificCharacterSet = Known(0x0008, 0x0005, DicomVR.CS);
         public static readonly DicomTag SOPClassUID = Known(0x0008, 0x0016, DicomVR.UI);
         public static readonly DicomTag SOPInstanceUID = Known(0x0008, 0x0018, DicomVR.UI);
         public static readonly DicomTag SeriesTime = Known(0x0008, 0x0031, DicomVR.TM);
@@ -161,30 +162,29 @@ namespace Dicom
 
     public class DicomUID
     {
-        public DicomUID(string uid, string name)
+        private DicomUID(string uid)
         {
             UID = uid;
-            Name = name;
         }
 
         public string UID { get; }
-        public string Name { get; }
 
         /// <summary>A new UID under the 2.25 root: the decimal value of a random GUID (PS3.5 B.2).</summary>
         public static DicomUID Generate()
         {
             var value = new BigInteger(Guid.NewGuid().ToByteArray(), isUnsigned: true, isBigEndian: true);
-            return new DicomUID("2.25." + value.ToString(), "Generated UID");
+            return new DicomUID("2.25." + value.ToString());
         }
 
-        public static readonly DicomUID ImplicitVRLittleEndian = new DicomUID("1.2.840.10008.1.2", "Implicit VR Little Endian");
-        public static readonly DicomUID ExplicitVRLittleEndian = new DicomUID("1.2.840.10008.1.2.1", "Explicit VR Little Endian");
-        public static readonly DicomUID SecondaryCaptureImageStorage = new DicomUID("1.2.840.10008.5.1.4.1.1.7", "Secondary Capture Image Storage");
+        internal static readonly DicomUID ImplicitVRLittleEndian = new DicomUID("1.2.840.10008.1.2");
+        internal static readonly DicomUID ExplicitVRLittleEndian = new DicomUID("1.2.840.10008.1.2.1");
+        internal static readonly DicomUID SecondaryCaptureImageStorage = new DicomUID("1.2.840.10008.5.1.4.1.1.7");
 
         public override string ToString() => UID;
     }
 
-    public sealed class DicomTransferSyntax
+    /// <summary>The little endian syntaxes that datasets are read and written in.</summary>
+    internal sealed class DicomTransferSyntax
     {
         private DicomTransferSyntax(DicomUID uid, bool isExplicitVR)
         {
@@ -198,15 +198,17 @@ namespace Dicom
         public static readonly DicomTransferSyntax ImplicitVRLittleEndian = new DicomTransferSyntax(DicomUID.ImplicitVRLittleEndian, false);
         public static readonly DicomTransferSyntax ExplicitVRLittleEndian = new DicomTransferSyntax(DicomUID.ExplicitVRLittleEndian, true);
 
-        /// <summary>Only the two little endian syntaxes are read and written; any other is refused.</summary>
-        public static DicomTransferSyntax Parse(string uid)
+        /// <summary>
+        /// The syntax the dataset is read in. Compressed syntaxes are explicit VR little endian with
+        /// encapsulated pixel data, which the reader skips, so they read (and save) as explicit VR
+        /// little endian; big endian and deflated datasets are refused.
+        /// </summary>
+        internal static DicomTransferSyntax Parse(string uid)
         {
             uid = (uid ?? string.Empty).Trim('\0', ' ');
             if (uid == ImplicitVRLittleEndian.UID.UID) return ImplicitVRLittleEndian;
-            if (uid == ExplicitVRLittleEndian.UID.UID) return ExplicitVRLittleEndian;
-            throw new DicomDataException("Unsupported transfer syntax: " + uid);
+            if (uid == "1.2.840.10008.1.2.2" || uid == "1.2.840.10008.1.2.1.99") throw new DicomDataException("Unsupported transfer syntax: " + uid);
+            return ExplicitVRLittleEndian;
         }
-
-        public override string ToString() => UID.Name;
     }
 }

@@ -44,6 +44,7 @@ namespace Dicom
                 }
                 var dataset = new DicomDataset { InternalTransferSyntax = syntax };
                 ReadDataset(reader, dataset, syntax.IsExplicitVR, stream.Length, group2Only: false);
+                ToUtf8(dataset, dataset.GetSingleValueOrDefault(DicomTag.SpecificCharacterSet, string.Empty));
                 return new DicomFile(dataset);
             }
         }
@@ -74,6 +75,35 @@ namespace Dicom
                 var body = new DicomDataset { InternalTransferSyntax = syntax };
                 foreach (var pair in Dataset.Elements.Where(p => p.Key.Group != 0x0002)) body.SetRaw(pair.Key, pair.Value);
                 WriteDataset(writer, body, syntax.IsExplicitVR);
+            }
+        }
+
+        /// <summary>
+        /// Text is held as UTF-8: values in Latin-1 or a Chinese character set are converted once on
+        /// reading, and the dataset then says ISO_IR 192.
+        /// </summary>
+        private static void ToUtf8(DicomDataset dataset, string charset)
+        {
+            Encoding encoding;
+            switch (charset.Split('\\').Last().Trim())
+            {
+                case "ISO_IR 100": encoding = Encoding.Latin1; break;
+                case "GB18030": case "GBK":
+                    Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                    encoding = Encoding.GetEncoding(charset.EndsWith("GBK") ? 936 : 54936);
+                    break;
+                default: return;
+            }
+            Convert(dataset, encoding);
+            dataset.AddOrUpdate(DicomTag.SpecificCharacterSet, "ISO_IR 192");
+        }
+
+        private static void Convert(DicomDataset dataset, Encoding encoding)
+        {
+            foreach (var e in dataset.Elements.Select(p => p.Value))
+            {
+                if (e.Items != null) e.Items.ForEach(item => Convert(item, encoding));
+                else if (e.VR.IsString && e.VR != DicomVR.UI) e.Data = Encoding.UTF8.GetBytes(encoding.GetString(e.Data));
             }
         }
 

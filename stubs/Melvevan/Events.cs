@@ -5,11 +5,7 @@ using System.Collections.Generic;
 namespace Melvevan.WS.Model.Events
 {
     /// <summary>Base of the events that pass between the workstation's modules.</summary>
-    public class IntegrationEvent
-    {
-        public Guid Id { get; } = Guid.NewGuid();
-        public DateTime CreationDate { get; } = DateTime.Now;
-    }
+    public class IntegrationEvent { }
 
     public enum WS_Modules { FILM }
 

@@ -3,20 +3,22 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Melvevan.WS.Model.Mvvm;
 
 namespace Melvevan.WS.Model
 {
     /// <summary>A window width/level preset, stored as text as the workstation keeps it.</summary>
-    public class WWWLModel
+    public class WWWLModel : BindableObject
     {
         /// <summary>Id of the list's last entry, the one that opens the preset editor.</summary>
         public const string SettingId = "setting";
 
-        public string Id { get; set; }
-        public string Name { get; set; }
-        public string WW { get; set; }
-        public string WL { get; set; }
-        public string ShortcutKey { get; set; }
+        private string _id, _name, _ww, _wl, _shortcutKey;
+        public string Id { get => _id; set => SetProperty(ref _id, value); }
+        public string Name { get => _name; set => SetProperty(ref _name, value); }
+        public string WW { get => _ww; set => SetProperty(ref _ww, value); }
+        public string WL { get => _wl; set => SetProperty(ref _wl, value); }
+        public string ShortcutKey { get => _shortcutKey; set => SetProperty(ref _shortcutKey, value); }
 
         /// <summary>An empty, unsaved preset (Id "-1"); a new object each time, so edits to one do not leak.</summary>
         public static WWWLModel NullWindow => new WWWLModel { Id = "-1", Name = "", WW = "", WL = "", ShortcutKey = "" };

@@ -8,7 +8,7 @@ namespace Melvevan.WS.Service
     public class SFTPHelper
     {
         /// <summary>VIEWER_REPORT_UPLOAD_DIR, or Upload under the data folder.</summary>
-        public string UploadFolder { get; } =
+        private string UploadFolder { get; } =
             Environment.GetEnvironmentVariable("VIEWER_REPORT_UPLOAD_DIR") is string d && d.Length > 0 ? d : Path.Combine(FilePaths.DataFolder, "Upload");
 
         /// <summary>The report service's submit address, from VIEWER_REPORT_URL (empty when not set).</summary>

@@ -25,9 +25,6 @@ namespace Melvevan.WS.Repository
     {
         public string SeriesInstanceUID { get; set; }
         public string SeriesNumber { get; set; }
-        public string SeriesDescription { get; set; }
-        public string Modality { get; set; }
-        public int ImageCount { get; set; }
     }
 
     public interface IStudySearchModel

@@ -53,9 +53,6 @@ namespace Melvevan.WS.Service
                 {
                     SeriesInstanceUID = Path.GetFileName(series),
                     SeriesNumber = ds.GetSingleValueOrDefault(DicomTag.SeriesNumber, ""),
-                    SeriesDescription = ds.GetSingleValueOrDefault(DicomTag.SeriesDescription, ""),
-                    Modality = ds.GetSingleValueOrDefault(DicomTag.Modality, ""),
-                    ImageCount = files.Length,
                 });
             }
             return records;

@@ -26,7 +26,7 @@ namespace ViewerControlLayout.Tests
         }
 
         [Fact]
-        public void TtfLoadEditSaveRoundTrip()
+        public void InsertedColourRaisesItsCountAndSurvivesSaveAndLoad()
         {
             var ttf = VrtTTF.Load(Write("a.ttf", Ttf));
             ttf.SetRGBAPoint(1, 0f, 1f, 0f, 1f, 2000f);
@@ -86,6 +86,74 @@ namespace ViewerControlLayout.Tests
             var saved = Path.Combine(_dir, "b.lightp");
             light.Save(saved);
             Assert.Equal(new float[] { 10, 20, 40, 1, 0.5f, 0.5f, 0.5f, 1, 0.7f, 0.7f, 0.7f, 1, 0.1f, 0.1f, 0.1f, 8 }, VrtLight.Load(saved).LightP);
+        }
+
+        private VrtLUT WritePreset(string name)
+        {
+            Write(name + ".ttf", Ttf);
+            Write(name + ".lightp", Light);
+            return new VrtLUT(Write(name + ".JPG", new float[] { 0 }));
+        }
+
+        [Fact]
+        public void PresetLoadsItsFilesEditsAColourAndTheLightAndSavesThem()
+        {
+            var lut = WritePreset("CT_Bone");
+            Assert.Equal("Bone", lut.ImageName);
+            Assert.Equal(VrtTTF.Load(Path.Combine(_dir, "CT_Bone.ttf")).TTFP2.ToArray(), lut.TTFP2);
+            Assert.Equal(8f, lut.LightP[15]);
+
+            int changed = -1;
+            lut.TTFChanged += (s, idx) => changed = idx;
+            lut.CurrentIdx = 0;
+            Assert.Equal((0d, 100d, 100d), (lut.H, lut.S, lut.V));
+            lut.Hstr = "120";
+            Assert.Equal(0, changed);
+            Assert.Equal(new float[] { 0f, 1f, 0f, 1f, 1024f }, lut.TTF.GetRGBAPoint(0).ToArray());
+
+            lut.Ambient = 0.5f;
+            lut.X = 5000;
+            lut.TTF.Save(Path.Combine(_dir, "CT_Bone.ttf"));
+            lut.Light.Save(Path.Combine(_dir, "CT_Bone.lightp"));
+
+            var back = new VrtLUT(Path.Combine(_dir, "CT_Bone.JPG"));
+            Assert.Equal(new float[] { 0f, 1f, 0f, 1f, 1024f }, back.TTF.GetRGBAPoint(0).ToArray());
+            Assert.Equal(new float[] { 1000, 20, 30, 1, 0.5f, 0.5f, 0.5f }, back.LightP[..7]);
+        }
+
+        [Fact]
+        public void ColourEditsAreCappedAndKeepATrailingDotWhileTyping()
+        {
+            var lut = WritePreset("a");
+            lut.CurrentIdx = 1;
+            lut.H = 400;
+            lut.V = 150;
+            Assert.Equal((360d, 100d), (lut.H, lut.V));
+            lut.Sstr = "50.";
+            Assert.Equal("50.", lut.Sstr);
+            lut.ClearSymbol();
+            Assert.Equal("50", lut.Sstr);
+        }
+
+        [Fact]
+        public void DeleteRemovesThePresetFilesButNeverABuiltInPreset()
+        {
+            var builtIn = WritePreset("DEFAULT_a");
+            builtIn.Delete();
+            Assert.Equal(3, Directory.GetFiles(_dir).Length);
+
+            WritePreset("b").Delete();
+            Assert.Equal(3, Directory.GetFiles(_dir).Length);
+            Assert.False(File.Exists(Path.Combine(_dir, "b.ttf")));
+        }
+
+        [Fact]
+        public void PresetFilesAreFoundWhenTheFolderOrNameContainsJpg()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "xjpg"));
+            var lut = WritePreset(Path.Combine("xjpg", "Myjpg"));
+            Assert.Equal(16, lut.LightP.Length);
+            Assert.Equal(14, lut.TTFP2.Length);
         }
 
         [Fact]

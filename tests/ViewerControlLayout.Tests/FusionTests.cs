@@ -1,0 +1,52 @@
+using Dicom;
+using Xunit;
+
+namespace ViewerControlLayout.Tests
+{
+    /// <summary>
+    /// Fusion viewer parts that run without WPF types: the image data the ruler and the ROI
+    /// figures read from a cell's dataset.
+    /// </summary>
+    public class FusionTests
+    {
+        private static DicomDataset Slice(params (DicomTag tag, string value)[] extra)
+        {
+            var ds = new DicomDataset();
+            ds.AddOrUpdate(DicomTag.Rows, (ushort)2);
+            ds.AddOrUpdate(DicomTag.Columns, (ushort)3);
+            ds.AddOrUpdate(DicomTag.BitsAllocated, (ushort)16);
+            ds.AddOrUpdate(DicomTag.BitsStored, (ushort)16);
+            ds.AddOrUpdate(DicomTag.HighBit, (ushort)15);
+            ds.AddOrUpdate(DicomTag.PixelRepresentation, (ushort)1);
+            ds.AddOrUpdate(DicomTag.SamplesPerPixel, (ushort)1);
+            ds.AddOrUpdate(DicomTag.PhotometricInterpretation, "MONOCHROME2");
+            ds.AddOrUpdate(DicomTag.PixelData, new byte[] { 1, 0, 2, 0, 3, 0, 4, 0, 5, 0, 6, 0 });
+            foreach (var (tag, value) in extra) ds.AddOrUpdate(tag, value);
+            return ds;
+        }
+
+        [Fact]
+        public void ImageDtoReadsSpacingSizeFrameAndRescale()
+        {
+            var dto = DicomImageDto.ReadFrom(Slice((DicomTag.PixelSpacing, "0.5\\0.6"), (DicomTag.RescaleSlope, "2"), (DicomTag.RescaleIntercept, "-1024")));
+
+            Assert.Equal(0.5, dto.PixelSpacingRow);
+            Assert.Equal(3, dto.Width);
+            Assert.Equal(2, dto.Height);
+            Assert.Equal(1, dto.PixelRepresentation);
+            Assert.Equal(new byte[] { 1, 0, 2, 0, 3, 0, 4, 0, 5, 0, 6, 0 }, dto.PixelData);
+            Assert.Equal(2, dto.RescaleSlope);
+            Assert.Equal(-1024, dto.RescaleIntercept);
+        }
+
+        [Fact]
+        public void ImageDtoWithoutSpacingOrRescaleGivesZeroSpacingAndIdentityRescale()
+        {
+            var dto = DicomImageDto.ReadFrom(Slice());
+
+            Assert.Equal(0, dto.PixelSpacingRow);
+            Assert.Equal(1, dto.RescaleSlope);
+            Assert.Equal(0, dto.RescaleIntercept);
+        }
+    }
+}
