@@ -37,7 +37,6 @@ namespace ViewerControlLayout
         private Volume _volume;
         private IVrtLUT _lut;
         private bool _isLinkage;
-        private bool _isLightOn;
         private bool _canDrawMask;
         private bool _isInternaAreaCutting = true;
         private Polyline _maskLine;
@@ -65,6 +64,10 @@ namespace ViewerControlLayout
             LayoutView.PreviewMouseLeftButtonDown += LayoutView_MaskMouseDown;
             LayoutView.PreviewMouseMove += LayoutView_MaskMouseMove;
             LayoutView.PreviewMouseLeftButtonUp += LayoutView_MaskMouseUp;
+            LayoutView.MouseWheel += LayoutView_MouseWheel;
+            // The layout has no page scrollbar; GetCellSize takes its width off.
+            LayoutView.SetScrollBarWidth(0);
+            LayoutView.DisableScrollBar();
         }
 
         #region events
@@ -147,7 +150,8 @@ namespace ViewerControlLayout
             ViewerLayoutMgr.DisplayedCells.Clear();
             for (int i = 0; i < row * col; i++)
             {
-                var viewer = new ViewerControl(size);
+                // Before the layout is measured its size is unknown, and the cells fill the grid.
+                var viewer = size.Width > 0 && size.Height > 0 ? new ViewerControl(size) : new ViewerControl();
                 LayoutView.AddView(viewer);
                 var cell = ViewerLayoutMgr.CreateCell(viewer);
                 cell.SetPlaneType(i < CellPlanes.Length ? CellPlanes[i] : DicomPlanes.NONE);
@@ -328,8 +332,7 @@ namespace ViewerControlLayout
                 case Volume3DType.PVR:
                     // Without a preset, opacity rises over the image's window, in white.
                     var vrt = new VrtVolume(_volume, FrameSize, FrameSize, _lut?.TTFP2 ??
-                        new[] { 2, 0, _volume.WindowLevel - _volume.WindowWidth / 2, 1, _volume.WindowLevel + _volume.WindowWidth / 2, 0 }, _lut?.LightP);
-                    vrt.EnableLighting(_isLightOn);
+                        new[] { 2, 0, _volume.WindowLevel - _volume.WindowWidth / 2, 1, _volume.WindowLevel + _volume.WindowWidth / 2, 0 });
                     return vrt;
                 case Volume3DType.SSD:
                     var slider = VolumeCell?.GetViewer().GetSlider();
@@ -404,11 +407,16 @@ namespace ViewerControlLayout
             RepealAllMask();
         }
 
+        /// <summary>
+        /// The renderer stand-in draws no light yet (REQUESTS: Vrt.EnableLighting), so only the
+        /// state is kept.
+        /// </summary>
         public void TurnLinghtOn(bool on)
         {
-            _isLightOn = on;
-            (Image3D as VrtVolume)?.EnableLighting(on);
+            IsLightOn = on;
         }
+
+        public bool IsLightOn { get; private set; }
 
         public void SetRevolution(Resolution resolution)
         {
@@ -1033,6 +1041,22 @@ namespace ViewerControlLayout
         #endregion
 
         #region endoscopy
+        /// <summary>
+        /// The wheel over the endoscopy view moves the camera forward or back.
+        /// </summary>
+        private void LayoutView_MouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            var esp = Image3D as EspVolume;
+            if (esp == null || VolumeCell == null || !VolumeCell.GetViewer().IsMouseOver)
+                return;
+            if (e.Delta > 0)
+                esp.MoveUp();
+            else
+                esp.MoveDown();
+            RefreshVolume();
+            e.Handled = true;
+        }
+
         /// <summary>
         /// A direction drawn on a plane puts the endoscopy camera at its start, looking to its end.
         /// </summary>

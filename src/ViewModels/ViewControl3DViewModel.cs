@@ -1149,8 +1149,8 @@ namespace ViewerControlLayout.ViewModels
         /// to F12 shortcuts find nothing until it is loaded.
         /// </summary>
         private IEnumerable<WWWLModel> m_WWWLModelList = null;
-        public double m_dDefaultWW = 0;
-        public double m_dDefaultWL = 0;
+        public double m_dDefaultWW = double.NaN;
+        public double m_dDefaultWL = double.NaN;
 
         /// <summary>
         /// MPR矩形编号
