@@ -73,6 +73,8 @@ namespace ViewerControlLayout
             TTF tff = new TTF(_tffP, -32768, (short) (-32768 + 6001), 6001, true); 
 
             _vrt.SetTTFdata(tff);
+            _vrt.EnableLighting(_enableLighting);
+            _vrt.SetLightParam(_lightP);
             _vrt.GetImageData(ref _pixelData);
 
             _vrtWriteBitmap.WritePixels(_rect, _pixelData, (int)_frameWidth * 4, 0);

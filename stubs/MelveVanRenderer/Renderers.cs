@@ -68,11 +68,29 @@ namespace MelveVanRenderer
 
         public void SetTTFdata(TTF ttf) => _ttf = ttf ?? _ttf;
 
+        private bool _lighting;
+        private float[] _light;
+
+        /// <summary>When on, each sample is shaded by its gradient with the light of SetLightParam.</summary>
+        public void EnableLighting(bool on) => _lighting = on;
+
+        /// <summary>16 floats: 0-2 light position (view axes), 4-6 ambient, 8-10 diffuse, 12-14 specular (0..1).</summary>
+        public void SetLightParam(float[] lightP) => _light = lightP;
+
         /// <summary>BGRA, opaque, composited front to back on black.</summary>
         public void GetImageData(ref byte[] imageData)
         {
             byte[] buffer = imageData;
             double relStep = SampleStepRatio();
+            float[] lp = _lighting ? (_light ?? new float[] { 0, 0, 1, 0, 0.3f, 0.3f, 0.3f, 0, 0.7f, 0.7f, 0.7f, 0, 0.2f, 0.2f, 0.2f, 0 }) : null;
+            double[] l = null;
+            if (lp != null)
+            {
+                l = new double[3];
+                for (int c = 0; c < 3; c++) l[c] = lp[0] * Ex[c] + lp[1] * Ey[c] + lp[2] * Ez[c];
+                double len = Math.Sqrt(Dot(l, l));
+                l = len > 0 ? new[] { l[0] / len, l[1] / len, l[2] / len } : Ez;
+            }
             RenderFrame(ref buffer, 4, (voxels, n, offset) =>
             {
                 double r = 0, g = 0, b = 0, acc = 0;
@@ -83,7 +101,14 @@ namespace MelveVanRenderer
                     if (a <= 0) continue;
                     a = 1 - Math.Pow(1 - Math.Min(a, 0.999), relStep);
                     double w = (1 - acc) * a;
-                    r += w * _ttf.R[i]; g += w * _ttf.G[i]; b += w * _ttf.B[i];
+                    if (lp != null)
+                    {
+                        double d = Math.Abs(Dot(Ssd.Gradient(Vol, voxels[k]), l)), sp = 255 * Math.Pow(d, 20);
+                        r += w * (_ttf.R[i] * (lp[4] + lp[8] * d) + lp[12] * sp);
+                        g += w * (_ttf.G[i] * (lp[5] + lp[9] * d) + lp[13] * sp);
+                        b += w * (_ttf.B[i] * (lp[6] + lp[10] * d) + lp[14] * sp);
+                    }
+                    else { r += w * _ttf.R[i]; g += w * _ttf.G[i]; b += w * _ttf.B[i]; }
                     acc += w;
                 }
                 buffer[offset] = (byte)Math.Min(255, b);

@@ -1,11 +1,12 @@
 using Dicom;
+using ViewerControlLayout.ViewModels;
 using Xunit;
 
 namespace ViewerControlLayout.Tests
 {
     /// <summary>
     /// Fusion viewer parts that run without WPF types: the image data the ruler and the ROI
-    /// figures read from a cell's dataset.
+    /// figures read from a cell's dataset, and the ruler's text and tick size per cell size.
     /// </summary>
     public class FusionTests
     {
@@ -47,6 +48,37 @@ namespace ViewerControlLayout.Tests
             Assert.Equal(0, dto.PixelSpacingRow);
             Assert.Equal(1, dto.RescaleSlope);
             Assert.Equal(0, dto.RescaleIntercept);
+        }
+        [Fact]
+        public void RulerFontAndTickFollowTheCellSize()
+        {
+            var ruler = new FusionRulerControlViewModel();
+            ruler.AdjustTextFontSize(350, 350);
+            Assert.Equal(10, ruler.FontSize);
+            Assert.Equal(9, ruler.RulerSize);
+        }
+
+        [Theory]
+        [InlineData(500, 120, 5, 3)]
+        [InlineData(90, 900, 4, 3)]
+        [InlineData(160, 700, 7, 5)]
+        [InlineData(900, 800, 13, 11)]
+        public void RulerTheSmallerSideDecides(double width, double height, double font, double tick)
+        {
+            var ruler = new FusionRulerControlViewModel();
+            ruler.AdjustTextFontSize(width, height);
+            Assert.Equal(font, ruler.FontSize);
+            Assert.Equal(tick, ruler.RulerSize);
+        }
+
+        [Fact]
+        public void RulerWithAnUnsetCellSizeKeepsItsFontAndTick()
+        {
+            var ruler = new FusionRulerControlViewModel();
+            ruler.AdjustTextFontSize(300, 300);
+            ruler.AdjustTextFontSize(double.NaN, double.NaN);
+            Assert.Equal(10, ruler.FontSize);
+            Assert.Equal(9, ruler.RulerSize);
         }
     }
 }
