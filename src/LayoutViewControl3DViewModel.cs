@@ -37,6 +37,7 @@ namespace ViewerControlLayout
         private Volume _volume;
         private IVrtLUT _lut;
         private bool _isLinkage;
+        private bool _isLightOn;
         private bool _canDrawMask;
         private bool _isInternaAreaCutting = true;
         private Polyline _maskLine;
@@ -332,7 +333,8 @@ namespace ViewerControlLayout
                 case Volume3DType.PVR:
                     // Without a preset, opacity rises over the image's window, in white.
                     var vrt = new VrtVolume(_volume, FrameSize, FrameSize, _lut?.TTFP2 ??
-                        new[] { 2, 0, _volume.WindowLevel - _volume.WindowWidth / 2, 1, _volume.WindowLevel + _volume.WindowWidth / 2, 0 });
+                        new[] { 2, 0, _volume.WindowLevel - _volume.WindowWidth / 2, 1, _volume.WindowLevel + _volume.WindowWidth / 2, 0 }, _lut?.LightP);
+                    vrt.EnableLighting(_isLightOn);
                     return vrt;
                 case Volume3DType.SSD:
                     var slider = VolumeCell?.GetViewer().GetSlider();
@@ -407,16 +409,11 @@ namespace ViewerControlLayout
             RepealAllMask();
         }
 
-        /// <summary>
-        /// The renderer stand-in draws no light yet (REQUESTS: Vrt.EnableLighting), so only the
-        /// state is kept.
-        /// </summary>
         public void TurnLinghtOn(bool on)
         {
-            IsLightOn = on;
+            _isLightOn = on;
+            (Image3D as VrtVolume)?.EnableLighting(on);
         }
-
-        public bool IsLightOn { get; private set; }
 
         public void SetRevolution(Resolution resolution)
         {

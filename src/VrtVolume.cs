@@ -15,9 +15,10 @@ namespace ViewerControlLayout
         private byte[] _pixelData;
         private double _windowLevel;
 
-        public VrtVolume(Volume volume, int frameWidth, int frameHeight, float[] ttfp)
+        public VrtVolume(Volume volume, int frameWidth, int frameHeight, float[] ttfp, float[] lightP)
             : base(volume, frameWidth, frameHeight, ttfp)
         {
+            Renderer.SetLightParam(lightP);
             _windowLevel = volume.WindowLevel;
             _pixelData = new byte[frameWidth * frameHeight * 4];
             _bitmap = new WriteableBitmap(frameWidth, frameHeight, 96, 96, PixelFormats.Bgra32, null);
@@ -123,6 +124,14 @@ namespace ViewerControlLayout
                 imageData[3 * i + 1] = _pixelData[4 * i + 1];
                 imageData[3 * i + 2] = _pixelData[4 * i];
             }
+        }
+
+        /// <summary>
+        /// Shades the rendering by the preset's light (TurnLinghtOn).
+        /// </summary>
+        public void EnableLighting(bool isLighting)
+        {
+            Renderer.EnableLighting(isLighting);
         }
 
         public void SetMaskBitmap(byte[] result)
