@@ -639,18 +639,13 @@ namespace ViewerControlLayout.ROIModels
                 }
                 else
                 {
-                    // In the unsigned branch, values go through the uptake conversion and are
-                    // multiplied by 1000 only when the conversion succeeds. A failed conversion
-                    // leaves 0.
+                    // In the unsigned branch, values go through the uptake conversion, as in the
+                    // other ROIs. A failed conversion leaves 0.
                     double MaxSUV=0, MinSUV=0, MeanSUV=0, SDSUV=0;
-                    if(FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()),(double)MaxValueOfPixelInCircleangle,out MaxSUV))
-                    MaxSUV *= 1000;
-                    if (FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MinValueOfPixelInCircleangle, out MinSUV))
-                        MinSUV *= 1000;
-                    if (FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MeanValueOfPixelInCircleangle, out MeanSUV))
-                        MeanSUV *= 1000;
-                    if (FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)SDOfPixelInCircleangle, out SDSUV))
-                        SDSUV *= 1000;
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()),(double)MaxValueOfPixelInCircleangle,out MaxSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MinValueOfPixelInCircleangle, out MinSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MeanValueOfPixelInCircleangle, out MeanSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)SDOfPixelInCircleangle, out SDSUV);
 
                     statistic = "Area: " + (AreaOfPixelInCircleangle).ToString("0.00") + "mm²\r\n";
                     statistic += "SD: " + SDSUV.ToString("0.00") + "\r\n";
