@@ -9,25 +9,14 @@ namespace ViewerControlLayout
     /// </summary>
     public interface FusionIVolume
     {
-        Volume Data { get; }
-
         void ApplyWindowing(double windowWidth, double windowLevel);
 
         void Render(FusionViewerCell vc);
-
-        void Rotate(float fFrmX, float fFrmY, float fToX, float fToY);
 
         void Rotate(float xx, float xy, float xz, float xw,
             float yx, float yy, float yz, float yw,
             float zx, float zy, float zz, float zw,
             float wx, float wy, float wz, float ww);
-
-        void Scale(float xx, float xy, float xz, float xw,
-            float yx, float yy, float yz, float yw,
-            float zx, float zy, float zz, float zw,
-            float wx, float wy, float wz, float ww);
-
-        void SetPlaneCount(int count);
 
         void SetResolution(Resolution rl);
     }

@@ -3,7 +3,7 @@ using MelveVanRenderer;
 namespace ViewerControlLayout
 {
     /// <summary>
-    /// A volume rendered into a 3D viewer cell: EmptyVolume, EspVolume and SsdVolume.
+    /// A volume rendered into a 3D viewer cell: EmptyVolume, EspVolume, SsdVolume, MipVolume and VrtVolume.
     /// </summary>
     public interface IVolume
     {
@@ -12,8 +12,6 @@ namespace ViewerControlLayout
         void ApplyWindowing(double windowWidth, double windowLevel);
 
         void Render(ViewerCell vc);
-
-        void Rotate(float fFrmX, float fFrmY, float fToX, float fToY);
 
         void Rotate(float xx, float xy, float xz, float xw,
             float yx, float yy, float yz, float yw,
@@ -25,20 +23,11 @@ namespace ViewerControlLayout
             float zx, float zy, float zz, float zw,
             float wx, float wy, float wz, float ww);
 
-        void Scale(float xx, float xy, float xz, float xw,
-            float yx, float yy, float yz, float yw,
-            float zx, float zy, float zz, float zw,
-            float wx, float wy, float wz, float ww);
-
-        void SetPlaneCount(int count);
-
         void SetResolution(Resolution rl);
 
         void SetRotateOrientation(string orientation);
 
         void GetRotateMatrix(ref float[] rotateMatrix);
-
-        void GetRotateOrientationMatrix(ref float[] rotateMatrix);
 
         void GetImageData(out byte[] imageData, out int frameWidth, out int frameHeight);
 

@@ -218,7 +218,8 @@ namespace ViewerControlLayout
                 foreach (var plane in CellPlanes.Skip(1))
                     _planeIndex[plane] = MprPixelData.SliceCount(_volume, plane) / 2;
                 _mprThickness = (float)_volume.SpacingZ;
-                ShowVolume(LayoutView.GetCellSize(LayoutView.uniformGrid.Rows, LayoutView.uniformGrid.Columns));
+                // The cells are made again at the size the layout now has, and show the volume.
+                ChangeLayout(LayoutView.uniformGrid.Rows, LayoutView.uniformGrid.Columns, 0);
                 ActiveViewerCell = PlaneCells.FirstOrDefault() ?? VolumeCell;
             });
             EventUpdateSliceThickness?.Invoke();

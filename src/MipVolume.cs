@@ -57,11 +57,6 @@ namespace ViewerControlLayout
             containerControl?.ShowOrHideOrientation(true);
         }
 
-        public void Rotate(float fFrmX, float fFrmY, float fToX, float fToY)
-        {
-            _mip.SetRotateMatrix(fFrmX, fFrmY, fToX, fToY);
-        }
-
         public void Rotate(float xx, float xy, float xz, float xw,
             float yx, float yy, float yz, float yw,
             float zx, float zy, float zz, float zw,
@@ -78,19 +73,6 @@ namespace ViewerControlLayout
             _mip.SetAbsRotateMatrix(xx, xy, xz, xw, yx, yy, yz, yw, zx, zy, zz, zw, wx, wy, wz, ww);
         }
 
-        public void Scale(float xx, float xy, float xz, float xw,
-            float yx, float yy, float yz, float yw,
-            float zx, float zy, float zz, float zw,
-            float wx, float wy, float wz, float ww)
-        {
-            _mip.SetScaleMatrix(xx, xy, xz, xw, yx, yy, yz, yw, zx, zy, zz, zw, wx, wy, wz, ww);
-        }
-
-        public void SetPlaneCount(int count)
-        {
-            _mip.SetPlaneCount((uint)count);
-        }
-
         public void SetResolution(Resolution rl)
         {
             _mip.SetResolution(rl);
@@ -104,12 +86,6 @@ namespace ViewerControlLayout
         public void GetRotateMatrix(ref float[] rotateMatrix)
         {
             _mip.GetRotateMatrix(ref rotateMatrix);
-        }
-
-        public void GetRotateOrientationMatrix(ref float[] rotateMatrix)
-        {
-            _mip.GetRotateMatrix(ref rotateMatrix);
-            rotateMatrix = Data.GetRotateOrientationMatrix(rotateMatrix);
         }
 
         /// <summary>

@@ -1037,7 +1037,7 @@ namespace ViewerControlLayout
                 if (OrientationInfoList.Count > 0)
                 {
                     SetPositionVisible(true);
-                    sImg.SetPositionInfo(OrientationInfoList[0], OrientationInfoList[3], OrientationInfoList[1], OrientationInfoList[2]);
+                    sImg.SetPositionInfo(OrientationInfoList[0], OrientationInfoList[1], OrientationInfoList[2], OrientationInfoList[3]);
                 }
             }
         }

@@ -55,11 +55,6 @@ namespace ViewerControlLayout
             containerControl?.ShowOrHideOrientation(true);
         }
 
-        public void Rotate(float fFrmX, float fFrmY, float fToX, float fToY)
-        {
-            Renderer.SetRotateMatrix(fFrmX, fFrmY, fToX, fToY);
-        }
-
         public void Rotate(float xx, float xy, float xz, float xw,
             float yx, float yy, float yz, float yw,
             float zx, float zy, float zz, float zw,
@@ -76,19 +71,6 @@ namespace ViewerControlLayout
             Renderer.SetAbsRotateMatrix(xx, xy, xz, xw, yx, yy, yz, yw, zx, zy, zz, zw, wx, wy, wz, ww);
         }
 
-        public void Scale(float xx, float xy, float xz, float xw,
-            float yx, float yy, float yz, float yw,
-            float zx, float zy, float zz, float zw,
-            float wx, float wy, float wz, float ww)
-        {
-            Renderer.SetScaleMatrix(xx, xy, xz, xw, yx, yy, yz, yw, zx, zy, zz, zw, wx, wy, wz, ww);
-        }
-
-        public void SetPlaneCount(int count)
-        {
-            Renderer.SetPlaneCount((uint)count);
-        }
-
         public void SetResolution(Resolution rl)
         {
             Renderer.SetResolution(rl);
@@ -102,12 +84,6 @@ namespace ViewerControlLayout
         public void GetRotateMatrix(ref float[] rotateMatrix)
         {
             Renderer.GetRotateMatrix(ref rotateMatrix);
-        }
-
-        public void GetRotateOrientationMatrix(ref float[] rotateMatrix)
-        {
-            Renderer.GetRotateMatrix(ref rotateMatrix);
-            rotateMatrix = Data.GetRotateOrientationMatrix(rotateMatrix);
         }
 
         /// <summary>

@@ -56,6 +56,10 @@ namespace ViewerControlLayout.Interactors
                         }
                     }
                 }
+                foreach (FusionViewerCell c in viewModel.ViewerLayoutMgr.DisplayedCells)
+                {
+                    c.UpdateZoomRatioInfo();
+                }
             }
             (e.Source as FrameworkElement).Cursor = Cursors.Arrow;
         }

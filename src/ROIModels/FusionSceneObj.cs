@@ -63,10 +63,7 @@ namespace ViewerControlLayout.ROIModels
         public abstract double Height { get; }
         public abstract int LayerNumber { get; }
 
-        public virtual object Clone()
-        {
-            return null;
-        }
+        public abstract object Clone();
 
         public virtual string GetString()
         {
@@ -149,9 +146,7 @@ namespace ViewerControlLayout.ROIModels
             }
         }
 
-        public virtual void RotateBy(bool isRotation)
-        {
-        }
+        public abstract void RotateBy(bool isRotation);
 
         /// <summary>
         /// Takes the object off its canvas and out of its scene; a lone image is kept.

@@ -18,8 +18,6 @@ namespace ViewerControlLayout.ViewModels
         private Visibility isInstanceNumberShow = Visibility.Hidden;
         private string instanceNumberText = string.Empty;
         private string zoomText = string.Empty;
-        private string dicomInstanceNumber = string.Empty;
-        private string sliceLocation = string.Empty;
         private string sliceThickness = string.Empty;
         private string reconFOV = string.Empty;
 
@@ -33,8 +31,6 @@ namespace ViewerControlLayout.ViewModels
         /// </summary>
         public string InstanceNumberText { get { return instanceNumberText; } set { instanceNumberText = value; RaisePropertyChanged("InstanceNumberText"); } }
         public string ZoomText { get { return zoomText; } set { zoomText = value; RaisePropertyChanged("ZoomText"); } }
-        public string DicomInstanceNumber { get { return dicomInstanceNumber; } set { dicomInstanceNumber = value; RaisePropertyChanged("DicomInstanceNumber"); } }
-        public string SliceLocation { get { return sliceLocation; } set { sliceLocation = value; RaisePropertyChanged("SliceLocation"); } }
         public string SliceThickness { get { return sliceThickness; } set { sliceThickness = value; RaisePropertyChanged("SliceThickness"); } }
         public string ReconFOV { get { return reconFOV; } set { reconFOV = value; RaisePropertyChanged("ReconFOV"); } }
 
@@ -48,14 +44,12 @@ namespace ViewerControlLayout.ViewModels
         }
 
         /// <summary>
-        /// Takes the instance number, slice location, thickness and reconstruction diameter of the
-        /// dataset the scene image was made from; a missing tag shows as empty.
+        /// Takes the slice thickness and reconstruction diameter of the dataset the scene image was
+        /// made from; a missing tag shows as empty.
         /// </summary>
         public void SetDicomInfo(DicomDataset pDataset)
         {
             if (pDataset == null) return;
-            DicomInstanceNumber = pDataset.GetSingleValueOrDefault(DicomTag.InstanceNumber, string.Empty);
-            SliceLocation = pDataset.GetSingleValueOrDefault(DicomTag.SliceLocation, string.Empty);
             SliceThickness = pDataset.GetSingleValueOrDefault(DicomTag.SliceThickness, string.Empty);
             ReconFOV = pDataset.GetSingleValueOrDefault(DicomTag.ReconstructionDiameter, string.Empty);
         }

@@ -30,7 +30,6 @@ namespace ViewerControlLayout.ViewModels
         protected FusionLayoutViewControlViewModel(FusionLayoutViewControl pLayoutView, DisplayTabType pTabType, IDicomCornerInfoRepository pRepo)
         {
             CDMType = pTabType;
-            CornerInfoRepository = pRepo;
             ViewerLayoutMgr = new FusionLayoutMgr(pTabType);
             LayoutView = pLayoutView;
             LayoutView.DataContext = this;
@@ -41,7 +40,6 @@ namespace ViewerControlLayout.ViewModels
 
         public FusionLayoutViewControl LayoutView { get; private set; }
         public DisplayTabType CDMType { get; private set; }
-        protected IDicomCornerInfoRepository CornerInfoRepository { get; private set; }
         public int Row { get; set; } = 1;
         public int Column { get; set; } = 1;
         public FusionSceneMgr ViewerSceneMgr { get; } = new FusionSceneMgr();

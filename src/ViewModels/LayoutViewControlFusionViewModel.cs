@@ -924,6 +924,7 @@ namespace ViewerControlLayout.ViewModels {
                         currentInteractor = null;
                     }
                 }
+                _currentViewerCell = null;
             }
         }
 

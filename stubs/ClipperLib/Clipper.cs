@@ -5,9 +5,9 @@ using Clipper2Lib;
 
 namespace ClipperLib
 {
-    public enum ClipType { ctIntersection, ctUnion, ctDifference, ctXor }
+    public enum ClipType { ctIntersection }
     public enum PolyType { ptSubject, ptClip }
-    public enum PolyFillType { pftEvenOdd, pftNonZero, pftPositive, pftNegative }
+    public enum PolyFillType { pftEvenOdd, pftNonZero }
 
     public struct IntPoint
     {
@@ -36,9 +36,8 @@ namespace ClipperLib
             PolyFillType subjFillType = PolyFillType.pftEvenOdd, PolyFillType clipFillType = PolyFillType.pftEvenOdd)
         {
             var closed = new Paths64();
-            var ct = new[] { Clipper2Lib.ClipType.Intersection, Clipper2Lib.ClipType.Union, Clipper2Lib.ClipType.Difference, Clipper2Lib.ClipType.Xor }[(int)clipType];
-            var fill = new[] { FillRule.EvenOdd, FillRule.NonZero, FillRule.Positive, FillRule.Negative }[(int)subjFillType];
-            bool ok = _clipper.Execute(ct, fill, closed);
+            var fill = subjFillType == PolyFillType.pftNonZero ? FillRule.NonZero : FillRule.EvenOdd;
+            bool ok = _clipper.Execute(Clipper2Lib.ClipType.Intersection, fill, closed);
             solution.Clear();
             solution.AddRange(closed.Select(path => path.Select(pt => new IntPoint(pt.X, pt.Y)).ToList()));
             return ok;

@@ -16,11 +16,10 @@ using Dicom.Imaging;
 
 namespace ConsWinSubDicomDisplayUC
 {
-    /// <summary>The dataset a MyDicomRead shows (and the file it came from, if any).</summary>
+    /// <summary>The dataset a MyDicomRead shows.</summary>
     public class DicomElement
     {
         public DicomDataset DicomDataset { get; internal set; }
-        public string FilePath { get; internal set; }
     }
 
     public class MyDicomRead : UserControl
@@ -57,7 +56,7 @@ namespace ConsWinSubDicomDisplayUC
         private int _editRectangle;
         private bool _resizing;
         private readonly Dictionary<int, Rect> _rectangles = new Dictionary<int, Rect>();
-        private Point? _directionStart, _directionEnd;
+        private Point? _directionEnd;
         private readonly Dictionary<string, Polyline> _shapes = new Dictionary<string, Polyline>();
 
         private CompleteEvent _complete;
@@ -66,10 +65,7 @@ namespace ConsWinSubDicomDisplayUC
         private Action<RectanglePosition> _rectanglePosition;
 
         public MyDicomRead(string filePath, IDcmCornerInfoHelper cornerInfoHelper)
-            : this(DicomFile.Open(filePath).Dataset, cornerInfoHelper, false)
-        {
-            _element.FilePath = filePath;
-        }
+            : this(DicomFile.Open(filePath).Dataset, cornerInfoHelper, false) { }
 
         public MyDicomRead(DicomDataset dataset, IDcmCornerInfoHelper cornerInfoHelper, bool is3D)
         {
@@ -175,8 +171,7 @@ namespace ConsWinSubDicomDisplayUC
         private void Show(IImage rendered)
         {
             int w = rendered.Width, h = rendered.Height;
-            int[] pixels = (int[])rendered.Pixels.Data.Clone();
-            rendered.Pixels.Dispose();
+            int[] pixels = rendered.Pixels.Data;
             for (int pass = 0; pass < Math.Abs(_filter); pass++) pixels = Filter(pixels, w, h, _filter > 0);
             if (_invert) for (int i = 0; i < pixels.Length; i++) pixels[i] ^= 0x00FFFFFF;
             var bitmap = new WriteableBitmap(w, h, 96, 96, PixelFormats.Bgra32, null);
@@ -530,7 +525,7 @@ namespace ConsWinSubDicomDisplayUC
             _roiCanvas.Children.Clear();
             _shapes.Clear();
             _rectangles.Clear();
-            _directionStart = _directionEnd = null;
+            _directionEnd = null;
             StopExamImageOperate();
         }
 
@@ -561,7 +556,6 @@ namespace ConsWinSubDicomDisplayUC
 
         public void UpdataLineDirection(Point start, Point end)
         {
-            _directionStart = start;
             _directionEnd = end;
             ShowShape("D", new[] { start, end }, Brushes.Lime);
         }
@@ -574,7 +568,7 @@ namespace ConsWinSubDicomDisplayUC
         public void RemoveLineDirection()
         {
             if (_shapes.Remove("D", out Polyline shape)) _roiCanvas.Children.Remove(shape);
-            _directionStart = _directionEnd = null;
+            _directionEnd = null;
         }
 
         public void AddDrawCPRPointsEvent(Action<IEnumerable<Point>> callback) { _cprPoints += callback; }

@@ -155,8 +155,6 @@ namespace Dicom
         public override bool Equals(object obj) => Equals(obj as DicomTag);
         public override int GetHashCode() => (int)Key;
         public int CompareTo(DicomTag other) => Key.CompareTo(other.Key);
-        public static bool operator ==(DicomTag a, DicomTag b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(DicomTag a, DicomTag b) => !(a == b);
         public override string ToString() => $"({Group:x4},{Element:x4})";
     }
 

@@ -27,13 +27,11 @@ namespace Dicom
 
     public class DicomSequence
     {
-        internal DicomSequence(DicomTag tag, IList<DicomDataset> items)
+        internal DicomSequence(IList<DicomDataset> items)
         {
-            Tag = tag;
             Items = items;
         }
 
-        public DicomTag Tag { get; }
         public IList<DicomDataset> Items { get; }
     }
 
@@ -115,7 +113,7 @@ namespace Dicom
         public bool TryGetSequence(DicomTag tag, out DicomSequence sequence)
         {
             var e = GetRaw(tag);
-            sequence = e?.Items == null ? null : new DicomSequence(tag, e.Items);
+            sequence = e?.Items == null ? null : new DicomSequence(e.Items);
             return sequence != null;
         }
 

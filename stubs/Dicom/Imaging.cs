@@ -127,7 +127,7 @@ namespace Dicom.Imaging
             if (frame < 0 || frame >= NumberOfFrames || (long)(frame + 1) * size > data.Length)
                 throw new IndexOutOfRangeException($"Requested frame {frame} is out of range");
             if (frame == 0 && size == data.Length) return new MemoryByteBuffer(data);
-            return new MemoryByteBuffer(new MemoryByteBuffer(data).GetByteRange(frame * size, size));
+            return new MemoryByteBuffer(data.AsSpan(frame * size, size).ToArray());
         }
 
         /// <summary>Appends a frame's bytes to PixelData and counts it in NumberOfFrames.</summary>
@@ -142,7 +142,7 @@ namespace Dicom.Imaging
             NumberOfFrames++;
         }
 
-        /// <summary>The stored value of sample <paramref name="index"/>, masked to BitsStored and sign-extended when signed.</summary>
+        /// <summary>The stored value of sample index, masked to BitsStored and sign-extended when signed.</summary>
         internal static Func<byte[], int, long> SampleReader(DicomPixelData pixelData)
         {
             int bytes = (pixelData.BitsAllocated + 7) / 8, stored = pixelData.BitsStored;
@@ -232,9 +232,6 @@ namespace Dicom.Imaging
 
         /// <summary>ARGB, which is Bgra32 in memory on a little endian machine.</summary>
         public int Value { get; set; }
-        public byte A => (byte)(Value >> 24);
-        public byte R => (byte)(Value >> 16);
-        public byte G => (byte)(Value >> 8);
         public byte B => (byte)Value;
     }
 

@@ -145,9 +145,8 @@ namespace FusionSubstrate.Fuser
         #endregion
 
         #region placement
-        /// <summary>The anatomical (any type but PT) or PT volume's placement; a single plane has none.</summary>
-        public LDT? GetVoxelLdt(ImagingType type, EPlaneType plane) =>
-            plane == EPlaneType.PLANE_VOL ? (type == ImagingType.PT ? _pt : _anat).Ldt : (LDT?)null;
+        /// <summary>The anatomical (any type but PT) or PT volume's placement.</summary>
+        public LDT? GetVoxelLdt(ImagingType type, EPlaneType plane) => (type == ImagingType.PT ? _pt : _anat).Ldt;
 
         public LDT? GetVoxelLdtPt(EPlaneType plane) => GetVoxelLdt(ImagingType.PT, plane);
 

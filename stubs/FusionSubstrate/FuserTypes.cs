@@ -10,7 +10,7 @@ namespace FusionSubstrate.Fuser
 {
     public enum FuserPlanes { PLANE_TRA, PLANE_SAG, PLANE_COR }
 
-    public enum EPlaneType { PLANE_TRA, PLANE_SAG, PLANE_COR, PLANE_VOL }
+    public enum EPlaneType { PLANE_VOL }
 
     /// <summary>Which setting changed before an image is asked for again.</summary>
     public enum ERefreshType { ALL, SUV_RANGE, PALETTE, BG_IMAGE, FUSE_RATIO }

@@ -91,7 +91,6 @@ namespace MelveVanRenderer
         public Vector3 TopLeft { get; set; }
         public Vector3 TopRight { get; set; }
         public Vector3 BottomLeft { get; set; }
-        public Vector3 BottomRight => TopRight + BottomLeft - TopLeft;
         public Vector3 Normal
         {
             get

@@ -179,13 +179,12 @@ namespace MelveVanRenderer
         public int MinValue { get; }
         public short MaxValue { get; }
         public int Count { get; }
-        public bool IsHsv { get; }
         internal readonly double[] R, G, B, A;
 
         public TTF(float[] ttfp, int minValue, short maxValue, int count, bool isHsv)
         {
             Points = ttfp ?? new float[0];
-            MinValue = minValue; MaxValue = maxValue; Count = Math.Max(2, count); IsHsv = isHsv;
+            MinValue = minValue; MaxValue = maxValue; Count = Math.Max(2, count);
             int n = Points.Length > 0 ? (int)Points[0] : 0, m0 = 1 + 2 * n;
             int m = Points.Length > m0 ? (int)Points[m0] : 0;
             var opacity = Enumerable.Range(0, n).Where(i => 2 + 2 * i < Points.Length)

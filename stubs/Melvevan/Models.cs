@@ -52,7 +52,7 @@ namespace Melvevan.WS.Model
         public int ImageCount { get; set; }
     }
 
-    public enum Sexs { M, F, O }
+    public enum Sexs { M }
 
     /// <summary>The host's settings, read from environment variables.</summary>
     public class CommonDefine

@@ -23,7 +23,6 @@ namespace Melvevan.WS.Repository
 
     public class SeriesRecord
     {
-        public string SeriesInstanceUID { get; set; }
         public string SeriesNumber { get; set; }
     }
 

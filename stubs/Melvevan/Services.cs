@@ -49,11 +49,7 @@ namespace Melvevan.WS.Service
                 string[] files = Directory.GetFiles(series, "*.dcm");
                 if (files.Length == 0) continue;
                 var ds = DicomFile.Open(files[0]).Dataset;
-                records.Add(new SeriesRecord
-                {
-                    SeriesInstanceUID = Path.GetFileName(series),
-                    SeriesNumber = ds.GetSingleValueOrDefault(DicomTag.SeriesNumber, ""),
-                });
+                records.Add(new SeriesRecord { SeriesNumber = ds.GetSingleValueOrDefault(DicomTag.SeriesNumber, "") });
             }
             return records;
         }

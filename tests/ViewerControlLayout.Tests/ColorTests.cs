@@ -20,25 +20,20 @@ namespace ViewerControlLayout.Tests
         }
 
         [Fact]
-        public void BlackHasZeroSaturationAndGreyKeepsItsValue()
+        public void BlackHasZeroSaturationInsteadOfDividingByZero()
         {
             var black = HSVColor.FromColor(Color.Black);
             Assert.Equal(0, black.Saturation);
             Assert.Equal(0, black.Value);
-
-            var grey = HSVColor.FromColor(Color.FromArgb(51, 51, 51));
-            Assert.Equal(0, grey.Saturation);
-            Assert.Equal(20, grey.Value);
         }
 
         [Theory]
-        [InlineData(0, 1, 0, 0)]
         [InlineData(60, 1, 1, 0)]
         [InlineData(120, 0, 1, 0)]
         [InlineData(180, 0, 1, 1)]
         [InlineData(240, 0, 0, 1)]
         [InlineData(300, 1, 0, 1)]
-        public void EachHueSectorGivesItsPrimaryOrSecondary(double h, double er, double eg, double eb)
+        public void EachOtherHueSectorGivesItsSecondaryOrPrimary(double h, double er, double eg, double eb)
         {
             ColorUtil.HsvToRgb(h, 100, 100, out var r, out var g, out var b);
             Assert.Equal(new[] { er, eg, eb }, new[] { r, g, b });

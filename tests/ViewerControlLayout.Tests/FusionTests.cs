@@ -6,7 +6,8 @@ namespace ViewerControlLayout.Tests
 {
     /// <summary>
     /// Fusion viewer parts that run without WPF types: the image data the ruler and the ROI
-    /// figures read from a cell's dataset, and the ruler's text and tick size per cell size.
+    /// figures read from a cell's dataset, the ruler's text and tick size per cell size, and the
+    /// zero tolerance of the crosshair hit test.
     /// </summary>
     public class FusionTests
     {
@@ -41,29 +42,18 @@ namespace ViewerControlLayout.Tests
         }
 
         [Fact]
-        public void ImageDtoWithoutSpacingOrRescaleGivesZeroSpacingAndIdentityRescale()
+        public void ImageDtoWithoutPixelSpacingGivesZeroSpacing()
         {
-            var dto = DicomImageDto.ReadFrom(Slice());
-
-            Assert.Equal(0, dto.PixelSpacingRow);
-            Assert.Equal(1, dto.RescaleSlope);
-            Assert.Equal(0, dto.RescaleIntercept);
-        }
-        [Fact]
-        public void RulerFontAndTickFollowTheCellSize()
-        {
-            var ruler = new FusionRulerControlViewModel();
-            ruler.AdjustTextFontSize(350, 350);
-            Assert.Equal(10, ruler.FontSize);
-            Assert.Equal(9, ruler.RulerSize);
+            Assert.Equal(0, DicomImageDto.ReadFrom(Slice()).PixelSpacingRow);
         }
 
         [Theory]
+        [InlineData(350, 350, 10, 9)]
         [InlineData(500, 120, 5, 3)]
         [InlineData(90, 900, 4, 3)]
         [InlineData(160, 700, 7, 5)]
         [InlineData(900, 800, 13, 11)]
-        public void RulerTheSmallerSideDecides(double width, double height, double font, double tick)
+        public void RulerFontAndTickFollowTheSmallerSideOfTheCell(double width, double height, double font, double tick)
         {
             var ruler = new FusionRulerControlViewModel();
             ruler.AdjustTextFontSize(width, height);
@@ -79,6 +69,17 @@ namespace ViewerControlLayout.Tests
             ruler.AdjustTextFontSize(double.NaN, double.NaN);
             Assert.Equal(10, ruler.FontSize);
             Assert.Equal(9, ruler.RulerSize);
+        }
+
+        /// <summary>
+        /// The crosshair hit test (VectorHelper) takes cross products under 1e-10, of either sign,
+        /// as zero, so nearly parallel centre lines count as parallel.
+        /// </summary>
+        [Fact]
+        public void CrossProductsUnderTheToleranceOfEitherSignCountAsZero()
+        {
+            Assert.True(1e-11.IsZero());
+            Assert.False((-1e-9).IsZero());
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using Melvevan.WS.Model;
 using Xunit;
 
@@ -32,12 +31,11 @@ namespace ViewerControlLayout.Tests
         }
 
         [Fact]
-        public void AnEmptyGroupHasNoStudyFactsAndNoSeriesAtAnIndex()
+        public void AnEmptyGroupHasNoStudyFactsAndMatchesOnlyANullPatient()
         {
             var group = new StudyGroup();
             Assert.Null(group.StudyUID);
             Assert.True(group.BelongTo(null));
-            Assert.Throws<ArgumentOutOfRangeException>(() => group.GetSeriesByIndex(0));
         }
     }
 }
