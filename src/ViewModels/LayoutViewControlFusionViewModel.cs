@@ -698,6 +698,7 @@ namespace ViewerControlLayout.ViewModels {
                 } else {
                     ViewerLayoutMgr.DisplayedCells[0].ViewerControl.OnFusionViewDeltaRatioUpdated += UpdateVolumeViewByScrollDeltaRatio;
                     ViewerLayoutMgr.DisplayedCells[0].GetViewer().GetSlider().ValueChanged += SsdSlider_ValueChanged;
+                    ViewerLayoutMgr.DisplayedCells[0].GetViewer().DrawingArea.MouseLeftButtonUp += VolumeCell_MouseLeftButtonUp;
                 }
             } else {
                 FusionLayoutLUT.FetchLayoutRank(CurrentLayout, out int tmpRow, out int tmpCol);
@@ -877,8 +878,15 @@ namespace ViewerControlLayout.ViewModels {
                 } else {
                     cell.ViewerControl.OnFusionViewDeltaRatioUpdated += UpdateVolumeViewByScrollDeltaRatio;
                     cell.GetViewer().GetSlider().ValueChanged += SsdSlider_ValueChanged;
+                    cell.GetViewer().DrawingArea.MouseLeftButtonUp += VolumeCell_MouseLeftButtonUp;
                 }
             }
+        }
+
+        // A click on the volume cell with the default tool; UpdateFuserAnchor acts on a PT MIP only.
+        private void VolumeCell_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) {
+            if (CurrentInteractorType == FusionInteractorMgr.InteractorType.IT_DEFAULT)
+                UpdateFuserAnchor(e.GetPosition(sender as IInputElement));
         }
 
         /// <summary>
