@@ -272,7 +272,10 @@ namespace ViewerControlLayout
             sceneImg.imageDataSet.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)pixelData.Height });
             sceneImg.imageDataSet.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)pixelData.Width });
             // The tags describe one sample of 16 bits per pixel, signed (PixelRepresentation 1),
-            // monochrome with higher values shown brighter.
+            // monochrome with higher values shown brighter, holding modality values (slope 1,
+            // intercept 0, not the source series' rescale).
+            sceneImg.imageDataSet.AddOrUpdate(DicomTag.RescaleSlope, 1.0);
+            sceneImg.imageDataSet.AddOrUpdate(DicomTag.RescaleIntercept, 0.0);
             sceneImg.imageDataSet.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { 1 });
             sceneImg.imageDataSet.AddOrUpdate(DicomTag.SamplesPerPixel, new ushort[] { 1 });
             sceneImg.imageDataSet.AddOrUpdate(DicomTag.BitsAllocated, new ushort[] { 16 });
@@ -316,6 +319,10 @@ namespace ViewerControlLayout
             dic.AddOrUpdate(DicomTag.HighBit, new ushort[] { 15 });
 
             dic.AddOrUpdate(DicomTag.PhotometricInterpretation, new[] { PhotometricInterpretations.MONOCHROME2.ToString() });
+
+            // Modality values, as in ResetMprImage.
+            dic.AddOrUpdate(DicomTag.RescaleSlope, 1.0);
+            dic.AddOrUpdate(DicomTag.RescaleIntercept, 0.0);
         }
 
         public DicomDataset GetMprImage()

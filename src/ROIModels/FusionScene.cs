@@ -63,8 +63,9 @@ namespace ViewerControlLayout.ROIModels
             else
             {
                 // GetSceneImage returns the first image in the list, so the image pushed here
-                // becomes the active one.
+                // becomes the active one; the scene takes its DICOM info as CreateSceneObj does.
                 sceneObjList.Insert(0, pFusionSceneImg);
+                DicomInfo.LoadFrom(pFusionSceneImg.DicomDataSet);
                 return true;
             }
         }

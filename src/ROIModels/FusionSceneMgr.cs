@@ -39,12 +39,16 @@ namespace ViewerControlLayout.ROIModels
 
         /// <summary>
         /// Puts the scene of a new slice in the place of cell pIndex; pCount is the number of
-        /// layout cells.
+        /// layout cells. The cell's window goes with it to the new scene.
         /// </summary>
         public void ReplaceFusionScene(int pIndex, FusionScene pScene, int pCount)
         {
             if (pIndex >= 0 && pIndex < pCount && pIndex < SceneCollection.Count)
+            {
+                pScene.WindowWidth = SceneCollection[pIndex].WindowWidth;
+                pScene.WindowLevel = SceneCollection[pIndex].WindowLevel;
                 SceneCollection[pIndex] = pScene;
+            }
         }
 
         /// <summary>

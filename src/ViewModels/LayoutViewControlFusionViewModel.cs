@@ -439,6 +439,8 @@ namespace ViewerControlLayout.ViewModels {
                                     _image3D.ApplyWindowing(mSVal2, mSVal);
                                     _image3D.Render(cell);
                                     cell.GetViewer()?.UpdateWWWL(mSVal2, mSVal);
+                                    cell.ActiveScene.WindowWidth = mSVal2;
+                                    cell.ActiveScene.WindowLevel = mSVal;
                                     // The slider drives the isosurface value, but only while the
                                     // volume is a FusionSsdVolume.
                                     cell.GetViewer().GetSlider().ValueChanged -= SsdSlider_ValueChanged;
@@ -714,6 +716,11 @@ namespace ViewerControlLayout.ViewModels {
             foreach (var viewerCell in ViewerLayoutMgr.DisplayedCells) {
                 ChangeCurrentDisplayedInfo(viewerCell.ActiveScene, viewerCell.GetViewer());
                 viewerCell.GetViewer().ResetDicomInfoStyle(viewerCell.PlanTypeIns);
+                // The new controls start blank: window and slice as InitializeAsync sets them.
+                viewerCell.GetViewer().UpdateWWWL(viewerCell.ActiveScene.WindowWidth, viewerCell.ActiveScene.WindowLevel);
+                var info = viewerCell.GetViewer().GetDicomInfoView().DataContext as FusionDicomInformationViewModel;
+                info.IsInstanceNumberShow = viewerCell.PlanTypeIns != DicomPlanes.PLANE_VOL ? Visibility.Visible : Visibility.Hidden;
+                if (viewerCell.PlanTypeIns != DicomPlanes.PLANE_VOL) info.InstanceNumberText = (_fuser.GetCurrentPlaneIndex(viewerCell.PlanTypeIns) + 1).ToString();
             }
 
 
@@ -1338,6 +1345,8 @@ namespace ViewerControlLayout.ViewModels {
                             FuseStatics.CalculatePETWindowingPixel(_fuser.gpFirstSliceInfo, pLow, pHigh, ref mWinWidth, ref mWinLevel);
 
                             cell.GetViewer()?.UpdateWWWL(mWinWidth, mWinLevel);
+                            cell.ActiveScene.WindowWidth = mWinWidth;
+                            cell.ActiveScene.WindowLevel = mWinLevel;
                         }
                     }
                 }

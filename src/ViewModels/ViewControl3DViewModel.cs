@@ -1282,7 +1282,8 @@ namespace ViewerControlLayout.ViewModels
                         // The copy sent to film always has its rescale intercept forced to zero.
                         dataset.AddOrUpdate(DicomTag.RescaleIntercept, "0");
                         DicomFile dicomFile = new DicomFile(dataset);
-                        var fileName = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                        // The scene's number keeps names made within one millisecond apart.
+                        var fileName = DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + scenes.Count;
                         DataToFilmingEvent3D.FilesList.Add(fileName);
                         // The name is added directly to the folder path, so ToFilmTempFolder must
                         // end with a path separator. The list stores only the bare name.
