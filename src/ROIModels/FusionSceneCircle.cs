@@ -628,10 +628,10 @@ namespace ViewerControlLayout.ROIModels
                 }
                 if (pRepresentation == 1)
                 {
-                    // In the signed branch, every figure, SD included, is run through slope and
-                    // intercept.
+                    // In the signed branch, every figure is run through slope and intercept; the SD,
+                    // a spread, through the slope only.
                     statistic = "Area: " + (AreaOfPixelInCircleangle).ToString("0.00") + "mm²\r\n";
-                    statistic += "SD: " + ((SDOfPixelInCircleangle* rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
+                    statistic += "SD: " + (SDOfPixelInCircleangle* rescaleSlope).ToString("0.00") + "\r\n";
                     statistic += "Max: " + ((MaxValueOfPixelInCircleangle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
                     statistic += "Min: " + ((MinValueOfPixelInCircleangle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
                     statistic += "Mean: " + ((MeanValueOfPixelInCircleangle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
@@ -1099,7 +1099,7 @@ namespace ViewerControlLayout.ROIModels
             Text = tempStr.Where(item => item.Contains("Mean")).FirstOrDefault() + "," + tempStr.Where(item => item.Contains("SD")).FirstOrDefault() + "\r\n" + tempStr.Where(item => item.Contains("Area")).FirstOrDefault();
             return GetOffsetX(x) + "/" + GetOffsetY(y) + "/" + (width * Rate).ToString() + "/" + (height * Rate).ToString() + "/" +
                 GetOffsetX(x + width / 2) + "/" + GetOffsetY(y) + "/" + GetOffsetX(x) + "/" + GetOffsetY(y + height / 2) + "/" + GetOffsetX(x + width) + "/" + GetOffsetY(y + height / 2) + "/" + GetOffsetX(x + width / 2) + "/" + GetOffsetY(y + height)
-                + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + Text + "/\\";
+                + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + Text + "/\\";
         }
     }
 }

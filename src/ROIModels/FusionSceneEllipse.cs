@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using ClipperLib;
-using Dicom.IO.Buffer;
 using FusionSubstrate.Fuser;
 using LocalizationHelper;
 
@@ -751,13 +750,12 @@ namespace ViewerControlLayout.ROIModels
                     }
                 }
                 #endregion
-                // Signed data reports modality values through slope and intercept. Note that the
-                // SD is also shifted by the intercept, although a deviation is not
-                // offset-dependent.
+                // Signed data reports modality values through slope and intercept. The SD, a
+                // deviation, takes the slope only.
                 if (pPixelRepresentation == 1)
                 {
                     text = "Area: " + AreaOfPixelInRectangle.ToString("0.00") + "mm²\r\n";
-                    text = text + "SD: " + (SDOfPixelInRectangle * pRescaleSlope + pRescaleIntercept).ToString("0.00") + "\r\n";
+                    text = text + "SD: " + (SDOfPixelInRectangle * pRescaleSlope).ToString("0.00") + "\r\n";
                     text = text + "Max: " + (MaxValueOfPixelInEllipse * pRescaleSlope + pRescaleIntercept).ToString("0.00") + "\r\n";
                     text = text + "Min: " + (MinValueOfPixelInEllipse * pRescaleSlope + pRescaleIntercept).ToString("0.00") + "\r\n";
                     text = text + "Mean: " + (MeanValueOfPixelInRectangle * pRescaleSlope + pRescaleIntercept).ToString("0.00") + "\r\n";

@@ -1,9 +1,7 @@
 using ClipperLib;
-using Dicom;
 using FMIControlLib.FMIMessageBox.Views;
 using FusionSubstrate.Fuser;
 using LocalizationHelper;
-using MelveVanRenderer;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -907,12 +905,12 @@ namespace ViewerControlLayout.ROIModels
 
                 }
                 // With PixelRepresentation 1, raw statistics are mapped with slope and intercept.
-                // Example: mean 100, slope 1, intercept -1024 shows -924.00. The SD is passed
-                // through the intercept too.
+                // Example: mean 100, slope 1, intercept -1024 shows -924.00. The SD takes the
+                // slope only.
                 if (pixelRepresentation == 1)//有符号
                 {
                     con = "Area: " + AreaOfPixelInRectangle.ToString("0.00") + "mm²\r\n";//显示面积数据
-                    con = con + "SD: " + (this.SDOfPixelInRectangle * rescaleSlope + rescaleIntercept).ToString("0.00") + "\r\n";
+                    con = con + "SD: " + (this.SDOfPixelInRectangle * rescaleSlope).ToString("0.00") + "\r\n";
                     con = con + "Max: " + (MaxValueOfPixelInRectangle * rescaleSlope + rescaleIntercept).ToString("0.00") + "\r\n";
                     con = con + "Min: " + (this.MinValueOfPixelInRectangle * rescaleSlope + rescaleIntercept).ToString("0.00") + "\r\n";
                     con = con + "Mean: " + (this.MeanValueOfPixelInRectangle * rescaleSlope + rescaleIntercept).ToString("0.00") + "\r\n";

@@ -731,10 +731,9 @@ namespace ViewerControlLayout.ROIModels
             }
             if (pixelRepresentation == 1)//signed
             { 
-                // Slope and intercept are applied to every figure, including SD. An SD is a
-                // spread, so adding the intercept shifts it along with the values. Example: SD 5,
-                // slope 1, intercept -1024 shows -1019.00.
-                ss += "SD: " + (SDOfPixelInRectangle * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
+                // Slope and intercept are applied to every figure but SD. An SD is a spread, so it
+                // takes the slope only. Example: SD 5, slope 1, intercept -1024 shows 5.00.
+                ss += "SD: " + (SDOfPixelInRectangle * RescaleSlope).ToString("0.00") + "\r\n";
                 ss += "Max: " + (MaxValueOfPixelInEllipse * RescaleSlope + RescaleIntercept) .ToString("0.00")+ "\r\n";
                 ss += "Min: " + (MinValueOfPixelInEllipse * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
                 ss += "Mean: " + (MeanValueOfPixelInRectangle * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
