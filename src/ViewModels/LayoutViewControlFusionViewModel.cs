@@ -413,13 +413,7 @@ namespace ViewerControlLayout.ViewModels {
                             vm.TextWWValue = (int)ViewerSceneMgr.SceneCollection[i].WindowWidth;
                             vm.TextWLValue = (int)ViewerSceneMgr.SceneCollection[i].WindowLevel;
 
-                            if (ViewerLayoutMgr.DisplayedCells[i].PlanTypeIns != DicomPlanes.PLANE_VOL) {
-                                vm.IsInstanceNumberShow = Visibility.Visible;
-                                // Shown as a 1-based slice number.
-                                vm.InstanceNumberText = (_fuser.GetCurrentPlaneIndex(ViewerLayoutMgr.DisplayedCells[i].PlanTypeIns) + 1).ToString();
-                            } else {
-                                vm.IsInstanceNumberShow = Visibility.Hidden;
-                            }
+                            ShowSliceNumber(ViewerLayoutMgr.DisplayedCells[i]);
 
                             ResetCenterLines(ViewerLayoutMgr.DisplayedCells[i]);
                         }
@@ -718,9 +712,7 @@ namespace ViewerControlLayout.ViewModels {
                 viewerCell.GetViewer().ResetDicomInfoStyle(viewerCell.PlanTypeIns);
                 // The new controls start blank: window and slice as InitializeAsync sets them.
                 viewerCell.GetViewer().UpdateWWWL(viewerCell.ActiveScene.WindowWidth, viewerCell.ActiveScene.WindowLevel);
-                var info = viewerCell.GetViewer().GetDicomInfoView().DataContext as FusionDicomInformationViewModel;
-                info.IsInstanceNumberShow = viewerCell.PlanTypeIns != DicomPlanes.PLANE_VOL ? Visibility.Visible : Visibility.Hidden;
-                if (viewerCell.PlanTypeIns != DicomPlanes.PLANE_VOL) info.InstanceNumberText = (_fuser.GetCurrentPlaneIndex(viewerCell.PlanTypeIns) + 1).ToString();
+                ShowSliceNumber(viewerCell);
             }
 
 
@@ -1077,18 +1069,26 @@ namespace ViewerControlLayout.ViewModels {
                     // The scroll bar runs the other way from the relative position, hence 1 minus
                     // it.
                     ViewerLayoutMgr.DisplayedCells[i].ViewerControl.OnFusionViewRatioChangedCallback(1 - relativeRatio);
-                    FusionDicomInformationViewModel dcmInfoViewModel = ViewerLayoutMgr.DisplayedCells[i].GetViewer().GetDicomInfoView().DataContext as FusionDicomInformationViewModel;
-                    if (ViewerLayoutMgr.DisplayedCells[i].PlanTypeIns != DicomPlanes.PLANE_VOL) {
-                        dcmInfoViewModel.IsInstanceNumberShow = Visibility.Visible;
-                        dcmInfoViewModel.InstanceNumberText = (_fuser.GetCurrentPlaneIndex(ViewerLayoutMgr.DisplayedCells[i].PlanTypeIns) + 1).ToString();
-                    } else {
-                        dcmInfoViewModel.IsInstanceNumberShow = Visibility.Hidden;
-                    }
+                    ShowSliceNumber(ViewerLayoutMgr.DisplayedCells[i]);
                 }
             }
 
             foreach (var cell in (ViewerLayoutMgr.DisplayedCells)) {
                 ResetCenterLines(cell);
+            }
+        }
+
+        /// <summary>
+        /// The cell's corner shows its plane's current slice as a 1-based number; the volume cell
+        /// shows none.
+        /// </summary>
+        private void ShowSliceNumber(FusionViewerCell pCell) {
+            var vm = pCell.GetViewer().GetDicomInfoView().DataContext as FusionDicomInformationViewModel;
+            if (pCell.PlanTypeIns != DicomPlanes.PLANE_VOL) {
+                vm.IsInstanceNumberShow = Visibility.Visible;
+                vm.InstanceNumberText = (_fuser.GetCurrentPlaneIndex(pCell.PlanTypeIns) + 1).ToString();
+            } else {
+                vm.IsInstanceNumberShow = Visibility.Hidden;
             }
         }
 
@@ -1116,8 +1116,7 @@ namespace ViewerControlLayout.ViewModels {
 
                     anImgViewer.ActiveScene.DisplayImageSource(tmpImgSrc);
                     ViewerLayoutMgr.DisplayedCells[i].ViewerControl.OnFusionViewRatioChangedCallback(pScrollRatio);
-                    var dcmInfoViewModel = ViewerLayoutMgr.DisplayedCells[i].GetViewer().GetDicomInfoView().DataContext as FusionDicomInformationViewModel;
-                    dcmInfoViewModel.InstanceNumberText = (_fuser.GetCurrentPlaneIndex(ViewerLayoutMgr.DisplayedCells[i].PlanTypeIns) + 1).ToString();
+                    ShowSliceNumber(ViewerLayoutMgr.DisplayedCells[i]);
                 }
             }
 
@@ -1314,13 +1313,7 @@ namespace ViewerControlLayout.ViewModels {
                 }
             }
             foreach (var item in ViewerLayoutMgr.DisplayedCells) {
-                FusionDicomInformationViewModel dcmInfoViewModel = item.GetViewer().GetDicomInfoView().DataContext as FusionDicomInformationViewModel;
-                if (item.PlanTypeIns != DicomPlanes.PLANE_VOL) {
-                    dcmInfoViewModel.IsInstanceNumberShow = Visibility.Visible;
-                    dcmInfoViewModel.InstanceNumberText = (_fuser.GetCurrentPlaneIndex(item.PlanTypeIns) + 1).ToString();
-                } else {
-                    dcmInfoViewModel.IsInstanceNumberShow = Visibility.Hidden;
-                }
+                ShowSliceNumber(item);
             }
             return true;
         }
