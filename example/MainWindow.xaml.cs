@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using Dicom;
 using FusionSubstrate.Models;
 using ViewerControlLayout.Interactors;
+using ViewerControlLayout.Models;
 using ViewerControlLayout.ViewModels;
 
 namespace ViewerControlLayout.Example
@@ -21,7 +22,7 @@ namespace ViewerControlLayout.Example
         public MainWindow(string anatomicalFolder, string ptFolder, string folder3D)
         {
             InitializeComponent();
-            // No corner-info repository: the library only keeps it, and the host's container registers none.
+            // No corner-info repository: the fusion view model takes one but does not use it.
             _fusion = new LayoutViewControlFusionViewModel(FusionView, null, VolumeModality.PT);
             // Lays out its volume cell and three plane cells itself.
             _viewer3D = new ViewControl3DViewModel(View3D, Dispatcher);
@@ -36,7 +37,8 @@ namespace ViewerControlLayout.Example
                 _fusion.ChangeLayout(_fusion.Row, _fusion.Column, 0);
                 _fusion.SelectedCTSeriesInstanceUID = LoadSeries(anatomicalFolder);
                 _fusion.SelectedPTSeriesInstanceUID = LoadSeries(ptFolder);
-                var lut = new LUTRepository().GetAllLUTs("DEFAULT").FirstOrDefault();
+                // The fusion volume cell reads the default VR preset as a fusion preset (its own value scale).
+                var lut = new FusionVrtLUT(Directory.GetFiles(AppContext.BaseDirectory + "/../data/lut/DEFAULT", "*jpg").First());
                 await _fusion.InitializeAsync(lut, Dispatcher, Volume3DType.MIP, false, PresetSUVType.DEF_PRESET, null);
                 Tools.SelectedItem = FusionInteractorMgr.InteractorType.IT_WWWL;
 

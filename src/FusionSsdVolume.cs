@@ -6,7 +6,7 @@ using ViewerControlLayout.ROIModels;
 namespace ViewerControlLayout
 {
     /// <summary>
-    /// Fusion surface rendering; only created for CT volumes by the factory.
+    /// Fusion surface rendering; created for every volume by the factory.
     /// </summary>
     public class FusionSsdVolume : FusionIVolume
     {

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Media.Imaging;
 using MelveVanRenderer;
+using Melvevan.WS.Model;
 using ViewerControlLayout.ROIModels;
 
 namespace ViewerControlLayout

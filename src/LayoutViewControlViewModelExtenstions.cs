@@ -1,5 +1,6 @@
 using ConsWinSubDicomDisplayUC;
 using MelveVanRenderer;
+using Melvevan.WS.Model;
 using System;
 using System.Linq;
 using System.Windows;

@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using LocalizationHelper;
+using MelveVanRenderer;
 using Microsoft.Win32;
 
 namespace ViewerControlLayout

@@ -1,4 +1,5 @@
 using ConsWinSubDicomDisplayUC;
+using ConsWinSubFilm;
 using Dicom;
 using MelveVanRenderer;
 using System;
@@ -70,7 +71,7 @@ namespace ViewerControlLayout
         ///////////////////////////////////////////////////////////////
         //Scene::CreateSceneObj()
         // 
-        public T CreateSceneObj<T>(params object[] args) where T : SceneObj
+        public T CreateSceneObj<T>(object[] args) where T : SceneObj
         {
             T obj = (T)Activator.CreateInstance(typeof(T), args);
 

@@ -1,3 +1,4 @@
+using Melvevan.WS.Model;
 using Melvevan.WS.Model.Mvvm;
 
 namespace ViewerControlLayout

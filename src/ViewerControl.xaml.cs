@@ -7,6 +7,8 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
+using Melvevan.WS.Service;
+using Melvevan.WS.Model;
 using MelveVanRenderer;
 
 namespace ViewerControlLayout

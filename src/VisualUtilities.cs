@@ -42,7 +42,7 @@ namespace ViewerControlLayout
             else
                 return FindVisualParent<T>(parentObject);
         }
-        public static T FindLogicParent<T>(this DependencyObject child) where T : DependencyObject
+        public static T FindLogicParent<T>(DependencyObject child) where T : DependencyObject
         {
             // Walks the logical tree rather than the visual tree, so elements created by templates
             // are not reached.

@@ -1,4 +1,5 @@
 using FusionSubstrate.Models;
+using Melvevan.WS.Model;
 using MelveVanRenderer;
 using System.Collections.Generic;
 using System.Windows;
@@ -54,7 +55,7 @@ namespace ViewerControlLayout
                     return _mipImage;
                 case Volume3DType.SSD:
                     return _ssdImage;
-                // None and any unknown type fall back to the blank view.
+                // NONE and any unknown type fall back to the blank view.
                 case Volume3DType.None:
                 default:
                     return _emptyImage;

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using FMIControlLib.FMIMessageBox.Views;
+using Melvevan.WS.Model;
 using LocalizationHelper;
 using Melvevan.WS.Model.Mvvm;
 
@@ -35,11 +36,12 @@ namespace ViewerControlLayout
 
         public Func<ImageSource> FetchLUTImage;
         /// <summary>
-        /// Only the ".JPG" extension, in any letter case, is replaced.
+        /// The pattern is a regex, so "." matches any character; the case-insensitive match also
+        /// replaces ".jpg".
         /// </summary>
-        private string _ttfPath { get { return Regex.Replace(this._imagePath, @"\.JPG$", ".ttf", RegexOptions.IgnoreCase); } }
+        private string _ttfPath { get { return Regex.Replace(this._imagePath, ".JPG", ".ttf", RegexOptions.IgnoreCase); } }
 
-        private string _lightPath { get { return Regex.Replace(this._imagePath, @"\.JPG$", ".lightp", RegexOptions.IgnoreCase); } }
+        private string _lightPath { get { return Regex.Replace(this._imagePath, ".JPG", ".lightp", RegexOptions.IgnoreCase); } }
 
         private ImageSource image;
         private Task loadingTask;

@@ -133,7 +133,7 @@ namespace ViewerControlLayout.Interactors
                         {
                             // The factor is gathered for all scenes even in independent mode.
                             SetDeltaScale(LayoutViewModel, LayoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(), delta.Y > 0 ? 0.99 : 1.01);
-                            // In the 2D (DICOM) and film tabs, the cells that scale are the selected ones
+                            // In DICOM and film tabs, the cells that scale are the selected ones
                             // on the current page.
                             if (LayoutViewModel.CDMType == DisplayTabType.DTT_2D || LayoutViewModel.CDMType == DisplayTabType.DTT_FILM)
                             {

@@ -1,3 +1,4 @@
+using Melvevan.WS.Model;
 using LocalizationHelper;
 using Melvevan.WS.Model.Mvvm;
 using System;
@@ -31,11 +32,12 @@ namespace ViewerControlLayout.Models
         public string Name { get; private set; }
 
         /// <summary>
-        /// The sibling path comes from replacing the ".JPG" extension in any letter case.
+        /// The sibling path comes from replacing ".JPG" in any letter case; the dot is a regex
+        /// wildcard, so any character followed by JPG also matches.
         /// </summary>
-        private string _ttfPath => Regex.Replace(_imagePath, @"\.JPG$", ".ttf", RegexOptions.IgnoreCase);
+        private string _ttfPath => Regex.Replace(_imagePath, ".JPG", ".ttf", RegexOptions.IgnoreCase);
 
-        private string _lightPath => Regex.Replace(_imagePath, @"\.JPG$", ".lightp", RegexOptions.IgnoreCase);
+        private string _lightPath => Regex.Replace(_imagePath, ".JPG", ".lightp", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// 用于保存提示框显示

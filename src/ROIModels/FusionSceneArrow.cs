@@ -1,3 +1,4 @@
+using Melvevan.WS.Model;
 using LocalizationHelper;
 using System;
 using System.Collections.Generic;

@@ -8,6 +8,8 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using ClipperLib;
 using System.Text.RegularExpressions;
+using Melvevan.WS.Service;
+using Melvevan.WS.Model;
 using LocalizationHelper;
 namespace ViewerControlLayout.ROIModels
 {
@@ -1099,7 +1101,7 @@ namespace ViewerControlLayout.ROIModels
             Text = tempStr.Where(item => item.Contains("Mean")).FirstOrDefault() + "," + tempStr.Where(item => item.Contains("SD")).FirstOrDefault() + "\r\n" + tempStr.Where(item => item.Contains("Area")).FirstOrDefault();
             return GetOffsetX(x) + "/" + GetOffsetY(y) + "/" + (width * Rate).ToString() + "/" + (height * Rate).ToString() + "/" +
                 GetOffsetX(x + width / 2) + "/" + GetOffsetY(y) + "/" + GetOffsetX(x) + "/" + GetOffsetY(y + height / 2) + "/" + GetOffsetX(x + width) + "/" + GetOffsetY(y + height / 2) + "/" + GetOffsetX(x + width / 2) + "/" + GetOffsetY(y + height)
-                + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + Text + "/\\";
+                + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + Text + "/\\";
         }
     }
 }

@@ -7,7 +7,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using ClipperLib;
+using Dicom.IO.Buffer;
 using FusionSubstrate.Fuser;
+using Melvevan.WS.Model;
 using LocalizationHelper;
 
 namespace ViewerControlLayout.ROIModels

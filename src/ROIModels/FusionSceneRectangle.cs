@@ -1,6 +1,9 @@
 using ClipperLib;
+using Dicom;
 using FMIControlLib.FMIMessageBox.Views;
 using FusionSubstrate.Fuser;
+using MelveVanRenderer;
+using Melvevan.WS.Model;
 using LocalizationHelper;
 using System;
 using System.Collections.Generic;

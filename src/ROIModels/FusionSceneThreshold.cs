@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Linq;
+using Melvevan.WS.Model;
 using LocalizationHelper;
 using System.Windows.Threading;
 using ClipperLib;

@@ -431,10 +431,10 @@ namespace ViewerControlLayout.ViewModels {
                                         FuseStatics.CalculatePETWindowingPixel(_fuser.gpFirstSliceInfo, mLow, mHigh, ref mSVal2, ref mSVal);
                                     }
                                     _image3D.ApplyWindowing(mSVal2, mSVal);
-                                    _image3D.Render(cell);
-                                    cell.GetViewer()?.UpdateWWWL(mSVal2, mSVal);
                                     cell.ActiveScene.WindowWidth = mSVal2;
                                     cell.ActiveScene.WindowLevel = mSVal;
+                                    _image3D.Render(cell);
+                                    cell.GetViewer()?.UpdateWWWL(mSVal2, mSVal);
                                     // The slider drives the isosurface value, but only while the
                                     // volume is a FusionSsdVolume.
                                     cell.GetViewer().GetSlider().ValueChanged -= SsdSlider_ValueChanged;

@@ -1,5 +1,6 @@
 using Autofac;
 using ConsWinSubDicomDisplayUC;
+using ConsWinSubFilm;
 using Dicom;
 using DRARONIAControlLib.DRARONIAMessageBox.Views;
 using LitJson;
@@ -32,6 +33,7 @@ using Media = System.Windows.Media;
 using Melvevan.WS.Model.Mvvm;
 using ViewerControlLayout.Events;
 using ViewerControlLayout.Helper;
+using DataFormats= ConsWinSubDicomDisplayUC.DataFormats;
 
 namespace ViewerControlLayout.ViewModels
 {
@@ -1559,10 +1561,10 @@ namespace ViewerControlLayout.ViewModels
                 }
             }
 
-            // If the study already uses a higher number, the offer moves just past it. For
-            // example, with the counter at 60002 after the increment and 60005 already in the
-            // study, the dialog offers 60006.
-            if (gBSSeriseNumber - 1 < _maxSeriseNumber)
+            // If the study already uses the offered number or a higher one, the offer moves just
+            // past it. For example, with the counter at 60002 after the increment and 60005
+            // already in the study, the dialog offers 60006.
+            if (gBSSeriseNumber - 1 <= _maxSeriseNumber)
             {
                 gBSSeriseNumber = _maxSeriseNumber+ 1;
                 BSVM.SeriseNumber = gBSSeriseNumber.ToString();
@@ -1690,7 +1692,7 @@ namespace ViewerControlLayout.ViewModels
                 }
             }
 
-            if (gBSSeriseNumber - 1 < _maxSeriseNumber)
+            if (gBSSeriseNumber - 1 <= _maxSeriseNumber)
             {
                 gBSSeriseNumber = _maxSeriseNumber + 1;
                 BSVM.SeriseNumber = gBSSeriseNumber.ToString();
@@ -3523,8 +3525,9 @@ namespace ViewerControlLayout.ViewModels
             try
             {
                 // In the WPF Key enum, 90 to 101 are F1 to F12. The preset is matched by the key's
-                // name, such as "F5".
-                if (Convert.ToInt32(e.Key) >= 90 && Convert.ToInt32(e.Key) <= 101)
+                // name, such as "F5". F10 comes as Key.System, with the key in SystemKey.
+                Key key = e.Key == Key.System ? e.SystemKey : e.Key;
+                if (Convert.ToInt32(key) >= 90 && Convert.ToInt32(key) <= 101)
                 {
                     WWWLModel model = null;
                     try
@@ -3532,7 +3535,7 @@ namespace ViewerControlLayout.ViewModels
                         // First throws when no preset has this shortcut, or when the list has not
                         // been loaded yet. The catch treats both as "no preset" and returns
                         // quietly.
-                        model = m_WWWLModelList.First(s => s.ShortcutKey == e.Key.ToString());
+                        model = m_WWWLModelList.First(s => s.ShortcutKey == key.ToString());
                     }
                     catch
                     {

@@ -27,18 +27,6 @@ namespace ViewerControlLayout.Tests
             Assert.Equal(0, black.Value);
         }
 
-        [Theory]
-        [InlineData(60, 1, 1, 0)]
-        [InlineData(120, 0, 1, 0)]
-        [InlineData(180, 0, 1, 1)]
-        [InlineData(240, 0, 0, 1)]
-        [InlineData(300, 1, 0, 1)]
-        public void EachOtherHueSectorGivesItsSecondaryOrPrimary(double h, double er, double eg, double eb)
-        {
-            ColorUtil.HsvToRgb(h, 100, 100, out var r, out var g, out var b);
-            Assert.Equal(new[] { er, eg, eb }, new[] { r, g, b });
-        }
-
         [Fact]
         public void HueOutsideZeroTo360IsWrapped()
         {

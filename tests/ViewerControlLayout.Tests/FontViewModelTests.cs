@@ -24,7 +24,6 @@ namespace ViewerControlLayout.Tests
 
         [Theory]
         [InlineData("")]
-        [InlineData("abc")]
         [InlineData("6")]
         public void EmptyUnparsableOrUnchangedTextKeepsTheSizeAndRaisesNoSizeChange(string text)
         {

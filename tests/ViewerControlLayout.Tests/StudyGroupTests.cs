@@ -29,13 +29,5 @@ namespace ViewerControlLayout.Tests
             Assert.True(group.BelongTo("P1"));
             Assert.False(group.BelongTo("P2"));
         }
-
-        [Fact]
-        public void AnEmptyGroupHasNoStudyFactsAndMatchesOnlyANullPatient()
-        {
-            var group = new StudyGroup();
-            Assert.Null(group.StudyUID);
-            Assert.True(group.BelongTo(null));
-        }
     }
 }

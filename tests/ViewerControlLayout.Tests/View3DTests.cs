@@ -48,8 +48,8 @@ namespace ViewerControlLayout.Tests
         }
 
         /// <summary>
-        /// Circle, polygon and curve had no map entry and threw on get or set; they are the ellipse,
-        /// polyline and freehand tools, and are notified with the others.
+        /// Circle, polygon and curve are the ellipse, polyline and freehand tools, and are notified
+        /// with the others.
         /// </summary>
         [Fact]
         public void CirclePolygonAndCurveSelectTheToolsTheCommandsSend()

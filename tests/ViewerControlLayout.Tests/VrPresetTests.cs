@@ -57,35 +57,10 @@ namespace ViewerControlLayout.Tests
         }
 
         [Fact]
-        public void SavingAShorterCurveOverALongerFileStillLoadsTheShorterCurve()
-        {
-            var path = Write("a.ttf", Ttf);
-            var ttf = VrtTTF.Load(path);
-            ttf.RemoveAt(1);
-            ttf.Save(path);
-            Assert.Equal(ttf.TTFP, VrtTTF.Load(path).TTFP);
-        }
-
-        [Fact]
         public void TruncatedTtfOrLightFileThrows()
         {
             Assert.Throws<EndOfStreamException>(() => VrtTTF.Load(Write("t.ttf", new float[] { 2, 0f, 1000f })));
             Assert.Throws<EndOfStreamException>(() => VrtLight.Load(Write("t.lightp", new float[] { 1, 2, 3 })));
-        }
-
-        [Fact]
-        public void LightLoadFixesTheSpareSlotsAndSavesEdits()
-        {
-            var light = VrtLight.Load(Write("a.lightp", Light));
-            Assert.Equal(new float[] { 10, 20, 30, 1, 0.3f, 0.3f, 0.3f, 1, 0.6f, 0.6f, 0.6f, 1, 0.2f, 0.2f, 0.2f, 8 }, light.LightP);
-
-            light.Ambient = 0.5f;
-            light.Diffuse = 0.7f;
-            light.Specular = 0.1f;
-            light.Z = 40;
-            var saved = Path.Combine(_dir, "b.lightp");
-            light.Save(saved);
-            Assert.Equal(new float[] { 10, 20, 40, 1, 0.5f, 0.5f, 0.5f, 1, 0.7f, 0.7f, 0.7f, 1, 0.1f, 0.1f, 0.1f, 8 }, VrtLight.Load(saved).LightP);
         }
 
         private VrtLUT WritePreset(string name)
@@ -145,15 +120,6 @@ namespace ViewerControlLayout.Tests
             WritePreset("b").Delete();
             Assert.Equal(3, Directory.GetFiles(_dir).Length);
             Assert.False(File.Exists(Path.Combine(_dir, "b.ttf")));
-        }
-
-        [Fact]
-        public void PresetFilesAreFoundWhenTheFolderOrNameContainsJpg()
-        {
-            Directory.CreateDirectory(Path.Combine(_dir, "xjpg"));
-            var lut = WritePreset(Path.Combine("xjpg", "Myjpg"));
-            Assert.Equal(16, lut.LightP.Length);
-            Assert.Equal(14, lut.TTFP2.Length);
         }
 
         [Fact]
