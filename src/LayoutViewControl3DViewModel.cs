@@ -156,6 +156,12 @@ namespace ViewerControlLayout
                 LayoutView.AddView(viewer);
                 var cell = ViewerLayoutMgr.CreateCell(viewer);
                 cell.SetPlaneType(i < CellPlanes.Length ? CellPlanes[i] : DicomPlanes.NONE);
+                // A plane cell's letters come from its image's cosines (ShowVolume); the volume cell
+                // keeps the labels of its front view: H, F, R and L.
+                viewer.OrientationA.Visibility = Visibility.Collapsed;
+                viewer.OrientationP.Visibility = Visibility.Collapsed;
+                foreach (var label in new[] { viewer.OrientationH, viewer.OrientationF, viewer.OrientationR, viewer.OrientationL })
+                    label.Visibility = cell.PlanTypeIns == DicomPlanes.NONE ? Visibility.Visible : Visibility.Collapsed;
                 viewer.GetSlider().ValueChanged += (sender, e) => Slider_ValueChanged(cell, e.NewValue);
                 viewer.GetScrMPR().ValueChanged += (sender, e) => DisplayMprPage((int)Math.Round(e.NewValue));
 
@@ -192,7 +198,7 @@ namespace ViewerControlLayout
         {
             _lut = vrtLut;
             var series = await Task.Run(() => Directory.GetFiles(path, "*", SearchOption.AllDirectories)
-                .Select(f => { try { return Tuple.Create(f, DicomFile.Open(f).Dataset); } catch (Exception) { return null; } })
+                .Select(OpenImage)
                 .Where(f => f != null && f.Item2.Contains(DicomTag.PixelData))
                 .GroupBy(f => f.Item2.GetSingleValueOrDefault(DicomTag.SeriesInstanceUID, ""))
                 .OrderByDescending(g => g.Count()).FirstOrDefault()?.ToList());
@@ -227,6 +233,21 @@ namespace ViewerControlLayout
         }
 
         /// <summary>
+        /// A file with its dataset, or null when it is not a DICOM file.
+        /// </summary>
+        private static Tuple<string, DicomDataset> OpenImage(string file)
+        {
+            try
+            {
+                return Tuple.Create(file, DicomFile.Open(file).Dataset);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
         /// Gives every cell a scene of the volume's middle image and shows the planes and the volume.
         /// </summary>
         private void ShowVolume(Size size)
@@ -246,6 +267,7 @@ namespace ViewerControlLayout
                 _cprCallbacks[plane] = points => ShowCprLine(plane, points.ToList());
                 scene.AddDrawDirectionPointsCallback(points => ChangeEndoscopyDirection(plane, points.ToList()));
                 scene.UpdateRectanglePositionCallback(position => ChangeMprRectangle(plane, position));
+                scene.SetPositionInfoByOrientation(PlaneCosines(plane));
                 ShowPlane(cell);
                 var slider = cell.GetViewer().GetSlider();
                 slider.Minimum = 0;
@@ -260,6 +282,26 @@ namespace ViewerControlLayout
                 ResetCenterLines(cell);
         }
 
+        /// <summary>
+        /// The direction cosines of a plane image's rows, then its columns, in the patient frame, as
+        /// MprPixelData.FromPlane cuts it: the slices' own for the transverse plane; the sagittal and
+        /// coronal planes run down from the last slice. Empty when the images have no orientation.
+        /// </summary>
+        private double[] PlaneCosines(DicomPlanes plane)
+        {
+            var ds0 = _volume.Datasets[0];
+            if (!ds0.Contains(DicomTag.ImageOrientationPatient))
+                return new double[0];
+            double[] o = ds0.GetValues<double>(DicomTag.ImageOrientationPatient);
+            // Against the slice normal (rows x columns), along which the volume's slices are sorted.
+            double[] down = { o[2] * o[4] - o[1] * o[5], o[0] * o[5] - o[2] * o[3], o[1] * o[3] - o[0] * o[4] };
+            if (plane == DicomPlanes.PLANE_SAG)
+                return new[] { o[3], o[4], o[5], down[0], down[1], down[2] };
+            if (plane == DicomPlanes.PLANE_COR)
+                return new[] { o[0], o[1], o[2], down[0], down[1], down[2] };
+            return o;
+        }
+
         private void ShowPlane(ViewerCell cell)
         {
             var data = MprPixelData.FromPlane(_volume, cell.PlanTypeIns, _planeIndex[cell.PlanTypeIns]);
@@ -272,13 +314,16 @@ namespace ViewerControlLayout
         /// </summary>
         private void Slider_ValueChanged(ViewerCell cell, double value)
         {
-            if (_volume == null || cell.ActiveScene == null)
+            if (_volume == null)
                 return;
             if (cell.PlanTypeIns == DicomPlanes.NONE)
             {
-                (Image3D as SsdVolume)?.SetIsosurfaceValue((int)value);
-                if (Image3D is SsdVolume)
+                var ssd = Image3D as SsdVolume;
+                if (ssd != null)
+                {
+                    ssd.SetIsosurfaceValue((int)value);
                     RefreshVolume();
+                }
                 return;
             }
             _planeIndex[cell.PlanTypeIns] = (int)Math.Round(value);
@@ -292,12 +337,11 @@ namespace ViewerControlLayout
         /// </summary>
         public void ResetCenterLines(ViewerCell cell)
         {
-            var img = cell?.ActiveScene?.GetSceneImage();
-            if (img == null || cell.PlanTypeIns == DicomPlanes.NONE || _volume == null)
+            if (_volume == null || cell.PlanTypeIns == DicomPlanes.NONE)
                 return;
-            double Ratio(DicomPlanes plane) => _planeIndex[plane] / Math.Max(1.0, MprPixelData.SliceCount(_volume, plane) - 1);
-            double x = cell.PlanTypeIns == DicomPlanes.PLANE_SAG ? Ratio(DicomPlanes.PLANE_COR) : Ratio(DicomPlanes.PLANE_SAG);
-            double y = cell.PlanTypeIns == DicomPlanes.PLANE_TRA ? Ratio(DicomPlanes.PLANE_COR) : 1 - Ratio(DicomPlanes.PLANE_TRA);
+            var img = cell.ActiveScene.GetSceneImage();
+            double x = cell.PlanTypeIns == DicomPlanes.PLANE_SAG ? PlaneRatio(DicomPlanes.PLANE_COR) : PlaneRatio(DicomPlanes.PLANE_SAG);
+            double y = cell.PlanTypeIns == DicomPlanes.PLANE_TRA ? PlaneRatio(DicomPlanes.PLANE_COR) : 1 - PlaneRatio(DicomPlanes.PLANE_TRA);
             var lines = cell.GetViewer().GetCenterLines();
             lines[0].X1 = img.X;
             lines[0].X2 = img.X + img.Width;
@@ -305,6 +349,14 @@ namespace ViewerControlLayout
             lines[1].Y1 = img.Y;
             lines[1].Y2 = img.Y + img.Height;
             lines[1].X1 = lines[1].X2 = img.X + x * img.Width;
+        }
+
+        /// <summary>
+        /// How far a plane's current slice lies through its slices, from 0 to 1.
+        /// </summary>
+        private double PlaneRatio(DicomPlanes plane)
+        {
+            return _planeIndex[plane] / Math.Max(1.0, MprPixelData.SliceCount(_volume, plane) - 1);
         }
 
         /// <summary>
@@ -338,13 +390,10 @@ namespace ViewerControlLayout
                     vrt.EnableLighting(_isLightOn);
                     return vrt;
                 case Volume3DType.SSD:
-                    var slider = VolumeCell?.GetViewer().GetSlider();
-                    if (slider != null)
-                    {
-                        slider.Minimum = -1000;
-                        slider.Maximum = 3000;
-                        slider.Value = _volume.WindowLevel;
-                    }
+                    var slider = VolumeCell.GetViewer().GetSlider();
+                    slider.Minimum = -1000;
+                    slider.Maximum = 3000;
+                    slider.Value = _volume.WindowLevel;
                     return new SsdVolume(_volume, FrameSize, FrameSize);
                 case Volume3DType.ESP:
                     return new EspVolume(_volume, FrameSize, FrameSize);
@@ -363,10 +412,12 @@ namespace ViewerControlLayout
             VolumeType = newType;
             if (_volume == null)
                 return;
-            (Image3D as IDisposable)?.Dispose();
+            var disposable = Image3D as IDisposable;
+            if (disposable != null)
+                disposable.Dispose();
             _masks.Clear();
             Image3D = CreateVolume(newType);
-            VolumeCell?.Set3dMode(newType == Volume3DType.None ? "" : newType.ToString());
+            VolumeCell.Set3dMode(newType == Volume3DType.None ? "" : newType.ToString());
             if (newType == Volume3DType.MPR && rectangle != null)
                 DisplayPageForScene(SliceNumber);
             RefreshVolume();
@@ -374,12 +425,13 @@ namespace ViewerControlLayout
 
         /// <summary>
         /// Renders the volume cell again: the MPR slice or CPR image in those types, the textured
-        /// 3D square for PVR, else the volume.
+        /// 3D square for PVR, else the volume. A VRT, PVR or endoscopy frame, which is only shown
+        /// as a bitmap, is also put into the cell's dataset, so saving and filming take it.
         /// </summary>
         public void RefreshVolume()
         {
             var cell = VolumeCell;
-            if (cell?.ActiveScene == null || Image3D == null)
+            if (Image3D == null)
                 return;
             try
             {
@@ -392,9 +444,14 @@ namespace ViewerControlLayout
                 {
                     _pvrBrush.ImageSource = ((VrtVolume)Image3D).RenderFrame();
                     new EmptyVolume(_volume).Render(cell);
+                    UpdateDataSet();
                 }
                 else
+                {
                     Image3D.Render(cell);
+                    if (VolumeType == Volume3DType.VRT || VolumeType == Volume3DType.ESP)
+                        UpdateDataSet();
+                }
             }
             catch (Exception ex)
             {
@@ -413,7 +470,9 @@ namespace ViewerControlLayout
         public void TurnLinghtOn(bool on)
         {
             _isLightOn = on;
-            (Image3D as VrtVolume)?.EnableLighting(on);
+            var vrt = Image3D as VrtVolume;
+            if (vrt != null)
+                vrt.EnableLighting(on);
         }
 
         public void SetRevolution(Resolution resolution)
@@ -426,7 +485,7 @@ namespace ViewerControlLayout
         /// </summary>
         public void UpdateDataSet()
         {
-            if (Image3D == null || VolumeCell?.ActiveScene == null)
+            if (Image3D == null)
                 return;
             Image3D.GetImageData(out byte[] imageData, out int width, out int height);
             if (imageData != null)
@@ -464,7 +523,7 @@ namespace ViewerControlLayout
         /// </summary>
         public void RepealMask()
         {
-            if (_masks.Count == 0 || Image3D == null)
+            if (_masks.Count == 0)
                 return;
             _masks.RemoveAt(_masks.Count - 1);
             float[] current = null;
@@ -488,14 +547,13 @@ namespace ViewerControlLayout
 
         private void RotateAbs(float[] m)
         {
-            if (m != null && m.Length >= 16)
-                Image3D.RotateAbs(m[0], m[1], m[2], m[3], m[4], m[5], m[6], m[7], m[8], m[9], m[10], m[11], m[12], m[13], m[14], m[15]);
+            Image3D.RotateAbs(m[0], m[1], m[2], m[3], m[4], m[5], m[6], m[7], m[8], m[9], m[10], m[11], m[12], m[13], m[14], m[15]);
         }
 
         private void LayoutView_MaskMouseDown(object sender, MouseButtonEventArgs e)
         {
-            var host = VolumeCell?.Host;
-            if (!_canDrawMask || host == null || VolumeCell.ActiveScene == null || !host.IsMouseOver)
+            var host = VolumeCell.Host;
+            if (!_canDrawMask || Image3D == null || !host.IsMouseOver)
                 return;
             _maskLine = new Polyline { Stroke = Brushes.Yellow, StrokeThickness = 1 };
             _maskLine.Points.Add(e.GetPosition(host));
@@ -523,7 +581,7 @@ namespace ViewerControlLayout
             var img = VolumeCell.ActiveScene.GetSceneImage();
             var points = _maskLine.Points.Select(p => new Point((p.X - img.X) / img.Width * FrameSize, (p.Y - img.Y) / img.Height * FrameSize)).ToList();
             _maskLine = null;
-            if (points.Count > 2 && Image3D != null)
+            if (points.Count > 2)
             {
                 var visual = new DrawingVisual();
                 using (var dc = visual.RenderOpen())
@@ -558,13 +616,13 @@ namespace ViewerControlLayout
         public void EnableMPRMouseEvent()
         {
             foreach (var cell in PlaneCells)
-                cell.ActiveScene.GetSceneImage()?.EnableMPRMouseevent();
+                cell.ActiveScene.GetSceneImage().EnableMPRMouseevent();
         }
 
         public void RemoveDirection()
         {
             foreach (var cell in PlaneCells)
-                cell.ActiveScene.GetSceneImage()?.RemoveLineDirection();
+                cell.ActiveScene.GetSceneImage().RemoveLineDirection();
         }
 
         /// <summary>
@@ -579,12 +637,12 @@ namespace ViewerControlLayout
 
         public void ShowOrHideSliceThicknessLabel()
         {
-            VolumeCell?.GetViewer().ShowOrHideSliceThicknessLabel(VolumeType == Volume3DType.MPR || VolumeType == Volume3DType.CPR);
+            VolumeCell.GetViewer().ShowOrHideSliceThicknessLabel(VolumeType == Volume3DType.MPR || VolumeType == Volume3DType.CPR);
         }
 
         public void ShowOrHideSliceModeLabel()
         {
-            VolumeCell?.GetViewer().ShowOrHideSliceModeLabel(VolumeType == Volume3DType.MPR || VolumeType == Volume3DType.CPR);
+            VolumeCell.GetViewer().ShowOrHideSliceModeLabel(VolumeType == Volume3DType.MPR || VolumeType == Volume3DType.CPR);
         }
 
         /// <summary>
@@ -592,7 +650,7 @@ namespace ViewerControlLayout
         /// </summary>
         public void ResetSliceMode()
         {
-            VolumeCell?.SetSliceMode("SliceMode: AVG");
+            VolumeCell.SetSliceMode("SliceMode: AVG");
         }
 
         public void ShowOrHideCenterLines()
@@ -686,15 +744,22 @@ namespace ViewerControlLayout
         /// </summary>
         private MprRectangle ToMprRectangle(DicomPlanes plane, Rect bounds)
         {
-            Func<Point, Point, MprRectangle> cut = (left, right) => new MprRectangle
+            var rect = CutThrough(plane, bounds.TopLeft, bounds.TopRight);
+            Vector3 down = PlanePoint(plane, bounds.BottomLeft) - PlanePoint(plane, bounds.TopLeft);
+            return Vector3.Dot(rect.Normal, down) < 0 ? CutThrough(plane, bounds.BottomLeft, bounds.BottomRight) : rect;
+        }
+
+        /// <summary>
+        /// The cut rectangle through a line from left to right on a plane, across the whole volume.
+        /// </summary>
+        private MprRectangle CutThrough(DicomPlanes plane, Point left, Point right)
+        {
+            return new MprRectangle
             {
                 TopLeft = Span(plane, PlanePoint(plane, left)).Item1,
                 TopRight = Span(plane, PlanePoint(plane, right)).Item1,
                 BottomLeft = Span(plane, PlanePoint(plane, left)).Item2,
             };
-            var rect = cut(bounds.TopLeft, bounds.TopRight);
-            Vector3 down = PlanePoint(plane, bounds.BottomLeft) - PlanePoint(plane, bounds.TopLeft);
-            return Vector3.Dot(rect.Normal, down) < 0 ? cut(bounds.BottomLeft, bounds.BottomRight) : rect;
         }
         #endregion
 
@@ -706,7 +771,7 @@ namespace ViewerControlLayout
         public void DrawMPRRectangle(MPRRectangleListInfo info)
         {
             var cell = ActiveViewerCell;
-            if (_volume == null || cell?.ActiveScene == null || cell.PlanTypeIns == DicomPlanes.NONE)
+            if (_volume == null || cell.PlanTypeIns == DicomPlanes.NONE)
                 return;
             Size size = _planeSize[cell.PlanTypeIns];
             SetMprRectangle(info.RectangleNumber, cell.PlanTypeIns, new Rect(size.Width / 4, size.Height / 4, size.Width / 2, size.Height / 2));
@@ -743,7 +808,7 @@ namespace ViewerControlLayout
         public void ShowCertainRectangle(int number, MprRectangle mprRectangle, DicomPlanes plane)
         {
             foreach (var cell in PlaneCells)
-                cell.ActiveScene.GetSceneImage()?.ShowCertainRectangle(cell.PlanTypeIns == plane ? number : 99999);
+                cell.ActiveScene.GetSceneImage().ShowCertainRectangle(cell.PlanTypeIns == plane ? number : 99999);
             rectangle = mprRectangle;
             _mprRectangleNumber = number;
             SliceNumber = (int)UpdateMPRSliceNumber(Interval);
@@ -754,12 +819,12 @@ namespace ViewerControlLayout
         public void DeleteCertainRectangle(int number)
         {
             foreach (var cell in PlaneCells)
-                cell.ActiveScene.GetSceneImage()?.HideRectangle(number);
+                cell.ActiveScene.GetSceneImage().HideRectangle(number);
             _mprExtents.Remove(number);
             if (number == _mprRectangleNumber)
             {
                 rectangle = null;
-                if (VolumeType == Volume3DType.MPR && VolumeCell?.ActiveScene != null)
+                if (VolumeType == Volume3DType.MPR)
                     new EmptyVolume(_volume).Render(VolumeCell);
             }
         }
@@ -792,9 +857,7 @@ namespace ViewerControlLayout
         public void DisplayPageForScene(int sliceNumber)
         {
             SliceNumber = sliceNumber;
-            var bar = VolumeCell?.GetViewer().GetScrMPR();
-            if (bar == null)
-                return;
+            var bar = VolumeCell.GetViewer().GetScrMPR();
             bar.Minimum = 1;
             bar.Maximum = Math.Max(1, sliceNumber);
             bar.SmallChange = 1;
@@ -808,7 +871,7 @@ namespace ViewerControlLayout
         private void DisplayMprPage(int page)
         {
             _mprPage = Math.Max(1, page);
-            if (VolumeType != Volume3DType.MPR || rectangle == null || _volume == null || VolumeCell?.ActiveScene == null)
+            if (VolumeType != Volume3DType.MPR || rectangle == null)
                 return;
             VolumeCell.ActiveScene.ResetMprImage(MprPixelData.FromRectangle(_volume, rectangle, (_mprPage - 1) * Interval, _mprThickness));
         }
@@ -816,7 +879,7 @@ namespace ViewerControlLayout
         public float SetMPRSliceThickness(float thickness)
         {
             _mprThickness = thickness;
-            VolumeCell?.SetSliceThickness(thickness);
+            VolumeCell.SetSliceThickness(thickness);
             RefreshVolume();
             return _mprThickness;
         }
@@ -833,7 +896,7 @@ namespace ViewerControlLayout
         public string SaveMPRImage(DicomPlanes plane, int sliceNumber, float interval, float thickness, MprRectangle mprRectangle,
             string seriesNumber, string seriesComment, bool isSave)
         {
-            if (_volume == null || mprRectangle == null)
+            if (mprRectangle == null)
                 return null;
             string seriesUID = DicomUID.Generate().UID;
             string folder = System.IO.Path.GetFullPath(Directory.GetCurrentDirectory() + "/../data/batch_data/" + seriesUID + "/");
@@ -850,15 +913,23 @@ namespace ViewerControlLayout
                 {
                     double[] position = ds0.GetValues<double>(DicomTag.ImagePositionPatient), o = ds0.GetValues<double>(DicomTag.ImageOrientationPatient);
                     double[] n = { o[1] * o[5] - o[2] * o[4], o[2] * o[3] - o[0] * o[5], o[0] * o[4] - o[1] * o[3] };
-                    Func<Vector3, int, double> patient = (v, k) => v.X * o[k] + v.Y * o[3 + k] + v.Z * n[k];
                     Vector3 origin = mprRectangle.TopLeft + mprRectangle.Normal * offset;
-                    dataset.AddOrUpdate(DicomTag.ImagePositionPatient, Enumerable.Range(0, 3).Select(k => position[k] + patient(origin, k)).ToArray());
-                    dataset.AddOrUpdate(DicomTag.ImageOrientationPatient, Enumerable.Range(0, 3).Select(k => patient(across, k))
-                        .Concat(Enumerable.Range(0, 3).Select(k => patient(down, k))).ToArray());
+                    dataset.AddOrUpdate(DicomTag.ImagePositionPatient, Enumerable.Range(0, 3).Select(k => position[k] + ToPatient(origin, k, o, n)).ToArray());
+                    dataset.AddOrUpdate(DicomTag.ImageOrientationPatient, Enumerable.Range(0, 3).Select(k => ToPatient(across, k, o, n))
+                        .Concat(Enumerable.Range(0, 3).Select(k => ToPatient(down, k, o, n))).ToArray());
                 }
                 new DicomFile(dataset).Save(folder + dataset.GetString(DicomTag.SOPInstanceUID) + ".dcm");
             }
             return folder;
+        }
+
+        /// <summary>
+        /// Patient axis k of a vector in the volume's frame, from the slices' row and column cosines
+        /// o and their normal n.
+        /// </summary>
+        private static double ToPatient(Vector3 v, int k, double[] o, double[] n)
+        {
+            return v.X * o[k] + v.Y * o[3 + k] + v.Z * n[k];
         }
 
         /// <summary>
@@ -909,7 +980,7 @@ namespace ViewerControlLayout
         private void DrawLine(int number, bool isBezier)
         {
             var cell = ActiveViewerCell;
-            if (cell?.ActiveScene == null || cell.PlanTypeIns == DicomPlanes.NONE)
+            if (_volume == null || cell.PlanTypeIns == DicomPlanes.NONE)
                 return;
             var scene = cell.ActiveScene;
             var callback = _cprCallbacks[cell.PlanTypeIns];
@@ -975,21 +1046,21 @@ namespace ViewerControlLayout
         public void ResetCPRSliceThickness()
         {
             _cprThickness = 0;
-            VolumeCell?.SetSliceThickness(0);
+            VolumeCell.SetSliceThickness(0);
         }
 
         public void DeleteCertainCPRLine(int number, bool isLastLine)
         {
             foreach (var cell in PlaneCells)
             {
-                cell.ActiveScene.GetSceneImage()?.HideCPRLine(number);
-                cell.ActiveScene.GetSceneImage()?.HideBezierCPRLine(number);
+                cell.ActiveScene.GetSceneImage().HideCPRLine(number);
+                cell.ActiveScene.GetSceneImage().HideBezierCPRLine(number);
             }
             if (isLastLine)
             {
                 _cprData = null;
                 transPoints = new List<Point>();
-                if (VolumeType == Volume3DType.CPR && VolumeCell?.ActiveScene != null)
+                if (VolumeType == Volume3DType.CPR)
                     new EmptyVolume(_volume).Render(VolumeCell);
             }
         }
@@ -1000,14 +1071,14 @@ namespace ViewerControlLayout
         public void DisDrawCPRLine(int number)
         {
             foreach (var cell in PlaneCells.Where(c => c.PlanTypeIns == gPlanTypeIns))
-                cell.ActiveScene.GetSceneImage()?.DisDrawCPRLine(number);
+                cell.ActiveScene.GetSceneImage().DisDrawCPRLine(number);
         }
 
         public void ShowCertainCPRLine(int number, List<Point> points, DicomPlanes plane)
         {
             foreach (var cell in PlaneCells)
-                cell.ActiveScene.GetSceneImage()?.ShowCertainCPRLine(cell.PlanTypeIns == plane ? number : 99999);
-            if (points != null && points.Count > 1 && _volume != null)
+                cell.ActiveScene.GetSceneImage().ShowCertainCPRLine(cell.PlanTypeIns == plane ? number : 99999);
+            if (points != null && points.Count > 1)
             {
                 transPoints = points;
                 _cprData = ComputeCpr(plane, points);
@@ -1045,7 +1116,7 @@ namespace ViewerControlLayout
         private void LayoutView_MouseWheel(object sender, MouseWheelEventArgs e)
         {
             var esp = Image3D as EspVolume;
-            if (esp == null || VolumeCell == null || !VolumeCell.GetViewer().IsMouseOver)
+            if (esp == null || !VolumeCell.GetViewer().IsMouseOver)
                 return;
             if (e.Delta > 0)
                 esp.MoveUp();

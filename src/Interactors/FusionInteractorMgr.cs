@@ -40,11 +40,6 @@ namespace ViewerControlLayout.Interactors
         private FusionInteractor _currentInteractor;
         private Canvas _currentCanvas;
 
-        public FusionInteractorMgr()
-        {
-            this.ResetInteractorDicForFusion();
-        }
-
         public FusionInteractor GetCurrentInteractor()
         {
             return _currentInteractor;

@@ -139,11 +139,6 @@ namespace ViewerControlLayout.ROIModels
 
         public virtual void LayoutChanged(double scale, Vector delta)
         {
-            foreach (var visual in Visuals)
-            {
-                visual.TranslationPoint = Parent.ToCanvasPosition(scale * Parent.ToViewPortPosition(visual.TranslationPoint)) + delta;
-                UpdatePosition(visual);
-            }
         }
 
         public abstract void RotateBy(bool isRotation);

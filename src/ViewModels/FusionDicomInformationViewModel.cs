@@ -21,18 +21,134 @@ namespace ViewerControlLayout.ViewModels
         private string sliceThickness = string.Empty;
         private string reconFOV = string.Empty;
 
-        public int TextWWValue { get { return textWWValue; } set { textWWValue = value; RaisePropertyChanged("TextWWValue"); } }
-        public int TextWLValue { get { return textWLValue; } set { textWLValue = value; RaisePropertyChanged("TextWLValue"); } }
-        public string LeftPosition { get { return leftPosition; } set { leftPosition = value; RaisePropertyChanged("LeftPosition"); } }
-        public string BottomPosition { get { return bottomPosition; } set { bottomPosition = value; RaisePropertyChanged("BottomPosition"); } }
-        public Visibility IsInstanceNumberShow { get { return isInstanceNumberShow; } set { isInstanceNumberShow = value; RaisePropertyChanged("IsInstanceNumberShow"); } }
+        public int TextWWValue
+        {
+            get
+            {
+                return textWWValue;
+            }
+
+            set
+            {
+                textWWValue = value;
+                this.RaisePropertyChanged("TextWWValue");
+            }
+        }
+
+        public int TextWLValue
+        {
+            get
+            {
+                return textWLValue;
+            }
+
+            set
+            {
+                textWLValue = value;
+                this.RaisePropertyChanged("TextWLValue");
+            }
+        }
+
+        public string LeftPosition
+        {
+            get
+            {
+                return leftPosition;
+            }
+
+            set
+            {
+                leftPosition = value;
+                this.RaisePropertyChanged("LeftPosition");
+            }
+        }
+
+        public string BottomPosition
+        {
+            get
+            {
+                return bottomPosition;
+            }
+
+            set
+            {
+                bottomPosition = value;
+                this.RaisePropertyChanged("BottomPosition");
+            }
+        }
+
+        public Visibility IsInstanceNumberShow
+        {
+            get
+            {
+                return isInstanceNumberShow;
+            }
+
+            set
+            {
+                isInstanceNumberShow = value;
+                this.RaisePropertyChanged("IsInstanceNumberShow");
+            }
+        }
+
         /// <summary>
         /// The 1-based slice number of the cell's plane.
         /// </summary>
-        public string InstanceNumberText { get { return instanceNumberText; } set { instanceNumberText = value; RaisePropertyChanged("InstanceNumberText"); } }
-        public string ZoomText { get { return zoomText; } set { zoomText = value; RaisePropertyChanged("ZoomText"); } }
-        public string SliceThickness { get { return sliceThickness; } set { sliceThickness = value; RaisePropertyChanged("SliceThickness"); } }
-        public string ReconFOV { get { return reconFOV; } set { reconFOV = value; RaisePropertyChanged("ReconFOV"); } }
+        public string InstanceNumberText
+        {
+            get
+            {
+                return instanceNumberText;
+            }
+
+            set
+            {
+                instanceNumberText = value;
+                this.RaisePropertyChanged("InstanceNumberText");
+            }
+        }
+
+        public string ZoomText
+        {
+            get
+            {
+                return zoomText;
+            }
+
+            set
+            {
+                zoomText = value;
+                this.RaisePropertyChanged("ZoomText");
+            }
+        }
+
+        public string SliceThickness
+        {
+            get
+            {
+                return sliceThickness;
+            }
+
+            set
+            {
+                sliceThickness = value;
+                this.RaisePropertyChanged("SliceThickness");
+            }
+        }
+
+        public string ReconFOV
+        {
+            get
+            {
+                return reconFOV;
+            }
+
+            set
+            {
+                reconFOV = value;
+                this.RaisePropertyChanged("ReconFOV");
+            }
+        }
 
         /// <summary>
         /// Shows the scene's zoom as a percentage, e.g. scale 1.5 gives "150%".

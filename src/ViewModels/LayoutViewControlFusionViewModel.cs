@@ -882,7 +882,9 @@ namespace ViewerControlLayout.ViewModels {
             }
         }
 
-        // A click on the volume cell with the default tool; UpdateFuserAnchor acts on a PT MIP only.
+        /// <summary>
+        /// A click on the volume cell with the default tool; UpdateFuserAnchor acts on a PT MIP only.
+        /// </summary>
         private void VolumeCell_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) {
             if (CurrentInteractorType == FusionInteractorMgr.InteractorType.IT_DEFAULT)
                 UpdateFuserAnchor(e.GetPosition(sender as IInputElement));
