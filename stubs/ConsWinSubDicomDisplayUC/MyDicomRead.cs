@@ -1,7 +1,9 @@
 // Stand-in for ConsWinSubDicomDisplayUC.MyDicomRead, the control that shows one DICOM image: the dataset
 // rendered through rescale and window (fo-dicom stand-in's DicomImage) to a WriteableBitmap, zoom, pan,
 // rotation, mirror, invert and smooth/sharpen, corner and orientation texts, a side ruler, mouse drags for the
-// current tool, and the CPR line, MPR rectangle and direction drawing handed back through callbacks.
+// current tool, the shapes of the drawing tools (line with its length in mm, rectangle, ellipse, angle with its
+// degrees, text, polyline, freehand, point) on the ROI canvas, and the CPR line, MPR rectangle and direction
+// drawing handed back through callbacks.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,6 +60,9 @@ namespace ConsWinSubDicomDisplayUC
         private readonly Dictionary<int, Rect> _rectangles = new Dictionary<int, Rect>();
         private Point? _directionEnd;
         private readonly Dictionary<string, Polyline> _shapes = new Dictionary<string, Polyline>();
+        private Shape _shape;
+        private TextBlock _shapeLabel;
+        private Point _shapeStart;
 
         private CompleteEvent _complete;
         private Action<OperateState, MouseEventArgs> _cursorChanged;
@@ -391,11 +396,13 @@ namespace ConsWinSubDicomDisplayUC
             Render();
         }
 
-        /// <summary>The tool for drags on the control (Move pans, Zoom zooms, WWWL windows); also hands the mouse back to it.</summary>
+        /// <summary>The tool for drags on the control (Move pans, Zoom zooms, WWWL windows, the drawing tools draw);
+        /// also hands the mouse back to it. It ends the shape being drawn, which stays drawn.</summary>
         public void UpdateMouseEventState(MouseEventState mouseState)
         {
             _mouseState = mouseState;
             _stopped = false;
+            EndShape();
         }
 
         /// <summary>Ends a drag and leaves drags to the caller until a tool or the mouse is handed back.</summary>
@@ -406,10 +413,11 @@ namespace ConsWinSubDicomDisplayUC
             _stopped = true;
         }
 
-        /// <summary>Ends CPR line drawing.</summary>
+        /// <summary>Ends CPR line drawing, and the polyline, freehand or angle being drawn.</summary>
         public void StopExamImageOperate()
         {
             _drawingLine = null;
+            EndShape();
         }
 
         /// <summary>Hands drags back to the control (the arguments are not read).</summary>
@@ -422,8 +430,9 @@ namespace ConsWinSubDicomDisplayUC
         public void SubtractCompleteEvent(CompleteEvent @event) { _complete -= @event; }
         public void AddCursorChangedEvent(Action<OperateState, MouseEventArgs> e) { _cursorChanged += e; }
 
-        /// <summary>A left press adds a point to the line being drawn; else a drag does the tool's operation, or, with
-        /// none, moves an MPR rectangle (resizes it from its bottom-right corner) or draws the direction (DefaultPVR).</summary>
+        /// <summary>A left press adds a point to the line being drawn; else a drawing tool draws (DrawPress), or a drag
+        /// does the tool's operation, or, with none, moves an MPR rectangle (resizes it from its bottom-right corner)
+        /// or draws the direction (DefaultPVR).</summary>
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
@@ -436,6 +445,7 @@ namespace ConsWinSubDicomDisplayUC
                 else _cprPoints?.Invoke(_drawingLine.Points.ToList());
                 return;
             }
+            if (!_stopped && DrawPress(inImage)) return;
             OperateState operation = _stopped ? OperateState.None
                 : _mouseState == MouseEventState.Move ? OperateState.Pan
                 : _mouseState == MouseEventState.Zoom ? OperateState.Zoom
@@ -451,6 +461,11 @@ namespace ConsWinSubDicomDisplayUC
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
+            if (_shape != null && IsMouseCaptured && e.LeftButton == MouseButtonState.Pressed)
+            {
+                DrawTo(e.GetPosition(_roiCanvas));
+                return;
+            }
             if (_touch == null || e.LeftButton != MouseButtonState.Pressed) return;
             Point inControl = e.GetPosition(this);
             Vector delta = inControl - _touch.Last;
@@ -482,6 +497,12 @@ namespace ConsWinSubDicomDisplayUC
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonUp(e);
+            if (_shape != null && IsMouseCaptured)
+            {
+                ReleaseMouseCapture();
+                DrawRelease(e.GetPosition(_roiCanvas));
+                return;
+            }
             Touch touch = _touch;
             if (touch == null) return;
             _touch = null;
@@ -499,11 +520,159 @@ namespace ConsWinSubDicomDisplayUC
             _editRectangle = 0;
         }
 
-        /// <summary>A right click ends line drawing.</summary>
+        /// <summary>A right click ends line drawing (CPR line, polyline, freehand, angle).</summary>
         protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
         {
             base.OnMouseRightButtonUp(e);
             StopExamImageOperate();
+        }
+        #endregion
+
+        #region drawing tools (shapes on the ROI canvas, in image pixels)
+        /// <summary>A left press with a drawing tool: text opens a box at p to type in; a line, rectangle, ellipse or
+        /// point starts at p; an angle, polyline or freehand starts at p or, open, adds p (an angle is press at one
+        /// end, drag to the vertex, release, then press and drag to the other end). False for the other tools.</summary>
+        private bool DrawPress(Point p)
+        {
+            switch (_mouseState)
+            {
+                case MouseEventState.DrawText:
+                    AddTextBox(p);
+                    return true;
+                case MouseEventState.DrawRect:
+                    StartShape(new Rectangle(), p);
+                    break;
+                case MouseEventState.DrawCircle:
+                case MouseEventState.DrawPoint:
+                    StartShape(new Ellipse(), p);
+                    break;
+                case MouseEventState.AngleMeasure:
+                case MouseEventState.DrawAngle:
+                case MouseEventState.DrawPolygon:
+                case MouseEventState.AreaMeasure:
+                    if (_shape == null) StartShape(new Polyline { Points = { p } }, p);
+                    ((Polyline)_shape).Points.Add(p);
+                    break;
+                default:
+                    return false;
+            }
+            CaptureMouse();
+            DrawTo(p);
+            return true;
+        }
+
+        private void StartShape(Shape shape, Point p)
+        {
+            shape.Stroke = Brushes.Cyan;
+            shape.StrokeThickness = Math.Max(1, _pixelWidth / 256.0);
+            shape.IsHitTestVisible = false;
+            if (_mouseState == MouseEventState.DrawPoint) shape.Fill = Brushes.Cyan;
+            _shape = shape;
+            _shapeStart = p;
+            _shapeLabel = null;
+            _roiCanvas.Children.Add(shape);
+        }
+
+        /// <summary>The drag at p: the last point of a line, angle or polyline moves to p, freehand adds p, a rectangle
+        /// or ellipse spans the press to p, a point mark is centred on p. A line shows its length, an angle with its
+        /// three points its degrees at the vertex.</summary>
+        private void DrawTo(Point p)
+        {
+            if (_shape is Polyline line)
+            {
+                if (_mouseState == MouseEventState.AreaMeasure) line.Points.Add(p);
+                else line.Points[line.Points.Count - 1] = p;
+                if (_mouseState == MouseEventState.AngleMeasure)
+                    ShowMeasure(p, string.Format("{0:0.0} mm", Mm(p - line.Points[0]).Length));
+                if (_mouseState == MouseEventState.DrawAngle && line.Points.Count == 3)
+                    ShowMeasure(line.Points[1], string.Format("{0:0.0}°", Math.Abs(Vector.AngleBetween(Mm(line.Points[0] - line.Points[1]), Mm(p - line.Points[1])))));
+                return;
+            }
+            Vector mark = new Vector(2 * _shape.StrokeThickness, 2 * _shape.StrokeThickness);
+            Rect bounds = _mouseState == MouseEventState.DrawPoint ? new Rect(p - mark, p + mark) : new Rect(_shapeStart, p);
+            Canvas.SetLeft(_shape, bounds.X);
+            Canvas.SetTop(_shape, bounds.Y);
+            _shape.Width = bounds.Width;
+            _shape.Height = bounds.Height;
+        }
+
+        /// <summary>The release at p ends the shape, except a polyline or freehand (ended by a right click) and an
+        /// angle with two points so far.</summary>
+        private void DrawRelease(Point p)
+        {
+            DrawTo(p);
+            bool open = _mouseState == MouseEventState.DrawPolygon || _mouseState == MouseEventState.AreaMeasure
+                || _mouseState == MouseEventState.DrawAngle && ((Polyline)_shape).Points.Count < 3;
+            if (!open) EndShape();
+        }
+
+        private void EndShape()
+        {
+            _shape = null;
+            _shapeLabel = null;
+        }
+
+        /// <summary>An image-pixel vector in mm: x times the column spacing, y times the row spacing (PixelSpacing is
+        /// row\column); a pixel a millimetre without PixelSpacing, as the ruler.</summary>
+        private Vector Mm(Vector pixels)
+        {
+            DicomDataset dataset = _element.DicomDataset;
+            double row = dataset.TryGetValue(DicomTag.PixelSpacing, 0, out double r) ? r : 1;
+            double column = dataset.TryGetValue(DicomTag.PixelSpacing, 1, out double c) ? c : 1;
+            return new Vector(pixels.X * column, pixels.Y * row);
+        }
+
+        private void ShowMeasure(Point at, string text)
+        {
+            if (_shapeLabel == null)
+            {
+                _shapeLabel = Label();
+                _roiCanvas.Children.Add(_shapeLabel);
+            }
+            _shapeLabel.Text = text;
+            Canvas.SetLeft(_shapeLabel, at.X);
+            Canvas.SetTop(_shapeLabel, at.Y);
+        }
+
+        private TextBlock Label()
+        {
+            return new TextBlock { Foreground = Brushes.Cyan, FontSize = Math.Max(10, _pixelWidth / 32.0), IsHitTestVisible = false };
+        }
+
+        /// <summary>A box at p takes the keyboard; Enter, or focus going elsewhere, leaves its text there as a label.</summary>
+        private void AddTextBox(Point p)
+        {
+            var box = new TextBox { FontSize = Math.Max(10, _pixelWidth / 32.0), Foreground = Brushes.Cyan, CaretBrush = Brushes.Cyan, Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
+            Canvas.SetLeft(box, p.X);
+            Canvas.SetTop(box, p.Y);
+            box.Loaded += TextBox_Loaded;
+            box.KeyDown += TextBox_KeyDown;
+            box.LostKeyboardFocus += TextBox_LostKeyboardFocus;
+            _roiCanvas.Children.Add(box);
+        }
+
+        private void TextBox_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((TextBox)sender).Focus();
+        }
+
+        private void TextBox_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter) Keyboard.ClearFocus();
+        }
+
+        /// <summary>The typed text replaces its box (an empty box goes); a box already cleared away stays gone.</summary>
+        private void TextBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+        {
+            var box = (TextBox)sender;
+            if (box.Parent != _roiCanvas) return;
+            _roiCanvas.Children.Remove(box);
+            if (box.Text.Length == 0) return;
+            TextBlock text = Label();
+            text.Text = box.Text;
+            Canvas.SetLeft(text, Canvas.GetLeft(box));
+            Canvas.SetTop(text, Canvas.GetTop(box));
+            _roiCanvas.Children.Add(text);
         }
         #endregion
 
