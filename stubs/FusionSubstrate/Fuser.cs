@@ -175,9 +175,8 @@ namespace FusionSubstrate.Fuser
             int p = Plane(plane);
             if (p < 0) return null;
             _index[p] = Clamp(p, index);
-            int across = AcrossAxis[p], down = DownAxis[p];
-            double px = Math.Max(Math.Min(_anat.Spacing(across), _anat.Spacing(down)), Math.Max(Extent(across), Extent(down)) / 1024);
-            int w = Math.Max(1, (int)Math.Round(Extent(across) / px)), h = Math.Max(1, (int)Math.Round(Extent(down) / px)), n = Math.Max(w, h);
+            PlanePixel(p, out int w, out int h);
+            int n = Math.Max(w, h);
             bool withPt = type == ImagingType.PT || type == ImagingType.CT;
             float[] anat = type == ImagingType.PT ? null : Sample(_anat, p, _index[p], new Rect(0, 0, 1, 1), w, h);
             float[] pt = withPt ? Sample(_pt, p, _index[p], new Rect(0, 0, 1, 1), w, h) : null;
@@ -206,6 +205,16 @@ namespace FusionSubstrate.Fuser
             return bitmap;
         }
 
+        /// <summary>The plane image's pixel in mm (the finer in-plane spacing, at most 1024 pixels a side) and the plane's width and height in such pixels.</summary>
+        private double PlanePixel(int p, out int w, out int h)
+        {
+            int across = AcrossAxis[p], down = DownAxis[p];
+            double px = Math.Max(Math.Min(_anat.Spacing(across), _anat.Spacing(down)), Math.Max(Extent(across), Extent(down)) / 1024);
+            w = Math.Max(1, (int)Math.Round(Extent(across) / px));
+            h = Math.Max(1, (int)Math.Round(Extent(down) / px));
+            return px;
+        }
+
         private static Color Palette(EPaletteTypes palette, double t)
         {
             byte B(double v) => (byte)(Math.Max(0, Math.Min(1, v)) * 255);
@@ -218,8 +227,12 @@ namespace FusionSubstrate.Fuser
         }
 
         /// <summary>
-        /// The ROI data of a cell: the source slice (anatomical for MR, PT for PT and fused cells) in stored
-        /// 16-bit values of its first dataset (signed for the anatomy), square pixels of the source's spacing.
+        /// The ROI data of a cell: the source slice (anatomical for MR, PT for PT and fused cells) over its box
+        /// in the plane image (GetRoiLeftTopOffsetScaleLdt), as 16-bit stored values (signed in the first
+        /// anatomical dataset's rescale, unsigned in gpFirstSliceInfo's). The ROIs take the image width over the
+        /// column count as the display size of a pixel of the spacing, and the ruler takes the spacing as the mm
+        /// of a plane-image pixel: so the data is n by n samples over the box, n the plane image's side, with the
+        /// plane image's pixel as the spacing, whatever part of the image the box covers.
         /// </summary>
         public byte[] GetRoiPixelBytesByPlaneIndex(DicomPlanes plane, ImagingType type, int index, ref int width, ref int height, ref double spacing)
         {
@@ -227,11 +240,9 @@ namespace FusionSubstrate.Fuser
             if (p < 0) return null;
             bool anatomical = type == ImagingType.MR || type == ImagingType.MPR;
             var src = anatomical ? _anat : _pt;
-            var region = Region(p, src);
-            spacing = anatomical ? _anat.Spacing(AcrossAxis[p]) : _pt.Spacing(0);
-            width = Math.Max(1, (int)Math.Round(region.Width * Extent(AcrossAxis[p]) / spacing));
-            height = Math.Max(1, (int)Math.Round(region.Height * Extent(DownAxis[p]) / spacing));
-            var values = Sample(src, p, Clamp(p, index), region, width, height);
+            spacing = PlanePixel(p, out int w, out int h);
+            width = height = Math.Max(w, h);
+            var values = Sample(src, p, Clamp(p, index), Region(p, src), width, height);
             double slope = anatomical ? _anat.Slope : gpFirstSliceInfo.Slope, intercept = anatomical ? _anat.Intercept : gpFirstSliceInfo.Intercept;
             var bytes = new byte[values.Length * 2];
             for (int i = 0; i < values.Length; i++)
