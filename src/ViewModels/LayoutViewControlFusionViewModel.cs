@@ -171,6 +171,12 @@ namespace ViewerControlLayout.ViewModels {
                 // throws.
                 var dicomItem = layout.Item2 == ImagingType.MR ? ctMrDicoms.ElementAt(ctMrIndex++) : ptDicoms.ElementAt(ptIndex++);
                 DicomDataset dcmDs = dicomItem.Dataset.Clone();
+                // The fuser's PT ROI values are stored in gpFirstSliceInfo's rescale, not in that of
+                // the file taken here (PT slices often have a slope each).
+                if (layout.Item2 != ImagingType.MR) {
+                    dcmDs.AddOrUpdate(DicomTag.RescaleSlope, _fuser.gpFirstSliceInfo.RescaleSlope);
+                    dcmDs.AddOrUpdate(DicomTag.RescaleIntercept, _fuser.gpFirstSliceInfo.RescaleIntercept);
+                }
                 // Middle index, rounded down for an even count: 5 slices give index 2, 4 slices
                 // give index 1.
                 var tmpScene = tmpList[(tmpList.Length - 1) / 2];

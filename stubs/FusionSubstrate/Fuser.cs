@@ -10,6 +10,7 @@
 // them. The PT volume is placed in that grid by the patient positions of both volumes (LDT).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -34,14 +35,22 @@ namespace FusionSubstrate.Fuser
         private EPaletteTypes _palette = EPaletteTypes.EPT_HotIron;
         private bool _colorized;
 
-        /// <summary>Tags of the first PT dataset: body part, SUV and rescale.</summary>
+        /// <summary>
+        /// Tags of the first PT dataset (body part, SUV) with the one rescale that PT stored values take here
+        /// (ROI data, pixel windows): PT slices often have a slope each, so 0 up to the largest PT value over the
+        /// 16 bits.
+        /// </summary>
         public DicomFuserInfo gpFirstSliceInfo { get; }
 
         private Fuser(List<DicomDataset> anatomical, List<DicomDataset> functional)
         {
             _anat = new FuserVolume(anatomical);
             _pt = new FuserVolume(functional);
-            gpFirstSliceInfo = new DicomFuserInfo(functional[0]);
+            var first = functional[0].Clone();
+            float top = _pt.V.Max();
+            first.AddOrUpdate(DicomTag.RescaleSlope, (top > 0 ? top / ushort.MaxValue : 1).ToString("G8", CultureInfo.InvariantCulture));
+            first.AddOrUpdate(DicomTag.RescaleIntercept, "0");
+            gpFirstSliceInfo = new DicomFuserInfo(first);
             // Without the SUV tags the PT values are shown as they are.
             _suvFactor = gpFirstSliceInfo.TryGetSuvFactor(out double f) ? f : 1;
             for (int p = 0; p < 3; p++) _index[p] = (Count(p) - 1) / 2;
