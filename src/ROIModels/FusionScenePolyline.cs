@@ -292,12 +292,6 @@ namespace ViewerControlLayout.ROIModels
             base.LayoutChanged(scale, OldViewPort, NewViewPort);
             UpdateLines();
         }
-
-        public override void LayoutChanged(double scale, Vector delta)
-        {
-            base.LayoutChanged(scale, delta);
-            UpdateLines();
-        }
         #endregion view operations
 
         protected virtual FusionScenePolyline CreateClone()
@@ -332,15 +326,5 @@ namespace ViewerControlLayout.ROIModels
         public override double Width => Points.Max(p => p.X) - X;
         public override double Height => Points.Max(p => p.Y) - Y;
         public override int LayerNumber => 1;
-
-        /// <summary>
-        /// "x/y" of each point, the label position and text, then "/\", as the arrow's record.
-        /// </summary>
-        public override string GetString()
-        {
-            var points = Corners.Select(c => GetActualPosition(c.TranslationPoint)).Select(p => GetOffsetX(p.X) + "/" + GetOffsetY(p.Y));
-            var labelPosition = GetActualPosition(Visuals[1].TranslationPoint);
-            return string.Join("/", points) + "/" + GetOffsetX(labelPosition.X) + "/" + GetOffsetY(labelPosition.Y) + "/" + label.Text + "/\\";
-        }
     }
 }
