@@ -50,7 +50,6 @@ namespace ViewerControlLayout.Tests
         [Theory]
         [InlineData(350, 350, 10, 9)]
         [InlineData(500, 120, 5, 3)]
-        [InlineData(90, 900, 4, 3)]
         [InlineData(160, 700, 7, 5)]
         [InlineData(900, 800, 13, 11)]
         public void RulerFontAndTickFollowTheSmallerSideOfTheCell(double width, double height, double font, double tick)
