@@ -23,7 +23,7 @@ namespace MelveVanRenderer
 
         public void SetMode(uint mode) => _mode = mode;
 
-        /// <summary>Little-endian signed 16-bit raw values (stored - 32768), -32768 where no ray hits.</summary>
+        /// <summary>Little-endian signed 16-bit raw values (stored - 32768 unsigned, stored signed), -32768 where no ray hits.</summary>
         public void GetRawData(ref byte[] rawData)
         {
             var image = _last = new short[W * H];
@@ -36,7 +36,7 @@ namespace MelveVanRenderer
                     int raw = Vol.Raw(voxels[k]);
                     if (_mode == 1 ? raw < best : raw > best) best = raw;
                 }
-                short value = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, best));
+                short value = (short)best;
                 image[offset / 2] = value;
                 buffer[offset] = (byte)value;
                 buffer[offset + 1] = (byte)(value >> 8);

@@ -1,9 +1,9 @@
 // Plain stand-in for the MelveVanRenderer volume renderer: Volume stacks the datasets' frame 0
 // pixels into a voxel grid (x = columns, y = rows, z = slices sorted by position along the slice
 // normal, else by instance number), with spacing from PixelSpacing and the slice positions.
-// Voxels keep the stored values; the renderer's raw 16-bit domain is "stored value - 32768"
-// (the offset FusionSceneImg takes off the window centre), the modality domain is
-// stored * slope + intercept (HU for CT), both from the first slice.
+// Voxels keep the renderer's raw 16-bit values: "stored value - 32768" for unsigned data (the
+// offset FusionSceneImg takes off the window centre), the stored value for signed data; the
+// modality domain is stored * slope + intercept (HU for CT), both from the first slice.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,7 +29,7 @@ namespace MelveVanRenderer
         public IReadOnlyList<DicomDataset> Datasets { get; }
 
         internal readonly short[] Voxels;
-        private readonly int _offset;            // stored = voxel + _offset
+        private readonly int _offset;            // stored = voxel (raw) + _offset
         private readonly double[] _orientation = { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
 
         public Volume(List<DicomDataset> datasets)
@@ -65,7 +65,7 @@ namespace MelveVanRenderer
             if (Values(ds0, DicomTag.WindowWidth) is var ww && ww.Length > 0) WindowWidth = (float)ww[0];
 
             bool signed = ds0.GetSingleValueOrDefault(DicomTag.PixelRepresentation, (ushort)0) == 1;
-            _offset = signed || ds0.GetSingleValueOrDefault(DicomTag.BitsAllocated, (ushort)16) == 8 ? 0 : 32768;
+            _offset = signed ? 0 : 32768;
             int plane = Width * Height;
             Voxels = new short[plane * Depth];
             for (int z = 0; z < Depth; z++)
@@ -92,12 +92,12 @@ namespace MelveVanRenderer
         public double ActualHeight() => Height;
         public double ActualDepth() => Depth * SpacingZ / SpacingX;
 
-        /// <summary>Raw renderer value (stored - 32768) of voxel index i.</summary>
-        internal int Raw(int i) => Voxels[i] + _offset - 32768;
+        /// <summary>Raw renderer value (stored - 32768 unsigned, stored signed) of voxel index i.</summary>
+        internal int Raw(int i) => Voxels[i];
         /// <summary>Modality value of voxel index i.</summary>
         internal float Value(int i) => (Voxels[i] + _offset) * Slope + Intercept;
-        public float RawToValue(float raw) => (raw + 32768) * Slope + Intercept;
-        public float ValueToRaw(float value) => (value - Intercept) / Slope - 32768;
+        public float RawToValue(float raw) => (raw + _offset) * Slope + Intercept;
+        public float ValueToRaw(float value) => (value - Intercept) / Slope - _offset;
 
         /// <summary>Nearest voxel index of a point in mm from the first voxel's centre, -1 outside.</summary>
         internal int IndexAt(double x, double y, double z)
