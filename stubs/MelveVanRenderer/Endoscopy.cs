@@ -93,7 +93,6 @@ namespace MelveVanRenderer
             double tan = Math.Tan(_frustum.FieldOfView * Math.PI / 360);
             double maxDist = Math.Sqrt(v.Width * v.Width + v.Height * v.Height + v.Depth * v.Depth);
             double[] p = _camera.Position, f = _frustum.Forward, r = _frustum.Right, d = _frustum.Down;
-            double zx = v.SpacingZ / v.SpacingX;
             for (int y = 0; y < _height; y++)
                 for (int x = 0; x < _width; x++)
                 {
@@ -101,10 +100,10 @@ namespace MelveVanRenderer
                     double[] dir = { f[0] + u * r[0] + w * d[0], f[1] + u * r[1] + w * d[1], f[2] + u * r[2] + w * d[2] };
                     double len = Math.Sqrt(VolumeRenderer.Dot(dir, dir));
                     byte grey = 0;
-                    // Steps of half a voxel (slices counted in in-plane voxels) from the near plane on.
+                    // Steps of half a voxel from the near plane on.
                     for (double t = Math.Max(_frustum.Near, 0.01); t < maxDist; t += 0.5)
                     {
-                        double sx = p[0] + dir[0] / len * t, sy = p[1] + dir[1] / len * t, sz = p[2] + dir[2] / len * t / zx;
+                        double sx = p[0] + dir[0] / len * t, sy = p[1] + dir[1] / len * t, sz = p[2] + dir[2] / len * t;
                         int i = v.IndexAt(sx * v.SpacingX, sy * v.SpacingY, sz * v.SpacingZ);
                         if (i < 0) break;
                         if (v.Value(i) < wall) continue;
