@@ -78,7 +78,7 @@ namespace MelveVanRenderer
 
         public void SetResolution(Resolution resolution) => _resolution = resolution;
 
-        /// <summary>Samples per ray; 0 means one per in-plane pixel spacing, at most 256.</summary>
+        /// <summary>Samples per ray; 0 means two per smallest voxel spacing, so no voxel layer is skipped.</summary>
         public void SetPlaneCount(uint count) => _planes = count;
 
         /// <summary>
@@ -120,7 +120,7 @@ namespace MelveVanRenderer
             Centre = new[] { sx / 2, sy / 2, sz / 2 };
             RayLength = Math.Sqrt(sx * sx + sy * sy + sz * sz) + 1;
             Pixel = RayLength / Math.Min(W, H) / _scale;
-            int samples = _planes > 0 ? (int)_planes : (int)Math.Min(256, RayLength / Vol.SpacingX);
+            int samples = _planes > 0 ? (int)_planes : (int)Math.Ceiling(2 * RayLength / Math.Min(Vol.SpacingX, Math.Min(Vol.SpacingY, Vol.SpacingZ)));
             SampleStep = RayLength / Math.Max(1, samples);
         }
 
