@@ -13,8 +13,9 @@ namespace ViewerControlLayout.Interactors
 {
     /// <summary>
     /// Rotates the volume cell by a left drag: six pixels turn one degree, vertical drag about X,
-    /// horizontal about Y. Like the view model's scroll rotation, each step turns the renderer
-    /// and the WPF model by the same matrix, is added to RenderRotateProduct and renders again.
+    /// horizontal about Y. As in the 3D viewer, the renderer gets the X turn with the opposite
+    /// sign to the WPF model's; the renderer's step is added to RenderRotateProduct and the cell
+    /// renders again.
     /// </summary>
     public class Fusion3DInteractor : FusionInteractor
     {
@@ -59,7 +60,10 @@ namespace ViewerControlLayout.Interactors
             var step = new Transform3DGroup();
             step.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), delta.Y / 6)));
             step.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), delta.X / 6)));
-            var m = step.Value;
+            var renderStep = new Transform3DGroup();
+            renderStep.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -delta.Y / 6)));
+            renderStep.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), delta.X / 6)));
+            var m = renderStep.Value;
             viewModel.Image3D?.Rotate((float)m.M11, (float)m.M12, (float)m.M13, 0, (float)m.M21, (float)m.M22, (float)m.M23, 0, (float)m.M31, (float)m.M32, (float)m.M33, 0, 0, 0, 0, 1);
             viewModel.Image3D?.Render(cell);
 

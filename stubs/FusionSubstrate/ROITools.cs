@@ -55,32 +55,32 @@ namespace FusionSubstrate.Fuser.ROITools
     {
         /// <summary>
         /// Casts a ray through a click on the MIP (relative to the view centre, divided by its longer side;
-        /// the volume's longest side spans the view) back through the inverse view rotation, and returns
-        /// the brightest voxel on it, as the MIP shows it; null when the ray misses the volume.
+        /// the square frame spans the diagonal between the first and last voxel centres + 1 mm, as the
+        /// renderer's does) back through the inverse view rotation, and returns the brightest voxel on it,
+        /// the front one of equals, as the MIP shows it; null when the ray misses the volume.
         /// </summary>
         public static FuserAnchor SearchNormalizedAnchor(FuserVoxelData data, LDT ldt, Point click, Matrix3F32 inverseRotation)
         {
             double sliceSp = data.Slices > 1 ? (ldt.gImagePositionLast - ldt.gImagePositionFirst).Length / (data.Slices - 1) : data.ColumnSpacing;
-            double ex = data.Columns * data.ColumnSpacing, ey = data.Slices * Math.Max(sliceSp, 1e-6), ez = data.Rows * data.RowSpacing;
-            double longest = Math.Max(ex, Math.Max(ey, ez));
-            int steps = 2 * Math.Max(data.Columns, Math.Max(data.Rows, data.Slices));
+            if (sliceSp <= 0) sliceSp = 1; // as the renderer's volume takes it
+            double ex = (data.Columns - 1) * data.ColumnSpacing, ey = (data.Slices - 1) * sliceSp, ez = (data.Rows - 1) * data.RowSpacing;
+            double frame = Math.Sqrt(ex * ex + ey * ey + ez * ez) + 1;
+            double step = Math.Min(data.ColumnSpacing, Math.Min(data.RowSpacing, sliceSp)) / 2;
             FuserAnchor best = null;
             float bestValue = float.MinValue;
-            for (int n = 0; n <= steps; n++)
+            var m = inverseRotation; // model = view * inverse (row vectors), in mm from the volume centre
+            for (double t = frame / 2; t >= -frame / 2; t -= step)
             {
-                double t = -0.9 + 1.8 * n / steps;
-                var m = inverseRotation; // model = view * inverse (row vectors)
-                double x = click.X * m[0, 0] + click.Y * m[1, 0] + t * m[2, 0];
-                double y = click.X * m[0, 1] + click.Y * m[1, 1] + t * m[2, 1];
-                double z = click.X * m[0, 2] + click.Y * m[1, 2] + t * m[2, 2];
-                double fx = x * longest / ex, fy = y * longest / ey, fz = z * longest / ez;
-                if (Math.Abs(fx) >= 0.5 || Math.Abs(fy) >= 0.5 || Math.Abs(fz) >= 0.5) continue;
-                int c = (int)((fx + 0.5) * data.Columns), s = (int)((fy + 0.5) * data.Slices), r = (int)((0.5 - fz) * data.Rows);
-                float v = data.At(Math.Min(c, data.Columns - 1), Math.Min(r, data.Rows - 1), Math.Min(s, data.Slices - 1));
+                double x = click.X * frame * m[0, 0] + click.Y * frame * m[1, 0] + t * m[2, 0];
+                double y = click.X * frame * m[0, 1] + click.Y * frame * m[1, 1] + t * m[2, 1];
+                double z = click.X * frame * m[0, 2] + click.Y * frame * m[1, 2] + t * m[2, 2];
+                int c = (int)Math.Round((x + ex / 2) / data.ColumnSpacing), s = (int)Math.Round((y + ey / 2) / sliceSp), r = (int)Math.Round((ez / 2 - z) / data.RowSpacing);
+                if (c < 0 || s < 0 || r < 0 || c >= data.Columns || s >= data.Slices || r >= data.Rows) continue;
+                float v = data.At(c, r, s);
                 if (v > bestValue)
                 {
                     bestValue = v;
-                    best = new FuserAnchor { OriginalNormPos = new Point3D(fx, fy, fz) };
+                    best = new FuserAnchor { OriginalNormPos = new Point3D((c + 0.5) / data.Columns - 0.5, (s + 0.5) / data.Slices - 0.5, 0.5 - (r + 0.5) / data.Rows) };
                 }
             }
             return best;

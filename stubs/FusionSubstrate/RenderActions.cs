@@ -19,12 +19,16 @@ namespace FusionSubstrate.Fuser.RenderActions
 
     public static class MatrixOperation
     {
+        /// <summary>
+        /// The rotation b followed by a: the product b * a, for row vectors (v * M) as WPF's
+        /// matrices and a Transform3DGroup with the children b, a.
+        /// </summary>
         public static Matrix3F32 Multiply(Matrix3F32 a, Matrix3F32 b)
         {
             var r = new float[9];
             for (int i = 0; i < 3; i++)
                 for (int j = 0; j < 3; j++)
-                    r[i * 3 + j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j];
+                    r[i * 3 + j] = b[i, 0] * a[0, j] + b[i, 1] * a[1, j] + b[i, 2] * a[2, j];
             return new Matrix3F32(r[0], r[1], r[2], r[3], r[4], r[5], r[6], r[7], r[8]);
         }
 

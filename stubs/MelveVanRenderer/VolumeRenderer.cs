@@ -58,10 +58,10 @@ namespace MelveVanRenderer
             switch ((orientation ?? "A").Trim().ToUpperInvariant())
             {
                 case "P": _rot = AxisAngle(0, 1, 0, Math.PI); break;
-                case "L": _rot = AxisAngle(0, 1, 0, Math.PI / 2); break;
-                case "R": _rot = AxisAngle(0, 1, 0, -Math.PI / 2); break;
-                case "H": case "S": _rot = AxisAngle(1, 0, 0, Math.PI / 2); break;
-                case "F": case "I": _rot = AxisAngle(1, 0, 0, -Math.PI / 2); break;
+                case "L": _rot = AxisAngle(0, 1, 0, -Math.PI / 2); break;
+                case "R": _rot = AxisAngle(0, 1, 0, Math.PI / 2); break;
+                case "H": case "S": _rot = AxisAngle(1, 0, 0, -Math.PI / 2); break;
+                case "F": case "I": _rot = AxisAngle(1, 0, 0, Math.PI / 2); break;
                 default: _rot = new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 }; break;
             }
         }
@@ -112,10 +112,12 @@ namespace MelveVanRenderer
         /// <summary>Sets up the screen axes in volume mm for the current rotation and zoom.</summary>
         protected void BeginFrame()
         {
-            // Model axes (x right, y down, z into the screen) map to the volume as
-            // x -> +x (patient left), y -> -z (towards the feet), z -> +y (anterior to posterior).
-            double[] Axis(int row) => new[] { _rot[row * 3], _rot[row * 3 + 2], -_rot[row * 3 + 1] };
-            Ex = Axis(0); Ey = Axis(1); Ez = Axis(2);
+            // Model axes are WPF's with y turned down (x right, y down, z towards the viewer): a
+            // turn about Y means what it means to WPF, one about X the opposite (callers negate
+            // it). They map to the volume as x -> +x (patient left), y -> -z (towards the feet),
+            // z -> -y (anterior). Ez, the ray, points into the screen.
+            double[] Axis(int row) => new[] { _rot[row * 3], -_rot[row * 3 + 2], -_rot[row * 3 + 1] };
+            Ex = Axis(0); Ey = Axis(1); Ez = Cross(Ex, Ey);
             double sx = (Vol.Width - 1) * Vol.SpacingX, sy = (Vol.Height - 1) * Vol.SpacingY, sz = (Vol.Depth - 1) * Vol.SpacingZ;
             Centre = new[] { sx / 2, sy / 2, sz / 2 };
             RayLength = Math.Sqrt(sx * sx + sy * sy + sz * sz) + 1;
