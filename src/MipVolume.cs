@@ -41,7 +41,7 @@ namespace ViewerControlLayout
         {
             byte[] raw = new byte[_frameWidth * _frameHeight * 2];
             _mip.GetRawData(ref raw);
-            // The projection's raw values (stored - 32768) become modality values, as the planes are.
+            // The projection's raw values become modality values, as the planes are.
             _frame = new MprPixelData(_frameWidth, _frameHeight, 16);
             for (int i = 0; i < _frameWidth * _frameHeight; i++)
             {

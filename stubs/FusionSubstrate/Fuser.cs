@@ -37,8 +37,8 @@ namespace FusionSubstrate.Fuser
 
         /// <summary>
         /// Tags of the first PT dataset (body part, SUV) with the one rescale that PT stored values take here
-        /// (ROI data, pixel windows): PT slices often have a slope each, so 0 up to the largest PT value over the
-        /// 16 bits.
+        /// (ROI data, pixel windows): its own when every PT slice has it; else, as PT slices often have a slope
+        /// each, 0 up to the largest PT value over the 16 bits, as the renderer's Volume stacks such a series.
         /// </summary>
         public DicomFuserInfo gpFirstSliceInfo { get; }
 
@@ -46,10 +46,14 @@ namespace FusionSubstrate.Fuser
         {
             _anat = new FuserVolume(anatomical);
             _pt = new FuserVolume(functional);
-            var first = functional[0].Clone();
-            float top = _pt.V.Max();
-            first.AddOrUpdate(DicomTag.RescaleSlope, (top > 0 ? top / ushort.MaxValue : 1).ToString("G8", CultureInfo.InvariantCulture));
-            first.AddOrUpdate(DicomTag.RescaleIntercept, "0");
+            var first = functional[0];
+            if (functional.Any(d => DicomFuserInfo.Number(d, DicomTag.RescaleSlope, 1) != _pt.Slope || DicomFuserInfo.Number(d, DicomTag.RescaleIntercept, 0) != _pt.Intercept))
+            {
+                first = first.Clone();
+                float top = _pt.V.Max();
+                first.AddOrUpdate(DicomTag.RescaleSlope, (top > 0 ? top / ushort.MaxValue : 1).ToString("G8", CultureInfo.InvariantCulture));
+                first.AddOrUpdate(DicomTag.RescaleIntercept, "0");
+            }
             gpFirstSliceInfo = new DicomFuserInfo(first);
             // Without the SUV tags the PT values are shown as they are.
             _suvFactor = gpFirstSliceInfo.TryGetSuvFactor(out double f) ? f : 1;

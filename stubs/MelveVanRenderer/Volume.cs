@@ -3,7 +3,8 @@
 // normal, else by instance number), with spacing from PixelSpacing and the slice positions.
 // Voxels keep the renderer's raw 16-bit values: "stored value - 32768" for unsigned data (the
 // offset FusionSceneImg takes off the window centre), the stored value for signed data; the
-// modality domain is stored * slope + intercept (HU for CT), both from the first slice.
+// modality domain is stored * slope + intercept (HU for CT), both from the first slice, or one
+// rescale for the whole series when its slices' rescales differ.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -66,6 +67,15 @@ namespace MelveVanRenderer
 
             bool signed = ds0.GetSingleValueOrDefault(DicomTag.PixelRepresentation, (ushort)0) == 1;
             _offset = signed ? 0 : 32768;
+            // Slices with their own slope/intercept (PT, as a rule) are brought to one rescale that
+            // holds them all, as the fusion engine stores PT values: intercept 0 and the largest value
+            // over the 16 bits.
+            if (sorted.Any(d => d.GetSingleValueOrDefault(DicomTag.RescaleSlope, 1f) != Slope || d.GetSingleValueOrDefault(DicomTag.RescaleIntercept, 0f) != Intercept))
+            {
+                float top = sorted.Max(d => LargestValue(d, signed));
+                Slope = top > 0 ? top / (signed ? short.MaxValue : ushort.MaxValue) : 1;
+                Intercept = 0;
+            }
             int plane = Width * Height;
             Voxels = new short[plane * Depth];
             for (int z = 0; z < Depth; z++)
@@ -73,7 +83,6 @@ namespace MelveVanRenderer
                 var ds = sorted[z];
                 var px = DicomPixelData.Create(ds);
                 byte[] bytes = px.GetFrame(0).Data;
-                // Slices with their own slope/intercept are brought to the first slice's scale.
                 float slope = ds.GetSingleValueOrDefault(DicomTag.RescaleSlope, 1f), icpt = ds.GetSingleValueOrDefault(DicomTag.RescaleIntercept, 0f);
                 bool rescale = slope != Slope || icpt != Intercept;
                 int n = Math.Min(plane, px.BitsAllocated == 8 ? bytes.Length : bytes.Length / 2);
@@ -85,6 +94,21 @@ namespace MelveVanRenderer
                     Voxels[z * plane + i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, Math.Round(v - _offset)));
                 }
             }
+        }
+
+        /// <summary>The largest modality value (in size) of a slice's frame 0.</summary>
+        private static float LargestValue(DicomDataset ds, bool signed)
+        {
+            var px = DicomPixelData.Create(ds);
+            byte[] bytes = px.GetFrame(0).Data;
+            float slope = ds.GetSingleValueOrDefault(DicomTag.RescaleSlope, 1f), icpt = ds.GetSingleValueOrDefault(DicomTag.RescaleIntercept, 0f);
+            float top = 0;
+            for (int i = 0; i < (px.BitsAllocated == 8 ? bytes.Length : bytes.Length / 2); i++)
+            {
+                double v = px.BitsAllocated == 8 ? bytes[i] : signed ? BitConverter.ToInt16(bytes, 2 * i) : BitConverter.ToUInt16(bytes, 2 * i);
+                top = Math.Max(top, Math.Abs((float)(v * slope + icpt)));
+            }
+            return top;
         }
 
         /// <summary>Extents in in-plane pixels (depth scaled by the slice spacing).</summary>
