@@ -337,7 +337,8 @@ namespace ViewerControlLayout
         /// </summary>
         public void ResetCenterLines(ViewerCell cell)
         {
-            if (_volume == null || cell.PlanTypeIns == DicomPlanes.NONE)
+            // While ShowVolume gives the cells their scenes, a slider's change reaches cells that have none yet.
+            if (_volume == null || cell.ActiveScene == null || cell.PlanTypeIns == DicomPlanes.NONE)
                 return;
             var img = cell.ActiveScene.GetSceneImage();
             double x = cell.PlanTypeIns == DicomPlanes.PLANE_SAG ? PlaneRatio(DicomPlanes.PLANE_COR) : PlaneRatio(DicomPlanes.PLANE_SAG);
