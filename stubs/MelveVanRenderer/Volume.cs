@@ -88,8 +88,7 @@ namespace MelveVanRenderer
                 int n = Math.Min(plane, px.BitsAllocated == 8 ? bytes.Length : bytes.Length / 2);
                 for (int i = 0; i < n; i++)
                 {
-                    double v = px.BitsAllocated == 8 ? bytes[i]
-                        : signed ? BitConverter.ToInt16(bytes, 2 * i) : BitConverter.ToUInt16(bytes, 2 * i);
+                    double v = Stored(px, bytes, i, signed);
                     if (rescale) v = (v * slope + icpt - Intercept) / Slope;
                     Voxels[z * plane + i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, Math.Round(v - _offset)));
                 }
@@ -104,11 +103,14 @@ namespace MelveVanRenderer
             float slope = ds.GetSingleValueOrDefault(DicomTag.RescaleSlope, 1f), icpt = ds.GetSingleValueOrDefault(DicomTag.RescaleIntercept, 0f);
             float top = 0;
             for (int i = 0; i < (px.BitsAllocated == 8 ? bytes.Length : bytes.Length / 2); i++)
-            {
-                double v = px.BitsAllocated == 8 ? bytes[i] : signed ? BitConverter.ToInt16(bytes, 2 * i) : BitConverter.ToUInt16(bytes, 2 * i);
-                top = Math.Max(top, Math.Abs((float)(v * slope + icpt)));
-            }
+                top = Math.Max(top, Math.Abs((float)(Stored(px, bytes, i, signed) * slope + icpt)));
             return top;
+        }
+
+        /// <summary>The stored value of pixel i of a frame (8 or 16 bits, signed or not).</summary>
+        private static double Stored(DicomPixelData px, byte[] bytes, int i, bool signed)
+        {
+            return px.BitsAllocated == 8 ? bytes[i] : signed ? BitConverter.ToInt16(bytes, 2 * i) : BitConverter.ToUInt16(bytes, 2 * i);
         }
 
         /// <summary>Extents in in-plane pixels (depth scaled by the slice spacing).</summary>
