@@ -1,4 +1,5 @@
 using ConsWinSubDicomDisplayUC;
+using FusionSubstrate;
 using MelveVanRenderer;
 using Melvevan.WS.Model;
 using System;

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using LocalizationHelper;
+using LitJson;
 using MelveVanRenderer;
 using Microsoft.Win32;
 

@@ -57,13 +57,8 @@ namespace ViewerControlLayout.Interactors
             Vector delta = p - hitPoint;
             hitPoint = p;
 
-            var step = new Transform3DGroup();
-            step.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), delta.Y / 6)));
-            step.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), delta.X / 6)));
-            var renderStep = new Transform3DGroup();
-            renderStep.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -delta.Y / 6)));
-            renderStep.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), delta.X / 6)));
-            var m = renderStep.Value;
+            var step = Turn(delta.Y / 6, delta.X / 6);
+            var m = Turn(-delta.Y / 6, delta.X / 6).Value;
             viewModel.Image3D?.Rotate((float)m.M11, (float)m.M12, (float)m.M13, 0, (float)m.M21, (float)m.M22, (float)m.M23, 0, (float)m.M31, (float)m.M32, (float)m.M33, 0, 0, 0, 0, 1);
             viewModel.Image3D?.Render(cell);
 
@@ -79,6 +74,17 @@ namespace ViewerControlLayout.Interactors
             tranformGroup.Children.Add(step);
             var rotation = new Matrix3F32((float)m.M11, (float)m.M12, (float)m.M13, (float)m.M21, (float)m.M22, (float)m.M23, (float)m.M31, (float)m.M32, (float)m.M33);
             viewModel.RenderRotateProduct = MatrixOperation.Multiply(rotation, viewModel.RenderRotateProduct);
+        }
+
+        /// <summary>
+        /// A turn of xAngle degrees about X, then yAngle degrees about Y.
+        /// </summary>
+        private static Transform3DGroup Turn(double xAngle, double yAngle)
+        {
+            var turn = new Transform3DGroup();
+            turn.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), xAngle)));
+            turn.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), yAngle)));
+            return turn;
         }
 
         public override void WorkSpace_MouseWheel(object sender, MouseWheelEventArgs e)

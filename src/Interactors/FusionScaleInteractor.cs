@@ -44,8 +44,8 @@ namespace ViewerControlLayout.Interactors
                 // Finds the cell hosted by the sender. This assumes the sender is the host of a
                 // displayed cell.
                 FusionViewerCell cell = viewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.Host == sender);
-                // When the zoomed cell is not transverse, every non-transverse displayed cell gets
-                // DoScaleEnd. Transverse cells are skipped.
+                // When the zoomed cell is not the volume cell, every displayed plane cell gets
+                // DoScaleEnd. The volume cell is skipped.
                 if (cell.PlanTypeIns != DicomPlanes.dpTra)
                 {
                     foreach (FusionViewerCell c in viewModel.ViewerLayoutMgr.DisplayedCells)
@@ -213,9 +213,9 @@ namespace ViewerControlLayout.Interactors
                                         cell.ActiveScene?.DoScale(delta.Y > 0 ? 0.99 : 1.01);
                                         if (cell.ActiveScene != null)
                                             cell.ActiveScene.DeltaScale = 1;
-                                        // Centre lines are rebuilt after zooming in non-transverse
-                                        // cells, since a fixed offset like the one used for
-                                        // panning does not follow a scale change.
+                                        // Centre lines are rebuilt after zooming in the plane
+                                        // cells (not the volume cell), since a fixed offset like
+                                        // the one used for panning does not follow a scale change.
                                         if (cell.PlanTypeIns != DicomPlanes.dpTra)
                                         {
                                             viewModel.ResetCenterLines(cell);

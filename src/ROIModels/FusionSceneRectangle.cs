@@ -1,6 +1,7 @@
 using ClipperLib;
 using Dicom;
 using FMIControlLib.FMIMessageBox.Views;
+using FusionSubstrate;
 using FusionSubstrate.Fuser;
 using MelveVanRenderer;
 using Melvevan.WS.Model;

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
+using Autofac;
 using Melvevan.WS.Model;
 using MelveVanRenderer;
 using ViewerControlLayout.Interactors;

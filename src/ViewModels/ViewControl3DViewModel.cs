@@ -1,4 +1,5 @@
 using Autofac;
+using Autofac.Core.Registration;
 using ConsWinSubDicomDisplayUC;
 using ConsWinSubFilm;
 using Dicom;

@@ -354,8 +354,7 @@ namespace ConsWinSubDicomDisplayUC
 
             // One tick a centimetre (a pixel a millimetre without PixelSpacing), up to 10 cm, longer every 5.
             _ruler.Visibility = _showRuler ? Visibility.Visible : Visibility.Collapsed;
-            double spacing = _element.DicomDataset.TryGetValue(DicomTag.PixelSpacing, 0, out double s) && s > 0 ? s : 1;
-            double cm = 10 / spacing * _fit * _zoom;
+            double cm = 10 / Spacing(0) * _fit * _zoom;
             int ticks = (int)Math.Min(10, (Height > 0 ? Height - 20 : 0) / cm);
             var geometry = new GeometryGroup();
             geometry.Children.Add(new LineGeometry(new Point(10, 0), new Point(10, Math.Max(0, ticks) * cm)));
@@ -613,13 +612,16 @@ namespace ConsWinSubDicomDisplayUC
         }
 
         /// <summary>An image-pixel vector in mm: x times the column spacing, y times the row spacing (PixelSpacing is
-        /// row\column); a pixel a millimetre without PixelSpacing, as the ruler.</summary>
+        /// row\column).</summary>
         private Vector Mm(Vector pixels)
         {
-            DicomDataset dataset = _element.DicomDataset;
-            double row = dataset.TryGetValue(DicomTag.PixelSpacing, 0, out double r) ? r : 1;
-            double column = dataset.TryGetValue(DicomTag.PixelSpacing, 1, out double c) ? c : 1;
-            return new Vector(pixels.X * column, pixels.Y * row);
+            return new Vector(pixels.X * Spacing(1), pixels.Y * Spacing(0));
+        }
+
+        /// <summary>The row (0) or column (1) spacing in mm; a pixel a millimetre without PixelSpacing.</summary>
+        private double Spacing(int index)
+        {
+            return _element.DicomDataset.TryGetValue(DicomTag.PixelSpacing, index, out double s) && s > 0 ? s : 1;
         }
 
         private void ShowMeasure(Point at, string text)

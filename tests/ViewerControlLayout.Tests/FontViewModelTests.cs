@@ -24,6 +24,7 @@ namespace ViewerControlLayout.Tests
 
         [Theory]
         [InlineData("")]
+        [InlineData("abc")]
         [InlineData("6")]
         public void EmptyUnparsableOrUnchangedTextKeepsTheSizeAndRaisesNoSizeChange(string text)
         {

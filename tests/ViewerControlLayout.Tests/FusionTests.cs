@@ -78,6 +78,8 @@ namespace ViewerControlLayout.Tests
         public void CrossProductsUnderTheToleranceOfEitherSignCountAsZero()
         {
             Assert.True(1e-11.IsZero());
+            Assert.True((-1e-11).IsZero());
+            Assert.False(1e-9.IsZero());
             Assert.False((-1e-9).IsZero());
         }
     }
