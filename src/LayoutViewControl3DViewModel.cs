@@ -32,7 +32,7 @@ namespace ViewerControlLayout
     public class LayoutViewControl3DViewModel : LayoutViewControlViewModel
     {
         private const int FrameSize = 512;
-        private static readonly DicomPlanes[] CellPlanes = { DicomPlanes.NONE, DicomPlanes.PLANE_TRA, DicomPlanes.PLANE_SAG, DicomPlanes.PLANE_COR };
+        private static readonly DicomPlanes[] CellPlanes = { DicomPlanes.NONE, DicomPlanes.Axial, DicomPlanes.Sagittal, DicomPlanes.Coronal };
 
         private Volume _volume;
         private IVrtLUT _lut;
@@ -295,9 +295,9 @@ namespace ViewerControlLayout
             double[] o = ds0.GetValues<double>(DicomTag.ImageOrientationPatient);
             // Against the slice normal (rows x columns), along which the volume's slices are sorted.
             double[] down = { o[2] * o[4] - o[1] * o[5], o[0] * o[5] - o[2] * o[3], o[1] * o[3] - o[0] * o[4] };
-            if (plane == DicomPlanes.PLANE_SAG)
+            if (plane == DicomPlanes.Sagittal)
                 return new[] { o[3], o[4], o[5], down[0], down[1], down[2] };
-            if (plane == DicomPlanes.PLANE_COR)
+            if (plane == DicomPlanes.Coronal)
                 return new[] { o[0], o[1], o[2], down[0], down[1], down[2] };
             return o;
         }
@@ -306,6 +306,9 @@ namespace ViewerControlLayout
         {
             var data = MprPixelData.FromPlane(_volume, cell.PlanTypeIns, _planeIndex[cell.PlanTypeIns]);
             _planeSize[cell.PlanTypeIns] = new Size(data.Width, data.Height);
+            // The plane's pixels are squares of the column spacing, and the drawn lengths, angles
+            // and the ruler read the spacing from the cell's dataset.
+            cell.ActiveScene.GetSceneImage().imageDataSet.AddOrUpdate(DicomTag.PixelSpacing, _volume.SpacingX, _volume.SpacingX);
             cell.ActiveScene.ResetMprImage(data);
         }
 
@@ -341,8 +344,8 @@ namespace ViewerControlLayout
             if (_volume == null || cell.ActiveScene == null || cell.PlanTypeIns == DicomPlanes.NONE)
                 return;
             var img = cell.ActiveScene.GetSceneImage();
-            double x = cell.PlanTypeIns == DicomPlanes.PLANE_SAG ? PlaneRatio(DicomPlanes.PLANE_COR) : PlaneRatio(DicomPlanes.PLANE_SAG);
-            double y = cell.PlanTypeIns == DicomPlanes.PLANE_TRA ? PlaneRatio(DicomPlanes.PLANE_COR) : 1 - PlaneRatio(DicomPlanes.PLANE_TRA);
+            double x = cell.PlanTypeIns == DicomPlanes.Sagittal ? PlaneRatio(DicomPlanes.Coronal) : PlaneRatio(DicomPlanes.Sagittal);
+            double y = cell.PlanTypeIns == DicomPlanes.Axial ? PlaneRatio(DicomPlanes.Coronal) : 1 - PlaneRatio(DicomPlanes.Axial);
             var lines = cell.GetViewer().GetCenterLines();
             lines[0].X1 = img.X;
             lines[0].X2 = img.X + img.Width;
@@ -718,9 +721,9 @@ namespace ViewerControlLayout
             float s = (float)_volume.SpacingX, top = (float)((_volume.Depth - 1) * _volume.SpacingZ);
             float u = (float)pixel.X * s, v = (float)pixel.Y * s;
             int index = _planeIndex[plane];
-            if (plane == DicomPlanes.PLANE_SAG)
+            if (plane == DicomPlanes.Sagittal)
                 return new Vector3(index * s, u, top - v);
-            if (plane == DicomPlanes.PLANE_COR)
+            if (plane == DicomPlanes.Coronal)
                 return new Vector3(u, index * (float)_volume.SpacingY, top - v);
             return new Vector3(u, v, index * (float)_volume.SpacingZ);
         }
@@ -731,11 +734,11 @@ namespace ViewerControlLayout
         /// </summary>
         private Tuple<Vector3, Vector3> Span(DicomPlanes plane, Vector3 point)
         {
-            Vector3 axis = plane == DicomPlanes.PLANE_SAG ? Vector3.UnitX : plane == DicomPlanes.PLANE_COR ? Vector3.UnitY : Vector3.UnitZ;
-            double length = plane == DicomPlanes.PLANE_SAG ? (_volume.Width - 1) * _volume.SpacingX
-                : plane == DicomPlanes.PLANE_COR ? (_volume.Height - 1) * _volume.SpacingY : (_volume.Depth - 1) * _volume.SpacingZ;
+            Vector3 axis = plane == DicomPlanes.Sagittal ? Vector3.UnitX : plane == DicomPlanes.Coronal ? Vector3.UnitY : Vector3.UnitZ;
+            double length = plane == DicomPlanes.Sagittal ? (_volume.Width - 1) * _volume.SpacingX
+                : plane == DicomPlanes.Coronal ? (_volume.Height - 1) * _volume.SpacingY : (_volume.Depth - 1) * _volume.SpacingZ;
             Vector3 near = point - axis * Vector3.Dot(point, axis), far = near + axis * (float)length;
-            return plane == DicomPlanes.PLANE_TRA ? Tuple.Create(far, near) : Tuple.Create(near, far);
+            return plane == DicomPlanes.Axial ? Tuple.Create(far, near) : Tuple.Create(near, far);
         }
 
         /// <summary>

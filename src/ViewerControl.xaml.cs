@@ -151,7 +151,7 @@ namespace ViewerControlLayout
             // three leave strokes unchanged.
             List<Line> cenLines = GetCenterLines();
             List<Line> spaceLines = GetSpaceLines();
-            if (planeType == DicomPlanes.Transverse)
+            if (planeType == DicomPlanes.Axial)
             {
                 foreach (Line line in spaceLines)
                 {

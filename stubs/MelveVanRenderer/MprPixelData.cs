@@ -23,22 +23,22 @@ namespace MelveVanRenderer
             Data = new byte[width * height * Math.Max(1, bpp / 8)];
         }
 
-        /// <summary>Slice count of a plane: TRA along z (slices), COR along y (rows), SAG along x (columns).</summary>
+        /// <summary>Slice count of a plane: Axial along z (slices), Coronal along y (rows), Sagittal along x (columns).</summary>
         public static int SliceCount(Volume volume, DicomPlanes plane)
-            => plane == DicomPlanes.PLANE_SAG ? volume.Width : plane == DicomPlanes.PLANE_COR ? volume.Height : volume.Depth;
+            => plane == DicomPlanes.Sagittal ? volume.Width : plane == DicomPlanes.Coronal ? volume.Height : volume.Depth;
 
         /// <summary>
-        /// Slice index of a plane: TRA is the stored slice as it is (columns right, rows down); COR
-        /// (columns right, head up) and SAG (rows right, head up) are resampled to square pixels.
+        /// Slice index of a plane: Axial (columns right, rows down), Coronal (columns right, head up)
+        /// and Sagittal (rows right, head up), resampled to square pixels of the column spacing.
         /// </summary>
         public static MprPixelData FromPlane(Volume volume, DicomPlanes plane, int index)
         {
             index = Math.Max(0, Math.Min(SliceCount(volume, plane) - 1, index));
             double s = volume.SpacingX, top = (volume.Depth - 1) * volume.SpacingZ;
-            if (plane == DicomPlanes.PLANE_SAG)
+            if (plane == DicomPlanes.Sagittal)
                 return Sample(volume, (int)Math.Round(volume.Height * volume.SpacingY / s), (int)Math.Round(volume.Depth * volume.SpacingZ / s),
                     (u, v) => new Vector3(index * (float)s, u, (float)(top - v)));
-            if (plane == DicomPlanes.PLANE_COR)
+            if (plane == DicomPlanes.Coronal)
                 return Sample(volume, volume.Width, (int)Math.Round(volume.Depth * volume.SpacingZ / s),
                     (u, v) => new Vector3(u, index * (float)volume.SpacingY, (float)(top - v)));
             return Sample(volume, volume.Width, (int)Math.Round(volume.Height * volume.SpacingY / s),
