@@ -264,6 +264,9 @@ namespace ViewerControlLayout
                 var plane = cell.PlanTypeIns;
                 if (plane == DicomPlanes.NONE)
                     continue;
+                // The plane's pixels are squares of the column spacing, and the drawn lengths, angles
+                // and the ruler read the spacing from the cell's dataset.
+                scene.GetSceneImage().imageDataSet.AddOrUpdate(DicomTag.PixelSpacing, _volume.SpacingX, _volume.SpacingX);
                 _cprCallbacks[plane] = points => ShowCprLine(plane, points.ToList());
                 scene.AddDrawDirectionPointsCallback(points => ChangeEndoscopyDirection(plane, points.ToList()));
                 scene.UpdateRectanglePositionCallback(position => ChangeMprRectangle(plane, position));
@@ -306,9 +309,6 @@ namespace ViewerControlLayout
         {
             var data = MprPixelData.FromPlane(_volume, cell.PlanTypeIns, _planeIndex[cell.PlanTypeIns]);
             _planeSize[cell.PlanTypeIns] = new Size(data.Width, data.Height);
-            // The plane's pixels are squares of the column spacing, and the drawn lengths, angles
-            // and the ruler read the spacing from the cell's dataset.
-            cell.ActiveScene.GetSceneImage().imageDataSet.AddOrUpdate(DicomTag.PixelSpacing, _volume.SpacingX, _volume.SpacingX);
             cell.ActiveScene.ResetMprImage(data);
         }
 
