@@ -146,7 +146,7 @@ namespace ViewerControlLayout
         /// </summary>
         public void ChangeLayout(int row, int col, int displayedSceneIndex)
         {
-            Size size = LayoutView.GetCellSize(row, col);
+            Size size = LayoutView.ActualWidth > 0 && LayoutView.ActualHeight > 0 ? LayoutView.GetCellSize(row, col) : Size.Empty;
             LayoutView.ResetLayout(row, col);
             ViewerLayoutMgr.DisplayedCells.Clear();
             for (int i = 0; i < row * col; i++)
@@ -164,6 +164,13 @@ namespace ViewerControlLayout
                     label.Visibility = cell.PlanTypeIns == DicomPlanes.NONE ? Visibility.Visible : Visibility.Collapsed;
                 viewer.GetSlider().ValueChanged += (sender, e) => Slider_ValueChanged(cell, e.NewValue);
                 viewer.GetScrMPR().ValueChanged += (sender, e) => DisplayMprPage((int)Math.Round(e.NewValue));
+                // Only MPR shows the page bar.
+                viewer.GetScrMPR().Visibility = Visibility.Collapsed;
+                // The slice labels go one under the other below the top-right corner text: two lines
+                // of the default font, 4 px from the top.
+                var corner = new MTextBlock();
+                corner.Height = 4 + 2 * corner.FontSize * corner.FontFamily.LineSpacing;
+                viewer.SetSliceLabelInfo(corner);
 
                 // The viewport's light and a square that PVR shows the volume on go into one group,
                 // whose models the rotation handlers turn.
@@ -344,8 +351,15 @@ namespace ViewerControlLayout
             if (_volume == null || cell.ActiveScene == null || cell.PlanTypeIns == DicomPlanes.NONE)
                 return;
             var img = cell.ActiveScene.GetSceneImage();
-            double x = cell.PlanTypeIns == DicomPlanes.Sagittal ? PlaneRatio(DicomPlanes.Coronal) : PlaneRatio(DicomPlanes.Sagittal);
-            double y = cell.PlanTypeIns == DicomPlanes.Axial ? PlaneRatio(DicomPlanes.Coronal) : 1 - PlaneRatio(DicomPlanes.Axial);
+            // The other planes' current slices in mm across and down the image, as MprPixelData.FromPlane
+            // cuts it; each line goes through the centre of the pixel column or row (s mm apart) that
+            // shows its slice.
+            double s = _volume.SpacingX;
+            double x = cell.PlanTypeIns == DicomPlanes.Sagittal ? _planeIndex[DicomPlanes.Coronal] * _volume.SpacingY : _planeIndex[DicomPlanes.Sagittal] * s;
+            double y = cell.PlanTypeIns == DicomPlanes.Axial ? _planeIndex[DicomPlanes.Coronal] * _volume.SpacingY
+                : (_volume.Depth - 1 - _planeIndex[DicomPlanes.Axial]) * _volume.SpacingZ;
+            x = (Math.Round(x / s) + 0.5) / _planeSize[cell.PlanTypeIns].Width;
+            y = (Math.Round(y / s) + 0.5) / _planeSize[cell.PlanTypeIns].Height;
             var lines = cell.GetViewer().GetCenterLines();
             lines[0].X1 = img.X;
             lines[0].X2 = img.X + img.Width;
@@ -353,14 +367,6 @@ namespace ViewerControlLayout
             lines[1].Y1 = img.Y;
             lines[1].Y2 = img.Y + img.Height;
             lines[1].X1 = lines[1].X2 = img.X + x * img.Width;
-        }
-
-        /// <summary>
-        /// How far a plane's current slice lies through its slices, from 0 to 1.
-        /// </summary>
-        private double PlaneRatio(DicomPlanes plane)
-        {
-            return _planeIndex[plane] / Math.Max(1.0, MprPixelData.SliceCount(_volume, plane) - 1);
         }
 
         /// <summary>
@@ -443,7 +449,11 @@ namespace ViewerControlLayout
                 if (VolumeType == Volume3DType.MPR && rectangle != null)
                     DisplayMprPage(_mprPage);
                 else if (VolumeType == Volume3DType.CPR && _cprData != null)
+                {
+                    // The CPR image's pixels are squares of the column spacing.
+                    cell.ActiveScene.GetSceneImage().imageDataSet.AddOrUpdate(DicomTag.PixelSpacing, _volume.SpacingX, _volume.SpacingX);
                     cell.ActiveScene.ReseCprImage(_cprData);
+                }
                 else if (VolumeType == Volume3DType.PVR)
                 {
                     _pvrBrush.ImageSource = ((VrtVolume)Image3D).RenderFrame();
@@ -877,6 +887,8 @@ namespace ViewerControlLayout
             _mprPage = Math.Max(1, page);
             if (VolumeType != Volume3DType.MPR || rectangle == null)
                 return;
+            // The page's pixels are squares of the column spacing.
+            VolumeCell.ActiveScene.GetSceneImage().imageDataSet.AddOrUpdate(DicomTag.PixelSpacing, _volume.SpacingX, _volume.SpacingX);
             VolumeCell.ActiveScene.ResetMprImage(MprPixelData.FromRectangle(_volume, rectangle, (_mprPage - 1) * Interval, _mprThickness));
         }
 
