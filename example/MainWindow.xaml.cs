@@ -24,6 +24,8 @@ namespace ViewerControlLayout.Example
             InitializeComponent();
             // No corner-info repository: the fusion view model takes one but does not use it.
             _fusion = new LayoutViewControlFusionViewModel(FusionView, null, VolumeModality.PT);
+            // The cells fill the layout's whole width (GetCellSize takes no scroll bar off), so its scroll bar goes.
+            FusionView.DisableScrollBar();
             // Lays out its volume cell and three plane cells itself.
             _viewer3D = new ViewControl3DViewModel(View3D, Dispatcher);
             // Window presets for the 3D viewer, and its F1-F12 preset keys.

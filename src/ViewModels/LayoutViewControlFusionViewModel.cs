@@ -94,6 +94,10 @@ namespace ViewerControlLayout.ViewModels {
         private Point _mouseDownPosition;
         private Vector layoutChangeDelta;
         private Point centerLinesIntersection;
+        /// <summary>
+        /// The crosshair point, relative to the cell, that a line drag has reached; null between drags.
+        /// </summary>
+        private Point? _dragIntersection;
         protected DispatcherTimer _VolumeSpinTimer = null;
         protected bool _isSpinChecked = false;
         public Matrix3F32 RenderRotateProduct { get; set; } = new Matrix3F32();
@@ -927,6 +931,7 @@ namespace ViewerControlLayout.ViewModels {
         private void Line_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) {
             _isLineHit = false;
             _lineUnderMouse = null;
+            _dragIntersection = null;
             _lineStatus = CrossStatus.Normal;
             (sender as Canvas).ReleaseMouseCapture();
 
@@ -1140,10 +1145,12 @@ namespace ViewerControlLayout.ViewModels {
         private bool MoveCellCenterLine(FusionViewerCell pViewerCell, Vector pMoveVector) {
             var fusionSceneImg = pViewerCell.ActiveScene.GetSceneImage();
             var oldLines = GetPositionLinesInPlane(pViewerCell.PlanTypeIns);
-            var oldIntersection = MprLine.GetIntersection(oldLines[0], oldLines[1]);
+            // Each move adds to the point the drag has reached, not to the current slice's centre.
+            var oldIntersection = _dragIntersection ?? MprLine.GetIntersection(oldLines[0], oldLines[1]);
             var newIntersection = oldIntersection + new Vector(pMoveVector.X / fusionSceneImg.Width, pMoveVector.Y / fusionSceneImg.Height);
 
             if (newIntersection.X >= 0 && newIntersection.X <= 1 && newIntersection.Y >= 0 && newIntersection.Y <= 1) {
+                _dragIntersection = newIntersection;
                 return UpdateFuserCells(pViewerCell, newIntersection);
             }
 
