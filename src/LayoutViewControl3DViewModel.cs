@@ -149,6 +149,10 @@ namespace ViewerControlLayout
             Size size = LayoutView.ActualWidth > 0 && LayoutView.ActualHeight > 0 ? LayoutView.GetCellSize(row, col) : Size.Empty;
             LayoutView.ResetLayout(row, col);
             ViewerLayoutMgr.DisplayedCells.Clear();
+            // The slice labels go one under the other below the top-right corner text: two lines
+            // of the default font, 4 px from the top.
+            var corner = new MTextBlock();
+            corner.Height = 4 + 2 * corner.FontSize * corner.FontFamily.LineSpacing;
             for (int i = 0; i < row * col; i++)
             {
                 // Before the layout is measured its size is unknown, and the cells fill the grid.
@@ -166,10 +170,6 @@ namespace ViewerControlLayout
                 viewer.GetScrMPR().ValueChanged += (sender, e) => DisplayMprPage((int)Math.Round(e.NewValue));
                 // Only MPR shows the page bar.
                 viewer.GetScrMPR().Visibility = Visibility.Collapsed;
-                // The slice labels go one under the other below the top-right corner text: two lines
-                // of the default font, 4 px from the top.
-                var corner = new MTextBlock();
-                corner.Height = 4 + 2 * corner.FontSize * corner.FontFamily.LineSpacing;
                 viewer.SetSliceLabelInfo(corner);
 
                 // The viewport's light and a square that PVR shows the volume on go into one group,
@@ -271,9 +271,7 @@ namespace ViewerControlLayout
                 var plane = cell.PlanTypeIns;
                 if (plane == DicomPlanes.NONE)
                     continue;
-                // The plane's pixels are squares of the column spacing, and the drawn lengths, angles
-                // and the ruler read the spacing from the cell's dataset.
-                scene.GetSceneImage().imageDataSet.AddOrUpdate(DicomTag.PixelSpacing, _volume.SpacingX, _volume.SpacingX);
+                SetSquarePixelSpacing(scene.GetSceneImage().imageDataSet);
                 _cprCallbacks[plane] = points => ShowCprLine(plane, points.ToList());
                 scene.AddDrawDirectionPointsCallback(points => ChangeEndoscopyDirection(plane, points.ToList()));
                 scene.UpdateRectanglePositionCallback(position => ChangeMprRectangle(plane, position));
@@ -310,6 +308,15 @@ namespace ViewerControlLayout
             if (plane == DicomPlanes.Coronal)
                 return new[] { o[0], o[1], o[2], down[0], down[1], down[2] };
             return o;
+        }
+
+        /// <summary>
+        /// A reformatted image's pixels (MprPixelData) are squares of the column spacing; the drawn
+        /// lengths, angles and the ruler read the spacing from the dataset.
+        /// </summary>
+        private void SetSquarePixelSpacing(DicomDataset dataset)
+        {
+            dataset.AddOrUpdate(DicomTag.PixelSpacing, _volume.SpacingX, _volume.SpacingX);
         }
 
         private void ShowPlane(ViewerCell cell)
@@ -450,8 +457,7 @@ namespace ViewerControlLayout
                     DisplayMprPage(_mprPage);
                 else if (VolumeType == Volume3DType.CPR && _cprData != null)
                 {
-                    // The CPR image's pixels are squares of the column spacing.
-                    cell.ActiveScene.GetSceneImage().imageDataSet.AddOrUpdate(DicomTag.PixelSpacing, _volume.SpacingX, _volume.SpacingX);
+                    SetSquarePixelSpacing(cell.ActiveScene.GetSceneImage().imageDataSet);
                     cell.ActiveScene.ReseCprImage(_cprData);
                 }
                 else if (VolumeType == Volume3DType.PVR)
@@ -887,8 +893,7 @@ namespace ViewerControlLayout
             _mprPage = Math.Max(1, page);
             if (VolumeType != Volume3DType.MPR || rectangle == null)
                 return;
-            // The page's pixels are squares of the column spacing.
-            VolumeCell.ActiveScene.GetSceneImage().imageDataSet.AddOrUpdate(DicomTag.PixelSpacing, _volume.SpacingX, _volume.SpacingX);
+            SetSquarePixelSpacing(VolumeCell.ActiveScene.GetSceneImage().imageDataSet);
             VolumeCell.ActiveScene.ResetMprImage(MprPixelData.FromRectangle(_volume, rectangle, (_mprPage - 1) * Interval, _mprThickness));
         }
 
@@ -971,7 +976,7 @@ namespace ViewerControlLayout
             dataset.AddOrUpdate(DicomTag.PixelRepresentation, (ushort)1);
             dataset.AddOrUpdate(DicomTag.RescaleSlope, 1.0);
             dataset.AddOrUpdate(DicomTag.RescaleIntercept, 0.0);
-            dataset.AddOrUpdate(DicomTag.PixelSpacing, _volume.SpacingX, _volume.SpacingX);
+            SetSquarePixelSpacing(dataset);
             dataset.AddOrUpdate(DicomTag.WindowCenter, (double)_volume.WindowLevel);
             dataset.AddOrUpdate(DicomTag.WindowWidth, (double)_volume.WindowWidth);
             dataset.AddOrUpdate(DicomVR.OW, DicomTag.PixelData, data.Data);
