@@ -989,7 +989,8 @@ namespace ViewerControlLayout.ViewModels {
             }
             #endregion pure MouseMove，针对中心线的Position
 
-            if (_currentViewerCell != null && _lineUnderMouse != null) {
+            // Only between a press on a line and its release: the release's own capture release raises a move too.
+            if (_isLineHit && _currentViewerCell != null && _lineUnderMouse != null) {
                 var line = _lineUnderMouse;
                 var centerLines = _currentViewerCell.GetViewer().GetCenterLines();
                 var another = centerLines.First(l => !(l == line));
