@@ -166,6 +166,8 @@ namespace ViewerControlLayout
                 viewer.OrientationP.Visibility = Visibility.Collapsed;
                 foreach (var label in new[] { viewer.OrientationH, viewer.OrientationF, viewer.OrientationR, viewer.OrientationL })
                     label.Visibility = cell.PlanTypeIns == DicomPlanes.NONE ? Visibility.Visible : Visibility.Collapsed;
+                // The cell's slider (SSD's surface value) takes the 20 px right of the drawing area, so L stays clear of it.
+                viewer.OrientationL.Margin = new Thickness(0, 0, 20, 0);
                 viewer.GetSlider().ValueChanged += (sender, e) => Slider_ValueChanged(cell, e.NewValue);
                 viewer.GetScrMPR().ValueChanged += (sender, e) => DisplayMprPage((int)Math.Round(e.NewValue));
                 // Only MPR shows the page bar.
@@ -453,6 +455,9 @@ namespace ViewerControlLayout
             try
             {
                 cell.GetViewer().ShowOrHideViewport3D(VolumeType == Volume3DType.PVR);
+                // The MPR page and the CPR image show no mode text over the slice labels, whatever showed before.
+                if (VolumeType == Volume3DType.MPR || VolumeType == Volume3DType.CPR)
+                    cell.GetViewer().ShowOrHideModeLabel(false);
                 if (VolumeType == Volume3DType.MPR && rectangle != null)
                     DisplayMprPage(_mprPage);
                 else if (VolumeType == Volume3DType.CPR && _cprData != null)
