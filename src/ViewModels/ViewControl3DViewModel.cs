@@ -816,8 +816,8 @@ namespace ViewerControlLayout.ViewModels
                     // becomes the batch plane. Otherwise a new rectangle is drawn.
                     if (ListMPRMain.Count > 0)
                     {
+                        BatchPlane = ListMPRMain[0].PlanTypeIns;
                         SelectedMPRMain = ListMPRMain[0];
-                        BatchPlane = LayoutViewModel.ActiveViewerCell.PlanTypeIns;
                     }
                     else
                     {

@@ -376,7 +376,7 @@ namespace ConsWinSubDicomDisplayUC
             if (state.HasFlag(ClickEventState.ELB_Mirror_Vertical)) _mirrorX = -_mirrorX;
             if (state.HasFlag(ClickEventState.ELB_Mirror_Horizontal)) _mirrorY = -_mirrorY;
             if (state.HasFlag(ClickEventState.ELB_SingleClicked)) _invert = !_invert;
-            if (state.HasFlag(ClickEventState.ELB_RemoveAll)) ClearDrawings();
+            if (state.HasFlag(ClickEventState.ELB_RemoveAll)) ClearToolDrawings();
             if (state.HasFlag(ClickEventState.EventHideROI))
                 _roiCanvas.Visibility = _roiCanvas.Visibility == Visibility.Visible ? Visibility.Hidden : Visibility.Visible;
             if (state.HasFlag(ClickEventState.EventSmoothSharperOneForIt)) _filter = Math.Min(3, _filter + 1);
@@ -609,6 +609,14 @@ namespace ConsWinSubDicomDisplayUC
         {
             _shape = null;
             _shapeLabel = null;
+        }
+
+        /// <summary>Removes what the drawing tools drew; the CPR lines, MPR rectangles and direction line stay.</summary>
+        private void ClearToolDrawings()
+        {
+            foreach (UIElement drawn in _roiCanvas.Children.Cast<UIElement>().Except(_shapes.Values).ToList())
+                _roiCanvas.Children.Remove(drawn);
+            EndShape();
         }
 
         /// <summary>An image-pixel vector in mm: x times the column spacing, y times the row spacing (PixelSpacing is
