@@ -1,5 +1,6 @@
 namespace ViewerControlLayout
 {
+    using System;
     using System.Threading.Tasks;
 
     using Dicom.Imaging;
@@ -73,9 +74,8 @@ namespace ViewerControlLayout
                         var offset = h * width;
                         for (var w = 0; w < width; w++)
                         {
-                            // Sharp sums are not clamped, and keeping the low byte wraps them
-                            // around. For example, 300 becomes 44 and -10 becomes 246.
-                            var s = new Color32(smooth[offset + w]).B;
+                            // Sharp sums are clamped to 0..255, so 300 stays white and -10 black.
+                            var s = (byte)Math.Max(0, Math.Min(255, smooth[offset + w]));
                             pixels.Data[offset + w] = new Color32(255, s, s, s).Value;
                         }
                     });
