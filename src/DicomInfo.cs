@@ -56,8 +56,7 @@ namespace ViewerControlLayout
             InstanceNumber = dicomObj.GetSingleValueOrDefault<string>(DicomTag.InstanceNumber, string.Empty);
             PatientID = dicomObj.GetSingleValueOrDefault<string>(DicomTag.PatientID, string.Empty);
             PatientName = dicomObj.GetSingleValueOrDefault<string>(DicomTag.PatientName, string.Empty);
-            // Modality is filled from ModalitiesInStudy, not from the Modality tag.
-            Modality = dicomObj.GetSingleValueOrDefault<string>(DicomTag.ModalitiesInStudy, string.Empty);
+            Modality = dicomObj.GetSingleValueOrDefault<string>(DicomTag.Modality, string.Empty);
             PatientSex = dicomObj.GetSingleValueOrDefault<string>(DicomTag.PatientSex, string.Empty);
             PatientBodyPartExamined = dicomObj.GetSingleValueOrDefault<string>(DicomTag.BodyPartExamined, string.Empty);
             InstitutionName = dicomObj.GetSingleValueOrDefault<string>(DicomTag.InstitutionName, string.Empty);

@@ -19,6 +19,7 @@ namespace ViewerControlLayout.Tests
             ds.AddOrUpdate(DicomTag.InstanceNumber, "12");
             ds.AddOrUpdate(DicomTag.PatientID, "P001");
             ds.AddOrUpdate(DicomTag.PatientName, "Doe^John");
+            ds.AddOrUpdate(DicomTag.Modality, "CT");
             ds.AddOrUpdate(DicomTag.PatientSex, "M");
             ds.AddOrUpdate(DicomTag.BodyPartExamined, "CHEST");
             ds.AddOrUpdate(DicomTag.InstitutionName, "Clinic");
@@ -36,6 +37,7 @@ namespace ViewerControlLayout.Tests
                 Assert.Equal("12", info.InstanceNumber);
                 Assert.Equal("P001", info.PatientID);
                 Assert.Equal("Doe^John", info.PatientName);
+                Assert.Equal("CT", info.Modality);
                 Assert.Equal("M", info.PatientSex);
                 Assert.Equal("CHEST", info.PatientBodyPartExamined);
                 Assert.Equal("Clinic", info.InstitutionName);
