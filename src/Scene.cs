@@ -778,8 +778,8 @@ namespace ViewerControlLayout
         {
             // Copies the view state and clones every object, re-parenting each clone to the new
             // scene. MoveXPercent, MoveYPercent, ZoomPercent, SmoothOrSharperFlag,
-            // OrientationInfoList and the smooth and sharpen queue are not copied; the clone's
-            // queue stays null until an image is loaded into it.
+            // OrientationInfoList and the smooth and sharpen queue are not copied; the clone
+            // starts with an empty queue.
             Scene scene = new Scene(this.Size);
 
             scene.DicomInfo = (DicomInfo)DicomInfo.Clone();
@@ -831,8 +831,6 @@ namespace ViewerControlLayout
         {
             if (isSmooth)
             {
-                // The queue exists only after one of the CreateMyDicomRead overloads has run;
-                // before that it is null.
                 _sharPixelStates.Add(UCPixelState.PixelSmoothOrSharper_One);
             }
             else
@@ -841,7 +839,7 @@ namespace ViewerControlLayout
             }
         }
 
-        private List<UCPixelState> _sharPixelStates { get; set; }
+        private List<UCPixelState> _sharPixelStates { get; set; } = new List<UCPixelState>();
 
         //处理平滑与锐化像素
         private void SetSmoothOrSharper(UCPixelState pixelState)
