@@ -354,8 +354,7 @@ namespace ViewerControlLayout
         protected void UpdatePosition(VisualEntity ve)
         {
             // Detached elements are skipped. A computed position of exactly (0,0) is also skipped.
-            // Polygons are never moved here, and the element is placed at its raw
-            // TranslationPoint, not at the computed position.
+            // Polygons are never moved here.
             if ((ve.VisualElement as FrameworkElement).Parent!=null)
             {
                 var newPos = GetAbsPosition(ve);
@@ -365,8 +364,8 @@ namespace ViewerControlLayout
                 }
                 if (!(ve.VisualElement is System.Windows.Shapes.Polygon))
                 {
-                    Canvas.SetLeft(ve.VisualElement as UIElement, ve.TranslationPoint.X);
-                    Canvas.SetTop(ve.VisualElement as UIElement, ve.TranslationPoint.Y);
+                    Canvas.SetLeft(ve.VisualElement as UIElement, newPos.X);
+                    Canvas.SetTop(ve.VisualElement as UIElement, newPos.Y);
                 }
             }
         }
