@@ -145,8 +145,8 @@ namespace ViewerControlLayout
         {
             if (!string.IsNullOrWhiteSpace(fileName))
             {
-                // Takes the caller's rendered image if one is supplied. Otherwise SaveImage writes
-                // newLUT's Image, which may still be null because it loads asynchronously.
+                // Takes the caller's rendered image if one is supplied. Otherwise the thumbnail
+                // already saved under that name is kept, or this preset's own is copied to it.
                 var imgSource = this.FetchLUTImage?.Invoke();
                 // 拿到相同文件名的在文件夹
                 fileName = fileName.Replace(".JPG", "");
@@ -165,7 +165,10 @@ namespace ViewerControlLayout
                 #endregion
                 this.TTF.Save(path + "\\" + fileName + ".ttf");
                 this.Light.Save(path + "\\" + fileName + ".lightp");
-                SaveImage(newLUT.Image, path + "\\" + fileName + ".JPG");
+                if (imgSource != null)
+                    SaveImage(imgSource, path + "\\" + fileName + ".JPG");
+                else if (!File.Exists(path + "\\" + fileName + ".JPG"))
+                    File.Copy(_imagePath, path + "\\" + fileName + ".JPG");
                 // Chooses the "saved" message when overwriting and the "added" message when a new
                 // FileName was given.
                 if (string.IsNullOrWhiteSpace(FileName))
