@@ -36,12 +36,12 @@ namespace ViewerControlLayout
 
         public Func<ImageSource> FetchLUTImage;
         /// <summary>
-        /// The pattern is a regex, so "." matches any character; the case-insensitive match also
+        /// Only the ".JPG" at the end of the path is replaced; the case-insensitive match also
         /// replaces ".jpg".
         /// </summary>
-        private string _ttfPath { get { return Regex.Replace(this._imagePath, ".JPG", ".ttf", RegexOptions.IgnoreCase); } }
+        private string _ttfPath { get { return Regex.Replace(this._imagePath, @"\.JPG$", ".ttf", RegexOptions.IgnoreCase); } }
 
-        private string _lightPath { get { return Regex.Replace(this._imagePath, ".JPG", ".lightp", RegexOptions.IgnoreCase); } }
+        private string _lightPath { get { return Regex.Replace(this._imagePath, @"\.JPG$", ".lightp", RegexOptions.IgnoreCase); } }
 
         private ImageSource image;
         private Task loadingTask;
@@ -324,8 +324,8 @@ namespace ViewerControlLayout
         #endregion
 
         /// <summary>
-        /// Selecting a colour point reloads H, S and V from that point's stored colour. It then
-        /// writes them straight back through UpdateToTTF, which rounds the colour through HSV.
+        /// Selecting a colour point reloads H, S and V from that point's stored colour; the stored
+        /// colour changes only when H, S or V is edited.
         /// </summary>
         public int CurrentIdx
         {
@@ -341,7 +341,6 @@ namespace ViewerControlLayout
                 RaisePropertyChanged("S");
                 RaisePropertyChanged("V");
                 this.VChanged?.Invoke(this, null);
-                UpdateToTTF();
             }
         }
 

@@ -71,8 +71,8 @@ namespace ViewerControlLayout
         {
             float[] arr = new float[16];
 
-            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-            BinaryReader br = new BinaryReader(fs);
+            using FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
+            using BinaryReader br = new BinaryReader(fs);
 
             for(int i=0, l = arr.Length; i < l; i++)
            {

@@ -155,8 +155,8 @@ namespace ViewerControlLayout
         public static VrtTTF Load(string filename)
         {
             var lst = new List<float>();
-            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-            BinaryReader br = new BinaryReader(fs);
+            using FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
+            using BinaryReader br = new BinaryReader(fs);
             var num = br.ReadSingle();
             lst.Add(num);
             for (int i = 0; i < num; i++)
@@ -190,9 +190,7 @@ namespace ViewerControlLayout
 
         public void Save(string filename)
         {
-            // As with VrtLight, an existing longer file keeps its trailing bytes because
-            // OpenOrCreate does not truncate.
-            FileStream fs = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+            FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite);
             BinaryWriter bw = new BinaryWriter(fs);
             foreach (var p in TTFP)
             {
