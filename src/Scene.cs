@@ -268,7 +268,7 @@ namespace ViewerControlLayout
             // and instance identity.
             sceneImg.imageDataSet.AddOrUpdate(DicomTag.SeriesInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
             sceneImg.imageDataSet.AddOrUpdate(DicomTag.SOPInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
-            sceneImg.imageDataSet.AddOrUpdate(DicomVR.OB, DicomTag.PixelData, pixelData.Data);
+            sceneImg.imageDataSet.AddOrUpdate(DicomVR.OW, DicomTag.PixelData, pixelData.Data);
             // Rows and Columns are cast to ushort, so a dimension above 65535 wraps.
             sceneImg.imageDataSet.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)pixelData.Height });
             sceneImg.imageDataSet.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)pixelData.Width });
@@ -303,7 +303,7 @@ namespace ViewerControlLayout
 
             dic.AddOrUpdate(DicomTag.SOPInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
 
-            sceneImg.imageDataSet.AddOrUpdate(DicomVR.OB, DicomTag.PixelData, pixelData.Data);
+            sceneImg.imageDataSet.AddOrUpdate(DicomVR.OW, DicomTag.PixelData, pixelData.Data);
 
             dic.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)pixelData.Height });
 
