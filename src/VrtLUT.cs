@@ -324,8 +324,8 @@ namespace ViewerControlLayout
         #endregion
 
         /// <summary>
-        /// Selecting a colour point reloads H, S and V from that point's stored colour; the stored
-        /// colour changes only when H, S or V is edited.
+        /// Selecting a colour point reloads H, S and V from that point's stored colour. It then
+        /// writes them straight back through UpdateToTTF, which rounds the colour through HSV.
         /// </summary>
         public int CurrentIdx
         {
@@ -341,6 +341,7 @@ namespace ViewerControlLayout
                 RaisePropertyChanged("S");
                 RaisePropertyChanged("V");
                 this.VChanged?.Invoke(this, null);
+                UpdateToTTF();
             }
         }
 
