@@ -1609,8 +1609,9 @@ namespace ViewerControlLayout.ViewModels
                         }
                         Directory.Delete(res);
                     }
-                });
-                // This call blocks until the worker closes the progress window.
+                }).ContinueWith(t => CloseProgressOnFailure(t, wnd), TaskScheduler.FromCurrentSynchronizationContext());
+                // This call blocks until the worker, or on a failure the continuation, closes the
+                // progress window.
                 wnd.ShowDialog();
             }
         }
@@ -1719,9 +1720,29 @@ namespace ViewerControlLayout.ViewModels
                            TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                            MessageBoxButton.OK, MessageBoxImage.Information);
                     });
-                });
+                }).ContinueWith(t => CloseProgressOnFailure(t, wnd), TaskScheduler.FromCurrentSynchronizationContext());
                 wnd.ShowDialog();
             }
+        }
+
+        /// <summary>
+        /// Continuation of the MPR and CPR saves' workers. One that threw never reached its Close,
+        /// so the progress window is closed here and the failure shown.
+        /// </summary>
+        private void CloseProgressOnFailure(Task task, Window wnd)
+        {
+            if (!task.IsFaulted)
+                return;
+            Logger logger = LogManager.GetLogger("Reviewer");
+            logger.Error(task.Exception.ToString());
+            // A window that the worker closed before it threw is not closed twice.
+            if (!wnd.IsVisible)
+                return;
+            wnd.Close();
+            CustomMessageBox exitMessageBox = new CustomMessageBox();
+            exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "保存图像！",
+                TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
+                MessageBoxButton.OK, MessageBoxImage.Error);
         }
         public bool IsBatch
         {
@@ -3131,6 +3152,9 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
+                // A batch that failed after the progress window was shown closes it here.
+                if (wnd.IsVisible)
+                    wnd.Close();
                 messagebox.ShowMessageBox(Application.Current.MainWindow, "保存图像！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
