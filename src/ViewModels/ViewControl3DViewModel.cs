@@ -3271,9 +3271,11 @@ namespace ViewerControlLayout.ViewModels
                 var selectedScenes = LayoutViewModel.GetSelectedScenes();
                 if (selectedScenes.Count() != 0)
                 {
-                    // SavePictureOf reports its own failures and does not rethrow, so the
-                    // web-report upload and the success message below still run after one.
+                    // SavePictureOf reports its own failures and does not rethrow; it leaves
+                    // _patientInfo null after one, and then nothing is uploaded or called saved.
                     SavePictureOf(selectedScenes);
+                    if (_patientInfo == null)
+                        return;
                     if (CommonDefine.Instance.IsReportWS)
                     {
                         SendImage2WebReport();
