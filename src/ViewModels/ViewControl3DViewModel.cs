@@ -518,8 +518,11 @@ namespace ViewerControlLayout.ViewModels
 
         void RemoveAllROIs()
         {
-              // Before any mouse-up, this field is null, so this command needs a click in a view
-              // first.
+              // Before any mouse-up, this field is null, and the main layout is used.
+              if (_curViewControl3DVM == null)
+              {
+                  _curViewControl3DVM = LayoutViewModel;
+              }
               _curViewControl3DVM.UpdateClickEventForAllSeries(ClickEventState.DeleteRoi);
         }
 
@@ -530,6 +533,10 @@ namespace ViewerControlLayout.ViewModels
 
         void HideOrShowROI()
         {
+            if (_curViewControl3DVM == null)
+            {
+                _curViewControl3DVM = LayoutViewModel;
+            }
             _curViewControl3DVM.UpdateClickEventForAllSeries(ClickEventState.HideRoi);
         }
 
@@ -1260,6 +1267,11 @@ namespace ViewerControlLayout.ViewModels
             if (!Directory.Exists(filmTempFolder))
             {
                 Directory.CreateDirectory(filmTempFolder);
+            }
+            // Before any mouse-up the main layout is used, as SaveImage does.
+            if (_curViewControl3DVM == null)
+            {
+                _curViewControl3DVM = LayoutViewModel;
             }
             // The same type test as in SaveDicom: for None, MIP, MinIP and SSD the volume is
             // re-rendered and its dataset refreshed on the UI thread before copies are taken.
@@ -2184,9 +2196,8 @@ namespace ViewerControlLayout.ViewModels
                 LayoutViewControl3DViewModel layoutViewModel = layoutView.DataContext as LayoutViewControl3DViewModel;
 
                 // The view that last received a mouse-up becomes the target for SaveDicom,
-                // filming, the ROI commands and window presets. SaveImage and ApplyPreset fall
-                // back to LayoutViewModel when no mouse-up has happened yet. FilmingImages,
-                // SaveDicom and the two ROI commands use this field without that fallback.
+                // filming, the ROI commands and window presets. Each of them falls back to
+                // LayoutViewModel when no mouse-up has happened yet.
                 _curViewControl3DVM = layoutViewModel;
 
                 (e.Source as UIElement).ReleaseMouseCapture();
@@ -2955,6 +2966,11 @@ namespace ViewerControlLayout.ViewModels
             // so the empty folder is removed.
             try
             {
+                // Before any mouse-up the main layout is used, as SaveImage does.
+                if (_curViewControl3DVM == null)
+                {
+                    _curViewControl3DVM = LayoutViewModel;
+                }
                 double ang = 0;//累积旋转角
                 if (_curViewControl3DVM.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE)
                 {
