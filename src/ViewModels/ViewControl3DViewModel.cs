@@ -1456,6 +1456,8 @@ namespace ViewerControlLayout.ViewModels
             LayoutViewModel.LayoutView.MouseUp -= LayoutView_PreviewMouseUp;
             LayoutViewModel.LayoutView.MouseMove -= LayoutView_AutoAdjustMouseMove;
             //添加响应事件
+            // Removed first so that each new line does not subscribe the handler once more.
+            LayoutViewModel.EventUpdateCPRLine -= RefreshCPRList;
             LayoutViewModel.EventUpdateCPRLine += RefreshCPRList;
 
             LayoutViewModel.gPlanTypeIns = LayoutViewModel.ActiveViewerCell.PlanTypeIns;
