@@ -65,11 +65,12 @@ namespace ViewerControlLayout.ViewModels
                 //用户可以修改的时候才更新
                 if (_canAngleChange)
                 {
-                    // TryParse writes the field even on failure, so invalid text leaves _angle at
-                    // 0 without raising a change.
-                    bool result = double.TryParse(value, out _angle);
+                    // Only an angle above zero is taken: other text keeps the previous angle and
+                    // raises no change, and zero never reaches the division below.
+                    bool result = double.TryParse(value, out double angle) && angle > 0;
                     if (result)
                     {
+                        _angle = angle;
                         _canAngleChange = false;
                         this.RaisePropertyChanged("Angle");
                         // Image count is rounded up so the images cover the full turn, e.g. 7
@@ -89,9 +90,10 @@ namespace ViewerControlLayout.ViewModels
                 //用户可以修改的时候才更新
                 if (_canImageCountChange)
                 {
-                    bool result = int.TryParse(value, out _imageCount);
+                    bool result = int.TryParse(value, out int imageCount) && imageCount > 0;
                     if (result)
                     {
+                        _imageCount = imageCount;
                         _canImageCountChange = false;                         
                         this.RaisePropertyChanged("ImageCount");
                         // The angle is rounded to one decimal, e.g. 7 images gives 51.4 degrees.
