@@ -272,6 +272,12 @@ namespace ViewerControlLayout
                         return;
                     }
                 }
+                // As in Add, a name that another preset already has is refused.
+                if (WWWLSettings.Any(item => item.Id != model.Id && item.Name.Trim().Equals(model.Name)))
+                {
+                    customMess.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("NameCannotRepeatedKey").ToString(), TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
                  _windowRepository.SaveWindow(model);
                 // Removes the old row by reference and adds a new object, so the list never holds
                 // the edited object together with its older copy.
@@ -331,6 +337,8 @@ namespace ViewerControlLayout
             catch (Exception ex)
             {
                 LogManager.GetLogger("Reviewer").Error(ex.ToString());
+                CustomMessageBox customMess = new CustomMessageBox();
+                customMess.ShowMessageBox(Application.Current.MainWindow, "删除失败！", TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(), MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         protected DelegateCommand<object> closeCommand;
@@ -409,7 +417,7 @@ namespace ViewerControlLayout
                     {
                         // A width that does not parse as an int falls back to 1, the smallest
                         // allowed width.
-                        if (!int.TryParse(pTextValue.Text, out MinWw))
+                        if (!int.TryParse(pTextValue.Text, out _))
                         {
                             pTextValue.Text = "1";
                             return;
@@ -442,7 +450,7 @@ namespace ViewerControlLayout
                 {
                     if (!string.IsNullOrEmpty(pTextValue.Text))
                     {
-                        if (!int.TryParse(pTextValue.Text, out MinWw))
+                        if (!int.TryParse(pTextValue.Text, out _))
                         {
                             pTextValue.Text = "0";
                         }
@@ -550,6 +558,7 @@ namespace ViewerControlLayout
         private void ClearOperateKey()
         {
             CleatKeyDown(GWwwlModel.Id);
+            SelectKey = Key.None;
         }
         private void CleatKeyDown(string id)
         {

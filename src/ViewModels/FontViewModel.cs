@@ -37,9 +37,9 @@ namespace ViewerControlLayout.ViewModels
             set 
             { 
                 selectedFontFamilyValue = value;
-                // An empty value leaves the previous display font in place while the selected
-                // value still updates.
-                if(value.ToString() != "")//记住！！初始值尽量确定且唯一
+                // A null or empty value leaves the previous display font in place while the
+                // selected value still updates.
+                if(value != null && value.ToString() != "")//记住！！初始值尽量确定且唯一
                 {
                     DisplayFontFamily = new System.Windows.Media.FontFamily(value.ToString());
                 }                
