@@ -518,8 +518,11 @@ namespace ViewerControlLayout.ViewModels
 
         void RemoveAllROIs()
         {
-              // Before any mouse-up, this field is null, so this command needs a click in a view
-              // first.
+              // Before any mouse-up, this field is null, and the main layout is used.
+              if (_curViewControl3DVM == null)
+              {
+                  _curViewControl3DVM = LayoutViewModel;
+              }
               _curViewControl3DVM.UpdateClickEventForAllSeries(ClickEventState.DeleteRoi);
         }
 
@@ -530,6 +533,10 @@ namespace ViewerControlLayout.ViewModels
 
         void HideOrShowROI()
         {
+            if (_curViewControl3DVM == null)
+            {
+                _curViewControl3DVM = LayoutViewModel;
+            }
             _curViewControl3DVM.UpdateClickEventForAllSeries(ClickEventState.HideRoi);
         }
 
@@ -1261,6 +1268,11 @@ namespace ViewerControlLayout.ViewModels
             {
                 Directory.CreateDirectory(filmTempFolder);
             }
+            // Before any mouse-up the main layout is used, as SaveImage does.
+            if (_curViewControl3DVM == null)
+            {
+                _curViewControl3DVM = LayoutViewModel;
+            }
             // The same type test as in SaveDicom: for None, MIP, MinIP and SSD the volume is
             // re-rendered and its dataset refreshed on the UI thread before copies are taken.
             if (!(_curViewControl3DVM.VolumeType != Volume3DType.None
@@ -1444,6 +1456,8 @@ namespace ViewerControlLayout.ViewModels
             LayoutViewModel.LayoutView.MouseUp -= LayoutView_PreviewMouseUp;
             LayoutViewModel.LayoutView.MouseMove -= LayoutView_AutoAdjustMouseMove;
             //添加响应事件
+            // Removed first so that each new line does not subscribe the handler once more.
+            LayoutViewModel.EventUpdateCPRLine -= RefreshCPRList;
             LayoutViewModel.EventUpdateCPRLine += RefreshCPRList;
 
             LayoutViewModel.gPlanTypeIns = LayoutViewModel.ActiveViewerCell.PlanTypeIns;
@@ -1609,8 +1623,9 @@ namespace ViewerControlLayout.ViewModels
                         }
                         Directory.Delete(res);
                     }
-                });
-                // This call blocks until the worker closes the progress window.
+                }).ContinueWith(t => CloseProgressOnFailure(t, wnd), TaskScheduler.FromCurrentSynchronizationContext());
+                // This call blocks until the worker, or on a failure the continuation, closes the
+                // progress window.
                 wnd.ShowDialog();
             }
         }
@@ -1719,9 +1734,29 @@ namespace ViewerControlLayout.ViewModels
                            TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                            MessageBoxButton.OK, MessageBoxImage.Information);
                     });
-                });
+                }).ContinueWith(t => CloseProgressOnFailure(t, wnd), TaskScheduler.FromCurrentSynchronizationContext());
                 wnd.ShowDialog();
             }
+        }
+
+        /// <summary>
+        /// Continuation of the MPR and CPR saves' workers. One that threw never reached its Close,
+        /// so the progress window is closed here and the failure shown.
+        /// </summary>
+        private void CloseProgressOnFailure(Task task, Window wnd)
+        {
+            if (!task.IsFaulted)
+                return;
+            Logger logger = LogManager.GetLogger("Reviewer");
+            logger.Error(task.Exception.ToString());
+            // A window that the worker closed before it threw is not closed twice.
+            if (!wnd.IsVisible)
+                return;
+            wnd.Close();
+            CustomMessageBox exitMessageBox = new CustomMessageBox();
+            exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "保存图像！",
+                TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
+                MessageBoxButton.OK, MessageBoxImage.Error);
         }
         public bool IsBatch
         {
@@ -2163,9 +2198,8 @@ namespace ViewerControlLayout.ViewModels
                 LayoutViewControl3DViewModel layoutViewModel = layoutView.DataContext as LayoutViewControl3DViewModel;
 
                 // The view that last received a mouse-up becomes the target for SaveDicom,
-                // filming, the ROI commands and window presets. SaveImage and ApplyPreset fall
-                // back to LayoutViewModel when no mouse-up has happened yet. FilmingImages,
-                // SaveDicom and the two ROI commands use this field without that fallback.
+                // filming, the ROI commands and window presets. Each of them falls back to
+                // LayoutViewModel when no mouse-up has happened yet.
                 _curViewControl3DVM = layoutViewModel;
 
                 (e.Source as UIElement).ReleaseMouseCapture();
@@ -2934,6 +2968,11 @@ namespace ViewerControlLayout.ViewModels
             // so the empty folder is removed.
             try
             {
+                // Before any mouse-up the main layout is used, as SaveImage does.
+                if (_curViewControl3DVM == null)
+                {
+                    _curViewControl3DVM = LayoutViewModel;
+                }
                 double ang = 0;//累积旋转角
                 if (_curViewControl3DVM.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE)
                 {
@@ -3131,6 +3170,9 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
+                // A batch that failed after the progress window was shown closes it here.
+                if (wnd.IsVisible)
+                    wnd.Close();
                 messagebox.ShowMessageBox(Application.Current.MainWindow, "保存图像！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
@@ -3247,9 +3289,11 @@ namespace ViewerControlLayout.ViewModels
                 var selectedScenes = LayoutViewModel.GetSelectedScenes();
                 if (selectedScenes.Count() != 0)
                 {
-                    // SavePictureOf reports its own failures and does not rethrow, so the
-                    // web-report upload and the success message below still run after one.
+                    // SavePictureOf reports its own failures and does not rethrow; it leaves
+                    // _patientInfo null after one, and then nothing is uploaded or called saved.
                     SavePictureOf(selectedScenes);
+                    if (_patientInfo == null)
+                        return;
                     if (CommonDefine.Instance.IsReportWS)
                     {
                         SendImage2WebReport();
