@@ -729,10 +729,14 @@ namespace ViewerControlLayout.ROIModels
             List<UInt16> tempArr = new List<UInt16>();
             IntPoint leftTopPoint = this.FindLeftTopValue(path);
             IntPoint rightBottomPoint = this.FindRightBottomValue(path);
-            // For a quarter-turn rotation, the row stride uses the row count in place of the
-            // column count.
+            // For a quarter-turn rotation, the rotated buffer has the row count as its row stride
+            // and the column count as its number of rows.
             if (this.Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
                 pColumns = pRows;
+                pRows = temp;
+            }
             // This value is a quarter of width plus height, which is the bounding square's half
             // side. For example, a 100×100 box gives 50, and pixels strictly within 50 of the
             // centre are sampled.
@@ -799,7 +803,11 @@ namespace ViewerControlLayout.ROIModels
             IntPoint leftTopPoint = this.FindLeftTopValue(path);
             IntPoint rightBottomPoint = this.FindRightBottomValue(path);
             if (this.Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
                 pColumns = pRows;
+                pRows = temp;
+            }
             // Same radius test as the unsigned pass. For example, a 100×100 box gives 50.
             int dia = (int)Math.Ceiling(((rightBottomPoint.X - leftTopPoint.X) + (rightBottomPoint.Y - leftTopPoint.Y)) / 4 / pRatio);
             int centerY = (int)Math.Ceiling(((rightBottomPoint.Y + leftTopPoint.Y) / 2) / pRatio);

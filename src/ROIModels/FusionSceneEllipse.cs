@@ -929,9 +929,13 @@ double pRatio, int pRows, int pColumns, double pArea)
             IntPoint leftTopPoint = FindLeftTopValue(path);
             IntPoint rightBottomPoint = FindRightBottomValue(path);
             // When rotated by 90 or 270 degrees, the row stride of the rotated buffer equals the
-            // original row count.
+            // original row count, and its row count the original column count.
             if (Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
                 pColumns = pRows;
+                pRows = temp;
+            }
             // The name ellipseWidth holds the vertical extent, which pairs with i (rows) in the
             // test below. ellipseHeight likewise pairs with j (columns).
             int ellipseWidth = (int)Math.Ceiling((rightBottomPoint.Y - leftTopPoint.Y) / pRatio);
@@ -1000,7 +1004,11 @@ double pRatio, int pRows, int pColumns, double pArea)
             IntPoint leftTopPoint = FindLeftTopValue(path);
             IntPoint rightBottomPoint = FindRightBottomValue(path);
             if (Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
                 pColumns = pRows;
+                pRows = temp;
+            }
             int ellipseWidth = (int)Math.Ceiling((rightBottomPoint.Y - leftTopPoint.Y) / pRatio);
             int ellipseHeight = (int)Math.Ceiling((rightBottomPoint.X - leftTopPoint.X) / pRatio);
             int ellipseCenterY = (int)Math.Ceiling((rightBottomPoint.Y + leftTopPoint.Y) / 2 / pRatio);

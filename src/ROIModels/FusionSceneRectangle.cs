@@ -1050,10 +1050,15 @@ namespace ViewerControlLayout.ROIModels
             List<ushort> tempList = new List<ushort>();
             IntPoint leftTop = this.FindLeftTopValue(path);
             IntPoint rightBottom = this.FindRightBottomValue(path);
-            // At 90 or 270 degrees the rotated buffer is indexed with pRows as the stride. This
-            // must stay in step with the rotation done in TransferToUnsignedImageData.
+            // At 90 or 270 degrees the rotated buffer is indexed with pRows as the stride and has
+            // pColumns rows. This must stay in step with the rotation done in
+            // TransferToUnsignedImageData.
             if (Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
                 pColumns = pRows;
+                pRows = temp;
+            }
 
             // pRatio is forced to 1 above, so the loop walks whole view units between the ceiled
             // corners; the upper bound is exclusive.
@@ -1125,7 +1130,11 @@ namespace ViewerControlLayout.ROIModels
             IntPoint leftTop = this.FindLeftTopValue(path);
             IntPoint rightBottom = this.FindRightBottomValue(path);
             if (Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
                 pColumns = pRows;
+                pRows = temp;
+            }
             for (int i = (int)Math.Ceiling(leftTop.Y / pRatio); i < (int)Math.Ceiling(rightBottom.Y / pRatio); i++)
             {
                 for (int j = (int)Math.Ceiling(leftTop.X / pRatio); j < (int)Math.Ceiling(rightBottom.X / pRatio); j++)

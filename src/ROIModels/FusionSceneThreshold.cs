@@ -891,9 +891,15 @@ namespace ViewerControlLayout.ROIModels
             List<ushort> MyUnsignedArray = new List<ushort>();
             IntPoint leftTopIntPoint = FindLeftTopValue(path);
             IntPoint rightBottomIntPoint = FindRightBottomValue(path);
-            // After a 90 or 270 degree rotation the row stride becomes the original row count,
-            // matching the transposed array from GetRotateImage.
-            if (Parent.ImageRotationAngle % 180 != 0) pColumns = pRows;
+            // After a 90 or 270 degree rotation the row stride becomes the original row count and
+            // the row count the original column count, matching the transposed array from
+            // GetRotateImage.
+            if (Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
+                pColumns = pRows;
+                pRows = temp;
+            }
             var mTextBlock = Visuals.FirstOrDefault(v => v.VisualElement is Canvas);
             Canvas canvasParent = (mTextBlock?.VisualElement as Canvas);
             // Clears the previous threshold markers before drawing new ones. The Canvas visual is
@@ -993,7 +999,12 @@ namespace ViewerControlLayout.ROIModels
             List<short> MySignedArray = new List<Int16>();
             IntPoint leftTopIntPoint = FindLeftTopValue(path);
             IntPoint rightBottomIntPoint = FindRightBottomValue(path);
-            if (Parent.ImageRotationAngle % 180 != 0) pColumns = pRows;
+            if (Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
+                pColumns = pRows;
+                pRows = temp;
+            }
             var titleElement = Visuals.FirstOrDefault(v => v.VisualElement is Canvas);
             Canvas canvasParent = (titleElement?.VisualElement as Canvas);
             canvasParent.Children.Clear();
