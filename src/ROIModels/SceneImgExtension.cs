@@ -48,13 +48,6 @@ namespace ViewerControlLayout.ROIModels
                 rulerInMainPosition.Y -= pSceneImg.Height * pSceneImg.Parent.RoiSrcOffset.Y;
                 rulerInMainPosition.X -= pSceneImg.Width * pSceneImg.Parent.RoiSrcOffset.X;
 
-                // Maps the displayed position to a row index over row-1 intervals. For example,
-                // with 512 rows, a point halfway down gives round(0.5*511) = 256.
-                int outY = (int)System.Math.Round(rulerInMainPosition.Y / (pSceneImg.Height * pSceneImg.Parent.RoiSrcScale.Y) * (row - 1));
-                int outX = (int)System.Math.Round(rulerInMainPosition.X / (pSceneImg.Width * pSceneImg.Parent.RoiSrcScale.X) * (column - 1));
-
-                if (!(outY < row && outY >= 0 && outX < column) || outX < 0)
-                    return false;
                 byte[] pixelSource = null;
                 pixelSource = pSceneImg.GetDatasetByRef().GetValues<byte>(DicomTag.PixelData);
 
@@ -63,10 +56,12 @@ namespace ViewerControlLayout.ROIModels
                     return false;
 
                 ushort[] sources = new ushort[column * row];
-                System.Buffer.BlockCopy(pixelSource, 0, sources, 0, pixelSource.Length);
+                // Longer pixel data, such as several frames, is cut to the first frame's bytes.
+                System.Buffer.BlockCopy(pixelSource, 0, sources, 0, System.Math.Min(pixelSource.Length, sources.Length * sizeof(ushort)));
 
                 // The pixel grid is rotated to match the displayed image. For 90 or 270 degrees
-                // the width and height swap, so the index must use the swapped column count.
+                // the width and height swap, so the position is mapped and the index taken with
+                // the swapped row and column counts.
                 ushort[] orignalImage = pSceneImg.GetRotateImage(column, row, pSceneImg.ImageAngleRotation, sources);
                 if (pSceneImg.ImageAngleRotation % 180 != 0)
                 {
@@ -74,7 +69,14 @@ namespace ViewerControlLayout.ROIModels
                     column = row;
                     row = temp;
                 }
-                if (outY * column + outX < 0 || outY * column + outX > column * row)
+                // Maps the displayed position to a row index over row-1 intervals. For example,
+                // with 512 rows, a point halfway down gives round(0.5*511) = 256.
+                int outY = (int)System.Math.Round(rulerInMainPosition.Y / (pSceneImg.Height * pSceneImg.Parent.RoiSrcScale.Y) * (row - 1));
+                int outX = (int)System.Math.Round(rulerInMainPosition.X / (pSceneImg.Width * pSceneImg.Parent.RoiSrcScale.X) * (column - 1));
+
+                if (!(outY < row && outY >= 0 && outX < column) || outX < 0)
+                    return false;
+                if (outY * column + outX < 0 || outY * column + outX >= column * row)
                 {
                     return false;
                 }
@@ -98,7 +100,7 @@ namespace ViewerControlLayout.ROIModels
                 Vector rulerInMainPosition = new Vector(pCoordinate.X, pCoordinate.Y) - pSceneImg.GetRotationVertex(pSceneImg.Visuals.First().TranslationPoint, pSceneImg.AngleRotation);
 
                 ushort column = 0, row = 0;
-                double rescale_intercept = 0, rescale_slope = 0;
+                double rescale_intercept = 0, rescale_slope = 1;
                 ushort pixelrepresent = 0;
 
                 if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.RescaleIntercept, out double res_inter))
@@ -118,10 +120,6 @@ namespace ViewerControlLayout.ROIModels
                 rulerInMainPosition.Y -= pSceneImg.Height * pSceneImg.Parent.RoiSrcOffset.Y;
                 rulerInMainPosition.X -= pSceneImg.Width * pSceneImg.Parent.RoiSrcOffset.X;
 
-                int outY = (int)System.Math.Round(rulerInMainPosition.Y / (pSceneImg.Height * pSceneImg.Parent.RoiSrcScale.Y) * (row - 1));
-                int outX = (int)System.Math.Round(rulerInMainPosition.X / (pSceneImg.Width * pSceneImg.Parent.RoiSrcScale.X) * (column - 1));
-                if (!(outY < row && outY >= 0 && outX < column) || outX < 0)
-                    return false;
                 byte[] pixelSource = null;
                 pixelSource = pSceneImg.GetDatasetByRef().GetValues<byte>(DicomTag.PixelData);
 
@@ -131,7 +129,7 @@ namespace ViewerControlLayout.ROIModels
                 // Signed 16-bit samples are used here, so negative stored values, as in CT, keep
                 // their sign before rescaling.
                 short[] sources = new short[column * row];
-                System.Buffer.BlockCopy(pixelSource, 0, sources, 0, pixelSource.Length);
+                System.Buffer.BlockCopy(pixelSource, 0, sources, 0, System.Math.Min(pixelSource.Length, sources.Length * sizeof(short)));
                 short[] orignalImage = pSceneImg.GetRotateImage(column, row, pSceneImg.ImageAngleRotation, sources);
                 if (pSceneImg.ImageAngleRotation % 180 != 0)
                 {
@@ -139,14 +137,18 @@ namespace ViewerControlLayout.ROIModels
                     column = row;
                     row = temp;
                 }
+                int outY = (int)System.Math.Round(rulerInMainPosition.Y / (pSceneImg.Height * pSceneImg.Parent.RoiSrcScale.Y) * (row - 1));
+                int outX = (int)System.Math.Round(rulerInMainPosition.X / (pSceneImg.Width * pSceneImg.Parent.RoiSrcScale.X) * (column - 1));
+                if (!(outY < row && outY >= 0 && outX < column) || outX < 0)
+                    return false;
                 //out of bounds
-                if (outY * column + outX < 0 || outY * column + outX > column * row)
+                if (outY * column + outX < 0 || outY * column + outX >= column * row)
                 {
                     return false;
                 }
                 // Applies the rescale: value = stored * slope + intercept. For example, stored
                 // 1024 with slope 1 and intercept -1024 gives 0. A missing RescaleSlope leaves
-                // slope at 0, so the result is just the intercept.
+                // slope at its default of 1.
                 pHu = (int)(orignalImage[outY * column + outX] * rescale_slope + rescale_intercept);
             }
             return outside;
