@@ -101,14 +101,17 @@ namespace ViewerControlLayout.ROIModels {
         public void ApplyWindowing(double ww, double wl) {
             var imageObj = GetUserControl();
 
-            // _dicomImage exists only after UpdateImageSource with pixel data has run. This branch
-            // does not use ww and wl: the window comes from the dataset.
+            // _dicomImage exists only after UpdateImageSource with pixel data has run. Otherwise
+            // the window is written to the dataset, from which the bitmap is made.
             if (_dicomImage != null) {
                 _dicomImage.WindowWidth = ww;
-                _dicomImage.WindowCenter = wl;
+                // Shifted as in UpdateImageSource, which made _dicomImage from the offset data.
+                _dicomImage.WindowCenter = wl - 32768;
                 imageObj.Source = _dicomImage.RenderImage().AsWriteableBitmap();
             }
             else {
+                DicomDataSet.AddOrUpdate(DicomTag.WindowWidth, ww);
+                DicomDataSet.AddOrUpdate(DicomTag.WindowCenter, wl);
                 var imgSource = this.CreateBitMapSource(DicomDataSet, this._isInvertFlag);
                 imageObj.Source = imgSource;
             }
@@ -334,7 +337,7 @@ namespace ViewerControlLayout.ROIModels {
             double wc = 0; // dicom wc
             double wl = 0;//dicom wl
             double resInt = 0;
-            double resSlpe = 0;
+            double resSlpe = 1;
             ushort pixelRepresentation = 0; //数据是否有符号   
             string photoInterpretation = ""; // MONOCHROME2  
             ushort samplesPerPixel = 1;
@@ -404,7 +407,10 @@ namespace ViewerControlLayout.ROIModels {
 
                     Buffer.BlockCopy(data, 0, temp, 0, Math.Min(data.Length, temp.Length * sizeof(ushort)));
 
-                    imgSource = BitmapSource.Create(width, rows, 96.0, 96.0, PixelFormats.Gray8, null, temp, width * samplesPerPixel);
+                    // 8-bit samples keep their bytes in order in the array and are shown as they
+                    // are; 16-bit samples are windowed into 8-bit grey.
+                    imgSource = bitsAllocated == 8 ? BitmapSource.Create(width, rows, 96.0, 96.0, PixelFormats.Gray8, null, temp, width * samplesPerPixel)
+                        : ImageDataUnSigned(width, rows, PixelFormats.Gray8, wl_1, wc, temp, IsInvert);
                     this.OriginalImageUnSigned = temp;
                 }
                 else if(samplesPerPixel == 3) {
@@ -437,7 +443,7 @@ namespace ViewerControlLayout.ROIModels {
             double wc = 0; // dicom wc
             double wl = 0;//dicom wl
             double resInt = 0;
-            double resSlpe = 0;
+            double resSlpe = 1;
             ushort pixelRepresentation = 0; //数据是否有符号   
             string photoInterpretation = ""; // MONOCHROME2  
             ushort samplesPerPixel = 1;
@@ -498,7 +504,10 @@ namespace ViewerControlLayout.ROIModels {
 
                     Buffer.BlockCopy(data, 0, temp, 0, Math.Min(data.Length, temp.Length * sizeof(ushort)));
 
-                    imgSource = BitmapSource.Create(width, rows, 96.0, 96.0, PixelFormats.Gray8, null, temp, width * samplesPerPixel);
+                    // 8-bit samples keep their bytes in order in the array and are shown as they
+                    // are; 16-bit samples are windowed into 8-bit grey.
+                    imgSource = bitsAllocated == 8 ? BitmapSource.Create(width, rows, 96.0, 96.0, PixelFormats.Gray8, null, temp, width * samplesPerPixel)
+                        : ImageDataUnSigned(width, rows, PixelFormats.Gray8, wl_1, wc, temp, IsInvert);
                     this.OriginalImageUnSigned = temp;
                 }
                 else if(samplesPerPixel == 3) {
@@ -632,8 +641,8 @@ namespace ViewerControlLayout.ROIModels {
                 ushort rows = 0;
                 double resInt = 0;
                 double resSlpe = 0;
-                resInt = this.DicomDataSet.GetSingleValue<double>(DicomTag.RescaleIntercept);
-                resSlpe = this.DicomDataSet.GetSingleValue<double>(DicomTag.RescaleSlope);
+                resInt = this.DicomDataSet.GetSingleValueOrDefault<double>(DicomTag.RescaleIntercept, 0);
+                resSlpe = this.DicomDataSet.GetSingleValueOrDefault<double>(DicomTag.RescaleSlope, 1);
                 width = this.DicomDataSet.GetSingleValue<ushort>(DicomTag.Columns);
                 rows = this.DicomDataSet.GetSingleValue<ushort>(DicomTag.Rows);
                 DicomImage dicomImage = new DicomImage(this.DicomDataSet, 0);
