@@ -1048,9 +1048,8 @@ namespace ViewerControlLayout.ROIModels
                     }
                 }
             }
-            // Unlike the unsigned path, there is no else branch here. With no counted pixel, min
-            // and max keep the reset sentinels of plus and minus one million, and mean and SD stay
-            // 0.
+            // As in the unsigned path, with no counted pixel min and max are forced to 0 so the
+            // sentinels of plus and minus one million are not shown; mean and SD stay 0.
             if (num != 0)
             {
                 MeanValueOfPixelInRectangle = BfCalculate / num;
@@ -1064,6 +1063,10 @@ namespace ViewerControlLayout.ROIModels
                 MaxValueOfPixelInEllipse = (int)MySignedArray.Max();
                 SDOfPixelInRectangle = Math.Sqrt(sumUint16 / MySignedArray.Count());
                 SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
+            }
+            else
+            {
+                MinValueOfPixelInEllipse = MaxValueOfPixelInEllipse = 0;
             }
         }
         /// <summary>
