@@ -93,6 +93,8 @@ namespace ViewerControlLayout.ROIModels
             dataset.AddOrUpdate(DicomTag.Columns, (ushort)width);
             dataset.AddOrUpdate(DicomTag.Rows, (ushort)height);
             dataset.AddOrUpdate(DicomTag.PixelRepresentation, pixelPresentation);
+            dataset.AddOrUpdate(DicomTag.SamplesPerPixel, samplePerPixel);
+            dataset.AddOrUpdate(DicomTag.PixelData, imageData);
         }
 
         public void UpdateViewPort(Size newViewPort)
