@@ -312,9 +312,9 @@ namespace ViewerControlLayout.ROIModels
                     var previous = e.GetPosition((sender as MTextBlock).Parent as IInputElement);
 
                     var currentPoint = previous;
-                    // The label drag works in canvas coordinates, unlike the handle drag, which
-                    // converts through Parent.GetHitPoint.
-                    var vector = currentPoint - hitPoint1;
+                    // As in the shaft drag, both points are converted through Parent.GetHitPoint,
+                    // so the label keeps up with the pointer at any zoom.
+                    var vector = Parent.GetHitPoint(currentPoint) - Parent.GetHitPoint(hitPoint1);
 
                     Visuals.Where(en => en.VisualElement is MTextBlock).First().TranslationPoint += vector;
 

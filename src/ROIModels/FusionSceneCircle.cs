@@ -208,9 +208,9 @@ namespace ViewerControlLayout.ROIModels
                     if (!this.IsMTextBlockMoved) this.IsMTextBlockMoved = true;
                     Vector hitPoint = new Vector(e.GetPosition((sender as MTextBlock).Parent as IInputElement).X,
                     e.GetPosition((sender as MTextBlock).Parent as IInputElement).Y);
-                    // Moves the label by the change since the last event. The reference point then
-                    // advances so moves do not accumulate.
-                    Vector vec = hitPoint - hitPoint1;
+                    // Moves the label by the change since the last event, in scene units at the
+                    // current zoom. The reference point then advances so moves do not accumulate.
+                    Vector vec = (hitPoint - hitPoint1) / this.Parent.Scale;
                     this.Visuals.Where(en => en.VisualElement is MTextBlock).First().TranslationPoint += vec;
                     UpdatePosition(this.Visuals.Where(en => en.VisualElement is MTextBlock).First());
                     hitPoint1 = hitPoint;

@@ -260,7 +260,7 @@ namespace ViewerControlLayout.ROIModels
                             IsMTextBlockMoved = true;
                         Point hitPoint2 = e.GetPosition((sender as MTextBlock).Parent as IInputElement);
                         Vector newMousePt = new Vector(hitPoint2.X, hitPoint2.Y);
-                        Vector delta = newMousePt - hitPoint1;
+                        Vector delta = (newMousePt - hitPoint1) / Parent.Scale;
 
                         Visuals.Where(en => en.VisualElement is MTextBlock).First().TranslationPoint += delta;
 

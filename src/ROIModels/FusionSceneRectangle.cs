@@ -388,8 +388,8 @@ namespace ViewerControlLayout.ROIModels
                     Point mousePoint = e.GetPosition(((sender as MTextBlock).Parent as IInputElement));
                     Vector currentPoint = new Vector(mousePoint.X, mousePoint.Y);
                     // hitPoint1 is updated after each step, so delta is the move since the last
-                    // event, not since button-down.
-                    Vector delta = currentPoint - hitPoint1;
+                    // event, not since button-down; it is taken to scene units at the current zoom.
+                    Vector delta = (currentPoint - hitPoint1) / Parent.Scale;
 
                     Visuals.Where(en => en.VisualElement is MTextBlock).First().TranslationPoint = Visuals.Where(en => en.VisualElement is MTextBlock).First().TranslationPoint + delta;
                     UpdatePosition(Visuals.Where(en => en.VisualElement is MTextBlock).First());

@@ -223,7 +223,7 @@ namespace ViewerControlLayout.ROIModels
                     if (!IsMTextBlockMoved) IsMTextBlockMoved = true;
                     var hitPoint2=e.GetPosition((sender as MTextBlock).Parent as IInputElement);
                     var AfterMove = new Vector(hitPoint2.X ,hitPoint2.Y) ;
-                    Vector delta = AfterMove - hitPoint1;
+                    Vector delta = (AfterMove - hitPoint1) / Parent.Scale;
                     Visuals.Where(en => en.VisualElement is MTextBlock).First().TranslationPoint += delta;
                     UpdatePosition(Visuals.Where(en => en.VisualElement is MTextBlock).First());
                     hitPoint1 = AfterMove;
