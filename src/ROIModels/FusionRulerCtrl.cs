@@ -94,7 +94,7 @@ namespace ViewerControlLayout.ROIModels
             // Steps i until the ruler covers a quarter to a half of Length. With Length 400 and a
             // 50-pixel ruler at i = 100, i rises to 150, giving 75 pixels, then to 200, giving
             // 100, and the loop stops.
-            while (this.rulerLength > this.Length / 2 || this.rulerLength < this.Length / 4)
+            while (i > 0 && (this.rulerLength > this.Length / 2 || this.rulerLength < this.Length / 4))
             {
                 int ii = i;
                 if (this.rulerLength < this.Length / 4)
@@ -112,8 +112,8 @@ namespace ViewerControlLayout.ROIModels
                 }
                 else if (this.rulerLength > this.Length / 2)
                 {
-                    // Shrinking can take i to 0 or below; the loop then ends at rulerLength 0 and
-                    // the check below skips drawing.
+                    // Shrinking can take i to 0; the loop then ends at rulerLength 0 and the check
+                    // below skips drawing.
                     if (i <= 5)
                         i--;
                     else if (i <= 10)

@@ -1109,7 +1109,7 @@ namespace ViewerControlLayout.ROIModels
             Text = tempStr.Where(item => item.Contains("Mean")).FirstOrDefault() + "," + tempStr.Where(item => item.Contains("SD")).FirstOrDefault() + "\r\n" + tempStr.Where(item => item.Contains("Area")).FirstOrDefault();
             return GetOffsetX(x) + "/" + GetOffsetY(y) + "/" + (width * Rate).ToString() + "/" + (height * Rate).ToString() + "/" +
                 GetOffsetX(x + width / 2) + "/" + GetOffsetY(y) + "/" + GetOffsetX(x) + "/" + GetOffsetY(y + height / 2) + "/" + GetOffsetX(x + width) + "/" + GetOffsetY(y + height / 2) + "/" + GetOffsetX(x + width / 2) + "/" + GetOffsetY(y + height)
-                + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + Text + "/\\";
+                + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + Text + "/\\";
         }
     }
 }

@@ -75,7 +75,7 @@ namespace ViewerControlLayout.ROIModels {
                 var v3 = v2.Split('\\');
                 // Pixel Spacing must hold at least two backslash-separated values, and the first
                 // is returned. Anything else gives 0.0.
-                if(v3.Length >= 2 && double.TryParse(v3[0], out res)) {
+                if(v3.Length >= 2 && double.TryParse(v3[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out res)) {
                     return res;
                 }
             }
@@ -762,7 +762,8 @@ namespace ViewerControlLayout.ROIModels {
                     imageData[y] = 255;
                 }
                 else {
-                    imageData[y] = (byte)((originalImage[y] - wl_min) * v_temp);
+                    // The ramp starts from the unclamped lower bound, as in the documented mapping.
+                    imageData[y] = (byte)((originalImage[y] - (wl - ww / 2)) * v_temp);
                 }
                 if(IsInvert) {
                     imageData[y] = (byte)(255 - imageData[y]);

@@ -446,15 +446,14 @@ namespace ViewerControlLayout.ROIModels
             }
         }
 
-        double x, y;
         public override double X
         {
-            get { return x; }
+            get { return Visuals.First().TranslationPoint.X; }
         }
 
         public override double Y
         {
-            get { return y; }
+            get { return Visuals.First().TranslationPoint.Y; }
         }
 
         /// <summary>

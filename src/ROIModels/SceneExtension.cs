@@ -20,9 +20,9 @@ namespace ViewerControlLayout.ROIModels
             img.GetDatasetByRef().AddOrUpdate(DicomTag.PixelData, pixelData);
             img.GetDatasetByRef().AddOrUpdate(DicomTag.Columns, width);
             img.GetDatasetByRef().AddOrUpdate(DicomTag.Rows, height);
-            // Square pixels: the same spacing is written for both axes with three decimals, e.g.
-            // 0.5 becomes "0.500\0.500".
-            img.GetDatasetByRef().AddOrUpdate(DicomTag.PixelSpacing, String.Format("{0:0.000}\\{1:0.000}", pixSpacing, pixSpacing));
+            // Square pixels: the same spacing is written for both axes with three decimals and a
+            // point whatever the locale, e.g. 0.5 becomes "0.500\0.500".
+            img.GetDatasetByRef().AddOrUpdate(DicomTag.PixelSpacing, String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.000}\\{1:0.000}", pixSpacing, pixSpacing));
             img.GetDatasetByRef().AddOrUpdate(DicomTag.PixelRepresentation, pixPresentation);
 
             if (pOffset != null && pScale != null)
