@@ -208,9 +208,9 @@ namespace ViewerControlLayout.ROIModels
                     if (!this.IsMTextBlockMoved) this.IsMTextBlockMoved = true;
                     Vector hitPoint = new Vector(e.GetPosition((sender as MTextBlock).Parent as IInputElement).X,
                     e.GetPosition((sender as MTextBlock).Parent as IInputElement).Y);
-                    // Moves the label by the change since the last event. The reference point then
-                    // advances so moves do not accumulate.
-                    Vector vec = hitPoint - hitPoint1;
+                    // Moves the label by the change since the last event, in scene units at the
+                    // current zoom. The reference point then advances so moves do not accumulate.
+                    Vector vec = (hitPoint - hitPoint1) / this.Parent.Scale;
                     this.Visuals.Where(en => en.VisualElement is MTextBlock).First().TranslationPoint += vec;
                     UpdatePosition(this.Visuals.Where(en => en.VisualElement is MTextBlock).First());
                     hitPoint1 = hitPoint;
@@ -729,10 +729,14 @@ namespace ViewerControlLayout.ROIModels
             List<UInt16> tempArr = new List<UInt16>();
             IntPoint leftTopPoint = this.FindLeftTopValue(path);
             IntPoint rightBottomPoint = this.FindRightBottomValue(path);
-            // For a quarter-turn rotation, the row stride uses the row count in place of the
-            // column count.
+            // For a quarter-turn rotation, the rotated buffer has the row count as its row stride
+            // and the column count as its number of rows.
             if (this.Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
                 pColumns = pRows;
+                pRows = temp;
+            }
             // This value is a quarter of width plus height, which is the bounding square's half
             // side. For example, a 100×100 box gives 50, and pixels strictly within 50 of the
             // centre are sampled.
@@ -799,7 +803,11 @@ namespace ViewerControlLayout.ROIModels
             IntPoint leftTopPoint = this.FindLeftTopValue(path);
             IntPoint rightBottomPoint = this.FindRightBottomValue(path);
             if (this.Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
                 pColumns = pRows;
+                pRows = temp;
+            }
             // Same radius test as the unsigned pass. For example, a 100×100 box gives 50.
             int dia = (int)Math.Ceiling(((rightBottomPoint.X - leftTopPoint.X) + (rightBottomPoint.Y - leftTopPoint.Y)) / 4 / pRatio);
             int centerY = (int)Math.Ceiling(((rightBottomPoint.Y + leftTopPoint.Y) / 2) / pRatio);
@@ -1101,7 +1109,7 @@ namespace ViewerControlLayout.ROIModels
             Text = tempStr.Where(item => item.Contains("Mean")).FirstOrDefault() + "," + tempStr.Where(item => item.Contains("SD")).FirstOrDefault() + "\r\n" + tempStr.Where(item => item.Contains("Area")).FirstOrDefault();
             return GetOffsetX(x) + "/" + GetOffsetY(y) + "/" + (width * Rate).ToString() + "/" + (height * Rate).ToString() + "/" +
                 GetOffsetX(x + width / 2) + "/" + GetOffsetY(y) + "/" + GetOffsetX(x) + "/" + GetOffsetY(y + height / 2) + "/" + GetOffsetX(x + width) + "/" + GetOffsetY(y + height / 2) + "/" + GetOffsetX(x + width / 2) + "/" + GetOffsetY(y + height)
-                + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetY(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + Text + "/\\";
+                + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + GetOffsetX(tempV.X) + "/" + GetOffsetY(tempV.Y) + "/" + Text + "/\\";
         }
     }
 }

@@ -223,7 +223,7 @@ namespace ViewerControlLayout.ROIModels
                     if (!IsMTextBlockMoved) IsMTextBlockMoved = true;
                     var hitPoint2=e.GetPosition((sender as MTextBlock).Parent as IInputElement);
                     var AfterMove = new Vector(hitPoint2.X ,hitPoint2.Y) ;
-                    Vector delta = AfterMove - hitPoint1;
+                    Vector delta = (AfterMove - hitPoint1) / Parent.Scale;
                     Visuals.Where(en => en.VisualElement is MTextBlock).First().TranslationPoint += delta;
                     UpdatePosition(Visuals.Where(en => en.VisualElement is MTextBlock).First());
                     hitPoint1 = AfterMove;
@@ -891,9 +891,15 @@ namespace ViewerControlLayout.ROIModels
             List<ushort> MyUnsignedArray = new List<ushort>();
             IntPoint leftTopIntPoint = FindLeftTopValue(path);
             IntPoint rightBottomIntPoint = FindRightBottomValue(path);
-            // After a 90 or 270 degree rotation the row stride becomes the original row count,
-            // matching the transposed array from GetRotateImage.
-            if (Parent.ImageRotationAngle % 180 != 0) pColumns = pRows;
+            // After a 90 or 270 degree rotation the row stride becomes the original row count and
+            // the row count the original column count, matching the transposed array from
+            // GetRotateImage.
+            if (Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
+                pColumns = pRows;
+                pRows = temp;
+            }
             var mTextBlock = Visuals.FirstOrDefault(v => v.VisualElement is Canvas);
             Canvas canvasParent = (mTextBlock?.VisualElement as Canvas);
             // Clears the previous threshold markers before drawing new ones. The Canvas visual is
@@ -993,7 +999,12 @@ namespace ViewerControlLayout.ROIModels
             List<short> MySignedArray = new List<Int16>();
             IntPoint leftTopIntPoint = FindLeftTopValue(path);
             IntPoint rightBottomIntPoint = FindRightBottomValue(path);
-            if (Parent.ImageRotationAngle % 180 != 0) pColumns = pRows;
+            if (Parent.ImageRotationAngle % 180 != 0)
+            {
+                int temp = pColumns;
+                pColumns = pRows;
+                pRows = temp;
+            }
             var titleElement = Visuals.FirstOrDefault(v => v.VisualElement is Canvas);
             Canvas canvasParent = (titleElement?.VisualElement as Canvas);
             canvasParent.Children.Clear();
@@ -1037,9 +1048,8 @@ namespace ViewerControlLayout.ROIModels
                     }
                 }
             }
-            // Unlike the unsigned path, there is no else branch here. With no counted pixel, min
-            // and max keep the reset sentinels of plus and minus one million, and mean and SD stay
-            // 0.
+            // As in the unsigned path, with no counted pixel min and max are forced to 0 so the
+            // sentinels of plus and minus one million are not shown; mean and SD stay 0.
             if (num != 0)
             {
                 MeanValueOfPixelInRectangle = BfCalculate / num;
@@ -1053,6 +1063,10 @@ namespace ViewerControlLayout.ROIModels
                 MaxValueOfPixelInEllipse = (int)MySignedArray.Max();
                 SDOfPixelInRectangle = Math.Sqrt(sumUint16 / MySignedArray.Count());
                 SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
+            }
+            else
+            {
+                MinValueOfPixelInEllipse = MaxValueOfPixelInEllipse = 0;
             }
         }
         /// <summary>
