@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Media.Imaging;
 using MelveVanRenderer;
 using Mip = MelveVanRenderer.Mip;
 using ViewerControlLayout.ROIModels;
@@ -29,8 +30,7 @@ namespace ViewerControlLayout
 
             _frameWidth = (uint)frameWidth;
             _frameHeight = (uint)frameHeight;
-            // This BGRA buffer is never filled by Render, so GetImageData returns its current
-            // contents.
+            // BGRA copy of the frame as the cell shows it, filled by Render for GetImageData.
             _pixelData = new byte[_frameWidth* _frameHeight * 4];
             _rect = new Int32Rect(0, 0, frameWidth, frameHeight);
         }
@@ -48,6 +48,8 @@ namespace ViewerControlLayout
             // Bit depth 16 must match the 2-byte-per-pixel raw buffer.
             MprPixelData data = new MprPixelData((int)_frameWidth, (int)_frameHeight, 16) {Data = rawPixelData};
             vc.ActiveScene.ResetMprImage(data);
+            // GetImageData gives the projection as the scene has just windowed it into its image.
+            (vc.ActiveScene.GetSceneImage().GetUserControl().Source as BitmapSource).CopyPixels(_rect, _pixelData, (int)_frameWidth * 4, 0);
 
             var containerControl = vc.GetViewer();
             containerControl?.DisableSlider();

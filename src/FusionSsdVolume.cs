@@ -22,10 +22,7 @@ namespace ViewerControlLayout
         public FusionSsdVolume(Volume vol, int frameWidth, int frameHeight)
         {
             Data = vol;
-            // The renderer is created at 512x512 regardless of frame size, so frameWidth and
-            // frameHeight must be 512 or the pixel buffer and WritePixels sizes will not match
-            // what is rendered.
-            _ssd = Ssd.Create(vol, 512, 512, vol.WindowLevel);
+            _ssd = Ssd.Create(vol, (uint)frameWidth, (uint)frameHeight, vol.WindowLevel);
             _frameWidth = (uint)frameWidth;
             _frameHeight = (uint)frameHeight;
             _pixelData = new byte[_frameWidth * _frameHeight * 4];
