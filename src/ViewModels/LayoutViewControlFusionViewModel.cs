@@ -278,9 +278,10 @@ namespace ViewerControlLayout.ViewModels {
                         (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).tranformGroup = _cameraTransform[newVT];
                     }
                 } else {
+                    var group = new Transform3DGroup();
                     foreach (var item in visual3DModel) {
-                        item.Transform = new Transform3DGroup();
-                        (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).tranformGroup = new Transform3DGroup();
+                        item.Transform = group;
+                        (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).tranformGroup = group;
                     }
                 }
             }
@@ -971,6 +972,7 @@ namespace ViewerControlLayout.ViewModels {
                 _lineStatus = VectorHelper.CheckCenterLineStatus(pt, centerLines[0], centerLines[1], out _lineUnderMouse);
                 if (_lineUnderMouse?.Visibility != Visibility.Visible) {
                     _lineStatus = CrossStatus.Normal;
+                    _lineUnderMouse = null;
                 }
                 switch (_lineStatus) {
                     case CrossStatus.Locate:
