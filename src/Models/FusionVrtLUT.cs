@@ -32,12 +32,11 @@ namespace ViewerControlLayout.Models
         public string Name { get; private set; }
 
         /// <summary>
-        /// The sibling path comes from replacing ".JPG" in any letter case; the dot is a regex
-        /// wildcard, so any character followed by JPG also matches.
+        /// The sibling path comes from replacing the ".JPG" extension in any letter case.
         /// </summary>
-        private string _ttfPath => Regex.Replace(_imagePath, ".JPG", ".ttf", RegexOptions.IgnoreCase);
+        private string _ttfPath => Regex.Replace(_imagePath, @"\.JPG$", ".ttf", RegexOptions.IgnoreCase);
 
-        private string _lightPath => Regex.Replace(_imagePath, ".JPG", ".lightp", RegexOptions.IgnoreCase);
+        private string _lightPath => Regex.Replace(_imagePath, @"\.JPG$", ".lightp", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// 用于保存提示框显示
@@ -71,10 +70,11 @@ namespace ViewerControlLayout.Models
                             return btimg;
                         }).ContinueWith(t =>
                         {
-                            Image = t.Result;
                             // ContinueWith runs on the context captured here, so this getter must
-                            // first run on the UI thread.
+                            // first run on the UI thread. The task is cleared before t.Result, which
+                            // throws when the decode failed, so the next read tries again.
                             loadingTask = null;
+                            Image = t.Result;
                         }, TaskScheduler.FromCurrentSynchronizationContext());
                     }
                 }
@@ -153,6 +153,17 @@ namespace ViewerControlLayout.Models
             if (!string.IsNullOrWhiteSpace(fileName))
             {               
                 ImageSource img = FetchLUTImage?.Invoke();
+                if (img == null)
+                {
+                    // Without a preview from FetchLUTImage, the new preset takes this preset's own,
+                    // read whole now, as the save may write over its file.
+                    BitmapImage ownImage = new BitmapImage();
+                    ownImage.BeginInit();
+                    ownImage.CacheOption = BitmapCacheOption.OnLoad;
+                    ownImage.UriSource = new Uri(_imagePath, UriKind.RelativeOrAbsolute);
+                    ownImage.EndInit();
+                    img = ownImage;
+                }
                 // Only an upper-case ".JPG" is stripped here, so "x.jpg" becomes "x.jpg.JPG".
                 fileName = fileName.Replace(".JPG", "");
                 var curPath = Path.GetDirectoryName(_imagePath);
@@ -175,8 +186,6 @@ namespace ViewerControlLayout.Models
 
                 TTF.Save(curPath + "\\" + fileName + ".ttf");
                 Light.Save(curPath + "\\" + fileName + ".lightp");
-                // When FetchLUTImage gives null, the image comes from newVM's lazy getter, which
-                // is null on first read.
                 SaveImage(newVM.Image, curPath + "\\" + fileName + ".JPG");
                 if (string.IsNullOrWhiteSpace(FileName))
                 {

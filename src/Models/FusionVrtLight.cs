@@ -78,7 +78,7 @@ namespace ViewerControlLayout.Models
         public static FusionVrtLight Load(string filename)
         {
             var lightp = new float[16];
-            var fsread = new FileStream(filename, FileMode.Open, FileAccess.Read);
+            using var fsread = new FileStream(filename, FileMode.Open, FileAccess.Read);
             var binRead = new BinaryReader(fsread);
             var n = lightp.Length;
 

@@ -170,7 +170,7 @@ namespace ViewerControlLayout.Models
         public static FusionVrtTTF Load(string filename)
         {
             var ttfp = new List<float>();
-            var fsread = new FileStream(filename, FileMode.Open, FileAccess.Read);
+            using var fsread = new FileStream(filename, FileMode.Open, FileAccess.Read);
             var binRead = new BinaryReader(fsread);
 
             float ftmp = binRead.ReadSingle();
