@@ -179,10 +179,14 @@ out Point intersection, bool considerCollinearOverlapAsIntersect = false)
             }
 
             var cos = d2 * d1;
-            // Rounding can push the dot product just over 1, and Acos would then return NaN.
+            // Rounding can push the dot product just past 1 or -1, and Acos would then return NaN.
             if (cos > 1)
             {
                 cos = 1;
+            }
+            if (cos < -1)
+            {
+                cos = -1;
             }
 
             var ag = Math.Acos(cos) * 180.0 / Math.PI;
