@@ -70,8 +70,10 @@ namespace ViewerControlLayout
                         return imageSource;
                     }).ContinueWith(t =>
                     {
-                        this.Image = t.Result;
+                        // The task is cleared before t.Result, which throws when the decode
+                        // failed, so the next read tries again.
                         this.loadingTask = null;
+                        this.Image = t.Result;
                     }, TaskScheduler.FromCurrentSynchronizationContext());
                     }
                 }
@@ -145,9 +147,12 @@ namespace ViewerControlLayout
         {
             if (!string.IsNullOrWhiteSpace(fileName))
             {
-                // Takes the caller's rendered image if one is supplied. Otherwise the thumbnail
-                // already saved under that name is kept, or this preset's own is copied to it.
+                // Takes the caller's rendered image if one is supplied.
                 var imgSource = this.FetchLUTImage?.Invoke();
+                // Without one, the new preset takes this preset's own picture, read whole now, as
+                // the save may write over its file.
+                if (imgSource == null)
+                    imgSource = ImageHelper.GenerateBitmap(File.ReadAllBytes(_imagePath));
                 // 拿到相同文件名的在文件夹
                 fileName = fileName.Replace(".JPG", "");
                 var path = Path.GetDirectoryName(_imagePath);
@@ -165,10 +170,7 @@ namespace ViewerControlLayout
                 #endregion
                 this.TTF.Save(path + "\\" + fileName + ".ttf");
                 this.Light.Save(path + "\\" + fileName + ".lightp");
-                if (imgSource != null)
-                    SaveImage(imgSource, path + "\\" + fileName + ".JPG");
-                else if (!File.Exists(path + "\\" + fileName + ".JPG"))
-                    File.Copy(_imagePath, path + "\\" + fileName + ".JPG");
+                SaveImage(newLUT.Image, path + "\\" + fileName + ".JPG");
                 // Chooses the "saved" message when overwriting and the "added" message when a new
                 // FileName was given.
                 if (string.IsNullOrWhiteSpace(FileName))

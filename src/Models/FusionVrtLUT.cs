@@ -153,17 +153,10 @@ namespace ViewerControlLayout.Models
             if (!string.IsNullOrWhiteSpace(fileName))
             {               
                 ImageSource img = FetchLUTImage?.Invoke();
+                // Without a preview from FetchLUTImage, the new preset takes this preset's own
+                // picture, read whole now, as the save may write over its file.
                 if (img == null)
-                {
-                    // Without a preview from FetchLUTImage, the new preset takes this preset's own,
-                    // read whole now, as the save may write over its file.
-                    BitmapImage ownImage = new BitmapImage();
-                    ownImage.BeginInit();
-                    ownImage.CacheOption = BitmapCacheOption.OnLoad;
-                    ownImage.UriSource = new Uri(_imagePath, UriKind.RelativeOrAbsolute);
-                    ownImage.EndInit();
-                    img = ownImage;
-                }
+                    img = ImageHelper.GenerateBitmap(File.ReadAllBytes(_imagePath));
                 // Only an upper-case ".JPG" is stripped here, so "x.jpg" becomes "x.jpg.JPG".
                 fileName = fileName.Replace(".JPG", "");
                 var curPath = Path.GetDirectoryName(_imagePath);
