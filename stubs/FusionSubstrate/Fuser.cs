@@ -372,14 +372,14 @@ namespace FusionSubstrate.Fuser
                 byte[] data = pixels.GetFrame(0).Data;
                 int bytes = (pixels.BitsAllocated + 7) / 8;
                 bool signed = pixels.PixelRepresentation == PixelRepresentation.Signed;
-                double m = DicomFuserInfo.Number(ds, DicomTag.RescaleSlope, 1), b = DicomFuserInfo.Number(ds, DicomTag.RescaleIntercept, 0);
+                double slope = DicomFuserInfo.Number(ds, DicomTag.RescaleSlope, 1), intercept = DicomFuserInfo.Number(ds, DicomTag.RescaleIntercept, 0);
                 int count = Math.Min(N[0] * N[1], data.Length / bytes);
                 long offset = (long)k * N[0] * N[1];
                 for (int i = 0; i < count; i++)
                 {
                     double raw = bytes == 1 ? data[i] : bytes == 2 ? (signed ? BitConverter.ToInt16(data, 2 * i) : BitConverter.ToUInt16(data, 2 * i))
                         : (signed ? BitConverter.ToInt32(data, 4 * i) : (double)BitConverter.ToUInt32(data, 4 * i));
-                    V[offset + i] = (float)(raw * m + b);
+                    V[offset + i] = (float)(raw * slope + intercept);
                 }
             }
             SetLdt(new LDT { gImagePositionFirst = sorted[0].pos, gImagePositionLast = sorted[N[2] - 1].pos });
