@@ -47,7 +47,7 @@ namespace MelveVanRenderer
         /// <summary>Histogram of the last projection (rendered now if none yet): 256 bins as (raw value, count).</summary>
         public List<Vector> GetInst()
         {
-            if (_last == null) { byte[] tmp = null; GetRawData(ref tmp); }
+            if (_last == null) { byte[] rawData = null; GetRawData(ref rawData); }
             int min = _last.Min(v => (int)v), max = _last.Max(v => (int)v);
             double width = Math.Max(1, (max - min + 1) / 256.0);
             var counts = new int[256];
