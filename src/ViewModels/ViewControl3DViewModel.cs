@@ -1560,9 +1560,9 @@ namespace ViewerControlLayout.ViewModels
             DicomDataset dataset = this.LayoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault().ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
             // The variable holds the StudyInstanceUID of the first displayed cell's scene. The
             // series search below is for that whole study.
-            String CurSeriesInstanceUID= dataset.GetString(DicomTag.StudyInstanceUID);
+            String studyInstanceUID = dataset.GetString(DicomTag.StudyInstanceUID);
             IStudySearchModel studySearchModel = _container.Resolve<IStudySearchModel>();
-            List<SeriesRecord> seriesRecords = studySearchModel.SearchSeriesOfStudy(CurSeriesInstanceUID).ToList();
+            List<SeriesRecord> seriesRecords = studySearchModel.SearchSeriesOfStudy(studyInstanceUID).ToList();
             int _maxSeriseNumber = 0;
             foreach(var curs in seriesRecords)
             {
@@ -1694,9 +1694,9 @@ namespace ViewerControlLayout.ViewModels
             BSView.DataContext = BSVM;
             BSVM.SeriseNumber = gBSSeriseNumber++.ToString();
             DicomDataset dataset = this.LayoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault().ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
-            String CurSeriesInstanceUID = dataset.GetString(DicomTag.StudyInstanceUID);
+            String studyInstanceUID = dataset.GetString(DicomTag.StudyInstanceUID);
             IStudySearchModel studySearchModel = _container.Resolve<IStudySearchModel>();
-            List<SeriesRecord> seriesRecords = studySearchModel.SearchSeriesOfStudy(CurSeriesInstanceUID).ToList();
+            List<SeriesRecord> seriesRecords = studySearchModel.SearchSeriesOfStudy(studyInstanceUID).ToList();
             int _maxSeriseNumber = 0;
             foreach (var curs in seriesRecords)
             {
