@@ -1563,25 +1563,25 @@ namespace ViewerControlLayout.ViewModels
             String studyInstanceUID = dataset.GetString(DicomTag.StudyInstanceUID);
             IStudySearchModel studySearchModel = _container.Resolve<IStudySearchModel>();
             List<SeriesRecord> seriesRecords = studySearchModel.SearchSeriesOfStudy(studyInstanceUID).ToList();
-            int _maxSeriseNumber = 0;
-            foreach(var curs in seriesRecords)
+            int maxSeriesNumber = 0;
+            foreach(var seriesRecord in seriesRecords)
             {
                 // Series numbers that are not plain digits are skipped so that Convert.ToInt32
                 // does not throw on them.
-                if (!isnumeric(curs.SeriesNumber))
+                if (!isnumeric(seriesRecord.SeriesNumber))
                     continue;
-                if (Convert.ToInt32( curs.SeriesNumber)> _maxSeriseNumber)
+                if (Convert.ToInt32( seriesRecord.SeriesNumber)> maxSeriesNumber)
                 {
-                    _maxSeriseNumber = Convert.ToInt32(curs.SeriesNumber);
+                    maxSeriesNumber = Convert.ToInt32(seriesRecord.SeriesNumber);
                 }
             }
 
             // If the study already uses the offered number or a higher one, the offer moves just
             // past it. For example, with the counter at 60002 after the increment and 60005
             // already in the study, the dialog offers 60006.
-            if (gBSSeriseNumber - 1 <= _maxSeriseNumber)
+            if (gBSSeriseNumber - 1 <= maxSeriesNumber)
             {
-                gBSSeriseNumber = _maxSeriseNumber+ 1;
+                gBSSeriseNumber = maxSeriesNumber+ 1;
                 BSVM.SeriseNumber = gBSSeriseNumber.ToString();
             }
             BSView.ShowDialog();
@@ -1697,20 +1697,20 @@ namespace ViewerControlLayout.ViewModels
             String studyInstanceUID = dataset.GetString(DicomTag.StudyInstanceUID);
             IStudySearchModel studySearchModel = _container.Resolve<IStudySearchModel>();
             List<SeriesRecord> seriesRecords = studySearchModel.SearchSeriesOfStudy(studyInstanceUID).ToList();
-            int _maxSeriseNumber = 0;
-            foreach (var curs in seriesRecords)
+            int maxSeriesNumber = 0;
+            foreach (var seriesRecord in seriesRecords)
             {
-                if (!isnumeric(curs.SeriesNumber))
+                if (!isnumeric(seriesRecord.SeriesNumber))
                     continue;
-                if (Convert.ToInt32(curs.SeriesNumber) > _maxSeriseNumber)
+                if (Convert.ToInt32(seriesRecord.SeriesNumber) > maxSeriesNumber)
                 {
-                    _maxSeriseNumber = Convert.ToInt32(curs.SeriesNumber);
+                    maxSeriesNumber = Convert.ToInt32(seriesRecord.SeriesNumber);
                 }
             }
 
-            if (gBSSeriseNumber - 1 <= _maxSeriseNumber)
+            if (gBSSeriseNumber - 1 <= maxSeriesNumber)
             {
-                gBSSeriseNumber = _maxSeriseNumber + 1;
+                gBSSeriseNumber = maxSeriesNumber + 1;
                 BSVM.SeriseNumber = gBSSeriseNumber.ToString();
             }
             BSView.ShowDialog();
