@@ -2271,10 +2271,9 @@ namespace ViewerControlLayout.ViewModels
                                     e.IsLeftAndRightButtonPressed())
                                 {
                                     //3D转动
-                                    LayoutViewControlViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControlViewModel;
-                                    LayoutViewControl3DViewModel layoutViewModel1 = layoutViewModel as LayoutViewControl3DViewModel;
+                                    LayoutViewControl3DViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControl3DViewModel;
                                     
-                                    if (layoutViewModel1 == null) return;
+                                    if (layoutViewModel == null) return;
                                     Canvas layoutControlCanvas = LayoutViewModel.ActiveViewerCell.Host;
 
                                     // Moves of 0.001 pixels or less are skipped, and hitPoint is
@@ -2290,8 +2289,8 @@ namespace ViewerControlLayout.ViewModels
                                         // growing.
                                         if (e.OriginalSource is Canvas || e.OriginalSource is System.Windows.Controls.Image)
                                         {
-                                            Scene curScene = layoutViewModel1.ViewerLayoutMgr.GetScene(layoutControlCanvas);
-                                            ViewerCell viewerCell=layoutViewModel1.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
+                                            Scene curScene = layoutViewModel.ViewerLayoutMgr.GetScene(layoutControlCanvas);
+                                            ViewerCell viewerCell=layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
                                                 i => i.PlanTypeIns == DicomPlanes.NONE);
                                             // Only the first displayed cell with plane NONE is
                                             // rotated, and only when the canvas under the drag
@@ -2322,7 +2321,7 @@ namespace ViewerControlLayout.ViewModels
                                                 // sent, because hitPoint moves to p after each
                                                 // applied step.
                                                 renderModelRotate = tg3d.Value;
-                                                layoutViewModel1.Image3D?.Rotate(
+                                                layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
                                                     (Single)(renderModelRotate.M13), 0.0f, 
@@ -2336,10 +2335,10 @@ namespace ViewerControlLayout.ViewModels
 
                                                 // The volume is re-rendered here for every type
                                                 // except CPR, MPR and PVR.
-                                                if (layoutViewModel1.VolumeType != Volume3DType.CPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.MPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.PVR)
-                                                    layoutViewModel1.RefreshVolume();
+                                                if (layoutViewModel.VolumeType != Volume3DType.CPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.MPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.PVR)
+                                                    layoutViewModel.RefreshVolume();
                                                 #endregion
 
                                                 #region 模拟伪3D旋转方案：此方案是通过同时修改所有屏幕空间的模型来实现的，但是模拟旋转的感觉并没有3D旋转的感觉好
@@ -2353,8 +2352,8 @@ namespace ViewerControlLayout.ViewModels
                                                 // every move. The models therefore carry the sum of
                                                 // every step since the group was last cleared, not
                                                 // just this event's step.
-                                                layoutViewModel1.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel1.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TranformGroup.Children.Add(rx2);
+                                                layoutViewModel.TranformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d =mc3[1] as GeometryModel3D;
                                                 
@@ -2363,7 +2362,7 @@ namespace ViewerControlLayout.ViewModels
                                                 // turn as one.
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel1.TranformGroup;
+                                                    item.Transform = layoutViewModel.TranformGroup;
                                                 }
                                                 #endregion
                                             }
@@ -2425,9 +2424,8 @@ namespace ViewerControlLayout.ViewModels
                                     (e.IsLeftButtonPressed() || e.IsRightButtonPressed()))
                                 {
                                     //3D转动
-                                    LayoutViewControlViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControlViewModel;
-                                    LayoutViewControl3DViewModel layoutViewModel1 = layoutViewModel as LayoutViewControl3DViewModel;
-                                    if (layoutViewModel1 == null) return;
+                                    LayoutViewControl3DViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControl3DViewModel;
+                                    if (layoutViewModel == null) return;
                                     Canvas layoutControlCanvas = LayoutViewModel.ActiveViewerCell.Host;
 
                                     if (move.Length > 0.001)
@@ -2436,8 +2434,8 @@ namespace ViewerControlLayout.ViewModels
 
                                         if (e.OriginalSource is Canvas || e.OriginalSource is System.Windows.Controls.Image)
                                         {
-                                            Scene curScene = layoutViewModel1.ViewerLayoutMgr.GetScene(layoutControlCanvas);
-                                            ViewerCell viewerCell = layoutViewModel1.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
+                                            Scene curScene = layoutViewModel.ViewerLayoutMgr.GetScene(layoutControlCanvas);
+                                            ViewerCell viewerCell = layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
                                                 i => i.PlanTypeIns == DicomPlanes.NONE);
                                             if (curScene != null && viewerCell != null && viewerCell.ActiveScene == curScene)
                                             {
@@ -2455,7 +2453,7 @@ namespace ViewerControlLayout.ViewModels
                                                 tg3d.Children.Add(ry3);
 
                                                 renderModelRotate = tg3d.Value;
-                                                layoutViewModel1.Image3D?.Rotate(
+                                                layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
                                                     (Single)(renderModelRotate.M13), 0.0f,
@@ -2466,10 +2464,10 @@ namespace ViewerControlLayout.ViewModels
                                                     (Single)(renderModelRotate.M32),
                                                     (Single)(renderModelRotate.M33), 0.0f,
                                                     0.0f, 0.0f, 0.0f, 1.0f);
-                                                if (layoutViewModel1.VolumeType != Volume3DType.CPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.MPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.PVR)
-                                                    layoutViewModel1.RefreshVolume();
+                                                if (layoutViewModel.VolumeType != Volume3DType.CPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.MPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.PVR)
+                                                    layoutViewModel.RefreshVolume();
                                                 #endregion
 
                                                 #region 模拟伪3D旋转方案：此方案是通过同时修改所有屏幕空间的模型来实现的，但是模拟旋转的感觉并没有3D旋转的感觉好
@@ -2479,14 +2477,14 @@ namespace ViewerControlLayout.ViewModels
                                                 RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
                                                 RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel1.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel1.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TranformGroup.Children.Add(rx2);
+                                                layoutViewModel.TranformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
 
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel1.TranformGroup;
+                                                    item.Transform = layoutViewModel.TranformGroup;
                                                 }
                                                 #endregion
                                             }
@@ -2545,9 +2543,8 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                    
                                     //3D转动
-                                    LayoutViewControlViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControlViewModel;
-                                    LayoutViewControl3DViewModel layoutViewModel1 = layoutViewModel as LayoutViewControl3DViewModel;
-                                    if (layoutViewModel1 == null) return;
+                                    LayoutViewControl3DViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControl3DViewModel;
+                                    if (layoutViewModel == null) return;
                                     Canvas layoutControlCanvas = LayoutViewModel.ActiveViewerCell.Host;
 
                                     if (move.Length > 0.001)
@@ -2556,8 +2553,8 @@ namespace ViewerControlLayout.ViewModels
 
                                         if (e.OriginalSource is Canvas || e.OriginalSource is System.Windows.Controls.Image)
                                         {
-                                            Scene curScene = layoutViewModel1.ViewerLayoutMgr.GetScene(layoutControlCanvas);
-                                            ViewerCell viewerCell = layoutViewModel1.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
+                                            Scene curScene = layoutViewModel.ViewerLayoutMgr.GetScene(layoutControlCanvas);
+                                            ViewerCell viewerCell = layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
                                                 i => i.PlanTypeIns == DicomPlanes.NONE);
                                             if (curScene != null && viewerCell != null && viewerCell.ActiveScene == curScene)
                                             {
@@ -2575,7 +2572,7 @@ namespace ViewerControlLayout.ViewModels
                                                 tg3d.Children.Add(ry3);
 
                                                 renderModelRotate = tg3d.Value;
-                                                layoutViewModel1.Image3D?.Rotate(
+                                                layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
                                                     (Single)(renderModelRotate.M13), 0.0f,
@@ -2586,10 +2583,10 @@ namespace ViewerControlLayout.ViewModels
                                                     (Single)(renderModelRotate.M32),
                                                     (Single)(renderModelRotate.M33), 0.0f,
                                                     0.0f, 0.0f, 0.0f, 1.0f);
-                                                if (layoutViewModel1.VolumeType != Volume3DType.CPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.MPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.PVR)
-                                                    layoutViewModel1.RefreshVolume();
+                                                if (layoutViewModel.VolumeType != Volume3DType.CPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.MPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.PVR)
+                                                    layoutViewModel.RefreshVolume();
                                                 #endregion
 
                                                 #region 模拟伪3D旋转方案：此方案是通过同时修改所有屏幕空间的模型来实现的，但是模拟旋转的感觉并没有3D旋转的感觉好
@@ -2599,14 +2596,14 @@ namespace ViewerControlLayout.ViewModels
                                                 RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
                                                 RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel1.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel1.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TranformGroup.Children.Add(rx2);
+                                                layoutViewModel.TranformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
 
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel1.TranformGroup;
+                                                    item.Transform = layoutViewModel.TranformGroup;
                                                 }
                                                 #endregion
                                             }
@@ -2674,9 +2671,8 @@ namespace ViewerControlLayout.ViewModels
                                 {
 
                                     //3D转动
-                                    LayoutViewControlViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControlViewModel;
-                                    LayoutViewControl3DViewModel layoutViewModel1 = layoutViewModel as LayoutViewControl3DViewModel;
-                                    if (layoutViewModel1 == null) return;
+                                    LayoutViewControl3DViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControl3DViewModel;
+                                    if (layoutViewModel == null) return;
                                     Canvas layoutControlCanvas = LayoutViewModel.ActiveViewerCell.Host;
 
                                     if (move.Length > 0.001)
@@ -2685,8 +2681,8 @@ namespace ViewerControlLayout.ViewModels
 
                                         if (e.OriginalSource is Canvas || e.OriginalSource is System.Windows.Controls.Image)
                                         {
-                                            Scene curScene = layoutViewModel1.ViewerLayoutMgr.GetScene(layoutControlCanvas);
-                                            ViewerCell viewerCell = layoutViewModel1.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
+                                            Scene curScene = layoutViewModel.ViewerLayoutMgr.GetScene(layoutControlCanvas);
+                                            ViewerCell viewerCell = layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
                                                 i => i.PlanTypeIns == DicomPlanes.NONE);
                                             if (curScene != null && viewerCell != null && viewerCell.ActiveScene == curScene)
                                             {
@@ -2704,7 +2700,7 @@ namespace ViewerControlLayout.ViewModels
                                                 tg3d.Children.Add(ry3);
 
                                                 renderModelRotate = tg3d.Value;
-                                                layoutViewModel1.Image3D?.Rotate(
+                                                layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
                                                     (Single)(renderModelRotate.M13), 0.0f,
@@ -2715,10 +2711,10 @@ namespace ViewerControlLayout.ViewModels
                                                     (Single)(renderModelRotate.M32),
                                                     (Single)(renderModelRotate.M33), 0.0f,
                                                     0.0f, 0.0f, 0.0f, 1.0f);
-                                                if (layoutViewModel1.VolumeType != Volume3DType.CPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.MPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.PVR)
-                                                    layoutViewModel1.RefreshVolume();
+                                                if (layoutViewModel.VolumeType != Volume3DType.CPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.MPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.PVR)
+                                                    layoutViewModel.RefreshVolume();
                                                 #endregion
 
                                                 #region 模拟伪3D旋转方案：此方案是通过同时修改所有屏幕空间的模型来实现的，但是模拟旋转的感觉并没有3D旋转的感觉好
@@ -2728,14 +2724,14 @@ namespace ViewerControlLayout.ViewModels
                                                 RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
                                                 RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel1.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel1.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TranformGroup.Children.Add(rx2);
+                                                layoutViewModel.TranformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
 
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel1.TranformGroup;
+                                                    item.Transform = layoutViewModel.TranformGroup;
                                                 }
                                                 #endregion
                                             }
