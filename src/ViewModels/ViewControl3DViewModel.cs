@@ -2381,8 +2381,8 @@ namespace ViewerControlLayout.ViewModels
                                 else if (LayoutViewModel.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE &&
                                     e.IsLeftAndRightButtonPressed())
                                 {
-                                    Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                    (e.Source as FrameworkElement).Cursor = textCursor;
+                                    Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                    (e.Source as FrameworkElement).Cursor = cursor;
                                     LayoutViewModel.Pan(move);
                                     hitPoint = p;
                                 }
@@ -2390,8 +2390,8 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                     if (e.IsRightButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Pan(move);
                                     }
                                     else if (e.IsMiddleButtonPressed())
@@ -2400,15 +2400,15 @@ namespace ViewerControlLayout.ViewModels
                                         // horizontal drag leaves hitPoint unchanged.
                                         if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                         {
-                                            Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                            (e.Source as FrameworkElement).Cursor = textCursor;
+                                            Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                            (e.Source as FrameworkElement).Cursor = cursor;
                                             LayoutViewModel.Scale(move);
                                         }
                                     }
                                     else if (e.IsLeftButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.ChangeWWWL(move);
                                     }
                                     hitPoint = p;
@@ -2501,8 +2501,8 @@ namespace ViewerControlLayout.ViewModels
                                 else if (LayoutViewModel.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE &&
                                     e.IsLeftAndRightButtonPressed())
                                 {
-                                    Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                    (e.Source as FrameworkElement).Cursor = textCursor;
+                                    Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                    (e.Source as FrameworkElement).Cursor = cursor;
                                     LayoutViewModel.Pan(move);
                                     hitPoint = p;
                                 }
@@ -2511,23 +2511,23 @@ namespace ViewerControlLayout.ViewModels
                                     if (e.IsRightButtonPressed())
                                     {
                                        
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Pan(move);
                                     }
                                     else if (e.IsMiddleButtonPressed())
                                     {
                                         if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                         {
-                                            Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                            (e.Source as FrameworkElement).Cursor = textCursor;
+                                            Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                            (e.Source as FrameworkElement).Cursor = cursor;
                                             LayoutViewModel.Scale(move);
                                         }
                                     }
                                     else if (e.IsLeftButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.ChangeWWWL(move);
                                     }
                                     hitPoint = p;
@@ -2621,8 +2621,8 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                     if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Scale(move);
                                         hitPoint = p;
                                     }
@@ -2630,8 +2630,8 @@ namespace ViewerControlLayout.ViewModels
                                 else if (LayoutViewModel.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE &&
                                     e.IsLeftAndRightButtonPressed())
                                 {
-                                    Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                    (e.Source as FrameworkElement).Cursor = textCursor;
+                                    Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                    (e.Source as FrameworkElement).Cursor = cursor;
                                     LayoutViewModel.Pan(move);
                                     hitPoint = p;
                                 }
@@ -2639,23 +2639,23 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                     if (e.IsRightButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Pan(move);
                                     }
                                     else if (e.IsMiddleButtonPressed())
                                     {
                                         if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                         {
-                                            Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                            (e.Source as FrameworkElement).Cursor = textCursor;
+                                            Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                            (e.Source as FrameworkElement).Cursor = cursor;
                                             LayoutViewModel.Scale(move);
                                         }
                                     }
                                     else if (e.IsLeftButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.ChangeWWWL(move);
                                     }
                                     hitPoint = p;
@@ -2749,8 +2749,8 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                     if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Pan(move);
                                         hitPoint = p;
                                     }
@@ -2758,8 +2758,8 @@ namespace ViewerControlLayout.ViewModels
                                 else if (LayoutViewModel.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE &&
                                     e.IsLeftAndRightButtonPressed())
                                 {
-                                    Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                    (e.Source as FrameworkElement).Cursor = textCursor;
+                                    Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                    (e.Source as FrameworkElement).Cursor = cursor;
                                     LayoutViewModel.Pan(move);
                                     hitPoint = p;
                                 }
@@ -2767,23 +2767,23 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                     if (e.IsRightButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Pan(move);
                                     }
                                     else if (e.IsMiddleButtonPressed())
                                     {
                                         if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                         {
-                                            Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                            (e.Source as FrameworkElement).Cursor = textCursor;
+                                            Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                            (e.Source as FrameworkElement).Cursor = cursor;
                                             LayoutViewModel.Scale(move);
                                         }
                                     }
                                     else if (e.IsLeftButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.ChangeWWWL(move);
                                     }
                                     hitPoint = p;
@@ -2825,8 +2825,8 @@ namespace ViewerControlLayout.ViewModels
                     {
                         case MouseEventState.WWWL:
                             {
-                                Cursor textCursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
-                                (e.Source as FrameworkElement).Cursor = textCursor;
+                                Cursor cursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
+                                (e.Source as FrameworkElement).Cursor = cursor;
                                 LayoutViewModel.ChangeWWWL(move);
                             }
                             break;
@@ -2834,16 +2834,16 @@ namespace ViewerControlLayout.ViewModels
                             {
                                 if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                 {
-                                    Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                    (e.Source as FrameworkElement).Cursor = textCursor;
+                                    Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                    (e.Source as FrameworkElement).Cursor = cursor;
                                     LayoutViewModel.Scale(move);
                                 }
                             }
                             break;
                         case MouseEventState.Move:
                             {
-                                Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                (e.Source as FrameworkElement).Cursor = textCursor;
+                                Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                (e.Source as FrameworkElement).Cursor = cursor;
                                 LayoutViewModel.Pan(move);
                             }
                             break;
