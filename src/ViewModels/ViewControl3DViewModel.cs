@@ -1449,11 +1449,11 @@ namespace ViewerControlLayout.ViewModels
             newCPR.CPRLineNumber = gCPRLineNumber;
 
             //取消原有窗体事件
-            LayoutViewModel.LayoutView.MouseMove -= LayoutView_PreviewMouseMove;
+            LayoutViewModel.LayoutView.MouseMove -= LayoutView_MouseMove;
             // These handlers are detached so that the layout's line drawing receives the mouse
             // without the rotate, pan and window handling running alongside it.
-            LayoutViewModel.LayoutView.MouseDown -= LayoutView_PreviewMouseDown;
-            LayoutViewModel.LayoutView.MouseUp -= LayoutView_PreviewMouseUp;
+            LayoutViewModel.LayoutView.MouseDown -= LayoutView_MouseDown;
+            LayoutViewModel.LayoutView.MouseUp -= LayoutView_MouseUp;
             LayoutViewModel.LayoutView.MouseMove -= LayoutView_AutoAdjustMouseMove;
             //添加响应事件
             // Removed first so that each new line does not subscribe the handler once more.
@@ -2020,9 +2020,9 @@ namespace ViewerControlLayout.ViewModels
             #region 订阅布局控件鼠标事件以及3D类型变化事件
             // These are the same handlers that UpdateMouseEventState detaches and reattaches, so
             // the layout starts in the Default state.
-            LayoutViewModel.LayoutView.MouseMove += LayoutView_PreviewMouseMove;
-            LayoutViewModel.LayoutView.MouseDown += LayoutView_PreviewMouseDown;
-            LayoutViewModel.LayoutView.MouseUp += LayoutView_PreviewMouseUp;
+            LayoutViewModel.LayoutView.MouseMove += LayoutView_MouseMove;
+            LayoutViewModel.LayoutView.MouseDown += LayoutView_MouseDown;
+            LayoutViewModel.LayoutView.MouseUp += LayoutView_MouseUp;
             LayoutViewModel.LayoutView.MouseRightButtonUp += LayoutView_RightMouseUp;
             LayoutViewModel.Selected3DVolumeTypeChanged += LayoutViewModel_Selected3DVolumeTypeChanged;
             LayoutViewModel.EventUpdateSliceNumber += UpdateSliceNumber;
@@ -2109,7 +2109,7 @@ namespace ViewerControlLayout.ViewModels
             IsCheckedVRT = true;
         }
 
-        private void LayoutView_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        private void LayoutView_MouseDown(object sender, MouseButtonEventArgs e)
         {
             try
             {
@@ -2187,7 +2187,7 @@ namespace ViewerControlLayout.ViewModels
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void LayoutView_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+        private void LayoutView_MouseUp(object sender, MouseButtonEventArgs e)
         {
             try
             {
@@ -2240,7 +2240,7 @@ namespace ViewerControlLayout.ViewModels
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void LayoutView_PreviewMouseMove(object sender, MouseEventArgs e)
+        private void LayoutView_MouseMove(object sender, MouseEventArgs e)
         {
             try
             {
@@ -2879,9 +2879,9 @@ namespace ViewerControlLayout.ViewModels
             // Every handler is detached before the switch below reattaches the ones it needs.
             // Removing a handler that is not attached does nothing, so a handler can never end up
             // attached twice, however often the state changes.
-            LayoutViewModel.LayoutView.MouseMove -= LayoutView_PreviewMouseMove;
-            LayoutViewModel.LayoutView.MouseDown -= LayoutView_PreviewMouseDown;
-            LayoutViewModel.LayoutView.MouseUp-= LayoutView_PreviewMouseUp;
+            LayoutViewModel.LayoutView.MouseMove -= LayoutView_MouseMove;
+            LayoutViewModel.LayoutView.MouseDown -= LayoutView_MouseDown;
+            LayoutViewModel.LayoutView.MouseUp-= LayoutView_MouseUp;
             LayoutViewModel.LayoutView.MouseMove -= LayoutView_AutoAdjustMouseMove;
 
             // The scene manager is always put back to Default before the new state is applied.
@@ -2897,18 +2897,18 @@ namespace ViewerControlLayout.ViewModels
                 case MouseEventState.Move:
                     // A null param means the call came from code or from a navigation tool
                     // (rotate, window, zoom, pan). Here this view model handles the drag itself,
-                    // so the three preview handlers are reattached. A non-null command parameter
+                    // so the three drag handlers are reattached. A non-null command parameter
                     // hands the state to the ROI layer instead and leaves these handlers detached.
                     // In that case hitDown is never set and the drag code in
-                    // LayoutView_PreviewMouseMove stays idle.
+                    // LayoutView_MouseMove stays idle.
                     if (param == null) //非测量类型，需要手动控制停止操作
                     {
                         LayoutViewModel.ViewerSceneMgr.StopImageOperation();
 
                         //重新指定操作区上的事件
-                        LayoutViewModel.LayoutView.MouseDown += LayoutView_PreviewMouseDown;
-                        LayoutViewModel.LayoutView.MouseUp += LayoutView_PreviewMouseUp;
-                        LayoutViewModel.LayoutView.MouseMove += LayoutView_PreviewMouseMove;
+                        LayoutViewModel.LayoutView.MouseDown += LayoutView_MouseDown;
+                        LayoutViewModel.LayoutView.MouseUp += LayoutView_MouseUp;
+                        LayoutViewModel.LayoutView.MouseMove += LayoutView_MouseMove;
                     }
                     else
                     {
