@@ -1193,7 +1193,7 @@ namespace ViewerControlLayout.ViewModels
         /// values.
         /// </summary>
         private int _sliceNumber = 20;//slicenumber变化
-        private float st = 0.5f;//切片厚度变化
+        private float _sliceThickness = 0.5f;//切片厚度变化
         private WWWLModel selectWWWL = new WWWLModel();
         public ObservableCollection<WWWLModel> WWWLSource3 { get; } = new ObservableCollection<WWWLModel>();
         private bool _canChangeWwwl = true;
@@ -1597,13 +1597,13 @@ namespace ViewerControlLayout.ViewModels
                 // therefore exists before Close is called on it.
                 Task.Run(async () =>
                 {
-                    var res = LayoutViewModel.SaveMPRImage(BatchPlane, SliceNumber, Interval, SliceThickness, SelectedMPRMain.MprRectangle, BSVM.SeriseNumber, BSVM.SeriseComment, IsSaveChecked);
+                    var folder = LayoutViewModel.SaveMPRImage(BatchPlane, SliceNumber, Interval, SliceThickness, SelectedMPRMain.MprRectangle, BSVM.SeriseNumber, BSVM.SeriseComment, IsSaveChecked);
                     // A null result skips the import. Directory.Exists below returns false for
                     // null, so the cleanup is skipped too.
-                    if (res != null && _container != null)
+                    if (folder != null && _container != null)
                     {
                         IDicomMedia media = _container.Resolve<IDicomMedia>();
-                        await media.ImportFromDirectoryAsync(new DirectoryInfo(res));
+                        await media.ImportFromDirectoryAsync(new DirectoryInfo(folder));
                     }
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -1615,13 +1615,13 @@ namespace ViewerControlLayout.ViewModels
                     });
                     // The reformatted files are only a staging copy for the import. The folder is
                     // emptied and removed once the import has finished.
-                    if (Directory.Exists(res))
+                    if (Directory.Exists(folder))
                     {
-                        foreach (var file in Directory.GetFileSystemEntries(res))
+                        foreach (var file in Directory.GetFileSystemEntries(folder))
                         {
                             File.Delete(file);
                         }
-                        Directory.Delete(res);
+                        Directory.Delete(folder);
                     }
                 }).ContinueWith(t => CloseProgressOnFailure(t, wnd), TaskScheduler.FromCurrentSynchronizationContext());
                 // This call blocks until the worker, or on a failure the continuation, closes the
@@ -1980,7 +1980,7 @@ namespace ViewerControlLayout.ViewModels
         {
             get
             {
-                return st;
+                return _sliceThickness;
             }
             set
             {
@@ -1988,8 +1988,8 @@ namespace ViewerControlLayout.ViewModels
                 // applied, rounded to two decimals, and it can differ from the value requested.
                 if (value >= 0.1)
                 {
-                    st = LayoutViewModel.SetMPRSliceThickness(value);
-                    st = (float)Math.Round(st, 2);
+                    _sliceThickness = LayoutViewModel.SetMPRSliceThickness(value);
+                    _sliceThickness = (float)Math.Round(_sliceThickness, 2);
                     RaisePropertyChanged("SliceThickness");
                 }
             }
@@ -2076,15 +2076,15 @@ namespace ViewerControlLayout.ViewModels
             if (lutList.Count() > 0)
                 lut = lutList.FirstOrDefault();
 
-            var processView = new ProgressBarView();
-            processView.Owner = Application.Current.MainWindow;
-            processView.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            processView.Show();
+            var progressView = new ProgressBarView();
+            progressView.Owner = Application.Current.MainWindow;
+            progressView.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            progressView.Show();
             LayoutViewModel.ClearCameraTransform();
             // The progress window is modeless and stays open until initialisation finishes. The
             // camera transform is cleared before the new data is loaded.
             await LayoutViewModel.InitializeAsync(lut, _dispatcher, SelectedPath);
-            processView.Close();
+            progressView.Close();
             // Clearing the batch plane after loading also switches batch mode off.
             BatchPlane = DicomPlanes.NONE;
         }
@@ -3062,8 +3062,8 @@ namespace ViewerControlLayout.ViewModels
                                 // the frame index, so frame 7 ends in "0007". Every frame in the
                                 // series shares the same prefix. From frame 10000 on, the suffix
                                 // has five digits and the UID grows by one character.
-                                string cursopInstanceUID = sopInstanceUID.Remove(sopInstanceUID.Length - 4) + j.ToString("0000");//修改SOPINSTANCEUID末四位为j
-                                dataset.AddOrUpdate(DicomTag.SOPInstanceUID, cursopInstanceUID);
+                                string frameSopInstanceUID = sopInstanceUID.Remove(sopInstanceUID.Length - 4) + j.ToString("0000");//修改SOPINSTANCEUID末四位为j
+                                dataset.AddOrUpdate(DicomTag.SOPInstanceUID, frameSopInstanceUID);
                                 dataset.AddOrUpdate(DicomTag.SeriesNumber, BSVM.SeriseNumber);
                                 dataset.AddOrUpdate(DicomTag.InstanceNumber, (j + 1).ToString());
                                 // The batch image count goes into this private tag as an unsigned
@@ -3074,7 +3074,7 @@ namespace ViewerControlLayout.ViewModels
                                 DicomFile dicomFile = new DicomFile(dataset);
                           
                                 Directory.CreateDirectory(absPath);
-                                dicomFile.Save(absPath + cursopInstanceUID + ".dcm");
+                                dicomFile.Save(absPath + frameSopInstanceUID + ".dcm");
                             }//完成batch
                              //还原体数据
                             Application.Current.Dispatcher.Invoke(() =>
@@ -3347,7 +3347,7 @@ namespace ViewerControlLayout.ViewModels
         /// </summary>
         public static void Post4SaveImage(string url, string json_data_result)
         {
-            string resault = "";
+            string responseText = "";
             json_data_result = json_data_result;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";
@@ -3365,10 +3365,10 @@ namespace ViewerControlLayout.ViewModels
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             // For an error status, GetResponse throws WebException, which reaches the caller's
             // catch. The response body is read but not returned.
-            Stream stream1 = response.GetResponseStream();
-            using (StreamReader sr = new StreamReader(stream1, Encoding.UTF8))
+            Stream responseStream = response.GetResponseStream();
+            using (StreamReader sr = new StreamReader(responseStream, Encoding.UTF8))
             {
-                resault = sr.ReadToEnd();
+                responseText = sr.ReadToEnd();
             }
         }
 
