@@ -810,7 +810,7 @@ namespace ViewerControlLayout
             _mprExtents[number] = (float)(bounds.Height * _volume.SpacingX);
             _mprRectangleNumber = number;
             SelectedMprRectangle = plane;
-            SliceNumber = (int)UpdateMPRSliceNumber(Interval);
+            SliceNumber = UpdateMPRSliceNumber(Interval);
             EventUpdateSliceNumber?.Invoke();
         }
 
@@ -836,7 +836,7 @@ namespace ViewerControlLayout
                 cell.ActiveScene.GetSceneImage().ShowCertainRectangle(cell.PlanTypeIns == plane ? number : 99999);
             rectangle = mprRectangle;
             _mprRectangleNumber = number;
-            SliceNumber = (int)UpdateMPRSliceNumber(Interval);
+            SliceNumber = UpdateMPRSliceNumber(Interval);
             EventUpdateSliceNumber?.Invoke();
             RefreshVolume();
         }

@@ -1230,7 +1230,7 @@ namespace ViewerControlLayout.ViewModels
                         // The slice count comes from the layout, which derives it from the new
                         // interval. When this assignment returns, SliceNumber has reset
                         // CanChangeInterval to true.
-                        SliceNumber = (int)this.LayoutViewModel.UpdateMPRSliceNumber(value);
+                        SliceNumber = this.LayoutViewModel.UpdateMPRSliceNumber(value);
                         // This is reopened here because SliceNumber cleared it while running
                         // inside this setter.
                         this.CanChangeSliceNumber = true;
@@ -2051,7 +2051,7 @@ namespace ViewerControlLayout.ViewModels
         /// </summary>
         public void UpdateSliceThickness()
         {
-            SliceThickness = (float)LayoutViewModel.GetMPRSliceThickness();
+            SliceThickness = LayoutViewModel.GetMPRSliceThickness();
         }
 
         public MPRRectangleListInfo GetSelectedMPRRectangleListInfo()
@@ -3224,7 +3224,7 @@ namespace ViewerControlLayout.ViewModels
                     // A name without an extension makes Split return a single element, so index 1
                     // throws and the catch below reports it.
                     var saveType = Path.GetExtension(sfDlg.FileName).Split('.')[1];
-                    ImageHelper.SaveUIAsPicture(_curViewControl3DVM.ActiveViewer.DrawingAreaCanvas, (int)_curViewControl3DVM.ActiveViewer.ActualWidth, (int)_curViewControl3DVM.ActiveViewer.ActualHeight, saveType, sfDlg.FileName.ToString());
+                    ImageHelper.SaveUIAsPicture(_curViewControl3DVM.ActiveViewer.DrawingAreaCanvas, (int)_curViewControl3DVM.ActiveViewer.ActualWidth, (int)_curViewControl3DVM.ActiveViewer.ActualHeight, saveType, sfDlg.FileName);
 
                     messagebox.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("SaveSuccessKey").ToString(),
                         TranslationManager.Instance.TranslationProvider.Translate("TipsKey").ToString(),
