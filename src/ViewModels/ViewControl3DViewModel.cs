@@ -3565,10 +3565,10 @@ namespace ViewerControlLayout.ViewModels
         {
             try
             {
-                // In the WPF Key enum, 90 to 101 are F1 to F12. The preset is matched by the key's
+                // Only F1 to F12 are taken. The preset is matched by the key's
                 // name, such as "F5". F10 comes as Key.System, with the key in SystemKey.
                 Key key = e.Key == Key.System ? e.SystemKey : e.Key;
-                if (Convert.ToInt32(key) >= 90 && Convert.ToInt32(key) <= 101)
+                if (key >= Key.F1 && key <= Key.F12)
                 {
                     WWWLModel model = null;
                     try
