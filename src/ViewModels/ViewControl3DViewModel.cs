@@ -3348,7 +3348,6 @@ namespace ViewerControlLayout.ViewModels
         public static void Post4SaveImage(string url, string json_data_result)
         {
             string responseText = "";
-            json_data_result = json_data_result;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";
             request.ContentType = "application/json";
