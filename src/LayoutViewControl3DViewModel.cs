@@ -492,7 +492,7 @@ namespace ViewerControlLayout
             RepealAllMask();
         }
 
-        public void TurnLinghtOn(bool on)
+        public void TurnLightOn(bool on)
         {
             _isLightOn = on;
             var vrt = Image3D as VrtVolume;

@@ -103,7 +103,7 @@ namespace ViewerControlLayout
         }
 
         /// <summary>
-        /// Shades the rendering by the preset's light (TurnLinghtOn).
+        /// Shades the rendering by the preset's light (TurnLightOn).
         /// </summary>
         public void EnableLighting(bool isLighting)
         {

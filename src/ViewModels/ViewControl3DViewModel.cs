@@ -1064,7 +1064,7 @@ namespace ViewerControlLayout.ViewModels
                 SetProperty(ref _turnLightOn, value, "TurnLightOn");
                 // The layout is updated and the volume re-rendered on every assignment, including
                 // assignments that leave the value unchanged.
-                LayoutViewModel.TurnLinghtOn(_turnLightOn);
+                LayoutViewModel.TurnLightOn(_turnLightOn);
                 LayoutViewModel.RefreshVolume();
             }
         }
