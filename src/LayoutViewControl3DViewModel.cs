@@ -500,7 +500,7 @@ namespace ViewerControlLayout
                 vrt.EnableLighting(on);
         }
 
-        public void SetRevolution(Resolution resolution)
+        public void SetResolution(Resolution resolution)
         {
             Image3D?.SetResolution(resolution);
         }

@@ -2134,7 +2134,7 @@ namespace ViewerControlLayout.ViewModels
                  && layoutViewModel.VolumeType != Volume3DType.MPR
                  && layoutViewModel.VolumeType != Volume3DType.CPR)
                 {
-                    layoutViewModel.SetRevolution(Resolution.Low);
+                    layoutViewModel.SetResolution(Resolution.Low);
                     layoutViewModel.RefreshVolume();
                 }
             }
@@ -2219,7 +2219,7 @@ namespace ViewerControlLayout.ViewModels
                         && layoutViewModel.VolumeType != Volume3DType.MPR
                         && layoutViewModel.VolumeType != Volume3DType.CPR)
                     {
-                        layoutViewModel.SetRevolution(Resolution.High);
+                        layoutViewModel.SetResolution(Resolution.High);
                         layoutViewModel.RefreshVolume();
                     }
                 }
