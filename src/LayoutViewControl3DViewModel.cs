@@ -630,7 +630,7 @@ namespace ViewerControlLayout
         #endregion
 
         #region mouse, ROI, labels
-        public void UpdateRoiOperateion(MouseEventState state)
+        public void UpdateRoiOperation(MouseEventState state)
         {
             ViewerSceneMgr.UpdateMouseEventState(state);
         }

@@ -242,10 +242,10 @@ namespace ViewerControlLayout
             }
         }
 
-        public static void UpdateRoiOperateion(this LayoutViewControlViewModel LayoutViewModel, MouseEventState state)
+        public static void UpdateRoiOperation(this LayoutViewControlViewModel LayoutViewModel, MouseEventState state)
         {
             LayoutViewControl3DViewModel viewModel3D = LayoutViewModel as LayoutViewControl3DViewModel;
-            viewModel3D.UpdateRoiOperateion(state);
+            viewModel3D.UpdateRoiOperation(state);
         }
 
         public static void RotateLayoutViewModel(this LayoutViewControlViewModel LayoutViewModel, int angle)

@@ -2912,14 +2912,14 @@ namespace ViewerControlLayout.ViewModels
                     }
                     else
                     {
-                        LayoutViewModel.UpdateRoiOperateion(state);
+                        LayoutViewModel.UpdateRoiOperation(state);
                     }
                     break;
                 // Measurement and drawing states (angle, rectangle, polygon, text and the rest)
                 // always go to the ROI layer, whatever param is. MPR() passes 1 with DefaultPVR,
                 // so it also lands here.
                 default:
-                    LayoutViewModel.UpdateRoiOperateion(state);
+                    LayoutViewModel.UpdateRoiOperation(state);
                     break;
             }
         }
