@@ -61,7 +61,7 @@ namespace ViewerControlLayout
 
         public LayoutViewControl3DViewModel(LayoutViewControl layoutView) : base(layoutView, DisplayTabType.DTT_3D)
         {
-            LayoutView.PreviewMouseDown += (sender, e) => IsButtomPressed = true;
+            LayoutView.PreviewMouseDown += (sender, e) => IsButtonPressed = true;
             LayoutView.PreviewMouseLeftButtonDown += LayoutView_MaskMouseDown;
             LayoutView.PreviewMouseMove += LayoutView_MaskMouseMove;
             LayoutView.PreviewMouseLeftButtonUp += LayoutView_MaskMouseUp;
@@ -122,7 +122,7 @@ namespace ViewerControlLayout
         /// <summary>
         /// Set by a button press in the layout; a CPR line is only started after one.
         /// </summary>
-        public bool IsButtomPressed { get; set; }
+        public bool IsButtonPressed { get; set; }
         public int gCPRLineNumber { get; set; }
         public DicomPlanes gPlanTypeIns { get; set; }
         public DicomPlanes SelectedMprRectangle { get; set; }

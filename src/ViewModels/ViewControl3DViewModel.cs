@@ -1424,7 +1424,7 @@ namespace ViewerControlLayout.ViewModels
             InteractorSelectorVM.IsCheckedNormal = true;
             // A line is created only after the layout has seen a button press. The flag is cleared
             // at the end, so one press makes at most one new line.
-            if (LayoutViewModel.IsButtomPressed == false)
+            if (LayoutViewModel.IsButtonPressed == false)
                 return;
 
             SelectedVolume3DType = Volume3DType.CPR;
@@ -1465,7 +1465,7 @@ namespace ViewerControlLayout.ViewModels
             ListCPRMain.Add(newCPR);
             SelectedCPRMain = newCPR;
 
-            LayoutViewModel.IsButtomPressed = false;
+            LayoutViewModel.IsButtonPressed = false;
         }
 
         public DelegateCommand MPRCommand
