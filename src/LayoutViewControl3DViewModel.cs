@@ -94,7 +94,7 @@ namespace ViewerControlLayout
         /// <summary>
         /// The rotations of the volume cell's 3D models, accumulated until ClearCameraTransform.
         /// </summary>
-        public Transform3DGroup TranformGroup { get; private set; } = new Transform3DGroup();
+        public Transform3DGroup TransformGroup { get; private set; } = new Transform3DGroup();
 
         /// <summary>
         /// Pan and zoom act on every scene; the layout's border turns blue.
@@ -383,12 +383,12 @@ namespace ViewerControlLayout
         /// </summary>
         public void ClearCameraTransform()
         {
-            TranformGroup = new Transform3DGroup();
+            TransformGroup = new Transform3DGroup();
             foreach (var cell in ViewerLayoutMgr.DisplayedCells)
             {
                 var models = cell.GetViewer().GetViewPort3D().Children.OfType<ModelVisual3D>().First().Content as Model3DGroup;
                 foreach (var model in models.Children)
-                    model.Transform = TranformGroup;
+                    model.Transform = TransformGroup;
             }
         }
         #endregion

@@ -219,10 +219,10 @@ namespace ViewerControlLayout
                         Viewport3D viewport3d1 = activeViewerCell.GetViewer().GetViewPort3D();
                         RotateTransform3D rotateTransfromX1 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (delta.Y / 6)));
                         RotateTransform3D rotateTransfromY1 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (delta.X / 6)));
-                        // TranformGroup accumulates across calls, so each drag appends two more
+                        // TransformGroup accumulates across calls, so each drag appends two more
                         // rotations and the model keeps its total orientation.
-                        viewModel3D.TranformGroup.Children.Add(rotateTransfromX1);
-                        viewModel3D.TranformGroup.Children.Add(rotateTransfromY1);
+                        viewModel3D.TransformGroup.Children.Add(rotateTransfromX1);
+                        viewModel3D.TransformGroup.Children.Add(rotateTransfromY1);
                         // Expects the first child of the viewport to be a ModelVisual3D whose
                         // content is a Model3DGroup. Any other visual there throws.
                         var modelCollection = (viewport3d1.Children.First() as ModelVisual3D).Content as Model3DGroup;
@@ -233,7 +233,7 @@ namespace ViewerControlLayout
                         {
                             // Every child shares the same accumulated group, so all models rotate
                             // together.
-                            child.Transform = viewModel3D.TranformGroup;
+                            child.Transform = viewModel3D.TransformGroup;
                         }
                     }
 

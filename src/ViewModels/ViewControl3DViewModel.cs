@@ -2352,8 +2352,8 @@ namespace ViewerControlLayout.ViewModels
                                                 // every move. The models therefore carry the sum of
                                                 // every step since the group was last cleared, not
                                                 // just this event's step.
-                                                layoutViewModel.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TransformGroup.Children.Add(rx2);
+                                                layoutViewModel.TransformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d =mc3[1] as GeometryModel3D;
                                                 
@@ -2362,7 +2362,7 @@ namespace ViewerControlLayout.ViewModels
                                                 // turn as one.
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel.TranformGroup;
+                                                    item.Transform = layoutViewModel.TransformGroup;
                                                 }
                                                 #endregion
                                             }
@@ -2477,14 +2477,14 @@ namespace ViewerControlLayout.ViewModels
                                                 RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
                                                 RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TransformGroup.Children.Add(rx2);
+                                                layoutViewModel.TransformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
 
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel.TranformGroup;
+                                                    item.Transform = layoutViewModel.TransformGroup;
                                                 }
                                                 #endregion
                                             }
@@ -2596,14 +2596,14 @@ namespace ViewerControlLayout.ViewModels
                                                 RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
                                                 RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TransformGroup.Children.Add(rx2);
+                                                layoutViewModel.TransformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
 
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel.TranformGroup;
+                                                    item.Transform = layoutViewModel.TransformGroup;
                                                 }
                                                 #endregion
                                             }
@@ -2724,14 +2724,14 @@ namespace ViewerControlLayout.ViewModels
                                                 RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
                                                 RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TransformGroup.Children.Add(rx2);
+                                                layoutViewModel.TransformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
 
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel.TranformGroup;
+                                                    item.Transform = layoutViewModel.TransformGroup;
                                                 }
                                                 #endregion
                                             }
