@@ -73,7 +73,7 @@ namespace ViewerControlLayout
             ViewerSceneMgr.SceneCollection.ForEach(s => s.UpdateClickEventState(state));
         }
 
-        public void UpdateClickEventForSheiftSelect(ClickEventState state)
+        public void UpdateClickEventForShiftSelect(ClickEventState state)
         {
             foreach (var scene in GetSelectedScenes())
                 scene.UpdateClickEventState(state);
@@ -84,7 +84,7 @@ namespace ViewerControlLayout
             ViewerSceneMgr.SceneCollection.ForEach(s => s.ApplyWWWL(ww, wl));
         }
 
-        public void ApplyWWAndWLForSheiftSelect(double ww, double wl)
+        public void ApplyWWAndWLForShiftSelect(double ww, double wl)
         {
             foreach (var scene in GetSelectedScenes())
                 scene.ApplyWWWL(ww, wl);

@@ -272,7 +272,7 @@ namespace ViewerControlLayout
             }
             else
             {
-                LayoutViewModel.UpdateClickEventForSheiftSelect(state);
+                LayoutViewModel.UpdateClickEventForShiftSelect(state);
             }
         }
 
@@ -297,7 +297,7 @@ namespace ViewerControlLayout
             }
             else
             {
-                LayoutViewModel.UpdateClickEventForSheiftSelect(clickState);
+                LayoutViewModel.UpdateClickEventForShiftSelect(clickState);
             }
         }
 
@@ -313,7 +313,7 @@ namespace ViewerControlLayout
             }
             else
             {
-                LayoutViewModel.UpdateClickEventForSheiftSelect(ClickEventState.ELB_SingleClicked);
+                LayoutViewModel.UpdateClickEventForShiftSelect(ClickEventState.ELB_SingleClicked);
             }
         }
 
@@ -462,7 +462,7 @@ namespace ViewerControlLayout
                 }
                 else
                 {
-                    layoutViewModel.ApplyWWAndWLForSheiftSelect(ww, wl);
+                    layoutViewModel.ApplyWWAndWLForShiftSelect(ww, wl);
                 }
             }
         }
@@ -504,7 +504,7 @@ namespace ViewerControlLayout
             }
             else
             {
-                LayoutViewModel.UpdateClickEventForSheiftSelect(ClickEventState.ELB_RemoveAll);
+                LayoutViewModel.UpdateClickEventForShiftSelect(ClickEventState.ELB_RemoveAll);
             }
         }
     }
