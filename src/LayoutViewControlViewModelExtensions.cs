@@ -16,7 +16,7 @@ namespace ViewerControlLayout
     /// Gesture handlers attached to layout view models. Most of them cast the model to
     /// LayoutViewControl3DViewModel without a null check, so they expect a 3D layout model.
     /// </summary>
-    public static class LayoutViewControlViewModelExtenstions
+    public static class LayoutViewControlViewModelExtensions
     {
         /// <summary>
         /// Pushes every series' datasets into the scene manager before recording image counts. The
