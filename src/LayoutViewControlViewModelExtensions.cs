@@ -347,7 +347,7 @@ namespace ViewerControlLayout
         /// <summary>
         /// Public static mutable flag shared by every layout.
         /// </summary>
-        public static bool IsFiretTimeChangeWWWL_3D = true;
+        public static bool IsFirstTimeChangeWWWL_3D = true;
 
         public static void ChangeWWWL(this LayoutViewControlViewModel layoutViewModel, Vector delta)
         {
