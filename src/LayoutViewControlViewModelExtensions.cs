@@ -143,8 +143,7 @@ namespace ViewerControlLayout
                     }
                     else
                     {
-                        LayoutViewControl3DViewModel vm = LayoutViewModel as LayoutViewControl3DViewModel;
-                        if (!vm.IsLinkage)
+                        if (!layoutViewModel3D.IsLinkage)
                         {
                             if (LayoutViewModel.CurrentActiveScene != null)
                             {
