@@ -184,13 +184,13 @@ namespace ViewerControlLayout
             if (delta.Length > 0.001)
             {
                 viewerHost.CaptureMouse();
-                Scene axialScene = LayoutViewModel.ViewerLayoutMgr.GetScene(viewerHost);
+                Scene hostScene = LayoutViewModel.ViewerLayoutMgr.GetScene(viewerHost);
                 // Rotation only proceeds when the scene under the host belongs to the first volume
                 // cell.
-                ViewerCell activeViewerCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells.Where(i => i.PlanTypeIns == DicomPlanes.UNKNOWN).FirstOrDefault();
-                if (axialScene != null && activeViewerCell != null)
+                ViewerCell volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells.Where(i => i.PlanTypeIns == DicomPlanes.UNKNOWN).FirstOrDefault();
+                if (hostScene != null && volumeCell != null)
                 {
-                    if (activeViewerCell.ActiveScene == axialScene)
+                    if (volumeCell.ActiveScene == hostScene)
                     {
                         if (viewModel3D.VolumeType != Volume3DType.PVR)
                         {
@@ -215,7 +215,7 @@ namespace ViewerControlLayout
 
                         viewModel3D.RefreshVolume();
 
-                        Viewport3D viewport3d1 = activeViewerCell.GetViewer().GetViewPort3D();
+                        Viewport3D viewport3d1 = volumeCell.GetViewer().GetViewPort3D();
                         RotateTransform3D rotateTransfromX1 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (delta.Y / 6)));
                         RotateTransform3D rotateTransfromY1 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (delta.X / 6)));
                         // TransformGroup accumulates across calls, so each drag appends two more
