@@ -198,13 +198,13 @@ namespace ViewerControlLayout
                             // horizontal drag about Y. For example, a drag of (12, -30) gives +5°
                             // about X and +2° about Y. The renderer gets the negated X angle of
                             // the viewport rotation below.
-                            RotateTransform3D rotateTransfromX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (-delta.Y / 6)));
-                            RotateTransform3D rotateTransfromY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (delta.X / 6)));
-                            Transform3DGroup transfromGroup = new Transform3DGroup();
+                            RotateTransform3D rotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (-delta.Y / 6)));
+                            RotateTransform3D rotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (delta.X / 6)));
+                            Transform3DGroup transformGroup = new Transform3DGroup();
 
-                            transfromGroup.Children.Add(rotateTransfromX);
-                            transfromGroup.Children.Add(rotateTransfromY);
-                            var m = transfromGroup.Value;
+                            transformGroup.Children.Add(rotateTransformX);
+                            transformGroup.Children.Add(rotateTransformY);
+                            var m = transformGroup.Value;
                             // Passes the 3×3 rotation part of the combined transform as a 4×4
                             // matrix with zero translation, laid out row by row.
                             viewModel3D.Image3D?.Rotate((float)m.M11, (float)m.M12, (float)m.M13, 0,
@@ -215,16 +215,16 @@ namespace ViewerControlLayout
 
                         viewModel3D.RefreshVolume();
 
-                        Viewport3D viewport3d1 = volumeCell.GetViewer().GetViewPort3D();
-                        RotateTransform3D rotateTransfromX1 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (delta.Y / 6)));
-                        RotateTransform3D rotateTransfromY1 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (delta.X / 6)));
+                        Viewport3D viewport3d = volumeCell.GetViewer().GetViewPort3D();
+                        RotateTransform3D modelRotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (delta.Y / 6)));
+                        RotateTransform3D modelRotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (delta.X / 6)));
                         // TransformGroup accumulates across calls, so each drag appends two more
                         // rotations and the model keeps its total orientation.
-                        viewModel3D.TransformGroup.Children.Add(rotateTransfromX1);
-                        viewModel3D.TransformGroup.Children.Add(rotateTransfromY1);
+                        viewModel3D.TransformGroup.Children.Add(modelRotateTransformX);
+                        viewModel3D.TransformGroup.Children.Add(modelRotateTransformY);
                         // Expects the first child of the viewport to be a ModelVisual3D whose
                         // content is a Model3DGroup. Any other visual there throws.
-                        var modelCollection = (viewport3d1.Children.First() as ModelVisual3D).Content as Model3DGroup;
+                        var modelCollection = (viewport3d.Children.First() as ModelVisual3D).Content as Model3DGroup;
                         var children = modelCollection.Children;
 
                         GeometryModel3D interestModel = children[1] as GeometryModel3D;
