@@ -338,9 +338,9 @@ namespace ViewerControlLayout
             }
         }
 
-        private static void SetSingleImageInvert(Scene se)
+        private static void SetSingleImageInvert(Scene scene)
         {
-            se.IsInvertFlag = !se.IsInvertFlag;
+            scene.IsInvertFlag = !scene.IsInvertFlag;
         }
 
         /// <summary>
