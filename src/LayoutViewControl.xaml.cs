@@ -51,21 +51,21 @@ namespace ViewerControlLayout
         /// </summary>
         public Size GetCellSize(int row, int column)
         {
-            double with = 0;
+            double width = 0;
             double height = 0;
             // Width stays NaN unless set explicitly, so the rendered size is used instead. The
             // scrollbar width must be set too, or the result is NaN.
             if (double.IsNaN(this.Width))
             {
-                with = (this.ActualWidth - this._scrollbar.Width) / column - 2;
+                width = (this.ActualWidth - this._scrollbar.Width) / column - 2;
                 height = this.ActualHeight / row - 2;
             }
             else
             {
-                with = (this.Width - this._scrollbar.Width) / column - 2;
+                width = (this.Width - this._scrollbar.Width) / column - 2;
                 height = this.Height / row - 2;
             }
-            return new Size(with, height);
+            return new Size(width, height);
         }
         /// <summary>
         /// 重置布局
