@@ -81,9 +81,9 @@ namespace ViewerControlLayout.ViewModels
             set 
             { 
                 selectedFontSize = value;                
-                var result = SelectedFontSizeChanged;
+                var handler = SelectedFontSizeChanged;
                 // Listeners are notified before the property-change notification for bindings.
-                if (null != result) result(this, new FontSizeChangedEventArgs(selectedFontSize));
+                if (null != handler) handler(this, new FontSizeChangedEventArgs(selectedFontSize));
                 RaisePropertyChanged("SelectedFontSize");
             }
         }
