@@ -156,9 +156,9 @@ namespace ViewerControlLayout.ViewModels
         {
             TextBox textbox = obj as TextBox;
 
-            double text = 0.0f;
+            double angle = 0.0f;
 
-            int imageLayer = 0;
+            int imageCount = 0;
             // Runs when the angle or image-count box loses focus and clamps its text; angles go to
             // 10 to 360, counts to 1 to 36, and empty, unparsable or space-containing text falls
             // back to the default.
@@ -166,7 +166,7 @@ namespace ViewerControlLayout.ViewModels
             {
                 if (!string.IsNullOrEmpty(textbox.Text))
                 {
-                    if (!double.TryParse(textbox.Text, out text))
+                    if (!double.TryParse(textbox.Text, out angle))
                     {
                         textbox.Text = "360";
                         return;
@@ -198,7 +198,7 @@ namespace ViewerControlLayout.ViewModels
                 {
                     // An unparsable count is reset to "1" without returning, so the range checks
                     // below then run against "1".
-                    if (!Int32.TryParse(textbox.Text, out imageLayer))
+                    if (!Int32.TryParse(textbox.Text, out imageCount))
                     {
                         textbox.Text = "1";
                     }
