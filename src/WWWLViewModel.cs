@@ -557,10 +557,10 @@ namespace ViewerControlLayout
         }
         private void ClearOperateKey()
         {
-            CleatKeyDown(GWwwlModel.Id);
+            ClearKeyDown(GWwwlModel.Id);
             SelectKey = Key.None;
         }
-        private void CleatKeyDown(string id)
+        private void ClearKeyDown(string id)
         {
             // Same as SetKeyDown, but writes an empty string, which means no shortcut.
             WWWLModel wWWLModel = WWWLSettings.FirstOrDefault(s => s.Id == id);
