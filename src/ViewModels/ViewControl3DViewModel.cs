@@ -355,7 +355,7 @@ namespace ViewerControlLayout.ViewModels
                 }));
             }
         }
-        private DelegateCommand<Object> roateCommand;
+        private DelegateCommand<Object> rotateCommand;
         /// <summary>
         /// 模型旋转命令
         /// </summary>
@@ -363,7 +363,7 @@ namespace ViewerControlLayout.ViewModels
         {
             get
             {
-                return roateCommand ?? (this.roateCommand = new DelegateCommand<Object>((obj) =>
+                return rotateCommand ?? (this.rotateCommand = new DelegateCommand<Object>((obj) =>
                 {
                     if (InteractorSelectorVM.IsCheckedRotate)
                         UpdateMouseEventState(obj, MouseEventState.Rotate);
@@ -371,7 +371,7 @@ namespace ViewerControlLayout.ViewModels
             }
         }
 
-        private DelegateCommand saveImageComand;
+        private DelegateCommand saveImageCommand;
         /// <summary>
         /// 保存图像命令
         /// </summary>
@@ -379,7 +379,7 @@ namespace ViewerControlLayout.ViewModels
         {
             get
             {
-                return saveImageComand ?? (this.saveImageComand =
+                return saveImageCommand ?? (this.saveImageCommand =
                     new DelegateCommand(SaveImage));
             }
         }
