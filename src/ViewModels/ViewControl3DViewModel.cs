@@ -54,7 +54,7 @@ namespace ViewerControlLayout.ViewModels
         public InteractorSelectorViewModel InteractorSelectorVM { get; } = new InteractorSelectorViewModel();
 
         #region 命令定义
-        private LayoutViewControl3DViewModel _curViewControl3DVM=null;
+        private LayoutViewControl3DViewModel _curLayoutViewModel=null;
         public LayoutViewControl _layoutViewCtl;
         public Dispatcher _dispatcher;
         private DelegateCommand<Object> lineCommand;
@@ -519,11 +519,11 @@ namespace ViewerControlLayout.ViewModels
         void RemoveAllROIs()
         {
               // Before any mouse-up, this field is null, and the main layout is used.
-              if (_curViewControl3DVM == null)
+              if (_curLayoutViewModel == null)
               {
-                  _curViewControl3DVM = LayoutViewModel;
+                  _curLayoutViewModel = LayoutViewModel;
               }
-              _curViewControl3DVM.UpdateClickEventForAllSeries(ClickEventState.DeleteRoi);
+              _curLayoutViewModel.UpdateClickEventForAllSeries(ClickEventState.DeleteRoi);
         }
 
         public ICommand ShowHideROIsCommand
@@ -533,11 +533,11 @@ namespace ViewerControlLayout.ViewModels
 
         void HideOrShowROI()
         {
-            if (_curViewControl3DVM == null)
+            if (_curLayoutViewModel == null)
             {
-                _curViewControl3DVM = LayoutViewModel;
+                _curLayoutViewModel = LayoutViewModel;
             }
-            _curViewControl3DVM.UpdateClickEventForAllSeries(ClickEventState.HideRoi);
+            _curLayoutViewModel.UpdateClickEventForAllSeries(ClickEventState.HideRoi);
         }
 
         #endregion
@@ -1139,8 +1139,8 @@ namespace ViewerControlLayout.ViewModels
         {
             // Only the active cell of the remembered view is cleared. The remembered view itself
             // stays set.
-            if (_curViewControl3DVM == null) return;
-            _curViewControl3DVM.ActiveViewerCell = null;
+            if (_curLayoutViewModel == null) return;
+            _curLayoutViewModel.ActiveViewerCell = null;
         }
 
         #endregion
@@ -1269,21 +1269,21 @@ namespace ViewerControlLayout.ViewModels
                 Directory.CreateDirectory(filmTempFolder);
             }
             // Before any mouse-up the main layout is used, as SaveImage does.
-            if (_curViewControl3DVM == null)
+            if (_curLayoutViewModel == null)
             {
-                _curViewControl3DVM = LayoutViewModel;
+                _curLayoutViewModel = LayoutViewModel;
             }
             // The same type test as in SaveDicom: for None, MIP, MinIP and SSD the volume is
             // re-rendered and its dataset refreshed on the UI thread before copies are taken.
-            if (!(_curViewControl3DVM.VolumeType != Volume3DType.None
-                && _curViewControl3DVM.VolumeType != Volume3DType.MIP
-                && _curViewControl3DVM.VolumeType != Volume3DType.MinIP)
-                || _curViewControl3DVM.VolumeType==Volume3DType.SSD)
+            if (!(_curLayoutViewModel.VolumeType != Volume3DType.None
+                && _curLayoutViewModel.VolumeType != Volume3DType.MIP
+                && _curLayoutViewModel.VolumeType != Volume3DType.MinIP)
+                || _curLayoutViewModel.VolumeType==Volume3DType.SSD)
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    _curViewControl3DVM.RefreshVolume();
-                    _curViewControl3DVM.UpdateDataSet();
+                    _curLayoutViewModel.RefreshVolume();
+                    _curLayoutViewModel.UpdateDataSet();
                 });
             }
             // With no selection, every scene is sent to film. With a selection, only the active
@@ -2200,7 +2200,7 @@ namespace ViewerControlLayout.ViewModels
                 // The view that last received a mouse-up becomes the target for SaveDicom,
                 // filming, the ROI commands and window presets. Each of them falls back to
                 // LayoutViewModel when no mouse-up has happened yet.
-                _curViewControl3DVM = layoutViewModel;
+                _curLayoutViewModel = layoutViewModel;
 
                 (e.Source as UIElement).ReleaseMouseCapture();
                 (e.Source as FrameworkElement).Cursor = System.Windows.Input.Cursors.Arrow;
@@ -2965,20 +2965,20 @@ namespace ViewerControlLayout.ViewModels
             try
             {
                 // Before any mouse-up the main layout is used, as SaveImage does.
-                if (_curViewControl3DVM == null)
+                if (_curLayoutViewModel == null)
                 {
-                    _curViewControl3DVM = LayoutViewModel;
+                    _curLayoutViewModel = LayoutViewModel;
                 }
                 double ang = 0;//累积旋转角
-                if (_curViewControl3DVM.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE)
+                if (_curLayoutViewModel.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE)
                 {
                     // This test is true for None, MIP, MinIP and SSD. Those types take the
                     // rotating batch below. Every other type at a NONE plane saves the single
                     // current frame.
-                    if (!(_curViewControl3DVM.VolumeType != Volume3DType.None
-                     && _curViewControl3DVM.VolumeType != Volume3DType.MIP
-                     && _curViewControl3DVM.VolumeType != Volume3DType.MinIP)
-                     || _curViewControl3DVM.VolumeType == Volume3DType.SSD)
+                    if (!(_curLayoutViewModel.VolumeType != Volume3DType.None
+                     && _curLayoutViewModel.VolumeType != Volume3DType.MIP
+                     && _curLayoutViewModel.VolumeType != Volume3DType.MinIP)
+                     || _curLayoutViewModel.VolumeType == Volume3DType.SSD)
                     {
                         BSVM.IsRotateVR = Visibility.Visible;
                         BSView.ShowDialog();
@@ -3015,7 +3015,7 @@ namespace ViewerControlLayout.ViewModels
                                 // Only the upper-left 3x3 of the WPF matrix is passed on.
                                 // Translation is sent as zero and the last row as 0, 0, 0, 1.
                                 renderModelRotate = tg4.Value;
-                                _curViewControl3DVM.Image3D?.Rotate((Single)(renderModelRotate.M11),
+                                _curLayoutViewModel.Image3D?.Rotate((Single)(renderModelRotate.M11),
                                     (Single)(renderModelRotate.M12),
                                     (Single)(renderModelRotate.M13), 0.0f,
                                     (Single)(renderModelRotate.M21),
@@ -3031,11 +3031,11 @@ namespace ViewerControlLayout.ViewModels
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
                                     //3D数据准备好，开始绘制
-                                    _curViewControl3DVM.RefreshVolume();
-                                    _curViewControl3DVM.UpdateDataSet();
+                                    _curLayoutViewModel.RefreshVolume();
+                                    _curLayoutViewModel.UpdateDataSet();
                                 });
                                 //获取现在的dataset
-                                DicomDataset dataset = _curViewControl3DVM.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
+                                DicomDataset dataset = _curLayoutViewModel.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
                                 if (dataset == null)
                                 {
                                     System.Windows.MessageBox.Show("dataset == null");
@@ -3087,7 +3087,7 @@ namespace ViewerControlLayout.ViewModels
                                 tg5.Children.Add(ry5);
                                 renderModelRotate = tg5.Value;
 
-                                _curViewControl3DVM.Image3D?.Rotate((Single)(renderModelRotate.M11),
+                                _curLayoutViewModel.Image3D?.Rotate((Single)(renderModelRotate.M11),
                                 (Single)(renderModelRotate.M12),
                                 (Single)(renderModelRotate.M13), 0.0f,
                                 (Single)(renderModelRotate.M21),
@@ -3097,7 +3097,7 @@ namespace ViewerControlLayout.ViewModels
                                 (Single)(renderModelRotate.M32),
                                 (Single)(renderModelRotate.M33), 0.0f,
                                 0.0f, 0.0f, 0.0f, 1.0f);
-                                _curViewControl3DVM.RefreshVolume();
+                                _curLayoutViewModel.RefreshVolume();
                             });
                         });
                     }
@@ -3109,7 +3109,7 @@ namespace ViewerControlLayout.ViewModels
                         if (BSVM.IsSaved == false)
                             return;
 
-                        DicomDataset dataset = _curViewControl3DVM.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
+                        DicomDataset dataset = _curLayoutViewModel.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
                         dataset.Remove(DicomTag.SliceThickness);
                         dataset.Remove(DicomTag.PatientPosition);
                         dataset.Remove(DicomTag.ImagePositionPatient);
@@ -3129,7 +3129,7 @@ namespace ViewerControlLayout.ViewModels
                     if (BSVM.IsSaved == false)
                         return;
 
-                    DicomDataset dataset = _curViewControl3DVM.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
+                    DicomDataset dataset = _curLayoutViewModel.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
                     dataset.Remove(DicomTag.SliceThickness);
                     dataset.Remove(DicomTag.PatientPosition);
                     dataset.Remove(DicomTag.ImagePositionPatient);
@@ -3197,11 +3197,11 @@ namespace ViewerControlLayout.ViewModels
             {
                 // Before any mouse-up has chosen a view, the main layout is used. It needs an
                 // active viewer, otherwise the user is warned.
-                if (_curViewControl3DVM == null)
+                if (_curLayoutViewModel == null)
                 {
-                    _curViewControl3DVM = LayoutViewModel;
+                    _curLayoutViewModel = LayoutViewModel;
 
-                    if (_curViewControl3DVM.ActiveViewer == null)
+                    if (_curLayoutViewModel.ActiveViewer == null)
                     {
                         messagebox.ShowMessageBox(Application.Current.MainWindow, 
                             TranslationManager.Instance.TranslationProvider.Translate("ImageNotSelectedTipKey").ToString(),
@@ -3224,7 +3224,7 @@ namespace ViewerControlLayout.ViewModels
                     // A name without an extension makes Split return a single element, so index 1
                     // throws and the catch below reports it.
                     var saveType = Path.GetExtension(sfDlg.FileName).Split('.')[1];
-                    ImageHelper.SaveUIAsPicture(_curViewControl3DVM.ActiveViewer.DrawingAreaCanvas, (int)_curViewControl3DVM.ActiveViewer.ActualWidth, (int)_curViewControl3DVM.ActiveViewer.ActualHeight, saveType, sfDlg.FileName);
+                    ImageHelper.SaveUIAsPicture(_curLayoutViewModel.ActiveViewer.DrawingAreaCanvas, (int)_curLayoutViewModel.ActiveViewer.ActualWidth, (int)_curLayoutViewModel.ActiveViewer.ActualHeight, saveType, sfDlg.FileName);
 
                     messagebox.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("SaveSuccessKey").ToString(),
                         TranslationManager.Instance.TranslationProvider.Translate("TipsKey").ToString(),
@@ -3513,13 +3513,13 @@ namespace ViewerControlLayout.ViewModels
                 }
                 else
                 {
-                    if (_curViewControl3DVM == null)
+                    if (_curLayoutViewModel == null)
                     {
-                        _curViewControl3DVM = LayoutViewModel;
+                        _curLayoutViewModel = LayoutViewModel;
                     }
                     // WW and WL are stored as strings and parsed with the current culture. A
                     // non-numeric value throws.
-                    _curViewControl3DVM.ResetWindowing(double.Parse(wwwlmodel.WW), double.Parse(wwwlmodel.WL));
+                    _curLayoutViewModel.ResetWindowing(double.Parse(wwwlmodel.WW), double.Parse(wwwlmodel.WL));
                 }
             }
 
