@@ -1530,8 +1530,8 @@ namespace ViewerControlLayout.ViewModels
             // nothing is written.
             if (ListMPRMain.Count == 0)
             {
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
                TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -1608,8 +1608,8 @@ namespace ViewerControlLayout.ViewModels
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         wnd.Close();
-                        CustomMessageBox exitMessageBox = new CustomMessageBox();
-                        exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "保存成功",
+                        CustomMessageBox messageBox = new CustomMessageBox();
+                        messageBox.ShowMessageBox(Application.Current.MainWindow, "保存成功",
                            TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                            MessageBoxButton.OK, MessageBoxImage.Information);
                     });
@@ -1661,8 +1661,8 @@ namespace ViewerControlLayout.ViewModels
         {
             if (ListCPRMain.Count == 0)
             {
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
                TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -1671,8 +1671,8 @@ namespace ViewerControlLayout.ViewModels
             // layout fills it.
             if (_selectedCPRMain.CPRPoints.Count == 0)
             {
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
                 TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                 MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -1729,8 +1729,8 @@ namespace ViewerControlLayout.ViewModels
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         wnd.Close();
-                        CustomMessageBox exitMessageBox = new CustomMessageBox();
-                        exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "保存成功",
+                        CustomMessageBox messageBox = new CustomMessageBox();
+                        messageBox.ShowMessageBox(Application.Current.MainWindow, "保存成功",
                            TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                            MessageBoxButton.OK, MessageBoxImage.Information);
                     });
@@ -1753,8 +1753,8 @@ namespace ViewerControlLayout.ViewModels
             if (!wnd.IsVisible)
                 return;
             wnd.Close();
-            CustomMessageBox exitMessageBox = new CustomMessageBox();
-            exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "保存图像！",
+            CustomMessageBox messageBox = new CustomMessageBox();
+            messageBox.ShowMessageBox(Application.Current.MainWindow, "保存图像！",
                 TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }
@@ -2142,8 +2142,8 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -2228,8 +2228,8 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -2804,8 +2804,8 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -2857,8 +2857,8 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -3406,8 +3406,8 @@ namespace ViewerControlLayout.ViewModels
                 _patientInfo = null;
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "保存图像失败！",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "保存图像失败！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -3591,8 +3591,8 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "快捷设置窗宽窗位失败",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "快捷设置窗宽窗位失败",
                      TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                      MessageBoxButton.OK, MessageBoxImage.Warning);
             }
