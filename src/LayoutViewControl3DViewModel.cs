@@ -61,7 +61,7 @@ namespace ViewerControlLayout
 
         public LayoutViewControl3DViewModel(LayoutViewControl layoutView) : base(layoutView, DisplayTabType.DTT_3D)
         {
-            LayoutView.PreviewMouseDown += (sender, e) => IsButtomPressed = true;
+            LayoutView.PreviewMouseDown += (sender, e) => IsButtonPressed = true;
             LayoutView.PreviewMouseLeftButtonDown += LayoutView_MaskMouseDown;
             LayoutView.PreviewMouseMove += LayoutView_MaskMouseMove;
             LayoutView.PreviewMouseLeftButtonUp += LayoutView_MaskMouseUp;
@@ -94,7 +94,7 @@ namespace ViewerControlLayout
         /// <summary>
         /// The rotations of the volume cell's 3D models, accumulated until ClearCameraTransform.
         /// </summary>
-        public Transform3DGroup TranformGroup { get; private set; } = new Transform3DGroup();
+        public Transform3DGroup TransformGroup { get; private set; } = new Transform3DGroup();
 
         /// <summary>
         /// Pan and zoom act on every scene; the layout's border turns blue.
@@ -122,7 +122,7 @@ namespace ViewerControlLayout
         /// <summary>
         /// Set by a button press in the layout; a CPR line is only started after one.
         /// </summary>
-        public bool IsButtomPressed { get; set; }
+        public bool IsButtonPressed { get; set; }
         public int gCPRLineNumber { get; set; }
         public DicomPlanes gPlanTypeIns { get; set; }
         public DicomPlanes SelectedMprRectangle { get; set; }
@@ -383,12 +383,12 @@ namespace ViewerControlLayout
         /// </summary>
         public void ClearCameraTransform()
         {
-            TranformGroup = new Transform3DGroup();
+            TransformGroup = new Transform3DGroup();
             foreach (var cell in ViewerLayoutMgr.DisplayedCells)
             {
                 var models = cell.GetViewer().GetViewPort3D().Children.OfType<ModelVisual3D>().First().Content as Model3DGroup;
                 foreach (var model in models.Children)
-                    model.Transform = TranformGroup;
+                    model.Transform = TransformGroup;
             }
         }
         #endregion
@@ -492,7 +492,7 @@ namespace ViewerControlLayout
             RepealAllMask();
         }
 
-        public void TurnLinghtOn(bool on)
+        public void TurnLightOn(bool on)
         {
             _isLightOn = on;
             var vrt = Image3D as VrtVolume;
@@ -500,7 +500,7 @@ namespace ViewerControlLayout
                 vrt.EnableLighting(on);
         }
 
-        public void SetRevolution(Resolution resolution)
+        public void SetResolution(Resolution resolution)
         {
             Image3D?.SetResolution(resolution);
         }
@@ -630,7 +630,7 @@ namespace ViewerControlLayout
         #endregion
 
         #region mouse, ROI, labels
-        public void UpdateRoiOperateion(MouseEventState state)
+        public void UpdateRoiOperation(MouseEventState state)
         {
             ViewerSceneMgr.UpdateMouseEventState(state);
         }
@@ -810,7 +810,7 @@ namespace ViewerControlLayout
             _mprExtents[number] = (float)(bounds.Height * _volume.SpacingX);
             _mprRectangleNumber = number;
             SelectedMprRectangle = plane;
-            SliceNumber = (int)UpdateMPRSliceNumber(Interval);
+            SliceNumber = UpdateMPRSliceNumber(Interval);
             EventUpdateSliceNumber?.Invoke();
         }
 
@@ -836,7 +836,7 @@ namespace ViewerControlLayout
                 cell.ActiveScene.GetSceneImage().ShowCertainRectangle(cell.PlanTypeIns == plane ? number : 99999);
             rectangle = mprRectangle;
             _mprRectangleNumber = number;
-            SliceNumber = (int)UpdateMPRSliceNumber(Interval);
+            SliceNumber = UpdateMPRSliceNumber(Interval);
             EventUpdateSliceNumber?.Invoke();
             RefreshVolume();
         }

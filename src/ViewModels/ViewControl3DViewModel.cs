@@ -54,7 +54,7 @@ namespace ViewerControlLayout.ViewModels
         public InteractorSelectorViewModel InteractorSelectorVM { get; } = new InteractorSelectorViewModel();
 
         #region 命令定义
-        private LayoutViewControl3DViewModel _curViewControl3DVM=null;
+        private LayoutViewControl3DViewModel _curLayoutViewModel=null;
         public LayoutViewControl _layoutViewCtl;
         public Dispatcher _dispatcher;
         private DelegateCommand<Object> lineCommand;
@@ -355,7 +355,7 @@ namespace ViewerControlLayout.ViewModels
                 }));
             }
         }
-        private DelegateCommand<Object> roateCommand;
+        private DelegateCommand<Object> rotateCommand;
         /// <summary>
         /// 模型旋转命令
         /// </summary>
@@ -363,7 +363,7 @@ namespace ViewerControlLayout.ViewModels
         {
             get
             {
-                return roateCommand ?? (this.roateCommand = new DelegateCommand<Object>((obj) =>
+                return rotateCommand ?? (this.rotateCommand = new DelegateCommand<Object>((obj) =>
                 {
                     if (InteractorSelectorVM.IsCheckedRotate)
                         UpdateMouseEventState(obj, MouseEventState.Rotate);
@@ -371,7 +371,7 @@ namespace ViewerControlLayout.ViewModels
             }
         }
 
-        private DelegateCommand saveImageComand;
+        private DelegateCommand saveImageCommand;
         /// <summary>
         /// 保存图像命令
         /// </summary>
@@ -379,7 +379,7 @@ namespace ViewerControlLayout.ViewModels
         {
             get
             {
-                return saveImageComand ?? (this.saveImageComand =
+                return saveImageCommand ?? (this.saveImageCommand =
                     new DelegateCommand(SaveImage));
             }
         }
@@ -519,11 +519,11 @@ namespace ViewerControlLayout.ViewModels
         void RemoveAllROIs()
         {
               // Before any mouse-up, this field is null, and the main layout is used.
-              if (_curViewControl3DVM == null)
+              if (_curLayoutViewModel == null)
               {
-                  _curViewControl3DVM = LayoutViewModel;
+                  _curLayoutViewModel = LayoutViewModel;
               }
-              _curViewControl3DVM.UpdateClickEventForAllSeries(ClickEventState.DeleteRoi);
+              _curLayoutViewModel.UpdateClickEventForAllSeries(ClickEventState.DeleteRoi);
         }
 
         public ICommand ShowHideROIsCommand
@@ -533,11 +533,11 @@ namespace ViewerControlLayout.ViewModels
 
         void HideOrShowROI()
         {
-            if (_curViewControl3DVM == null)
+            if (_curLayoutViewModel == null)
             {
-                _curViewControl3DVM = LayoutViewModel;
+                _curLayoutViewModel = LayoutViewModel;
             }
-            _curViewControl3DVM.UpdateClickEventForAllSeries(ClickEventState.HideRoi);
+            _curLayoutViewModel.UpdateClickEventForAllSeries(ClickEventState.HideRoi);
         }
 
         #endregion
@@ -1064,7 +1064,7 @@ namespace ViewerControlLayout.ViewModels
                 SetProperty(ref _turnLightOn, value, "TurnLightOn");
                 // The layout is updated and the volume re-rendered on every assignment, including
                 // assignments that leave the value unchanged.
-                LayoutViewModel.TurnLinghtOn(_turnLightOn);
+                LayoutViewModel.TurnLightOn(_turnLightOn);
                 LayoutViewModel.RefreshVolume();
             }
         }
@@ -1139,8 +1139,8 @@ namespace ViewerControlLayout.ViewModels
         {
             // Only the active cell of the remembered view is cleared. The remembered view itself
             // stays set.
-            if (_curViewControl3DVM == null) return;
-            _curViewControl3DVM.ActiveViewerCell = null;
+            if (_curLayoutViewModel == null) return;
+            _curLayoutViewModel.ActiveViewerCell = null;
         }
 
         #endregion
@@ -1193,7 +1193,7 @@ namespace ViewerControlLayout.ViewModels
         /// values.
         /// </summary>
         private int _sliceNumber = 20;//slicenumber变化
-        private float st = 0.5f;//切片厚度变化
+        private float _sliceThickness = 0.5f;//切片厚度变化
         private WWWLModel selectWWWL = new WWWLModel();
         public ObservableCollection<WWWLModel> WWWLSource3 { get; } = new ObservableCollection<WWWLModel>();
         private bool _canChangeWwwl = true;
@@ -1230,7 +1230,7 @@ namespace ViewerControlLayout.ViewModels
                         // The slice count comes from the layout, which derives it from the new
                         // interval. When this assignment returns, SliceNumber has reset
                         // CanChangeInterval to true.
-                        SliceNumber = (int)this.LayoutViewModel.UpdateMPRSliceNumber(value);
+                        SliceNumber = this.LayoutViewModel.UpdateMPRSliceNumber(value);
                         // This is reopened here because SliceNumber cleared it while running
                         // inside this setter.
                         this.CanChangeSliceNumber = true;
@@ -1269,21 +1269,21 @@ namespace ViewerControlLayout.ViewModels
                 Directory.CreateDirectory(filmTempFolder);
             }
             // Before any mouse-up the main layout is used, as SaveImage does.
-            if (_curViewControl3DVM == null)
+            if (_curLayoutViewModel == null)
             {
-                _curViewControl3DVM = LayoutViewModel;
+                _curLayoutViewModel = LayoutViewModel;
             }
             // The same type test as in SaveDicom: for None, MIP, MinIP and SSD the volume is
             // re-rendered and its dataset refreshed on the UI thread before copies are taken.
-            if (!(_curViewControl3DVM.VolumeType != Volume3DType.None
-                && _curViewControl3DVM.VolumeType != Volume3DType.MIP
-                && _curViewControl3DVM.VolumeType != Volume3DType.MinIP)
-                || _curViewControl3DVM.VolumeType==Volume3DType.SSD)
+            if (!(_curLayoutViewModel.VolumeType != Volume3DType.None
+                && _curLayoutViewModel.VolumeType != Volume3DType.MIP
+                && _curLayoutViewModel.VolumeType != Volume3DType.MinIP)
+                || _curLayoutViewModel.VolumeType==Volume3DType.SSD)
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    _curViewControl3DVM.RefreshVolume();
-                    _curViewControl3DVM.UpdateDataSet();
+                    _curLayoutViewModel.RefreshVolume();
+                    _curLayoutViewModel.UpdateDataSet();
                 });
             }
             // With no selection, every scene is sent to film. With a selection, only the active
@@ -1424,7 +1424,7 @@ namespace ViewerControlLayout.ViewModels
             InteractorSelectorVM.IsCheckedNormal = true;
             // A line is created only after the layout has seen a button press. The flag is cleared
             // at the end, so one press makes at most one new line.
-            if (LayoutViewModel.IsButtomPressed == false)
+            if (LayoutViewModel.IsButtonPressed == false)
                 return;
 
             SelectedVolume3DType = Volume3DType.CPR;
@@ -1449,11 +1449,11 @@ namespace ViewerControlLayout.ViewModels
             newCPR.CPRLineNumber = gCPRLineNumber;
 
             //取消原有窗体事件
-            LayoutViewModel.LayoutView.MouseMove -= LayoutView_PreviewMouseMove;
+            LayoutViewModel.LayoutView.MouseMove -= LayoutView_MouseMove;
             // These handlers are detached so that the layout's line drawing receives the mouse
             // without the rotate, pan and window handling running alongside it.
-            LayoutViewModel.LayoutView.MouseDown -= LayoutView_PreviewMouseDown;
-            LayoutViewModel.LayoutView.MouseUp -= LayoutView_PreviewMouseUp;
+            LayoutViewModel.LayoutView.MouseDown -= LayoutView_MouseDown;
+            LayoutViewModel.LayoutView.MouseUp -= LayoutView_MouseUp;
             LayoutViewModel.LayoutView.MouseMove -= LayoutView_AutoAdjustMouseMove;
             //添加响应事件
             // Removed first so that each new line does not subscribe the handler once more.
@@ -1465,7 +1465,7 @@ namespace ViewerControlLayout.ViewModels
             ListCPRMain.Add(newCPR);
             SelectedCPRMain = newCPR;
 
-            LayoutViewModel.IsButtomPressed = false;
+            LayoutViewModel.IsButtonPressed = false;
         }
 
         public DelegateCommand MPRCommand
@@ -1530,8 +1530,8 @@ namespace ViewerControlLayout.ViewModels
             // nothing is written.
             if (ListMPRMain.Count == 0)
             {
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
                TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -1560,28 +1560,28 @@ namespace ViewerControlLayout.ViewModels
             DicomDataset dataset = this.LayoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault().ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
             // The variable holds the StudyInstanceUID of the first displayed cell's scene. The
             // series search below is for that whole study.
-            String CurSeriesInstanceUID= dataset.GetString(DicomTag.StudyInstanceUID);
+            String studyInstanceUID = dataset.GetString(DicomTag.StudyInstanceUID);
             IStudySearchModel studySearchModel = _container.Resolve<IStudySearchModel>();
-            List<SeriesRecord> seriesRecords = studySearchModel.SearchSeriesOfStudy(CurSeriesInstanceUID).ToList();
-            int _maxSeriseNumber = 0;
-            foreach(var curs in seriesRecords)
+            List<SeriesRecord> seriesRecords = studySearchModel.SearchSeriesOfStudy(studyInstanceUID).ToList();
+            int maxSeriesNumber = 0;
+            foreach(var seriesRecord in seriesRecords)
             {
                 // Series numbers that are not plain digits are skipped so that Convert.ToInt32
                 // does not throw on them.
-                if (!isnumeric(curs.SeriesNumber))
+                if (!isnumeric(seriesRecord.SeriesNumber))
                     continue;
-                if (Convert.ToInt32( curs.SeriesNumber)> _maxSeriseNumber)
+                if (Convert.ToInt32( seriesRecord.SeriesNumber)> maxSeriesNumber)
                 {
-                    _maxSeriseNumber = Convert.ToInt32(curs.SeriesNumber);
+                    maxSeriesNumber = Convert.ToInt32(seriesRecord.SeriesNumber);
                 }
             }
 
             // If the study already uses the offered number or a higher one, the offer moves just
             // past it. For example, with the counter at 60002 after the increment and 60005
             // already in the study, the dialog offers 60006.
-            if (gBSSeriseNumber - 1 <= _maxSeriseNumber)
+            if (gBSSeriseNumber - 1 <= maxSeriesNumber)
             {
-                gBSSeriseNumber = _maxSeriseNumber+ 1;
+                gBSSeriseNumber = maxSeriesNumber+ 1;
                 BSVM.SeriseNumber = gBSSeriseNumber.ToString();
             }
             BSView.ShowDialog();
@@ -1597,31 +1597,31 @@ namespace ViewerControlLayout.ViewModels
                 // therefore exists before Close is called on it.
                 Task.Run(async () =>
                 {
-                    var res = LayoutViewModel.SaveMPRImage(BatchPlane, SliceNumber, Interval, SliceThickness, SelectedMPRMain.MprRectangle, BSVM.SeriseNumber, BSVM.SeriseComment, IsSaveChecked);
+                    var folder = LayoutViewModel.SaveMPRImage(BatchPlane, SliceNumber, Interval, SliceThickness, SelectedMPRMain.MprRectangle, BSVM.SeriseNumber, BSVM.SeriseComment, IsSaveChecked);
                     // A null result skips the import. Directory.Exists below returns false for
                     // null, so the cleanup is skipped too.
-                    if (res != null && _container != null)
+                    if (folder != null && _container != null)
                     {
                         IDicomMedia media = _container.Resolve<IDicomMedia>();
-                        await media.ImportFromDirectoryAsync(new DirectoryInfo(res));
+                        await media.ImportFromDirectoryAsync(new DirectoryInfo(folder));
                     }
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         wnd.Close();
-                        CustomMessageBox exitMessageBox = new CustomMessageBox();
-                        exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "保存成功",
+                        CustomMessageBox messageBox = new CustomMessageBox();
+                        messageBox.ShowMessageBox(Application.Current.MainWindow, "保存成功",
                            TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                            MessageBoxButton.OK, MessageBoxImage.Information);
                     });
                     // The reformatted files are only a staging copy for the import. The folder is
                     // emptied and removed once the import has finished.
-                    if (Directory.Exists(res))
+                    if (Directory.Exists(folder))
                     {
-                        foreach (var file in Directory.GetFileSystemEntries(res))
+                        foreach (var file in Directory.GetFileSystemEntries(folder))
                         {
                             File.Delete(file);
                         }
-                        Directory.Delete(res);
+                        Directory.Delete(folder);
                     }
                 }).ContinueWith(t => CloseProgressOnFailure(t, wnd), TaskScheduler.FromCurrentSynchronizationContext());
                 // This call blocks until the worker, or on a failure the continuation, closes the
@@ -1661,8 +1661,8 @@ namespace ViewerControlLayout.ViewModels
         {
             if (ListCPRMain.Count == 0)
             {
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
                TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -1671,8 +1671,8 @@ namespace ViewerControlLayout.ViewModels
             // layout fills it.
             if (_selectedCPRMain.CPRPoints.Count == 0)
             {
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "没有图像数据",
                 TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                 MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -1694,23 +1694,23 @@ namespace ViewerControlLayout.ViewModels
             BSView.DataContext = BSVM;
             BSVM.SeriseNumber = gBSSeriseNumber++.ToString();
             DicomDataset dataset = this.LayoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault().ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
-            String CurSeriesInstanceUID = dataset.GetString(DicomTag.StudyInstanceUID);
+            String studyInstanceUID = dataset.GetString(DicomTag.StudyInstanceUID);
             IStudySearchModel studySearchModel = _container.Resolve<IStudySearchModel>();
-            List<SeriesRecord> seriesRecords = studySearchModel.SearchSeriesOfStudy(CurSeriesInstanceUID).ToList();
-            int _maxSeriseNumber = 0;
-            foreach (var curs in seriesRecords)
+            List<SeriesRecord> seriesRecords = studySearchModel.SearchSeriesOfStudy(studyInstanceUID).ToList();
+            int maxSeriesNumber = 0;
+            foreach (var seriesRecord in seriesRecords)
             {
-                if (!isnumeric(curs.SeriesNumber))
+                if (!isnumeric(seriesRecord.SeriesNumber))
                     continue;
-                if (Convert.ToInt32(curs.SeriesNumber) > _maxSeriseNumber)
+                if (Convert.ToInt32(seriesRecord.SeriesNumber) > maxSeriesNumber)
                 {
-                    _maxSeriseNumber = Convert.ToInt32(curs.SeriesNumber);
+                    maxSeriesNumber = Convert.ToInt32(seriesRecord.SeriesNumber);
                 }
             }
 
-            if (gBSSeriseNumber - 1 <= _maxSeriseNumber)
+            if (gBSSeriseNumber - 1 <= maxSeriesNumber)
             {
-                gBSSeriseNumber = _maxSeriseNumber + 1;
+                gBSSeriseNumber = maxSeriesNumber + 1;
                 BSVM.SeriseNumber = gBSSeriseNumber.ToString();
             }
             BSView.ShowDialog();
@@ -1729,8 +1729,8 @@ namespace ViewerControlLayout.ViewModels
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         wnd.Close();
-                        CustomMessageBox exitMessageBox = new CustomMessageBox();
-                        exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "保存成功",
+                        CustomMessageBox messageBox = new CustomMessageBox();
+                        messageBox.ShowMessageBox(Application.Current.MainWindow, "保存成功",
                            TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                            MessageBoxButton.OK, MessageBoxImage.Information);
                     });
@@ -1753,8 +1753,8 @@ namespace ViewerControlLayout.ViewModels
             if (!wnd.IsVisible)
                 return;
             wnd.Close();
-            CustomMessageBox exitMessageBox = new CustomMessageBox();
-            exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "保存图像！",
+            CustomMessageBox messageBox = new CustomMessageBox();
+            messageBox.ShowMessageBox(Application.Current.MainWindow, "保存图像！",
                 TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }
@@ -1980,7 +1980,7 @@ namespace ViewerControlLayout.ViewModels
         {
             get
             {
-                return st;
+                return _sliceThickness;
             }
             set
             {
@@ -1988,8 +1988,8 @@ namespace ViewerControlLayout.ViewModels
                 // applied, rounded to two decimals, and it can differ from the value requested.
                 if (value >= 0.1)
                 {
-                    st = LayoutViewModel.SetMPRSliceThickness(value);
-                    st = (float)Math.Round(st, 2);
+                    _sliceThickness = LayoutViewModel.SetMPRSliceThickness(value);
+                    _sliceThickness = (float)Math.Round(_sliceThickness, 2);
                     RaisePropertyChanged("SliceThickness");
                 }
             }
@@ -2020,9 +2020,9 @@ namespace ViewerControlLayout.ViewModels
             #region 订阅布局控件鼠标事件以及3D类型变化事件
             // These are the same handlers that UpdateMouseEventState detaches and reattaches, so
             // the layout starts in the Default state.
-            LayoutViewModel.LayoutView.MouseMove += LayoutView_PreviewMouseMove;
-            LayoutViewModel.LayoutView.MouseDown += LayoutView_PreviewMouseDown;
-            LayoutViewModel.LayoutView.MouseUp += LayoutView_PreviewMouseUp;
+            LayoutViewModel.LayoutView.MouseMove += LayoutView_MouseMove;
+            LayoutViewModel.LayoutView.MouseDown += LayoutView_MouseDown;
+            LayoutViewModel.LayoutView.MouseUp += LayoutView_MouseUp;
             LayoutViewModel.LayoutView.MouseRightButtonUp += LayoutView_RightMouseUp;
             LayoutViewModel.Selected3DVolumeTypeChanged += LayoutViewModel_Selected3DVolumeTypeChanged;
             LayoutViewModel.EventUpdateSliceNumber += UpdateSliceNumber;
@@ -2051,7 +2051,7 @@ namespace ViewerControlLayout.ViewModels
         /// </summary>
         public void UpdateSliceThickness()
         {
-            SliceThickness = (float)LayoutViewModel.GetMPRSliceThickness();
+            SliceThickness = LayoutViewModel.GetMPRSliceThickness();
         }
 
         public MPRRectangleListInfo GetSelectedMPRRectangleListInfo()
@@ -2076,15 +2076,15 @@ namespace ViewerControlLayout.ViewModels
             if (lutList.Count() > 0)
                 lut = lutList.FirstOrDefault();
 
-            var processView = new ProgressBarView();
-            processView.Owner = Application.Current.MainWindow;
-            processView.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            processView.Show();
+            var progressView = new ProgressBarView();
+            progressView.Owner = Application.Current.MainWindow;
+            progressView.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            progressView.Show();
             LayoutViewModel.ClearCameraTransform();
             // The progress window is modeless and stays open until initialisation finishes. The
             // camera transform is cleared before the new data is loaded.
             await LayoutViewModel.InitializeAsync(lut, _dispatcher, SelectedPath);
-            processView.Close();
+            progressView.Close();
             // Clearing the batch plane after loading also switches batch mode off.
             BatchPlane = DicomPlanes.NONE;
         }
@@ -2109,7 +2109,7 @@ namespace ViewerControlLayout.ViewModels
             IsCheckedVRT = true;
         }
 
-        private void LayoutView_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        private void LayoutView_MouseDown(object sender, MouseButtonEventArgs e)
         {
             try
             {
@@ -2134,7 +2134,7 @@ namespace ViewerControlLayout.ViewModels
                  && layoutViewModel.VolumeType != Volume3DType.MPR
                  && layoutViewModel.VolumeType != Volume3DType.CPR)
                 {
-                    layoutViewModel.SetRevolution(Resolution.Low);
+                    layoutViewModel.SetResolution(Resolution.Low);
                     layoutViewModel.RefreshVolume();
                 }
             }
@@ -2142,8 +2142,8 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -2187,7 +2187,7 @@ namespace ViewerControlLayout.ViewModels
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void LayoutView_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+        private void LayoutView_MouseUp(object sender, MouseButtonEventArgs e)
         {
             try
             {
@@ -2200,7 +2200,7 @@ namespace ViewerControlLayout.ViewModels
                 // The view that last received a mouse-up becomes the target for SaveDicom,
                 // filming, the ROI commands and window presets. Each of them falls back to
                 // LayoutViewModel when no mouse-up has happened yet.
-                _curViewControl3DVM = layoutViewModel;
+                _curLayoutViewModel = layoutViewModel;
 
                 (e.Source as UIElement).ReleaseMouseCapture();
                 (e.Source as FrameworkElement).Cursor = System.Windows.Input.Cursors.Arrow;
@@ -2219,7 +2219,7 @@ namespace ViewerControlLayout.ViewModels
                         && layoutViewModel.VolumeType != Volume3DType.MPR
                         && layoutViewModel.VolumeType != Volume3DType.CPR)
                     {
-                        layoutViewModel.SetRevolution(Resolution.High);
+                        layoutViewModel.SetResolution(Resolution.High);
                         layoutViewModel.RefreshVolume();
                     }
                 }
@@ -2228,8 +2228,8 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -2240,7 +2240,7 @@ namespace ViewerControlLayout.ViewModels
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void LayoutView_PreviewMouseMove(object sender, MouseEventArgs e)
+        private void LayoutView_MouseMove(object sender, MouseEventArgs e)
         {
             try
             {
@@ -2271,10 +2271,9 @@ namespace ViewerControlLayout.ViewModels
                                     e.IsLeftAndRightButtonPressed())
                                 {
                                     //3D转动
-                                    LayoutViewControlViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControlViewModel;
-                                    LayoutViewControl3DViewModel layoutViewModel1 = layoutViewModel as LayoutViewControl3DViewModel;
+                                    LayoutViewControl3DViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControl3DViewModel;
                                     
-                                    if (layoutViewModel1 == null) return;
+                                    if (layoutViewModel == null) return;
                                     Canvas layoutControlCanvas = LayoutViewModel.ActiveViewerCell.Host;
 
                                     // Moves of 0.001 pixels or less are skipped, and hitPoint is
@@ -2290,8 +2289,8 @@ namespace ViewerControlLayout.ViewModels
                                         // growing.
                                         if (e.OriginalSource is Canvas || e.OriginalSource is System.Windows.Controls.Image)
                                         {
-                                            Scene curScene = layoutViewModel1.ViewerLayoutMgr.GetScene(layoutControlCanvas);
-                                            ViewerCell viewerCell=layoutViewModel1.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
+                                            Scene curScene = layoutViewModel.ViewerLayoutMgr.GetScene(layoutControlCanvas);
+                                            ViewerCell viewerCell=layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
                                                 i => i.PlanTypeIns == DicomPlanes.NONE);
                                             // Only the first displayed cell with plane NONE is
                                             // rotated, and only when the canvas under the drag
@@ -2322,7 +2321,7 @@ namespace ViewerControlLayout.ViewModels
                                                 // sent, because hitPoint moves to p after each
                                                 // applied step.
                                                 renderModelRotate = tg3d.Value;
-                                                layoutViewModel1.Image3D?.Rotate(
+                                                layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
                                                     (Single)(renderModelRotate.M13), 0.0f, 
@@ -2336,10 +2335,10 @@ namespace ViewerControlLayout.ViewModels
 
                                                 // The volume is re-rendered here for every type
                                                 // except CPR, MPR and PVR.
-                                                if (layoutViewModel1.VolumeType != Volume3DType.CPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.MPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.PVR)
-                                                    layoutViewModel1.RefreshVolume();
+                                                if (layoutViewModel.VolumeType != Volume3DType.CPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.MPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.PVR)
+                                                    layoutViewModel.RefreshVolume();
                                                 #endregion
 
                                                 #region 模拟伪3D旋转方案：此方案是通过同时修改所有屏幕空间的模型来实现的，但是模拟旋转的感觉并没有3D旋转的感觉好
@@ -2353,8 +2352,8 @@ namespace ViewerControlLayout.ViewModels
                                                 // every move. The models therefore carry the sum of
                                                 // every step since the group was last cleared, not
                                                 // just this event's step.
-                                                layoutViewModel1.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel1.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TransformGroup.Children.Add(rx2);
+                                                layoutViewModel.TransformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d =mc3[1] as GeometryModel3D;
                                                 
@@ -2363,7 +2362,7 @@ namespace ViewerControlLayout.ViewModels
                                                 // turn as one.
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel1.TranformGroup;
+                                                    item.Transform = layoutViewModel.TransformGroup;
                                                 }
                                                 #endregion
                                             }
@@ -2382,8 +2381,8 @@ namespace ViewerControlLayout.ViewModels
                                 else if (LayoutViewModel.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE &&
                                     e.IsLeftAndRightButtonPressed())
                                 {
-                                    Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                    (e.Source as FrameworkElement).Cursor = textCursor;
+                                    Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                    (e.Source as FrameworkElement).Cursor = cursor;
                                     LayoutViewModel.Pan(move);
                                     hitPoint = p;
                                 }
@@ -2391,8 +2390,8 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                     if (e.IsRightButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Pan(move);
                                     }
                                     else if (e.IsMiddleButtonPressed())
@@ -2401,15 +2400,15 @@ namespace ViewerControlLayout.ViewModels
                                         // horizontal drag leaves hitPoint unchanged.
                                         if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                         {
-                                            Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                            (e.Source as FrameworkElement).Cursor = textCursor;
+                                            Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                            (e.Source as FrameworkElement).Cursor = cursor;
                                             LayoutViewModel.Scale(move);
                                         }
                                     }
                                     else if (e.IsLeftButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.ChangeWWWL(move);
                                     }
                                     hitPoint = p;
@@ -2425,9 +2424,8 @@ namespace ViewerControlLayout.ViewModels
                                     (e.IsLeftButtonPressed() || e.IsRightButtonPressed()))
                                 {
                                     //3D转动
-                                    LayoutViewControlViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControlViewModel;
-                                    LayoutViewControl3DViewModel layoutViewModel1 = layoutViewModel as LayoutViewControl3DViewModel;
-                                    if (layoutViewModel1 == null) return;
+                                    LayoutViewControl3DViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControl3DViewModel;
+                                    if (layoutViewModel == null) return;
                                     Canvas layoutControlCanvas = LayoutViewModel.ActiveViewerCell.Host;
 
                                     if (move.Length > 0.001)
@@ -2436,8 +2434,8 @@ namespace ViewerControlLayout.ViewModels
 
                                         if (e.OriginalSource is Canvas || e.OriginalSource is System.Windows.Controls.Image)
                                         {
-                                            Scene curScene = layoutViewModel1.ViewerLayoutMgr.GetScene(layoutControlCanvas);
-                                            ViewerCell viewerCell = layoutViewModel1.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
+                                            Scene curScene = layoutViewModel.ViewerLayoutMgr.GetScene(layoutControlCanvas);
+                                            ViewerCell viewerCell = layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
                                                 i => i.PlanTypeIns == DicomPlanes.NONE);
                                             if (curScene != null && viewerCell != null && viewerCell.ActiveScene == curScene)
                                             {
@@ -2455,7 +2453,7 @@ namespace ViewerControlLayout.ViewModels
                                                 tg3d.Children.Add(ry3);
 
                                                 renderModelRotate = tg3d.Value;
-                                                layoutViewModel1.Image3D?.Rotate(
+                                                layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
                                                     (Single)(renderModelRotate.M13), 0.0f,
@@ -2466,10 +2464,10 @@ namespace ViewerControlLayout.ViewModels
                                                     (Single)(renderModelRotate.M32),
                                                     (Single)(renderModelRotate.M33), 0.0f,
                                                     0.0f, 0.0f, 0.0f, 1.0f);
-                                                if (layoutViewModel1.VolumeType != Volume3DType.CPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.MPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.PVR)
-                                                    layoutViewModel1.RefreshVolume();
+                                                if (layoutViewModel.VolumeType != Volume3DType.CPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.MPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.PVR)
+                                                    layoutViewModel.RefreshVolume();
                                                 #endregion
 
                                                 #region 模拟伪3D旋转方案：此方案是通过同时修改所有屏幕空间的模型来实现的，但是模拟旋转的感觉并没有3D旋转的感觉好
@@ -2479,14 +2477,14 @@ namespace ViewerControlLayout.ViewModels
                                                 RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
                                                 RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel1.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel1.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TransformGroup.Children.Add(rx2);
+                                                layoutViewModel.TransformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
 
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel1.TranformGroup;
+                                                    item.Transform = layoutViewModel.TransformGroup;
                                                 }
                                                 #endregion
                                             }
@@ -2503,8 +2501,8 @@ namespace ViewerControlLayout.ViewModels
                                 else if (LayoutViewModel.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE &&
                                     e.IsLeftAndRightButtonPressed())
                                 {
-                                    Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                    (e.Source as FrameworkElement).Cursor = textCursor;
+                                    Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                    (e.Source as FrameworkElement).Cursor = cursor;
                                     LayoutViewModel.Pan(move);
                                     hitPoint = p;
                                 }
@@ -2513,23 +2511,23 @@ namespace ViewerControlLayout.ViewModels
                                     if (e.IsRightButtonPressed())
                                     {
                                        
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Pan(move);
                                     }
                                     else if (e.IsMiddleButtonPressed())
                                     {
                                         if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                         {
-                                            Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                            (e.Source as FrameworkElement).Cursor = textCursor;
+                                            Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                            (e.Source as FrameworkElement).Cursor = cursor;
                                             LayoutViewModel.Scale(move);
                                         }
                                     }
                                     else if (e.IsLeftButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.ChangeWWWL(move);
                                     }
                                     hitPoint = p;
@@ -2545,9 +2543,8 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                    
                                     //3D转动
-                                    LayoutViewControlViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControlViewModel;
-                                    LayoutViewControl3DViewModel layoutViewModel1 = layoutViewModel as LayoutViewControl3DViewModel;
-                                    if (layoutViewModel1 == null) return;
+                                    LayoutViewControl3DViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControl3DViewModel;
+                                    if (layoutViewModel == null) return;
                                     Canvas layoutControlCanvas = LayoutViewModel.ActiveViewerCell.Host;
 
                                     if (move.Length > 0.001)
@@ -2556,8 +2553,8 @@ namespace ViewerControlLayout.ViewModels
 
                                         if (e.OriginalSource is Canvas || e.OriginalSource is System.Windows.Controls.Image)
                                         {
-                                            Scene curScene = layoutViewModel1.ViewerLayoutMgr.GetScene(layoutControlCanvas);
-                                            ViewerCell viewerCell = layoutViewModel1.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
+                                            Scene curScene = layoutViewModel.ViewerLayoutMgr.GetScene(layoutControlCanvas);
+                                            ViewerCell viewerCell = layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
                                                 i => i.PlanTypeIns == DicomPlanes.NONE);
                                             if (curScene != null && viewerCell != null && viewerCell.ActiveScene == curScene)
                                             {
@@ -2575,7 +2572,7 @@ namespace ViewerControlLayout.ViewModels
                                                 tg3d.Children.Add(ry3);
 
                                                 renderModelRotate = tg3d.Value;
-                                                layoutViewModel1.Image3D?.Rotate(
+                                                layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
                                                     (Single)(renderModelRotate.M13), 0.0f,
@@ -2586,10 +2583,10 @@ namespace ViewerControlLayout.ViewModels
                                                     (Single)(renderModelRotate.M32),
                                                     (Single)(renderModelRotate.M33), 0.0f,
                                                     0.0f, 0.0f, 0.0f, 1.0f);
-                                                if (layoutViewModel1.VolumeType != Volume3DType.CPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.MPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.PVR)
-                                                    layoutViewModel1.RefreshVolume();
+                                                if (layoutViewModel.VolumeType != Volume3DType.CPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.MPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.PVR)
+                                                    layoutViewModel.RefreshVolume();
                                                 #endregion
 
                                                 #region 模拟伪3D旋转方案：此方案是通过同时修改所有屏幕空间的模型来实现的，但是模拟旋转的感觉并没有3D旋转的感觉好
@@ -2599,14 +2596,14 @@ namespace ViewerControlLayout.ViewModels
                                                 RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
                                                 RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel1.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel1.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TransformGroup.Children.Add(rx2);
+                                                layoutViewModel.TransformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
 
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel1.TranformGroup;
+                                                    item.Transform = layoutViewModel.TransformGroup;
                                                 }
                                                 #endregion
                                             }
@@ -2624,8 +2621,8 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                     if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Scale(move);
                                         hitPoint = p;
                                     }
@@ -2633,8 +2630,8 @@ namespace ViewerControlLayout.ViewModels
                                 else if (LayoutViewModel.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE &&
                                     e.IsLeftAndRightButtonPressed())
                                 {
-                                    Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                    (e.Source as FrameworkElement).Cursor = textCursor;
+                                    Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                    (e.Source as FrameworkElement).Cursor = cursor;
                                     LayoutViewModel.Pan(move);
                                     hitPoint = p;
                                 }
@@ -2642,23 +2639,23 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                     if (e.IsRightButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Pan(move);
                                     }
                                     else if (e.IsMiddleButtonPressed())
                                     {
                                         if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                         {
-                                            Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                            (e.Source as FrameworkElement).Cursor = textCursor;
+                                            Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                            (e.Source as FrameworkElement).Cursor = cursor;
                                             LayoutViewModel.Scale(move);
                                         }
                                     }
                                     else if (e.IsLeftButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.ChangeWWWL(move);
                                     }
                                     hitPoint = p;
@@ -2674,9 +2671,8 @@ namespace ViewerControlLayout.ViewModels
                                 {
 
                                     //3D转动
-                                    LayoutViewControlViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControlViewModel;
-                                    LayoutViewControl3DViewModel layoutViewModel1 = layoutViewModel as LayoutViewControl3DViewModel;
-                                    if (layoutViewModel1 == null) return;
+                                    LayoutViewControl3DViewModel layoutViewModel = (sender as FrameworkElement).DataContext as LayoutViewControl3DViewModel;
+                                    if (layoutViewModel == null) return;
                                     Canvas layoutControlCanvas = LayoutViewModel.ActiveViewerCell.Host;
 
                                     if (move.Length > 0.001)
@@ -2685,8 +2681,8 @@ namespace ViewerControlLayout.ViewModels
 
                                         if (e.OriginalSource is Canvas || e.OriginalSource is System.Windows.Controls.Image)
                                         {
-                                            Scene curScene = layoutViewModel1.ViewerLayoutMgr.GetScene(layoutControlCanvas);
-                                            ViewerCell viewerCell = layoutViewModel1.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
+                                            Scene curScene = layoutViewModel.ViewerLayoutMgr.GetScene(layoutControlCanvas);
+                                            ViewerCell viewerCell = layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(
                                                 i => i.PlanTypeIns == DicomPlanes.NONE);
                                             if (curScene != null && viewerCell != null && viewerCell.ActiveScene == curScene)
                                             {
@@ -2704,7 +2700,7 @@ namespace ViewerControlLayout.ViewModels
                                                 tg3d.Children.Add(ry3);
 
                                                 renderModelRotate = tg3d.Value;
-                                                layoutViewModel1.Image3D?.Rotate(
+                                                layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
                                                     (Single)(renderModelRotate.M13), 0.0f,
@@ -2715,10 +2711,10 @@ namespace ViewerControlLayout.ViewModels
                                                     (Single)(renderModelRotate.M32),
                                                     (Single)(renderModelRotate.M33), 0.0f,
                                                     0.0f, 0.0f, 0.0f, 1.0f);
-                                                if (layoutViewModel1.VolumeType != Volume3DType.CPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.MPR
-                                                    && layoutViewModel1.VolumeType != Volume3DType.PVR)
-                                                    layoutViewModel1.RefreshVolume();
+                                                if (layoutViewModel.VolumeType != Volume3DType.CPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.MPR
+                                                    && layoutViewModel.VolumeType != Volume3DType.PVR)
+                                                    layoutViewModel.RefreshVolume();
                                                 #endregion
 
                                                 #region 模拟伪3D旋转方案：此方案是通过同时修改所有屏幕空间的模型来实现的，但是模拟旋转的感觉并没有3D旋转的感觉好
@@ -2728,14 +2724,14 @@ namespace ViewerControlLayout.ViewModels
                                                 RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
                                                 RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel1.TranformGroup.Children.Add(rx2);
-                                                layoutViewModel1.TranformGroup.Children.Add(ry2);
+                                                layoutViewModel.TransformGroup.Children.Add(rx2);
+                                                layoutViewModel.TransformGroup.Children.Add(ry2);
                                                 Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                                                 GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
 
                                                 foreach (Model3D item in mc3)
                                                 {
-                                                    item.Transform = layoutViewModel1.TranformGroup;
+                                                    item.Transform = layoutViewModel.TransformGroup;
                                                 }
                                                 #endregion
                                             }
@@ -2753,8 +2749,8 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                     if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Pan(move);
                                         hitPoint = p;
                                     }
@@ -2762,8 +2758,8 @@ namespace ViewerControlLayout.ViewModels
                                 else if (LayoutViewModel.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE &&
                                     e.IsLeftAndRightButtonPressed())
                                 {
-                                    Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                    (e.Source as FrameworkElement).Cursor = textCursor;
+                                    Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                    (e.Source as FrameworkElement).Cursor = cursor;
                                     LayoutViewModel.Pan(move);
                                     hitPoint = p;
                                 }
@@ -2771,23 +2767,23 @@ namespace ViewerControlLayout.ViewModels
                                 {
                                     if (e.IsRightButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.Pan(move);
                                     }
                                     else if (e.IsMiddleButtonPressed())
                                     {
                                         if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                         {
-                                            Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                            (e.Source as FrameworkElement).Cursor = textCursor;
+                                            Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                            (e.Source as FrameworkElement).Cursor = cursor;
                                             LayoutViewModel.Scale(move);
                                         }
                                     }
                                     else if (e.IsLeftButtonPressed())
                                     {
-                                        Cursor textCursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
-                                        (e.Source as FrameworkElement).Cursor = textCursor;
+                                        Cursor cursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
+                                        (e.Source as FrameworkElement).Cursor = cursor;
                                         LayoutViewModel.ChangeWWWL(move);
                                     }
                                     hitPoint = p;
@@ -2808,8 +2804,8 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -2829,8 +2825,8 @@ namespace ViewerControlLayout.ViewModels
                     {
                         case MouseEventState.WWWL:
                             {
-                                Cursor textCursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
-                                (e.Source as FrameworkElement).Cursor = textCursor;
+                                Cursor cursor = CursorSettings.CreateCursor(OperateState.WindowLevel);
+                                (e.Source as FrameworkElement).Cursor = cursor;
                                 LayoutViewModel.ChangeWWWL(move);
                             }
                             break;
@@ -2838,16 +2834,16 @@ namespace ViewerControlLayout.ViewModels
                             {
                                 if (Math.Abs((p - hitPoint).Y) > double.Epsilon)
                                 {
-                                    Cursor textCursor = CursorSettings.CreateCursor(OperateState.Zoom);
-                                    (e.Source as FrameworkElement).Cursor = textCursor;
+                                    Cursor cursor = CursorSettings.CreateCursor(OperateState.Zoom);
+                                    (e.Source as FrameworkElement).Cursor = cursor;
                                     LayoutViewModel.Scale(move);
                                 }
                             }
                             break;
                         case MouseEventState.Move:
                             {
-                                Cursor textCursor = CursorSettings.CreateCursor(OperateState.Pan);
-                                (e.Source as FrameworkElement).Cursor = textCursor;
+                                Cursor cursor = CursorSettings.CreateCursor(OperateState.Pan);
+                                (e.Source as FrameworkElement).Cursor = cursor;
                                 LayoutViewModel.Pan(move);
                             }
                             break;
@@ -2861,8 +2857,8 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "鼠标操作失败！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -2883,9 +2879,9 @@ namespace ViewerControlLayout.ViewModels
             // Every handler is detached before the switch below reattaches the ones it needs.
             // Removing a handler that is not attached does nothing, so a handler can never end up
             // attached twice, however often the state changes.
-            LayoutViewModel.LayoutView.MouseMove -= LayoutView_PreviewMouseMove;
-            LayoutViewModel.LayoutView.MouseDown -= LayoutView_PreviewMouseDown;
-            LayoutViewModel.LayoutView.MouseUp-= LayoutView_PreviewMouseUp;
+            LayoutViewModel.LayoutView.MouseMove -= LayoutView_MouseMove;
+            LayoutViewModel.LayoutView.MouseDown -= LayoutView_MouseDown;
+            LayoutViewModel.LayoutView.MouseUp-= LayoutView_MouseUp;
             LayoutViewModel.LayoutView.MouseMove -= LayoutView_AutoAdjustMouseMove;
 
             // The scene manager is always put back to Default before the new state is applied.
@@ -2901,29 +2897,29 @@ namespace ViewerControlLayout.ViewModels
                 case MouseEventState.Move:
                     // A null param means the call came from code or from a navigation tool
                     // (rotate, window, zoom, pan). Here this view model handles the drag itself,
-                    // so the three preview handlers are reattached. A non-null command parameter
+                    // so the three drag handlers are reattached. A non-null command parameter
                     // hands the state to the ROI layer instead and leaves these handlers detached.
                     // In that case hitDown is never set and the drag code in
-                    // LayoutView_PreviewMouseMove stays idle.
+                    // LayoutView_MouseMove stays idle.
                     if (param == null) //非测量类型，需要手动控制停止操作
                     {
                         LayoutViewModel.ViewerSceneMgr.StopImageOperation();
 
                         //重新指定操作区上的事件
-                        LayoutViewModel.LayoutView.MouseDown += LayoutView_PreviewMouseDown;
-                        LayoutViewModel.LayoutView.MouseUp += LayoutView_PreviewMouseUp;
-                        LayoutViewModel.LayoutView.MouseMove += LayoutView_PreviewMouseMove;
+                        LayoutViewModel.LayoutView.MouseDown += LayoutView_MouseDown;
+                        LayoutViewModel.LayoutView.MouseUp += LayoutView_MouseUp;
+                        LayoutViewModel.LayoutView.MouseMove += LayoutView_MouseMove;
                     }
                     else
                     {
-                        LayoutViewModel.UpdateRoiOperateion(state);
+                        LayoutViewModel.UpdateRoiOperation(state);
                     }
                     break;
                 // Measurement and drawing states (angle, rectangle, polygon, text and the rest)
                 // always go to the ROI layer, whatever param is. MPR() passes 1 with DefaultPVR,
                 // so it also lands here.
                 default:
-                    LayoutViewModel.UpdateRoiOperateion(state);
+                    LayoutViewModel.UpdateRoiOperation(state);
                     break;
             }
         }
@@ -2969,20 +2965,20 @@ namespace ViewerControlLayout.ViewModels
             try
             {
                 // Before any mouse-up the main layout is used, as SaveImage does.
-                if (_curViewControl3DVM == null)
+                if (_curLayoutViewModel == null)
                 {
-                    _curViewControl3DVM = LayoutViewModel;
+                    _curLayoutViewModel = LayoutViewModel;
                 }
                 double ang = 0;//累积旋转角
-                if (_curViewControl3DVM.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE)
+                if (_curLayoutViewModel.ActiveViewerCell.PlanTypeIns == DicomPlanes.NONE)
                 {
                     // This test is true for None, MIP, MinIP and SSD. Those types take the
                     // rotating batch below. Every other type at a NONE plane saves the single
                     // current frame.
-                    if (!(_curViewControl3DVM.VolumeType != Volume3DType.None
-                     && _curViewControl3DVM.VolumeType != Volume3DType.MIP
-                     && _curViewControl3DVM.VolumeType != Volume3DType.MinIP)
-                     || _curViewControl3DVM.VolumeType == Volume3DType.SSD)
+                    if (!(_curLayoutViewModel.VolumeType != Volume3DType.None
+                     && _curLayoutViewModel.VolumeType != Volume3DType.MIP
+                     && _curLayoutViewModel.VolumeType != Volume3DType.MinIP)
+                     || _curLayoutViewModel.VolumeType == Volume3DType.SSD)
                     {
                         BSVM.IsRotateVR = Visibility.Visible;
                         BSView.ShowDialog();
@@ -3019,7 +3015,7 @@ namespace ViewerControlLayout.ViewModels
                                 // Only the upper-left 3x3 of the WPF matrix is passed on.
                                 // Translation is sent as zero and the last row as 0, 0, 0, 1.
                                 renderModelRotate = tg4.Value;
-                                _curViewControl3DVM.Image3D?.Rotate((Single)(renderModelRotate.M11),
+                                _curLayoutViewModel.Image3D?.Rotate((Single)(renderModelRotate.M11),
                                     (Single)(renderModelRotate.M12),
                                     (Single)(renderModelRotate.M13), 0.0f,
                                     (Single)(renderModelRotate.M21),
@@ -3035,11 +3031,11 @@ namespace ViewerControlLayout.ViewModels
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
                                     //3D数据准备好，开始绘制
-                                    _curViewControl3DVM.RefreshVolume();
-                                    _curViewControl3DVM.UpdateDataSet();
+                                    _curLayoutViewModel.RefreshVolume();
+                                    _curLayoutViewModel.UpdateDataSet();
                                 });
                                 //获取现在的dataset
-                                DicomDataset dataset = _curViewControl3DVM.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
+                                DicomDataset dataset = _curLayoutViewModel.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
                                 if (dataset == null)
                                 {
                                     System.Windows.MessageBox.Show("dataset == null");
@@ -3066,8 +3062,8 @@ namespace ViewerControlLayout.ViewModels
                                 // the frame index, so frame 7 ends in "0007". Every frame in the
                                 // series shares the same prefix. From frame 10000 on, the suffix
                                 // has five digits and the UID grows by one character.
-                                string cursopInstanceUID = sopInstanceUID.Remove(sopInstanceUID.Length - 4) + j.ToString("0000");//修改SOPINSTANCEUID末四位为j
-                                dataset.AddOrUpdate(DicomTag.SOPInstanceUID, cursopInstanceUID);
+                                string frameSopInstanceUID = sopInstanceUID.Remove(sopInstanceUID.Length - 4) + j.ToString("0000");//修改SOPINSTANCEUID末四位为j
+                                dataset.AddOrUpdate(DicomTag.SOPInstanceUID, frameSopInstanceUID);
                                 dataset.AddOrUpdate(DicomTag.SeriesNumber, BSVM.SeriseNumber);
                                 dataset.AddOrUpdate(DicomTag.InstanceNumber, (j + 1).ToString());
                                 // The batch image count goes into this private tag as an unsigned
@@ -3078,7 +3074,7 @@ namespace ViewerControlLayout.ViewModels
                                 DicomFile dicomFile = new DicomFile(dataset);
                           
                                 Directory.CreateDirectory(absPath);
-                                dicomFile.Save(absPath + cursopInstanceUID + ".dcm");
+                                dicomFile.Save(absPath + frameSopInstanceUID + ".dcm");
                             }//完成batch
                              //还原体数据
                             Application.Current.Dispatcher.Invoke(() =>
@@ -3091,7 +3087,7 @@ namespace ViewerControlLayout.ViewModels
                                 tg5.Children.Add(ry5);
                                 renderModelRotate = tg5.Value;
 
-                                _curViewControl3DVM.Image3D?.Rotate((Single)(renderModelRotate.M11),
+                                _curLayoutViewModel.Image3D?.Rotate((Single)(renderModelRotate.M11),
                                 (Single)(renderModelRotate.M12),
                                 (Single)(renderModelRotate.M13), 0.0f,
                                 (Single)(renderModelRotate.M21),
@@ -3101,7 +3097,7 @@ namespace ViewerControlLayout.ViewModels
                                 (Single)(renderModelRotate.M32),
                                 (Single)(renderModelRotate.M33), 0.0f,
                                 0.0f, 0.0f, 0.0f, 1.0f);
-                                _curViewControl3DVM.RefreshVolume();
+                                _curLayoutViewModel.RefreshVolume();
                             });
                         });
                     }
@@ -3113,7 +3109,7 @@ namespace ViewerControlLayout.ViewModels
                         if (BSVM.IsSaved == false)
                             return;
 
-                        DicomDataset dataset = _curViewControl3DVM.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
+                        DicomDataset dataset = _curLayoutViewModel.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
                         dataset.Remove(DicomTag.SliceThickness);
                         dataset.Remove(DicomTag.PatientPosition);
                         dataset.Remove(DicomTag.ImagePositionPatient);
@@ -3133,7 +3129,7 @@ namespace ViewerControlLayout.ViewModels
                     if (BSVM.IsSaved == false)
                         return;
 
-                    DicomDataset dataset = _curViewControl3DVM.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
+                    DicomDataset dataset = _curLayoutViewModel.ActiveViewerCell.ActiveScene.SceneObjList.OfType<SceneImg>().FirstOrDefault().GetCopyDataset();
                     dataset.Remove(DicomTag.SliceThickness);
                     dataset.Remove(DicomTag.PatientPosition);
                     dataset.Remove(DicomTag.ImagePositionPatient);
@@ -3201,11 +3197,11 @@ namespace ViewerControlLayout.ViewModels
             {
                 // Before any mouse-up has chosen a view, the main layout is used. It needs an
                 // active viewer, otherwise the user is warned.
-                if (_curViewControl3DVM == null)
+                if (_curLayoutViewModel == null)
                 {
-                    _curViewControl3DVM = LayoutViewModel;
+                    _curLayoutViewModel = LayoutViewModel;
 
-                    if (_curViewControl3DVM.ActiveViewer == null)
+                    if (_curLayoutViewModel.ActiveViewer == null)
                     {
                         messagebox.ShowMessageBox(Application.Current.MainWindow, 
                             TranslationManager.Instance.TranslationProvider.Translate("ImageNotSelectedTipKey").ToString(),
@@ -3228,7 +3224,7 @@ namespace ViewerControlLayout.ViewModels
                     // A name without an extension makes Split return a single element, so index 1
                     // throws and the catch below reports it.
                     var saveType = Path.GetExtension(sfDlg.FileName).Split('.')[1];
-                    ImageHelper.SaveUIAsPicture(_curViewControl3DVM.ActiveViewer.DrawingAreaCanvas, (int)_curViewControl3DVM.ActiveViewer.ActualWidth, (int)_curViewControl3DVM.ActiveViewer.ActualHeight, saveType, sfDlg.FileName.ToString());
+                    ImageHelper.SaveUIAsPicture(_curLayoutViewModel.ActiveViewer.DrawingAreaCanvas, (int)_curLayoutViewModel.ActiveViewer.ActualWidth, (int)_curLayoutViewModel.ActiveViewer.ActualHeight, saveType, sfDlg.FileName);
 
                     messagebox.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("SaveSuccessKey").ToString(),
                         TranslationManager.Instance.TranslationProvider.Translate("TipsKey").ToString(),
@@ -3351,8 +3347,7 @@ namespace ViewerControlLayout.ViewModels
         /// </summary>
         public static void Post4SaveImage(string url, string json_data_result)
         {
-            string resault = "";
-            json_data_result = json_data_result;
+            string responseText = "";
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";
             request.ContentType = "application/json";
@@ -3369,10 +3364,10 @@ namespace ViewerControlLayout.ViewModels
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             // For an error status, GetResponse throws WebException, which reaches the caller's
             // catch. The response body is read but not returned.
-            Stream stream1 = response.GetResponseStream();
-            using (StreamReader sr = new StreamReader(stream1, Encoding.UTF8))
+            Stream responseStream = response.GetResponseStream();
+            using (StreamReader sr = new StreamReader(responseStream, Encoding.UTF8))
             {
-                resault = sr.ReadToEnd();
+                responseText = sr.ReadToEnd();
             }
         }
 
@@ -3411,8 +3406,8 @@ namespace ViewerControlLayout.ViewModels
                 _patientInfo = null;
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "保存图像失败！",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "保存图像失败！",
                     TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(),
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -3518,13 +3513,13 @@ namespace ViewerControlLayout.ViewModels
                 }
                 else
                 {
-                    if (_curViewControl3DVM == null)
+                    if (_curLayoutViewModel == null)
                     {
-                        _curViewControl3DVM = LayoutViewModel;
+                        _curLayoutViewModel = LayoutViewModel;
                     }
                     // WW and WL are stored as strings and parsed with the current culture. A
                     // non-numeric value throws.
-                    _curViewControl3DVM.ResetWindowing(double.Parse(wwwlmodel.WW), double.Parse(wwwlmodel.WL));
+                    _curLayoutViewModel.ResetWindowing(double.Parse(wwwlmodel.WW), double.Parse(wwwlmodel.WL));
                 }
             }
 
@@ -3569,10 +3564,10 @@ namespace ViewerControlLayout.ViewModels
         {
             try
             {
-                // In the WPF Key enum, 90 to 101 are F1 to F12. The preset is matched by the key's
+                // Only F1 to F12 are taken. The preset is matched by the key's
                 // name, such as "F5". F10 comes as Key.System, with the key in SystemKey.
                 Key key = e.Key == Key.System ? e.SystemKey : e.Key;
-                if (Convert.ToInt32(key) >= 90 && Convert.ToInt32(key) <= 101)
+                if (key >= Key.F1 && key <= Key.F12)
                 {
                     WWWLModel model = null;
                     try
@@ -3596,8 +3591,8 @@ namespace ViewerControlLayout.ViewModels
             {
                 Logger logger = LogManager.GetLogger("Reviewer");
                 logger.Error(ex.ToString());
-                CustomMessageBox exitMessageBox = new CustomMessageBox();
-                exitMessageBox.ShowMessageBox(Application.Current.MainWindow, "快捷设置窗宽窗位失败",
+                CustomMessageBox messageBox = new CustomMessageBox();
+                messageBox.ShowMessageBox(Application.Current.MainWindow, "快捷设置窗宽窗位失败",
                      TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(),
                      MessageBoxButton.OK, MessageBoxImage.Warning);
             }

@@ -16,7 +16,7 @@ namespace ViewerControlLayout
     /// Gesture handlers attached to layout view models. Most of them cast the model to
     /// LayoutViewControl3DViewModel without a null check, so they expect a 3D layout model.
     /// </summary>
-    public static class LayoutViewControlViewModelExtenstions
+    public static class LayoutViewControlViewModelExtensions
     {
         /// <summary>
         /// Pushes every series' datasets into the scene manager before recording image counts. The
@@ -143,8 +143,7 @@ namespace ViewerControlLayout
                     }
                     else
                     {
-                        LayoutViewControl3DViewModel vm = LayoutViewModel as LayoutViewControl3DViewModel;
-                        if (!vm.IsLinkage)
+                        if (!layoutViewModel3D.IsLinkage)
                         {
                             if (LayoutViewModel.CurrentActiveScene != null)
                             {
@@ -185,13 +184,13 @@ namespace ViewerControlLayout
             if (delta.Length > 0.001)
             {
                 viewerHost.CaptureMouse();
-                Scene axialScene = LayoutViewModel.ViewerLayoutMgr.GetScene(viewerHost);
+                Scene hostScene = LayoutViewModel.ViewerLayoutMgr.GetScene(viewerHost);
                 // Rotation only proceeds when the scene under the host belongs to the first volume
                 // cell.
-                ViewerCell activeViewerCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells.Where(i => i.PlanTypeIns == DicomPlanes.UNKNOWN).FirstOrDefault();
-                if (axialScene != null && activeViewerCell != null)
+                ViewerCell volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells.Where(i => i.PlanTypeIns == DicomPlanes.UNKNOWN).FirstOrDefault();
+                if (hostScene != null && volumeCell != null)
                 {
-                    if (activeViewerCell.ActiveScene == axialScene)
+                    if (volumeCell.ActiveScene == hostScene)
                     {
                         if (viewModel3D.VolumeType != Volume3DType.PVR)
                         {
@@ -199,13 +198,13 @@ namespace ViewerControlLayout
                             // horizontal drag about Y. For example, a drag of (12, -30) gives +5°
                             // about X and +2° about Y. The renderer gets the negated X angle of
                             // the viewport rotation below.
-                            RotateTransform3D rotateTransfromX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (-delta.Y / 6)));
-                            RotateTransform3D rotateTransfromY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (delta.X / 6)));
-                            Transform3DGroup transfromGroup = new Transform3DGroup();
+                            RotateTransform3D rotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (-delta.Y / 6)));
+                            RotateTransform3D rotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (delta.X / 6)));
+                            Transform3DGroup transformGroup = new Transform3DGroup();
 
-                            transfromGroup.Children.Add(rotateTransfromX);
-                            transfromGroup.Children.Add(rotateTransfromY);
-                            var m = transfromGroup.Value;
+                            transformGroup.Children.Add(rotateTransformX);
+                            transformGroup.Children.Add(rotateTransformY);
+                            var m = transformGroup.Value;
                             // Passes the 3×3 rotation part of the combined transform as a 4×4
                             // matrix with zero translation, laid out row by row.
                             viewModel3D.Image3D?.Rotate((float)m.M11, (float)m.M12, (float)m.M13, 0,
@@ -216,16 +215,16 @@ namespace ViewerControlLayout
 
                         viewModel3D.RefreshVolume();
 
-                        Viewport3D viewport3d1 = activeViewerCell.GetViewer().GetViewPort3D();
-                        RotateTransform3D rotateTransfromX1 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (delta.Y / 6)));
-                        RotateTransform3D rotateTransfromY1 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (delta.X / 6)));
-                        // TranformGroup accumulates across calls, so each drag appends two more
+                        Viewport3D viewport3d = volumeCell.GetViewer().GetViewPort3D();
+                        RotateTransform3D modelRotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (delta.Y / 6)));
+                        RotateTransform3D modelRotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (delta.X / 6)));
+                        // TransformGroup accumulates across calls, so each drag appends two more
                         // rotations and the model keeps its total orientation.
-                        viewModel3D.TranformGroup.Children.Add(rotateTransfromX1);
-                        viewModel3D.TranformGroup.Children.Add(rotateTransfromY1);
+                        viewModel3D.TransformGroup.Children.Add(modelRotateTransformX);
+                        viewModel3D.TransformGroup.Children.Add(modelRotateTransformY);
                         // Expects the first child of the viewport to be a ModelVisual3D whose
                         // content is a Model3DGroup. Any other visual there throws.
-                        var modelCollection = (viewport3d1.Children.First() as ModelVisual3D).Content as Model3DGroup;
+                        var modelCollection = (viewport3d.Children.First() as ModelVisual3D).Content as Model3DGroup;
                         var children = modelCollection.Children;
 
                         GeometryModel3D interestModel = children[1] as GeometryModel3D;
@@ -233,7 +232,7 @@ namespace ViewerControlLayout
                         {
                             // Every child shares the same accumulated group, so all models rotate
                             // together.
-                            child.Transform = viewModel3D.TranformGroup;
+                            child.Transform = viewModel3D.TransformGroup;
                         }
                     }
 
@@ -242,10 +241,10 @@ namespace ViewerControlLayout
             }
         }
 
-        public static void UpdateRoiOperateion(this LayoutViewControlViewModel LayoutViewModel, MouseEventState state)
+        public static void UpdateRoiOperation(this LayoutViewControlViewModel LayoutViewModel, MouseEventState state)
         {
             LayoutViewControl3DViewModel viewModel3D = LayoutViewModel as LayoutViewControl3DViewModel;
-            viewModel3D.UpdateRoiOperateion(state);
+            viewModel3D.UpdateRoiOperation(state);
         }
 
         public static void RotateLayoutViewModel(this LayoutViewControlViewModel LayoutViewModel, int angle)
@@ -272,7 +271,7 @@ namespace ViewerControlLayout
             }
             else
             {
-                LayoutViewModel.UpdateClickEventForSheiftSelect(state);
+                LayoutViewModel.UpdateClickEventForShiftSelect(state);
             }
         }
 
@@ -297,7 +296,7 @@ namespace ViewerControlLayout
             }
             else
             {
-                LayoutViewModel.UpdateClickEventForSheiftSelect(clickState);
+                LayoutViewModel.UpdateClickEventForShiftSelect(clickState);
             }
         }
 
@@ -313,7 +312,7 @@ namespace ViewerControlLayout
             }
             else
             {
-                LayoutViewModel.UpdateClickEventForSheiftSelect(ClickEventState.ELB_SingleClicked);
+                LayoutViewModel.UpdateClickEventForShiftSelect(ClickEventState.ELB_SingleClicked);
             }
         }
 
@@ -339,15 +338,15 @@ namespace ViewerControlLayout
             }
         }
 
-        private static void SetSingleImageInvert(Scene se)
+        private static void SetSingleImageInvert(Scene scene)
         {
-            se.IsInvertFlag = !se.IsInvertFlag;
+            scene.IsInvertFlag = !scene.IsInvertFlag;
         }
 
         /// <summary>
         /// Public static mutable flag shared by every layout.
         /// </summary>
-        public static bool IsFiretTimeChangeWWWL_3D = true;
+        public static bool IsFirstTimeChangeWWWL_3D = true;
 
         public static void ChangeWWWL(this LayoutViewControlViewModel layoutViewModel, Vector delta)
         {
@@ -462,7 +461,7 @@ namespace ViewerControlLayout
                 }
                 else
                 {
-                    layoutViewModel.ApplyWWAndWLForSheiftSelect(ww, wl);
+                    layoutViewModel.ApplyWWAndWLForShiftSelect(ww, wl);
                 }
             }
         }
@@ -504,7 +503,7 @@ namespace ViewerControlLayout
             }
             else
             {
-                LayoutViewModel.UpdateClickEventForSheiftSelect(ClickEventState.ELB_RemoveAll);
+                LayoutViewModel.UpdateClickEventForShiftSelect(ClickEventState.ELB_RemoveAll);
             }
         }
     }
