@@ -154,38 +154,38 @@ namespace ViewerControlLayout
         /// </summary>
         public static VrtTTF Load(string filename)
         {
-            var lst = new List<float>();
+            var values = new List<float>();
             using FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             using BinaryReader br = new BinaryReader(fs);
-            var num = br.ReadSingle();
-            lst.Add(num);
-            for (int i = 0; i < num; i++)
+            var pairCount = br.ReadSingle();
+            values.Add(pairCount);
+            for (int i = 0; i < pairCount; i++)
             {
-                var data1 = br.ReadSingle();
-                var data2 = br.ReadSingle();
-                lst.Add(data1);
-                lst.Add(data2);
+                var y = br.ReadSingle();
+                var x = br.ReadSingle();
+                values.Add(y);
+                values.Add(x);
             }
-            var num2 =  br.ReadSingle();
-            lst.Add(num2);
-            for (int i = 0; i < num2; i++)
+            var colorCount =  br.ReadSingle();
+            values.Add(colorCount);
+            for (int i = 0; i < colorCount; i++)
             {
-                var data1 = br.ReadSingle();
-                var data2 = br.ReadSingle();
-                var data3 = br.ReadSingle();
-                var data4 = br.ReadSingle();
-                var data5 = br.ReadSingle();
-                lst.Add(data1);
-                lst.Add(data2);
-                lst.Add(data3);
-                lst.Add(data4);
-                lst.Add(data5);
+                var r = br.ReadSingle();
+                var g = br.ReadSingle();
+                var b = br.ReadSingle();
+                var a = br.ReadSingle();
+                var p = br.ReadSingle();
+                values.Add(r);
+                values.Add(g);
+                values.Add(b);
+                values.Add(a);
+                values.Add(p);
             }
 
             fs.Close();
             br.Close();
 
-            return new VrtTTF(lst.ToArray());
+            return new VrtTTF(values.ToArray());
         }
 
         public void Save(string filename)
