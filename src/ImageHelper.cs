@@ -51,10 +51,10 @@ namespace ViewerControlLayout
         {
             try
             {
-                var _dicom = new DicomImage(dicom);
-                _dicom.ShowOverlays = true;
+                var image = new DicomImage(dicom);
+                image.ShowOverlays = true;
 
-                return _dicom.RenderImage(0).AsWriteableBitmap();
+                return image.RenderImage(0).AsWriteableBitmap();
             }
             catch
             {
@@ -87,8 +87,8 @@ namespace ViewerControlLayout
             {
                 // Unlike the other overloads, this placeholder is returned as a plain
                 // BitmapSource, not wrapped in a WriteableBitmap.
-                var array2 = new byte[1600];
-                BitmapSource source = BitmapSource.Create(40, 40, 96, 96, PixelFormats.Gray8, null, array2, 40);
+                var pixels = new byte[1600];
+                BitmapSource source = BitmapSource.Create(40, 40, 96, 96, PixelFormats.Gray8, null, pixels, 40);
                 return source;
             }
             
@@ -122,7 +122,7 @@ namespace ViewerControlLayout
             var border = element.FindVisualChildren<Border>();
             if (border.Count() != 0)
                 border.FirstOrDefault().BorderThickness = new Thickness(0);
-            RenderTargetBitmap bitmap = new RenderTargetBitmap((int)pixelWidth, (int)pixelHeight, 96, 96,
+            RenderTargetBitmap bitmap = new RenderTargetBitmap(pixelWidth, pixelHeight, 96, 96,
                 PixelFormats.Pbgra32);
             bitmap.Render(element);
             return bitmap;
@@ -143,7 +143,7 @@ namespace ViewerControlLayout
             var border = element.FindVisualChildren<Border>();
             if (border.Count() != 0)
                 border.FirstOrDefault().BorderThickness = new Thickness(0);
-            RenderTargetBitmap bitmap = new RenderTargetBitmap((int)pixelWidth, (int)pixelHeight, 96, 96,
+            RenderTargetBitmap bitmap = new RenderTargetBitmap(pixelWidth, pixelHeight, 96, 96,
                 PixelFormats.Pbgra32);
             bitmap.Render(element);
             // The type is compared in upper case. Any value not listed below, such as "JPG", keeps
