@@ -129,9 +129,7 @@ namespace ViewerControlLayout
                 }
             }
 
-            BitmapSource bitmapSource;
-            bitmapSource = System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, Image, stride);
-            return bitmapSource;
+            return System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, Image, stride);
         }
 
         private System.Windows.Media.Imaging.BitmapSource ImageDataUnSigned(int width, int height, System.Windows.Media.PixelFormat pf, double wl, double ww, ushort[] originalImage)
@@ -170,9 +168,7 @@ namespace ViewerControlLayout
                 }
             }
 
-            BitmapSource bitmapSource;
-            bitmapSource = System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, Image, stride);
-            return bitmapSource;
+            return System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, Image, stride);
         }
 
         /// <summary>
@@ -183,9 +179,9 @@ namespace ViewerControlLayout
         {
             var buffer = new Dicom.IO.Buffer.MemoryByteBuffer(pixelData.Data);
 
-            var pixelDataa = DicomPixelDataFactory.CreateDicomPixelData(pixelData.Width, pixelData.Height, pixelData.BPP);
-            pixelDataa.AddFrame(buffer);
-            var image = new Dicom.Imaging.DicomImage(pixelDataa.Dataset);
+            var dicomPixelData = DicomPixelDataFactory.CreateDicomPixelData(pixelData.Width, pixelData.Height, pixelData.BPP);
+            dicomPixelData.AddFrame(buffer);
+            var image = new Dicom.Imaging.DicomImage(dicomPixelData.Dataset);
             image.WindowWidth = ww;
             image.WindowCenter = wl;
             return image.RenderImage(0).AsWriteableBitmap();
