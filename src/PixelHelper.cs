@@ -64,7 +64,7 @@ namespace ViewerControlLayout
                         }
                     });
 
-            var smooth = Sharp(width, height, original);
+            var sharp = Sharp(width, height, original);
 
             Parallel.For(
                 0,
@@ -75,7 +75,7 @@ namespace ViewerControlLayout
                         for (var w = 0; w < width; w++)
                         {
                             // Sharp sums are clamped to 0..255, so 300 stays white and -10 black.
-                            var s = (byte)Math.Max(0, Math.Min(255, smooth[offset + w]));
+                            var s = (byte)Math.Max(0, Math.Min(255, sharp[offset + w]));
                             pixels.Data[offset + w] = new Color32(255, s, s, s).Value;
                         }
                     });
@@ -122,8 +122,8 @@ namespace ViewerControlLayout
         /// </summary>
         private static int[] Sharp(int width, int height, int[] original)
         {
-            var smooth = new int[width * height];
-            original.CopyTo(smooth, 0);
+            var sharp = new int[width * height];
+            original.CopyTo(sharp, 0);
 
             // 锐化矩阵(3X3)
             var matrix = new[] { -1, -1, -1, -1, 9, -1, -1, -1, -1 };
@@ -143,11 +143,11 @@ namespace ViewerControlLayout
                             sum += g * matrix[matrixIndex++];
                         }
                     }
-                    smooth[h * width + w] = sum;
+                    sharp[h * width + w] = sum;
                 }
             }
 
-            return smooth;
+            return sharp;
         }
     }
 }
