@@ -296,7 +296,7 @@ namespace ViewerControlLayout
        
             // This is the same image that GetSceneImage returns, so the pixel data and the tags
             // land in one dataset. Unlike ResetMprImage, SeriesDescription is left as it is.
-            SceneImg first = (SceneImg)sceneObjList.OfType<SceneImg>().First();
+            SceneImg first = sceneObjList.OfType<SceneImg>().First();
             DicomDataset dic = first.imageDataSet;
             
             dic.AddOrUpdate(DicomTag.SeriesInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
@@ -351,7 +351,7 @@ namespace ViewerControlLayout
                 // The file must hold at least width * height * 4 bytes, or the copy loop reads
                 // past the end of the buffer.
                 byte[] ImageBuffer = new byte[foundFiles[0].Length];
-                byte[] dataSrc = new byte[pCaptureImageHeight * pCaptureImageWidth * 3];
+                byte[] rgbData = new byte[pCaptureImageHeight * pCaptureImageWidth * 3];
 
                 var f = new System.IO.FileStream(foundFiles[0].FullName, System.IO.FileMode.Open);
                 f.Read(ImageBuffer, 0, (int)foundFiles[0].Length);
@@ -366,17 +366,17 @@ namespace ViewerControlLayout
                     // top to bottom and the fourth byte is dropped. For a 2x2 capture, source row
                     // 0 starts at byte 0 and lands at byte 6, which is the start of the last
                     // output row.
-                    for (int j = pCaptureImageWidth * 4 * i, k = (int)pCaptureImageWidth * 3 * (pCaptureImageHeight - i - 1), n = 0; n < pCaptureImageWidth; n++, j += 4, k += 3)
+                    for (int j = pCaptureImageWidth * 4 * i, k = pCaptureImageWidth * 3 * (pCaptureImageHeight - i - 1), n = 0; n < pCaptureImageWidth; n++, j += 4, k += 3)
                     {
                         // Byte order is reversed within each pixel: source offset 2 becomes red,
                         // offset 1 green and offset 0 blue.
-                        dataSrc[k] = ImageBuffer[j + 2];
-                        dataSrc[k + 1] = ImageBuffer[j + 1];
-                        dataSrc[k + 2] = ImageBuffer[j];
+                        rgbData[k] = ImageBuffer[j + 2];
+                        rgbData[k + 1] = ImageBuffer[j + 1];
+                        rgbData[k + 2] = ImageBuffer[j];
                     }
                 }
 
-                return dataSrc;
+                return rgbData;
             }
 
             return null;
@@ -386,7 +386,7 @@ namespace ViewerControlLayout
         {
             // The tags describe 8-bit RGB with three samples per pixel, the layout produced by
             // SaveImageToColorDicomData. imageData is expected to hold width * height * 3 bytes.
-            SceneImg first = (SceneImg)sceneObjList.OfType<SceneImg>().First();
+            SceneImg first = sceneObjList.OfType<SceneImg>().First();
             DicomDataset dic = first.imageDataSet;
             dic.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)width });
             dic.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)height });
@@ -409,11 +409,11 @@ namespace ViewerControlLayout
 
         #region 缩放与窗宽窗位
         //中键缩放
-        public void ScaleImageBy(Vector vecor)
+        public void ScaleImageBy(Vector vector)
         {
             SceneImg sceneImg = this.sceneObjList.FirstOrDefault(s => s is SceneImg) as SceneImg;
 
-            sceneImg.ScaleImageBy(vecor);
+            sceneImg.ScaleImageBy(vector);
 
             double scaleX = sceneImg.GetSTF_ScaleX();
             double scaleY = sceneImg.GetSTF_ScaleY();
@@ -449,10 +449,10 @@ namespace ViewerControlLayout
             if (newViewPort == Size)
                 return;
 
-            var scene = GetSceneImage();
+            var sceneImg = GetSceneImage();
 
-            var oldImageSize = scene.CalculateImageSize(Size);
-            var newImageSize = scene.CalculateImageSize(newViewPort);
+            var oldImageSize = sceneImg.CalculateImageSize(Size);
+            var newImageSize = sceneImg.CalculateImageSize(newViewPort);
 
             // If the old image width is zero, the ratio is infinite or NaN.
             var ratio = newImageSize.Width/oldImageSize.Width;
@@ -577,19 +577,19 @@ namespace ViewerControlLayout
 
         public Vector ToRotatePosition(Vector src, bool isRotation, int rotateAngle)
         {
-            int tmpIsRotate = 0;
+            int rotationFactor = 0;
 
             if (isRotation == true)
             {
-                tmpIsRotate = 1;
+                rotationFactor = 1;
             }
             double newValueX = 0;
             double newValueY = 0;
 
             // When isRotation is false, the angle is multiplied by zero and the point comes back
             // unchanged. At 90 degrees, (1, 0) maps to (0, -1).
-            newValueX = src.X * Math.Cos(tmpIsRotate * rotateAngle * Math.PI / 180) + src.Y * Math.Sin(tmpIsRotate * rotateAngle * Math.PI / 180);
-            newValueY = -src.X * Math.Sin(tmpIsRotate * rotateAngle * Math.PI / 180) + src.Y * Math.Cos(tmpIsRotate * rotateAngle * Math.PI / 180);
+            newValueX = src.X * Math.Cos(rotationFactor * rotateAngle * Math.PI / 180) + src.Y * Math.Sin(rotationFactor * rotateAngle * Math.PI / 180);
+            newValueY = -src.X * Math.Sin(rotationFactor * rotateAngle * Math.PI / 180) + src.Y * Math.Cos(rotationFactor * rotateAngle * Math.PI / 180);
 
             return new Vector(newValueX, newValueY);
 
@@ -654,14 +654,14 @@ namespace ViewerControlLayout
 
         public void ApplyWWWL(double ww, double wl)
         {
-            var scene = this.GetSceneImage();
+            var sceneImg = this.GetSceneImage();
 
             // These values are stored so that later calls with no window arguments, such as
             // TransFormImage() and ResetMprImage, use them.
             this.WindowWidth = ww;
             this.WindowLevel = wl;
 
-            scene.ApplyWindowing(ww, wl);
+            sceneImg.ApplyWindowing(ww, wl);
         }
 
         //增加窗口旋转
@@ -801,7 +801,7 @@ namespace ViewerControlLayout
 
             foreach (var obj in this.SceneObjList)
             {
-                var newObj = (obj as SceneObj).Clone() as SceneObj;
+                var newObj = obj.Clone() as SceneObj;
 
                 newObj.Parent = scene;
                 scene.SceneObjList.Add(newObj);
@@ -1071,15 +1071,15 @@ namespace ViewerControlLayout
         {
             int maxIndex = 0;
 
-            double tmpDou = Math.Abs(value.First());
+            double maxMagnitude = Math.Abs(value.First());
 
             // Ties keep the earlier index, because only a strictly larger magnitude replaces it.
             // For (0.2, -0.9, 0.3) the result is 1. An empty array throws at First().
             for (int i = 0; i < value.Length; i++)
             {
-                if (tmpDou < Math.Abs(value[i]))
+                if (maxMagnitude < Math.Abs(value[i]))
                 {
-                    tmpDou = Math.Abs(value[i]);
+                    maxMagnitude = Math.Abs(value[i]);
                     maxIndex = i;
                 }
             }
