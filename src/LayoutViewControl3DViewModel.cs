@@ -463,7 +463,7 @@ namespace ViewerControlLayout
                 else if (VolumeType == Volume3DType.CPR && _cprData != null)
                 {
                     SetSquarePixelSpacing(cell.ActiveScene.GetSceneImage().imageDataSet);
-                    cell.ActiveScene.ReseCprImage(_cprData);
+                    cell.ActiveScene.ResetCprImage(_cprData);
                 }
                 else if (VolumeType == Volume3DType.PVR)
                 {

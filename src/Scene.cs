@@ -288,7 +288,7 @@ namespace ViewerControlLayout
             sceneImg.imageDataSet.Remove(DicomTag.SeriesDescription);
         }
 
-        public void ReseCprImage(MprPixelData pixelData)
+        public void ResetCprImage(MprPixelData pixelData)
         {
             SceneImg sceneImg = GetSceneImage();
             sceneImg.UpdateImageSource(pixelData,WindowWidth,WindowLevel);
