@@ -63,10 +63,10 @@ namespace ViewerControlLayout
       CheckWWAndWL();
 
     }
-    public SceneImg(DicomDataset dicomObj, bool is3D = false)
+    public SceneImg(DicomDataset dataset, bool is3D = false)
     {
       BeforeAttachTo = FitCanvas;
-      _myDicomRead = new MyDicomRead(dicomObj, ServiceLocator.GetRepository<IDcmCornerInfoHelper>(), is3D);
+      _myDicomRead = new MyDicomRead(dataset, ServiceLocator.GetRepository<IDcmCornerInfoHelper>(), is3D);
       Visuals.Add(CreateMyDicomRead(new Vector(0, 0), _myDicomRead, true));
       _myDicomRead.UpdateClickEventState(ClickEventState.ShowDICOMState | ClickEventState.ShowFunctionState);
       wwDefault = _myDicomRead.GetWW();
@@ -156,22 +156,22 @@ namespace ViewerControlLayout
       VisualEntity ve = Visuals.First(v => v.VisualElement is MyDicomRead);
       // Uses the smaller of the image's width and height as a square side, so the image area set
       // below is always square, even for a non-square image.
-      double biggerRatio = _myDicomRead.GetImageSize().Width < _myDicomRead.GetImageSize().Height ?
+      double squareSide = _myDicomRead.GetImageSize().Width < _myDicomRead.GetImageSize().Height ?
                           _myDicomRead.GetImageSize().Width : _myDicomRead.GetImageSize().Height ;
       // Example: host 800x600 with a 512x400 image gives side 400, ratios 2 and 1.5, and min 1.5,
       // so the area is 600x600 and the offsets are (100, 0).
-      double ratioX = hostSize.Width / biggerRatio;
-      double ratioY = hostSize.Height / biggerRatio;
+      double ratioX = hostSize.Width / squareSide;
+      double ratioY = hostSize.Height / squareSide;
       double ratioMin = Math.Min(ratioX, ratioY);
-      _myDicomRead.Width = biggerRatio * ratioMin;
-      _myDicomRead.Height = biggerRatio * ratioMin;
+      _myDicomRead.Width = squareSide * ratioMin;
+      _myDicomRead.Height = squareSide * ratioMin;
       double offsetWidth = (hostSize.Width - _myDicomRead.Width) * 0.5;
       double offsetHeight = (hostSize.Height - _myDicomRead.Height) * 0.5;
       double rateHeight = _myDicomRead.Height * Parent.Scale;
       double rateWidth = _myDicomRead.Width * Parent.Scale;
       // Rate is the side divided by the host height only. It ignores the host width, even when the
       // width is the limiting side.
-      Rate = biggerRatio / host.Height;
+      Rate = squareSide / host.Height;
       OffsetWidth = offsetWidth;
       OffsetHeight = offsetHeight;
       // The stored offsets are applied before the size reset, and UpdateImageInfo runs last with
@@ -372,17 +372,17 @@ namespace ViewerControlLayout
     {
       _myDicomRead.UpdateMouseEventState(mouseState);
     }
-    public void UpdataLineDirection(Point a, Point b)
+    public void UpdataLineDirection(Point start, Point end)
     {
-      _myDicomRead.UpdataLineDirection(a, b);
+      _myDicomRead.UpdataLineDirection(start, end);
     }
     public void RemoveLineDirection()
     {
       _myDicomRead.RemoveLineDirection();
     }
-    public void UpdataLineStartPoint(Point a)
+    public void UpdataLineStartPoint(Point start)
     {
-      _myDicomRead.UpdataLineStartPoint(a);
+      _myDicomRead.UpdataLineStartPoint(start);
     }
     #endregion
     public void EnableMPRMouseevent()
