@@ -15,7 +15,7 @@ namespace ViewerControlLayout
     public abstract class SceneObj:ICloneable
     {
         /// <summary>
-        /// Write-only here; the shown code never reads it.
+        /// Never read.
         /// </summary>
         private Point _movePercent;
         private SolidColorBrush selectedGraphicColor;
@@ -153,13 +153,12 @@ namespace ViewerControlLayout
             }
         }
 
-        public ScaleTransform GetScanle()
+        public ScaleTransform GetScale()
         {
             // Throws NullReferenceException when no entity holds a MyDicomRead, because
             // FirstOrDefault returns null.
             MyDicomRead readVisual = Visuals.FirstOrDefault(s => s.VisualElement is MyDicomRead).VisualElement as MyDicomRead;
-            var t = readVisual.GetScaleTransform();
-            return t; 
+            return readVisual.GetScaleTransform();
         }
         /// <summary>
         /// Zoom
@@ -198,8 +197,7 @@ namespace ViewerControlLayout
         {
             MyDicomRead readVisual =
                    Visuals.FirstOrDefault(s => s.VisualElement is MyDicomRead).VisualElement as MyDicomRead;
-            var t = readVisual.GetTranslateTransform();
-            return t;
+            return readVisual.GetTranslateTransform();
         }
         public void ScaleImageBy(double scale)
         {
@@ -227,10 +225,10 @@ namespace ViewerControlLayout
                 // Maps each point into the old viewport, scales it, then maps it back into the new
                 // viewport. The stored TranslationPoint is rewritten, so calling this twice scales
                 // twice.
-                Vector temp = Parent.ToViewPortPosition(visual.TranslationPoint, OldViewPort);
-                Vector temp2 = temp * scale;
-                Vector temp3 = Parent.ToCanvasPosition(temp2, NewViewPort);
-                visual.TranslationPoint = temp3;
+                Vector oldViewPortPos = Parent.ToViewPortPosition(visual.TranslationPoint, OldViewPort);
+                Vector scaledPos = oldViewPortPos * scale;
+                Vector newCanvasPos = Parent.ToCanvasPosition(scaledPos, NewViewPort);
+                visual.TranslationPoint = newCanvasPos;
                 UpdatePosition(visual, NewViewPort);
             }
 
@@ -303,26 +301,26 @@ namespace ViewerControlLayout
         {
             // Absolute position: add the scene translation, go to viewport space, apply the scene
             // scale, then return to canvas space.
-            Vector temp = ve.TranslationPoint + Parent.Translation;
-            Vector temp2 = Parent.ToViewPortPosition(temp);
-            Vector temp3 = temp2 * Parent.Scale;
-            return  Parent.ToCanvasPosition(temp3);
+            Vector scenePos = ve.TranslationPoint + Parent.Translation;
+            Vector viewPortPos = Parent.ToViewPortPosition(scenePos);
+            Vector scaledPos = viewPortPos * Parent.Scale;
+            return  Parent.ToCanvasPosition(scaledPos);
         }
 
         public Vector GetAbsPosition(VisualEntity ve, Size newViewPort)
         {
-            Vector temp = ve.TranslationPoint + Parent.Translation;
-            Vector temp2 = Parent.ToViewPortPosition(temp, newViewPort);
-            Vector temp3 = temp2 * Parent.Scale;
-            return Parent.ToCanvasPosition(temp3, newViewPort);
+            Vector scenePos = ve.TranslationPoint + Parent.Translation;
+            Vector viewPortPos = Parent.ToViewPortPosition(scenePos, newViewPort);
+            Vector scaledPos = viewPortPos * Parent.Scale;
+            return Parent.ToCanvasPosition(scaledPos, newViewPort);
         }
 
         public Vector GetAbsPosition(Vector ve)
         {
-            Vector temp = ve + Parent.Translation;
-            Vector temp2 = Parent.ToViewPortPosition(temp);
-            Vector temp3 = temp2 * Parent.Scale;
-            return Parent.ToCanvasPosition(temp3);
+            Vector scenePos = ve + Parent.Translation;
+            Vector viewPortPos = Parent.ToViewPortPosition(scenePos);
+            Vector scaledPos = viewPortPos * Parent.Scale;
+            return Parent.ToCanvasPosition(scaledPos);
         }
 
         protected Vector GetRotatePosition(Vector ve)
@@ -337,10 +335,10 @@ namespace ViewerControlLayout
         {
             // The negative image angle undoes the image rotation and maps a displayed point back
             // to the unrotated frame.
-            int tempAngle = -Parent.ImageRotationAngle;
+            int inverseAngle = -Parent.ImageRotationAngle;
 
             Vector posVector = Parent.ToViewPortPosition(ve);
-            Vector rotatePos = Parent.ToRotatePosition(posVector, Parent.IsRotation, tempAngle);
+            Vector rotatePos = Parent.ToRotatePosition(posVector, Parent.IsRotation, inverseAngle);
             Vector canvasRotatePos = Parent.ToCanvasPosition(rotatePos);
             return canvasRotatePos;
         }
@@ -659,18 +657,18 @@ namespace ViewerControlLayout
             // entry, and it is replaced when either coordinate is smaller, so the result depends
             // on list order.
             if (visualList.Count == 0) return null;
-            VisualEntity tempVe = visualList[0];
+            VisualEntity leftTop = visualList[0];
             foreach (var ve in visualList)
             {
                 if (ve.VisualElement is EllipseCorner)
                 {
-                    if (ve != tempVe)
-                        if (ve.TranslationPoint.X < tempVe.TranslationPoint.X || ve.TranslationPoint.Y < tempVe.TranslationPoint.Y)
-                            tempVe = ve;
+                    if (ve != leftTop)
+                        if (ve.TranslationPoint.X < leftTop.TranslationPoint.X || ve.TranslationPoint.Y < leftTop.TranslationPoint.Y)
+                            leftTop = ve;
                 }
             }
 
-            return tempVe;
+            return leftTop;
         }
 
         public bool IsValid { get; set; }
