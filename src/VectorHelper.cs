@@ -29,7 +29,7 @@ namespace ViewerControlLayout
             Vector p4 = new Vector(lineToInteract.X2, lineToInteract.Y2);
 
             Vector intersection = new Vector(0, 0);
-            VectorHelper.LineSegementsIntersect(p1 + dis * moveDir, p2 + dis * moveDir, p3, p4, out intersection, false);
+            VectorHelper.LineSegmentsIntersect(p1 + dis * moveDir, p2 + dis * moveDir, p3, p4, out intersection, false);
             return intersection;
         }
 
@@ -38,7 +38,7 @@ namespace ViewerControlLayout
         /// endpoint counts as a hit. A collinear overlap returns true but leaves intersection at
         /// (0,0).
         /// </summary>
-        public static Boolean LineSegementsIntersect(Vector p, Vector p2, Vector q, Vector q2,
+        public static Boolean LineSegmentsIntersect(Vector p, Vector p2, Vector q, Vector q2,
         out Vector intersection, bool considerCollinearOverlapAsIntersect = false)
         {
 
@@ -93,7 +93,7 @@ namespace ViewerControlLayout
         }
 
         /// <summary>
-        /// Point version of LineSegementsIntersect, with the same rules and results.
+        /// Point version of LineSegmentsIntersect, with the same rules and results.
         /// </summary>
         public static bool TryGetLineSegmentIntersection(Point p, Point p2, Point q, Point q2,
 out Point intersection, bool considerCollinearOverlapAsIntersect = false)
@@ -161,7 +161,7 @@ out Point intersection, bool considerCollinearOverlapAsIntersect = false)
         /// works out to p3 - p1. pr is twice the signed triangle area and sets the sign. For
         /// example, p1=(0,0), p2=(1,0), p3=(0,1) gives pr=1 and a result of +90.
         /// </summary>
-        public static double IsClockWise(Vector p1, Vector p2, Vector p3)
+        public static double GetSignedAngle(Vector p1, Vector p2, Vector p3)
         {
             double pr = p1.X * p2.Y + p2.X * p3.Y + p3.X * p1.Y - p1.Y * p2.X - p2.Y * p3.X - p3.Y * p1.X;
             Vector d1 = p2 - p1;    // 当前位子 - 旧位子 方向

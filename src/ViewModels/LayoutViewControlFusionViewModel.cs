@@ -1008,7 +1008,7 @@ namespace ViewerControlLayout.ViewModels {
                 if (_lineStatus == CrossStatus.Rotate) {
                     var hitScene = (ViewerLayoutMgr.DisplayedCells.FirstOrDefault().ActiveScene.SceneObjList.Last(i => i is FusionSceneImg));
                     Vector origin = new Vector(hitScene.X + hitScene.Width * 0.5, hitScene.Y + hitScene.Height * 0.5);
-                    double clockWise = VectorHelper.IsClockWise(origin, _mouseDownPosition - new Point(0, 0), currentPt - new Point(0, 0));
+                    double clockWise = VectorHelper.GetSignedAngle(origin, _mouseDownPosition - new Point(0, 0), currentPt - new Point(0, 0));
 
                     RotateCellCenterLine(_currentViewerCell, clockWise);
                 } else if (_lineStatus == CrossStatus.Move) {
