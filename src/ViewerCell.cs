@@ -58,31 +58,31 @@ namespace ViewerControlLayout
             // explicit height.
             return new Vector(Host.ActualWidth, Host.Height);
         }
-        public void Attach(Scene se)
+        public void Attach(Scene scene)
         {
             // Clears the canvas first so objects from another scene never stay behind.
             Host.Children.Clear();
 
-            if (se != null)
+            if (scene != null)
             {
-                foreach (var obj in se.SceneObjList)
+                foreach (var obj in scene.SceneObjList)
                 {
                     obj.AttachTo(Host);
                 }
             }
 
-            ActiveScene = se;
+            ActiveScene = scene;
         }
         /// <summary>
         /// Like Attach, but ActiveScene is left unchanged.
         /// </summary>
-        public void AttachScene(Scene se)
+        public void AttachScene(Scene scene)
         {
             Host.Children.Clear();
 
-            if (se != null)
+            if (scene != null)
             {
-                foreach (var obj in se.SceneObjList)
+                foreach (var obj in scene.SceneObjList)
                 {
                     obj.AttachTo(Host);
                 }
@@ -90,11 +90,11 @@ namespace ViewerControlLayout
 
         }
 
-        public void Detach(Scene se)
+        public void Detach(Scene scene)
         {
-            if (se != null)
+            if (scene != null)
             {
-                foreach (var obj in se.SceneObjList)
+                foreach (var obj in scene.SceneObjList)
                 {
                     obj.DetachFrom(Host);
                 }
@@ -113,15 +113,15 @@ namespace ViewerControlLayout
 
         public void SetSliceThickness(double sliceThickness)
         {
-            var ssliceThickness = "";
+            var sliceThicknessText = "";
 
             // A thickness of zero shows an empty label instead of "0.00 mm".
             if (sliceThickness != 0)
             {
-                ssliceThickness = string.Format(SliceThicknessFormat, (string.IsNullOrEmpty(sliceThickness.ToString()) ? "0.00" : Convert.ToDecimal(sliceThickness).ToString("0.00")));
+                sliceThicknessText = string.Format(SliceThicknessFormat, (string.IsNullOrEmpty(sliceThickness.ToString()) ? "0.00" : Convert.ToDecimal(sliceThickness).ToString("0.00")));
             }
 
-            _viewerControl.SliceThicknessLabel.Content = (ssliceThickness);
+            _viewerControl.SliceThicknessLabel.Content = (sliceThicknessText);
 
 
         }

@@ -60,25 +60,25 @@ namespace ViewerControlLayout
             this.cornerAndRulerGrid.Children.Clear();
         }
 
-        public void ShowOrHideOrientation(bool flag)
+        public void ShowOrHideOrientation(bool isShow)
         {
             // Hidden rather than Collapsed, so the grid keeps its layout space.
-            cornerAndRulerGrid.Visibility = flag ? Visibility.Visible : Visibility.Hidden;
+            cornerAndRulerGrid.Visibility = isShow ? Visibility.Visible : Visibility.Hidden;
         }
 
-        public void ShowOrHideSliceThicknessLabel(bool flag)
+        public void ShowOrHideSliceThicknessLabel(bool isShow)
         {
-            this.SliceThicknessLabel.Visibility = flag ? Visibility.Visible : Visibility.Collapsed;
+            this.SliceThicknessLabel.Visibility = isShow ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        public void ShowOrHideSliceModeLabel(bool flag)
+        public void ShowOrHideSliceModeLabel(bool isShow)
         {
-            this.SliceModeLabel.Visibility = flag ? Visibility.Visible : Visibility.Collapsed;
+            this.SliceModeLabel.Visibility = isShow ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        public void ShowOrHideModeLabel(bool flag)
+        public void ShowOrHideModeLabel(bool isShow)
         {
-            this.ModeLabel.Visibility = flag ? Visibility.Visible : Visibility.Collapsed;
+            this.ModeLabel.Visibility = isShow ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>
