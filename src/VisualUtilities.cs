@@ -56,15 +56,15 @@ namespace ViewerControlLayout
         }
         public static void SelectAll<T>(DependencyObject dp, bool selectAll) where T : DependencyObject
         {
-            var rvs = FindVisualChildren<T>(dp);
-            if (rvs != null)
+            var matches = FindVisualChildren<T>(dp);
+            if (matches != null)
             {
-                foreach (var mgr in rvs)
+                foreach (var match in matches)
                 {
-                    // Each match must contain a Rectangle in its visual tree, or r is null and
+                    // Each match must contain a Rectangle in its visual tree, or rectangle is null and
                     // setting Stroke throws. Selected items are green and the rest black.
-                    var r = FindVisualChildren<Rectangle>(mgr).FirstOrDefault();
-                    r.Stroke = selectAll ? Brushes.Green : Brushes.Black;
+                    var rectangle = FindVisualChildren<Rectangle>(match).FirstOrDefault();
+                    rectangle.Stroke = selectAll ? Brushes.Green : Brushes.Black;
                 }
             }
         }
