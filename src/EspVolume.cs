@@ -170,12 +170,12 @@ namespace ViewerControlLayout
             imageData = new byte[pixelCount * 3];
             for (int i = 0; i < pixelCount; i++)
             {
-                int colOut = i * 4;
+                int bgraIndex = i * 4;
                 // Byte order is swapped: source offset 2 (red in BGRA) becomes the first output
                 // byte.
-                imageData[i * 3] = _pixelData[colOut + 2];
-                imageData[i * 3 + 1] = _pixelData[colOut + 1];
-                imageData[i * 3 + 2] = _pixelData[colOut + 0];
+                imageData[i * 3] = _pixelData[bgraIndex + 2];
+                imageData[i * 3 + 1] = _pixelData[bgraIndex + 1];
+                imageData[i * 3 + 2] = _pixelData[bgraIndex + 0];
             }
         }
 
