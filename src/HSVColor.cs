@@ -14,7 +14,7 @@ namespace ViewerControlLayout
             HSVColor result = new HSVColor();
             int max = Math.Max(color.R, Math.Max(color.G, color.B)), min = Math.Min(color.R, Math.Min(color.G, color.B));
 
-            result.Hue = Math.Round((double)color.GetHue(), 2);
+            result.Hue = Math.Round(color.GetHue(), 2);
             // Black (max 0) would divide by zero, so its saturation is defined as 0.
             result.Saturation = (max == 0 ? 0 : 1d - (1d * min / max)) * 100;
             result.Saturation = Math.Round(result.Saturation, 2);

@@ -9,9 +9,9 @@ namespace ViewerControlLayout
     {
         public int DisplayedSceneIndex { get; private set; }
 
-        public LinkedLayoutPageChangedEventArgs(int diplayedSceneIndex)
+        public LinkedLayoutPageChangedEventArgs(int displayedSceneIndex)
         {
-            DisplayedSceneIndex = diplayedSceneIndex;
+            DisplayedSceneIndex = displayedSceneIndex;
         }
     }
 }

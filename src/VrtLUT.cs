@@ -28,8 +28,7 @@ namespace ViewerControlLayout
         {
             get
             {
-                var Name = Path.GetFileNameWithoutExtension(_imagePath).Replace("CT_", String.Empty);
-                return Name;
+                return Path.GetFileNameWithoutExtension(_imagePath).Replace("CT_", String.Empty);
             }
         }
         public string Name { get; private set; }
