@@ -45,21 +45,21 @@ namespace ViewerControlLayout
             InstitutionName = "";
         }
 
-        public void LoadFrom(DicomDataset dicomObj)
+        public void LoadFrom(DicomDataset dataset)
         {
             // Only SOPInstanceUID is required; a dataset without it throws, while all other tags
             // fall back to an empty string.
-            ImageInstanceUid = dicomObj.GetSingleValue<string>(DicomTag.SOPInstanceUID);
-            StudyInstanceUid = dicomObj.GetSingleValueOrDefault<string>(DicomTag.StudyInstanceUID,string.Empty);
-            SeriesInstanceUid = dicomObj.GetSingleValueOrDefault<string>(DicomTag.SeriesInstanceUID, string.Empty);   
-            SeriesNumber = dicomObj.GetSingleValueOrDefault<string>(DicomTag.SeriesNumber, string.Empty);    
-            InstanceNumber = dicomObj.GetSingleValueOrDefault<string>(DicomTag.InstanceNumber, string.Empty);
-            PatientID = dicomObj.GetSingleValueOrDefault<string>(DicomTag.PatientID, string.Empty);
-            PatientName = dicomObj.GetSingleValueOrDefault<string>(DicomTag.PatientName, string.Empty);
-            Modality = dicomObj.GetSingleValueOrDefault<string>(DicomTag.Modality, string.Empty);
-            PatientSex = dicomObj.GetSingleValueOrDefault<string>(DicomTag.PatientSex, string.Empty);
-            PatientBodyPartExamined = dicomObj.GetSingleValueOrDefault<string>(DicomTag.BodyPartExamined, string.Empty);
-            InstitutionName = dicomObj.GetSingleValueOrDefault<string>(DicomTag.InstitutionName, string.Empty);
+            ImageInstanceUid = dataset.GetSingleValue<string>(DicomTag.SOPInstanceUID);
+            StudyInstanceUid = dataset.GetSingleValueOrDefault<string>(DicomTag.StudyInstanceUID,string.Empty);
+            SeriesInstanceUid = dataset.GetSingleValueOrDefault<string>(DicomTag.SeriesInstanceUID, string.Empty);   
+            SeriesNumber = dataset.GetSingleValueOrDefault<string>(DicomTag.SeriesNumber, string.Empty);    
+            InstanceNumber = dataset.GetSingleValueOrDefault<string>(DicomTag.InstanceNumber, string.Empty);
+            PatientID = dataset.GetSingleValueOrDefault<string>(DicomTag.PatientID, string.Empty);
+            PatientName = dataset.GetSingleValueOrDefault<string>(DicomTag.PatientName, string.Empty);
+            Modality = dataset.GetSingleValueOrDefault<string>(DicomTag.Modality, string.Empty);
+            PatientSex = dataset.GetSingleValueOrDefault<string>(DicomTag.PatientSex, string.Empty);
+            PatientBodyPartExamined = dataset.GetSingleValueOrDefault<string>(DicomTag.BodyPartExamined, string.Empty);
+            InstitutionName = dataset.GetSingleValueOrDefault<string>(DicomTag.InstitutionName, string.Empty);
         }
 
         /// <summary>
