@@ -350,11 +350,11 @@ namespace ViewerControlLayout
             {
                 // The file must hold at least width * height * 4 bytes, or the copy loop reads
                 // past the end of the buffer.
-                byte[] ImageBuffer = new byte[foundFiles[0].Length];
+                byte[] bgraData = new byte[foundFiles[0].Length];
                 byte[] rgbData = new byte[pCaptureImageHeight * pCaptureImageWidth * 3];
 
                 var f = new System.IO.FileStream(foundFiles[0].FullName, System.IO.FileMode.Open);
-                f.Read(ImageBuffer, 0, (int)foundFiles[0].Length);
+                f.Read(bgraData, 0, (int)foundFiles[0].Length);
                 f.Close();
 
                 //计算
@@ -370,9 +370,9 @@ namespace ViewerControlLayout
                     {
                         // Byte order is reversed within each pixel: source offset 2 becomes red,
                         // offset 1 green and offset 0 blue.
-                        rgbData[k] = ImageBuffer[j + 2];
-                        rgbData[k + 1] = ImageBuffer[j + 1];
-                        rgbData[k + 2] = ImageBuffer[j];
+                        rgbData[k] = bgraData[j + 2];
+                        rgbData[k + 1] = bgraData[j + 1];
+                        rgbData[k + 2] = bgraData[j];
                     }
                 }
 
@@ -1058,9 +1058,9 @@ namespace ViewerControlLayout
             doubleValue = new double[strValue.Length];
             for (int i = 0; i < strValue.Length; i++)
             {
-                double tmpValue = 0;
-                double.TryParse(strValue[i], out tmpValue);
-                doubleValue[i] = tmpValue;
+                double parsed = 0;
+                double.TryParse(strValue[i], out parsed);
+                doubleValue[i] = parsed;
             }
 
             return doubleValue;
@@ -1340,7 +1340,7 @@ namespace ViewerControlLayout
         }
 
         //中键鼠标按下时
-        public void AddCursorChangedEvent(Action<OperateState, MouseEventArgs> e)
+        public void AddCursorChangedEvent(Action<OperateState, MouseEventArgs> callback)
         {
             var sceneImgs = from s in SceneObjList
                             where s is SceneImg
@@ -1348,7 +1348,7 @@ namespace ViewerControlLayout
 
             foreach (SceneImg sImg in sceneImgs)
             {
-                sImg.AddCursorChangedEvent(e);
+                sImg.AddCursorChangedEvent(callback);
             }
         }
         #endregion

@@ -497,9 +497,9 @@ namespace ViewerControlLayout
     }
 
 
-    public void AddCursorChangedEvent(Action<OperateState, MouseEventArgs> e)
+    public void AddCursorChangedEvent(Action<OperateState, MouseEventArgs> callback)
     {
-      _myDicomRead.AddCursorChangedEvent(e);
+      _myDicomRead.AddCursorChangedEvent(callback);
     }
 
     public DicomDataset GetCopyDataset()
