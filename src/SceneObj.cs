@@ -463,10 +463,10 @@ namespace ViewerControlLayout
             {
                 // When an image is present, its left/top is read from the image and the stored
                 // value is ignored.
-                var obj = Visuals.FirstOrDefault(s => s.VisualElement is MyDicomRead);
-                if (obj != null)
+                var imageEntity = Visuals.FirstOrDefault(s => s.VisualElement is MyDicomRead);
+                if (imageEntity != null)
                 {
-                    var p = (obj.VisualElement as MyDicomRead).GetImageLeftLength();
+                    var p = (imageEntity.VisualElement as MyDicomRead).GetImageLeftLength();
                     return new Vector(p.X, p.Y);
                 }
                 return leftTopPoint;
@@ -500,26 +500,26 @@ namespace ViewerControlLayout
             // A square image keeps the same corner under any rotation, so no mapping is needed.
             if (imageWidth == imageHeight) return ve;
 
-            List<Vector> ves = new List<Vector>();
-            ves.Add(ve);//左上
-            ves.Add(ve + new Vector(imageWidth, 0));//右上
-            ves.Add(ve + new Vector(imageWidth, imageHeight));//右下
-            ves.Add(ve + new Vector(0, imageHeight));//左下
+            List<Vector> vertices = new List<Vector>();
+            vertices.Add(ve);//左上
+            vertices.Add(ve + new Vector(imageWidth, 0));//右上
+            vertices.Add(ve + new Vector(imageWidth, imageHeight));//右下
+            vertices.Add(ve + new Vector(0, imageHeight));//左下
             Vector result = new Vector(0, 0);
             // At 0 or 180 degrees the top-left corner is used. A positive quarter turn uses the
             // rotated bottom-left corner and a negative one uses the rotated top-right corner.
             if (angle % 180 == 0)
             {
-                result = ves[0];
+                result = vertices[0];
             }
             else
             {
                 if (angle > 0)
                 {
-                    result = GetRotatePosition(ves[3]);
+                    result = GetRotatePosition(vertices[3]);
                 }
                 else
-                    result = GetRotatePosition(ves[1]);
+                    result = GetRotatePosition(vertices[1]);
             }
             return result;
         }
