@@ -69,26 +69,26 @@ namespace ViewerControlLayout
         /// </summary>
         public static VrtLight Load(string filename)
         {
-            float[] arr = new float[16];
+            float[] values = new float[16];
 
             using FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             using BinaryReader br = new BinaryReader(fs);
 
-            for(int i=0, l = arr.Length; i < l; i++)
+            for(int i=0, l = values.Length; i < l; i++)
            {
-               arr[i] = br.ReadSingle();
+               values[i] = br.ReadSingle();
            }
             fs.Close();
             br.Close();
 
             // These slots are always reset after reading, so whatever the file held in them is
             // discarded.
-            arr[3] = 1f;
-            arr[7] = 1f;
-            arr[11] = 1f;
-            arr[15] = 8f;
+            values[3] = 1f;
+            values[7] = 1f;
+            values[11] = 1f;
+            values[15] = 8f;
 
-            return new VrtLight(arr);
+            return new VrtLight(values);
         }
 
         public void Save(string filename)
