@@ -64,11 +64,11 @@ namespace ViewerControlLayout
             }
         }
 
-        public static BitmapSource GenerateBitmap(Byte[] array)
+        public static BitmapSource GenerateBitmap(Byte[] imageBytes)
         {
             try
             {
-                using (MemoryStream ms = new MemoryStream(array))
+                using (MemoryStream ms = new MemoryStream(imageBytes))
                 {
                     BitmapImage bimg = new BitmapImage();
                     bimg.BeginInit();

@@ -15,7 +15,7 @@ namespace ViewerControlLayout
         {
             List<VrtLUT> collection = new List<VrtLUT>();
 
-            foreach (var item in Directory.GetFiles(Application.StartupPath + $"/../data/lut/" + lutFolderName, "*jpg"))
+            foreach (var item in Directory.GetFiles(Application.StartupPath + "/../data/lut/" + lutFolderName, "*jpg"))
             {
                 collection.Add(new VrtLUT(item));
             }
@@ -30,7 +30,7 @@ namespace ViewerControlLayout
         {
             List<VrtLUT> collection = new List<VrtLUT>();
 
-            foreach (var item in Directory.GetFiles(Application.StartupPath + $"/../data/lut/", "*jpg"))
+            foreach (var item in Directory.GetFiles(Application.StartupPath + "/../data/lut/", "*jpg"))
             {
                 collection.Add(new VrtLUT(item));
             }
