@@ -297,33 +297,33 @@ namespace ViewerControlLayout
             // This is the same image that GetSceneImage returns, so the pixel data and the tags
             // land in one dataset. Unlike ResetMprImage, SeriesDescription is left as it is.
             SceneImg first = sceneObjList.OfType<SceneImg>().First();
-            DicomDataset dic = first.imageDataSet;
+            DicomDataset dataset = first.imageDataSet;
             
-            dic.AddOrUpdate(DicomTag.SeriesInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
+            dataset.AddOrUpdate(DicomTag.SeriesInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
 
-            dic.AddOrUpdate(DicomTag.SOPInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
+            dataset.AddOrUpdate(DicomTag.SOPInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
 
             sceneImg.imageDataSet.AddOrUpdate(DicomVR.OW, DicomTag.PixelData, pixelData.Data);
 
-            dic.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)pixelData.Height });
+            dataset.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)pixelData.Height });
 
-            dic.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)pixelData.Width });
+            dataset.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)pixelData.Width });
 
-            dic.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { 1 });
+            dataset.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { 1 });
 
-            dic.AddOrUpdate(DicomTag.SamplesPerPixel, new ushort[] { 1 });
+            dataset.AddOrUpdate(DicomTag.SamplesPerPixel, new ushort[] { 1 });
 
-            dic.AddOrUpdate(DicomTag.BitsAllocated, new ushort[] { 16 });
+            dataset.AddOrUpdate(DicomTag.BitsAllocated, new ushort[] { 16 });
 
-            dic.AddOrUpdate(DicomTag.BitsStored, new ushort[] { 16 });
+            dataset.AddOrUpdate(DicomTag.BitsStored, new ushort[] { 16 });
 
-            dic.AddOrUpdate(DicomTag.HighBit, new ushort[] { 15 });
+            dataset.AddOrUpdate(DicomTag.HighBit, new ushort[] { 15 });
 
-            dic.AddOrUpdate(DicomTag.PhotometricInterpretation, new[] { PhotometricInterpretations.MONOCHROME2.ToString() });
+            dataset.AddOrUpdate(DicomTag.PhotometricInterpretation, new[] { PhotometricInterpretations.MONOCHROME2.ToString() });
 
             // Modality values, as in ResetMprImage.
-            dic.AddOrUpdate(DicomTag.RescaleSlope, 1.0);
-            dic.AddOrUpdate(DicomTag.RescaleIntercept, 0.0);
+            dataset.AddOrUpdate(DicomTag.RescaleSlope, 1.0);
+            dataset.AddOrUpdate(DicomTag.RescaleIntercept, 0.0);
         }
 
         public DicomDataset GetMprImage()
@@ -387,22 +387,22 @@ namespace ViewerControlLayout
             // The tags describe 8-bit RGB with three samples per pixel, the layout produced by
             // SaveImageToColorDicomData. imageData is expected to hold width * height * 3 bytes.
             SceneImg first = sceneObjList.OfType<SceneImg>().First();
-            DicomDataset dic = first.imageDataSet;
-            dic.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)width });
-            dic.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)height });
-            dic.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { pixelPresentation });
-            dic.AddOrUpdate(DicomVR.OB, DicomTag.PixelData, imageData);
+            DicomDataset dataset = first.imageDataSet;
+            dataset.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)width });
+            dataset.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)height });
+            dataset.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { pixelPresentation });
+            dataset.AddOrUpdate(DicomVR.OB, DicomTag.PixelData, imageData);
             // New UIDs are generated on every call, so the result no longer shares the source
             // image's identity.
-            dic.AddOrUpdate(DicomTag.SeriesInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
-            dic.AddOrUpdate(DicomTag.SOPInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
+            dataset.AddOrUpdate(DicomTag.SeriesInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
+            dataset.AddOrUpdate(DicomTag.SOPInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
 
-            dic.AddOrUpdate(DicomTag.SamplesPerPixel, new ushort[] { 3 });
-            dic.AddOrUpdate(DicomTag.BitsAllocated, new ushort[] { 8 });
-            dic.AddOrUpdate(DicomTag.BitsStored, new ushort[] { 8 });
-            dic.AddOrUpdate(DicomTag.HighBit, new ushort[] { 7 });
-            dic.AddOrUpdate(DicomTag.PhotometricInterpretation, new[] { PhotometricInterpretations.RGB.ToString() });
-            dic.AddOrUpdate(DicomTag.SeriesDescription, new[] { "VR Image" });
+            dataset.AddOrUpdate(DicomTag.SamplesPerPixel, new ushort[] { 3 });
+            dataset.AddOrUpdate(DicomTag.BitsAllocated, new ushort[] { 8 });
+            dataset.AddOrUpdate(DicomTag.BitsStored, new ushort[] { 8 });
+            dataset.AddOrUpdate(DicomTag.HighBit, new ushort[] { 7 });
+            dataset.AddOrUpdate(DicomTag.PhotometricInterpretation, new[] { PhotometricInterpretations.RGB.ToString() });
+            dataset.AddOrUpdate(DicomTag.SeriesDescription, new[] { "VR Image" });
         }
 
         #endregion
@@ -812,13 +812,13 @@ namespace ViewerControlLayout
 
         public SceneImg GetSceneImage()
         {
-            var sceneImg = from s in this.SceneObjList.OfType<SceneImg>()
+            var sceneImgs = from s in this.SceneObjList.OfType<SceneImg>()
                            select s;
 
             // Only the first image is returned, so images added by later loads are never the
             // target of the single-image methods. The result is null when the scene holds no
             // image, and callers that use it directly then throw.
-            return sceneImg.FirstOrDefault();
+            return sceneImgs.FirstOrDefault();
         }
 
         public void DoSmooth()
