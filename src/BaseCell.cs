@@ -86,7 +86,7 @@ namespace ViewerControlLayout
             double minDst;
             double maxDst;
             double factor;
-            byte[] Image = new byte[width * height];
+            byte[] pixels = new byte[width * height];
 
             minDst = wl - (ww / 2);
             maxDst = wl + (ww / 2);
@@ -114,22 +114,22 @@ namespace ViewerControlLayout
                 // reached: minDst equals maxDst, so every sample goes to 0 or 255.
                 if (originalImageSigned[i] <= cur_min)
                 {
-                    Image[i] = 0;
+                    pixels[i] = 0;
                 }
                 else if (originalImageSigned[i] >= maxDst)
                 {
-                    Image[i] = 255;
+                    pixels[i] = 255;
                 }
                 else
                 {
                     // A sample reaching here is below maxDst, so the result stays under 256 and
                     // fits a byte. Center 40, width 400: minDst is −160 and factor 0.64, so sample
                     // 100 gives 260 × 0.64 = 166.
-                    Image[i] = (byte)((originalImageSigned[i] - minDst) * factor);
+                    pixels[i] = (byte)((originalImageSigned[i] - minDst) * factor);
                 }
             }
 
-            return System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, Image, stride);
+            return System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, pixels, stride);
         }
 
         private System.Windows.Media.Imaging.BitmapSource ImageDataUnSigned(int width, int height, System.Windows.Media.PixelFormat pf, double wl, double ww, ushort[] originalImage)
@@ -140,7 +140,7 @@ namespace ViewerControlLayout
             double minDst;
             double maxDst;
             double factor;
-            byte[] Image = new byte[width * height];
+            byte[] pixels = new byte[width * height];
 
             minDst = wl - (ww / 2);
             maxDst = wl + (ww / 2);
@@ -156,19 +156,19 @@ namespace ViewerControlLayout
             {
                 if (originalImage[i] <= minDst)
                 {
-                    Image[i] = 0;
+                    pixels[i] = 0;
                 }
                 else if (originalImage[i] >= maxDst)
                 {
-                    Image[i] = 255;
+                    pixels[i] = 255;
                 }
                 else
                 {
-                    Image[i] = (byte)((originalImage[i] - minDst) * factor);
+                    pixels[i] = (byte)((originalImage[i] - minDst) * factor);
                 }
             }
 
-            return System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, Image, stride);
+            return System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, pixels, stride);
         }
 
         /// <summary>
