@@ -32,12 +32,12 @@ namespace ViewerControlLayout
             {
                 var file = DicomFile.Open(filename);
 
-                var dicom = new DicomImage(file.Dataset);
+                var image = new DicomImage(file.Dataset);
                 // Turning overlays on makes overlay planes part of the rendered pixels.
-                dicom.ShowOverlays = true;
+                image.ShowOverlays = true;
 
                 // Only frame 0 is rendered, so later frames of a multi-frame file are never shown.
-                return dicom.RenderImage(0).AsWriteableBitmap();
+                return image.RenderImage(0).AsWriteableBitmap();
             }
             catch
             {
