@@ -1011,8 +1011,8 @@ namespace ViewerControlLayout
             var scene = cell.ActiveScene;
             var callback = _cprCallbacks[cell.PlanTypeIns];
             scene.GetSceneImage().EnableMprEvent();
-            scene.SubstractCPRPointsCallback(callback);
-            scene.SubstractBezierCPRPointsCallback(callback);
+            scene.SubtractCPRPointsCallback(callback);
+            scene.SubtractBezierCPRPointsCallback(callback);
             if (isBezier)
             {
                 scene.AddDrawBezierCPRPointsCallback(callback);

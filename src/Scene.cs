@@ -231,7 +231,7 @@ namespace ViewerControlLayout
             }
         }
 
-        public void SubstractCompleteEvent(CompleteEvent @event)
+        public void SubtractCompleteEvent(CompleteEvent @event)
         {
             var sceneImgs = from s in SceneObjList
                                 where s is SceneImg
@@ -239,7 +239,7 @@ namespace ViewerControlLayout
 
             foreach (SceneImg sImg in sceneImgs)
             {
-                sImg.SubstractCompleteEvent(@event);
+                sImg.SubtractCompleteEvent(@event);
             }
         }
 
@@ -888,7 +888,7 @@ namespace ViewerControlLayout
 
         /// <summary>
         /// The callback is attached to every image in the scene. It is removed with the matching
-        /// Substract method.
+        /// Subtract method.
         /// </summary>
         public void AddDrawBezierCPRPointsCallback(Action<IEnumerable<System.Windows.Point>> callback)
         {
@@ -938,7 +938,7 @@ namespace ViewerControlLayout
             }
         }
 
-        public void SubstractCPRPointsCallback(Action<IEnumerable<Point>> callback)
+        public void SubtractCPRPointsCallback(Action<IEnumerable<Point>> callback)
         {
             var sceneImgs = from s in SceneObjList
                             where s is SceneImg
@@ -946,11 +946,11 @@ namespace ViewerControlLayout
 
             foreach (SceneImg sImg in sceneImgs)
             {
-                sImg.SubstractCPRPointsCallback(callback);
+                sImg.SubtractCPRPointsCallback(callback);
             }
         }
 
-        public void SubstractBezierCPRPointsCallback(Action<IEnumerable<Point>> callback)
+        public void SubtractBezierCPRPointsCallback(Action<IEnumerable<Point>> callback)
         {
             var sceneImgs = from s in SceneObjList
                             where s is SceneImg
@@ -958,11 +958,11 @@ namespace ViewerControlLayout
 
             foreach (SceneImg sImg in sceneImgs)
             {
-                sImg.SubstractBezierCPRPointsCallback(callback);
+                sImg.SubtractBezierCPRPointsCallback(callback);
             }
         }
 
-        public void SubstractDirectionPointsCallback(Action<IEnumerable<Point>> callback)
+        public void SubtractDirectionPointsCallback(Action<IEnumerable<Point>> callback)
         {
             var sceneImgs = from s in SceneObjList
                             where s is SceneImg
@@ -970,7 +970,7 @@ namespace ViewerControlLayout
 
             foreach (SceneImg sImg in sceneImgs)
             {
-                sImg.SubstractDirectionPointsCallback(callback);
+                sImg.SubtractDirectionPointsCallback(callback);
             }
         }
 

@@ -86,7 +86,7 @@ namespace ViewerControlLayout
     {
       _myDicomRead.AddCompleteEvent(@event);
     }
-    public void SubstractCompleteEvent(CompleteEvent @event)
+    public void SubtractCompleteEvent(CompleteEvent @event)
     {
       _myDicomRead.SubtractCompleteEvent(@event);
     }
@@ -415,16 +415,16 @@ namespace ViewerControlLayout
       _myDicomRead.UpdateRectanglePositionEvent(callback);
     }
 
-    public void SubstractCPRPointsCallback(Action<IEnumerable<Point>> callback)
+    public void SubtractCPRPointsCallback(Action<IEnumerable<Point>> callback)
     {
       _myDicomRead.SubstractDrawCPRPointsEvent(callback);
     }
-    public void SubstractBezierCPRPointsCallback(Action<IEnumerable<Point>> callback)
+    public void SubtractBezierCPRPointsCallback(Action<IEnumerable<Point>> callback)
     {
       _myDicomRead.SubstractDrawBezierCPRPointsEvent(callback);
     }
 
-    public void SubstractDirectionPointsCallback(Action<IEnumerable<Point>> callback)
+    public void SubtractDirectionPointsCallback(Action<IEnumerable<Point>> callback)
     {
       _myDicomRead.SubstractDirectionPointsEvent(callback);
     }
