@@ -149,7 +149,7 @@ namespace ViewerControlLayout
             // The first two space lines share the horizontal center line's color and the last two
             // share the vertical one's. Each assignment sets both lines. Planes other than these
             // three leave strokes unchanged.
-            List<Line> cenLines = GetCenterLines();
+            List<Line> centerLines = GetCenterLines();
             List<Line> spaceLines = GetSpaceLines();
             if (planeType == DicomPlanes.Axial)
             {
@@ -158,9 +158,9 @@ namespace ViewerControlLayout
                     // A new brush is made per line, so each center line ends up with the brush of
                     // the last line in its pair.
                     if (spaceLines.IndexOf(line) < 2)
-                        line.Stroke = cenLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#407BD5"));
+                        line.Stroke = centerLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#407BD5"));
                     else
-                        line.Stroke = cenLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E73BE5"));
+                        line.Stroke = centerLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E73BE5"));
                 }
 
             }
@@ -169,9 +169,9 @@ namespace ViewerControlLayout
                 foreach (Line line in spaceLines)
                 {
                     if (spaceLines.IndexOf(line) < 2)
-                        line.Stroke = cenLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1EFE46"));
+                        line.Stroke = centerLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1EFE46"));
                     else
-                        line.Stroke = cenLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E73BE5"));
+                        line.Stroke = centerLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E73BE5"));
                 }
             }
             if (planeType == DicomPlanes.Sagittal)
@@ -179,9 +179,9 @@ namespace ViewerControlLayout
                 foreach (Line line in spaceLines)
                 {
                     if (spaceLines.IndexOf(line) < 2)
-                        line.Stroke = cenLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1EFE46"));
+                        line.Stroke = centerLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1EFE46"));
                     else
-                        line.Stroke = cenLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#407BD5"));
+                        line.Stroke = centerLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#407BD5"));
                 }
             }
         }
