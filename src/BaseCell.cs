@@ -86,7 +86,7 @@ namespace ViewerControlLayout
             double minDst;
             double maxDst;
             double factor;
-            byte[] Image = new byte[width * height];
+            byte[] pixels = new byte[width * height];
 
             minDst = wl - (ww / 2);
             maxDst = wl + (ww / 2);
@@ -114,24 +114,22 @@ namespace ViewerControlLayout
                 // reached: minDst equals maxDst, so every sample goes to 0 or 255.
                 if (originalImageSigned[i] <= cur_min)
                 {
-                    Image[i] = 0;
+                    pixels[i] = 0;
                 }
                 else if (originalImageSigned[i] >= maxDst)
                 {
-                    Image[i] = 255;
+                    pixels[i] = 255;
                 }
                 else
                 {
                     // A sample reaching here is below maxDst, so the result stays under 256 and
                     // fits a byte. Center 40, width 400: minDst is −160 and factor 0.64, so sample
                     // 100 gives 260 × 0.64 = 166.
-                    Image[i] = (byte)((originalImageSigned[i] - minDst) * factor);
+                    pixels[i] = (byte)((originalImageSigned[i] - minDst) * factor);
                 }
             }
 
-            BitmapSource bitmapSource;
-            bitmapSource = System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, Image, stride);
-            return bitmapSource;
+            return System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, pixels, stride);
         }
 
         private System.Windows.Media.Imaging.BitmapSource ImageDataUnSigned(int width, int height, System.Windows.Media.PixelFormat pf, double wl, double ww, ushort[] originalImage)
@@ -142,7 +140,7 @@ namespace ViewerControlLayout
             double minDst;
             double maxDst;
             double factor;
-            byte[] Image = new byte[width * height];
+            byte[] pixels = new byte[width * height];
 
             minDst = wl - (ww / 2);
             maxDst = wl + (ww / 2);
@@ -158,21 +156,19 @@ namespace ViewerControlLayout
             {
                 if (originalImage[i] <= minDst)
                 {
-                    Image[i] = 0;
+                    pixels[i] = 0;
                 }
                 else if (originalImage[i] >= maxDst)
                 {
-                    Image[i] = 255;
+                    pixels[i] = 255;
                 }
                 else
                 {
-                    Image[i] = (byte)((originalImage[i] - minDst) * factor);
+                    pixels[i] = (byte)((originalImage[i] - minDst) * factor);
                 }
             }
 
-            BitmapSource bitmapSource;
-            bitmapSource = System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, Image, stride);
-            return bitmapSource;
+            return System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, pf, null, pixels, stride);
         }
 
         /// <summary>
@@ -183,9 +179,9 @@ namespace ViewerControlLayout
         {
             var buffer = new Dicom.IO.Buffer.MemoryByteBuffer(pixelData.Data);
 
-            var pixelDataa = DicomPixelDataFactory.CreateDicomPixelData(pixelData.Width, pixelData.Height, pixelData.BPP);
-            pixelDataa.AddFrame(buffer);
-            var image = new Dicom.Imaging.DicomImage(pixelDataa.Dataset);
+            var dicomPixelData = DicomPixelDataFactory.CreateDicomPixelData(pixelData.Width, pixelData.Height, pixelData.BPP);
+            dicomPixelData.AddFrame(buffer);
+            var image = new Dicom.Imaging.DicomImage(dicomPixelData.Dataset);
             image.WindowWidth = ww;
             image.WindowCenter = wl;
             return image.RenderImage(0).AsWriteableBitmap();

@@ -463,7 +463,7 @@ namespace ViewerControlLayout
                 else if (VolumeType == Volume3DType.CPR && _cprData != null)
                 {
                     SetSquarePixelSpacing(cell.ActiveScene.GetSceneImage().imageDataSet);
-                    cell.ActiveScene.ReseCprImage(_cprData);
+                    cell.ActiveScene.ResetCprImage(_cprData);
                 }
                 else if (VolumeType == Volume3DType.PVR)
                 {
@@ -1011,8 +1011,8 @@ namespace ViewerControlLayout
             var scene = cell.ActiveScene;
             var callback = _cprCallbacks[cell.PlanTypeIns];
             scene.GetSceneImage().EnableMprEvent();
-            scene.SubstractCPRPointsCallback(callback);
-            scene.SubstractBezierCPRPointsCallback(callback);
+            scene.SubtractCPRPointsCallback(callback);
+            scene.SubtractBezierCPRPointsCallback(callback);
             if (isBezier)
             {
                 scene.AddDrawBezierCPRPointsCallback(callback);

@@ -231,7 +231,7 @@ namespace ViewerControlLayout
             }
         }
 
-        public void SubstractCompleteEvent(CompleteEvent @event)
+        public void SubtractCompleteEvent(CompleteEvent @event)
         {
             var sceneImgs = from s in SceneObjList
                                 where s is SceneImg
@@ -239,7 +239,7 @@ namespace ViewerControlLayout
 
             foreach (SceneImg sImg in sceneImgs)
             {
-                sImg.SubstractCompleteEvent(@event);
+                sImg.SubtractCompleteEvent(@event);
             }
         }
 
@@ -288,7 +288,7 @@ namespace ViewerControlLayout
             sceneImg.imageDataSet.Remove(DicomTag.SeriesDescription);
         }
 
-        public void ReseCprImage(MprPixelData pixelData)
+        public void ResetCprImage(MprPixelData pixelData)
         {
             SceneImg sceneImg = GetSceneImage();
             sceneImg.UpdateImageSource(pixelData,WindowWidth,WindowLevel);
@@ -296,34 +296,34 @@ namespace ViewerControlLayout
        
             // This is the same image that GetSceneImage returns, so the pixel data and the tags
             // land in one dataset. Unlike ResetMprImage, SeriesDescription is left as it is.
-            SceneImg first = (SceneImg)sceneObjList.OfType<SceneImg>().First();
-            DicomDataset dic = first.imageDataSet;
+            SceneImg first = sceneObjList.OfType<SceneImg>().First();
+            DicomDataset dataset = first.imageDataSet;
             
-            dic.AddOrUpdate(DicomTag.SeriesInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
+            dataset.AddOrUpdate(DicomTag.SeriesInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
 
-            dic.AddOrUpdate(DicomTag.SOPInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
+            dataset.AddOrUpdate(DicomTag.SOPInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
 
             sceneImg.imageDataSet.AddOrUpdate(DicomVR.OW, DicomTag.PixelData, pixelData.Data);
 
-            dic.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)pixelData.Height });
+            dataset.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)pixelData.Height });
 
-            dic.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)pixelData.Width });
+            dataset.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)pixelData.Width });
 
-            dic.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { 1 });
+            dataset.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { 1 });
 
-            dic.AddOrUpdate(DicomTag.SamplesPerPixel, new ushort[] { 1 });
+            dataset.AddOrUpdate(DicomTag.SamplesPerPixel, new ushort[] { 1 });
 
-            dic.AddOrUpdate(DicomTag.BitsAllocated, new ushort[] { 16 });
+            dataset.AddOrUpdate(DicomTag.BitsAllocated, new ushort[] { 16 });
 
-            dic.AddOrUpdate(DicomTag.BitsStored, new ushort[] { 16 });
+            dataset.AddOrUpdate(DicomTag.BitsStored, new ushort[] { 16 });
 
-            dic.AddOrUpdate(DicomTag.HighBit, new ushort[] { 15 });
+            dataset.AddOrUpdate(DicomTag.HighBit, new ushort[] { 15 });
 
-            dic.AddOrUpdate(DicomTag.PhotometricInterpretation, new[] { PhotometricInterpretations.MONOCHROME2.ToString() });
+            dataset.AddOrUpdate(DicomTag.PhotometricInterpretation, new[] { PhotometricInterpretations.MONOCHROME2.ToString() });
 
             // Modality values, as in ResetMprImage.
-            dic.AddOrUpdate(DicomTag.RescaleSlope, 1.0);
-            dic.AddOrUpdate(DicomTag.RescaleIntercept, 0.0);
+            dataset.AddOrUpdate(DicomTag.RescaleSlope, 1.0);
+            dataset.AddOrUpdate(DicomTag.RescaleIntercept, 0.0);
         }
 
         public DicomDataset GetMprImage()
@@ -350,11 +350,11 @@ namespace ViewerControlLayout
             {
                 // The file must hold at least width * height * 4 bytes, or the copy loop reads
                 // past the end of the buffer.
-                byte[] ImageBuffer = new byte[foundFiles[0].Length];
-                byte[] dataSrc = new byte[pCaptureImageHeight * pCaptureImageWidth * 3];
+                byte[] bgraData = new byte[foundFiles[0].Length];
+                byte[] rgbData = new byte[pCaptureImageHeight * pCaptureImageWidth * 3];
 
                 var f = new System.IO.FileStream(foundFiles[0].FullName, System.IO.FileMode.Open);
-                f.Read(ImageBuffer, 0, (int)foundFiles[0].Length);
+                f.Read(bgraData, 0, (int)foundFiles[0].Length);
                 f.Close();
 
                 //计算
@@ -366,17 +366,17 @@ namespace ViewerControlLayout
                     // top to bottom and the fourth byte is dropped. For a 2x2 capture, source row
                     // 0 starts at byte 0 and lands at byte 6, which is the start of the last
                     // output row.
-                    for (int j = pCaptureImageWidth * 4 * i, k = (int)pCaptureImageWidth * 3 * (pCaptureImageHeight - i - 1), n = 0; n < pCaptureImageWidth; n++, j += 4, k += 3)
+                    for (int j = pCaptureImageWidth * 4 * i, k = pCaptureImageWidth * 3 * (pCaptureImageHeight - i - 1), n = 0; n < pCaptureImageWidth; n++, j += 4, k += 3)
                     {
                         // Byte order is reversed within each pixel: source offset 2 becomes red,
                         // offset 1 green and offset 0 blue.
-                        dataSrc[k] = ImageBuffer[j + 2];
-                        dataSrc[k + 1] = ImageBuffer[j + 1];
-                        dataSrc[k + 2] = ImageBuffer[j];
+                        rgbData[k] = bgraData[j + 2];
+                        rgbData[k + 1] = bgraData[j + 1];
+                        rgbData[k + 2] = bgraData[j];
                     }
                 }
 
-                return dataSrc;
+                return rgbData;
             }
 
             return null;
@@ -386,34 +386,34 @@ namespace ViewerControlLayout
         {
             // The tags describe 8-bit RGB with three samples per pixel, the layout produced by
             // SaveImageToColorDicomData. imageData is expected to hold width * height * 3 bytes.
-            SceneImg first = (SceneImg)sceneObjList.OfType<SceneImg>().First();
-            DicomDataset dic = first.imageDataSet;
-            dic.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)width });
-            dic.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)height });
-            dic.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { pixelPresentation });
-            dic.AddOrUpdate(DicomVR.OB, DicomTag.PixelData, imageData);
+            SceneImg first = sceneObjList.OfType<SceneImg>().First();
+            DicomDataset dataset = first.imageDataSet;
+            dataset.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)width });
+            dataset.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)height });
+            dataset.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { pixelPresentation });
+            dataset.AddOrUpdate(DicomVR.OB, DicomTag.PixelData, imageData);
             // New UIDs are generated on every call, so the result no longer shares the source
             // image's identity.
-            dic.AddOrUpdate(DicomTag.SeriesInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
-            dic.AddOrUpdate(DicomTag.SOPInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
+            dataset.AddOrUpdate(DicomTag.SeriesInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
+            dataset.AddOrUpdate(DicomTag.SOPInstanceUID, new string[] { UIDGenerator.Instance().NewDicomUID() });
 
-            dic.AddOrUpdate(DicomTag.SamplesPerPixel, new ushort[] { 3 });
-            dic.AddOrUpdate(DicomTag.BitsAllocated, new ushort[] { 8 });
-            dic.AddOrUpdate(DicomTag.BitsStored, new ushort[] { 8 });
-            dic.AddOrUpdate(DicomTag.HighBit, new ushort[] { 7 });
-            dic.AddOrUpdate(DicomTag.PhotometricInterpretation, new[] { PhotometricInterpretations.RGB.ToString() });
-            dic.AddOrUpdate(DicomTag.SeriesDescription, new[] { "VR Image" });
+            dataset.AddOrUpdate(DicomTag.SamplesPerPixel, new ushort[] { 3 });
+            dataset.AddOrUpdate(DicomTag.BitsAllocated, new ushort[] { 8 });
+            dataset.AddOrUpdate(DicomTag.BitsStored, new ushort[] { 8 });
+            dataset.AddOrUpdate(DicomTag.HighBit, new ushort[] { 7 });
+            dataset.AddOrUpdate(DicomTag.PhotometricInterpretation, new[] { PhotometricInterpretations.RGB.ToString() });
+            dataset.AddOrUpdate(DicomTag.SeriesDescription, new[] { "VR Image" });
         }
 
         #endregion
 
         #region 缩放与窗宽窗位
         //中键缩放
-        public void ScaleImageBy(Vector vecor)
+        public void ScaleImageBy(Vector vector)
         {
             SceneImg sceneImg = this.sceneObjList.FirstOrDefault(s => s is SceneImg) as SceneImg;
 
-            sceneImg.ScaleImageBy(vecor);
+            sceneImg.ScaleImageBy(vector);
 
             double scaleX = sceneImg.GetSTF_ScaleX();
             double scaleY = sceneImg.GetSTF_ScaleY();
@@ -449,10 +449,10 @@ namespace ViewerControlLayout
             if (newViewPort == Size)
                 return;
 
-            var scene = GetSceneImage();
+            var sceneImg = GetSceneImage();
 
-            var oldImageSize = scene.CalculateImageSize(Size);
-            var newImageSize = scene.CalculateImageSize(newViewPort);
+            var oldImageSize = sceneImg.CalculateImageSize(Size);
+            var newImageSize = sceneImg.CalculateImageSize(newViewPort);
 
             // If the old image width is zero, the ratio is infinite or NaN.
             var ratio = newImageSize.Width/oldImageSize.Width;
@@ -577,19 +577,19 @@ namespace ViewerControlLayout
 
         public Vector ToRotatePosition(Vector src, bool isRotation, int rotateAngle)
         {
-            int tmpIsRotate = 0;
+            int rotationFactor = 0;
 
             if (isRotation == true)
             {
-                tmpIsRotate = 1;
+                rotationFactor = 1;
             }
             double newValueX = 0;
             double newValueY = 0;
 
             // When isRotation is false, the angle is multiplied by zero and the point comes back
             // unchanged. At 90 degrees, (1, 0) maps to (0, -1).
-            newValueX = src.X * Math.Cos(tmpIsRotate * rotateAngle * Math.PI / 180) + src.Y * Math.Sin(tmpIsRotate * rotateAngle * Math.PI / 180);
-            newValueY = -src.X * Math.Sin(tmpIsRotate * rotateAngle * Math.PI / 180) + src.Y * Math.Cos(tmpIsRotate * rotateAngle * Math.PI / 180);
+            newValueX = src.X * Math.Cos(rotationFactor * rotateAngle * Math.PI / 180) + src.Y * Math.Sin(rotationFactor * rotateAngle * Math.PI / 180);
+            newValueY = -src.X * Math.Sin(rotationFactor * rotateAngle * Math.PI / 180) + src.Y * Math.Cos(rotationFactor * rotateAngle * Math.PI / 180);
 
             return new Vector(newValueX, newValueY);
 
@@ -654,14 +654,14 @@ namespace ViewerControlLayout
 
         public void ApplyWWWL(double ww, double wl)
         {
-            var scene = this.GetSceneImage();
+            var sceneImg = this.GetSceneImage();
 
             // These values are stored so that later calls with no window arguments, such as
             // TransFormImage() and ResetMprImage, use them.
             this.WindowWidth = ww;
             this.WindowLevel = wl;
 
-            scene.ApplyWindowing(ww, wl);
+            sceneImg.ApplyWindowing(ww, wl);
         }
 
         //增加窗口旋转
@@ -801,7 +801,7 @@ namespace ViewerControlLayout
 
             foreach (var obj in this.SceneObjList)
             {
-                var newObj = (obj as SceneObj).Clone() as SceneObj;
+                var newObj = obj.Clone() as SceneObj;
 
                 newObj.Parent = scene;
                 scene.SceneObjList.Add(newObj);
@@ -812,13 +812,13 @@ namespace ViewerControlLayout
 
         public SceneImg GetSceneImage()
         {
-            var sceneImg = from s in this.SceneObjList.OfType<SceneImg>()
+            var sceneImgs = from s in this.SceneObjList.OfType<SceneImg>()
                            select s;
 
             // Only the first image is returned, so images added by later loads are never the
             // target of the single-image methods. The result is null when the scene holds no
             // image, and callers that use it directly then throw.
-            return sceneImg.FirstOrDefault();
+            return sceneImgs.FirstOrDefault();
         }
 
         public void DoSmooth()
@@ -888,7 +888,7 @@ namespace ViewerControlLayout
 
         /// <summary>
         /// The callback is attached to every image in the scene. It is removed with the matching
-        /// Substract method.
+        /// Subtract method.
         /// </summary>
         public void AddDrawBezierCPRPointsCallback(Action<IEnumerable<System.Windows.Point>> callback)
         {
@@ -938,7 +938,7 @@ namespace ViewerControlLayout
             }
         }
 
-        public void SubstractCPRPointsCallback(Action<IEnumerable<Point>> callback)
+        public void SubtractCPRPointsCallback(Action<IEnumerable<Point>> callback)
         {
             var sceneImgs = from s in SceneObjList
                             where s is SceneImg
@@ -946,11 +946,11 @@ namespace ViewerControlLayout
 
             foreach (SceneImg sImg in sceneImgs)
             {
-                sImg.SubstractCPRPointsCallback(callback);
+                sImg.SubtractCPRPointsCallback(callback);
             }
         }
 
-        public void SubstractBezierCPRPointsCallback(Action<IEnumerable<Point>> callback)
+        public void SubtractBezierCPRPointsCallback(Action<IEnumerable<Point>> callback)
         {
             var sceneImgs = from s in SceneObjList
                             where s is SceneImg
@@ -958,11 +958,11 @@ namespace ViewerControlLayout
 
             foreach (SceneImg sImg in sceneImgs)
             {
-                sImg.SubstractBezierCPRPointsCallback(callback);
+                sImg.SubtractBezierCPRPointsCallback(callback);
             }
         }
 
-        public void SubstractDirectionPointsCallback(Action<IEnumerable<Point>> callback)
+        public void SubtractDirectionPointsCallback(Action<IEnumerable<Point>> callback)
         {
             var sceneImgs = from s in SceneObjList
                             where s is SceneImg
@@ -970,7 +970,7 @@ namespace ViewerControlLayout
 
             foreach (SceneImg sImg in sceneImgs)
             {
-                sImg.SubstractDirectionPointsCallback(callback);
+                sImg.SubtractDirectionPointsCallback(callback);
             }
         }
 
@@ -1058,9 +1058,9 @@ namespace ViewerControlLayout
             doubleValue = new double[strValue.Length];
             for (int i = 0; i < strValue.Length; i++)
             {
-                double tmpValue = 0;
-                double.TryParse(strValue[i], out tmpValue);
-                doubleValue[i] = tmpValue;
+                double parsed = 0;
+                double.TryParse(strValue[i], out parsed);
+                doubleValue[i] = parsed;
             }
 
             return doubleValue;
@@ -1071,15 +1071,15 @@ namespace ViewerControlLayout
         {
             int maxIndex = 0;
 
-            double tmpDou = Math.Abs(value.First());
+            double maxMagnitude = Math.Abs(value.First());
 
             // Ties keep the earlier index, because only a strictly larger magnitude replaces it.
             // For (0.2, -0.9, 0.3) the result is 1. An empty array throws at First().
             for (int i = 0; i < value.Length; i++)
             {
-                if (tmpDou < Math.Abs(value[i]))
+                if (maxMagnitude < Math.Abs(value[i]))
                 {
-                    tmpDou = Math.Abs(value[i]);
+                    maxMagnitude = Math.Abs(value[i]);
                     maxIndex = i;
                 }
             }
@@ -1340,7 +1340,7 @@ namespace ViewerControlLayout
         }
 
         //中键鼠标按下时
-        public void AddCursorChangedEvent(Action<OperateState, MouseEventArgs> e)
+        public void AddCursorChangedEvent(Action<OperateState, MouseEventArgs> callback)
         {
             var sceneImgs = from s in SceneObjList
                             where s is SceneImg
@@ -1348,7 +1348,7 @@ namespace ViewerControlLayout
 
             foreach (SceneImg sImg in sceneImgs)
             {
-                sImg.AddCursorChangedEvent(e);
+                sImg.AddCursorChangedEvent(callback);
             }
         }
         #endregion

@@ -60,25 +60,25 @@ namespace ViewerControlLayout
             this.cornerAndRulerGrid.Children.Clear();
         }
 
-        public void ShowOrHideOrientation(bool flag)
+        public void ShowOrHideOrientation(bool isShow)
         {
             // Hidden rather than Collapsed, so the grid keeps its layout space.
-            cornerAndRulerGrid.Visibility = flag ? Visibility.Visible : Visibility.Hidden;
+            cornerAndRulerGrid.Visibility = isShow ? Visibility.Visible : Visibility.Hidden;
         }
 
-        public void ShowOrHideSliceThicknessLabel(bool flag)
+        public void ShowOrHideSliceThicknessLabel(bool isShow)
         {
-            this.SliceThicknessLabel.Visibility = flag ? Visibility.Visible : Visibility.Collapsed;
+            this.SliceThicknessLabel.Visibility = isShow ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        public void ShowOrHideSliceModeLabel(bool flag)
+        public void ShowOrHideSliceModeLabel(bool isShow)
         {
-            this.SliceModeLabel.Visibility = flag ? Visibility.Visible : Visibility.Collapsed;
+            this.SliceModeLabel.Visibility = isShow ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        public void ShowOrHideModeLabel(bool flag)
+        public void ShowOrHideModeLabel(bool isShow)
         {
-            this.ModeLabel.Visibility = flag ? Visibility.Visible : Visibility.Collapsed;
+            this.ModeLabel.Visibility = isShow ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace ViewerControlLayout
             // The first two space lines share the horizontal center line's color and the last two
             // share the vertical one's. Each assignment sets both lines. Planes other than these
             // three leave strokes unchanged.
-            List<Line> cenLines = GetCenterLines();
+            List<Line> centerLines = GetCenterLines();
             List<Line> spaceLines = GetSpaceLines();
             if (planeType == DicomPlanes.Axial)
             {
@@ -158,9 +158,9 @@ namespace ViewerControlLayout
                     // A new brush is made per line, so each center line ends up with the brush of
                     // the last line in its pair.
                     if (spaceLines.IndexOf(line) < 2)
-                        line.Stroke = cenLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#407BD5"));
+                        line.Stroke = centerLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#407BD5"));
                     else
-                        line.Stroke = cenLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E73BE5"));
+                        line.Stroke = centerLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E73BE5"));
                 }
 
             }
@@ -169,9 +169,9 @@ namespace ViewerControlLayout
                 foreach (Line line in spaceLines)
                 {
                     if (spaceLines.IndexOf(line) < 2)
-                        line.Stroke = cenLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1EFE46"));
+                        line.Stroke = centerLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1EFE46"));
                     else
-                        line.Stroke = cenLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E73BE5"));
+                        line.Stroke = centerLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E73BE5"));
                 }
             }
             if (planeType == DicomPlanes.Sagittal)
@@ -179,9 +179,9 @@ namespace ViewerControlLayout
                 foreach (Line line in spaceLines)
                 {
                     if (spaceLines.IndexOf(line) < 2)
-                        line.Stroke = cenLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1EFE46"));
+                        line.Stroke = centerLines.First().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1EFE46"));
                     else
-                        line.Stroke = cenLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#407BD5"));
+                        line.Stroke = centerLines.Last().Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#407BD5"));
                 }
             }
         }
