@@ -50,7 +50,7 @@ namespace ViewerControlLayout.Interactors
                     // The new circle is read back as the last item of SceneObjList, the item
                     // CreateSceneObj just added.
                     var cir = scene.SceneObjList.Last() as FusionSceneCircle;
-                    if(cir != null && cir.IsDrwaing)
+                    if(cir != null && cir.IsDrawing)
                     {
                         // Capturing the last corner handle lets the drag keep resizing outside the
                         // canvas.

@@ -32,7 +32,7 @@ namespace ViewerControlLayout.Interactors
                     var ellipse = scene.CreateSceneObj<FusionSceneEllipse>(new Vector(hitPoint.X, hitPoint.Y));
                     ellipse.AttachTo(canvas);
                     // The last corner handle takes the capture, so the same drag sizes the ellipse.
-                    var handle = ellipse.IsDrwaing ? ellipse.Visuals.LastOrDefault(v => v.VisualElement is EllipseCorner) : null;
+                    var handle = ellipse.IsDrawing ? ellipse.Visuals.LastOrDefault(v => v.VisualElement is EllipseCorner) : null;
                     (handle?.VisualElement as EllipseCorner)?.CaptureMouse();
                 }
             }

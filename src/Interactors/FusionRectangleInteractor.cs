@@ -53,7 +53,7 @@ namespace ViewerControlLayout.Interactors
                     {
 
                         // Capture is handed to a corner only while the rectangle is being drawn.
-                        if (rect.IsDrwaing)
+                        if (rect.IsDrawing)
                         {
                             // The last corner handle takes capture so the ongoing drag moves it
                             // and sets the rectangle's size.

@@ -66,7 +66,7 @@ namespace ViewerControlLayout.Interactors
                     // The new mark is taken as the last item of SceneObjList, which relies on
                     // CreateSceneObj appending it there.
                     var thr = scene.SceneObjList.Last() as FusionSceneThreshold;
-                    if(thr != null && thr.IsDrwaing)
+                    if(thr != null && thr.IsDrawing)
                     {
                         // Capturing the last corner handle lets the same drag keep sizing the mark
                         // even when the pointer leaves the canvas.

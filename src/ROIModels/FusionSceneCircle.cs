@@ -23,7 +23,7 @@ namespace ViewerControlLayout.ROIModels
         private Point hitPoint;
         private Point CircleMoveHitPoint;
         private bool Isdown = false;
-        public bool IsDrwaing = true;
+        public bool IsDrawing = true;
         private double x;
         private double y;
         private double PerimOfPixelInCircleangle = 0;
@@ -475,10 +475,10 @@ namespace ViewerControlLayout.ROIModels
                 now.Cursor = Cursors.Cross;
                 if (e.LeftButton == MouseButtonState.Pressed)
                 {
-                    // While IsDrwaing is still true, the first drag resizes even without a press
+                    // While IsDrawing is still true, the first drag resizes even without a press
                     // on this handle. That first move captures the mouse and switches to normal
                     // resize mode, so later moves need Isdown.
-                    if (Isdown || IsDrwaing)
+                    if (Isdown || IsDrawing)
                     {
                         Point hitPointS = e.GetPosition((sender as EllipseCorner).Parent as IInputElement);
                         Point hitPoints = Parent.GetHitPoint(hitPointS);
@@ -515,10 +515,10 @@ namespace ViewerControlLayout.ROIModels
                         // the view scale.
                         this.circle.Width = this.circle.Height = Height * this.Parent.Scale;
                         this.CalculateStatisticInformation(this.Visuals.First(), this.circle.Width, this.circle.Height);
-                        if (this.IsDrwaing)
+                        if (this.IsDrawing)
                         {
                             Mouse.Capture(now);
-                            this.IsDrwaing = false;
+                            this.IsDrawing = false;
                             this.Isdown = true;
                         }
                         isMove = false;

@@ -27,7 +27,7 @@ namespace ViewerControlLayout.ROIModels
         private double rectThickness = 30;
         private bool IsTextBlockMouseDown = false;
         private bool Isdown = false;
-        public bool IsDrwaing = true;
+        public bool IsDrawing = true;
         private double PerimOfPixelInRectangle = 0;
         private double AreaOfPixelInRectangle = 0;
         private double MeanValueOfPixelInRectangle = 0;
@@ -566,7 +566,7 @@ namespace ViewerControlLayout.ROIModels
                 {
                     // While drawing, the first move is accepted without a press on the corner.
                     // Capture is then taken so the rest of the drag follows the mouse.
-                    if (Isdown || IsDrwaing)
+                    if (Isdown || IsDrawing)
                     {
                         Point hitPoint2 = e.GetPosition((sender as EllipseCorner).Parent as IInputElement);
                         Point newMousePt = this.Parent.GetHitPoint(hitPoint2);
@@ -624,10 +624,10 @@ namespace ViewerControlLayout.ROIModels
                         CalculateStatisticInformation(Visuals.First(i => i.VisualElement is Ellipse), ellipse.Width, ellipse.Height);
 
                         UpdateRectPosition();
-                        if (IsDrwaing == true)
+                        if (IsDrawing == true)
                         {
                             Mouse.Capture(ellipsesou);
-                            this.IsDrwaing = false;
+                            this.IsDrawing = false;
                             Isdown = true;
                         }
                         isMove = false;

@@ -56,7 +56,7 @@ namespace ViewerControlLayout.ROIModels
         bool IsTextBlockMouseDown = false;
 
         bool Isdown = false;
-        public bool IsDrwaing = true;
+        public bool IsDrawing = true;
 
        
         private double PerimOfPixelInRectangle = 0;  //周长
@@ -620,7 +620,7 @@ namespace ViewerControlLayout.ROIModels
                 elli.Cursor = Cursors.Cross;
                 if (e.LeftButton == MouseButtonState.Pressed)
                 {
-                    if (Isdown || IsDrwaing)
+                    if (Isdown || IsDrawing)
                     {
                         Point mousePoint = e.GetPosition(((sender as EllipseCorner).Parent as IInputElement));
                         Point hitPointOnCanvas = Parent.GetHitPoint(mousePoint);
@@ -688,12 +688,12 @@ namespace ViewerControlLayout.ROIModels
                         // The first drag after construction takes mouse capture on this corner and
                         // ends drawing mode. From then on a drag needs a real button-down
                         // (Isdown).
-                        if (IsDrwaing)
+                        if (IsDrawing)
                         {
 
 
                             Mouse.Capture(elli);
-                            IsDrwaing = false;
+                            IsDrawing = false;
 
                             Isdown = true;
 

@@ -81,7 +81,7 @@ namespace ViewerControlLayout.ROIModels
         Point hitPoint;
         Point RectMoveHitPoint;
         bool Isdown = false;
-        public bool IsDrwaing = true;
+        public bool IsDrawing = true;
         double x;
         double y;
         double PerimOfPixelInRectangle = 0;//矩形包围盒的周长
@@ -545,7 +545,7 @@ namespace ViewerControlLayout.ROIModels
                 source.Cursor = Cursors.Cross;
                 if (e.LeftButton == MouseButtonState.Pressed)
                 {
-                    if (Isdown || IsDrwaing)
+                    if (Isdown || IsDrawing)
                     {
                         try
                         {
@@ -606,10 +606,10 @@ namespace ViewerControlLayout.ROIModels
                         }
                         // The first drag after creation takes mouse capture and switches from
                         // drawing mode to resize mode, so later moves go through Isdown.
-                        if (IsDrwaing)
+                        if (IsDrawing)
                         {
                             Mouse.Capture(source);
-                            IsDrwaing = false;
+                            IsDrawing = false;
                             Isdown = true;
                         }
 
