@@ -26,12 +26,12 @@ namespace ViewerControlLayout.ROIModels
         public bool IsDrawing = true;
         private double x;
         private double y;
-        private double PerimOfPixelInCircleangle = 0;
-        private double AreaOfPixelInCircleangle = 0;
-        private double MeanValueOfPixelInCircleangle = 0;
-        private double SDOfPixelInCircleangle = 0;
-        private int MaxValueOfPixelInCircleangle = -1000000;
-        private int MinValueOfPixelInCircleangle = 1000000;
+        private double PerimOfPixelInCircle = 0;
+        private double AreaOfPixelInCircle = 0;
+        private double MeanValueOfPixelInCircle = 0;
+        private double SDOfPixelInCircle = 0;
+        private int MaxValueOfPixelInCircle = -1000000;
+        private int MinValueOfPixelInCircle = 1000000;
         private bool isMove = false;
 
         /// <summary>
@@ -536,12 +536,12 @@ namespace ViewerControlLayout.ROIModels
         {
             // The totals are reset on every pass. Max and min restart from sentinels so the first
             // sampled pixel replaces them.
-            AreaOfPixelInCircleangle = 0;
-            PerimOfPixelInCircleangle = 0;
-            MeanValueOfPixelInCircleangle = 0;
-            SDOfPixelInCircleangle = 0;
-            MaxValueOfPixelInCircleangle = -1000000;
-            MinValueOfPixelInCircleangle = 1000000;
+            AreaOfPixelInCircle = 0;
+            PerimOfPixelInCircle = 0;
+            MeanValueOfPixelInCircle = 0;
+            SDOfPixelInCircle = 0;
+            MaxValueOfPixelInCircle = -1000000;
+            MinValueOfPixelInCircle = 1000000;
             string statistic = "";
             MTextBlock Text = this.Visuals.Where(en => en.VisualElement is MTextBlock).First().VisualElement as MTextBlock;
             FusionSceneImg image = this.Parent.SceneObjList.OfType<FusionSceneImg>().First();
@@ -590,8 +590,8 @@ namespace ViewerControlLayout.ROIModels
                 c.Execute(ClipType.ctIntersection, solution, PolyFillType.pftNonZero);
                 foreach (var item in solution)
                 {
-                    AreaOfPixelInCircleangle += CalculateArea(item);
-                    PerimOfPixelInCircleangle += CalculatePerim(item);
+                    AreaOfPixelInCircle += CalculateArea(item);
+                    PerimOfPixelInCircle += CalculatePerim(item);
                 }
 
                 DicomImageDto imgDto = image.GetOriginalImageDto();
@@ -605,15 +605,15 @@ namespace ViewerControlLayout.ROIModels
                 // Area is scaled by the square of the linear factor: view scale divided by the
                 // control-to-image ratio, times the pixel spacing. For example, scale 2, ratio 0.5
                 // and spacing 0.8 give 2 / 0.5 × 0.8 = 3.2, so the area is multiplied by 10.24.
-                AreaOfPixelInCircleangle = AreaOfPixelInCircleangle * Math.Pow(this.Parent.Scale, 2) / Math.Pow(ratio, 2) * Math.Pow(pScale, 2);
+                AreaOfPixelInCircle = AreaOfPixelInCircle * Math.Pow(this.Parent.Scale, 2) / Math.Pow(ratio, 2) * Math.Pow(pScale, 2);
                 // The perimeter uses the same linear factor once, unsquared.
-                PerimOfPixelInCircleangle = PerimOfPixelInCircleangle * this.Parent.Scale / ratio * pScale;
+                PerimOfPixelInCircle = PerimOfPixelInCircle * this.Parent.Scale / ratio * pScale;
                 // With no overlap, mean and SD stay zero. Max and min keep their sentinels from
                 // the reset above.
                 if (solution.Count() == 0)
                 {
-                    this.MeanValueOfPixelInCircleangle = 0;
-                    this.SDOfPixelInCircleangle = 0;
+                    this.MeanValueOfPixelInCircle = 0;
+                    this.SDOfPixelInCircle = 0;
                 }
                 else
                 {
@@ -621,22 +621,22 @@ namespace ViewerControlLayout.ROIModels
                     // value is read as unsigned.
                     if (pRepresentation == 1)
                     {
-                        this.CalculateSignedParameter(solution.First(), this.TransferToSignedImageData(image), ratio, prows, pcolumns, this.AreaOfPixelInCircleangle);
+                        this.CalculateSignedParameter(solution.First(), this.TransferToSignedImageData(image), ratio, prows, pcolumns, this.AreaOfPixelInCircle);
                     }
                     else
                     {
-                        this.CalculateUnSignedParameter(solution.First(), this.TransferToUnsignedImageData(image), ratio, prows, pcolumns, this.AreaOfPixelInCircleangle);
+                        this.CalculateUnSignedParameter(solution.First(), this.TransferToUnsignedImageData(image), ratio, prows, pcolumns, this.AreaOfPixelInCircle);
                     }
                 }
                 if (pRepresentation == 1)
                 {
                     // In the signed branch, every figure is run through slope and intercept; the SD,
                     // a spread, through the slope only.
-                    statistic = "Area: " + (AreaOfPixelInCircleangle).ToString("0.00") + "mm²\r\n";
-                    statistic += "SD: " + (SDOfPixelInCircleangle* rescaleSlope).ToString("0.00") + "\r\n";
-                    statistic += "Max: " + ((MaxValueOfPixelInCircleangle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
-                    statistic += "Min: " + ((MinValueOfPixelInCircleangle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
-                    statistic += "Mean: " + ((MeanValueOfPixelInCircleangle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
+                    statistic = "Area: " + (AreaOfPixelInCircle).ToString("0.00") + "mm²\r\n";
+                    statistic += "SD: " + (SDOfPixelInCircle* rescaleSlope).ToString("0.00") + "\r\n";
+                    statistic += "Max: " + ((MaxValueOfPixelInCircle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
+                    statistic += "Min: " + ((MinValueOfPixelInCircle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
+                    statistic += "Mean: " + ((MeanValueOfPixelInCircle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
                     Text.Text = statistic;
                 }
                 else
@@ -644,12 +644,12 @@ namespace ViewerControlLayout.ROIModels
                     // In the unsigned branch, values go through the uptake conversion, as in the
                     // other ROIs. A failed conversion leaves 0.
                     double MaxSUV=0, MinSUV=0, MeanSUV=0, SDSUV=0;
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()),(double)MaxValueOfPixelInCircleangle,out MaxSUV);
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MinValueOfPixelInCircleangle, out MinSUV);
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MeanValueOfPixelInCircleangle, out MeanSUV);
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)SDOfPixelInCircleangle, out SDSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()),(double)MaxValueOfPixelInCircle,out MaxSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MinValueOfPixelInCircle, out MinSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MeanValueOfPixelInCircle, out MeanSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)SDOfPixelInCircle, out SDSUV);
 
-                    statistic = "Area: " + (AreaOfPixelInCircleangle).ToString("0.00") + "mm²\r\n";
+                    statistic = "Area: " + (AreaOfPixelInCircle).ToString("0.00") + "mm²\r\n";
                     statistic += "SD: " + SDSUV.ToString("0.00") + "\r\n";
                     statistic += "Max: " + MaxSUV.ToString("0.00") + "\r\n";
                     statistic += "Min: " + MinSUV.ToString("0.00") + "\r\n";
@@ -773,23 +773,23 @@ namespace ViewerControlLayout.ROIModels
             if (tempCount != 0)
             {
                 // The mean is rounded to two decimals before it feeds the SD.
-                this.MeanValueOfPixelInCircleangle = mean / tempCount;
-                this.MeanValueOfPixelInCircleangle = Math.Round(this.MeanValueOfPixelInCircleangle, 2);
+                this.MeanValueOfPixelInCircle = mean / tempCount;
+                this.MeanValueOfPixelInCircle = Math.Round(this.MeanValueOfPixelInCircle, 2);
                 double temp = 0;
                 for (int pg = 0; pg < tempArr.Count(); pg++)
                 {
-                    temp += (tempArr[pg] - this.MeanValueOfPixelInCircleangle) * (tempArr[pg] - this.MeanValueOfPixelInCircleangle);
+                    temp += (tempArr[pg] - this.MeanValueOfPixelInCircle) * (tempArr[pg] - this.MeanValueOfPixelInCircle);
                 }
-                this.MinValueOfPixelInCircleangle = tempArr.Min();
-                this.MaxValueOfPixelInCircleangle = tempArr.Max();
+                this.MinValueOfPixelInCircle = tempArr.Min();
+                this.MaxValueOfPixelInCircle = tempArr.Max();
                 // This is the population SD: it divides by N, not N−1.
-                this.SDOfPixelInCircleangle = Math.Sqrt(temp / tempArr.Count);
-                this.SDOfPixelInCircleangle = Math.Round(this.SDOfPixelInCircleangle, 2);
+                this.SDOfPixelInCircle = Math.Sqrt(temp / tempArr.Count);
+                this.SDOfPixelInCircle = Math.Round(this.SDOfPixelInCircle, 2);
             }
             else
             {
                 // When no pixel was sampled, max and min are reported as zero.
-                this.MaxValueOfPixelInCircleangle = MinValueOfPixelInCircleangle = 0;
+                this.MaxValueOfPixelInCircle = MinValueOfPixelInCircle = 0;
             }
         }
 
@@ -840,21 +840,21 @@ namespace ViewerControlLayout.ROIModels
             {
                 // The mean is rounded to two decimals before it feeds the SD, and the SD divides
                 // by N.
-                this.MeanValueOfPixelInCircleangle = mean / tempCount;
-                this.MeanValueOfPixelInCircleangle = Math.Round(this.MeanValueOfPixelInCircleangle, 2);
+                this.MeanValueOfPixelInCircle = mean / tempCount;
+                this.MeanValueOfPixelInCircle = Math.Round(this.MeanValueOfPixelInCircle, 2);
                 double temp = 0;
                 for (int pg = 0; pg < tempArr.Count(); pg++)
                 {
-                    temp += (tempArr[pg] - this.MeanValueOfPixelInCircleangle) * (tempArr[pg] - this.MeanValueOfPixelInCircleangle);
+                    temp += (tempArr[pg] - this.MeanValueOfPixelInCircle) * (tempArr[pg] - this.MeanValueOfPixelInCircle);
                 }
-                this.MinValueOfPixelInCircleangle = tempArr.Min();
-                this.MaxValueOfPixelInCircleangle = tempArr.Max();
-                this.SDOfPixelInCircleangle = Math.Sqrt(temp / tempArr.Count);
-                this.SDOfPixelInCircleangle = Math.Round(this.SDOfPixelInCircleangle, 2);
+                this.MinValueOfPixelInCircle = tempArr.Min();
+                this.MaxValueOfPixelInCircle = tempArr.Max();
+                this.SDOfPixelInCircle = Math.Sqrt(temp / tempArr.Count);
+                this.SDOfPixelInCircle = Math.Round(this.SDOfPixelInCircle, 2);
             }
             else
             {
-                this.MaxValueOfPixelInCircleangle = MinValueOfPixelInCircleangle = 0;
+                this.MaxValueOfPixelInCircle = MinValueOfPixelInCircle = 0;
             }
         }
 
