@@ -93,7 +93,7 @@ namespace ViewerControlLayout.Interactors
 
                     // The slider pops up and is then docked; thr is used here without a null
                     // check.
-                    thr.PoppingThesholdSlider(5000);
+                    thr.PoppingThresholdSlider(5000);
                     thr.DockThresholdSlider();
                 }
             }

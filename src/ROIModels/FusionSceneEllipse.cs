@@ -509,7 +509,7 @@ namespace ViewerControlLayout.ROIModels
         /// An ellipse with zero width or height cannot be measured. It removes itself from the
         /// scene and canvas, for example after a click without a drag.
         /// </summary>
-        private void ClearZeroEllise()
+        private void ClearZeroEllipse()
         {
             if (ellipse.Height == 0 || ellipse.Width == 0)
             {
@@ -527,7 +527,7 @@ namespace ViewerControlLayout.ROIModels
             try
             {
                 Isdown = false;
-                ClearZeroEllise();
+                ClearZeroEllipse();
                 HideOrShowEllipseCorner(true);
                 (e.Source as EllipseCorner).ReleaseMouseCapture();
                 e.Handled = true;
@@ -581,11 +581,11 @@ namespace ViewerControlLayout.ROIModels
                         var tmp2 = Visuals.OfType<VisualEntity>().Select(ele => ele).First(ell => Math.Abs(ell.TranslationPoint.Y - element.TranslationPoint.Y) < double.Epsilon && ell.VisualElement != ellipsesou && ell.VisualElement is EllipseCorner && ell != tmp1);
                         if (tmp2 == null)
                             return;
-                        var otherEllipeCorners = Visuals.Where(en => en.VisualElement is EllipseCorner).ToList();
-                        otherEllipeCorners.Remove(element); otherEllipeCorners.Remove(tmp2); otherEllipeCorners.Remove(tmp1);
-                        VisualEntity otherEllipseCorners = otherEllipeCorners.First();
+                        var remainingCorners = Visuals.Where(en => en.VisualElement is EllipseCorner).ToList();
+                        remainingCorners.Remove(element); remainingCorners.Remove(tmp2); remainingCorners.Remove(tmp1);
+                        VisualEntity oppositeCorner = remainingCorners.First();
 
-                        Vector LL = otherEllipseCorners.TranslationPoint;//右下角点
+                        Vector LL = oppositeCorner.TranslationPoint;//右下角点
                         double posXEllipCorner = element.TranslationPoint.X + delta.X;
                         double posYEllipCorner = element.TranslationPoint.Y + delta.Y;
                         // The ellipse origin is the smaller of the moving corner and the fixed
@@ -618,8 +618,8 @@ namespace ViewerControlLayout.ROIModels
                         {
                             this.UpdatePosition(ving);
                         }
-                        (this.ellipse as Ellipse).Width = Math.Abs(GetAbsPosition(element).X - GetAbsPosition(otherEllipseCorners).X);
-                        (this.ellipse as Ellipse).Height = Math.Abs(GetAbsPosition(element).Y - GetAbsPosition(otherEllipseCorners).Y);
+                        (this.ellipse as Ellipse).Width = Math.Abs(GetAbsPosition(element).X - GetAbsPosition(oppositeCorner).X);
+                        (this.ellipse as Ellipse).Height = Math.Abs(GetAbsPosition(element).Y - GetAbsPosition(oppositeCorner).Y);
                         this.hitPoint = newMousePt;
                         CalculateStatisticInformation(Visuals.First(i => i.VisualElement is Ellipse), ellipse.Width, ellipse.Height);
 
@@ -960,11 +960,11 @@ double pRatio, int pRows, int pColumns, double pArea)
                         if (tmpX >= pRows || tmpX < 0 || tmpY >= pColumns || tmpY < 0)
                             continue;
                         // Row-major index into the rotated buffer.
-                        int orginalColumn = tmpX * pColumns + tmpY;
-                        ushort value = unSignedImageData[orginalColumn];
+                        int pixelIndex = tmpX * pColumns + tmpY;
+                        ushort value = unSignedImageData[pixelIndex];
                         ValidValueNumber = ValidValueNumber + 1;
-                        valuesAdded = valuesAdded + unSignedImageData[orginalColumn];//汇总库内坐标所有的值
-                        listOfPixValue.Add(unSignedImageData[orginalColumn]);
+                        valuesAdded = valuesAdded + unSignedImageData[pixelIndex];//汇总库内坐标所有的值
+                        listOfPixValue.Add(unSignedImageData[pixelIndex]);
                     }
                 }
             }
@@ -1025,11 +1025,11 @@ double pRatio, int pRows, int pColumns, double pArea)
                         int tmpY = (int)Math.Round(tmpJ / (imageScene.Width * imageScene.Parent.RoiSrcScale.X) * (pColumns - 1));
                         if (tmpX >= pRows || tmpX < 0 || tmpY >= pColumns || tmpY < 0)
                             continue;
-                        int orginalColumn = tmpX * pColumns + tmpY;
-                        short value = SignedImageData[orginalColumn];
+                        int pixelIndex = tmpX * pColumns + tmpY;
+                        short value = SignedImageData[pixelIndex];
                         ValidValueNumber = ValidValueNumber + 1;
-                        valuesAdded = valuesAdded + SignedImageData[orginalColumn];//汇总库内坐标所有的值
-                        listOfPixValue.Add(SignedImageData[orginalColumn]);
+                        valuesAdded = valuesAdded + SignedImageData[pixelIndex];//汇总库内坐标所有的值
+                        listOfPixValue.Add(SignedImageData[pixelIndex]);
                     }
                 }
             }
@@ -1121,7 +1121,7 @@ double pRatio, int pRows, int pColumns, double pArea)
                 e.Handled = true;
                 this.HideOrShowEllipseCorner(true);
                 this.Isdown = false;
-                ClearZeroEllise();
+                ClearZeroEllipse();
             }
             catch
             { e.Handled = true; }

@@ -837,8 +837,8 @@ namespace ViewerControlLayout.ROIModels
                 // set before CreateClip and the parameter calculation run.
                 Vector rotMat = GetRotationImageVertex(imageScene.Visuals.First().TranslationPoint, viewerWindowWidth, viewerWindowHeight, Parent.ImageRotationAngle);
                 LeftTopPoint = GetAbsPosition(rotMat);
-                var roatateImageLeftOfImage = rotMat.X;
-                var roatateImageTopOfImage = rotMat.Y;
+                var rotatedImageLeft = rotMat.X;
+                var rotatedImageTop = rotMat.Y;
 
                 // For 90 or 270 degree rotation the displayed image's width and height swap before
                 // the clip rectangle is built.
@@ -848,7 +848,7 @@ namespace ViewerControlLayout.ROIModels
                     viewerWindowWidth = viewerWindowHeight;
                     viewerWindowHeight = temp;
                 }
-                CreateClip(roatateImageLeftOfImage, roatateImageTopOfImage, viewerWindowWidth, viewerWindowHeight);
+                CreateClip(rotatedImageLeft, rotatedImageTop, viewerWindowWidth, viewerWindowHeight);
                 var subject = CreateSubject(rect.TranslationPoint.X, rect.TranslationPoint.Y, width, height);
 
                 List<List<IntPoint>> solution = new List<List<IntPoint>>();
@@ -1098,10 +1098,10 @@ namespace ViewerControlLayout.ROIModels
                 this.MeanValueOfPixelInRectangle = tempValue / count;
                 this.MeanValueOfPixelInRectangle = Math.Round(this.MeanValueOfPixelInRectangle, 2);
 
-                double standerdSum = 0;
+                double sumOfSquares = 0;
                 for (int i = 0; i < tempList.Count(); i++)
                 {
-                    standerdSum += (tempList[i] - this.MeanValueOfPixelInRectangle) * (tempList[i] - this.MeanValueOfPixelInRectangle);
+                    sumOfSquares += (tempList[i] - this.MeanValueOfPixelInRectangle) * (tempList[i] - this.MeanValueOfPixelInRectangle);
                 }
 
                 this.MinValueOfPixelInRectangle = tempList.Min();
@@ -1109,7 +1109,7 @@ namespace ViewerControlLayout.ROIModels
                 // This is the population SD, divided by N rather than N-1. It is taken about the
                 // mean after rounding to 2 decimals, so it can differ slightly from the SD about
                 // the exact mean.
-                this.SDOfPixelInRectangle = Math.Sqrt(standerdSum / tempList.Count);
+                this.SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / tempList.Count);
                 this.SDOfPixelInRectangle = Math.Round(this.SDOfPixelInRectangle, 2);
             }
             return true;
@@ -1166,15 +1166,15 @@ namespace ViewerControlLayout.ROIModels
                 this.MeanValueOfPixelInRectangle = tempValue / count;
                 this.MeanValueOfPixelInRectangle = Math.Round(this.MeanValueOfPixelInRectangle, 2);
 
-                double standerdSum = 0;
+                double sumOfSquares = 0;
                 for (int i = 0; i < tempList.Count(); i++)
                 {
-                    standerdSum += (tempList[i] - this.MeanValueOfPixelInRectangle) * (tempList[i] - this.MeanValueOfPixelInRectangle);
+                    sumOfSquares += (tempList[i] - this.MeanValueOfPixelInRectangle) * (tempList[i] - this.MeanValueOfPixelInRectangle);
                 }
 
                 this.MinValueOfPixelInRectangle = tempList.Min();
                 this.MaxValueOfPixelInRectangle = tempList.Max();
-                this.SDOfPixelInRectangle = Math.Sqrt(standerdSum / tempList.Count);
+                this.SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / tempList.Count);
                 this.SDOfPixelInRectangle = Math.Round(this.SDOfPixelInRectangle, 2);
             }
             return true;

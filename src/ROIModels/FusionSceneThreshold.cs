@@ -148,7 +148,7 @@ namespace ViewerControlLayout.ROIModels
                     (Visuals.FirstOrDefault(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Stroke = RelateGraphicColor;
                     (Visuals.FirstOrDefault(i => i.VisualElement is Ellipse).VisualElement as Ellipse).StrokeThickness = SelectedGraphicWidth + 2;
                 }catch { }
-                PoppingThesholdSlider(gPoppingIntervalMs);
+                PoppingThresholdSlider(gPoppingIntervalMs);
                 DockThresholdSlider();
             }
             catch
@@ -188,7 +188,7 @@ namespace ViewerControlLayout.ROIModels
                 text.Foreground = this.RelateGraphicColor;
                 (Visuals.Where(ele => ele.VisualElement is Ellipse).First().VisualElement as Ellipse).Stroke = this.RelateGraphicColor;
                 (Visuals.Where(ele => ele.VisualElement is Ellipse).First().VisualElement as Ellipse).StrokeThickness = SelectedGraphicWidth + 2;
-                PoppingThesholdSlider(gPoppingIntervalMs);
+                PoppingThresholdSlider(gPoppingIntervalMs);
                 DockThresholdSlider();
                 Keyboard.Focus(text);
                 e.Handled = true;
@@ -467,7 +467,7 @@ namespace ViewerControlLayout.ROIModels
         /// 流行式显示滑动阈值工具
         /// </summary>
         /// <param name="pIntervalMs">流人式显示的时间，时间过后阈值工具自动消失</param>
-        public void PoppingThesholdSlider(double pIntervalMs = gPoppingIntervalMs)
+        public void PoppingThresholdSlider(double pIntervalMs = gPoppingIntervalMs)
         {
             // 清空事件句柄，防止重复触发
             PopupThresholdSlider.GetInstance().ClearValueChangedHandler();
@@ -506,7 +506,7 @@ namespace ViewerControlLayout.ROIModels
             {
                 Isdown = false;
                 //判断该椭圆阈值工具的大小是否为0
-                ClearZeroEllise();
+                ClearZeroEllipse();
                 HideOrShowEllipseCorner(true);
                 (e.Source as EllipseCorner).ReleaseMouseCapture();
                 e.Handled = true;
@@ -698,14 +698,14 @@ namespace ViewerControlLayout.ROIModels
                 PerimOfPixelInRectangle += CalculatePerim(path);
             }
 
-            DicomImageDto origalImageDto = image.GetOriginalImageDto();
-            int pColumns = (int)origalImageDto.Width;
-            int pRows = (int)origalImageDto.Height;
-            double pRatio = origalImageDto.PixelSpacingRow;//像素间的距离
-            int pixelRepresentation = (int)origalImageDto.PixelRepresentation;
-            double RescaleIntercept = origalImageDto.RescaleIntercept;
-            double RescaleSlope = origalImageDto.RescaleSlope;
-            double imageScale = image.GetUserControl().Width / origalImageDto.Width;
+            DicomImageDto originalImageDto = image.GetOriginalImageDto();
+            int pColumns = (int)originalImageDto.Width;
+            int pRows = (int)originalImageDto.Height;
+            double pRatio = originalImageDto.PixelSpacingRow;//像素间的距离
+            int pixelRepresentation = (int)originalImageDto.PixelRepresentation;
+            double RescaleIntercept = originalImageDto.RescaleIntercept;
+            double RescaleSlope = originalImageDto.RescaleSlope;
+            double imageScale = image.GetUserControl().Width / originalImageDto.Width;
              // The Clipper area and perimeter are in view units. Dividing by imageScale (area by
              // its square) converts them to source-pixel units. Example: imageScale 2 turns a view
              // area of 400 into 100.
@@ -1101,11 +1101,11 @@ namespace ViewerControlLayout.ROIModels
         /// <param name="imageScene"></param>
         /// <returns></returns>
         private IList<UInt16> TransferToUnsignedImageData(FusionSceneImg imageScene) {
-            DicomImageDto origalImageDto = imageScene.GetOriginalImageDto();
+            DicomImageDto originalImageDto = imageScene.GetOriginalImageDto();
 
-            byte[] OrgArray = origalImageDto.PixelData;
-            int xDimension = origalImageDto.Width;
-            int yDimension = origalImageDto.Height;
+            byte[] OrgArray = originalImageDto.PixelData;
+            int xDimension = originalImageDto.Width;
+            int yDimension = originalImageDto.Height;
             ushort[] MypixelArray = new ushort[xDimension * yDimension];
             // Copies the raw bytes into 16-bit values in machine byte order. The array is sized
             // Width*Height, so PixelData must hold at most 2 bytes per pixel or BlockCopy throws.
@@ -1118,11 +1118,11 @@ namespace ViewerControlLayout.ROIModels
         private IList<Int16> TransferToSignedImageData(FusionSceneImg imageScene)
         {
 
-            DicomImageDto origalImageDto = imageScene.GetOriginalImageDto();
+            DicomImageDto originalImageDto = imageScene.GetOriginalImageDto();
 
-            byte[] OrgArray = origalImageDto.PixelData;
-            int xDimension = origalImageDto.Width;
-            int yDimension = origalImageDto.Height;
+            byte[] OrgArray = originalImageDto.PixelData;
+            int xDimension = originalImageDto.Width;
+            int yDimension = originalImageDto.Height;
             short[] MypixelArray = new short[xDimension * yDimension];
             Buffer.BlockCopy(OrgArray, 0, MypixelArray, 0, OrgArray.Length);
             short[] xArray = GetRotateImage(xDimension, yDimension, Parent.ImageRotationAngle, MypixelArray);
@@ -1138,7 +1138,7 @@ namespace ViewerControlLayout.ROIModels
                 e.Handled = true;
                 HideOrShowEllipseCorner(true);
                 Isdown = false;
-                ClearZeroEllise();
+                ClearZeroEllipse();
 
 
             }
@@ -1156,7 +1156,7 @@ namespace ViewerControlLayout.ROIModels
                 elli.Stroke = this.RelateGraphicColor;
                 elli.StrokeThickness = 1;
                 e.Handled = true;
-                PoppingThesholdSlider(gPoppingIntervalMs);
+                PoppingThresholdSlider(gPoppingIntervalMs);
                 DockThresholdSlider();
             }
             catch
@@ -1234,7 +1234,7 @@ namespace ViewerControlLayout.ROIModels
                 Ellipse ellipse = e.Source as Ellipse;
                 ellipse.Stroke = RelateGraphicColor;
                 ellipse.StrokeThickness = SelectedGraphicWidth + 2;
-                PoppingThesholdSlider(gPoppingIntervalMs);
+                PoppingThresholdSlider(gPoppingIntervalMs);
                 DockThresholdSlider();
                 Keyboard.Focus(ellipse);
             }
@@ -1337,10 +1337,10 @@ namespace ViewerControlLayout.ROIModels
         {
             foreach (VisualEntity v in Visuals)
             {
-                Vector tempPositoin = Parent.ToViewPortPosition(v.TranslationPoint, OldViewPort);
-                Vector tempPositoin2 = tempPositoin * scale;
-                Vector tempPositoin3 = Parent.ToCanvasPosition(tempPositoin2, NewViewPort);
-                v.TranslationPoint = tempPositoin3;
+                Vector viewPortPosition = Parent.ToViewPortPosition(v.TranslationPoint, OldViewPort);
+                Vector scaledPosition = viewPortPosition * scale;
+                Vector canvasPosition = Parent.ToCanvasPosition(scaledPosition, NewViewPort);
+                v.TranslationPoint = canvasPosition;
                 UpdatePosition(v, NewViewPort);
             }
             UpdateRectPosition();
@@ -1381,11 +1381,11 @@ namespace ViewerControlLayout.ROIModels
 
             Canvas.SetLeft(Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse, LTPosition.X);
             Canvas.SetTop(Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse, LTPosition.Y);
-            var tempPositon = Visuals.OfType<VisualEntity>().Select(ele => { return ele; })
+            var diagonalCorner = Visuals.OfType<VisualEntity>().Select(ele => { return ele; })
                 .FirstOrDefault(ell => Math.Abs(ell.TranslationPoint.Y - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.Y) > 0.01 && Math.Abs(ell.TranslationPoint.X - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.X) > 0.01 && ell.VisualElement is EllipseCorner);
-            if (tempPositon == null) return;
-            (Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Width = Math.Abs(tempPositon.TranslationPoint.X - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.X) * Parent.Scale;
-            (Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Height = Math.Abs(tempPositon.TranslationPoint.Y - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.Y) * Parent.Scale;
+            if (diagonalCorner == null) return;
+            (Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Width = Math.Abs(diagonalCorner.TranslationPoint.X - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.X) * Parent.Scale;
+            (Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Height = Math.Abs(diagonalCorner.TranslationPoint.Y - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.Y) * Parent.Scale;
             UpdateRectPosition();
         }
         public override object Clone()
@@ -1433,7 +1433,7 @@ namespace ViewerControlLayout.ROIModels
             cloneEllipse.HideOrShowEllipseCorner(true);
             return cloneEllipse;
         }
-        private void ClearZeroEllise()
+        private void ClearZeroEllipse()
         {
             // A tool with zero width or height, such as a click without a drag, is removed from
             // the scene when the mouse is released or leaves.
@@ -1469,7 +1469,7 @@ namespace ViewerControlLayout.ROIModels
             myVector.Sort(new PointComparer());
             if (myVector.Count < 4) return null;
             double width = Math.Abs(myVector[3].X - myVector[0].X);
-            double heigth = Math.Abs(myVector[3].Y - myVector[0].Y);
+            double height = Math.Abs(myVector[3].Y - myVector[0].Y);
             Vector ROILabelPosition = GetActualPosition(Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().TranslationPoint);
             string TextContentOrigin = (Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().VisualElement as MTextBlock).Text;
             string[] words = Regex.Split(TextContentOrigin, "\r\n", RegexOptions.IgnoreCase);
@@ -1479,10 +1479,10 @@ namespace ViewerControlLayout.ROIModels
             // newline.
             var TextContent = words.Where(item => item.Contains("Mean")).FirstOrDefault() + "," + words.Where(item => item.Contains("SD")).FirstOrDefault() + "\r\n" + words.Where(item => item.Contains("Area")).FirstOrDefault();
             string line = GetOffsetX(myVector[0].X) + "/" + GetOffsetY(myVector[0].Y) + "/" +
-                (width * Rate) + "/" + (heigth * Rate) + "/" +
+                (width * Rate) + "/" + (height * Rate) + "/" +
                 GetOffsetX(myVector[0].X + width / 2) + "/" + GetOffsetY(myVector[0].Y) + "/" +
-                GetOffsetX(myVector[0].X) + "/" + GetOffsetY(myVector[0].Y + heigth / 2) + "/" +
-                GetOffsetX(myVector[1].X) + "/" + GetOffsetY(myVector[1].Y + heigth / 2) + "/" +
+                GetOffsetX(myVector[0].X) + "/" + GetOffsetY(myVector[0].Y + height / 2) + "/" +
+                GetOffsetX(myVector[1].X) + "/" + GetOffsetY(myVector[1].Y + height / 2) + "/" +
                 GetOffsetX(myVector[2].X + width / 2) + "/" + GetOffsetY(myVector[3].Y) + "/" +
                 GetOffsetX(ROILabelPosition.X) + "/" + GetOffsetY(ROILabelPosition.Y) + "/" +
                 GetOffsetX(ROILabelPosition.X) + "/" + GetOffsetY(ROILabelPosition.Y) + "/" +
