@@ -44,7 +44,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                Ellipse Selected_Elli = sender as Ellipse;
                 Canvas cs = ellipse.Parent as Canvas;
                 foreach (VisualEntity vis in Visuals)
                 {
@@ -238,7 +237,6 @@ namespace ViewerControlLayout.ROIModels
             try
             {
                 this.HideOrShowEllipseCorner(false);
-                Ellipse ellipsesou = e.Source as Ellipse;
                 ellipse.Cursor = Cursors.Hand;
                 e.Handled = true;
             }
@@ -311,7 +309,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                VisualEntity tmp0;
                 // When all corners coincide there is no diagonal, so sizing is skipped. The text
                 // font is still fitted to the host.
                 if (!IsEllipsesSuperPosition(Visuals.Where(en => en.VisualElement is EllipseCorner).ToList()))
@@ -329,10 +326,10 @@ namespace ViewerControlLayout.ROIModels
                     (rect.VisualElement as Rectangle).Height = (elliVisual.VisualElement as Ellipse).Height + rectThickness;
 
                 }
-                tmp0 = Visuals.Where(en => en.VisualElement is MTextBlock).FirstOrDefault();
-                if (tmp0 != null)
+                VisualEntity textVisual = Visuals.Where(en => en.VisualElement is MTextBlock).FirstOrDefault();
+                if (textVisual != null)
                 {
-                    (tmp0.VisualElement as MTextBlock).FontSize = FontSizeSetting.GetFontSizeToFit(host.Width, host.Height);
+                    (textVisual.VisualElement as MTextBlock).FontSize = FontSizeSetting.GetFontSizeToFit(host.Width, host.Height);
                 }
             }
             catch
@@ -450,7 +447,7 @@ namespace ViewerControlLayout.ROIModels
             Canvas.SetLeft(Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse, vector.X);
             Canvas.SetTop(Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse, vector.Y);
 
-            VisualEntity DiagonalEllipse = Visuals.OfType<VisualEntity>().Select(ele => ele).Where(ell => Math.Abs(ell.TranslationPoint.Y - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.Y) > 0.01 && Math.Abs(ell.TranslationPoint.X - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.X) > 0.01 && ell.VisualElement is EllipseCorner).FirstOrDefault();
+            VisualEntity DiagonalEllipse = Visuals.OfType<VisualEntity>().Where(ell => Math.Abs(ell.TranslationPoint.Y - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.Y) > 0.01 && Math.Abs(ell.TranslationPoint.X - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.X) > 0.01 && ell.VisualElement is EllipseCorner).FirstOrDefault();
             {
                 if (DiagonalEllipse == null)
                     return;
@@ -560,8 +557,8 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                EllipseCorner ellipsesou = e.Source as EllipseCorner;
-                ellipsesou.Cursor = Cursors.Cross;
+                EllipseCorner corner = e.Source as EllipseCorner;
+                corner.Cursor = Cursors.Cross;
                 if (e.LeftButton == MouseButtonState.Pressed)
                 {
                     // While drawing, the first move is accepted without a press on the corner.
@@ -571,45 +568,45 @@ namespace ViewerControlLayout.ROIModels
                         Point hitPoint2 = e.GetPosition((sender as EllipseCorner).Parent as IInputElement);
                         Point newMousePt = this.Parent.GetHitPoint(hitPoint2);
                         Vector delta = newMousePt - this.hitPoint;
-                        var element = Visuals.First(x => x.VisualElement == ellipsesou);//移动的点
+                        var element = Visuals.First(x => x.VisualElement == corner);//移动的点
                         // Exact coordinate equality is required. This holds because corners are
                         // only moved together by the same deltas.
-                        var tmp1 = Visuals.OfType<VisualEntity>().Select(ele => ele).First(ell => Math.Abs(ell.TranslationPoint.X - element.TranslationPoint.X) < double.Epsilon && ell.VisualElement != ellipsesou && ell.VisualElement is EllipseCorner);//与移动点x坐标相同的对角点
-                        if (tmp1 == null)
+                        var sameXCorner = Visuals.OfType<VisualEntity>().First(ell => Math.Abs(ell.TranslationPoint.X - element.TranslationPoint.X) < double.Epsilon && ell.VisualElement != corner && ell.VisualElement is EllipseCorner);//与移动点x坐标相同的对角点
+                        if (sameXCorner == null)
                             return;
 
-                        var tmp2 = Visuals.OfType<VisualEntity>().Select(ele => ele).First(ell => Math.Abs(ell.TranslationPoint.Y - element.TranslationPoint.Y) < double.Epsilon && ell.VisualElement != ellipsesou && ell.VisualElement is EllipseCorner && ell != tmp1);
-                        if (tmp2 == null)
+                        var sameYCorner = Visuals.OfType<VisualEntity>().First(ell => Math.Abs(ell.TranslationPoint.Y - element.TranslationPoint.Y) < double.Epsilon && ell.VisualElement != corner && ell.VisualElement is EllipseCorner && ell != sameXCorner);
+                        if (sameYCorner == null)
                             return;
                         var remainingCorners = Visuals.Where(en => en.VisualElement is EllipseCorner).ToList();
-                        remainingCorners.Remove(element); remainingCorners.Remove(tmp2); remainingCorners.Remove(tmp1);
+                        remainingCorners.Remove(element); remainingCorners.Remove(sameYCorner); remainingCorners.Remove(sameXCorner);
                         VisualEntity oppositeCorner = remainingCorners.First();
 
-                        Vector LL = oppositeCorner.TranslationPoint;//右下角点
+                        Vector oppositePosition = oppositeCorner.TranslationPoint;//右下角点
                         double posXEllipCorner = element.TranslationPoint.X + delta.X;
                         double posYEllipCorner = element.TranslationPoint.Y + delta.Y;
                         // The ellipse origin is the smaller of the moving corner and the fixed
                         // opposite corner, so dragging past the opposite corner flips the ellipse
                         // without giving it a negative size.
-                        if (posXEllipCorner > LL.X)
+                        if (posXEllipCorner > oppositePosition.X)
                         {
-                            this.x = LL.X;
+                            this.x = oppositePosition.X;
                         }
                         else
                         {
                             this.x = posXEllipCorner;
                         }
-                        if (posYEllipCorner > LL.Y)
+                        if (posYEllipCorner > oppositePosition.Y)
                         {
-                            this.y = LL.Y;
+                            this.y = oppositePosition.Y;
                         }
                         else
                         {
                             this.y = posYEllipCorner;
                         }
                         element.TranslationPoint += delta;
-                        tmp1.TranslationPoint += new Vector(delta.X, 0);
-                        tmp2.TranslationPoint += new Vector(0, delta.Y);
+                        sameXCorner.TranslationPoint += new Vector(delta.X, 0);
+                        sameYCorner.TranslationPoint += new Vector(0, delta.Y);
 
                         // Positions must be updated before sizes are computed from absolute
                         // positions.
@@ -618,15 +615,15 @@ namespace ViewerControlLayout.ROIModels
                         {
                             this.UpdatePosition(ving);
                         }
-                        (this.ellipse as Ellipse).Width = Math.Abs(GetAbsPosition(element).X - GetAbsPosition(oppositeCorner).X);
-                        (this.ellipse as Ellipse).Height = Math.Abs(GetAbsPosition(element).Y - GetAbsPosition(oppositeCorner).Y);
+                        this.ellipse.Width = Math.Abs(GetAbsPosition(element).X - GetAbsPosition(oppositeCorner).X);
+                        this.ellipse.Height = Math.Abs(GetAbsPosition(element).Y - GetAbsPosition(oppositeCorner).Y);
                         this.hitPoint = newMousePt;
                         CalculateStatisticInformation(Visuals.First(i => i.VisualElement is Ellipse), ellipse.Width, ellipse.Height);
 
                         UpdateRectPosition();
                         if (IsDrawing == true)
                         {
-                            Mouse.Capture(ellipsesou);
+                            Mouse.Capture(corner);
                             this.IsDrawing = false;
                             Isdown = true;
                         }
@@ -711,18 +708,18 @@ namespace ViewerControlLayout.ROIModels
                     PerimOfPixelInRectangle += CalculatePerim(path);
                 }
                 #region 图片信息计算
-                DicomImageDto ioi = imageScene.GetOriginalImageDto() as DicomImageDto;
-                int pColumns = ioi.Width;
-                int pRows = ioi.Height;
+                DicomImageDto imageDto = imageScene.GetOriginalImageDto();
+                int pColumns = imageDto.Width;
+                int pRows = imageDto.Height;
                 double pPixelSpacingRow = imageScene.GetPixelSpacingRow();
-                int pPixelRepresentation = ioi.PixelRepresentation;
-                double pRescaleIntercept = ioi.RescaleIntercept;
-                double pRescaleSlope = ioi.RescaleSlope;
+                int pPixelRepresentation = imageDto.PixelRepresentation;
+                double pRescaleIntercept = imageDto.RescaleIntercept;
+                double pRescaleSlope = imageDto.RescaleSlope;
                 // pRatio converts on-screen pixels to image pixels. For example, a control 1024
                 // wide showing a 512-column image gives pRatio 2, so an on-screen area of 400
                 // becomes 100 image pixels. That is then multiplied by spacing squared; at 0.5 mm
                 // spacing the result is 25 mm².
-                double pRatio = imageScene.GetUserControl().Width / ioi.Width;
+                double pRatio = imageScene.GetUserControl().Width / imageDto.Width;
                 // Area scales by the square of the ratio and spacing, while perimeter scales
                 // linearly. Only the row spacing is used, which treats the pixels as square.
                 AreaOfPixelInRectangle = AreaOfPixelInRectangle / (pRatio * pRatio) * (pPixelSpacingRow * pPixelSpacingRow);
@@ -936,10 +933,10 @@ double pRatio, int pRows, int pColumns, double pArea)
                 pColumns = pRows;
                 pRows = temp;
             }
-            // The name ellipseWidth holds the vertical extent, which pairs with i (rows) in the
-            // test below. ellipseHeight likewise pairs with j (columns).
-            int ellipseWidth = (int)Math.Ceiling((rightBottomPoint.Y - leftTopPoint.Y) / pRatio);
-            int ellipseHeight = (int)Math.Ceiling((rightBottomPoint.X - leftTopPoint.X) / pRatio);
+            // ellipseHeight is the vertical extent, which pairs with i (rows) in the test below.
+            // ellipseWidth likewise pairs with j (columns).
+            int ellipseHeight = (int)Math.Ceiling((rightBottomPoint.Y - leftTopPoint.Y) / pRatio);
+            int ellipseWidth = (int)Math.Ceiling((rightBottomPoint.X - leftTopPoint.X) / pRatio);
             int ellipseCenterY = (int)Math.Ceiling((rightBottomPoint.Y + leftTopPoint.Y) / 2 / pRatio);
             int ellipseCenterX = (int)Math.Ceiling((rightBottomPoint.X + leftTopPoint.X) / 2 / pRatio);
             for (int i = (int)Math.Ceiling(leftTopPoint.Y / pRatio); i < (int)Math.Ceiling(rightBottomPoint.Y / pRatio); i++)
@@ -948,20 +945,19 @@ double pRatio, int pRows, int pColumns, double pArea)
                 {
                     // Normalised ellipse test. Integer division by 2 truncates odd axes, so a
                     // 5-pixel axis is tested as radius 2.
-                    if (Math.Pow(i - ellipseCenterY, 2) / Math.Pow(ellipseWidth / 2, 2) + Math.Pow(j - ellipseCenterX, 2) / Math.Pow(ellipseHeight / 2, 2) < 1)
+                    if (Math.Pow(i - ellipseCenterY, 2) / Math.Pow(ellipseHeight / 2, 2) + Math.Pow(j - ellipseCenterX, 2) / Math.Pow(ellipseWidth / 2, 2) < 1)
                     {
-                        double tmpI = i - imageScene.Height * imageScene.Parent.RoiSrcOffset.Y;
-                        double tmpJ = j - imageScene.Width * imageScene.Parent.RoiSrcOffset.X;
+                        double imageToCanvasY = i - imageScene.Height * imageScene.Parent.RoiSrcOffset.Y;
+                        double imageToCanvasX = j - imageScene.Width * imageScene.Parent.RoiSrcOffset.X;
                         // Maps view coordinates through the ROI source offset and scale onto the
                         // pixel grid, 0 to rows−1 and 0 to columns−1. Results outside the grid are
                         // skipped, not clamped.
-                        int tmpX = (int)Math.Round(tmpI / (imageScene.Height * imageScene.Parent.RoiSrcScale.Y) * (pRows - 1));
-                        int tmpY = (int)Math.Round(tmpJ / (imageScene.Width * imageScene.Parent.RoiSrcScale.X) * (pColumns - 1));
-                        if (tmpX >= pRows || tmpX < 0 || tmpY >= pColumns || tmpY < 0)
+                        int row = (int)Math.Round(imageToCanvasY / (imageScene.Height * imageScene.Parent.RoiSrcScale.Y) * (pRows - 1));
+                        int col = (int)Math.Round(imageToCanvasX / (imageScene.Width * imageScene.Parent.RoiSrcScale.X) * (pColumns - 1));
+                        if (row >= pRows || row < 0 || col >= pColumns || col < 0)
                             continue;
                         // Row-major index into the rotated buffer.
-                        int pixelIndex = tmpX * pColumns + tmpY;
-                        ushort value = unSignedImageData[pixelIndex];
+                        int pixelIndex = row * pColumns + col;
                         ValidValueNumber = ValidValueNumber + 1;
                         valuesAdded = valuesAdded + unSignedImageData[pixelIndex];//汇总库内坐标所有的值
                         listOfPixValue.Add(unSignedImageData[pixelIndex]);
@@ -972,7 +968,7 @@ double pRatio, int pRows, int pColumns, double pArea)
             {
                 // The mean is rounded to 2 decimals before the variance uses it, so the SD is
                 // measured about the rounded mean.
-                MeanValueOfPixelInRectangle = valuesAdded / ((double)ValidValueNumber);//平均数
+                MeanValueOfPixelInRectangle = valuesAdded / ValidValueNumber;//平均数
                 MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
                 double variance = 0;
                 for (int i = 0; i < listOfPixValue.Count(); i++)
@@ -983,7 +979,7 @@ double pRatio, int pRows, int pColumns, double pArea)
                 MinValueOfPixelInEllipse = listOfPixValue.Min();
                 MaxValueOfPixelInEllipse = listOfPixValue.Max();
                 // Population SD, dividing by n rather than n−1.
-                SDOfPixelInRectangle = Math.Sqrt(variance / ((double)listOfPixValue.Count()));//标准差
+                SDOfPixelInRectangle = Math.Sqrt(variance / listOfPixValue.Count());//标准差
                 SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
             }
         }
@@ -1009,24 +1005,23 @@ double pRatio, int pRows, int pColumns, double pArea)
                 pColumns = pRows;
                 pRows = temp;
             }
-            int ellipseWidth = (int)Math.Ceiling((rightBottomPoint.Y - leftTopPoint.Y) / pRatio);
-            int ellipseHeight = (int)Math.Ceiling((rightBottomPoint.X - leftTopPoint.X) / pRatio);
+            int ellipseHeight = (int)Math.Ceiling((rightBottomPoint.Y - leftTopPoint.Y) / pRatio);
+            int ellipseWidth = (int)Math.Ceiling((rightBottomPoint.X - leftTopPoint.X) / pRatio);
             int ellipseCenterY = (int)Math.Ceiling((rightBottomPoint.Y + leftTopPoint.Y) / 2 / pRatio);
             int ellipseCenterX = (int)Math.Ceiling((rightBottomPoint.X + leftTopPoint.X) / 2 / pRatio);
             for (int i = (int)Math.Ceiling(leftTopPoint.Y / pRatio); i < (int)Math.Ceiling(rightBottomPoint.Y / pRatio); i++)
             {
                 for (int j = (int)Math.Ceiling(leftTopPoint.X / pRatio); j < (int)Math.Ceiling(rightBottomPoint.X / pRatio); j++)
                 {
-                    if (Math.Pow(i - ellipseCenterY, 2) / Math.Pow(ellipseWidth / 2, 2) + Math.Pow(j - ellipseCenterX, 2) / Math.Pow(ellipseHeight / 2, 2) < 1)
+                    if (Math.Pow(i - ellipseCenterY, 2) / Math.Pow(ellipseHeight / 2, 2) + Math.Pow(j - ellipseCenterX, 2) / Math.Pow(ellipseWidth / 2, 2) < 1)
                     {
-                        double tmpI = i - imageScene.Height * imageScene.Parent.RoiSrcOffset.Y;
-                        double tmpJ = j - imageScene.Width * imageScene.Parent.RoiSrcOffset.X;
-                        int tmpX = (int)Math.Round(tmpI / (imageScene.Height * imageScene.Parent.RoiSrcScale.Y) * (pRows - 1));
-                        int tmpY = (int)Math.Round(tmpJ / (imageScene.Width * imageScene.Parent.RoiSrcScale.X) * (pColumns - 1));
-                        if (tmpX >= pRows || tmpX < 0 || tmpY >= pColumns || tmpY < 0)
+                        double imageToCanvasY = i - imageScene.Height * imageScene.Parent.RoiSrcOffset.Y;
+                        double imageToCanvasX = j - imageScene.Width * imageScene.Parent.RoiSrcOffset.X;
+                        int row = (int)Math.Round(imageToCanvasY / (imageScene.Height * imageScene.Parent.RoiSrcScale.Y) * (pRows - 1));
+                        int col = (int)Math.Round(imageToCanvasX / (imageScene.Width * imageScene.Parent.RoiSrcScale.X) * (pColumns - 1));
+                        if (row >= pRows || row < 0 || col >= pColumns || col < 0)
                             continue;
-                        int pixelIndex = tmpX * pColumns + tmpY;
-                        short value = SignedImageData[pixelIndex];
+                        int pixelIndex = row * pColumns + col;
                         ValidValueNumber = ValidValueNumber + 1;
                         valuesAdded = valuesAdded + SignedImageData[pixelIndex];//汇总库内坐标所有的值
                         listOfPixValue.Add(SignedImageData[pixelIndex]);
@@ -1035,7 +1030,7 @@ double pRatio, int pRows, int pColumns, double pArea)
             }
             if (ValidValueNumber != 0)
             {
-                MeanValueOfPixelInRectangle = valuesAdded / (double)ValidValueNumber;//平均数
+                MeanValueOfPixelInRectangle = valuesAdded / ValidValueNumber;//平均数
                 MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
                 double variance = 0;
                 for (int i = 0; i < listOfPixValue.Count(); i++)
@@ -1045,7 +1040,7 @@ double pRatio, int pRows, int pColumns, double pArea)
                 }
                 MinValueOfPixelInEllipse = listOfPixValue.Min();
                 MaxValueOfPixelInEllipse = listOfPixValue.Max();
-                SDOfPixelInRectangle = Math.Sqrt(variance / (double)listOfPixValue.Count());//标准差
+                SDOfPixelInRectangle = Math.Sqrt(variance / listOfPixValue.Count());//标准差
                 SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
             }
         }
@@ -1057,11 +1052,10 @@ double pRatio, int pRows, int pColumns, double pArea)
         /// </summary>
         private IntPoint FindLeftTopValue(List<IntPoint> path)
         {
-            long left = path.Min(item => item.X);  long left1 = path.Min(item => item.Y);
-            Vector tmp = GetAbsPosition(new Vector((double)(left), (double)(left1)));
+            long left = path.Min(item => item.X);  long top = path.Min(item => item.Y);
+            Vector absPosition = GetAbsPosition(new Vector(left, top));
             FusionSceneImg imageScene = Parent.SceneObjList.OfType<FusionSceneImg>().First();
-            IntPoint result = new IntPoint(tmp.X - LeftTopPoint.X,tmp.Y - LeftTopPoint.Y);
-            return result;
+            return new IntPoint(absPosition.X - LeftTopPoint.X,absPosition.Y - LeftTopPoint.Y);
         }
 
         /// <summary>
@@ -1069,11 +1063,10 @@ double pRatio, int pRows, int pColumns, double pArea)
         /// </summary>
         private IntPoint FindRightBottomValue(List<IntPoint> path)
         {
-            long left = path.Max(item => item.X); long left1 = path.Max(item => item.Y);
-            Vector tmp = GetAbsPosition(new Vector((double)(left), (double)(left1)));
+            long right = path.Max(item => item.X); long bottom = path.Max(item => item.Y);
+            Vector absPosition = GetAbsPosition(new Vector(right, bottom));
             FusionSceneImg imageScene = Parent.SceneObjList.OfType<FusionSceneImg>().First();
-            IntPoint result = new IntPoint(tmp.X - LeftTopPoint.X, tmp.Y - LeftTopPoint.Y);
-            return result;
+            return new IntPoint(absPosition.X - LeftTopPoint.X, absPosition.Y - LeftTopPoint.Y);
         }
 
 
@@ -1084,9 +1077,9 @@ double pRatio, int pRows, int pColumns, double pArea)
         /// </summary>
         private IList<ushort> TransferToUnsignedImageData(FusionSceneImg imageScene)
         {
-            DicomImageDto ioi = imageScene.GetOriginalImageDto();
-            byte[] pixelData = ioi.PixelData;
-            int width = ioi.Width, height = ioi.Height;
+            DicomImageDto imageDto = imageScene.GetOriginalImageDto();
+            byte[] pixelData = imageDto.PixelData;
+            int width = imageDto.Width, height = imageDto.Height;
 
             // initialize buffers
             ushort[] unsignedPixels = new ushort[width * height];
@@ -1099,9 +1092,9 @@ double pRatio, int pRows, int pColumns, double pArea)
 
         private IList<short> TransferToSignedImageData(FusionSceneImg imageScene)
         {
-            DicomImageDto ioi = imageScene.GetOriginalImageDto();
-            byte[] pixelData = ioi.PixelData;
-            int width = ioi.Width, height = ioi.Height;
+            DicomImageDto imageDto = imageScene.GetOriginalImageDto();
+            byte[] pixelData = imageDto.PixelData;
+            int width = imageDto.Width, height = imageDto.Height;
 
             // initialize buffers
             short[] signedPixels = new short[width * height];
