@@ -42,8 +42,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                Ellipse el = (sender as Ellipse);
-
                 Canvas can = this.circle.Parent as Canvas;
                 foreach (VisualEntity item in this.Visuals)
                 {
@@ -188,7 +186,6 @@ namespace ViewerControlLayout.ROIModels
             try
             {
                 this.HideOrShowEllipseCorner(false);
-                var source = e.Source as Ellipse;
                 circle.Cursor = Cursors.Hand;
                 e.Handled = true;
             }
@@ -270,8 +267,8 @@ namespace ViewerControlLayout.ROIModels
                     // handles 30 apart in X and 40 apart in Y give a diameter of 50.
                     double offsetX = Math.Abs(Math.Max(this.GetAbsPosition(SourceE).X, this.GetAbsPosition(diagonalEllipse).X) - Math.Min(this.GetAbsPosition(SourceE).X, this.GetAbsPosition(diagonalEllipse).X));
                     double offsetY = Math.Abs(Math.Max(this.GetAbsPosition(SourceE).Y, this.GetAbsPosition(diagonalEllipse).Y) - Math.Min(this.GetAbsPosition(SourceE).Y, this.GetAbsPosition(diagonalEllipse).Y));
-                    double Height = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
-                    (ellipse.VisualElement as Ellipse).Width = (ellipse.VisualElement as Ellipse).Height = Height;
+                    double diameter = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
+                    (ellipse.VisualElement as Ellipse).Width = (ellipse.VisualElement as Ellipse).Height = diameter;
                 }
                 var mtb = this.Visuals.Where(en => en.VisualElement is MTextBlock).FirstOrDefault(); //判断文字显示处理加了处理 DCS-931
                 if (mtb != null) //当存在文字显示的情况
@@ -359,20 +356,20 @@ namespace ViewerControlLayout.ROIModels
                 item.TranslationPoint = GetRotateEllipseCorner(item);
                 UpdatePosition(item);
             }
-            VisualEntity ellipse = this.Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().First();
-            VisualEntity ellipse1 = this.Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().Last();
+            VisualEntity firstCorner = this.Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().First();
+            VisualEntity lastCorner = this.Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().Last();
             // The midpoint of the two handles is the centre. The top-left of the bounding square
             // is the centre minus half the diameter on each axis.
-            Vector centerPoint = ellipse.TranslationPoint + ellipse1.TranslationPoint;
+            Vector centerPoint = firstCorner.TranslationPoint + lastCorner.TranslationPoint;
             centerPoint = centerPoint / 2; //圆心
-            double offsetX = Math.Abs(ellipse.TranslationPoint.X - ellipse1.TranslationPoint.X);
-            double offsetY = Math.Abs(ellipse.TranslationPoint.Y - ellipse1.TranslationPoint.Y);
-            double Height = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
-            Vector PrimaryVector = new Vector(centerPoint.X - Height / 2, centerPoint.Y - Height / 2);
+            double offsetX = Math.Abs(firstCorner.TranslationPoint.X - lastCorner.TranslationPoint.X);
+            double offsetY = Math.Abs(firstCorner.TranslationPoint.Y - lastCorner.TranslationPoint.Y);
+            double diameter = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
+            Vector PrimaryVector = new Vector(centerPoint.X - diameter / 2, centerPoint.Y - diameter / 2);
             this.Visuals.Where(ele => ele.VisualElement is Ellipse).ToList().First().TranslationPoint = PrimaryVector;
             UpdatePosition(this.Visuals.Where(ele => ele.VisualElement is Ellipse).ToList().First());
-            (this.Visuals.First().VisualElement as Ellipse).Width = Height * this.Parent.Scale;
-            (this.Visuals.First().VisualElement as Ellipse).Height = Height * this.Parent.Scale;
+            (this.Visuals.First().VisualElement as Ellipse).Width = diameter * this.Parent.Scale;
+            (this.Visuals.First().VisualElement as Ellipse).Height = diameter * this.Parent.Scale;
         }
 
         public override object Clone()
@@ -490,19 +487,17 @@ namespace ViewerControlLayout.ROIModels
                         list.Remove(sourceE);
                         VisualEntity diagonalEllipse = list.First();
                         Vector tempV = diagonalEllipse.TranslationPoint;
-                        double x = sourceE.TranslationPoint.X + vectorhit.X;
-                        double y = sourceE.TranslationPoint.Y + vectorhit.Y;
 
                         sourceE.TranslationPoint += vectorhit;
                         var  middleVector = (tempV + sourceE.TranslationPoint) / 2;
                         Vector PrimaryVector;
                         double offsetX = Math.Abs(sourceE.TranslationPoint.X - diagonalEllipse.TranslationPoint.X);
                         double offsetY = Math.Abs(sourceE.TranslationPoint.Y - diagonalEllipse.TranslationPoint.Y);
-                        double Height = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
+                        double diameter = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
                         // The stored X/Y is the top-left of the bounding square. For example, a
                         // centre at (100,100) with a diameter of 50 gives (75,75).
-                        this.x = middleVector.X - Height / 2;
-                        this.y = middleVector.Y - Height / 2;
+                        this.x = middleVector.X - diameter / 2;
+                        this.y = middleVector.Y - diameter / 2;
                         PrimaryVector = new Vector(X, Y);
                         this.Visuals.First().TranslationPoint = PrimaryVector;
                         foreach (var item in this.Visuals)
@@ -513,7 +508,7 @@ namespace ViewerControlLayout.ROIModels
                         hitPoint = hitPoints;
                         // Handle positions are in hit units, so the drawn size is multiplied by
                         // the view scale.
-                        this.circle.Width = this.circle.Height = Height * this.Parent.Scale;
+                        this.circle.Width = this.circle.Height = diameter * this.Parent.Scale;
                         this.CalculateStatisticInformation(this.Visuals.First(), this.circle.Width, this.circle.Height);
                         if (this.IsDrawing)
                         {
@@ -601,7 +596,7 @@ namespace ViewerControlLayout.ROIModels
                 double rescaleSlope = imgDto.RescaleSlope;
                 int pcolumns = imgDto.Width;
                 int prows = imgDto.Height;
-                var ratio = (double)image.GetUserControl().Width / imgDto.Width; //DCS-464
+                var ratio = image.GetUserControl().Width / imgDto.Width; //DCS-464
                 // Area is scaled by the square of the linear factor: view scale divided by the
                 // control-to-image ratio, times the pixel spacing. For example, scale 2, ratio 0.5
                 // and spacing 0.8 give 2 / 0.5 × 0.8 = 3.2, so the area is multiplied by 10.24.
@@ -644,10 +639,10 @@ namespace ViewerControlLayout.ROIModels
                     // In the unsigned branch, values go through the uptake conversion, as in the
                     // other ROIs. A failed conversion leaves 0.
                     double MaxSUV=0, MinSUV=0, MeanSUV=0, SDSUV=0;
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()),(double)MaxValueOfPixelInCircle,out MaxSUV);
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MinValueOfPixelInCircle, out MinSUV);
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MeanValueOfPixelInCircle, out MeanSUV);
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)SDOfPixelInCircle, out SDSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()),MaxValueOfPixelInCircle,out MaxSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), MinValueOfPixelInCircle, out MinSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), MeanValueOfPixelInCircle, out MeanSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), SDOfPixelInCircle, out SDSUV);
 
                     statistic = "Area: " + (AreaOfPixelInCircle).ToString("0.00") + "mm²\r\n";
                     statistic += "SD: " + SDSUV.ToString("0.00") + "\r\n";
@@ -705,17 +700,17 @@ namespace ViewerControlLayout.ROIModels
             double Perim = 0.0;
             // The distance between the path's first and last vertices is taken as the diameter.
             // For example, a distance of 100 gives a perimeter of π × 100 ≈ 314.16.
-            double radius = Math.Sqrt(Math.Pow(path.Last().Y - path.First().Y, 2) + Math.Pow(path.Last().X - path.First().X, 2));
-            Perim = Math.PI * radius;
+            double diameter = Math.Sqrt(Math.Pow(path.Last().Y - path.First().Y, 2) + Math.Pow(path.Last().X - path.First().X, 2));
+            Perim = Math.PI * diameter;
             return Perim;
         }
         private double CalculateArea(List<IntPoint> path)
         {
             double Area = 0.0;
-            double radius = Math.Sqrt(Math.Pow(path.Last().Y - path.First().Y, 2) + Math.Pow(path.Last().X - path.First().X, 2));
+            double diameter = Math.Sqrt(Math.Pow(path.Last().Y - path.First().Y, 2) + Math.Pow(path.Last().X - path.First().X, 2));
             // Area is that of a circle whose diameter is that distance. For example, a distance of
             // 100 gives π × 100² / 4 ≈ 7853.98.
-            Area = Math.PI * radius * radius / 4;
+            Area = Math.PI * diameter * diameter / 4;
             return Area;
         }
 
@@ -740,14 +735,14 @@ namespace ViewerControlLayout.ROIModels
             // This value is a quarter of width plus height, which is the bounding square's half
             // side. For example, a 100×100 box gives 50, and pixels strictly within 50 of the
             // centre are sampled.
-            int dia = (int)Math.Ceiling(((rightBottomPoint.X - leftTopPoint.X) + (rightBottomPoint.Y - leftTopPoint.Y)) / 4 / pRatio);
+            int radius = (int)Math.Ceiling(((rightBottomPoint.X - leftTopPoint.X) + (rightBottomPoint.Y - leftTopPoint.Y)) / 4 / pRatio);
             int centerY = (int)Math.Ceiling(((rightBottomPoint.Y + leftTopPoint.Y) / 2) / pRatio);
             int centerX = (int)Math.Ceiling(((rightBottomPoint.X + leftTopPoint.X) / 2) / pRatio);
             for (int picY = (int)Math.Ceiling((double)leftTopPoint.Y / pRatio); picY < (int)Math.Ceiling((double)rightBottomPoint.Y / pRatio); picY++)
             {
                 for (int picX = (int)Math.Ceiling((double)leftTopPoint.X / pRatio); picX < (int)Math.Ceiling(((double)rightBottomPoint.X / pRatio)); picX++)
                 {
-                    if (Math.Pow((picY - centerY), 2) + Math.Pow((picX - centerX), 2) < Math.Pow(dia, 2))
+                    if (Math.Pow((picY - centerY), 2) + Math.Pow((picX - centerX), 2) < Math.Pow(radius, 2))
                     {
                         double imageToCanvasY = (picY - (image.Height * image.Parent.RoiSrcOffset.Y));
                         double imageToCanvasX = (picX - (image.Width * image.Parent.RoiSrcOffset.X));
@@ -761,10 +756,9 @@ namespace ViewerControlLayout.ROIModels
                         if (row < pRows && row >= 0 && col < pColumns && col >= 0)
                         {
                             int target = row * pColumns + col;
-                            var t = unSignedImageData[target];
                             tempCount++;
                             mean += unSignedImageData[target];
-                            tempArr.Add((ushort)unSignedImageData[target]);
+                            tempArr.Add(unSignedImageData[target]);
                         }
 
                     }
@@ -809,14 +803,14 @@ namespace ViewerControlLayout.ROIModels
                 pRows = temp;
             }
             // Same radius test as the unsigned pass. For example, a 100×100 box gives 50.
-            int dia = (int)Math.Ceiling(((rightBottomPoint.X - leftTopPoint.X) + (rightBottomPoint.Y - leftTopPoint.Y)) / 4 / pRatio);
+            int radius = (int)Math.Ceiling(((rightBottomPoint.X - leftTopPoint.X) + (rightBottomPoint.Y - leftTopPoint.Y)) / 4 / pRatio);
             int centerY = (int)Math.Ceiling(((rightBottomPoint.Y + leftTopPoint.Y) / 2) / pRatio);
             int centerX = (int)Math.Ceiling(((rightBottomPoint.X + leftTopPoint.X) / 2) / pRatio);
             for (int picY = (int)Math.Ceiling((double)leftTopPoint.Y / pRatio); picY < (int)Math.Ceiling((double)rightBottomPoint.Y / pRatio); picY++)
             {
                 for (int picX = (int)Math.Ceiling((double)leftTopPoint.X / pRatio); picX < (int)Math.Ceiling(((double)rightBottomPoint.X / pRatio)); picX++)
                 {
-                    if (Math.Pow((picY - centerY), 2) + Math.Pow((picX - centerX), 2) < Math.Pow(dia, 2))
+                    if (Math.Pow((picY - centerY), 2) + Math.Pow((picX - centerX), 2) < Math.Pow(radius, 2))
                     {
                         double imageToCanvasY = (picY - (image.Height * image.Parent.RoiSrcOffset.Y));
                         double imageToCanvasX = (picX - (image.Width * image.Parent.RoiSrcOffset.X));
@@ -827,10 +821,9 @@ namespace ViewerControlLayout.ROIModels
                         if (row < pRows && row >= 0 && col < pColumns && col >= 0)
                         {
                             int target = row * pColumns + col;
-                            var t = SignedImageData[target];
                             tempCount++;
                             mean += SignedImageData[target];
-                            tempArr.Add((Int16)SignedImageData[target]);
+                            tempArr.Add(SignedImageData[target]);
                         }
 
                     }
@@ -1094,12 +1087,12 @@ namespace ViewerControlLayout.ROIModels
             Vector centerPoint = (p1 + p2) / 2;
             double offsetX = Math.Abs(p1.X - p2.X);
             double offsetY = Math.Abs(p1.Y - p2.Y);
-            double Height = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
-            Vector PrimaryVector = new Vector(centerPoint.X - Height / 2, centerPoint.Y - Height / 2);
+            double diameter = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
+            Vector PrimaryVector = new Vector(centerPoint.X - diameter / 2, centerPoint.Y - diameter / 2);
             double x = PrimaryVector.X;
             double y = PrimaryVector.Y;
-            double width = Height;
-            double height = Height;
+            double width = diameter;
+            double height = diameter;
             var tempV = this.GetActualPosition(this.Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().TranslationPoint); //文字坐标
             string Text = (this.Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().VisualElement as MTextBlock).Text;
             //face_save处理 DCS-1011
