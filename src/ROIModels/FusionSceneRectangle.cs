@@ -35,7 +35,6 @@ namespace ViewerControlLayout.ROIModels
             try
             {
 
-                System.Windows.Shapes.Rectangle link = sender as System.Windows.Shapes.Rectangle;
                 // remove visuals
                 Canvas canvas = rect.Parent as Canvas;
                 foreach (VisualEntity visual in Visuals)
@@ -367,7 +366,6 @@ namespace ViewerControlLayout.ROIModels
             {
                 HideOrShowEllipseCorner(false);
 
-                System.Windows.Shapes.Rectangle s = e.Source as System.Windows.Shapes.Rectangle;
                 rect.Cursor = Cursors.Hand;
                 e.Handled = true;
             }
@@ -540,7 +538,7 @@ namespace ViewerControlLayout.ROIModels
             Canvas.SetLeft((Visuals.First().VisualElement as System.Windows.Shapes.Rectangle), absPoint.X);
             Canvas.SetTop((Visuals.First().VisualElement as System.Windows.Shapes.Rectangle), absPoint.Y);
 
-            List<VisualEntity> visualsClone = Visuals.Select(ele => ele).OfType<VisualEntity>().ToList();
+            List<VisualEntity> visualsClone = Visuals.OfType<VisualEntity>().ToList();
 
             VisualEntity diagonalEllipse = visualsClone.FirstOrDefault(ell => Math.Abs(ell.TranslationPoint.Y - Visuals.First().TranslationPoint.Y) > 0.01 && Math.Abs(ell.TranslationPoint.X - Visuals.First().TranslationPoint.X) > 0.01 && ell.VisualElement is EllipseCorner);
             // With no corner off-axis from the origin, such as a collapsed rectangle, the size is
@@ -628,11 +626,11 @@ namespace ViewerControlLayout.ROIModels
 
                         VisualEntity selectedElli = Visuals.Where(x => x.VisualElement == elli).First();
                         //找到与selectedElli在横坐标上相同的elli
-                        VisualEntity verticalElli = Visuals.OfType<VisualEntity>().Select(ele => ele).FirstOrDefault(ell => (ell.VisualElement is EllipseCorner) && (ell.VisualElement != elli) && Math.Abs(ell.TranslationPoint.X - selectedElli.TranslationPoint.X) < double.Epsilon);
+                        VisualEntity verticalElli = Visuals.OfType<VisualEntity>().FirstOrDefault(ell => (ell.VisualElement is EllipseCorner) && (ell.VisualElement != elli) && Math.Abs(ell.TranslationPoint.X - selectedElli.TranslationPoint.X) < double.Epsilon);
                         if (verticalElli == null)
                             return;
                         //找到与selectedElli在纵坐标上相同的elli
-                        VisualEntity horizontalElli = Visuals.OfType<VisualEntity>().Select(ele => ele).FirstOrDefault(ell => (ell.VisualElement is EllipseCorner) && (ell.VisualElement != elli) && Math.Abs(ell.TranslationPoint.Y - selectedElli.TranslationPoint.Y) < double.Epsilon && ell != verticalElli);
+                        VisualEntity horizontalElli = Visuals.OfType<VisualEntity>().FirstOrDefault(ell => (ell.VisualElement is EllipseCorner) && (ell.VisualElement != elli) && Math.Abs(ell.TranslationPoint.Y - selectedElli.TranslationPoint.Y) < double.Epsilon && ell != verticalElli);
                         if (horizontalElli == null)
                             return;
 
@@ -811,16 +809,15 @@ namespace ViewerControlLayout.ROIModels
             FusionSceneImg imageScene = Parent.SceneObjList.OfType<FusionSceneImg>().First();
             // Image size is divided by Scale to get unscaled scene units, the same units that
             // width and height are converted to below.
-            var viewerWindowWidth = imageScene.Width / Parent.Scale;
-            var viewerWindowHeight = imageScene.Height / Parent.Scale;
+            var imageWidth = imageScene.Width / Parent.Scale;
+            var imageHeight = imageScene.Height / Parent.Scale;
             //获取矩形的left, top, width, height
 
             width = width / Parent.Scale;
             height = height / Parent.Scale;
 
             // Any part of the rectangle outside the image shows *** instead of partial statistics.
-            bool b = IsRectangleOutside(imageScene.Visuals.First(), rect, viewerWindowWidth, viewerWindowHeight, width, height);
-            if (b)
+            if (IsRectangleOutside(imageScene.Visuals.First(), rect, imageWidth, imageHeight, width, height))
             {
                 con = "Area: ***\r\n";
                 con += "SD: ***\r\n";
@@ -835,27 +832,27 @@ namespace ViewerControlLayout.ROIModels
                 // The clip is built from the rotated image's top-left vertex. LeftTopPoint is
                 // stored here and read by FindLeftTopValue and FindRightBottomValue, so it must be
                 // set before CreateClip and the parameter calculation run.
-                Vector rotMat = GetRotationImageVertex(imageScene.Visuals.First().TranslationPoint, viewerWindowWidth, viewerWindowHeight, Parent.ImageRotationAngle);
-                LeftTopPoint = GetAbsPosition(rotMat);
-                var rotatedImageLeft = rotMat.X;
-                var rotatedImageTop = rotMat.Y;
+                Vector imageVertex = GetRotationImageVertex(imageScene.Visuals.First().TranslationPoint, imageWidth, imageHeight, Parent.ImageRotationAngle);
+                LeftTopPoint = GetAbsPosition(imageVertex);
+                var rotatedImageLeft = imageVertex.X;
+                var rotatedImageTop = imageVertex.Y;
 
                 // For 90 or 270 degree rotation the displayed image's width and height swap before
                 // the clip rectangle is built.
                 if (Parent.ImageRotationAngle % 180 != 0)
                 {
-                    double temp = viewerWindowWidth;
-                    viewerWindowWidth = viewerWindowHeight;
-                    viewerWindowHeight = temp;
+                    double temp = imageWidth;
+                    imageWidth = imageHeight;
+                    imageHeight = temp;
                 }
-                CreateClip(rotatedImageLeft, rotatedImageTop, viewerWindowWidth, viewerWindowHeight);
+                CreateClip(rotatedImageLeft, rotatedImageTop, imageWidth, imageHeight);
                 var subject = CreateSubject(rect.TranslationPoint.X, rect.TranslationPoint.Y, width, height);
 
                 List<List<IntPoint>> solution = new List<List<IntPoint>>();
-                Clipper clip = new Clipper();
-                clip.AddPaths(subject, PolyType.ptSubject, true);
-                clip.AddPaths(this.clip, PolyType.ptClip, true);//创建裁剪框
-                clip.Execute(ClipType.ctIntersection, solution, PolyFillType.pftNonZero, PolyFillType.pftNonZero);//交集的结果
+                Clipper clipper = new Clipper();
+                clipper.AddPaths(subject, PolyType.ptSubject, true);
+                clipper.AddPaths(this.clip, PolyType.ptClip, true);//创建裁剪框
+                clipper.Execute(ClipType.ctIntersection, solution, PolyFillType.pftNonZero, PolyFillType.pftNonZero);//交集的结果
 
                 foreach (var item in solution)
                 {
@@ -960,15 +957,15 @@ namespace ViewerControlLayout.ROIModels
 
         private bool IsRectangleOutside(VisualEntity image, VisualEntity rect, double imageWidth, double imageHeight, double rectWidth, double rectHeight)
         {
-            Vector rotMat;
+            Vector imageVertex;
             // A square image keeps its translation point as the vertex, because rotation does not
             // move its bounding box.
             if (imageWidth != imageHeight)
             {
-                rotMat = GetRotationImageVertex(image.TranslationPoint, imageWidth, imageHeight, Parent.ImageRotationAngle);
+                imageVertex = GetRotationImageVertex(image.TranslationPoint, imageWidth, imageHeight, Parent.ImageRotationAngle);
             }
             else
-                rotMat = image.TranslationPoint;
+                imageVertex = image.TranslationPoint;
             if (Parent.ImageRotationAngle % 180 != 0)
             {
                 double temp = imageWidth;
@@ -978,8 +975,7 @@ namespace ViewerControlLayout.ROIModels
 
             // Touching the image edge counts as inside; only a strict overshoot on any side counts
             // as outside.
-            bool b = ((rect.TranslationPoint.X < rotMat.X) || (rect.TranslationPoint.X + rectWidth > rotMat.X + imageWidth) || (rect.TranslationPoint.Y < rotMat.Y) || (rect.TranslationPoint.Y + rectHeight > rotMat.Y + imageHeight));
-            return b;
+            return ((rect.TranslationPoint.X < imageVertex.X) || (rect.TranslationPoint.X + rectWidth > imageVertex.X + imageWidth) || (rect.TranslationPoint.Y < imageVertex.Y) || (rect.TranslationPoint.Y + rectHeight > imageVertex.Y + imageHeight));
         }
         #endregion
 
@@ -1072,14 +1068,13 @@ namespace ViewerControlLayout.ROIModels
                     // Maps a view row onto a source row. The offset is removed first, then the
                     // result is scaled into 0..pRows-1, so a row at the far edge of the scaled
                     // image lands on pRows-1 and never on pRows.
-                    int indexX = (int)Math.Round(heightDiff / (image.Height * image.Parent.RoiSrcScale.Y) * (pRows - 1));
-                    int indexY = (int)Math.Round(widthDiff / (image.Width * image.Parent.RoiSrcScale.X) * (pColumns - 1));
-                    if (indexX < pRows && indexX >= 0 && indexY < pColumns && indexY >= 0)
+                    int row = (int)Math.Round(heightDiff / (image.Height * image.Parent.RoiSrcScale.Y) * (pRows - 1));
+                    int col = (int)Math.Round(widthDiff / (image.Width * image.Parent.RoiSrcScale.X) * (pColumns - 1));
+                    if (row < pRows && row >= 0 && col < pColumns && col >= 0)
                     {
-                        int subscript = indexX * pColumns + indexY;
+                        int subscript = row * pColumns + col;
                         if (subscript >= 0 && subscript < unSignedImageData.Count())
                         {
-                            ushort buffer = unSignedImageData[subscript];
                             count++;
                             tempValue += unSignedImageData[subscript];
                             tempList.Add(unSignedImageData[subscript]);
@@ -1142,14 +1137,13 @@ namespace ViewerControlLayout.ROIModels
                     double heightDiff = i - image.Height * image.Parent.RoiSrcOffset.Y;
                     double widthDiff = j - image.Width * image.Parent.RoiSrcOffset.X;
 
-                    int indexX = (int)Math.Round(heightDiff / (image.Height * image.Parent.RoiSrcScale.Y) * (pRows - 1));//有符号 在转置θ时需要用到scale
-                    int indexY = (int)Math.Round(widthDiff / (image.Width * image.Parent.RoiSrcScale.X) * (pColumns - 1));
-                    if (indexX < pRows && indexX >= 0 && indexY < pColumns && indexY >= 0)
+                    int row = (int)Math.Round(heightDiff / (image.Height * image.Parent.RoiSrcScale.Y) * (pRows - 1));//有符号 在转置θ时需要用到scale
+                    int col = (int)Math.Round(widthDiff / (image.Width * image.Parent.RoiSrcScale.X) * (pColumns - 1));
+                    if (row < pRows && row >= 0 && col < pColumns && col >= 0)
                     {
-                        int subscript = indexX * pColumns + indexY;
+                        int subscript = row * pColumns + col;
                         if (subscript >= 0 && subscript < SignedImageData.Count())
                         {
-                            short buffer = SignedImageData[subscript];
                             count++;
                             tempValue += SignedImageData[subscript];
                             tempList.Add(SignedImageData[subscript]);
@@ -1504,10 +1498,10 @@ namespace ViewerControlLayout.ROIModels
             s_width = Math.Abs(ells[3].X - ells[0].X);
             s_height = Math.Abs(ells[3].Y - ells[0].Y);
             Vector txt = GetActualPosition(Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().TranslationPoint);
-            string w = (Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().VisualElement as MTextBlock).Text;
-            string[] s = Regex.Split(w, "\r\n", RegexOptions.IgnoreCase);
+            string text = (Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().VisualElement as MTextBlock).Text;
+            string[] lines = Regex.Split(text, "\r\n", RegexOptions.IgnoreCase);
             // Keeps only the Mean, SD and Area lines of the label for the saved text.
-            w = s.Where(item => item.Contains("Mean")).FirstOrDefault() + "," + s.Where(item => item.Contains("SD")).FirstOrDefault() + "\r\n" + s.Where(item => item.Contains("Area")).FirstOrDefault();
+            text = lines.Where(item => item.Contains("Mean")).FirstOrDefault() + "," + lines.Where(item => item.Contains("SD")).FirstOrDefault() + "\r\n" + lines.Where(item => item.Contains("Area")).FirstOrDefault();
 
             // Saved fields, separated by "/": origin, size times Rate, the four corners, the label
             // position three times, then the stats. The record ends with a backslash.
@@ -1519,7 +1513,7 @@ namespace ViewerControlLayout.ROIModels
             ret += "/" + GetOffsetX(txt.X) + "/" + GetOffsetY(txt.Y);
             ret += "/" + GetOffsetX(txt.X) + "/" + GetOffsetY(txt.Y);
             ret += "/" + GetOffsetX(txt.X) + "/" + GetOffsetY(txt.Y);
-            ret += "/" + w + "/";
+            ret += "/" + text + "/";
             ret += "\\";
             return ret;
         }
