@@ -103,7 +103,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
              { 
-                Ellipse menuItem = sender as Ellipse;
                 Canvas canvasParent = ellipse.Parent as Canvas;
                 foreach (var obj in Visuals)
                 {
@@ -204,7 +203,6 @@ namespace ViewerControlLayout.ROIModels
             try
             {
                 HideOrShowEllipseCorner(false);
-                Ellipse ellipse = e.Source as Ellipse;
                 this.ellipse.Cursor = Cursors.Hand;
                 e.Handled = true;
             }
@@ -559,10 +557,10 @@ namespace ViewerControlLayout.ROIModels
                             var element = Visuals.First(x => x.VisualElement == source);
                             // First throws when no match exists, so the null checks below never
                             // trigger. The outer catch absorbs the failure instead.
-                            var tempElement1 = Visuals.OfType<VisualEntity>().Select(ele => { return ele; })
+                            var tempElement1 = Visuals.OfType<VisualEntity>()
                                 .First(ell => Math.Abs(ell.TranslationPoint.X - element.TranslationPoint.X) < double.Epsilon && ell.VisualElement != source && ell.VisualElement is EllipseCorner);
                             if (tempElement1 == null) return;
-                            var tempElement2 = Visuals.OfType<VisualEntity>().Select(ele => { return ele; })
+                            var tempElement2 = Visuals.OfType<VisualEntity>()
                                 .First(ell => Math.Abs(ell.TranslationPoint.Y - element.TranslationPoint.Y) < double.Epsilon && ell.VisualElement != source && ell.VisualElement is EllipseCorner && ell != tempElement1);
                             if (tempElement2 == null) return;
                             var EllipseList = Visuals.Where(en => en.VisualElement is EllipseCorner).ToList();
@@ -699,10 +697,10 @@ namespace ViewerControlLayout.ROIModels
             }
 
             DicomImageDto originalImageDto = image.GetOriginalImageDto();
-            int pColumns = (int)originalImageDto.Width;
-            int pRows = (int)originalImageDto.Height;
-            double pRatio = originalImageDto.PixelSpacingRow;//像素间的距离
-            int pixelRepresentation = (int)originalImageDto.PixelRepresentation;
+            int pColumns = originalImageDto.Width;
+            int pRows = originalImageDto.Height;
+            double pixelSpacing = originalImageDto.PixelSpacingRow;//像素间的距离
+            int pixelRepresentation = originalImageDto.PixelRepresentation;
             double RescaleIntercept = originalImageDto.RescaleIntercept;
             double RescaleSlope = originalImageDto.RescaleSlope;
             double imageScale = image.GetUserControl().Width / originalImageDto.Width;
@@ -900,8 +898,8 @@ namespace ViewerControlLayout.ROIModels
                 pColumns = pRows;
                 pRows = temp;
             }
-            var mTextBlock = Visuals.FirstOrDefault(v => v.VisualElement is Canvas);
-            Canvas canvasParent = (mTextBlock?.VisualElement as Canvas);
+            var titleElement = Visuals.FirstOrDefault(v => v.VisualElement is Canvas);
+            Canvas canvasParent = (titleElement?.VisualElement as Canvas);
             // Clears the previous threshold markers before drawing new ones. The Canvas visual is
             // assumed to exist, so a missing one would throw here.
             canvasParent.Children.Clear();
@@ -910,18 +908,18 @@ namespace ViewerControlLayout.ROIModels
             int ellipWidth = (int)Math.Ceiling((rightBottomIntPoint.X - leftTopIntPoint.X) / pRatio);//椭圆的短轴
             int ellipTempMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
             int ellipWidthMid = (int)Math.Ceiling((rightBottomIntPoint.X + leftTopIntPoint.X) / 2 / pRatio);
-            for (int imgTemp = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); imgTemp < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); imgTemp++)
+            for (int picY = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); picY < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); picY++)
             {
-                for (int imgWidth = (int)Math.Ceiling(leftTopIntPoint.X / pRatio); imgWidth < (int)Math.Ceiling(rightBottomIntPoint.X / pRatio); imgWidth++)
+                for (int picX = (int)Math.Ceiling(leftTopIntPoint.X / pRatio); picX < (int)Math.Ceiling(rightBottomIntPoint.X / pRatio); picX++)
                 {
                     // Pixel-centre test against the ellipse equation, strict "< 1" so border
                     // pixels are excluded. ellipTemp / 2 and ellipWidth / 2 are integer divisions,
                     // so a 7-pixel axis uses semi-axis 3; a 1-pixel axis gives 0 and a zero
                     // denominator, and then no pixel in that row or column passes.
-                    if (Math.Pow((imgTemp - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(imgWidth - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
+                    if (Math.Pow((picY - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
                     {
-                        double translationY = imgTemp - image.Height * image.Parent.RoiSrcOffset.Y;
-                        double TranslationX = imgWidth - image.Width * image.Parent.RoiSrcOffset.X;
+                        double translationY = picY - image.Height * image.Parent.RoiSrcOffset.Y;
+                        double TranslationX = picX - image.Width * image.Parent.RoiSrcOffset.X;
                         // Maps the view-space row into a source row index, scaled to pRows - 1 so
                         // the far edge of the displayed image lands on the last row rather than
                         // one past it. Example: with pRows = 512 and a translated Y equal to the
@@ -946,8 +944,8 @@ namespace ViewerControlLayout.ROIModels
                             ellipse.Stroke = Brushes.Green;
                             // Marker centred on the pixel: pixel index plus the image's top-left
                             // corner, minus the marker canvas offset, minus half the marker size.
-                            Canvas.SetLeft(ellipse, imgWidth * pRatio + LeftTopPoint.X - Canvas.GetLeft(canvasParent) - ellipse.Width / 2);
-                            Canvas.SetTop(ellipse, imgTemp * pRatio + LeftTopPoint.Y - Canvas.GetTop(canvasParent) - ellipse.Height / 2);
+                            Canvas.SetLeft(ellipse, picX * pRatio + LeftTopPoint.X - Canvas.GetLeft(canvasParent) - ellipse.Width / 2);
+                            Canvas.SetTop(ellipse, picY * pRatio + LeftTopPoint.Y - Canvas.GetTop(canvasParent) - ellipse.Height / 2);
                             canvasParent.Children.Add(ellipse);
                             // The sum and the list hold raw stored values. The threshold was
                             // tested on the converted value, but mean, SD, min and max are
@@ -965,16 +963,16 @@ namespace ViewerControlLayout.ROIModels
                 // the rounded mean.
                 MeanValueOfPixelInRectangle = BfCalculate / num;
                 MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
-                double sumUint16 = 0;
+                double sumOfSquares = 0;
                 for (int i = 0; i < MyUnsignedArray.Count(); i++)
                 {
-                    sumUint16 += (MyUnsignedArray[i] - MeanValueOfPixelInRectangle) * (MyUnsignedArray[i] - MeanValueOfPixelInRectangle);
+                    sumOfSquares += (MyUnsignedArray[i] - MeanValueOfPixelInRectangle) * (MyUnsignedArray[i] - MeanValueOfPixelInRectangle);
                 }
-                MinValueOfPixelInEllipse = (int)MyUnsignedArray.Min();
-                MaxValueOfPixelInEllipse = (int)MyUnsignedArray.Max();
+                MinValueOfPixelInEllipse = MyUnsignedArray.Min();
+                MaxValueOfPixelInEllipse = MyUnsignedArray.Max();
                 // Population SD, dividing by the count rather than count - 1. Example: values 10
                 // and 20 give mean 15 and SD 5.
-                SDOfPixelInRectangle = Math.Sqrt(sumUint16 / MyUnsignedArray.Count());
+                SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / MyUnsignedArray.Count());
                 SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
             }
             else
@@ -1014,16 +1012,16 @@ namespace ViewerControlLayout.ROIModels
             int ellipTempMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
             int ellipWidthMid = (int)Math.Ceiling((rightBottomIntPoint.X + leftTopIntPoint.X) / 2 / pRatio);
 
-            for (int imgTemp = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); imgTemp < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); imgTemp++)
+            for (int picY = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); picY < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); picY++)
             {
-                for (int imgWidth = (int)Math.Ceiling(leftTopIntPoint.X / pRatio); imgWidth < (int)Math.Ceiling(rightBottomIntPoint.X / pRatio); imgWidth++)
+                for (int picX = (int)Math.Ceiling(leftTopIntPoint.X / pRatio); picX < (int)Math.Ceiling(rightBottomIntPoint.X / pRatio); picX++)
                 {
                     // Same ellipse membership test as the unsigned path, with the same integer
                     // halving of both axes before squaring.
-                    if (Math.Pow((imgTemp - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(imgWidth - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
+                    if (Math.Pow((picY - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
                     {
-                        double translationY =imgTemp - image.Height * image.Parent.RoiSrcOffset.Y;
-                        double TranslationX =imgWidth - image.Width * image.Parent.RoiSrcOffset.X;
+                        double translationY =picY - image.Height * image.Parent.RoiSrcOffset.Y;
+                        double TranslationX =picX - image.Width * image.Parent.RoiSrcOffset.X;
                         int yp = (int)Math.Round(translationY / (image.Height * image.Parent.RoiSrcScale.Y) * (pRows - 1));//行索引
                         int xp = (int)Math.Round(TranslationX / (image.Width * image.Parent.RoiSrcScale.X) * (pColumns - 1));//列索引
                         if (yp >= pRows || yp < 0 || xp >= pColumns || xp < 0) continue;
@@ -1038,8 +1036,8 @@ namespace ViewerControlLayout.ROIModels
                             ellipse.Width = ellipse.Height = 0.8 * pRatio;
                             ellipse.StrokeThickness = 0.4 * pRatio;
                             ellipse.Stroke = Brushes.Green;
-                            Canvas.SetLeft(ellipse, imgWidth * pRatio + LeftTopPoint.X - Canvas.GetLeft(canvasParent) - ellipse.Width / 2);
-                            Canvas.SetTop(ellipse, imgTemp * pRatio + LeftTopPoint.Y - Canvas.GetTop(canvasParent) - ellipse.Height / 2);
+                            Canvas.SetLeft(ellipse, picX * pRatio + LeftTopPoint.X - Canvas.GetLeft(canvasParent) - ellipse.Width / 2);
+                            Canvas.SetTop(ellipse, picY * pRatio + LeftTopPoint.Y - Canvas.GetTop(canvasParent) - ellipse.Height / 2);
                             canvasParent.Children.Add(ellipse);
                             BfCalculate += SignedImageData[p];
                             MySignedArray.Add(SignedImageData[p]);
@@ -1054,14 +1052,14 @@ namespace ViewerControlLayout.ROIModels
             {
                 MeanValueOfPixelInRectangle = BfCalculate / num;
                 MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
-                double sumUint16 = 0;
+                double sumOfSquares = 0;
                 for (int i = 0; i < MySignedArray.Count(); i++)
                 {
-                    sumUint16 += (MySignedArray[i] - MeanValueOfPixelInRectangle) * (MySignedArray[i] - MeanValueOfPixelInRectangle);
+                    sumOfSquares += (MySignedArray[i] - MeanValueOfPixelInRectangle) * (MySignedArray[i] - MeanValueOfPixelInRectangle);
                 }
-                MinValueOfPixelInEllipse = (int)MySignedArray.Min();
-                MaxValueOfPixelInEllipse = (int)MySignedArray.Max();
-                SDOfPixelInRectangle = Math.Sqrt(sumUint16 / MySignedArray.Count());
+                MinValueOfPixelInEllipse = MySignedArray.Min();
+                MaxValueOfPixelInEllipse = MySignedArray.Max();
+                SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / MySignedArray.Count());
                 SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
             }
             else
@@ -1381,7 +1379,7 @@ namespace ViewerControlLayout.ROIModels
 
             Canvas.SetLeft(Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse, LTPosition.X);
             Canvas.SetTop(Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse, LTPosition.Y);
-            var diagonalCorner = Visuals.OfType<VisualEntity>().Select(ele => { return ele; })
+            var diagonalCorner = Visuals.OfType<VisualEntity>()
                 .FirstOrDefault(ell => Math.Abs(ell.TranslationPoint.Y - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.Y) > 0.01 && Math.Abs(ell.TranslationPoint.X - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.X) > 0.01 && ell.VisualElement is EllipseCorner);
             if (diagonalCorner == null) return;
             (Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Width = Math.Abs(diagonalCorner.TranslationPoint.X - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.X) * Parent.Scale;
