@@ -23,15 +23,15 @@ namespace ViewerControlLayout.ROIModels
         private Point hitPoint;
         private Point CircleMoveHitPoint;
         private bool Isdown = false;
-        public bool IsDrwaing = true;
+        public bool IsDrawing = true;
         private double x;
         private double y;
-        private double PerimOfPixelInCircleangle = 0;
-        private double AreaOfPixelInCircleangle = 0;
-        private double MeanValueOfPixelInCircleangle = 0;
-        private double SDOfPixelInCircleangle = 0;
-        private int MaxValueOfPixelInCircleangle = -1000000;
-        private int MinValueOfPixelInCircleangle = 1000000;
+        private double PerimOfPixelInCircle = 0;
+        private double AreaOfPixelInCircle = 0;
+        private double MeanValueOfPixelInCircle = 0;
+        private double SDOfPixelInCircle = 0;
+        private int MaxValueOfPixelInCircle = -1000000;
+        private int MinValueOfPixelInCircle = 1000000;
         private bool isMove = false;
 
         /// <summary>
@@ -42,8 +42,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                Ellipse el = (sender as Ellipse);
-
                 Canvas can = this.circle.Parent as Canvas;
                 foreach (VisualEntity item in this.Visuals)
                 {
@@ -188,7 +186,6 @@ namespace ViewerControlLayout.ROIModels
             try
             {
                 this.HideOrShowEllipseCorner(false);
-                var source = e.Source as Ellipse;
                 circle.Cursor = Cursors.Hand;
                 e.Handled = true;
             }
@@ -270,8 +267,8 @@ namespace ViewerControlLayout.ROIModels
                     // handles 30 apart in X and 40 apart in Y give a diameter of 50.
                     double offsetX = Math.Abs(Math.Max(this.GetAbsPosition(SourceE).X, this.GetAbsPosition(diagonalEllipse).X) - Math.Min(this.GetAbsPosition(SourceE).X, this.GetAbsPosition(diagonalEllipse).X));
                     double offsetY = Math.Abs(Math.Max(this.GetAbsPosition(SourceE).Y, this.GetAbsPosition(diagonalEllipse).Y) - Math.Min(this.GetAbsPosition(SourceE).Y, this.GetAbsPosition(diagonalEllipse).Y));
-                    double Height = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
-                    (ellipse.VisualElement as Ellipse).Width = (ellipse.VisualElement as Ellipse).Height = Height;
+                    double diameter = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
+                    (ellipse.VisualElement as Ellipse).Width = (ellipse.VisualElement as Ellipse).Height = diameter;
                 }
                 var mtb = this.Visuals.Where(en => en.VisualElement is MTextBlock).FirstOrDefault(); //判断文字显示处理加了处理 DCS-931
                 if (mtb != null) //当存在文字显示的情况
@@ -359,20 +356,20 @@ namespace ViewerControlLayout.ROIModels
                 item.TranslationPoint = GetRotateEllipseCorner(item);
                 UpdatePosition(item);
             }
-            VisualEntity ellipse = this.Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().First();
-            VisualEntity ellipse1 = this.Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().Last();
+            VisualEntity firstCorner = this.Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().First();
+            VisualEntity lastCorner = this.Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().Last();
             // The midpoint of the two handles is the centre. The top-left of the bounding square
             // is the centre minus half the diameter on each axis.
-            Vector centerPoint = ellipse.TranslationPoint + ellipse1.TranslationPoint;
+            Vector centerPoint = firstCorner.TranslationPoint + lastCorner.TranslationPoint;
             centerPoint = centerPoint / 2; //圆心
-            double offsetX = Math.Abs(ellipse.TranslationPoint.X - ellipse1.TranslationPoint.X);
-            double offsetY = Math.Abs(ellipse.TranslationPoint.Y - ellipse1.TranslationPoint.Y);
-            double Height = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
-            Vector PrimaryVector = new Vector(centerPoint.X - Height / 2, centerPoint.Y - Height / 2);
+            double offsetX = Math.Abs(firstCorner.TranslationPoint.X - lastCorner.TranslationPoint.X);
+            double offsetY = Math.Abs(firstCorner.TranslationPoint.Y - lastCorner.TranslationPoint.Y);
+            double diameter = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
+            Vector PrimaryVector = new Vector(centerPoint.X - diameter / 2, centerPoint.Y - diameter / 2);
             this.Visuals.Where(ele => ele.VisualElement is Ellipse).ToList().First().TranslationPoint = PrimaryVector;
             UpdatePosition(this.Visuals.Where(ele => ele.VisualElement is Ellipse).ToList().First());
-            (this.Visuals.First().VisualElement as Ellipse).Width = Height * this.Parent.Scale;
-            (this.Visuals.First().VisualElement as Ellipse).Height = Height * this.Parent.Scale;
+            (this.Visuals.First().VisualElement as Ellipse).Width = diameter * this.Parent.Scale;
+            (this.Visuals.First().VisualElement as Ellipse).Height = diameter * this.Parent.Scale;
         }
 
         public override object Clone()
@@ -475,10 +472,10 @@ namespace ViewerControlLayout.ROIModels
                 now.Cursor = Cursors.Cross;
                 if (e.LeftButton == MouseButtonState.Pressed)
                 {
-                    // While IsDrwaing is still true, the first drag resizes even without a press
+                    // While IsDrawing is still true, the first drag resizes even without a press
                     // on this handle. That first move captures the mouse and switches to normal
                     // resize mode, so later moves need Isdown.
-                    if (Isdown || IsDrwaing)
+                    if (Isdown || IsDrawing)
                     {
                         Point hitPointS = e.GetPosition((sender as EllipseCorner).Parent as IInputElement);
                         Point hitPoints = Parent.GetHitPoint(hitPointS);
@@ -490,19 +487,17 @@ namespace ViewerControlLayout.ROIModels
                         list.Remove(sourceE);
                         VisualEntity diagonalEllipse = list.First();
                         Vector tempV = diagonalEllipse.TranslationPoint;
-                        double x = sourceE.TranslationPoint.X + vectorhit.X;
-                        double y = sourceE.TranslationPoint.Y + vectorhit.Y;
 
                         sourceE.TranslationPoint += vectorhit;
                         var  middleVector = (tempV + sourceE.TranslationPoint) / 2;
                         Vector PrimaryVector;
                         double offsetX = Math.Abs(sourceE.TranslationPoint.X - diagonalEllipse.TranslationPoint.X);
                         double offsetY = Math.Abs(sourceE.TranslationPoint.Y - diagonalEllipse.TranslationPoint.Y);
-                        double Height = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
+                        double diameter = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
                         // The stored X/Y is the top-left of the bounding square. For example, a
                         // centre at (100,100) with a diameter of 50 gives (75,75).
-                        this.x = middleVector.X - Height / 2;
-                        this.y = middleVector.Y - Height / 2;
+                        this.x = middleVector.X - diameter / 2;
+                        this.y = middleVector.Y - diameter / 2;
                         PrimaryVector = new Vector(X, Y);
                         this.Visuals.First().TranslationPoint = PrimaryVector;
                         foreach (var item in this.Visuals)
@@ -513,12 +508,12 @@ namespace ViewerControlLayout.ROIModels
                         hitPoint = hitPoints;
                         // Handle positions are in hit units, so the drawn size is multiplied by
                         // the view scale.
-                        this.circle.Width = this.circle.Height = Height * this.Parent.Scale;
+                        this.circle.Width = this.circle.Height = diameter * this.Parent.Scale;
                         this.CalculateStatisticInformation(this.Visuals.First(), this.circle.Width, this.circle.Height);
-                        if (this.IsDrwaing)
+                        if (this.IsDrawing)
                         {
                             Mouse.Capture(now);
-                            this.IsDrwaing = false;
+                            this.IsDrawing = false;
                             this.Isdown = true;
                         }
                         isMove = false;
@@ -536,12 +531,12 @@ namespace ViewerControlLayout.ROIModels
         {
             // The totals are reset on every pass. Max and min restart from sentinels so the first
             // sampled pixel replaces them.
-            AreaOfPixelInCircleangle = 0;
-            PerimOfPixelInCircleangle = 0;
-            MeanValueOfPixelInCircleangle = 0;
-            SDOfPixelInCircleangle = 0;
-            MaxValueOfPixelInCircleangle = -1000000;
-            MinValueOfPixelInCircleangle = 1000000;
+            AreaOfPixelInCircle = 0;
+            PerimOfPixelInCircle = 0;
+            MeanValueOfPixelInCircle = 0;
+            SDOfPixelInCircle = 0;
+            MaxValueOfPixelInCircle = -1000000;
+            MinValueOfPixelInCircle = 1000000;
             string statistic = "";
             MTextBlock Text = this.Visuals.Where(en => en.VisualElement is MTextBlock).First().VisualElement as MTextBlock;
             FusionSceneImg image = this.Parent.SceneObjList.OfType<FusionSceneImg>().First();
@@ -590,8 +585,8 @@ namespace ViewerControlLayout.ROIModels
                 c.Execute(ClipType.ctIntersection, solution, PolyFillType.pftNonZero);
                 foreach (var item in solution)
                 {
-                    AreaOfPixelInCircleangle += CalculateArea(item);
-                    PerimOfPixelInCircleangle += CalculatePerim(item);
+                    AreaOfPixelInCircle += CalculateArea(item);
+                    PerimOfPixelInCircle += CalculatePerim(item);
                 }
 
                 DicomImageDto imgDto = image.GetOriginalImageDto();
@@ -601,19 +596,19 @@ namespace ViewerControlLayout.ROIModels
                 double rescaleSlope = imgDto.RescaleSlope;
                 int pcolumns = imgDto.Width;
                 int prows = imgDto.Height;
-                var ratio = (double)image.GetUserControl().Width / imgDto.Width; //DCS-464
+                var ratio = image.GetUserControl().Width / imgDto.Width; //DCS-464
                 // Area is scaled by the square of the linear factor: view scale divided by the
                 // control-to-image ratio, times the pixel spacing. For example, scale 2, ratio 0.5
                 // and spacing 0.8 give 2 / 0.5 × 0.8 = 3.2, so the area is multiplied by 10.24.
-                AreaOfPixelInCircleangle = AreaOfPixelInCircleangle * Math.Pow(this.Parent.Scale, 2) / Math.Pow(ratio, 2) * Math.Pow(pScale, 2);
+                AreaOfPixelInCircle = AreaOfPixelInCircle * Math.Pow(this.Parent.Scale, 2) / Math.Pow(ratio, 2) * Math.Pow(pScale, 2);
                 // The perimeter uses the same linear factor once, unsquared.
-                PerimOfPixelInCircleangle = PerimOfPixelInCircleangle * this.Parent.Scale / ratio * pScale;
+                PerimOfPixelInCircle = PerimOfPixelInCircle * this.Parent.Scale / ratio * pScale;
                 // With no overlap, mean and SD stay zero. Max and min keep their sentinels from
                 // the reset above.
                 if (solution.Count() == 0)
                 {
-                    this.MeanValueOfPixelInCircleangle = 0;
-                    this.SDOfPixelInCircleangle = 0;
+                    this.MeanValueOfPixelInCircle = 0;
+                    this.SDOfPixelInCircle = 0;
                 }
                 else
                 {
@@ -621,22 +616,22 @@ namespace ViewerControlLayout.ROIModels
                     // value is read as unsigned.
                     if (pRepresentation == 1)
                     {
-                        this.CalculateSignedParameter(solution.First(), this.TransferToSignedImageData(image), ratio, prows, pcolumns, this.AreaOfPixelInCircleangle);
+                        this.CalculateSignedParameter(solution.First(), this.TransferToSignedImageData(image), ratio, prows, pcolumns, this.AreaOfPixelInCircle);
                     }
                     else
                     {
-                        this.CalculateUnSignedParameter(solution.First(), this.TransferToUnsignedImageData(image), ratio, prows, pcolumns, this.AreaOfPixelInCircleangle);
+                        this.CalculateUnSignedParameter(solution.First(), this.TransferToUnsignedImageData(image), ratio, prows, pcolumns, this.AreaOfPixelInCircle);
                     }
                 }
                 if (pRepresentation == 1)
                 {
                     // In the signed branch, every figure is run through slope and intercept; the SD,
                     // a spread, through the slope only.
-                    statistic = "Area: " + (AreaOfPixelInCircleangle).ToString("0.00") + "mm²\r\n";
-                    statistic += "SD: " + (SDOfPixelInCircleangle* rescaleSlope).ToString("0.00") + "\r\n";
-                    statistic += "Max: " + ((MaxValueOfPixelInCircleangle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
-                    statistic += "Min: " + ((MinValueOfPixelInCircleangle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
-                    statistic += "Mean: " + ((MeanValueOfPixelInCircleangle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
+                    statistic = "Area: " + (AreaOfPixelInCircle).ToString("0.00") + "mm²\r\n";
+                    statistic += "SD: " + (SDOfPixelInCircle* rescaleSlope).ToString("0.00") + "\r\n";
+                    statistic += "Max: " + ((MaxValueOfPixelInCircle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
+                    statistic += "Min: " + ((MinValueOfPixelInCircle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
+                    statistic += "Mean: " + ((MeanValueOfPixelInCircle * rescaleSlope) + rescaleIntercept).ToString("0.00") + "\r\n";
                     Text.Text = statistic;
                 }
                 else
@@ -644,12 +639,12 @@ namespace ViewerControlLayout.ROIModels
                     // In the unsigned branch, values go through the uptake conversion, as in the
                     // other ROIs. A failed conversion leaves 0.
                     double MaxSUV=0, MinSUV=0, MeanSUV=0, SDSUV=0;
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()),(double)MaxValueOfPixelInCircleangle,out MaxSUV);
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MinValueOfPixelInCircleangle, out MinSUV);
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)MeanValueOfPixelInCircleangle, out MeanSUV);
-                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), (double)SDOfPixelInCircleangle, out SDSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()),MaxValueOfPixelInCircle,out MaxSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), MinValueOfPixelInCircle, out MinSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), MeanValueOfPixelInCircle, out MeanSUV);
+                    FusionSubstrate.Fuser.FuseStatics.CalculateSUValueFromPixel(new FusionSubstrate.Fuser.DicomFuserInfo(image.GetDatasetByRef()), SDOfPixelInCircle, out SDSUV);
 
-                    statistic = "Area: " + (AreaOfPixelInCircleangle).ToString("0.00") + "mm²\r\n";
+                    statistic = "Area: " + (AreaOfPixelInCircle).ToString("0.00") + "mm²\r\n";
                     statistic += "SD: " + SDSUV.ToString("0.00") + "\r\n";
                     statistic += "Max: " + MaxSUV.ToString("0.00") + "\r\n";
                     statistic += "Min: " + MinSUV.ToString("0.00") + "\r\n";
@@ -705,17 +700,17 @@ namespace ViewerControlLayout.ROIModels
             double Perim = 0.0;
             // The distance between the path's first and last vertices is taken as the diameter.
             // For example, a distance of 100 gives a perimeter of π × 100 ≈ 314.16.
-            double radius = Math.Sqrt(Math.Pow(path.Last().Y - path.First().Y, 2) + Math.Pow(path.Last().X - path.First().X, 2));
-            Perim = Math.PI * radius;
+            double diameter = Math.Sqrt(Math.Pow(path.Last().Y - path.First().Y, 2) + Math.Pow(path.Last().X - path.First().X, 2));
+            Perim = Math.PI * diameter;
             return Perim;
         }
         private double CalculateArea(List<IntPoint> path)
         {
             double Area = 0.0;
-            double radius = Math.Sqrt(Math.Pow(path.Last().Y - path.First().Y, 2) + Math.Pow(path.Last().X - path.First().X, 2));
+            double diameter = Math.Sqrt(Math.Pow(path.Last().Y - path.First().Y, 2) + Math.Pow(path.Last().X - path.First().X, 2));
             // Area is that of a circle whose diameter is that distance. For example, a distance of
             // 100 gives π × 100² / 4 ≈ 7853.98.
-            Area = Math.PI * radius * radius / 4;
+            Area = Math.PI * diameter * diameter / 4;
             return Area;
         }
 
@@ -740,14 +735,14 @@ namespace ViewerControlLayout.ROIModels
             // This value is a quarter of width plus height, which is the bounding square's half
             // side. For example, a 100×100 box gives 50, and pixels strictly within 50 of the
             // centre are sampled.
-            int dia = (int)Math.Ceiling(((rightBottomPoint.X - leftTopPoint.X) + (rightBottomPoint.Y - leftTopPoint.Y)) / 4 / pRatio);
+            int radius = (int)Math.Ceiling(((rightBottomPoint.X - leftTopPoint.X) + (rightBottomPoint.Y - leftTopPoint.Y)) / 4 / pRatio);
             int centerY = (int)Math.Ceiling(((rightBottomPoint.Y + leftTopPoint.Y) / 2) / pRatio);
             int centerX = (int)Math.Ceiling(((rightBottomPoint.X + leftTopPoint.X) / 2) / pRatio);
             for (int picY = (int)Math.Ceiling((double)leftTopPoint.Y / pRatio); picY < (int)Math.Ceiling((double)rightBottomPoint.Y / pRatio); picY++)
             {
                 for (int picX = (int)Math.Ceiling((double)leftTopPoint.X / pRatio); picX < (int)Math.Ceiling(((double)rightBottomPoint.X / pRatio)); picX++)
                 {
-                    if (Math.Pow((picY - centerY), 2) + Math.Pow((picX - centerX), 2) < Math.Pow(dia, 2))
+                    if (Math.Pow((picY - centerY), 2) + Math.Pow((picX - centerX), 2) < Math.Pow(radius, 2))
                     {
                         double imageToCanvasY = (picY - (image.Height * image.Parent.RoiSrcOffset.Y));
                         double imageToCanvasX = (picX - (image.Width * image.Parent.RoiSrcOffset.X));
@@ -761,10 +756,9 @@ namespace ViewerControlLayout.ROIModels
                         if (row < pRows && row >= 0 && col < pColumns && col >= 0)
                         {
                             int target = row * pColumns + col;
-                            var t = unSignedImageData[target];
                             tempCount++;
                             mean += unSignedImageData[target];
-                            tempArr.Add((ushort)unSignedImageData[target]);
+                            tempArr.Add(unSignedImageData[target]);
                         }
 
                     }
@@ -773,23 +767,23 @@ namespace ViewerControlLayout.ROIModels
             if (tempCount != 0)
             {
                 // The mean is rounded to two decimals before it feeds the SD.
-                this.MeanValueOfPixelInCircleangle = mean / tempCount;
-                this.MeanValueOfPixelInCircleangle = Math.Round(this.MeanValueOfPixelInCircleangle, 2);
+                this.MeanValueOfPixelInCircle = mean / tempCount;
+                this.MeanValueOfPixelInCircle = Math.Round(this.MeanValueOfPixelInCircle, 2);
                 double temp = 0;
                 for (int pg = 0; pg < tempArr.Count(); pg++)
                 {
-                    temp += (tempArr[pg] - this.MeanValueOfPixelInCircleangle) * (tempArr[pg] - this.MeanValueOfPixelInCircleangle);
+                    temp += (tempArr[pg] - this.MeanValueOfPixelInCircle) * (tempArr[pg] - this.MeanValueOfPixelInCircle);
                 }
-                this.MinValueOfPixelInCircleangle = tempArr.Min();
-                this.MaxValueOfPixelInCircleangle = tempArr.Max();
+                this.MinValueOfPixelInCircle = tempArr.Min();
+                this.MaxValueOfPixelInCircle = tempArr.Max();
                 // This is the population SD: it divides by N, not N−1.
-                this.SDOfPixelInCircleangle = Math.Sqrt(temp / tempArr.Count);
-                this.SDOfPixelInCircleangle = Math.Round(this.SDOfPixelInCircleangle, 2);
+                this.SDOfPixelInCircle = Math.Sqrt(temp / tempArr.Count);
+                this.SDOfPixelInCircle = Math.Round(this.SDOfPixelInCircle, 2);
             }
             else
             {
                 // When no pixel was sampled, max and min are reported as zero.
-                this.MaxValueOfPixelInCircleangle = MinValueOfPixelInCircleangle = 0;
+                this.MaxValueOfPixelInCircle = MinValueOfPixelInCircle = 0;
             }
         }
 
@@ -809,14 +803,14 @@ namespace ViewerControlLayout.ROIModels
                 pRows = temp;
             }
             // Same radius test as the unsigned pass. For example, a 100×100 box gives 50.
-            int dia = (int)Math.Ceiling(((rightBottomPoint.X - leftTopPoint.X) + (rightBottomPoint.Y - leftTopPoint.Y)) / 4 / pRatio);
+            int radius = (int)Math.Ceiling(((rightBottomPoint.X - leftTopPoint.X) + (rightBottomPoint.Y - leftTopPoint.Y)) / 4 / pRatio);
             int centerY = (int)Math.Ceiling(((rightBottomPoint.Y + leftTopPoint.Y) / 2) / pRatio);
             int centerX = (int)Math.Ceiling(((rightBottomPoint.X + leftTopPoint.X) / 2) / pRatio);
             for (int picY = (int)Math.Ceiling((double)leftTopPoint.Y / pRatio); picY < (int)Math.Ceiling((double)rightBottomPoint.Y / pRatio); picY++)
             {
                 for (int picX = (int)Math.Ceiling((double)leftTopPoint.X / pRatio); picX < (int)Math.Ceiling(((double)rightBottomPoint.X / pRatio)); picX++)
                 {
-                    if (Math.Pow((picY - centerY), 2) + Math.Pow((picX - centerX), 2) < Math.Pow(dia, 2))
+                    if (Math.Pow((picY - centerY), 2) + Math.Pow((picX - centerX), 2) < Math.Pow(radius, 2))
                     {
                         double imageToCanvasY = (picY - (image.Height * image.Parent.RoiSrcOffset.Y));
                         double imageToCanvasX = (picX - (image.Width * image.Parent.RoiSrcOffset.X));
@@ -827,10 +821,9 @@ namespace ViewerControlLayout.ROIModels
                         if (row < pRows && row >= 0 && col < pColumns && col >= 0)
                         {
                             int target = row * pColumns + col;
-                            var t = SignedImageData[target];
                             tempCount++;
                             mean += SignedImageData[target];
-                            tempArr.Add((Int16)SignedImageData[target]);
+                            tempArr.Add(SignedImageData[target]);
                         }
 
                     }
@@ -840,21 +833,21 @@ namespace ViewerControlLayout.ROIModels
             {
                 // The mean is rounded to two decimals before it feeds the SD, and the SD divides
                 // by N.
-                this.MeanValueOfPixelInCircleangle = mean / tempCount;
-                this.MeanValueOfPixelInCircleangle = Math.Round(this.MeanValueOfPixelInCircleangle, 2);
+                this.MeanValueOfPixelInCircle = mean / tempCount;
+                this.MeanValueOfPixelInCircle = Math.Round(this.MeanValueOfPixelInCircle, 2);
                 double temp = 0;
                 for (int pg = 0; pg < tempArr.Count(); pg++)
                 {
-                    temp += (tempArr[pg] - this.MeanValueOfPixelInCircleangle) * (tempArr[pg] - this.MeanValueOfPixelInCircleangle);
+                    temp += (tempArr[pg] - this.MeanValueOfPixelInCircle) * (tempArr[pg] - this.MeanValueOfPixelInCircle);
                 }
-                this.MinValueOfPixelInCircleangle = tempArr.Min();
-                this.MaxValueOfPixelInCircleangle = tempArr.Max();
-                this.SDOfPixelInCircleangle = Math.Sqrt(temp / tempArr.Count);
-                this.SDOfPixelInCircleangle = Math.Round(this.SDOfPixelInCircleangle, 2);
+                this.MinValueOfPixelInCircle = tempArr.Min();
+                this.MaxValueOfPixelInCircle = tempArr.Max();
+                this.SDOfPixelInCircle = Math.Sqrt(temp / tempArr.Count);
+                this.SDOfPixelInCircle = Math.Round(this.SDOfPixelInCircle, 2);
             }
             else
             {
-                this.MaxValueOfPixelInCircleangle = MinValueOfPixelInCircleangle = 0;
+                this.MaxValueOfPixelInCircle = MinValueOfPixelInCircle = 0;
             }
         }
 
@@ -1094,12 +1087,12 @@ namespace ViewerControlLayout.ROIModels
             Vector centerPoint = (p1 + p2) / 2;
             double offsetX = Math.Abs(p1.X - p2.X);
             double offsetY = Math.Abs(p1.Y - p2.Y);
-            double Height = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
-            Vector PrimaryVector = new Vector(centerPoint.X - Height / 2, centerPoint.Y - Height / 2);
+            double diameter = Math.Sqrt(Math.Pow(offsetX, 2) + Math.Pow(offsetY, 2));
+            Vector PrimaryVector = new Vector(centerPoint.X - diameter / 2, centerPoint.Y - diameter / 2);
             double x = PrimaryVector.X;
             double y = PrimaryVector.Y;
-            double width = Height;
-            double height = Height;
+            double width = diameter;
+            double height = diameter;
             var tempV = this.GetActualPosition(this.Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().TranslationPoint); //文字坐标
             string Text = (this.Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().VisualElement as MTextBlock).Text;
             //face_save处理 DCS-1011

@@ -81,7 +81,7 @@ namespace ViewerControlLayout.ROIModels
         Point hitPoint;
         Point RectMoveHitPoint;
         bool Isdown = false;
-        public bool IsDrwaing = true;
+        public bool IsDrawing = true;
         double x;
         double y;
         double PerimOfPixelInRectangle = 0;//矩形包围盒的周长
@@ -103,7 +103,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
              { 
-                Ellipse menuItem = sender as Ellipse;
                 Canvas canvasParent = ellipse.Parent as Canvas;
                 foreach (var obj in Visuals)
                 {
@@ -148,7 +147,7 @@ namespace ViewerControlLayout.ROIModels
                     (Visuals.FirstOrDefault(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Stroke = RelateGraphicColor;
                     (Visuals.FirstOrDefault(i => i.VisualElement is Ellipse).VisualElement as Ellipse).StrokeThickness = SelectedGraphicWidth + 2;
                 }catch { }
-                PoppingThesholdSlider(gPoppingIntervalMs);
+                PoppingThresholdSlider(gPoppingIntervalMs);
                 DockThresholdSlider();
             }
             catch
@@ -188,7 +187,7 @@ namespace ViewerControlLayout.ROIModels
                 text.Foreground = this.RelateGraphicColor;
                 (Visuals.Where(ele => ele.VisualElement is Ellipse).First().VisualElement as Ellipse).Stroke = this.RelateGraphicColor;
                 (Visuals.Where(ele => ele.VisualElement is Ellipse).First().VisualElement as Ellipse).StrokeThickness = SelectedGraphicWidth + 2;
-                PoppingThesholdSlider(gPoppingIntervalMs);
+                PoppingThresholdSlider(gPoppingIntervalMs);
                 DockThresholdSlider();
                 Keyboard.Focus(text);
                 e.Handled = true;
@@ -204,7 +203,6 @@ namespace ViewerControlLayout.ROIModels
             try
             {
                 HideOrShowEllipseCorner(false);
-                Ellipse ellipse = e.Source as Ellipse;
                 this.ellipse.Cursor = Cursors.Hand;
                 e.Handled = true;
             }
@@ -467,7 +465,7 @@ namespace ViewerControlLayout.ROIModels
         /// 流行式显示滑动阈值工具
         /// </summary>
         /// <param name="pIntervalMs">流人式显示的时间，时间过后阈值工具自动消失</param>
-        public void PoppingThesholdSlider(double pIntervalMs = gPoppingIntervalMs)
+        public void PoppingThresholdSlider(double pIntervalMs = gPoppingIntervalMs)
         {
             // 清空事件句柄，防止重复触发
             PopupThresholdSlider.GetInstance().ClearValueChangedHandler();
@@ -506,7 +504,7 @@ namespace ViewerControlLayout.ROIModels
             {
                 Isdown = false;
                 //判断该椭圆阈值工具的大小是否为0
-                ClearZeroEllise();
+                ClearZeroEllipse();
                 HideOrShowEllipseCorner(true);
                 (e.Source as EllipseCorner).ReleaseMouseCapture();
                 e.Handled = true;
@@ -545,7 +543,7 @@ namespace ViewerControlLayout.ROIModels
                 source.Cursor = Cursors.Cross;
                 if (e.LeftButton == MouseButtonState.Pressed)
                 {
-                    if (Isdown || IsDrwaing)
+                    if (Isdown || IsDrawing)
                     {
                         try
                         {
@@ -559,10 +557,10 @@ namespace ViewerControlLayout.ROIModels
                             var element = Visuals.First(x => x.VisualElement == source);
                             // First throws when no match exists, so the null checks below never
                             // trigger. The outer catch absorbs the failure instead.
-                            var tempElement1 = Visuals.OfType<VisualEntity>().Select(ele => { return ele; })
+                            var tempElement1 = Visuals.OfType<VisualEntity>()
                                 .First(ell => Math.Abs(ell.TranslationPoint.X - element.TranslationPoint.X) < double.Epsilon && ell.VisualElement != source && ell.VisualElement is EllipseCorner);
                             if (tempElement1 == null) return;
-                            var tempElement2 = Visuals.OfType<VisualEntity>().Select(ele => { return ele; })
+                            var tempElement2 = Visuals.OfType<VisualEntity>()
                                 .First(ell => Math.Abs(ell.TranslationPoint.Y - element.TranslationPoint.Y) < double.Epsilon && ell.VisualElement != source && ell.VisualElement is EllipseCorner && ell != tempElement1);
                             if (tempElement2 == null) return;
                             var EllipseList = Visuals.Where(en => en.VisualElement is EllipseCorner).ToList();
@@ -606,10 +604,10 @@ namespace ViewerControlLayout.ROIModels
                         }
                         // The first drag after creation takes mouse capture and switches from
                         // drawing mode to resize mode, so later moves go through Isdown.
-                        if (IsDrwaing)
+                        if (IsDrawing)
                         {
                             Mouse.Capture(source);
-                            IsDrwaing = false;
+                            IsDrawing = false;
                             Isdown = true;
                         }
 
@@ -698,14 +696,14 @@ namespace ViewerControlLayout.ROIModels
                 PerimOfPixelInRectangle += CalculatePerim(path);
             }
 
-            DicomImageDto origalImageDto = image.GetOriginalImageDto();
-            int pColumns = (int)origalImageDto.Width;
-            int pRows = (int)origalImageDto.Height;
-            double pRatio = origalImageDto.PixelSpacingRow;//像素间的距离
-            int pixelRepresentation = (int)origalImageDto.PixelRepresentation;
-            double RescaleIntercept = origalImageDto.RescaleIntercept;
-            double RescaleSlope = origalImageDto.RescaleSlope;
-            double imageScale = image.GetUserControl().Width / origalImageDto.Width;
+            DicomImageDto originalImageDto = image.GetOriginalImageDto();
+            int pColumns = originalImageDto.Width;
+            int pRows = originalImageDto.Height;
+            double pixelSpacing = originalImageDto.PixelSpacingRow;//像素间的距离
+            int pixelRepresentation = originalImageDto.PixelRepresentation;
+            double RescaleIntercept = originalImageDto.RescaleIntercept;
+            double RescaleSlope = originalImageDto.RescaleSlope;
+            double imageScale = image.GetUserControl().Width / originalImageDto.Width;
              // The Clipper area and perimeter are in view units. Dividing by imageScale (area by
              // its square) converts them to source-pixel units. Example: imageScale 2 turns a view
              // area of 400 into 100.
@@ -900,8 +898,8 @@ namespace ViewerControlLayout.ROIModels
                 pColumns = pRows;
                 pRows = temp;
             }
-            var mTextBlock = Visuals.FirstOrDefault(v => v.VisualElement is Canvas);
-            Canvas canvasParent = (mTextBlock?.VisualElement as Canvas);
+            var titleElement = Visuals.FirstOrDefault(v => v.VisualElement is Canvas);
+            Canvas canvasParent = (titleElement?.VisualElement as Canvas);
             // Clears the previous threshold markers before drawing new ones. The Canvas visual is
             // assumed to exist, so a missing one would throw here.
             canvasParent.Children.Clear();
@@ -910,18 +908,18 @@ namespace ViewerControlLayout.ROIModels
             int ellipWidth = (int)Math.Ceiling((rightBottomIntPoint.X - leftTopIntPoint.X) / pRatio);//椭圆的短轴
             int ellipTempMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
             int ellipWidthMid = (int)Math.Ceiling((rightBottomIntPoint.X + leftTopIntPoint.X) / 2 / pRatio);
-            for (int imgTemp = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); imgTemp < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); imgTemp++)
+            for (int picY = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); picY < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); picY++)
             {
-                for (int imgWidth = (int)Math.Ceiling(leftTopIntPoint.X / pRatio); imgWidth < (int)Math.Ceiling(rightBottomIntPoint.X / pRatio); imgWidth++)
+                for (int picX = (int)Math.Ceiling(leftTopIntPoint.X / pRatio); picX < (int)Math.Ceiling(rightBottomIntPoint.X / pRatio); picX++)
                 {
                     // Pixel-centre test against the ellipse equation, strict "< 1" so border
                     // pixels are excluded. ellipTemp / 2 and ellipWidth / 2 are integer divisions,
                     // so a 7-pixel axis uses semi-axis 3; a 1-pixel axis gives 0 and a zero
                     // denominator, and then no pixel in that row or column passes.
-                    if (Math.Pow((imgTemp - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(imgWidth - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
+                    if (Math.Pow((picY - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
                     {
-                        double translationY = imgTemp - image.Height * image.Parent.RoiSrcOffset.Y;
-                        double TranslationX = imgWidth - image.Width * image.Parent.RoiSrcOffset.X;
+                        double translationY = picY - image.Height * image.Parent.RoiSrcOffset.Y;
+                        double TranslationX = picX - image.Width * image.Parent.RoiSrcOffset.X;
                         // Maps the view-space row into a source row index, scaled to pRows - 1 so
                         // the far edge of the displayed image lands on the last row rather than
                         // one past it. Example: with pRows = 512 and a translated Y equal to the
@@ -946,8 +944,8 @@ namespace ViewerControlLayout.ROIModels
                             ellipse.Stroke = Brushes.Green;
                             // Marker centred on the pixel: pixel index plus the image's top-left
                             // corner, minus the marker canvas offset, minus half the marker size.
-                            Canvas.SetLeft(ellipse, imgWidth * pRatio + LeftTopPoint.X - Canvas.GetLeft(canvasParent) - ellipse.Width / 2);
-                            Canvas.SetTop(ellipse, imgTemp * pRatio + LeftTopPoint.Y - Canvas.GetTop(canvasParent) - ellipse.Height / 2);
+                            Canvas.SetLeft(ellipse, picX * pRatio + LeftTopPoint.X - Canvas.GetLeft(canvasParent) - ellipse.Width / 2);
+                            Canvas.SetTop(ellipse, picY * pRatio + LeftTopPoint.Y - Canvas.GetTop(canvasParent) - ellipse.Height / 2);
                             canvasParent.Children.Add(ellipse);
                             // The sum and the list hold raw stored values. The threshold was
                             // tested on the converted value, but mean, SD, min and max are
@@ -965,16 +963,16 @@ namespace ViewerControlLayout.ROIModels
                 // the rounded mean.
                 MeanValueOfPixelInRectangle = BfCalculate / num;
                 MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
-                double sumUint16 = 0;
+                double sumOfSquares = 0;
                 for (int i = 0; i < MyUnsignedArray.Count(); i++)
                 {
-                    sumUint16 += (MyUnsignedArray[i] - MeanValueOfPixelInRectangle) * (MyUnsignedArray[i] - MeanValueOfPixelInRectangle);
+                    sumOfSquares += (MyUnsignedArray[i] - MeanValueOfPixelInRectangle) * (MyUnsignedArray[i] - MeanValueOfPixelInRectangle);
                 }
-                MinValueOfPixelInEllipse = (int)MyUnsignedArray.Min();
-                MaxValueOfPixelInEllipse = (int)MyUnsignedArray.Max();
+                MinValueOfPixelInEllipse = MyUnsignedArray.Min();
+                MaxValueOfPixelInEllipse = MyUnsignedArray.Max();
                 // Population SD, dividing by the count rather than count - 1. Example: values 10
                 // and 20 give mean 15 and SD 5.
-                SDOfPixelInRectangle = Math.Sqrt(sumUint16 / MyUnsignedArray.Count());
+                SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / MyUnsignedArray.Count());
                 SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
             }
             else
@@ -1014,16 +1012,16 @@ namespace ViewerControlLayout.ROIModels
             int ellipTempMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
             int ellipWidthMid = (int)Math.Ceiling((rightBottomIntPoint.X + leftTopIntPoint.X) / 2 / pRatio);
 
-            for (int imgTemp = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); imgTemp < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); imgTemp++)
+            for (int picY = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); picY < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); picY++)
             {
-                for (int imgWidth = (int)Math.Ceiling(leftTopIntPoint.X / pRatio); imgWidth < (int)Math.Ceiling(rightBottomIntPoint.X / pRatio); imgWidth++)
+                for (int picX = (int)Math.Ceiling(leftTopIntPoint.X / pRatio); picX < (int)Math.Ceiling(rightBottomIntPoint.X / pRatio); picX++)
                 {
                     // Same ellipse membership test as the unsigned path, with the same integer
                     // halving of both axes before squaring.
-                    if (Math.Pow((imgTemp - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(imgWidth - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
+                    if (Math.Pow((picY - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
                     {
-                        double translationY =imgTemp - image.Height * image.Parent.RoiSrcOffset.Y;
-                        double TranslationX =imgWidth - image.Width * image.Parent.RoiSrcOffset.X;
+                        double translationY =picY - image.Height * image.Parent.RoiSrcOffset.Y;
+                        double TranslationX =picX - image.Width * image.Parent.RoiSrcOffset.X;
                         int yp = (int)Math.Round(translationY / (image.Height * image.Parent.RoiSrcScale.Y) * (pRows - 1));//行索引
                         int xp = (int)Math.Round(TranslationX / (image.Width * image.Parent.RoiSrcScale.X) * (pColumns - 1));//列索引
                         if (yp >= pRows || yp < 0 || xp >= pColumns || xp < 0) continue;
@@ -1038,8 +1036,8 @@ namespace ViewerControlLayout.ROIModels
                             ellipse.Width = ellipse.Height = 0.8 * pRatio;
                             ellipse.StrokeThickness = 0.4 * pRatio;
                             ellipse.Stroke = Brushes.Green;
-                            Canvas.SetLeft(ellipse, imgWidth * pRatio + LeftTopPoint.X - Canvas.GetLeft(canvasParent) - ellipse.Width / 2);
-                            Canvas.SetTop(ellipse, imgTemp * pRatio + LeftTopPoint.Y - Canvas.GetTop(canvasParent) - ellipse.Height / 2);
+                            Canvas.SetLeft(ellipse, picX * pRatio + LeftTopPoint.X - Canvas.GetLeft(canvasParent) - ellipse.Width / 2);
+                            Canvas.SetTop(ellipse, picY * pRatio + LeftTopPoint.Y - Canvas.GetTop(canvasParent) - ellipse.Height / 2);
                             canvasParent.Children.Add(ellipse);
                             BfCalculate += SignedImageData[p];
                             MySignedArray.Add(SignedImageData[p]);
@@ -1054,14 +1052,14 @@ namespace ViewerControlLayout.ROIModels
             {
                 MeanValueOfPixelInRectangle = BfCalculate / num;
                 MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
-                double sumUint16 = 0;
+                double sumOfSquares = 0;
                 for (int i = 0; i < MySignedArray.Count(); i++)
                 {
-                    sumUint16 += (MySignedArray[i] - MeanValueOfPixelInRectangle) * (MySignedArray[i] - MeanValueOfPixelInRectangle);
+                    sumOfSquares += (MySignedArray[i] - MeanValueOfPixelInRectangle) * (MySignedArray[i] - MeanValueOfPixelInRectangle);
                 }
-                MinValueOfPixelInEllipse = (int)MySignedArray.Min();
-                MaxValueOfPixelInEllipse = (int)MySignedArray.Max();
-                SDOfPixelInRectangle = Math.Sqrt(sumUint16 / MySignedArray.Count());
+                MinValueOfPixelInEllipse = MySignedArray.Min();
+                MaxValueOfPixelInEllipse = MySignedArray.Max();
+                SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / MySignedArray.Count());
                 SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
             }
             else
@@ -1101,11 +1099,11 @@ namespace ViewerControlLayout.ROIModels
         /// <param name="imageScene"></param>
         /// <returns></returns>
         private IList<UInt16> TransferToUnsignedImageData(FusionSceneImg imageScene) {
-            DicomImageDto origalImageDto = imageScene.GetOriginalImageDto();
+            DicomImageDto originalImageDto = imageScene.GetOriginalImageDto();
 
-            byte[] OrgArray = origalImageDto.PixelData;
-            int xDimension = origalImageDto.Width;
-            int yDimension = origalImageDto.Height;
+            byte[] OrgArray = originalImageDto.PixelData;
+            int xDimension = originalImageDto.Width;
+            int yDimension = originalImageDto.Height;
             ushort[] MypixelArray = new ushort[xDimension * yDimension];
             // Copies the raw bytes into 16-bit values in machine byte order. The array is sized
             // Width*Height, so PixelData must hold at most 2 bytes per pixel or BlockCopy throws.
@@ -1118,11 +1116,11 @@ namespace ViewerControlLayout.ROIModels
         private IList<Int16> TransferToSignedImageData(FusionSceneImg imageScene)
         {
 
-            DicomImageDto origalImageDto = imageScene.GetOriginalImageDto();
+            DicomImageDto originalImageDto = imageScene.GetOriginalImageDto();
 
-            byte[] OrgArray = origalImageDto.PixelData;
-            int xDimension = origalImageDto.Width;
-            int yDimension = origalImageDto.Height;
+            byte[] OrgArray = originalImageDto.PixelData;
+            int xDimension = originalImageDto.Width;
+            int yDimension = originalImageDto.Height;
             short[] MypixelArray = new short[xDimension * yDimension];
             Buffer.BlockCopy(OrgArray, 0, MypixelArray, 0, OrgArray.Length);
             short[] xArray = GetRotateImage(xDimension, yDimension, Parent.ImageRotationAngle, MypixelArray);
@@ -1138,7 +1136,7 @@ namespace ViewerControlLayout.ROIModels
                 e.Handled = true;
                 HideOrShowEllipseCorner(true);
                 Isdown = false;
-                ClearZeroEllise();
+                ClearZeroEllipse();
 
 
             }
@@ -1156,7 +1154,7 @@ namespace ViewerControlLayout.ROIModels
                 elli.Stroke = this.RelateGraphicColor;
                 elli.StrokeThickness = 1;
                 e.Handled = true;
-                PoppingThesholdSlider(gPoppingIntervalMs);
+                PoppingThresholdSlider(gPoppingIntervalMs);
                 DockThresholdSlider();
             }
             catch
@@ -1234,7 +1232,7 @@ namespace ViewerControlLayout.ROIModels
                 Ellipse ellipse = e.Source as Ellipse;
                 ellipse.Stroke = RelateGraphicColor;
                 ellipse.StrokeThickness = SelectedGraphicWidth + 2;
-                PoppingThesholdSlider(gPoppingIntervalMs);
+                PoppingThresholdSlider(gPoppingIntervalMs);
                 DockThresholdSlider();
                 Keyboard.Focus(ellipse);
             }
@@ -1337,10 +1335,10 @@ namespace ViewerControlLayout.ROIModels
         {
             foreach (VisualEntity v in Visuals)
             {
-                Vector tempPositoin = Parent.ToViewPortPosition(v.TranslationPoint, OldViewPort);
-                Vector tempPositoin2 = tempPositoin * scale;
-                Vector tempPositoin3 = Parent.ToCanvasPosition(tempPositoin2, NewViewPort);
-                v.TranslationPoint = tempPositoin3;
+                Vector viewPortPosition = Parent.ToViewPortPosition(v.TranslationPoint, OldViewPort);
+                Vector scaledPosition = viewPortPosition * scale;
+                Vector canvasPosition = Parent.ToCanvasPosition(scaledPosition, NewViewPort);
+                v.TranslationPoint = canvasPosition;
                 UpdatePosition(v, NewViewPort);
             }
             UpdateRectPosition();
@@ -1381,11 +1379,11 @@ namespace ViewerControlLayout.ROIModels
 
             Canvas.SetLeft(Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse, LTPosition.X);
             Canvas.SetTop(Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse, LTPosition.Y);
-            var tempPositon = Visuals.OfType<VisualEntity>().Select(ele => { return ele; })
+            var diagonalCorner = Visuals.OfType<VisualEntity>()
                 .FirstOrDefault(ell => Math.Abs(ell.TranslationPoint.Y - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.Y) > 0.01 && Math.Abs(ell.TranslationPoint.X - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.X) > 0.01 && ell.VisualElement is EllipseCorner);
-            if (tempPositon == null) return;
-            (Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Width = Math.Abs(tempPositon.TranslationPoint.X - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.X) * Parent.Scale;
-            (Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Height = Math.Abs(tempPositon.TranslationPoint.Y - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.Y) * Parent.Scale;
+            if (diagonalCorner == null) return;
+            (Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Width = Math.Abs(diagonalCorner.TranslationPoint.X - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.X) * Parent.Scale;
+            (Visuals.First(i => i.VisualElement is Ellipse).VisualElement as Ellipse).Height = Math.Abs(diagonalCorner.TranslationPoint.Y - Visuals.First(i => i.VisualElement is Ellipse).TranslationPoint.Y) * Parent.Scale;
             UpdateRectPosition();
         }
         public override object Clone()
@@ -1433,7 +1431,7 @@ namespace ViewerControlLayout.ROIModels
             cloneEllipse.HideOrShowEllipseCorner(true);
             return cloneEllipse;
         }
-        private void ClearZeroEllise()
+        private void ClearZeroEllipse()
         {
             // A tool with zero width or height, such as a click without a drag, is removed from
             // the scene when the mouse is released or leaves.
@@ -1469,7 +1467,7 @@ namespace ViewerControlLayout.ROIModels
             myVector.Sort(new PointComparer());
             if (myVector.Count < 4) return null;
             double width = Math.Abs(myVector[3].X - myVector[0].X);
-            double heigth = Math.Abs(myVector[3].Y - myVector[0].Y);
+            double height = Math.Abs(myVector[3].Y - myVector[0].Y);
             Vector ROILabelPosition = GetActualPosition(Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().TranslationPoint);
             string TextContentOrigin = (Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().VisualElement as MTextBlock).Text;
             string[] words = Regex.Split(TextContentOrigin, "\r\n", RegexOptions.IgnoreCase);
@@ -1479,10 +1477,10 @@ namespace ViewerControlLayout.ROIModels
             // newline.
             var TextContent = words.Where(item => item.Contains("Mean")).FirstOrDefault() + "," + words.Where(item => item.Contains("SD")).FirstOrDefault() + "\r\n" + words.Where(item => item.Contains("Area")).FirstOrDefault();
             string line = GetOffsetX(myVector[0].X) + "/" + GetOffsetY(myVector[0].Y) + "/" +
-                (width * Rate) + "/" + (heigth * Rate) + "/" +
+                (width * Rate) + "/" + (height * Rate) + "/" +
                 GetOffsetX(myVector[0].X + width / 2) + "/" + GetOffsetY(myVector[0].Y) + "/" +
-                GetOffsetX(myVector[0].X) + "/" + GetOffsetY(myVector[0].Y + heigth / 2) + "/" +
-                GetOffsetX(myVector[1].X) + "/" + GetOffsetY(myVector[1].Y + heigth / 2) + "/" +
+                GetOffsetX(myVector[0].X) + "/" + GetOffsetY(myVector[0].Y + height / 2) + "/" +
+                GetOffsetX(myVector[1].X) + "/" + GetOffsetY(myVector[1].Y + height / 2) + "/" +
                 GetOffsetX(myVector[2].X + width / 2) + "/" + GetOffsetY(myVector[3].Y) + "/" +
                 GetOffsetX(ROILabelPosition.X) + "/" + GetOffsetY(ROILabelPosition.Y) + "/" +
                 GetOffsetX(ROILabelPosition.X) + "/" + GetOffsetY(ROILabelPosition.Y) + "/" +
