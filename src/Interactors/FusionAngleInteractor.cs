@@ -26,14 +26,14 @@ namespace ViewerControlLayout.Interactors
             // keep their own clicks.
             if (e.OriginalSource is Canvas || e.OriginalSource is Image)
             {
-                var interactor = sender as Canvas;
+                var canvas = sender as Canvas;
                 FusionScene scene = null;
                 //观察者模式需要获取底层正在鼠标左键绘制的scene；点击视图的MouseLeftButton时，其interactor还未挂上Mouse事件，只能拿到scene用于锚点配准功能
                 if (GetVM(sender) != null)
                 {
                     // Scene lookup goes through the view model when there is one, otherwise
                     // through the panel's Tag.
-                    scene = GetVM(sender).ViewerLayoutMgr.GetScene(interactor);
+                    scene = GetVM(sender).ViewerLayoutMgr.GetScene(canvas);
                 }
                 else
                 {
@@ -43,16 +43,16 @@ namespace ViewerControlLayout.Interactors
 
                 if (scene != null)
                 {
-                    var hitPoint = scene.GetHitPoint(e.GetPosition(interactor));
-                    scene.CreateSceneObj<FusionSceneAngle>(new System.Windows.Vector(hitPoint.X, hitPoint.Y)).AttachTo(interactor);
+                    var hitPoint = scene.GetHitPoint(e.GetPosition(canvas));
+                    scene.CreateSceneObj<FusionSceneAngle>(new System.Windows.Vector(hitPoint.X, hitPoint.Y)).AttachTo(canvas);
                     // The new angle is read back as the last item of SceneObjList, the item
                     // CreateSceneObj just added.
-                    var attor = scene.SceneObjList.Last() as FusionSceneAngle;
-                    if(attor != null && attor.IsDrawing)
+                    var angle = scene.SceneObjList.Last() as FusionSceneAngle;
+                    if(angle != null && angle.IsDrawing)
                     {
                         // Capturing the last corner handle lets the drag keep placing points
                         // outside the canvas.
-                        var handle = attor.Visuals.LastOrDefault(v => v.VisualElement is EllipseCorner);
+                        var handle = angle.Visuals.LastOrDefault(v => v.VisualElement is EllipseCorner);
                         if (handle != null)
                         {
                             (handle.VisualElement as EllipseCorner).CaptureMouse();

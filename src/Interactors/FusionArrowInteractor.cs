@@ -28,12 +28,12 @@ namespace ViewerControlLayout.Interactors
             // visuals their own clicks.
             if (e.OriginalSource is Canvas || e.OriginalSource is Image)
             {
-                var interactor = sender as Canvas;
+                var canvas = sender as Canvas;
                 FusionScene scene = null;
                 //观察者模式需要获取底层正在鼠标左键绘制的scene；点击视图的MouseLeftButton时，其interactor还未挂上Mouse事件，只能拿到scene用于锚点配准功能
                 if (GetVM(sender) != null)
                 {
-                    scene = GetVM(sender).ViewerLayoutMgr.GetScene(interactor);
+                    scene = GetVM(sender).ViewerLayoutMgr.GetScene(canvas);
                 }
                 else
                 {
@@ -43,13 +43,13 @@ namespace ViewerControlLayout.Interactors
 
                 if (scene != null)
                 {
-                    var hitPoint = scene.GetHitPoint(e.GetPosition(interactor));
+                    var hitPoint = scene.GetHitPoint(e.GetPosition(canvas));
                     // The arrow is kept from CreateSceneObj's return value instead of being read
                     // back from SceneObjList.
                     var arrow=scene.CreateSceneObj<FusionSceneArrow>(new System.Windows.Vector(hitPoint.X, hitPoint.Y));
                     // AttachTo runs before the null check below, so that check does not guard this
                     // call.
-                    arrow.AttachTo(interactor);
+                    arrow.AttachTo(canvas);
                     if(arrow!=null&&arrow.IsDrawing)
                     {
                         // Capturing the last corner handle keeps the drag going outside the

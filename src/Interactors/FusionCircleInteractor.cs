@@ -26,7 +26,7 @@ namespace ViewerControlLayout.Interactors
             // visuals their own clicks.
             if (e.OriginalSource is Canvas || e.OriginalSource is Image)
             {
-                var interactor = sender as Canvas;
+                var canvas = sender as Canvas;
 
                 FusionScene scene = null;
                 //观察者模式需要获取底层正在鼠标左键绘制的scene；点击视图的MouseLeftButton时，其interactor还未挂上Mouse事件，只能拿到scene用于锚点配准功能
@@ -34,7 +34,7 @@ namespace ViewerControlLayout.Interactors
                 {
                     // Scene lookup goes through the view model when there is one, otherwise
                     // through the panel's Tag.
-                    scene = GetVM(sender).ViewerLayoutMgr.GetScene(interactor);
+                    scene = GetVM(sender).ViewerLayoutMgr.GetScene(canvas);
                 }
                 else
                 {
@@ -45,19 +45,19 @@ namespace ViewerControlLayout.Interactors
 
                 if (scene != null)
                 {
-                    var hitPoint = scene.GetHitPoint(e.GetPosition(interactor));
-                    scene.CreateSceneObj<FusionSceneCircle>(new System.Windows.Vector(hitPoint.X, hitPoint.Y)).AttachTo(interactor);
+                    var hitPoint = scene.GetHitPoint(e.GetPosition(canvas));
+                    scene.CreateSceneObj<FusionSceneCircle>(new System.Windows.Vector(hitPoint.X, hitPoint.Y)).AttachTo(canvas);
                     // The new circle is read back as the last item of SceneObjList, the item
                     // CreateSceneObj just added.
-                    var cir = scene.SceneObjList.Last() as FusionSceneCircle;
-                    if(cir != null && cir.IsDrwaing)
+                    var circle = scene.SceneObjList.Last() as FusionSceneCircle;
+                    if(circle != null && circle.IsDrwaing)
                     {
                         // Capturing the last corner handle lets the drag keep resizing outside the
                         // canvas.
-                        var hanlde = cir.Visuals.LastOrDefault(v => v.VisualElement is EllipseCorner);
-                        if (hanlde != null)
+                        var handle = circle.Visuals.LastOrDefault(v => v.VisualElement is EllipseCorner);
+                        if (handle != null)
                         {
-                            (hanlde.VisualElement as EllipseCorner).CaptureMouse();
+                            (handle.VisualElement as EllipseCorner).CaptureMouse();
                         }
                     }
                 }

@@ -28,7 +28,7 @@ namespace ViewerControlLayout.Interactors
             // visuals are left to those visuals.
             if (e.OriginalSource is Canvas || e.OriginalSource is Image)
             {
-                var interactor = sender as Canvas;
+                var canvas = sender as Canvas;
                 FusionScene scene = null;
 
                 //观察者模式需要获取底层正在鼠标左键绘制的scene；点击视图的MouseLeftButton时，其interactor还未挂上Mouse事件，只能拿到scene用于锚点配准功能
@@ -36,7 +36,7 @@ namespace ViewerControlLayout.Interactors
                 {
                     // With a view model, the scene comes from the layout manager; otherwise it is
                     // read from the panel's Tag.
-                    scene = GetVM(sender).ViewerLayoutMgr.GetScene(interactor);
+                    scene = GetVM(sender).ViewerLayoutMgr.GetScene(canvas);
                 }
                 else  
                 {
@@ -60,8 +60,8 @@ namespace ViewerControlLayout.Interactors
                     }
                     #endregion
 
-                    var hitPoint = scene.GetHitPoint(e.GetPosition(interactor));
-                    scene.CreateSceneObj<FusionSceneThreshold>(new Vector(hitPoint.X, hitPoint.Y)).AttachTo(interactor);
+                    var hitPoint = scene.GetHitPoint(e.GetPosition(canvas));
+                    scene.CreateSceneObj<FusionSceneThreshold>(new Vector(hitPoint.X, hitPoint.Y)).AttachTo(canvas);
 
                     // The new mark is taken as the last item of SceneObjList, which relies on
                     // CreateSceneObj appending it there.
@@ -79,12 +79,12 @@ namespace ViewerControlLayout.Interactors
 
                     // The first image object of the scene supplies the DICOM data; only CT makes
                     // the mark anatomical.
-                    var firstome = (scene.SceneObjList.OfType<FusionSceneImg>()).FirstOrDefault();
+                    var firstImg = (scene.SceneObjList.OfType<FusionSceneImg>()).FirstOrDefault();
 
-                    if(firstome != null)
+                    if(firstImg != null)
                     {
-                        thr.RelatedDcmInfo = new FusionSubstrate.Fuser.DicomFuserInfo(firstome.DicomDataSet);
-                        if (FusionSubstrate.Fuser.DicomFuserInfo.GetDcmModality(firstome.DicomDataSet).Equals(FusionSubstrate.Fuser.DicomFuserInfo.CT_MODALITY, StringComparison.OrdinalIgnoreCase))
+                        thr.RelatedDcmInfo = new FusionSubstrate.Fuser.DicomFuserInfo(firstImg.DicomDataSet);
+                        if (FusionSubstrate.Fuser.DicomFuserInfo.GetDcmModality(firstImg.DicomDataSet).Equals(FusionSubstrate.Fuser.DicomFuserInfo.CT_MODALITY, StringComparison.OrdinalIgnoreCase))
                             thr.IsAnatomical = true;
                         else
                             thr.IsAnatomical = false;
