@@ -47,8 +47,8 @@ namespace ViewerControlLayout.Interactors
             {
                 // Capturing the mouse keeps move and up events arriving while the pointer is
                 // dragged outside the cell.
-                Mouse.Capture((IInputElement)(e.Source as UIElement));
-                hitPoint = e.GetPosition((IInputElement)(sender as Canvas));
+                Mouse.Capture(e.Source as UIElement);
+                hitPoint = e.GetPosition(sender as Canvas);
                 hitDown = true;
             }
         }
@@ -63,10 +63,10 @@ namespace ViewerControlLayout.Interactors
                 // but nothing is panned.
                 FusionLayoutViewControlViewModel LayoutViewModel = GetVM(sender);
                 // 计算偏移量
-                Point hitUp = e.GetPosition((IInputElement)(sender as Canvas));
+                Point currentPoint = e.GetPosition(sender as Canvas);
                 // Example: pressed at (100,100) and now at (103,98) gives a delta of (3,-2). The
                 // next move is measured from (103,98).
-                Vector delta = hitUp - hitPoint;
+                Vector delta = currentPoint - hitPoint;
                 if (LayoutViewModel != null)
                 {
                     // The modes are checked in this order: whole-layout sync, then a selected
@@ -145,7 +145,7 @@ namespace ViewerControlLayout.Interactors
                                             // equals the active cell's Item2.
                                             if (viewModel.LayoutInfoList[index].Item2.Equals(viewModel.LayoutInfoList[cellIndex].Item2))
                                             {
-                                                (cells as List<FusionViewerCell>).Add(cell);
+                                                cells.Add(cell);
                                             }
                                         }
                                         synchronizationCells = cells;
@@ -192,7 +192,7 @@ namespace ViewerControlLayout.Interactors
                     }
                 }
                 // Runs on every move while dragging, even when no view model was found.
-                hitPoint = hitUp;
+                hitPoint = currentPoint;
             }
         }
 

@@ -40,7 +40,6 @@ namespace ViewerControlLayout.Interactors
             // reset the cursor.
             if (viewModel != null && viewModel is LayoutViewControlFusionViewModel)
             {
-                var layoutViewControlFusionViewModel = viewModel as LayoutViewControlFusionViewModel;
                 // Finds the cell hosted by the sender. This assumes the sender is the host of a
                 // displayed cell.
                 FusionViewerCell cell = viewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.Host == sender);
@@ -71,9 +70,8 @@ namespace ViewerControlLayout.Interactors
             {
                 // The canvas itself takes capture, so moves outside the cell keep zooming.
                 Mouse.Capture(sender as IInputElement);
-                hitPoint = e.GetPosition((IInputElement)(sender as Canvas));
+                hitPoint = e.GetPosition(sender as Canvas);
                 hitDown = true;
-                var viewModel = GetVM(sender);
             }
         }
 
@@ -81,17 +79,17 @@ namespace ViewerControlLayout.Interactors
         {
             if (hitDown == true)
             {
-                Point hitUp = e.GetPosition((IInputElement)(sender as Canvas));
+                Point currentPoint = e.GetPosition(sender as Canvas);
                 // Only vertical movement zooms. Purely horizontal moves take no step and do not
                 // advance hitPoint.
-                if (Math.Abs((hitUp - hitPoint).Y) > double.Epsilon)
+                if (Math.Abs((currentPoint - hitPoint).Y) > double.Epsilon)
                 {
                     Cursor cursor = FusionCursorSettings.CreateCursor(InteractorType.IT_ZOOM);
                     (e.Source as FrameworkElement).Cursor = cursor;
                     // Each move is one fixed step, whatever the distance. Dragging down multiplies
                     // by 0.99 and dragging up by 1.01. Example: ten upward moves give 1.01^10,
                     // about 1.105.
-                    Vector delta = hitUp - hitPoint;  // 对象内缩放偏移
+                    Vector delta = currentPoint - hitPoint;  // 对象内缩放偏移
 
                     FusionLayoutViewControlViewModel LayoutViewModel = GetVM(sender);
                     if (LayoutViewModel != null)
@@ -138,12 +136,12 @@ namespace ViewerControlLayout.Interactors
                             if (LayoutViewModel.CDMType == DisplayTabType.DTT_2D || LayoutViewModel.CDMType == DisplayTabType.DTT_FILM)
                             {
                                 var viewerCells = LayoutViewModel.ViewerLayoutMgr.DisplayedCells;
-                                int canvasSize = viewerCells.Count;
-                                for (int i = 0; i < canvasSize; i++)
+                                int cellCount = viewerCells.Count;
+                                for (int i = 0; i < cellCount; i++)
                                 {
                                     // The page index is 1-based. Example: with 4 cells per page,
                                     // page 2 and cell 1 give overall index (2-1)*4+1 = 5.
-                                    if (LayoutViewModel.SelectedIndex.Contains((LayoutViewModel.CurrentPageIndex - 1) * canvasSize + i))
+                                    if (LayoutViewModel.SelectedIndex.Contains((LayoutViewModel.CurrentPageIndex - 1) * cellCount + i))
                                     {
                                         var canvas = viewerCells[i].Host;
                                         var scene = LayoutViewModel.ViewerLayoutMgr.GetScene(canvas);
@@ -186,7 +184,7 @@ namespace ViewerControlLayout.Interactors
                                                 // equals that of the active cell.
                                                 if (viewModel.LayoutInfoList[index].Item2.Equals(viewModel.LayoutInfoList[cellIndex].Item2))
                                                 {
-                                                    (cells as List<FusionViewerCell>).Add(cell);
+                                                    cells.Add(cell);
                                                 }
                                             }
                                             synchronizationCells = cells;
@@ -237,7 +235,7 @@ namespace ViewerControlLayout.Interactors
                     }
                     // Advanced only after a vertical step, so small horizontal jitter is not lost
                     // from the next measurement.
-                    hitPoint = hitUp;
+                    hitPoint = currentPoint;
                 }
             }
 

@@ -28,7 +28,6 @@ namespace ViewerControlLayout.Interactors
             hitDown = false;
             (e.Source as UIElement).ReleaseMouseCapture();
 
-            LayoutViewControlFusionViewModel oBV = GetVM(sender) as LayoutViewControlFusionViewModel;
             (e.Source as FrameworkElement).Cursor = Cursors.Arrow;
         }
         public override void WorkSpace_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -53,24 +52,24 @@ namespace ViewerControlLayout.Interactors
 
 
                 Point ptMove = e.GetPosition(sender as System.Windows.Controls.Canvas);
-                Vector vPoint = ptMove - hitPoint;
+                Vector delta = ptMove - hitPoint;
 
                 double newWindowWidth = 0;
-                double newWindowLeval = 0;
+                double newWindowLevel = 0;
                 // Dividing by 0.5 doubles the mouse delta, e.g. a 10 px drag right with rate 1
                 // adds 20 to the width.
                 double intensity = 0.5;
 
-                FusionViewerControl oFindControl = VisualUtilities.FindLogicParent<FusionViewerControl>(sender as System.Windows.Controls.Canvas);
+                FusionViewerControl viewerControl = VisualUtilities.FindLogicParent<FusionViewerControl>(sender as System.Windows.Controls.Canvas);
 
                 // Current values come from the corner info view, so without it there is nothing to
                 // adjust and the drag is ignored.
-                if (oFindControl != null && oFindControl.ContainsCornerInfoView())
+                if (viewerControl != null && viewerControl.ContainsCornerInfoView())
                 {
-                    FusionDicomInformationView oView = oFindControl.GetDicomInfoView();
+                    FusionDicomInformationView oView = viewerControl.GetDicomInfoView();
                     FusionDicomInformationViewModel oVM = oView.DataContext as FusionDicomInformationViewModel;
 
-                    newWindowLeval = oVM.TextWLValue;
+                    newWindowLevel = oVM.TextWLValue;
                     newWindowWidth = oVM.TextWWValue;
 
                     double deltaRate = 1;
@@ -80,13 +79,13 @@ namespace ViewerControlLayout.Interactors
                         // view model keeps the rate of 1.
                         deltaRate = (GetVM(sender) as LayoutViewControlFusionViewModel).GetDeltaRate();
                     }
-                    newWindowWidth += vPoint.X / intensity * deltaRate;
+                    newWindowWidth += delta.X / intensity * deltaRate;
                     // Width is kept at 1 or more so a long drag left never makes it zero or
                     // negative.
                     if(newWindowWidth <= 1)
                         newWindowWidth = 1;
                     // Subtracted because screen Y grows downward, so dragging up raises the level.
-                    newWindowLeval -= vPoint.Y / intensity * deltaRate;
+                    newWindowLevel -= delta.Y / intensity * deltaRate;
 
                     FusionLayoutViewControlViewModel fusionViewModel = GetVM(sender);
                     // Cells are updated only when the view is neither synchronized nor
@@ -97,7 +96,7 @@ namespace ViewerControlLayout.Interactors
                             && fusionViewModel is LayoutViewControlFusionViewModel)
                         {
                             LayoutViewControlFusionViewModel oFusionVM = fusionViewModel as LayoutViewControlFusionViewModel;
-                            oFusionVM.UpdateFuserCellsByWWWL(newWindowLeval, newWindowWidth, false);
+                            oFusionVM.UpdateFuserCellsByWWWL(newWindowLevel, newWindowWidth, false);
                         }
                     }
                 }
