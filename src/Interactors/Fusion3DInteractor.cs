@@ -23,7 +23,7 @@ namespace ViewerControlLayout.Interactors
         /// The transform group of the volume cell's models, set by the view model when the volume
         /// type or the layout changes; made and put on the models on the first drag otherwise.
         /// </summary>
-        public Transform3DGroup tranformGroup;
+        public Transform3DGroup transformGroup;
 
         private Point hitPoint;
         private bool hitDown = false;
@@ -62,16 +62,16 @@ namespace ViewerControlLayout.Interactors
             viewModel.Image3D?.Rotate((float)m.M11, (float)m.M12, (float)m.M13, 0, (float)m.M21, (float)m.M22, (float)m.M23, 0, (float)m.M31, (float)m.M32, (float)m.M33, 0, 0, 0, 0, 1);
             viewModel.Image3D?.Render(cell);
 
-            if (tranformGroup == null)
+            if (transformGroup == null)
             {
-                tranformGroup = new Transform3DGroup();
+                transformGroup = new Transform3DGroup();
                 var models = ((cell.GetViewer().GetViewPort3D().Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
                 foreach (var model in models)
                 {
-                    model.Transform = tranformGroup;
+                    model.Transform = transformGroup;
                 }
             }
-            tranformGroup.Children.Add(step);
+            transformGroup.Children.Add(step);
             var rotation = new Matrix3F32((float)m.M11, (float)m.M12, (float)m.M13, (float)m.M21, (float)m.M22, (float)m.M23, (float)m.M31, (float)m.M32, (float)m.M33);
             viewModel.RenderRotateProduct = MatrixOperation.Multiply(rotation, viewModel.RenderRotateProduct);
         }

@@ -29,7 +29,7 @@ namespace ViewerControlLayout.Interactors
             dic[FusionInteractorMgr.InteractorType.IT_RECTANGLE] = new FusionRectangleInteractor();
             dic[FusionInteractorMgr.InteractorType.IT_TEXT] = new FusionTextInteractor();
             dic[FusionInteractorMgr.InteractorType.IT_THRESHOLD] = new FusionThresholdInteractor();
-            dic[FusionInteractorMgr.InteractorType.IT_3D] = new Fusion3DInteractor { tranformGroup = old3D?.tranformGroup };
+            dic[FusionInteractorMgr.InteractorType.IT_3D] = new Fusion3DInteractor { transformGroup = old3D?.transformGroup };
         }
 
         /// <summary>

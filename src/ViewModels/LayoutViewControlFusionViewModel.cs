@@ -275,13 +275,13 @@ namespace ViewerControlLayout.ViewModels {
                         // The 3D interactor is handed the same group object as the model, so later
                         // rotations by the interactor act on what is shown.
                         item.Transform = _cameraTransform[newVT];
-                        (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).tranformGroup = _cameraTransform[newVT];
+                        (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = _cameraTransform[newVT];
                     }
                 } else {
                     var group = new Transform3DGroup();
                     foreach (var item in visual3DModel) {
                         item.Transform = group;
-                        (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).tranformGroup = group;
+                        (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = group;
                     }
                 }
             }
@@ -767,7 +767,7 @@ namespace ViewerControlLayout.ViewModels {
                                 var model3DCollection = (((viewport.Children.First() as ModelVisual3D).Content) as Model3DGroup).Children;
                                 foreach (var model3D in model3DCollection) {
                                     model3D.Transform = tmp;
-                                    (cell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).tranformGroup = tmp;
+                                    (cell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = tmp;
                                 }
                             }
                         }
