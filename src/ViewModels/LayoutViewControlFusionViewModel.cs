@@ -86,7 +86,7 @@ namespace ViewerControlLayout.ViewModels {
 
         #region 控制类变量
         private Line _lineUnderMouse = null;
-        private Interactors.FusionInteractor currentInteractor = null;
+        private Interactors.FusionInteractor _savedInteractor = null;
         private FusionViewerCell _currentViewerCell = null;
         private bool _isLineHit = false;
         private Visibility _centerLinesVisibility = Visibility.Visible;
@@ -131,10 +131,10 @@ namespace ViewerControlLayout.ViewModels {
             if (LayoutInfoList == null) LayoutInfoList = new List<Tuple<int, ImagingType, DicomPlanes>>();
             LayoutInfoList.Clear();
 
-            int tmp1, tmp2;
-            FusionLayoutLUT.FetchLayoutRank(CurrentLayout, out tmp1, out tmp2);
-            Row = tmp1;
-            Column = tmp2;
+            int rowCount, columnCount;
+            FusionLayoutLUT.FetchLayoutRank(CurrentLayout, out rowCount, out columnCount);
+            Row = rowCount;
+            Column = columnCount;
 
             var layoutLut = FusionLayoutLUT.GetLayoutLut(CurrentLayout);
             int totalCnt = 0;
@@ -308,15 +308,15 @@ namespace ViewerControlLayout.ViewModels {
                 var ptDicoms = (ViewerSceneMgr.GetSeriesDicoms(SelectedPTSeriesInstanceUID)).Select(item => item.Dataset).ToList();
                 if (ptDicoms.Count >= BaseSettings.MinImageCountToShow3D) //图像帧数小于设定阈值，那么此cine暂时不响应3D变换
                 {
-                    var item0 = LayoutInfoList.FirstOrDefault(x => x.Item3 == DicomPlanes.PLANE_VOL);
-                    if (item0 != null) {
+                    var volumeCellInfo = LayoutInfoList.FirstOrDefault(x => x.Item3 == DicomPlanes.PLANE_VOL);
+                    if (volumeCellInfo != null) {
                         // The modality of the volume comes from the layout's volume cell when
                         // there is one. Any type other than MR, CT included, counts as PT here.
-                        _cell3DModality = item0.Item2 == ImagingType.MR ? FusionSubstrate.Models.VolumeModality.MR : FusionSubstrate.Models.VolumeModality.PT;
+                        _cell3DModality = volumeCellInfo.Item2 == ImagingType.MR ? FusionSubstrate.Models.VolumeModality.MR : FusionSubstrate.Models.VolumeModality.PT;
                     }
 
-                    string oralSeriesUID = _cell3DModality == VolumeModality.PT ? SelectedPTSeriesInstanceUID : SelectedCTSeriesInstanceUID;
-                    var ctPtVol = new Volume(ViewerSceneMgr.GetSeriesDicoms(oralSeriesUID).Select(item => item.Dataset).ToList());
+                    string volumeSeriesUID = _cell3DModality == VolumeModality.PT ? SelectedPTSeriesInstanceUID : SelectedCTSeriesInstanceUID;
+                    var ctPtVol = new Volume(ViewerSceneMgr.GetSeriesDicoms(volumeSeriesUID).Select(item => item.Dataset).ToList());
                     List<DicomDataset> ctList, ptList;
                     try {
                         // Sorted by slice location before fusing. If any slice location fails to
@@ -436,16 +436,16 @@ namespace ViewerControlLayout.ViewModels {
                                     // The volume cell gets the CT window unless it shows PT. For
                                     // PT the window is worked out from the SUV range, again in
                                     // width, level order.
-                                    var mSVal = cWinLevel;
-                                    var mSVal2 = cWinWidth;
+                                    var volumeWinLevel = cWinLevel;
+                                    var volumeWinWidth = cWinWidth;
                                     if (_cell3DModality == VolumeModality.PT) {
-                                        FuseStatics.CalculatePETWindowingPixel(_fuser.gpFirstSliceInfo, mLow, mHigh, ref mSVal2, ref mSVal);
+                                        FuseStatics.CalculatePETWindowingPixel(_fuser.gpFirstSliceInfo, mLow, mHigh, ref volumeWinWidth, ref volumeWinLevel);
                                     }
-                                    _image3D.ApplyWindowing(mSVal2, mSVal);
-                                    cell.ActiveScene.WindowWidth = mSVal2;
-                                    cell.ActiveScene.WindowLevel = mSVal;
+                                    _image3D.ApplyWindowing(volumeWinWidth, volumeWinLevel);
+                                    cell.ActiveScene.WindowWidth = volumeWinWidth;
+                                    cell.ActiveScene.WindowLevel = volumeWinLevel;
                                     _image3D.Render(cell);
-                                    cell.GetViewer()?.UpdateWWWL(mSVal2, mSVal);
+                                    cell.GetViewer()?.UpdateWWWL(volumeWinWidth, volumeWinLevel);
                                     // The slider drives the isosurface value, but only while the
                                     // volume is a FusionSsdVolume.
                                     cell.GetViewer().GetSlider().ValueChanged -= SsdSlider_ValueChanged;
@@ -670,13 +670,13 @@ namespace ViewerControlLayout.ViewModels {
         /// throws the old controls away.
         /// </summary>
         public void ChangeCell(FusionViewerCell aCell) {
-            Transform3DGroup tmp = null;
+            Transform3DGroup volumeTransform = null;
             var cube3D = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.PlanTypeIns == DicomPlanes.PLANE_VOL);
             if (cube3D != null) {
                 var viewport = cube3D.GetViewer().GetViewPort3D();
                 var model3DCollection = (((viewport.Children.First() as ModelVisual3D).Content) as Model3DGroup).Children;
                 foreach (var model3D in model3DCollection) {
-                    tmp = model3D.Transform as Transform3DGroup;
+                    volumeTransform = model3D.Transform as Transform3DGroup;
                 }
             }
 
@@ -762,12 +762,12 @@ namespace ViewerControlLayout.ViewModels {
                 _dispatcher.Invoke(() => {
                     foreach (var cell in (ViewerLayoutMgr.DisplayedCells)) {
                         if (cell.PlanTypeIns == DicomPlanes.PLANE_VOL) {
-                            if (tmp != null) {
+                            if (volumeTransform != null) {
                                 var viewport = cell.GetViewer().GetViewPort3D();
                                 var model3DCollection = (((viewport.Children.First() as ModelVisual3D).Content) as Model3DGroup).Children;
                                 foreach (var model3D in model3DCollection) {
-                                    model3D.Transform = tmp;
-                                    (cell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = tmp;
+                                    model3D.Transform = volumeTransform;
+                                    (cell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = volumeTransform;
                                 }
                             }
                         }
@@ -791,7 +791,7 @@ namespace ViewerControlLayout.ViewModels {
         /// pending scale to 1 so it is not applied twice.
         /// </summary>
         private void ScaleFuserCell() {
-            var ctMrSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(CurrentActiveScene);
+            var activeSceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(CurrentActiveScene);
             IEnumerable<FusionViewerCell> needResetCells;
             switch (SyncType) {
                 case SynchronizationType.MODE_PLANE:
@@ -803,7 +803,7 @@ namespace ViewerControlLayout.ViewModels {
                         var sceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(viewerCell.ActiveScene);
                         // Pure mode picks only cells that show the same imaging type as the active
                         // scene.
-                        if (LayoutInfoList[sceneCollectionIndex].Item2.Equals(LayoutInfoList[ctMrSceneCollectionIndex].Item2)) {
+                        if (LayoutInfoList[sceneCollectionIndex].Item2.Equals(LayoutInfoList[activeSceneIndex].Item2)) {
                             (needResetCells as List<FusionViewerCell>).Add(viewerCell);
                         }
                     }
@@ -834,7 +834,7 @@ namespace ViewerControlLayout.ViewModels {
         /// by the same pixel delta as the scene, and every pending delta is then cleared.
         /// </summary>
         private void PanFuserCell() {
-            var ctMrSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(CurrentActiveScene);
+            var activeSceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(CurrentActiveScene);
             IEnumerable<FusionViewerCell> needResetCells;
             switch (SyncType) {
                 case SynchronizationType.MODE_PLANE:
@@ -844,7 +844,7 @@ namespace ViewerControlLayout.ViewModels {
                     needResetCells = new List<FusionViewerCell>();
                     foreach (var viewerCell in ViewerLayoutMgr.DisplayedCells) {
                         var sceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(viewerCell.ActiveScene);
-                        if (LayoutInfoList[sceneCollectionIndex].Item2.Equals(LayoutInfoList[ctMrSceneCollectionIndex].Item2)) {
+                        if (LayoutInfoList[sceneCollectionIndex].Item2.Equals(LayoutInfoList[activeSceneIndex].Item2)) {
                             (needResetCells as List<FusionViewerCell>).Add(viewerCell);
                         }
                     }
@@ -918,7 +918,7 @@ namespace ViewerControlLayout.ViewModels {
 
                 _currentViewerCell = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.Host == (sender as Canvas));
                 if (_currentViewerCell != null) {
-                    currentInteractor = (_currentViewerCell.ViewerInteractors.GetCurrentInteractor());
+                    _savedInteractor = (_currentViewerCell.ViewerInteractors.GetCurrentInteractor());
                     _currentViewerCell.ViewerInteractors.SetCurrentInteractor(FusionInteractorMgr.InteractorType.IT_DEFAULT, _currentViewerCell.Host);
                 }
                 e.Handled = true;
@@ -938,11 +938,11 @@ namespace ViewerControlLayout.ViewModels {
 
             if (_currentViewerCell != null) {
                 foreach (var type in _currentViewerCell.ViewerInteractors.interactorDic) {
-                    if (type.Value == currentInteractor) {
-                        currentInteractor.WorkSpace_MouseLeftButtonUp(sender, e);
+                    if (type.Value == _savedInteractor) {
+                        _savedInteractor.WorkSpace_MouseLeftButtonUp(sender, e);
                         _currentViewerCell.ViewerInteractors.SetCurrentInteractor(type.Key, _currentViewerCell.Host);
                         _currentViewerCell = null;
-                        currentInteractor = null;
+                        _savedInteractor = null;
                     }
                 }
                 _currentViewerCell = null;
@@ -995,13 +995,13 @@ namespace ViewerControlLayout.ViewModels {
             if (_isLineHit && _currentViewerCell != null && _lineUnderMouse != null) {
                 var line = _lineUnderMouse;
                 var centerLines = _currentViewerCell.GetViewer().GetCenterLines();
-                var another = centerLines.First(l => !(l == line));
+                var otherLine = centerLines.First(l => !(l == line));
 
                 #region 获取相交点
-                Point another0 = new Point();
+                Point crossPoint = new Point();
                 VectorHelper.TryGetLineSegmentIntersection(new Point(line.X1, line.Y1), new Point(line.X2, line.Y2),
-                            new Point(another.X1, another.Y1), new Point(another.X2, another.Y2), out another0, false);
-                Vector center = new Vector(another0.X, another0.Y);
+                            new Point(otherLine.X1, otherLine.Y1), new Point(otherLine.X2, otherLine.Y2), out crossPoint, false);
+                Vector center = new Vector(crossPoint.X, crossPoint.Y);
                 #endregion 获取相交点
 
                 Point currentPt = e.GetPosition(sender as IInputElement);
@@ -1265,17 +1265,15 @@ namespace ViewerControlLayout.ViewModels {
             }
 
             var listTypes = new List<ImagingType>() { ImagingType.MR, ImagingType.CT, ImagingType.PT };
-            ImagingType pCurtType;
-            foreach (var item in listTypes) {
-                pCurtType = item;
+            foreach (var imagingType in listTypes) {
                 var tmpListCells = new List<FusionViewerCell>();
                 for (int i = 0; i < ViewerLayoutMgr.DisplayedCells.Count; i++) {
                     // Uses the cell index i as the LayoutInfoList index, so this relies on
                     // DisplayedCells being in layout order.
-                    if (LayoutInfoList[i].Item2 == pCurtType)
+                    if (LayoutInfoList[i].Item2 == imagingType)
                         tmpListCells.Add(ViewerLayoutMgr.DisplayedCells[i]);
                 }
-                var tmpArr = new FusionViewerCell[] { tmpListCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[0]), tmpListCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[1]) };
+                var orthoCells = new FusionViewerCell[] { tmpListCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[0]), tmpListCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[1]) };
                 var h = mWHR >= 1 ? 1 / mWHR : 1;
                 var w = h * mWHR;
                 var xOffset = (1 - w) / 2;
@@ -1286,33 +1284,33 @@ namespace ViewerControlLayout.ViewModels {
                 var tmpValY = (pNewInteractPoint.Y - yOffset) / h;
 
                 if (tmpValX >= 0 && tmpValX <= 1 && tmpValY >= 0 && tmpValY <= 1) {
-                    if (tmpArr[0] != null) {
+                    if (orthoCells[0] != null) {
                         // The horizontal line's Y picks the first plane's slice and the vertical
                         // line's X picks the second.
-                        var tmpImgSrc_0 = _fuser.GetPlaneImageSource(mOrthoPlanes[0], pCurtType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY), ERefreshType.ALL);
+                        var tmpImgSrc_0 = _fuser.GetPlaneImageSource(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY), ERefreshType.ALL);
                         //Roi Dataset
                         int width = 0, height = 0; double spacing = 0;
-                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[0], pCurtType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY), ref width, ref height, ref spacing);
-                        var viewSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(tmpArr[0].ActiveScene);
-                        UpdateRoiSceneAndReattach(tmpArr[0], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY));
+                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY), ref width, ref height, ref spacing);
+                        var viewSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(orthoCells[0].ActiveScene);
+                        UpdateRoiSceneAndReattach(orthoCells[0], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY));
                         Vector pLeftTop = new Vector(), pScale = new Vector();
-                        _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[0], pCurtType, ref pLeftTop, ref pScale);
-                        SceneExtension.UpdateFusionROIDataset(tmpArr[0].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(pCurtType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
-                        tmpArr[0].ActiveScene.DisplayImageSource(tmpImgSrc_0);
-                        tmpArr[0].ViewerControl.OnFusionViewRatioChangedCallback(1 - tmpValY);
+                        _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[0], imagingType, ref pLeftTop, ref pScale);
+                        SceneExtension.UpdateFusionROIDataset(orthoCells[0].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(imagingType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
+                        orthoCells[0].ActiveScene.DisplayImageSource(tmpImgSrc_0);
+                        orthoCells[0].ViewerControl.OnFusionViewRatioChangedCallback(1 - tmpValY);
                     }
-                    if (tmpArr[1] != null) {
-                        var tmpImgSrc_1 = _fuser.GetPlaneImageSource(mOrthoPlanes[1], pCurtType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX), ERefreshType.ALL);
+                    if (orthoCells[1] != null) {
+                        var tmpImgSrc_1 = _fuser.GetPlaneImageSource(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX), ERefreshType.ALL);
                         //Roi Dataset
                         int width = 0, height = 0; double spacing = 0;
-                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[1], pCurtType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX), ref width, ref height, ref spacing);
-                        var viewSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(tmpArr[1].ActiveScene);
-                        UpdateRoiSceneAndReattach(tmpArr[1], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX));
+                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX), ref width, ref height, ref spacing);
+                        var viewSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(orthoCells[1].ActiveScene);
+                        UpdateRoiSceneAndReattach(orthoCells[1], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX));
                         Vector pLeftTop = new Vector(), pScale = new Vector();
-                        _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[1], pCurtType, ref pLeftTop, ref pScale);
-                        SceneExtension.UpdateFusionROIDataset(tmpArr[1].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(pCurtType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
-                        tmpArr[1].ActiveScene.DisplayImageSource(tmpImgSrc_1);
-                        tmpArr[1].ViewerControl.OnFusionViewRatioChangedCallback(1 - tmpValX);
+                        _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[1], imagingType, ref pLeftTop, ref pScale);
+                        SceneExtension.UpdateFusionROIDataset(orthoCells[1].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(imagingType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
+                        orthoCells[1].ActiveScene.DisplayImageSource(tmpImgSrc_1);
+                        orthoCells[1].ViewerControl.OnFusionViewRatioChangedCallback(1 - tmpValX);
                     }
                 } else {
                     return false;
@@ -1426,8 +1424,8 @@ namespace ViewerControlLayout.ViewModels {
         /// </summary>
         public double GetDeltaRate() {
             if (ActiveViewerCell == null) return 0;
-            int ctMrSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(ActiveViewerCell.ActiveScene);
-            if (LayoutInfoList[ctMrSceneCollectionIndex].Item2 == ImagingType.PT) {
+            int activeSceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(ActiveViewerCell.ActiveScene);
+            if (LayoutInfoList[activeSceneIndex].Item2 == ImagingType.PT) {
                 return 10;
             } else {
                 return 1;
