@@ -51,16 +51,16 @@ namespace ViewerControlLayout
         {
             // Only the level change is used; it is scaled by 1/65535, so a level change of 655.35
             // gives a delta of 0.01.
-            float deltaWW = (float)(_windowLevel - windowLevel) / 65535.0f;
+            float deltaWL = (float)(_windowLevel - windowLevel) / 65535.0f;
 
             if (_tffP != null)
             {
                 // Element 0 holds the point count; entries at odd indices 1,3,5... are shifted by
                 // twice the delta, and key-1 of them are adjusted.
-                float key = _tffP[0];
-                for (int i = 0; i < key - 1; i++)
+                float pointCount = _tffP[0];
+                for (int i = 0; i < pointCount - 1; i++)
                 {
-                    _tffP[1 + 2 * i] -= deltaWW * 2;
+                    _tffP[1 + 2 * i] -= deltaWL * 2;
                 }
             }
 

@@ -29,7 +29,7 @@ namespace ViewerControlLayout
             _ssdImage = new FusionSsdVolume(volume, frameWidth, frameHeight);
         }
 
-        private Volume3DType vr_type = Volume3DType.MIP;
+        private Volume3DType _volume3DType = Volume3DType.MIP;
 
         private IVolume _image3D = null;
 
@@ -40,8 +40,8 @@ namespace ViewerControlLayout
         /// <returns></returns>
         public FusionIVolume Change3DType(Volume3DType vrType)
         {
-            vr_type = vrType;
-            switch (vr_type)
+            _volume3DType = vrType;
+            switch (_volume3DType)
             {
                 case Volume3DType.VRT:
                     return _vrtImage;
