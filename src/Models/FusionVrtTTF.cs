@@ -49,13 +49,13 @@ namespace ViewerControlLayout.Models
                 ttfp2.Add(_ttfp[n0]);
                 for (int i = 0; i < _ttfp[n0]; i++)
                 {
-                    var HSV = HSVColor.FromColor(GetRGBAColor(i));
+                    var hsv = HSVColor.FromColor(GetRGBAColor(i));
                     // Hue, saturation and value are scaled to 0-1, e.g. hue 180 becomes 0.5.
-                    ttfp2.Add((float)(HSV.Hue / 360.0));
-                    ttfp2.Add((float)(HSV.Saturation / 100.0));
-                    ttfp2.Add((float)(HSV.Value / 100.0));
+                    ttfp2.Add((float)(hsv.Hue / 360.0));
+                    ttfp2.Add((float)(hsv.Saturation / 100.0));
+                    ttfp2.Add((float)(hsv.Value / 100.0));
                     // i*5+5+n0 is the position slot of colour i, e.g. i=0, n0=7 gives index 12.
-                    ttfp2.Add((float)(_ttfp[i * 5 + 5 + n0] - 32768));
+                    ttfp2.Add(_ttfp[i * 5 + 5 + n0] - 32768);
                 }
                 return ttfp2;
             }
@@ -173,19 +173,19 @@ namespace ViewerControlLayout.Models
             using var fsread = new FileStream(filename, FileMode.Open, FileAccess.Read);
             var binRead = new BinaryReader(fsread);
 
-            float ftmp = binRead.ReadSingle();
-            ttfp.Add(ftmp);
+            float count = binRead.ReadSingle();
+            ttfp.Add(count);
             int n = (int)ttfp[0];
             for (int i = 0; i < n; i++)
             {
-                float testp1 = binRead.ReadSingle();
-                float testp2 = binRead.ReadSingle();
-                ttfp.Add(testp1);
-                ttfp.Add(testp2);
+                float pointY = binRead.ReadSingle();
+                float pointX = binRead.ReadSingle();
+                ttfp.Add(pointY);
+                ttfp.Add(pointX);
             }
 
-            ftmp = binRead.ReadSingle();
-            ttfp.Add(ftmp);
+            count = binRead.ReadSingle();
+            ttfp.Add(count);
             int m = (int)ttfp[n * 2 + 1];
             for (int i = 0; i < m; i++)
             {
