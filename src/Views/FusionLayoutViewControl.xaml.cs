@@ -55,9 +55,9 @@ namespace ViewerControlLayout.Views
             // Uses only the explicit Width and Height, takes no scrollbar width off and leaves 4
             // pixels less per cell. Both must be set or the result is NaN. Example: 800 by 600
             // with 2 by 2 gives 396 by 296.
-            double with = (this.Width) / column - 4;
+            double width = (this.Width) / column - 4;
             double height = (this.Height) / row - 4;
-            return new Size(with, height);
+            return new Size(width, height);
         }
         /// <summary>
         /// 重置布局

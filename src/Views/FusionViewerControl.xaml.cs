@@ -206,19 +206,19 @@ namespace ViewerControlLayout.Views
         {
             // Only the Axial plane hides the slice value, slice thickness and recon FOV text; the
             // instance number is hidden on every plane.
-            var tb = VisualUtilities.FindVisualChildren<MTextBlock>(this);
-            foreach (var t in tb)
+            var textBlocks = VisualUtilities.FindVisualChildren<MTextBlock>(this);
+            foreach (var textBlock in textBlocks)
             {
-                if (t.Name == "instcanceNumber")
+                if (textBlock.Name == "instcanceNumber")
                 {
-                    t.Visibility = Visibility.Hidden;
+                    textBlock.Visibility = Visibility.Hidden;
                 }
-                t.IsHitTestVisible = false;
+                textBlock.IsHitTestVisible = false;
                 if (planeType == DicomPlanes.Axial)
                 {
-                    if ((t.Name == "sliceValue" || t.Name == "sliceThickness") || (t.Name == "reconFOV"))
+                    if ((textBlock.Name == "sliceValue" || textBlock.Name == "sliceThickness") || (textBlock.Name == "reconFOV"))
                     {
-                        t.Visibility = Visibility.Hidden;
+                        textBlock.Visibility = Visibility.Hidden;
                     }
                 }
             }
@@ -254,14 +254,14 @@ namespace ViewerControlLayout.Views
             if (ContainsCornerInfoView())
             {
                 FusionDicomInformationView pDicomInfoView = GetDicomInfoView();
-                ViewModels.FusionDicomInformationViewModel pCornerInfomationViewModel
+                ViewModels.FusionDicomInformationViewModel cornerInfoViewModel
                     = pDicomInfoView.DataContext as ViewModels.FusionDicomInformationViewModel;
-                if (pCornerInfomationViewModel != null)
+                if (cornerInfoViewModel != null)
                 {
                     // The window values are truncated toward zero for display, e.g. 399.8 shows as
                     // 399.
-                    pCornerInfomationViewModel.TextWLValue = (int)wl;
-                    pCornerInfomationViewModel.TextWWValue = (int)ww;
+                    cornerInfoViewModel.TextWLValue = (int)wl;
+                    cornerInfoViewModel.TextWWValue = (int)ww;
                 }
             }
         }
