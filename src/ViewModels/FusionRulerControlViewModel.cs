@@ -105,12 +105,11 @@ namespace ViewerControlLayout.ViewModels
             {
                 return;
             }
-            double PixelFinal = 0;
             DicomImageDto imageDto = imageScene.GetOriginalImageDto();
-            PixelFinal = imageDto.PixelSpacingRow;
+            double pixelSpacing = imageDto.PixelSpacingRow;
             // The row pixel spacing is divided by the scene ratio and multiplied by the parent
             // scale. For example, spacing 0.5, Ratio 2 and Scale 1 give 0.25.
-            PixelLength = PixelFinal / imageScene.Ratio * imageScene.Parent.Scale;
+            PixelLength = pixelSpacing / imageScene.Ratio * imageScene.Parent.Scale;
         }
         /// <summary>
         /// 调整控件同时调整控件字体大小
