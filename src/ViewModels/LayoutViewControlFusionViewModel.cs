@@ -225,8 +225,8 @@ namespace ViewerControlLayout.ViewModels {
         /// saved.
         /// </summary>
         public void ChangeVolumeType(Volume3DType oldVT, Volume3DType newVT) {
-            FusionViewerCell tmpCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
-            if (tmpCell == null) {
+            FusionViewerCell volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
+            if (volumeCell == null) {
                 var custMsgBox = new CustomMessageBox();
                 custMsgBox.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("NullCell3DKey").ToString(), TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
@@ -234,7 +234,7 @@ namespace ViewerControlLayout.ViewModels {
 
             // Assumes the first child of the viewport is a ModelVisual3D whose content is a
             // Model3DGroup. Any other shape throws a NullReferenceException.
-            var viewPort = tmpCell.GetViewer().GetViewPort3D();
+            var viewPort = volumeCell.GetViewer().GetViewPort3D();
             //MIP和MIP(Transparent)是共用的一套数据，无需区分
             var visual3DModel = (((viewPort.Children.First() as ModelVisual3D).Content) as Model3DGroup).Children;
 
@@ -269,19 +269,19 @@ namespace ViewerControlLayout.ViewModels {
                 }
             }
 
-            if (tmpCell != null) {
+            if (volumeCell != null) {
                 if (_cameraTransform.Keys.Contains(newVT)) {
                     foreach (var item in visual3DModel) {
                         // The 3D interactor is handed the same group object as the model, so later
                         // rotations by the interactor act on what is shown.
                         item.Transform = _cameraTransform[newVT];
-                        (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = _cameraTransform[newVT];
+                        (volumeCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = _cameraTransform[newVT];
                     }
                 } else {
                     var group = new Transform3DGroup();
                     foreach (var item in visual3DModel) {
                         item.Transform = group;
-                        (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = group;
+                        (volumeCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = group;
                     }
                 }
             }
@@ -480,9 +480,9 @@ namespace ViewerControlLayout.ViewModels {
         /// </summary>
         public void RefreshVolume() {
             try {
-                var tmpCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
-                if (tmpCell != null && tmpCell.ActiveScene != null) {
-                    _image3D.Render(tmpCell);
+                var volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
+                if (volumeCell != null && volumeCell.ActiveScene != null) {
+                    _image3D.Render(volumeCell);
                 }
             } catch (Exception ex) {
                 LogManager.GetLogger("Fusion").Error(ex.ToString());
@@ -1006,8 +1006,8 @@ namespace ViewerControlLayout.ViewModels {
 
                 Point currentPt = e.GetPosition(sender as IInputElement);
                 if (_lineStatus == CrossStatus.Rotate) {
-                    var hitScene = (ViewerLayoutMgr.DisplayedCells.FirstOrDefault().ActiveScene.SceneObjList.Last(i => i is FusionSceneImg));
-                    Vector origin = new Vector(hitScene.X + hitScene.Width * 0.5, hitScene.Y + hitScene.Height * 0.5);
+                    var sceneImg = (ViewerLayoutMgr.DisplayedCells.FirstOrDefault().ActiveScene.SceneObjList.Last(i => i is FusionSceneImg));
+                    Vector origin = new Vector(sceneImg.X + sceneImg.Width * 0.5, sceneImg.Y + sceneImg.Height * 0.5);
                     double clockWise = VectorHelper.IsClockWise(origin, _mouseDownPosition - new Point(0, 0), currentPt - new Point(0, 0));
 
                     RotateCellCenterLine(_currentViewerCell, clockWise);
@@ -1266,51 +1266,51 @@ namespace ViewerControlLayout.ViewModels {
 
             var listTypes = new List<ImagingType>() { ImagingType.MR, ImagingType.CT, ImagingType.PT };
             foreach (var imagingType in listTypes) {
-                var tmpListCells = new List<FusionViewerCell>();
+                var typeCells = new List<FusionViewerCell>();
                 for (int i = 0; i < ViewerLayoutMgr.DisplayedCells.Count; i++) {
                     // Uses the cell index i as the LayoutInfoList index, so this relies on
                     // DisplayedCells being in layout order.
                     if (LayoutInfoList[i].Item2 == imagingType)
-                        tmpListCells.Add(ViewerLayoutMgr.DisplayedCells[i]);
+                        typeCells.Add(ViewerLayoutMgr.DisplayedCells[i]);
                 }
-                var orthoCells = new FusionViewerCell[] { tmpListCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[0]), tmpListCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[1]) };
+                var orthoCells = new FusionViewerCell[] { typeCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[0]), typeCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[1]) };
                 var h = mWHR >= 1 ? 1 / mWHR : 1;
                 var w = h * mWHR;
                 var xOffset = (1 - w) / 2;
                 var yOffset = (1 - h) / 2;
                 // Undoes the aspect fit of GetPositionLinesInPlane. Example: ratio 2 gives h=0.5
                 // and yOffset=0.25, so a Y of 0.45 maps to 0.4.
-                var tmpValX = (pNewInteractPoint.X - xOffset) / w;
-                var tmpValY = (pNewInteractPoint.Y - yOffset) / h;
+                var relativeX = (pNewInteractPoint.X - xOffset) / w;
+                var relativeY = (pNewInteractPoint.Y - yOffset) / h;
 
-                if (tmpValX >= 0 && tmpValX <= 1 && tmpValY >= 0 && tmpValY <= 1) {
+                if (relativeX >= 0 && relativeX <= 1 && relativeY >= 0 && relativeY <= 1) {
                     if (orthoCells[0] != null) {
                         // The horizontal line's Y picks the first plane's slice and the vertical
                         // line's X picks the second.
-                        var tmpImgSrc_0 = _fuser.GetPlaneImageSource(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY), ERefreshType.ALL);
+                        var tmpImgSrc_0 = _fuser.GetPlaneImageSource(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], relativeY), ERefreshType.ALL);
                         //Roi Dataset
                         int width = 0, height = 0; double spacing = 0;
-                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY), ref width, ref height, ref spacing);
+                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], relativeY), ref width, ref height, ref spacing);
                         var viewSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(orthoCells[0].ActiveScene);
-                        UpdateRoiSceneAndReattach(orthoCells[0], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY));
+                        UpdateRoiSceneAndReattach(orthoCells[0], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], relativeY));
                         Vector pLeftTop = new Vector(), pScale = new Vector();
                         _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[0], imagingType, ref pLeftTop, ref pScale);
                         SceneExtension.UpdateFusionROIDataset(orthoCells[0].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(imagingType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
                         orthoCells[0].ActiveScene.DisplayImageSource(tmpImgSrc_0);
-                        orthoCells[0].ViewerControl.OnFusionViewRatioChangedCallback(1 - tmpValY);
+                        orthoCells[0].ViewerControl.OnFusionViewRatioChangedCallback(1 - relativeY);
                     }
                     if (orthoCells[1] != null) {
-                        var tmpImgSrc_1 = _fuser.GetPlaneImageSource(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX), ERefreshType.ALL);
+                        var tmpImgSrc_1 = _fuser.GetPlaneImageSource(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], relativeX), ERefreshType.ALL);
                         //Roi Dataset
                         int width = 0, height = 0; double spacing = 0;
-                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX), ref width, ref height, ref spacing);
+                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], relativeX), ref width, ref height, ref spacing);
                         var viewSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(orthoCells[1].ActiveScene);
-                        UpdateRoiSceneAndReattach(orthoCells[1], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX));
+                        UpdateRoiSceneAndReattach(orthoCells[1], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], relativeX));
                         Vector pLeftTop = new Vector(), pScale = new Vector();
                         _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[1], imagingType, ref pLeftTop, ref pScale);
                         SceneExtension.UpdateFusionROIDataset(orthoCells[1].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(imagingType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
                         orthoCells[1].ActiveScene.DisplayImageSource(tmpImgSrc_1);
-                        orthoCells[1].ViewerControl.OnFusionViewRatioChangedCallback(1 - tmpValX);
+                        orthoCells[1].ViewerControl.OnFusionViewRatioChangedCallback(1 - relativeX);
                     }
                 } else {
                     return false;
@@ -1371,20 +1371,20 @@ namespace ViewerControlLayout.ViewModels {
 
             if (LayoutInfoList.Any(x => x.Item3 == DicomPlanes.PLANE_VOL) && _cell3DModality == VolumeModality.PT) {
                 if (_fuser.SetSuvRange(pFinalLow, pFinalHigh)) {
-                    var tmpCell = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(x => x.PlanTypeIns == DicomPlanes.PLANE_VOL);
-                    if (tmpCell == null) return;
+                    var volumeCell = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(x => x.PlanTypeIns == DicomPlanes.PLANE_VOL);
+                    if (volumeCell == null) return;
 
                     double mWinWidth = 0, mWinLevel = 0;
                     FuseStatics.CalculatePETWindowingPixel(_fuser.gpFirstSliceInfo, pFinalLow, pFinalHigh, ref mWinWidth, ref mWinLevel);
                     _image3D.ApplyWindowing(mWinWidth, mWinLevel);
 
-                    if (tmpCell.ActiveScene != null) {
-                        tmpCell.ActiveScene.WindowWidth = mWinWidth;
-                        tmpCell.ActiveScene.WindowLevel = mWinLevel;
+                    if (volumeCell.ActiveScene != null) {
+                        volumeCell.ActiveScene.WindowWidth = mWinWidth;
+                        volumeCell.ActiveScene.WindowLevel = mWinLevel;
                     }
-                    _image3D.Render(tmpCell);
+                    _image3D.Render(volumeCell);
 
-                    tmpCell?.GetViewer()?.UpdateWWWL(mWinWidth, mWinLevel);
+                    volumeCell?.GetViewer()?.UpdateWWWL(mWinWidth, mWinLevel);
                 }
             }
         }
@@ -1701,15 +1701,15 @@ namespace ViewerControlLayout.ViewModels {
             if (_VolumeSpinTimer != null && _VolumeSpinTimer.IsEnabled) return false;
 
             _isSpinChecked = true;
-            FusionViewerCell tmpCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
-            if (tmpCell == null) {
+            FusionViewerCell volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
+            if (volumeCell == null) {
                 var custMsgBox = new CustomMessageBox();
                 custMsgBox.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("NullCell3DKey").ToString(), TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return false;
             }
-            if (tmpCell.ActiveScene != null) {
-                ww = tmpCell.ActiveScene.WindowWidth;
-                wl = tmpCell.ActiveScene.WindowLevel;
+            if (volumeCell.ActiveScene != null) {
+                ww = volumeCell.ActiveScene.WindowWidth;
+                wl = volumeCell.ActiveScene.WindowLevel;
                 ProgressBarView barView = new ProgressBarView();
                 barView.Owner = Application.Current.MainWindow;
                 barView.WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -1724,9 +1724,9 @@ namespace ViewerControlLayout.ViewModels {
                     // angle, so after 120 steps it is back to where it started.
                     var currentAngle = 2 * Math.PI / 120; //360度对应于2π
                     _image3D?.Rotate((float)(Math.Cos(currentAngle)), 0, (float)(Math.Sin(currentAngle)), 0, 0, 1, 0, 0, -1.0f * (float)(Math.Sin(currentAngle)), 0, (float)(Math.Cos(currentAngle)), 0, 0, 0, 0, 1);
-                    _image3D?.Render(tmpCell);
+                    _image3D?.Render(volumeCell);
                     // Cloned because the control's source is overwritten on the next render.
-                    tmpImgSrcArr[i] = tmpCell.ActiveScene.GetSceneImage().GetUserControl().Source.Clone();
+                    tmpImgSrcArr[i] = volumeCell.ActiveScene.GetSceneImage().GetUserControl().Source.Clone();
                     barView.progressBar.Value = i;
                     ProcessEvents();
                 }
@@ -1734,9 +1734,9 @@ namespace ViewerControlLayout.ViewModels {
                 barView.Close();
                 uint index = 0;
                 _VolumeSpinTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(50), DispatcherPriority.Render, (s, e) => {
-                    tmpCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
-                    if (tmpCell == null) return;
-                    var tmpScene = tmpCell.ActiveScene;
+                    volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
+                    if (volumeCell == null) return;
+                    var tmpScene = volumeCell.ActiveScene;
                     if (tmpScene == null) return;
                     tmpScene.DisplayImageSource((BitmapSource)tmpImgSrcArr[index++]);
                     // Keeps the index in the range 0 to 119, so playback loops.
@@ -1753,11 +1753,11 @@ namespace ViewerControlLayout.ViewModels {
         public void VolumeSpinStop() {
             _isSpinChecked = false;
             _VolumeSpinTimer?.Stop();
-            FusionViewerCell tmpCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
-            if (tmpCell != null && tmpCell.ActiveScene != null) {
-                tmpCell.ActiveScene.WindowWidth = ww;
-                tmpCell.ActiveScene.WindowLevel = wl;
-                _image3D?.Render(tmpCell);
+            FusionViewerCell volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
+            if (volumeCell != null && volumeCell.ActiveScene != null) {
+                volumeCell.ActiveScene.WindowWidth = ww;
+                volumeCell.ActiveScene.WindowLevel = wl;
+                _image3D?.Render(volumeCell);
             }
         }
     }
