@@ -160,10 +160,10 @@ namespace ViewerControlLayout
             imageData = new byte[pixelCount * 3];
             for (int i = 0; i < pixelCount; i++)
             {
-                int colOut = i * 4;
-                imageData[i * 3] = _pixelData[colOut + 2];
-                imageData[i * 3 + 1] = _pixelData[colOut + 1];
-                imageData[i * 3 + 2] = _pixelData[colOut + 0];
+                int bgraIndex = i * 4;
+                imageData[i * 3] = _pixelData[bgraIndex + 2];
+                imageData[i * 3 + 1] = _pixelData[bgraIndex + 1];
+                imageData[i * 3 + 2] = _pixelData[bgraIndex + 0];
             }
         }
 

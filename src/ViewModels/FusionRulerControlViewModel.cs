@@ -97,19 +97,19 @@ namespace ViewerControlLayout.ViewModels
         /// <summary>
         /// 获取像素信息并显示
         /// </summary>
-        /// <param name="imageScene"></param>
-        public void SetPixelLength(FusionSceneImg imageScene)
+        /// <param name="sceneImg"></param>
+        public void SetPixelLength(FusionSceneImg sceneImg)
         {
             // A null scene leaves the previous PixelLength unchanged.
-            if (imageScene == null)
+            if (sceneImg == null)
             {
                 return;
             }
-            DicomImageDto imageDto = imageScene.GetOriginalImageDto();
+            DicomImageDto imageDto = sceneImg.GetOriginalImageDto();
             double pixelSpacing = imageDto.PixelSpacingRow;
             // The row pixel spacing is divided by the scene ratio and multiplied by the parent
             // scale. For example, spacing 0.5, Ratio 2 and Scale 1 give 0.25.
-            PixelLength = pixelSpacing / imageScene.Ratio * imageScene.Parent.Scale;
+            PixelLength = pixelSpacing / sceneImg.Ratio * sceneImg.Parent.Scale;
         }
         /// <summary>
         /// 调整控件同时调整控件字体大小
