@@ -671,9 +671,9 @@ namespace ViewerControlLayout.ViewModels {
         /// </summary>
         public void ChangeCell(FusionViewerCell aCell) {
             Transform3DGroup volumeTransform = null;
-            var cube3D = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.PlanTypeIns == DicomPlanes.PLANE_VOL);
-            if (cube3D != null) {
-                var viewport = cube3D.GetViewer().GetViewPort3D();
+            var volumeCell = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.PlanTypeIns == DicomPlanes.PLANE_VOL);
+            if (volumeCell != null) {
+                var viewport = volumeCell.GetViewer().GetViewPort3D();
                 var model3DCollection = (((viewport.Children.First() as ModelVisual3D).Content) as Model3DGroup).Children;
                 foreach (var model3D in model3DCollection) {
                     volumeTransform = model3D.Transform as Transform3DGroup;
@@ -731,22 +731,22 @@ namespace ViewerControlLayout.ViewModels {
             _fuser?.GetCurrentSuvRange(ref mLow, ref mHigh);
             UpdateFuserCellsBySuvRange(mLow, mHigh);
 
-            double cWinWidth = 1200, cWinLevel = 500;
+            double winWidth = 1200, winLevel = 500;
             // Relies on ActiveViewerCell's scene being in SceneCollection. The index from IndexOf
             // is used as the LayoutInfoList index.
             int sceneCollectionIndexOfActiveViewerCell = ViewerSceneMgr.SceneCollection.IndexOf(ActiveViewerCell.ActiveScene);
             if (ActiveViewerCell.PlanTypeIns != DicomPlanes.PLANE_VOL) {
                 if (LayoutInfoList[sceneCollectionIndexOfActiveViewerCell].Item2 == ImagingType.PT) {
-                    _fuser.GetCurrentWWWLofPT(ref cWinLevel, ref cWinWidth);
+                    _fuser.GetCurrentWWWLofPT(ref winLevel, ref winWidth);
                 } else {
-                    _fuser.GetCurrentWWWLofCT(ref cWinLevel, ref cWinWidth);
+                    _fuser.GetCurrentWWWLofCT(ref winLevel, ref winWidth);
                 }
             } else {
                 var vm = ActiveViewerCell.GetViewer().GetDicomInfoView().DataContext as FusionDicomInformationViewModel;
-                cWinLevel = vm.TextWLValue;
-                cWinWidth = vm.TextWWValue;
+                winLevel = vm.TextWLValue;
+                winWidth = vm.TextWWValue;
             }
-            UpdateFuserCellsByWWWL(cWinLevel, cWinWidth);
+            UpdateFuserCellsByWWWL(winLevel, winWidth);
 
             PanFuserCell();
             ScaleFuserCell();
