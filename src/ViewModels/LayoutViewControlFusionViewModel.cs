@@ -86,7 +86,7 @@ namespace ViewerControlLayout.ViewModels {
 
         #region 控制类变量
         private Line _lineUnderMouse = null;
-        private Interactors.FusionInteractor currentInteractor = null;
+        private Interactors.FusionInteractor _savedInteractor = null;
         private FusionViewerCell _currentViewerCell = null;
         private bool _isLineHit = false;
         private Visibility _centerLinesVisibility = Visibility.Visible;
@@ -131,10 +131,10 @@ namespace ViewerControlLayout.ViewModels {
             if (LayoutInfoList == null) LayoutInfoList = new List<Tuple<int, ImagingType, DicomPlanes>>();
             LayoutInfoList.Clear();
 
-            int tmp1, tmp2;
-            FusionLayoutLUT.FetchLayoutRank(CurrentLayout, out tmp1, out tmp2);
-            Row = tmp1;
-            Column = tmp2;
+            int rowCount, columnCount;
+            FusionLayoutLUT.FetchLayoutRank(CurrentLayout, out rowCount, out columnCount);
+            Row = rowCount;
+            Column = columnCount;
 
             var layoutLut = FusionLayoutLUT.GetLayoutLut(CurrentLayout);
             int totalCnt = 0;
@@ -225,8 +225,8 @@ namespace ViewerControlLayout.ViewModels {
         /// saved.
         /// </summary>
         public void ChangeVolumeType(Volume3DType oldVT, Volume3DType newVT) {
-            FusionViewerCell tmpCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
-            if (tmpCell == null) {
+            FusionViewerCell volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
+            if (volumeCell == null) {
                 var custMsgBox = new CustomMessageBox();
                 custMsgBox.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("NullCell3DKey").ToString(), TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
@@ -234,7 +234,7 @@ namespace ViewerControlLayout.ViewModels {
 
             // Assumes the first child of the viewport is a ModelVisual3D whose content is a
             // Model3DGroup. Any other shape throws a NullReferenceException.
-            var viewPort = tmpCell.GetViewer().GetViewPort3D();
+            var viewPort = volumeCell.GetViewer().GetViewPort3D();
             //MIP和MIP(Transparent)是共用的一套数据，无需区分
             var visual3DModel = (((viewPort.Children.First() as ModelVisual3D).Content) as Model3DGroup).Children;
 
@@ -269,19 +269,19 @@ namespace ViewerControlLayout.ViewModels {
                 }
             }
 
-            if (tmpCell != null) {
+            if (volumeCell != null) {
                 if (_cameraTransform.Keys.Contains(newVT)) {
                     foreach (var item in visual3DModel) {
                         // The 3D interactor is handed the same group object as the model, so later
                         // rotations by the interactor act on what is shown.
                         item.Transform = _cameraTransform[newVT];
-                        (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).tranformGroup = _cameraTransform[newVT];
+                        (volumeCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = _cameraTransform[newVT];
                     }
                 } else {
                     var group = new Transform3DGroup();
                     foreach (var item in visual3DModel) {
                         item.Transform = group;
-                        (tmpCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).tranformGroup = group;
+                        (volumeCell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = group;
                     }
                 }
             }
@@ -308,15 +308,15 @@ namespace ViewerControlLayout.ViewModels {
                 var ptDicoms = (ViewerSceneMgr.GetSeriesDicoms(SelectedPTSeriesInstanceUID)).Select(item => item.Dataset).ToList();
                 if (ptDicoms.Count >= BaseSettings.MinImageCountToShow3D) //图像帧数小于设定阈值，那么此cine暂时不响应3D变换
                 {
-                    var item0 = LayoutInfoList.FirstOrDefault(x => x.Item3 == DicomPlanes.PLANE_VOL);
-                    if (item0 != null) {
+                    var volumeCellInfo = LayoutInfoList.FirstOrDefault(x => x.Item3 == DicomPlanes.PLANE_VOL);
+                    if (volumeCellInfo != null) {
                         // The modality of the volume comes from the layout's volume cell when
                         // there is one. Any type other than MR, CT included, counts as PT here.
-                        _cell3DModality = item0.Item2 == ImagingType.MR ? FusionSubstrate.Models.VolumeModality.MR : FusionSubstrate.Models.VolumeModality.PT;
+                        _cell3DModality = volumeCellInfo.Item2 == ImagingType.MR ? FusionSubstrate.Models.VolumeModality.MR : FusionSubstrate.Models.VolumeModality.PT;
                     }
 
-                    string oralSeriesUID = _cell3DModality == VolumeModality.PT ? SelectedPTSeriesInstanceUID : SelectedCTSeriesInstanceUID;
-                    var ctPtVol = new Volume(ViewerSceneMgr.GetSeriesDicoms(oralSeriesUID).Select(item => item.Dataset).ToList());
+                    string volumeSeriesUID = _cell3DModality == VolumeModality.PT ? SelectedPTSeriesInstanceUID : SelectedCTSeriesInstanceUID;
+                    var ctPtVol = new Volume(ViewerSceneMgr.GetSeriesDicoms(volumeSeriesUID).Select(item => item.Dataset).ToList());
                     List<DicomDataset> ctList, ptList;
                     try {
                         // Sorted by slice location before fusing. If any slice location fails to
@@ -436,16 +436,16 @@ namespace ViewerControlLayout.ViewModels {
                                     // The volume cell gets the CT window unless it shows PT. For
                                     // PT the window is worked out from the SUV range, again in
                                     // width, level order.
-                                    var mSVal = cWinLevel;
-                                    var mSVal2 = cWinWidth;
+                                    var volumeWinLevel = cWinLevel;
+                                    var volumeWinWidth = cWinWidth;
                                     if (_cell3DModality == VolumeModality.PT) {
-                                        FuseStatics.CalculatePETWindowingPixel(_fuser.gpFirstSliceInfo, mLow, mHigh, ref mSVal2, ref mSVal);
+                                        FuseStatics.CalculatePETWindowingPixel(_fuser.gpFirstSliceInfo, mLow, mHigh, ref volumeWinWidth, ref volumeWinLevel);
                                     }
-                                    _image3D.ApplyWindowing(mSVal2, mSVal);
-                                    cell.ActiveScene.WindowWidth = mSVal2;
-                                    cell.ActiveScene.WindowLevel = mSVal;
+                                    _image3D.ApplyWindowing(volumeWinWidth, volumeWinLevel);
+                                    cell.ActiveScene.WindowWidth = volumeWinWidth;
+                                    cell.ActiveScene.WindowLevel = volumeWinLevel;
                                     _image3D.Render(cell);
-                                    cell.GetViewer()?.UpdateWWWL(mSVal2, mSVal);
+                                    cell.GetViewer()?.UpdateWWWL(volumeWinWidth, volumeWinLevel);
                                     // The slider drives the isosurface value, but only while the
                                     // volume is a FusionSsdVolume.
                                     cell.GetViewer().GetSlider().ValueChanged -= SsdSlider_ValueChanged;
@@ -480,9 +480,9 @@ namespace ViewerControlLayout.ViewModels {
         /// </summary>
         public void RefreshVolume() {
             try {
-                var tmpCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
-                if (tmpCell != null && tmpCell.ActiveScene != null) {
-                    _image3D.Render(tmpCell);
+                var volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
+                if (volumeCell != null && volumeCell.ActiveScene != null) {
+                    _image3D.Render(volumeCell);
                 }
             } catch (Exception ex) {
                 LogManager.GetLogger("Fusion").Error(ex.ToString());
@@ -670,13 +670,13 @@ namespace ViewerControlLayout.ViewModels {
         /// throws the old controls away.
         /// </summary>
         public void ChangeCell(FusionViewerCell aCell) {
-            Transform3DGroup tmp = null;
-            var cube3D = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.PlanTypeIns == DicomPlanes.PLANE_VOL);
-            if (cube3D != null) {
-                var viewport = cube3D.GetViewer().GetViewPort3D();
+            Transform3DGroup volumeTransform = null;
+            var volumeCell = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.PlanTypeIns == DicomPlanes.PLANE_VOL);
+            if (volumeCell != null) {
+                var viewport = volumeCell.GetViewer().GetViewPort3D();
                 var model3DCollection = (((viewport.Children.First() as ModelVisual3D).Content) as Model3DGroup).Children;
                 foreach (var model3D in model3DCollection) {
-                    tmp = model3D.Transform as Transform3DGroup;
+                    volumeTransform = model3D.Transform as Transform3DGroup;
                 }
             }
 
@@ -731,22 +731,22 @@ namespace ViewerControlLayout.ViewModels {
             _fuser?.GetCurrentSuvRange(ref mLow, ref mHigh);
             UpdateFuserCellsBySuvRange(mLow, mHigh);
 
-            double cWinWidth = 1200, cWinLevel = 500;
+            double winWidth = 1200, winLevel = 500;
             // Relies on ActiveViewerCell's scene being in SceneCollection. The index from IndexOf
             // is used as the LayoutInfoList index.
             int sceneCollectionIndexOfActiveViewerCell = ViewerSceneMgr.SceneCollection.IndexOf(ActiveViewerCell.ActiveScene);
             if (ActiveViewerCell.PlanTypeIns != DicomPlanes.PLANE_VOL) {
                 if (LayoutInfoList[sceneCollectionIndexOfActiveViewerCell].Item2 == ImagingType.PT) {
-                    _fuser.GetCurrentWWWLofPT(ref cWinLevel, ref cWinWidth);
+                    _fuser.GetCurrentWWWLofPT(ref winLevel, ref winWidth);
                 } else {
-                    _fuser.GetCurrentWWWLofCT(ref cWinLevel, ref cWinWidth);
+                    _fuser.GetCurrentWWWLofCT(ref winLevel, ref winWidth);
                 }
             } else {
                 var vm = ActiveViewerCell.GetViewer().GetDicomInfoView().DataContext as FusionDicomInformationViewModel;
-                cWinLevel = vm.TextWLValue;
-                cWinWidth = vm.TextWWValue;
+                winLevel = vm.TextWLValue;
+                winWidth = vm.TextWWValue;
             }
-            UpdateFuserCellsByWWWL(cWinLevel, cWinWidth);
+            UpdateFuserCellsByWWWL(winLevel, winWidth);
 
             PanFuserCell();
             ScaleFuserCell();
@@ -762,12 +762,12 @@ namespace ViewerControlLayout.ViewModels {
                 _dispatcher.Invoke(() => {
                     foreach (var cell in (ViewerLayoutMgr.DisplayedCells)) {
                         if (cell.PlanTypeIns == DicomPlanes.PLANE_VOL) {
-                            if (tmp != null) {
+                            if (volumeTransform != null) {
                                 var viewport = cell.GetViewer().GetViewPort3D();
                                 var model3DCollection = (((viewport.Children.First() as ModelVisual3D).Content) as Model3DGroup).Children;
                                 foreach (var model3D in model3DCollection) {
-                                    model3D.Transform = tmp;
-                                    (cell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).tranformGroup = tmp;
+                                    model3D.Transform = volumeTransform;
+                                    (cell.ViewerInteractors.interactorDic[FusionInteractorMgr.InteractorType.IT_3D] as Fusion3DInteractor).transformGroup = volumeTransform;
                                 }
                             }
                         }
@@ -791,7 +791,7 @@ namespace ViewerControlLayout.ViewModels {
         /// pending scale to 1 so it is not applied twice.
         /// </summary>
         private void ScaleFuserCell() {
-            var ctMrSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(CurrentActiveScene);
+            var activeSceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(CurrentActiveScene);
             IEnumerable<FusionViewerCell> needResetCells;
             switch (SyncType) {
                 case SynchronizationType.MODE_PLANE:
@@ -803,7 +803,7 @@ namespace ViewerControlLayout.ViewModels {
                         var sceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(viewerCell.ActiveScene);
                         // Pure mode picks only cells that show the same imaging type as the active
                         // scene.
-                        if (LayoutInfoList[sceneCollectionIndex].Item2.Equals(LayoutInfoList[ctMrSceneCollectionIndex].Item2)) {
+                        if (LayoutInfoList[sceneCollectionIndex].Item2.Equals(LayoutInfoList[activeSceneIndex].Item2)) {
                             (needResetCells as List<FusionViewerCell>).Add(viewerCell);
                         }
                     }
@@ -834,7 +834,7 @@ namespace ViewerControlLayout.ViewModels {
         /// by the same pixel delta as the scene, and every pending delta is then cleared.
         /// </summary>
         private void PanFuserCell() {
-            var ctMrSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(CurrentActiveScene);
+            var activeSceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(CurrentActiveScene);
             IEnumerable<FusionViewerCell> needResetCells;
             switch (SyncType) {
                 case SynchronizationType.MODE_PLANE:
@@ -844,7 +844,7 @@ namespace ViewerControlLayout.ViewModels {
                     needResetCells = new List<FusionViewerCell>();
                     foreach (var viewerCell in ViewerLayoutMgr.DisplayedCells) {
                         var sceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(viewerCell.ActiveScene);
-                        if (LayoutInfoList[sceneCollectionIndex].Item2.Equals(LayoutInfoList[ctMrSceneCollectionIndex].Item2)) {
+                        if (LayoutInfoList[sceneCollectionIndex].Item2.Equals(LayoutInfoList[activeSceneIndex].Item2)) {
                             (needResetCells as List<FusionViewerCell>).Add(viewerCell);
                         }
                     }
@@ -918,7 +918,7 @@ namespace ViewerControlLayout.ViewModels {
 
                 _currentViewerCell = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(c => c.Host == (sender as Canvas));
                 if (_currentViewerCell != null) {
-                    currentInteractor = (_currentViewerCell.ViewerInteractors.GetCurrentInteractor());
+                    _savedInteractor = (_currentViewerCell.ViewerInteractors.GetCurrentInteractor());
                     _currentViewerCell.ViewerInteractors.SetCurrentInteractor(FusionInteractorMgr.InteractorType.IT_DEFAULT, _currentViewerCell.Host);
                 }
                 e.Handled = true;
@@ -938,11 +938,11 @@ namespace ViewerControlLayout.ViewModels {
 
             if (_currentViewerCell != null) {
                 foreach (var type in _currentViewerCell.ViewerInteractors.interactorDic) {
-                    if (type.Value == currentInteractor) {
-                        currentInteractor.WorkSpace_MouseLeftButtonUp(sender, e);
+                    if (type.Value == _savedInteractor) {
+                        _savedInteractor.WorkSpace_MouseLeftButtonUp(sender, e);
                         _currentViewerCell.ViewerInteractors.SetCurrentInteractor(type.Key, _currentViewerCell.Host);
                         _currentViewerCell = null;
-                        currentInteractor = null;
+                        _savedInteractor = null;
                     }
                 }
                 _currentViewerCell = null;
@@ -995,19 +995,19 @@ namespace ViewerControlLayout.ViewModels {
             if (_isLineHit && _currentViewerCell != null && _lineUnderMouse != null) {
                 var line = _lineUnderMouse;
                 var centerLines = _currentViewerCell.GetViewer().GetCenterLines();
-                var another = centerLines.First(l => !(l == line));
+                var otherLine = centerLines.First(l => !(l == line));
 
                 #region 获取相交点
-                Point another0 = new Point();
+                Point crossPoint = new Point();
                 VectorHelper.TryGetLineSegmentIntersection(new Point(line.X1, line.Y1), new Point(line.X2, line.Y2),
-                            new Point(another.X1, another.Y1), new Point(another.X2, another.Y2), out another0, false);
-                Vector center = new Vector(another0.X, another0.Y);
+                            new Point(otherLine.X1, otherLine.Y1), new Point(otherLine.X2, otherLine.Y2), out crossPoint, false);
+                Vector center = new Vector(crossPoint.X, crossPoint.Y);
                 #endregion 获取相交点
 
                 Point currentPt = e.GetPosition(sender as IInputElement);
                 if (_lineStatus == CrossStatus.Rotate) {
-                    var hitScene = (ViewerLayoutMgr.DisplayedCells.FirstOrDefault().ActiveScene.SceneObjList.Last(i => i is FusionSceneImg));
-                    Vector origin = new Vector(hitScene.X + hitScene.Width * 0.5, hitScene.Y + hitScene.Height * 0.5);
+                    var sceneImg = (ViewerLayoutMgr.DisplayedCells.FirstOrDefault().ActiveScene.SceneObjList.Last(i => i is FusionSceneImg));
+                    Vector origin = new Vector(sceneImg.X + sceneImg.Width * 0.5, sceneImg.Y + sceneImg.Height * 0.5);
                     double clockWise = VectorHelper.GetSignedAngle(origin, _mouseDownPosition - new Point(0, 0), currentPt - new Point(0, 0));
 
                     RotateCellCenterLine(_currentViewerCell, clockWise);
@@ -1265,54 +1265,52 @@ namespace ViewerControlLayout.ViewModels {
             }
 
             var listTypes = new List<ImagingType>() { ImagingType.MR, ImagingType.CT, ImagingType.PT };
-            ImagingType pCurtType;
-            foreach (var item in listTypes) {
-                pCurtType = item;
-                var tmpListCells = new List<FusionViewerCell>();
+            foreach (var imagingType in listTypes) {
+                var typeCells = new List<FusionViewerCell>();
                 for (int i = 0; i < ViewerLayoutMgr.DisplayedCells.Count; i++) {
                     // Uses the cell index i as the LayoutInfoList index, so this relies on
                     // DisplayedCells being in layout order.
-                    if (LayoutInfoList[i].Item2 == pCurtType)
-                        tmpListCells.Add(ViewerLayoutMgr.DisplayedCells[i]);
+                    if (LayoutInfoList[i].Item2 == imagingType)
+                        typeCells.Add(ViewerLayoutMgr.DisplayedCells[i]);
                 }
-                var tmpArr = new FusionViewerCell[] { tmpListCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[0]), tmpListCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[1]) };
+                var orthoCells = new FusionViewerCell[] { typeCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[0]), typeCells.FirstOrDefault(ce => ce.PlanTypeIns == mOrthoPlanes[1]) };
                 var h = mWHR >= 1 ? 1 / mWHR : 1;
                 var w = h * mWHR;
                 var xOffset = (1 - w) / 2;
                 var yOffset = (1 - h) / 2;
                 // Undoes the aspect fit of GetPositionLinesInPlane. Example: ratio 2 gives h=0.5
                 // and yOffset=0.25, so a Y of 0.45 maps to 0.4.
-                var tmpValX = (pNewInteractPoint.X - xOffset) / w;
-                var tmpValY = (pNewInteractPoint.Y - yOffset) / h;
+                var relativeX = (pNewInteractPoint.X - xOffset) / w;
+                var relativeY = (pNewInteractPoint.Y - yOffset) / h;
 
-                if (tmpValX >= 0 && tmpValX <= 1 && tmpValY >= 0 && tmpValY <= 1) {
-                    if (tmpArr[0] != null) {
+                if (relativeX >= 0 && relativeX <= 1 && relativeY >= 0 && relativeY <= 1) {
+                    if (orthoCells[0] != null) {
                         // The horizontal line's Y picks the first plane's slice and the vertical
                         // line's X picks the second.
-                        var tmpImgSrc_0 = _fuser.GetPlaneImageSource(mOrthoPlanes[0], pCurtType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY), ERefreshType.ALL);
+                        var tmpImgSrc_0 = _fuser.GetPlaneImageSource(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], relativeY), ERefreshType.ALL);
                         //Roi Dataset
                         int width = 0, height = 0; double spacing = 0;
-                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[0], pCurtType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY), ref width, ref height, ref spacing);
-                        var viewSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(tmpArr[0].ActiveScene);
-                        UpdateRoiSceneAndReattach(tmpArr[0], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], tmpValY));
+                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], relativeY), ref width, ref height, ref spacing);
+                        var viewSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(orthoCells[0].ActiveScene);
+                        UpdateRoiSceneAndReattach(orthoCells[0], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], relativeY));
                         Vector pLeftTop = new Vector(), pScale = new Vector();
-                        _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[0], pCurtType, ref pLeftTop, ref pScale);
-                        SceneExtension.UpdateFusionROIDataset(tmpArr[0].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(pCurtType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
-                        tmpArr[0].ActiveScene.DisplayImageSource(tmpImgSrc_0);
-                        tmpArr[0].ViewerControl.OnFusionViewRatioChangedCallback(1 - tmpValY);
+                        _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[0], imagingType, ref pLeftTop, ref pScale);
+                        SceneExtension.UpdateFusionROIDataset(orthoCells[0].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(imagingType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
+                        orthoCells[0].ActiveScene.DisplayImageSource(tmpImgSrc_0);
+                        orthoCells[0].ViewerControl.OnFusionViewRatioChangedCallback(1 - relativeY);
                     }
-                    if (tmpArr[1] != null) {
-                        var tmpImgSrc_1 = _fuser.GetPlaneImageSource(mOrthoPlanes[1], pCurtType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX), ERefreshType.ALL);
+                    if (orthoCells[1] != null) {
+                        var tmpImgSrc_1 = _fuser.GetPlaneImageSource(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], relativeX), ERefreshType.ALL);
                         //Roi Dataset
                         int width = 0, height = 0; double spacing = 0;
-                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[1], pCurtType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX), ref width, ref height, ref spacing);
-                        var viewSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(tmpArr[1].ActiveScene);
-                        UpdateRoiSceneAndReattach(tmpArr[1], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], tmpValX));
+                        var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], relativeX), ref width, ref height, ref spacing);
+                        var viewSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(orthoCells[1].ActiveScene);
+                        UpdateRoiSceneAndReattach(orthoCells[1], viewSceneCollectionIndex, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], relativeX));
                         Vector pLeftTop = new Vector(), pScale = new Vector();
-                        _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[1], pCurtType, ref pLeftTop, ref pScale);
-                        SceneExtension.UpdateFusionROIDataset(tmpArr[1].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(pCurtType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
-                        tmpArr[1].ActiveScene.DisplayImageSource(tmpImgSrc_1);
-                        tmpArr[1].ViewerControl.OnFusionViewRatioChangedCallback(1 - tmpValX);
+                        _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[1], imagingType, ref pLeftTop, ref pScale);
+                        SceneExtension.UpdateFusionROIDataset(orthoCells[1].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(imagingType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
+                        orthoCells[1].ActiveScene.DisplayImageSource(tmpImgSrc_1);
+                        orthoCells[1].ViewerControl.OnFusionViewRatioChangedCallback(1 - relativeX);
                     }
                 } else {
                     return false;
@@ -1373,20 +1371,20 @@ namespace ViewerControlLayout.ViewModels {
 
             if (LayoutInfoList.Any(x => x.Item3 == DicomPlanes.PLANE_VOL) && _cell3DModality == VolumeModality.PT) {
                 if (_fuser.SetSuvRange(pFinalLow, pFinalHigh)) {
-                    var tmpCell = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(x => x.PlanTypeIns == DicomPlanes.PLANE_VOL);
-                    if (tmpCell == null) return;
+                    var volumeCell = ViewerLayoutMgr.DisplayedCells.FirstOrDefault(x => x.PlanTypeIns == DicomPlanes.PLANE_VOL);
+                    if (volumeCell == null) return;
 
                     double mWinWidth = 0, mWinLevel = 0;
                     FuseStatics.CalculatePETWindowingPixel(_fuser.gpFirstSliceInfo, pFinalLow, pFinalHigh, ref mWinWidth, ref mWinLevel);
                     _image3D.ApplyWindowing(mWinWidth, mWinLevel);
 
-                    if (tmpCell.ActiveScene != null) {
-                        tmpCell.ActiveScene.WindowWidth = mWinWidth;
-                        tmpCell.ActiveScene.WindowLevel = mWinLevel;
+                    if (volumeCell.ActiveScene != null) {
+                        volumeCell.ActiveScene.WindowWidth = mWinWidth;
+                        volumeCell.ActiveScene.WindowLevel = mWinLevel;
                     }
-                    _image3D.Render(tmpCell);
+                    _image3D.Render(volumeCell);
 
-                    tmpCell?.GetViewer()?.UpdateWWWL(mWinWidth, mWinLevel);
+                    volumeCell?.GetViewer()?.UpdateWWWL(mWinWidth, mWinLevel);
                 }
             }
         }
@@ -1426,8 +1424,8 @@ namespace ViewerControlLayout.ViewModels {
         /// </summary>
         public double GetDeltaRate() {
             if (ActiveViewerCell == null) return 0;
-            int ctMrSceneCollectionIndex = ViewerSceneMgr.SceneCollection.IndexOf(ActiveViewerCell.ActiveScene);
-            if (LayoutInfoList[ctMrSceneCollectionIndex].Item2 == ImagingType.PT) {
+            int activeSceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(ActiveViewerCell.ActiveScene);
+            if (LayoutInfoList[activeSceneIndex].Item2 == ImagingType.PT) {
                 return 10;
             } else {
                 return 1;
@@ -1703,15 +1701,15 @@ namespace ViewerControlLayout.ViewModels {
             if (_VolumeSpinTimer != null && _VolumeSpinTimer.IsEnabled) return false;
 
             _isSpinChecked = true;
-            FusionViewerCell tmpCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
-            if (tmpCell == null) {
+            FusionViewerCell volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
+            if (volumeCell == null) {
                 var custMsgBox = new CustomMessageBox();
                 custMsgBox.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("NullCell3DKey").ToString(), TranslationManager.Instance.TranslationProvider.Translate("WarningKey").ToString(), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return false;
             }
-            if (tmpCell.ActiveScene != null) {
-                ww = tmpCell.ActiveScene.WindowWidth;
-                wl = tmpCell.ActiveScene.WindowLevel;
+            if (volumeCell.ActiveScene != null) {
+                ww = volumeCell.ActiveScene.WindowWidth;
+                wl = volumeCell.ActiveScene.WindowLevel;
                 ProgressBarView barView = new ProgressBarView();
                 barView.Owner = Application.Current.MainWindow;
                 barView.WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -1726,9 +1724,9 @@ namespace ViewerControlLayout.ViewModels {
                     // angle, so after 120 steps it is back to where it started.
                     var currentAngle = 2 * Math.PI / 120; //360度对应于2π
                     _image3D?.Rotate((float)(Math.Cos(currentAngle)), 0, (float)(Math.Sin(currentAngle)), 0, 0, 1, 0, 0, -1.0f * (float)(Math.Sin(currentAngle)), 0, (float)(Math.Cos(currentAngle)), 0, 0, 0, 0, 1);
-                    _image3D?.Render(tmpCell);
+                    _image3D?.Render(volumeCell);
                     // Cloned because the control's source is overwritten on the next render.
-                    tmpImgSrcArr[i] = tmpCell.ActiveScene.GetSceneImage().GetUserControl().Source.Clone();
+                    tmpImgSrcArr[i] = volumeCell.ActiveScene.GetSceneImage().GetUserControl().Source.Clone();
                     barView.progressBar.Value = i;
                     ProcessEvents();
                 }
@@ -1736,9 +1734,9 @@ namespace ViewerControlLayout.ViewModels {
                 barView.Close();
                 uint index = 0;
                 _VolumeSpinTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(50), DispatcherPriority.Render, (s, e) => {
-                    tmpCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
-                    if (tmpCell == null) return;
-                    var tmpScene = tmpCell.ActiveScene;
+                    volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
+                    if (volumeCell == null) return;
+                    var tmpScene = volumeCell.ActiveScene;
                     if (tmpScene == null) return;
                     tmpScene.DisplayImageSource((BitmapSource)tmpImgSrcArr[index++]);
                     // Keeps the index in the range 0 to 119, so playback loops.
@@ -1755,11 +1753,11 @@ namespace ViewerControlLayout.ViewModels {
         public void VolumeSpinStop() {
             _isSpinChecked = false;
             _VolumeSpinTimer?.Stop();
-            FusionViewerCell tmpCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
-            if (tmpCell != null && tmpCell.ActiveScene != null) {
-                tmpCell.ActiveScene.WindowWidth = ww;
-                tmpCell.ActiveScene.WindowLevel = wl;
-                _image3D?.Render(tmpCell);
+            FusionViewerCell volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
+            if (volumeCell != null && volumeCell.ActiveScene != null) {
+                volumeCell.ActiveScene.WindowWidth = ww;
+                volumeCell.ActiveScene.WindowLevel = wl;
+                _image3D?.Render(volumeCell);
             }
         }
     }
