@@ -618,9 +618,8 @@ namespace ViewerControlLayout.ROIModels {
             return newImage;
         }
         public bool TryGetHuValue(Point coordinate, out Int16 res) {
-            // IsPixelOutside returns true when the point lies strictly inside the image bounds,
-            // and the result is kept under that meaning.
-            bool v_isInside = this.IsPixelOutside(coordinate);
+            // True when the point lies strictly inside the image bounds.
+            bool v_isInside = this.IsPixelInside(coordinate);
             res = 0;
             //判断鼠标是否在数据范围内
             if(v_isInside) {
@@ -687,7 +686,7 @@ namespace ViewerControlLayout.ROIModels {
             }
             return v_isInside;
         }
-        public bool IsPixelOutside(Point coordinate) {
+        public bool IsPixelInside(Point coordinate) {
             var imgObj = Visuals.Last().VisualElement as System.Windows.Controls.Image;
             double width = imgObj.Width, height = imgObj.Height;
 

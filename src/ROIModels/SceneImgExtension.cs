@@ -11,16 +11,15 @@ namespace ViewerControlLayout.ROIModels
     public static class SceneImgExtension
     {
         /// <summary>
-        /// Despite its name, 'outside' is true when the point lies inside the image. The method
-        /// returns false for points off the image, or when the mapped pixel or pixel data is
+        /// Returns false for points off the image, or when the mapped pixel or pixel data is
         /// unusable.
         /// </summary>
         public static bool TryGetSUValue(this FusionSceneImg pSceneImg, Point pCoordinate, out double pSuv)
         {
-            bool outside = pSceneImg.IsPixelOutside(pCoordinate);
+            bool inside = pSceneImg.IsPixelInside(pCoordinate);
             pSuv = 0;
             int pix = 0;
-            if (outside)
+            if (inside)
             {
                 //尺子在的画布位置
                 Vector rulerInMainPosition = new Vector(pCoordinate.X, pCoordinate.Y) - pSceneImg.GetRotationVertex(pSceneImg.Visuals.First().TranslationPoint, pSceneImg.AngleRotation);
@@ -87,15 +86,15 @@ namespace ViewerControlLayout.ROIModels
                     pSuv = suv;
 
             }
-            return outside;
+            return inside;
         }
 
         public static bool TryGetHuValueEx(this FusionSceneImg pSceneImg, Point pCoordinate, out int pHu)
         {
-            bool outside = pSceneImg.IsPixelOutside(pCoordinate);
+            bool inside = pSceneImg.IsPixelInside(pCoordinate);
             pHu = 0;
 
-            if (outside)
+            if (inside)
             {
                 Vector rulerInMainPosition = new Vector(pCoordinate.X, pCoordinate.Y) - pSceneImg.GetRotationVertex(pSceneImg.Visuals.First().TranslationPoint, pSceneImg.AngleRotation);
 
@@ -151,14 +150,13 @@ namespace ViewerControlLayout.ROIModels
                 // slope at its default of 1.
                 pHu = (int)(orignalImage[outY * column + outX] * rescale_slope + rescale_intercept);
             }
-            return outside;
+            return inside;
         }
 
         /// <summary>
-        /// True only strictly inside the displayed image rectangle. Despite its name, callers use
-        /// true to mean "the point is on the image".
+        /// True only strictly inside the displayed image rectangle.
         /// </summary>
-        public static bool IsPixelOutside(this FusionSceneImg pSceneImg, Point coordinate)
+        public static bool IsPixelInside(this FusionSceneImg pSceneImg, Point coordinate)
         {
             //get image pixel size
             Image img = pSceneImg.Visuals.Last().VisualElement as Image;
