@@ -15,10 +15,10 @@ using FusionSubstrate.Fuser;
 namespace ViewerControlLayout.ROIModels {
     public class FusionSceneImg : FusionSceneObj {
 
-        public DicomDataset DicomDataSet { get; set; }                     // stroeged dicomobj                          
+        public DicomDataset DicomDataSet { get; set; }                     // stored dicomobj                          
 
         private DicomImage _dicomImage = null;
-        public int pixeSizeInBytes;
+        public int pixelSizeInBytes;
         public short[] OriginalImageSigned;
         public ushort[] OriginalImageUnSigned;
         public double wwDefault = 0;
@@ -265,25 +265,25 @@ namespace ViewerControlLayout.ROIModels {
             var imgObj = this.GetUserControl();
             var imgWidth = imgObj.Width / Parent.Scale;
             var imgHeight = imgObj.Height / Parent.Scale;
-            List<Vector> levtTopList = new List<Vector>();
-            Vector levtTop = Visuals.First().TranslationPoint;
-            levtTopList.Add(levtTop);
-            levtTopList.Add(levtTop + new Vector(imgWidth, 0));
-            levtTopList.Add(levtTop + new Vector(imgWidth, imgHeight));
-            levtTopList.Add(levtTop + new Vector(0, imgHeight));
+            List<Vector> cornerList = new List<Vector>();
+            Vector leftTop = Visuals.First().TranslationPoint;
+            cornerList.Add(leftTop);
+            cornerList.Add(leftTop + new Vector(imgWidth, 0));
+            cornerList.Add(leftTop + new Vector(imgWidth, imgHeight));
+            cornerList.Add(leftTop + new Vector(0, imgHeight));
             Vector v_temp = new Vector(0, 0);
             // At 0 or 180 degrees the top-left is the unrotated corner. Otherwise the corner that
             // moves to the top-left depends on the rotation direction: bottom-left for a positive
             // angle, top-right for a negative one.
             if(this.ImageAngleRotation % 180 == 0) {
-                v_temp = levtTopList[0];
+                v_temp = cornerList[0];
             }
             else {
                 if(angle > 0) {
-                    v_temp = GetRotatePosition(levtTopList[3]);
+                    v_temp = GetRotatePosition(cornerList[3]);
                 }
                 else
-                    v_temp = GetRotatePosition(levtTopList[1]);
+                    v_temp = GetRotatePosition(cornerList[1]);
             }
             return GetAbsPosition(v_temp);
         }
@@ -337,7 +337,7 @@ namespace ViewerControlLayout.ROIModels {
             double wc = 0; // dicom wc
             double wl = 0;//dicom wl
             double resInt = 0;
-            double resSlpe = 1;
+            double resSlope = 1;
             ushort pixelRepresentation = 0; //数据是否有符号   
             string photoInterpretation = ""; // MONOCHROME2  
             ushort samplesPerPixel = 1;
@@ -358,7 +358,7 @@ namespace ViewerControlLayout.ROIModels {
                 resInt = v_temp;
 
             if(dicomDataSet.TryGetSingleValue<double>(DicomTag.RescaleSlope, out v_temp))
-                resSlpe = v_temp;
+                resSlope = v_temp;
 
             if(dicomDataSet.TryGetSingleValue<double>(DicomTag.WindowCenter, out v_temp))
                 wl = v_temp;
@@ -381,11 +381,11 @@ namespace ViewerControlLayout.ROIModels {
                 bitsAllocated = v1_temp;
 
             // Byte count of the frame chosen above.
-            this.pixeSizeInBytes = data.Count();
+            this.pixelSizeInBytes = data.Count();
 
             // Rescale intercept divided by slope gives the stored-value offset of the window. With
             // intercept -1024, slope 1 and center 40, wl_1 = 40 - (-1024) = 1064 in stored units.
-            double ww = resInt / resSlpe;
+            double ww = resInt / resSlope;
             double wl_1 = wl - ww;
             this.wwCurrent = wc;
             this.wlCurrent = wl;
@@ -443,7 +443,7 @@ namespace ViewerControlLayout.ROIModels {
             double wc = 0; // dicom wc
             double wl = 0;//dicom wl
             double resInt = 0;
-            double resSlpe = 1;
+            double resSlope = 1;
             ushort pixelRepresentation = 0; //数据是否有符号   
             string photoInterpretation = ""; // MONOCHROME2  
             ushort samplesPerPixel = 1;
@@ -462,7 +462,7 @@ namespace ViewerControlLayout.ROIModels {
                 resInt = v_temp;
 
             if(dicomDataSet.TryGetSingleValue(DicomTag.RescaleSlope, out v_temp))
-                resSlpe = v_temp;
+                resSlope = v_temp;
 
             if(dicomDataSet.TryGetSingleValue(DicomTag.WindowCenter, out v_temp))
                 wl = v_temp;
@@ -484,9 +484,9 @@ namespace ViewerControlLayout.ROIModels {
             if(dicomDataSet.TryGetSingleValue(DicomTag.BitsAllocated, out v1_temp))
                 bitsAllocated = v1_temp;
 
-            this.pixeSizeInBytes = data.Count();
+            this.pixelSizeInBytes = data.Count();
 
-            double ww = resInt / resSlpe;
+            double ww = resInt / resSlope;
             double wl_1 = wl - ww;
             this.wwCurrent = wc;
             this.wlCurrent = wl;
@@ -530,7 +530,7 @@ namespace ViewerControlLayout.ROIModels {
         /// <summary>
         /// 3x3 box mean. Border rows and columns keep their original values from the initial copy.
         /// </summary>
-        public Int16[] SmoothSinged(int width, int height, Int16[] original) {
+        public Int16[] SmoothSigned(int width, int height, Int16[] original) {
             Int16[] newImage = new Int16[width * height];
             original.CopyTo(newImage, 0);
             Int16[] template = new Int16[] { 1, 1, 1, 1, 1, 1, 1, 1, 1 };
@@ -552,7 +552,7 @@ namespace ViewerControlLayout.ROIModels {
             }
             return newImage;
         }
-        public ushort[] SmoothUnSinged(int width, int height, ushort[] original) {
+        public ushort[] SmoothUnSigned(int width, int height, ushort[] original) {
             ushort[] newImage = new ushort[width * height];
             original.CopyTo(newImage, 0);
             ushort[] template = new ushort[] { 1, 1, 1, 1, 1, 1, 1, 1, 1 };
@@ -576,7 +576,7 @@ namespace ViewerControlLayout.ROIModels {
         /// Kernel is 9 at the centre minus each of 8 neighbours. A flat area stays unchanged (9v -
         /// 8v = v), and edges are amplified.
         /// </summary>
-        public Int16[] SharperSinged(int width, int height, Int16[] original) {
+        public Int16[] SharperSigned(int width, int height, Int16[] original) {
             Int16[] newImage = new Int16[width * height];
             original.CopyTo(newImage, 0);
             Int16[] template = new Int16[] { -1, -1, -1, -1, 9, -1, -1, -1, -1 };
@@ -597,7 +597,7 @@ namespace ViewerControlLayout.ROIModels {
             }
             return newImage;
         }
-        public ushort[] SharperUnSinged(int width, int height, ushort[] original) {
+        public ushort[] SharperUnSigned(int width, int height, ushort[] original) {
             ushort[] newImage = new ushort[width * height];
             original.CopyTo(newImage, 0);
             Int16[] template = new Int16[] { -1, -1, -1, -1, 9, -1, -1, -1, -1 };
@@ -639,9 +639,9 @@ namespace ViewerControlLayout.ROIModels {
                 ushort width = 0;
                 ushort rows = 0;
                 double resInt = 0;
-                double resSlpe = 0;
+                double resSlope = 0;
                 resInt = this.DicomDataSet.GetSingleValueOrDefault<double>(DicomTag.RescaleIntercept, 0);
-                resSlpe = this.DicomDataSet.GetSingleValueOrDefault<double>(DicomTag.RescaleSlope, 1);
+                resSlope = this.DicomDataSet.GetSingleValueOrDefault<double>(DicomTag.RescaleSlope, 1);
                 width = this.DicomDataSet.GetSingleValue<ushort>(DicomTag.Columns);
                 rows = this.DicomDataSet.GetSingleValue<ushort>(DicomTag.Rows);
                 DicomImage dicomImage = new DicomImage(this.DicomDataSet, 0);
@@ -681,7 +681,7 @@ namespace ViewerControlLayout.ROIModels {
                 }
                 // The density value is stored value times slope plus intercept. Stored 1064 with
                 // slope 1 and intercept -1024 gives 40.
-                res = (Int16)(NeedImageSource[v_y * width + v_x] * resSlpe + resInt);
+                res = (Int16)(NeedImageSource[v_y * width + v_x] * resSlope + resInt);
 
             }
             return v_isInside;
@@ -740,14 +740,14 @@ namespace ViewerControlLayout.ROIModels {
                 var val = 0;
                 if(_smoothOrSharperFlag > 0) {
                     while(val < _smoothOrSharperFlag) {
-                        originalImage = this.SmoothUnSinged(width, height, originalImage);
+                        originalImage = this.SmoothUnSigned(width, height, originalImage);
                         val++;
                     }
                 }
                 else {
                     int values = -this._smoothOrSharperFlag;
                     while(val < values) {
-                        originalImage = this.SharperUnSinged(width, height, originalImage);
+                        originalImage = this.SharperUnSigned(width, height, originalImage);
                         val++;
                     }
                 }
@@ -816,14 +816,14 @@ namespace ViewerControlLayout.ROIModels {
                 int val = 0;
                 if(_smoothOrSharperFlag > 0) {
                     while(val < _smoothOrSharperFlag) {
-                        originalImageSigned = this.SmoothSinged(width, height, originalImageSigned);
+                        originalImageSigned = this.SmoothSigned(width, height, originalImageSigned);
                         val++;
                     }
                 }
                 else {
                     int values = -this._smoothOrSharperFlag;
                     while(val < values) {
-                        originalImageSigned = this.SharperSinged(width, height, originalImageSigned);
+                        originalImageSigned = this.SharperSigned(width, height, originalImageSigned);
                         val++;
                     }
                 }
@@ -862,7 +862,7 @@ namespace ViewerControlLayout.ROIModels {
             fusionSceneImg.IsMTextBlockMoved = this.IsMTextBlockMoved;
             fusionSceneImg.OriginalImageSigned = this.OriginalImageSigned;
             fusionSceneImg.OriginalImageUnSigned = this.OriginalImageUnSigned;
-            fusionSceneImg.pixeSizeInBytes = this.pixeSizeInBytes;
+            fusionSceneImg.pixelSizeInBytes = this.pixelSizeInBytes;
             fusionSceneImg.SelectedGraphicColor = this.SelectedGraphicColor;
             fusionSceneImg.SelectedGraphicWidth = this.SelectedGraphicWidth;
             fusionSceneImg.wlCurrent = this.wlCurrent;
