@@ -67,15 +67,15 @@ namespace ViewerControlLayout.ROIModels {
         }
 
         public double GetPixelSpacingRow() {
-            string v1;
+            string spacing;
             var res = 0.0;
-            if(DicomDataSet.TryGetString(DicomTag.PixelSpacing, out v1)) {
+            if(DicomDataSet.TryGetString(DicomTag.PixelSpacing, out spacing)) {
                 // Trailing NUL padding is stripped before splitting.
-                var v2 = v1.TrimEnd('\0');
-                var v3 = v2.Split('\\');
+                var trimmed = spacing.TrimEnd('\0');
+                var values = trimmed.Split('\\');
                 // Pixel Spacing must hold at least two backslash-separated values, and the first
                 // is returned. Anything else gives 0.0.
-                if(v3.Length >= 2 && double.TryParse(v3[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out res)) {
+                if(values.Length >= 2 && double.TryParse(values[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out res)) {
                     return res;
                 }
             }
@@ -89,11 +89,11 @@ namespace ViewerControlLayout.ROIModels {
         /// <returns></returns>
         public string GetHuValue(Point coordinate) {
             var pos = GetAbsPosition(new Vector(coordinate.X, coordinate.Y));
-            var huValue_1 = (short)0;
-            var tryRes = TryGetHuValue(new Point(pos.X, pos.Y), out huValue_1);
+            var huValue = (short)0;
+            var tryRes = TryGetHuValue(new Point(pos.X, pos.Y), out huValue);
 
             // "*" marks a pointer outside the image or a lookup that could not be read.
-            return tryRes ? huValue_1.ToString() : "*";
+            return tryRes ? huValue.ToString() : "*";
 
         }
 
@@ -207,10 +207,10 @@ namespace ViewerControlLayout.ROIModels {
             //用相对比例值乘Viewer的Rect值，就可以设置Imag的大小了
             var scaleWidth = available.Width / shorterLength;
             var scaleHeight = available.Height / shorterLength;
-            var num = Math.Min(scaleWidth, scaleHeight);
+            var minScale = Math.Min(scaleWidth, scaleHeight);
 
-            imag.Width = shorterLength * num;
-            imag.Height = shorterLength * num;
+            imag.Width = shorterLength * minScale;
+            imag.Height = shorterLength * minScale;
 
             var offsetWidth = (available.Width - imag.Width) * 0.5;
             var offsetHeight = (available.Height - imag.Height) * 0.5;
@@ -271,34 +271,34 @@ namespace ViewerControlLayout.ROIModels {
             cornerList.Add(leftTop + new Vector(imgWidth, 0));
             cornerList.Add(leftTop + new Vector(imgWidth, imgHeight));
             cornerList.Add(leftTop + new Vector(0, imgHeight));
-            Vector v_temp = new Vector(0, 0);
+            Vector vertex = new Vector(0, 0);
             // At 0 or 180 degrees the top-left is the unrotated corner. Otherwise the corner that
             // moves to the top-left depends on the rotation direction: bottom-left for a positive
             // angle, top-right for a negative one.
             if(this.ImageAngleRotation % 180 == 0) {
-                v_temp = cornerList[0];
+                vertex = cornerList[0];
             }
             else {
                 if(angle > 0) {
-                    v_temp = GetRotatePosition(cornerList[3]);
+                    vertex = GetRotatePosition(cornerList[3]);
                 }
                 else
-                    v_temp = GetRotatePosition(cornerList[1]);
+                    vertex = GetRotatePosition(cornerList[1]);
             }
-            return GetAbsPosition(v_temp);
+            return GetAbsPosition(vertex);
         }
 
         public override void ResetBy() {
             // The old zoom is captured before Scale is reset, so the size can be divided back by
             // it.
-            var ratio = Parent.Scale;
+            var oldScale = Parent.Scale;
             Parent.Scale = 1.0;
             Parent.Translation = new Vector(0, 0);
             var imgObj = GetUserControl();
             // The multiplier is 1 / old zoom after the reset. At zoom 2 a width of 1200 becomes
             // 600.
-            imgObj.Width *= Parent.Scale / ratio;
-            imgObj.Height *= Parent.Scale / ratio;
+            imgObj.Width *= Parent.Scale / oldScale;
+            imgObj.Height *= Parent.Scale / oldScale;
             imgObj.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
             // Reapplies the parent's current image rotation about the center, so a reset clears
             // zoom and pan but keeps the rotation.
@@ -334,7 +334,7 @@ namespace ViewerControlLayout.ROIModels {
             BitmapSource imgSource = null;
             ushort width = 0; //图像宽度    
             ushort rows = 0; // 图像高度
-            double wc = 0; // dicom wc
+            double windowWidth = 0; // dicom ww
             double wl = 0;//dicom wl
             double resInt = 0;
             double resSlope = 1;
@@ -364,7 +364,7 @@ namespace ViewerControlLayout.ROIModels {
                 wl = v_temp;
 
             if(dicomDataSet.TryGetSingleValue<double>(DicomTag.WindowWidth, out v_temp))
-                wc = v_temp;
+                windowWidth = v_temp;
 
             ushort v1_temp;
             if(dicomDataSet.TryGetSingleValue<ushort>(DicomTag.PixelRepresentation, out v1_temp))
@@ -384,10 +384,10 @@ namespace ViewerControlLayout.ROIModels {
             this.pixelSizeInBytes = data.Count();
 
             // Rescale intercept divided by slope gives the stored-value offset of the window. With
-            // intercept -1024, slope 1 and center 40, wl_1 = 40 - (-1024) = 1064 in stored units.
-            double ww = resInt / resSlope;
-            double wl_1 = wl - ww;
-            this.wwCurrent = wc;
+            // intercept -1024, slope 1 and center 40, storedLevel = 40 - (-1024) = 1064 in stored units.
+            double rescaleOffset = resInt / resSlope;
+            double storedLevel = wl - rescaleOffset;
+            this.wwCurrent = windowWidth;
             this.wlCurrent = wl;
 
             // Pixel Representation 1 means signed samples. They are windowed into an 8-bit grey
@@ -398,7 +398,7 @@ namespace ViewerControlLayout.ROIModels {
                 // Copy at most the smaller of the frame size and the array size, so a short frame
                 // leaves the tail at zero instead of overrunning.
                 Buffer.BlockCopy(data, 0, temp, 0, Math.Min(data.Length, temp.Length * sizeof(short)));
-                imgSource = ImageDataSigned(width, rows, PixelFormats.Gray8, wl_1, wc, temp, IsInvert);
+                imgSource = ImageDataSigned(width, rows, PixelFormats.Gray8, storedLevel, windowWidth, temp, IsInvert);
                 this.OriginalImageSigned = temp;
             }
             else {
@@ -410,7 +410,7 @@ namespace ViewerControlLayout.ROIModels {
                     // 8-bit samples keep their bytes in order in the array and are shown as they
                     // are; 16-bit samples are windowed into 8-bit grey.
                     imgSource = bitsAllocated == 8 ? BitmapSource.Create(width, rows, 96.0, 96.0, PixelFormats.Gray8, null, temp, width * samplesPerPixel)
-                        : ImageDataUnSigned(width, rows, PixelFormats.Gray8, wl_1, wc, temp, IsInvert);
+                        : ImageDataUnSigned(width, rows, PixelFormats.Gray8, storedLevel, windowWidth, temp, IsInvert);
                     this.OriginalImageUnSigned = temp;
                 }
                 else if(samplesPerPixel == 3) {
@@ -440,7 +440,7 @@ namespace ViewerControlLayout.ROIModels {
             BitmapSource imgSource = null;
             ushort width = 0; //图像宽度    
             ushort rows = 0; // 图像高度
-            double wc = 0; // dicom wc
+            double windowWidth = 0; // dicom ww
             double wl = 0;//dicom wl
             double resInt = 0;
             double resSlope = 1;
@@ -468,7 +468,7 @@ namespace ViewerControlLayout.ROIModels {
                 wl = v_temp;
 
             if(dicomDataSet.TryGetSingleValue(DicomTag.WindowWidth, out v_temp))
-                wc = v_temp;
+                windowWidth = v_temp;
 
             ushort v1_temp;
             if(dicomDataSet.TryGetSingleValue(DicomTag.PixelRepresentation, out v1_temp))
@@ -486,16 +486,16 @@ namespace ViewerControlLayout.ROIModels {
 
             this.pixelSizeInBytes = data.Count();
 
-            double ww = resInt / resSlope;
-            double wl_1 = wl - ww;
-            this.wwCurrent = wc;
+            double rescaleOffset = resInt / resSlope;
+            double storedLevel = wl - rescaleOffset;
+            this.wwCurrent = windowWidth;
             this.wlCurrent = wl;
 
             if(pixelRepresentation == 1) {
                 short[] temp = new short[width * rows];
 
                 Buffer.BlockCopy(data, 0, temp, 0, Math.Min(data.Length, temp.Length * sizeof(short)));
-                imgSource = ImageDataSigned(width, rows, PixelFormats.Gray8, wl_1, wc, temp, IsInvert);
+                imgSource = ImageDataSigned(width, rows, PixelFormats.Gray8, storedLevel, windowWidth, temp, IsInvert);
                 this.OriginalImageSigned = temp;
             }
             else {
@@ -507,7 +507,7 @@ namespace ViewerControlLayout.ROIModels {
                     // 8-bit samples keep their bytes in order in the array and are shown as they
                     // are; 16-bit samples are windowed into 8-bit grey.
                     imgSource = bitsAllocated == 8 ? BitmapSource.Create(width, rows, 96.0, 96.0, PixelFormats.Gray8, null, temp, width * samplesPerPixel)
-                        : ImageDataUnSigned(width, rows, PixelFormats.Gray8, wl_1, wc, temp, IsInvert);
+                        : ImageDataUnSigned(width, rows, PixelFormats.Gray8, storedLevel, windowWidth, temp, IsInvert);
                     this.OriginalImageUnSigned = temp;
                 }
                 else if(samplesPerPixel == 3) {
@@ -665,7 +665,7 @@ namespace ViewerControlLayout.ROIModels {
                 var angle = (int)this.ImageAngleRotation;
                 // The raw buffer is rotated by the display angle so the mouse index, taken from
                 // the rotated view, addresses the right sample.
-                var NeedImageSource = GetRotateImage((int)width, (int)rows, angle, imgs);
+                var rotatedImage = GetRotateImage((int)width, (int)rows, angle, imgs);
 
                 //根据旋转的角度转置行列
                 if(angle % 180 != 0) {
@@ -681,7 +681,7 @@ namespace ViewerControlLayout.ROIModels {
                 }
                 // The density value is stored value times slope plus intercept. Stored 1064 with
                 // slope 1 and intercept -1024 gives 40.
-                res = (Int16)(NeedImageSource[v_y * width + v_x] * resSlope + resInt);
+                res = (Int16)(rotatedImage[v_y * width + v_x] * resSlope + resInt);
 
             }
             return v_isInside;
