@@ -625,7 +625,7 @@ namespace ViewerControlLayout.ROIModels {
             if(v_isInside) {
                 var relativeCoordinate = new Vector(coordinate.X, coordinate.Y) - this.GetRotationVertex(Visuals.First().TranslationPoint, this.AngleRotation);
 
-                var imgObj = this.GetUserControl() as System.Windows.Controls.Image;
+                var imgObj = this.GetUserControl();
                 // Source pixels per displayed unit. A 512-pixel source shown 256 wide gives 2, so
                 // a screen offset of 100 maps to column 200.
                 var scaleRate = imgObj.Source.Width / this.Width;
@@ -662,10 +662,10 @@ namespace ViewerControlLayout.ROIModels {
                 }
                 //判断鼠标所对应imgs的index是否超出范围
                 //根据原图的index（v_y，v_x）得到旋转90度以后图的index（v_y_new，v_x_new）
-                var angle = (int)this.ImageAngleRotation;
+                var angle = this.ImageAngleRotation;
                 // The raw buffer is rotated by the display angle so the mouse index, taken from
                 // the rotated view, addresses the right sample.
-                var rotatedImage = GetRotateImage((int)width, (int)rows, angle, imgs);
+                var rotatedImage = GetRotateImage(width, rows, angle, imgs);
 
                 //根据旋转的角度转置行列
                 if(angle % 180 != 0) {
@@ -713,7 +713,6 @@ namespace ViewerControlLayout.ROIModels {
 
             int bytesPerLine = width;
 
-            byte[] iamgeData = new byte[bytesPerLine * height];
             double wl_min, wl_max, v_temp;
             byte[] imageData = new byte[width * height];
 
@@ -755,7 +754,7 @@ namespace ViewerControlLayout.ROIModels {
 
             for(uint y = 0; y < width * height; ++y) {
                 if(originalImage[y] <= wl_min) {
-                    imageData[y] = (byte)0;
+                    imageData[y] = 0;
                 }
                 else if(originalImage[y] >= wl_max) {
                     imageData[y] = 255;
@@ -787,7 +786,6 @@ namespace ViewerControlLayout.ROIModels {
 
             int bytesPerLine = width;
 
-            byte[] iamgeData = new byte[bytesPerLine * height];
             double wl_min, wl_max, v_temp;
             byte[] imageData = new byte[width * height];
 
@@ -830,7 +828,7 @@ namespace ViewerControlLayout.ROIModels {
             }
             for(uint y = 0; y < width * height; ++y) {
                 if(originalImageSigned[y] <= minTemp) {
-                    imageData[y] = (byte)0;
+                    imageData[y] = 0;
                 }
                 else if(originalImageSigned[y] >= wl_max) {
                     imageData[y] = 255;
