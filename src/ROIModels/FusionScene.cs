@@ -85,14 +85,14 @@ namespace ViewerControlLayout.ROIModels
             mprObject?.UpdateImageSource(src);
         }
 
-        public void UpdateDataSet(ushort samplePerPixel, ushort pixelPresentation, byte[] imageData, int width, int height)
+        public void UpdateDataSet(ushort samplePerPixel, ushort pixelRepresentation, byte[] imageData, int width, int height)
         {
             // Throws when the scene has no image, unlike GetSceneImage.
             FusionSceneImg mprObject = sceneObjList.OfType<FusionSceneImg>().First();
             DicomDataset dataset = mprObject.DicomDataSet;
             dataset.AddOrUpdate(DicomTag.Columns, (ushort)width);
             dataset.AddOrUpdate(DicomTag.Rows, (ushort)height);
-            dataset.AddOrUpdate(DicomTag.PixelRepresentation, pixelPresentation);
+            dataset.AddOrUpdate(DicomTag.PixelRepresentation, pixelRepresentation);
             dataset.AddOrUpdate(DicomTag.SamplesPerPixel, samplePerPixel);
             dataset.AddOrUpdate(DicomTag.PixelData, imageData);
         }
@@ -243,9 +243,9 @@ namespace ViewerControlLayout.ROIModels
             // Screen movement is divided by zoom to get canvas units. At scale 2, a 10-pixel drag
             // pans by 5.
             translation += delta / scale;
-            foreach (var index in sceneObjList)
+            foreach (var sceneObj in sceneObjList)
             {
-                index.MoveBy();
+                sceneObj.MoveBy();
             }
         }
 
@@ -265,9 +265,9 @@ namespace ViewerControlLayout.ROIModels
                 scale = 15;
             }
 
-            foreach(var index in sceneObjList)
+            foreach(var sceneObj in sceneObjList)
             {
-                index.ScaleBy(oldScale);
+                sceneObj.ScaleBy(oldScale);
             }
         }
 
@@ -281,9 +281,9 @@ namespace ViewerControlLayout.ROIModels
             IEnumerable<FusionSceneObj> sceneObjThresholds = sceneObjList.Where(x => x is FusionSceneThreshold);
             if (sceneObjThresholds != null)
             {
-                foreach (var index in sceneObjThresholds)
+                foreach (var sceneObj in sceneObjThresholds)
                 {
-                    (index as FusionSceneThreshold).RefreshStatisticInformation();
+                    (sceneObj as FusionSceneThreshold).RefreshStatisticInformation();
                 }
             }
         }
@@ -303,9 +303,9 @@ namespace ViewerControlLayout.ROIModels
                 // turns that into 270, keeping the angle in 0..359.
                 ImageRotationAngle = (ImageRotationAngle + rotateAngle) % 360;
                 ImageRotationAngle = ImageRotationAngle < 0 ? ImageRotationAngle + 360 : ImageRotationAngle;
-                foreach (var index in sceneObjList)
+                foreach (var sceneObj in sceneObjList)
                 {
-                    index.RotateBy(IsRotation);
+                    sceneObj.RotateBy(IsRotation);
                 }
             }
         }
@@ -340,11 +340,11 @@ namespace ViewerControlLayout.ROIModels
         {
             // Toggles the flag and applies it to overlays only; the image is never hidden.
             IsHideROI = !IsHideROI;
-            foreach (var object1 in sceneObjList)
+            foreach (var sceneObj in sceneObjList)
             {
-                if (!(object1 is FusionSceneImg))
+                if (!(sceneObj is FusionSceneImg))
                 {
-                    object1.HideROI(IsHideROI);
+                    sceneObj.HideROI(IsHideROI);
                 }
             }
 
@@ -422,10 +422,10 @@ namespace ViewerControlLayout.ROIModels
             newScene.WindowLevel = this.WindowLevel;
             newScene.WindowWidth = this.WindowWidth;
 
-            foreach (var tmp in this.SceneObjList) {
+            foreach (var sceneObj in this.SceneObjList) {
                 // Each object is cloned and re-parented so it refers to the new scene, not this
                 // one.
-                var newObj = tmp.Clone() as FusionSceneObj;
+                var newObj = sceneObj.Clone() as FusionSceneObj;
                 newObj.Parent = newScene;
                 newScene.SceneObjList.Add(newObj);
             }

@@ -12,7 +12,7 @@ namespace ViewerControlLayout.ROIModels
         /// changes nothing. The offset and scale are stored only when both are given, and they are
         /// later used to map canvas points back into this pixel grid.
         /// </summary>
-        public static void UpdateFusionROIDataset(this FusionScene pScene, byte[] pixelData, ushort width, ushort height, double pixSpacing, ushort pixPresentation = 0, Vector? pOffset = null, Vector? pScale = null)
+        public static void UpdateFusionROIDataset(this FusionScene pScene, byte[] pixelData, ushort width, ushort height, double pixSpacing, ushort pixelRepresentation = 0, Vector? pOffset = null, Vector? pScale = null)
         {
             if (pixelData == null)
                 return;
@@ -23,7 +23,7 @@ namespace ViewerControlLayout.ROIModels
             // Square pixels: the same spacing is written for both axes with three decimals and a
             // point whatever the locale, e.g. 0.5 becomes "0.500\0.500".
             img.GetDatasetByRef().AddOrUpdate(DicomTag.PixelSpacing, String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.000}\\{1:0.000}", pixSpacing, pixSpacing));
-            img.GetDatasetByRef().AddOrUpdate(DicomTag.PixelRepresentation, pixPresentation);
+            img.GetDatasetByRef().AddOrUpdate(DicomTag.PixelRepresentation, pixelRepresentation);
 
             if (pOffset != null && pScale != null)
             {

@@ -18,11 +18,11 @@ namespace ViewerControlLayout.ROIModels
         {
             bool inside = pSceneImg.IsPixelInside(pCoordinate);
             pSuv = 0;
-            int pix = 0;
+            int pixelValue = 0;
             if (inside)
             {
                 //尺子在的画布位置
-                Vector rulerInMainPosition = new Vector(pCoordinate.X, pCoordinate.Y) - pSceneImg.GetRotationVertex(pSceneImg.Visuals.First().TranslationPoint, pSceneImg.AngleRotation);
+                Vector positionInImage = new Vector(pCoordinate.X, pCoordinate.Y) - pSceneImg.GetRotationVertex(pSceneImg.Visuals.First().TranslationPoint, pSceneImg.AngleRotation);
 
                 ushort column = 0, row = 0;
                 double rescale_intercept = 0, rescale_slope = 0;
@@ -34,18 +34,18 @@ namespace ViewerControlLayout.ROIModels
                 if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.RescaleSlope, out double res_slope))
                     rescale_slope = res_slope;
 
-                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.Columns, out ushort col))
-                    column = col;
-                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.Rows, out ushort ro))
-                    row = ro;
+                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.Columns, out ushort columns))
+                    column = columns;
+                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.Rows, out ushort rows))
+                    row = rows;
 
-                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.PixelRepresentation, out ushort pixel))
-                    pixelrepresent = pixel;
+                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.PixelRepresentation, out ushort representation))
+                    pixelrepresent = representation;
 
                 // Removes the ROI source offset, given as a fraction of the displayed size, before
                 // scaling into pixel indices.
-                rulerInMainPosition.Y -= pSceneImg.Height * pSceneImg.Parent.RoiSrcOffset.Y;
-                rulerInMainPosition.X -= pSceneImg.Width * pSceneImg.Parent.RoiSrcOffset.X;
+                positionInImage.Y -= pSceneImg.Height * pSceneImg.Parent.RoiSrcOffset.Y;
+                positionInImage.X -= pSceneImg.Width * pSceneImg.Parent.RoiSrcOffset.X;
 
                 byte[] pixelSource = null;
                 pixelSource = pSceneImg.GetDatasetByRef().GetValues<byte>(DicomTag.PixelData);
@@ -61,7 +61,7 @@ namespace ViewerControlLayout.ROIModels
                 // The pixel grid is rotated to match the displayed image. For 90 or 270 degrees
                 // the width and height swap, so the position is mapped and the index taken with
                 // the swapped row and column counts.
-                ushort[] orignalImage = pSceneImg.GetRotateImage(column, row, pSceneImg.ImageAngleRotation, sources);
+                ushort[] rotatedImage = pSceneImg.GetRotateImage(column, row, pSceneImg.ImageAngleRotation, sources);
                 if (pSceneImg.ImageAngleRotation % 180 != 0)
                 {
                     ushort temp = column;//cols
@@ -70,8 +70,8 @@ namespace ViewerControlLayout.ROIModels
                 }
                 // Maps the displayed position to a row index over row-1 intervals. For example,
                 // with 512 rows, a point halfway down gives round(0.5*511) = 256.
-                int outY = (int)System.Math.Round(rulerInMainPosition.Y / (pSceneImg.Height * pSceneImg.Parent.RoiSrcScale.Y) * (row - 1));
-                int outX = (int)System.Math.Round(rulerInMainPosition.X / (pSceneImg.Width * pSceneImg.Parent.RoiSrcScale.X) * (column - 1));
+                int outY = (int)System.Math.Round(positionInImage.Y / (pSceneImg.Height * pSceneImg.Parent.RoiSrcScale.Y) * (row - 1));
+                int outX = (int)System.Math.Round(positionInImage.X / (pSceneImg.Width * pSceneImg.Parent.RoiSrcScale.X) * (column - 1));
 
                 if (!(outY < row && outY >= 0 && outX < column) || outX < 0)
                     return false;
@@ -79,10 +79,10 @@ namespace ViewerControlLayout.ROIModels
                 {
                     return false;
                 }
-                pix = orignalImage[outY * column + outX];
+                pixelValue = rotatedImage[outY * column + outX];
 
                 double suv = 0;
-                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(pSceneImg.GetDatasetByRef()), pix, out suv))
+                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(pSceneImg.GetDatasetByRef()), pixelValue, out suv))
                     pSuv = suv;
 
             }
@@ -96,7 +96,7 @@ namespace ViewerControlLayout.ROIModels
 
             if (inside)
             {
-                Vector rulerInMainPosition = new Vector(pCoordinate.X, pCoordinate.Y) - pSceneImg.GetRotationVertex(pSceneImg.Visuals.First().TranslationPoint, pSceneImg.AngleRotation);
+                Vector positionInImage = new Vector(pCoordinate.X, pCoordinate.Y) - pSceneImg.GetRotationVertex(pSceneImg.Visuals.First().TranslationPoint, pSceneImg.AngleRotation);
 
                 ushort column = 0, row = 0;
                 double rescale_intercept = 0, rescale_slope = 1;
@@ -108,16 +108,16 @@ namespace ViewerControlLayout.ROIModels
                 if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.RescaleSlope, out double res_slope))
                     rescale_slope = res_slope;
 
-                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.Columns, out ushort col))
-                    column = col;
-                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.Rows, out ushort ro))
-                    row = ro;
+                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.Columns, out ushort columns))
+                    column = columns;
+                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.Rows, out ushort rows))
+                    row = rows;
 
-                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.PixelRepresentation, out ushort pixel))
-                    pixelrepresent = pixel;
+                if (pSceneImg.GetDatasetByRef().TryGetSingleValue(DicomTag.PixelRepresentation, out ushort representation))
+                    pixelrepresent = representation;
 
-                rulerInMainPosition.Y -= pSceneImg.Height * pSceneImg.Parent.RoiSrcOffset.Y;
-                rulerInMainPosition.X -= pSceneImg.Width * pSceneImg.Parent.RoiSrcOffset.X;
+                positionInImage.Y -= pSceneImg.Height * pSceneImg.Parent.RoiSrcOffset.Y;
+                positionInImage.X -= pSceneImg.Width * pSceneImg.Parent.RoiSrcOffset.X;
 
                 byte[] pixelSource = null;
                 pixelSource = pSceneImg.GetDatasetByRef().GetValues<byte>(DicomTag.PixelData);
@@ -129,15 +129,15 @@ namespace ViewerControlLayout.ROIModels
                 // their sign before rescaling.
                 short[] sources = new short[column * row];
                 System.Buffer.BlockCopy(pixelSource, 0, sources, 0, System.Math.Min(pixelSource.Length, sources.Length * sizeof(short)));
-                short[] orignalImage = pSceneImg.GetRotateImage(column, row, pSceneImg.ImageAngleRotation, sources);
+                short[] rotatedImage = pSceneImg.GetRotateImage(column, row, pSceneImg.ImageAngleRotation, sources);
                 if (pSceneImg.ImageAngleRotation % 180 != 0)
                 {
                     ushort temp = column;
                     column = row;
                     row = temp;
                 }
-                int outY = (int)System.Math.Round(rulerInMainPosition.Y / (pSceneImg.Height * pSceneImg.Parent.RoiSrcScale.Y) * (row - 1));
-                int outX = (int)System.Math.Round(rulerInMainPosition.X / (pSceneImg.Width * pSceneImg.Parent.RoiSrcScale.X) * (column - 1));
+                int outY = (int)System.Math.Round(positionInImage.Y / (pSceneImg.Height * pSceneImg.Parent.RoiSrcScale.Y) * (row - 1));
+                int outX = (int)System.Math.Round(positionInImage.X / (pSceneImg.Width * pSceneImg.Parent.RoiSrcScale.X) * (column - 1));
                 if (!(outY < row && outY >= 0 && outX < column) || outX < 0)
                     return false;
                 //out of bounds
@@ -148,7 +148,7 @@ namespace ViewerControlLayout.ROIModels
                 // Applies the rescale: value = stored * slope + intercept. For example, stored
                 // 1024 with slope 1 and intercept -1024 gives 0. A missing RescaleSlope leaves
                 // slope at its default of 1.
-                pHu = (int)(orignalImage[outY * column + outX] * rescale_slope + rescale_intercept);
+                pHu = (int)(rotatedImage[outY * column + outX] * rescale_slope + rescale_intercept);
             }
             return inside;
         }
