@@ -23,8 +23,8 @@ namespace ViewerControlLayout.ROIModels
         private Line line;
         private Line subLine1;
         private Line subLine2;
-        private EllipseCorner elli1;
-        private EllipseCorner elli2;
+        private EllipseCorner tipCorner;
+        private EllipseCorner tailCorner;
         private MTextBlock textBlock;
         private bool IsWorking = false;
         public bool IsDrawing = true;
@@ -37,7 +37,7 @@ namespace ViewerControlLayout.ROIModels
         /// 箭头长度
         /// </summary>
         private float arrowLength = 20;
-        private Point hitPoint1;
+        private Point labelHitPoint;
         private bool IsTextBlockMouseDown = false;
         private Point windowPoint;
         public FusionSceneArrow(Vector startPoint)
@@ -67,22 +67,22 @@ namespace ViewerControlLayout.ROIModels
             for (int i = 0; i < 3; i++)
             {
                 Visuals.Add(Create<Line>(startPoint, true));
-                var line_1 = Visuals.Last().VisualElement as Line;
-                line_1.Stroke = SelectedGraphicColor;
-                line_1.StrokeThickness = SelectedGraphicWidth;
-                line_1.ContextMenu = new ContextMenu();
-                line_1.MouseLeftButtonUp += Line_MouseLeftButtonUp;
-                line_1.MouseMove += Line_MouseMove;
-                line_1.MouseLeftButtonDown += Line_MouseLeftButtonDown;
-                line_1.MouseLeave += Line_MouseLeave;
-                line_1.MouseEnter += Line_MouseEnter;
-                line_1.GotMouseCapture += Line_GotMouseCapture;
-                line_1.MouseRightButtonUp += Line_MouseRightButtonUp;
-                line_1.MouseDown += Line_MouseDown;
-                line_1.Focusable = true;
+                var newLine = Visuals.Last().VisualElement as Line;
+                newLine.Stroke = SelectedGraphicColor;
+                newLine.StrokeThickness = SelectedGraphicWidth;
+                newLine.ContextMenu = new ContextMenu();
+                newLine.MouseLeftButtonUp += Line_MouseLeftButtonUp;
+                newLine.MouseMove += Line_MouseMove;
+                newLine.MouseLeftButtonDown += Line_MouseLeftButtonDown;
+                newLine.MouseLeave += Line_MouseLeave;
+                newLine.MouseEnter += Line_MouseEnter;
+                newLine.GotMouseCapture += Line_GotMouseCapture;
+                newLine.MouseRightButtonUp += Line_MouseRightButtonUp;
+                newLine.MouseDown += Line_MouseDown;
+                newLine.Focusable = true;
                 // The Delete key only reaches an element holding keyboard focus. The enter
                 // handlers give focus on hover, and the leave handlers clear it.
-                line_1.KeyDown += deleteShortCut;
+                newLine.KeyDown += deleteShortCut;
             }
             line = Visuals.First(ele => ele.VisualElement is Line).VisualElement as Line;
 
@@ -112,8 +112,8 @@ namespace ViewerControlLayout.ROIModels
                 elli.MouseMove += Elli_MouseMove;
 
             }
-            elli2 = Visuals[Visuals.Count - 1].VisualElement as EllipseCorner;
-            elli1 = Visuals[Visuals.Count - 2].VisualElement as EllipseCorner;
+            tailCorner = Visuals[Visuals.Count - 1].VisualElement as EllipseCorner;
+            tipCorner = Visuals[Visuals.Count - 2].VisualElement as EllipseCorner;
             ellipseHitPoint = new Point(startPoint.X, startPoint.Y);
             // Runs before attaching to a canvas, so the label font size is fitted to that host's
             // size.
@@ -144,7 +144,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                var canvas = (textBlock.Parent as Canvas);
                 textBlock.Text = GetText(textBlock.Text);
                 e.Handled = true;
             }
@@ -258,7 +257,7 @@ namespace ViewerControlLayout.ROIModels
             sceneArrow.arrowLength = arrowLength;
             sceneArrow.ellipseHitPoint = ellipseHitPoint;
             sceneArrow.hitPoint = hitPoint;
-            sceneArrow.hitPoint1 = hitPoint1;
+            sceneArrow.labelHitPoint = labelHitPoint;
             sceneArrow.IsDrawing = IsDrawing;
             sceneArrow.IsMTextBlockMoved = IsMTextBlockMoved;
             sceneArrow.IsTextBlockMouseDown = IsTextBlockMouseDown;
@@ -275,7 +274,7 @@ namespace ViewerControlLayout.ROIModels
                 // removed controls.
                 if (Visuals.Count <= 0)
                     return;
-                HeighLight(false);
+                Highlight(false);
                 e.Handled = true;
                 IsTextBlockMouseDown = false;
                 Keyboard.ClearFocus();
@@ -290,7 +289,7 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                HeighLight(true);
+                Highlight(true);
                 Keyboard.Focus((e.Source as MTextBlock));
                 e.Handled = true;
             }
@@ -309,17 +308,16 @@ namespace ViewerControlLayout.ROIModels
                     // Marks the label as placed by hand. This flag is copied in Clone.
                     if (!IsMTextBlockMoved)
                         IsMTextBlockMoved = true;
-                    var previous = e.GetPosition((sender as MTextBlock).Parent as IInputElement);
+                    var currentPoint = e.GetPosition((sender as MTextBlock).Parent as IInputElement);
 
-                    var currentPoint = previous;
                     // As in the shaft drag, both points are converted through Parent.GetHitPoint,
                     // so the label keeps up with the pointer at any zoom.
-                    var vector = Parent.GetHitPoint(currentPoint) - Parent.GetHitPoint(hitPoint1);
+                    var vector = Parent.GetHitPoint(currentPoint) - Parent.GetHitPoint(labelHitPoint);
 
                     Visuals.Where(en => en.VisualElement is MTextBlock).First().TranslationPoint += vector;
 
                     UpdatePosition(Visuals.Where(en => en.VisualElement is MTextBlock).First());
-                    hitPoint1 = currentPoint;
+                    labelHitPoint = currentPoint;
                 }
                 e.Handled = true;
             }
@@ -365,8 +363,7 @@ namespace ViewerControlLayout.ROIModels
                 // Capture keeps move events coming when the cursor runs ahead of the label during
                 // a fast drag.
                 Mouse.Capture(sender as MTextBlock);
-                var previous = e.GetPosition((sender as MTextBlock).Parent as IInputElement);
-                hitPoint1 = previous;
+                labelHitPoint = e.GetPosition((sender as MTextBlock).Parent as IInputElement);
                 e.Handled = true;
             }
             catch { e.Handled = true; }
@@ -394,7 +391,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                var canvas = textBlock.Parent as Canvas;
                 textBlock.Text = GetText(textBlock.Text);
             }
             catch
@@ -405,7 +401,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                var item = e.Source as Line;
                 (sender as Line).Cursor = Cursors.Hand;
                 e.Handled = true;
             }
@@ -416,12 +411,12 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                var SelectedElli = sender as EllipseCorner;
-                SelectedElli.Cursor = Cursors.Cross;
+                var selectedElli = sender as EllipseCorner;
+                selectedElli.Cursor = Cursors.Cross;
                 if (e.LeftButton == MouseButtonState.Pressed && IsWorking)
                 {
-                    var Point = e.GetPosition(SelectedElli.Parent as IInputElement);
-                    var imagePoint = Parent.GetHitPoint(Point);
+                    var canvasPoint = e.GetPosition(selectedElli.Parent as IInputElement);
+                    var imagePoint = Parent.GetHitPoint(canvasPoint);
 
                     // ellipseHitPoint is in image coordinates, so the drag offset stays correct
                     // under zoom and rotation.
@@ -429,9 +424,9 @@ namespace ViewerControlLayout.ROIModels
 
                     var item1 = Visuals.First(item => item.VisualElement is EllipseCorner);
                     var item2 = Visuals.Last(item => item.VisualElement is EllipseCorner);
-                    var dragedItem = SelectedElli.Equals(item1.VisualElement as EllipseCorner) ? item1 : item2;
-                    dragedItem.TranslationPoint += vector;
-                    UpdatePosition(dragedItem);
+                    var draggedItem = selectedElli.Equals(item1.VisualElement as EllipseCorner) ? item1 : item2;
+                    draggedItem.TranslationPoint += vector;
+                    UpdatePosition(draggedItem);
                     // The label is only repositioned from its own TranslationPoint here, not moved
                     // with the handle.
                     UpdatePosition(Visuals.Where(en => en.VisualElement is MTextBlock).First());
@@ -475,20 +470,20 @@ namespace ViewerControlLayout.ROIModels
             if (line.X2 < line.X1) H = 3.1415 - H;
 
             // The barbs sit arrowAngle either side of the shaft direction and point from the tip
-            // toward the far end. With H≈0.927: max≈0.577 and min≈1.277, so with arrowLength 20
+            // toward the far end. With H≈0.927: barbAngle1≈0.577 and barbAngle2≈1.277, so with arrowLength 20
             // the barb ends are about (16.8,10.9) and (5.8,19.1).
-            double max = H - arrowAngle;
-            double min = H + arrowAngle;
+            double barbAngle1 = H - arrowAngle;
+            double barbAngle2 = H + arrowAngle;
 
             subLine1.X1 = line.X1;
             subLine1.Y1 = line.Y1;
-            subLine1.X2 = line.X1 + arrowLength * Math.Cos(max);
-            subLine1.Y2 = line.Y1 + arrowLength * Math.Sin(max);
+            subLine1.X2 = line.X1 + arrowLength * Math.Cos(barbAngle1);
+            subLine1.Y2 = line.Y1 + arrowLength * Math.Sin(barbAngle1);
 
             subLine2.X1 = line.X1;
             subLine2.Y1 = line.Y1;
-            subLine2.X2 = line.X1 + arrowLength * Math.Cos(min);
-            subLine2.Y2 = line.Y1 + arrowLength * Math.Sin(min);
+            subLine2.X2 = line.X1 + arrowLength * Math.Cos(barbAngle2);
+            subLine2.Y2 = line.Y1 + arrowLength * Math.Sin(barbAngle2);
         }
         private void UpdateTextPosition()
         {
@@ -512,9 +507,9 @@ namespace ViewerControlLayout.ROIModels
                         // right away.
                         windowPoint = e.GetPosition(Application.Current.MainWindow);
                         textBlock.Text = GetText("");
-                        var Point = e.GetPosition((sender as EllipseCorner).Parent as IInputElement);
-                        var imagePoint = Parent.GetHitPoint(Point);
-                        hitPoint1 = imagePoint;
+                        var canvasPoint = e.GetPosition((sender as EllipseCorner).Parent as IInputElement);
+                        var imagePoint = Parent.GetHitPoint(canvasPoint);
+                        labelHitPoint = imagePoint;
                     }
                     else
                     {
@@ -567,7 +562,7 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                HeighLight(false);
+                Highlight(false);
                 e.Handled = true;
                 IsWorking = false;
                 // Leaving a handle also discards an arrow shorter than 10 on both axes. This
@@ -584,7 +579,7 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                HeighLight(true);
+                Highlight(true);
                 e.Handled = true;
             }
             catch
@@ -611,7 +606,7 @@ namespace ViewerControlLayout.ROIModels
         /// Highlighting thickens the lines by 2 and recolours them. Handles are hidden while
         /// highlighted and shown otherwise.
         /// </summary>
-        private void HeighLight(bool flag)
+        private void Highlight(bool flag)
         {
             if (flag)
             {
@@ -638,7 +633,7 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                HeighLight(true);
+                Highlight(true);
                 Keyboard.Focus((e.Source as Line));
                 e.Handled = true;
             }
@@ -654,7 +649,7 @@ namespace ViewerControlLayout.ROIModels
             {
                 if (Visuals.Count <= 0)
                     return;
-                HeighLight(false);
+                Highlight(false);
                 HideOrShowEllipseCorner(true);
                 Keyboard.ClearFocus();
             }
@@ -699,8 +694,8 @@ namespace ViewerControlLayout.ROIModels
                 // The Visuals check stops a drag from continuing after the arrow has been deleted.
                 if (e.LeftButton == MouseButtonState.Pressed && IsWorking && Visuals.Count > 0)
                 {
-                    var previous = e.GetPosition((sender as Line).Parent as IInputElement);
-                    var vector = Parent.GetHitPoint(previous) - Parent.GetHitPoint(hitPoint);
+                    var currentPoint = e.GetPosition((sender as Line).Parent as IInputElement);
+                    var vector = Parent.GetHitPoint(currentPoint) - Parent.GetHitPoint(hitPoint);
                     // Moving the shaft moves every part by the same offset, including the label
                     // and both handles.
                     foreach (var item in Visuals)
@@ -708,7 +703,7 @@ namespace ViewerControlLayout.ROIModels
                         item.TranslationPoint += vector;
                         UpdatePosition(item);
                     }
-                    hitPoint = previous;
+                    hitPoint = currentPoint;
                     e.Handled = true;
                 }
             }
@@ -820,13 +815,12 @@ namespace ViewerControlLayout.ROIModels
         /// </summary>
         public override string GetString()
         {
-            var p2 = GetActualPosition(Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().Last().TranslationPoint);
-            var p1 = GetActualPosition(Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().First().TranslationPoint);
-            var p3 = GetActualPosition(Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().TranslationPoint);
-            var str = (Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().VisualElement as MTextBlock).Text;
-            var returnStr = GetOffsetX(p2.X) + "/" + GetOffsetY(p2.Y) + "/" + GetOffsetX(p1.X) + "/" + GetOffsetY(p1.Y)
-                 + "/" + GetOffsetX(p3.X) + "/" + GetOffsetY(p3.Y) + "/" + str + "/\\";
-            return returnStr;
+            var tail = GetActualPosition(Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().Last().TranslationPoint);
+            var tip = GetActualPosition(Visuals.Where(ele => ele.VisualElement is EllipseCorner).ToList().First().TranslationPoint);
+            var label = GetActualPosition(Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().TranslationPoint);
+            var text = (Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().VisualElement as MTextBlock).Text;
+            return GetOffsetX(tail.X) + "/" + GetOffsetY(tail.Y) + "/" + GetOffsetX(tip.X) + "/" + GetOffsetY(tip.Y)
+                 + "/" + GetOffsetX(label.X) + "/" + GetOffsetY(label.Y) + "/" + text + "/\\";
         }
     }
 }
