@@ -52,7 +52,7 @@ namespace ViewerControlLayout.ROIModels
 
         #region EventsImpl
 
-        private Point hitPoint1;
+        private Point lastHitPoint;
         private bool IsTextBlockMouseDown = false;
 
         /// <summary>
@@ -188,7 +188,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                Canvas hostCanvas = textBlock.Parent as Canvas;
                 textBlock.Text = GetText(textBlock.Text);
                 e.Handled = true;
             }
@@ -217,9 +216,9 @@ namespace ViewerControlLayout.ROIModels
         /// </summary>
         private void CalculateTextSize(Canvas host)
         {
-            var Element = Visuals.Where(en => en.VisualElement is MTextBlock).FirstOrDefault();
-            if (Element != null)
-                (Element.VisualElement as MTextBlock).FontSize = FontSizeSetting.GetFontSizeToFit(host.Width, host.Height);
+            var element = Visuals.Where(en => en.VisualElement is MTextBlock).FirstOrDefault();
+            if (element != null)
+                (element.VisualElement as MTextBlock).FontSize = FontSizeSetting.GetFontSizeToFit(host.Width, host.Height);
         }
 
         /// <summary>
@@ -300,13 +299,13 @@ namespace ViewerControlLayout.ROIModels
                     // Calculate Move Point
                     Point nowPoint = e.GetPosition((sender as MTextBlock).Parent as IInputElement);
                     Point nowHitPoint = this.Parent.GetHitPoint(nowPoint);
-                    Vector translation = nowHitPoint - hitPoint1;
+                    Vector translation = nowHitPoint - lastHitPoint;
 
                     // Translate Whole Rect
                     this.Visuals.Where(en => en.VisualElement is MTextBlock).First().TranslationPoint += translation;
                     this.UpdatePosition(this.Visuals.Where(en => en.VisualElement is MTextBlock).First());
 
-                    hitPoint1 = nowHitPoint;
+                    lastHitPoint = nowHitPoint;
                 }
                 e.Handled = true;
             }
@@ -341,7 +340,7 @@ namespace ViewerControlLayout.ROIModels
                 // pointer runs off the label mid-drag.
                 Mouse.Capture(sender as MTextBlock);
                 Point nowPoint = e.GetPosition((sender as MTextBlock).Parent as IInputElement);
-                hitPoint1 = this.Parent.GetHitPoint(nowPoint);
+                lastHitPoint = this.Parent.GetHitPoint(nowPoint);
                 e.Handled = true;
             }
             catch
@@ -375,7 +374,6 @@ namespace ViewerControlLayout.ROIModels
         {
             try
             {
-                Canvas hostCanvas = textBlock.Parent as Canvas;
                 textBlock.Text = GetText(textBlock.Text);
                 // Clearing the text through the Edit menu deletes the label. Item_del_Click
                 // ignores its arguments, so nulls are fine.
@@ -407,9 +405,7 @@ namespace ViewerControlLayout.ROIModels
         {
             foreach (var item in Visuals)
             {
-                Vector delta = item.TranslationPoint;
-
-                item.TranslationPoint = this.GetRotatePosition(delta);
+                item.TranslationPoint = this.GetRotatePosition(item.TranslationPoint);
                 UpdatePosition(item);
             }
         }
