@@ -13,7 +13,7 @@ namespace ViewerControlLayout.ROIModels
     /// </summary>
     public class FusionLayoutMgr
     {
-        private DisplayTabType curentType;
+        private DisplayTabType tabType;
         #region Properties
 
         public IList<FusionViewerCell> DisplayedCells { get; private set; }
@@ -28,7 +28,7 @@ namespace ViewerControlLayout.ROIModels
         /// </summary>
         public FusionLayoutMgr(DisplayTabType cdm)
         {
-            curentType = cdm;
+            tabType = cdm;
             DisplayedCells = new List<FusionViewerCell>();
         }
 
@@ -68,16 +68,16 @@ namespace ViewerControlLayout.ROIModels
         public void ChangeInteractor(FusionInteractorMgr.InteractorType it)
         {
             // In the 3D tab the volume cell and the plane cells take different tools.
-            if (curentType == DisplayTabType.DTT_3D)
+            if (tabType == DisplayTabType.DTT_3D)
             {
                 if (it == FusionInteractorMgr.InteractorType.IT_3D)
                 {
                     // Only the first volume cell receives the 3D tool; with no volume cell nothing
                     // changes.
-                    FusionViewerCell firstOrDefault = this.DisplayedCells.FirstOrDefault(v => v.PlanTypeIns == DicomPlanes.Volume);
-                    if (firstOrDefault != null)
+                    FusionViewerCell volumeCell = this.DisplayedCells.FirstOrDefault(v => v.PlanTypeIns == DicomPlanes.Volume);
+                    if (volumeCell != null)
                     {
-                        firstOrDefault.ViewerInteractors.SetCurrentInteractor(it, firstOrDefault.Host);
+                        volumeCell.ViewerInteractors.SetCurrentInteractor(it, volumeCell.Host);
                     }
                     
                 }

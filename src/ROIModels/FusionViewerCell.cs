@@ -71,33 +71,33 @@ namespace ViewerControlLayout.ROIModels
         /// <summary>
         /// 挂接显示
         /// </summary>
-        /// <param name="se"></param>
-        public void Attach(FusionScene se)
+        /// <param name="scene"></param>
+        public void Attach(FusionScene scene)
         {
             Host.Children.Clear();
-            if (se != null)
+            if (scene != null)
             {
-                foreach (var obj in se.SceneObjList)
+                foreach (var sceneObj in scene.SceneObjList)
                 {
-                    obj.AttachTo(Host);
+                    sceneObj.AttachTo(Host);
                 }
             }
 
-            ActiveScene = se;
+            ActiveScene = scene;
         }
 
         /// <summary>
         /// Same as Attach but leaves ActiveScene unchanged, so zoom info keeps following the
         /// previous scene.
         /// </summary>
-        public void AttachScene(FusionScene se)
+        public void AttachScene(FusionScene scene)
         {
             Host.Children.Clear();
-            if (se != null)
+            if (scene != null)
             {
-                foreach (var obj in se.SceneObjList)
+                foreach (var sceneObj in scene.SceneObjList)
                 {
-                    obj.AttachTo(Host);
+                    sceneObj.AttachTo(Host);
                 }
             }
         }
@@ -105,16 +105,16 @@ namespace ViewerControlLayout.ROIModels
         /// <summary>
         /// 卸载显示
         /// </summary>
-        /// <param name="se"></param>
-        public void Detach(FusionScene se)
+        /// <param name="scene"></param>
+        public void Detach(FusionScene scene)
         {
             // Objects detach first so they can unhook from the host. Clear then also drops any
             // child that does not belong to the scene.
-            if (se != null)
+            if (scene != null)
             {
-                foreach (var obj in se.SceneObjList)
+                foreach (var sceneObj in scene.SceneObjList)
                 {
-                    obj.DetachFrom(Host);
+                    sceneObj.DetachFrom(Host);
                 }
             }
             //moving
@@ -158,17 +158,17 @@ namespace ViewerControlLayout.ROIModels
             {
 
                 FusionViewerControl viewer = GetViewer();
-                FusionDicomInformationView rt = viewer.GetDicomInfoView();
-                FusionDicomInformationViewModel txt = rt.DataContext as FusionDicomInformationViewModel;
-                if (txt != null)
+                FusionDicomInformationView infoView = viewer.GetDicomInfoView();
+                FusionDicomInformationViewModel infoViewModel = infoView.DataContext as FusionDicomInformationViewModel;
+                if (infoViewModel != null)
                 {
-                    txt.SetZoomRatio(ActiveScene);
+                    infoViewModel.SetZoomRatio(ActiveScene);
                 }
                 //更新标尺的长度
-                FusionRulerControlView assertRuler = viewer.GetRulerControlView();
-                if (assertRuler == null)
+                FusionRulerControlView rulerView = viewer.GetRulerControlView();
+                if (rulerView == null)
                     return;
-                FusionRulerControlViewModel vm = assertRuler.DataContext as FusionRulerControlViewModel;
+                FusionRulerControlViewModel vm = rulerView.DataContext as FusionRulerControlViewModel;
                 if (vm != null)
                 {
                     vm.SetZoomRatio(ActiveScene.Scale);
