@@ -136,8 +136,8 @@ namespace ViewerControlLayout.ROIModels
                 int k = 10;
                 // Ten divisions give eleven ticks; below one pixel each, the marks would merge, so
                 // nothing is drawn.
-                double wid = this.rulerLength / k;
-                if (wid < 1)
+                double tickSpacing = this.rulerLength / k;
+                if (tickSpacing < 1)
                 {
                     return;
                 }
@@ -146,8 +146,8 @@ namespace ViewerControlLayout.ROIModels
                 {
                     drawingContext.DrawLine(
                         new Pen(MarksBrush, 1.0),
-                        new Point(this.Width * 2 / 3 - this.RulerWidthSize, p1.Y + wid * j),
-                        new Point(this.Width * 2 / 3, p1.Y + wid * j));
+                        new Point(this.Width * 2 / 3 - this.RulerWidthSize, p1.Y + tickSpacing * j),
+                        new Point(this.Width * 2 / 3, p1.Y + tickSpacing * j));
                     j++;
                 }
                 FormattedText txt = new FormattedText(
@@ -171,9 +171,9 @@ namespace ViewerControlLayout.ROIModels
         public object Clone()
         {
             FusionRulerCtrl ruler = new FusionRulerCtrl();
-            XmlStorageHelper Xmh = new XmlStorageHelper();
-            string xmlStr = Xmh.ConvertToString(this);
-            Xmh.LoadFromString(ruler, xmlStr);
+            XmlStorageHelper xmlHelper = new XmlStorageHelper();
+            string xmlStr = xmlHelper.ConvertToString(this);
+            xmlHelper.LoadFromString(ruler, xmlStr);
             return ruler;
         }
     }
