@@ -47,8 +47,7 @@ namespace ViewerControlLayout.ROIModels
                 positionInImage.Y -= pSceneImg.Height * pSceneImg.Parent.RoiSrcOffset.Y;
                 positionInImage.X -= pSceneImg.Width * pSceneImg.Parent.RoiSrcOffset.X;
 
-                byte[] pixelSource = null;
-                pixelSource = pSceneImg.GetDatasetByRef().GetValues<byte>(DicomTag.PixelData);
+                byte[] pixelSource = pSceneImg.GetDatasetByRef().GetValues<byte>(DicomTag.PixelData);
 
                 // Needs 2 bytes per pixel (16-bit samples), otherwise no value is read.
                 if (pixelSource == null || pixelSource.Count() < column * row * 2)
@@ -119,8 +118,7 @@ namespace ViewerControlLayout.ROIModels
                 positionInImage.Y -= pSceneImg.Height * pSceneImg.Parent.RoiSrcOffset.Y;
                 positionInImage.X -= pSceneImg.Width * pSceneImg.Parent.RoiSrcOffset.X;
 
-                byte[] pixelSource = null;
-                pixelSource = pSceneImg.GetDatasetByRef().GetValues<byte>(DicomTag.PixelData);
+                byte[] pixelSource = pSceneImg.GetDatasetByRef().GetValues<byte>(DicomTag.PixelData);
 
                 if (pixelSource == null || pixelSource.Count() < column * row * 2)
                     return false;
