@@ -15,10 +15,10 @@ using FusionSubstrate.Fuser;
 namespace ViewerControlLayout.ROIModels {
     public class FusionSceneImg : FusionSceneObj {
 
-        public DicomDataset DicomDataSet { get; set; }                     // stroeged dicomobj                          
+        public DicomDataset DicomDataSet { get; set; }                     // stored dicomobj                          
 
         private DicomImage _dicomImage = null;
-        public int pixeSizeInBytes;
+        public int pixelSizeInBytes;
         public short[] OriginalImageSigned;
         public ushort[] OriginalImageUnSigned;
         public double wwDefault = 0;
@@ -67,15 +67,15 @@ namespace ViewerControlLayout.ROIModels {
         }
 
         public double GetPixelSpacingRow() {
-            string v1;
+            string spacing;
             var res = 0.0;
-            if(DicomDataSet.TryGetString(DicomTag.PixelSpacing, out v1)) {
+            if(DicomDataSet.TryGetString(DicomTag.PixelSpacing, out spacing)) {
                 // Trailing NUL padding is stripped before splitting.
-                var v2 = v1.TrimEnd('\0');
-                var v3 = v2.Split('\\');
+                var trimmed = spacing.TrimEnd('\0');
+                var values = trimmed.Split('\\');
                 // Pixel Spacing must hold at least two backslash-separated values, and the first
                 // is returned. Anything else gives 0.0.
-                if(v3.Length >= 2 && double.TryParse(v3[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out res)) {
+                if(values.Length >= 2 && double.TryParse(values[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out res)) {
                     return res;
                 }
             }
@@ -89,11 +89,11 @@ namespace ViewerControlLayout.ROIModels {
         /// <returns></returns>
         public string GetHuValue(Point coordinate) {
             var pos = GetAbsPosition(new Vector(coordinate.X, coordinate.Y));
-            var huValue_1 = (short)0;
-            var tryRes = TryGetHuValue(new Point(pos.X, pos.Y), out huValue_1);
+            var huValue = (short)0;
+            var tryRes = TryGetHuValue(new Point(pos.X, pos.Y), out huValue);
 
             // "*" marks a pointer outside the image or a lookup that could not be read.
-            return tryRes ? huValue_1.ToString() : "*";
+            return tryRes ? huValue.ToString() : "*";
 
         }
 
@@ -207,10 +207,10 @@ namespace ViewerControlLayout.ROIModels {
             //用相对比例值乘Viewer的Rect值，就可以设置Imag的大小了
             var scaleWidth = available.Width / shorterLength;
             var scaleHeight = available.Height / shorterLength;
-            var num = Math.Min(scaleWidth, scaleHeight);
+            var minScale = Math.Min(scaleWidth, scaleHeight);
 
-            imag.Width = shorterLength * num;
-            imag.Height = shorterLength * num;
+            imag.Width = shorterLength * minScale;
+            imag.Height = shorterLength * minScale;
 
             var offsetWidth = (available.Width - imag.Width) * 0.5;
             var offsetHeight = (available.Height - imag.Height) * 0.5;
@@ -265,40 +265,40 @@ namespace ViewerControlLayout.ROIModels {
             var imgObj = this.GetUserControl();
             var imgWidth = imgObj.Width / Parent.Scale;
             var imgHeight = imgObj.Height / Parent.Scale;
-            List<Vector> levtTopList = new List<Vector>();
-            Vector levtTop = Visuals.First().TranslationPoint;
-            levtTopList.Add(levtTop);
-            levtTopList.Add(levtTop + new Vector(imgWidth, 0));
-            levtTopList.Add(levtTop + new Vector(imgWidth, imgHeight));
-            levtTopList.Add(levtTop + new Vector(0, imgHeight));
-            Vector v_temp = new Vector(0, 0);
+            List<Vector> cornerList = new List<Vector>();
+            Vector leftTop = Visuals.First().TranslationPoint;
+            cornerList.Add(leftTop);
+            cornerList.Add(leftTop + new Vector(imgWidth, 0));
+            cornerList.Add(leftTop + new Vector(imgWidth, imgHeight));
+            cornerList.Add(leftTop + new Vector(0, imgHeight));
+            Vector vertex = new Vector(0, 0);
             // At 0 or 180 degrees the top-left is the unrotated corner. Otherwise the corner that
             // moves to the top-left depends on the rotation direction: bottom-left for a positive
             // angle, top-right for a negative one.
             if(this.ImageAngleRotation % 180 == 0) {
-                v_temp = levtTopList[0];
+                vertex = cornerList[0];
             }
             else {
                 if(angle > 0) {
-                    v_temp = GetRotatePosition(levtTopList[3]);
+                    vertex = GetRotatePosition(cornerList[3]);
                 }
                 else
-                    v_temp = GetRotatePosition(levtTopList[1]);
+                    vertex = GetRotatePosition(cornerList[1]);
             }
-            return GetAbsPosition(v_temp);
+            return GetAbsPosition(vertex);
         }
 
         public override void ResetBy() {
             // The old zoom is captured before Scale is reset, so the size can be divided back by
             // it.
-            var ratio = Parent.Scale;
+            var oldScale = Parent.Scale;
             Parent.Scale = 1.0;
             Parent.Translation = new Vector(0, 0);
             var imgObj = GetUserControl();
             // The multiplier is 1 / old zoom after the reset. At zoom 2 a width of 1200 becomes
             // 600.
-            imgObj.Width *= Parent.Scale / ratio;
-            imgObj.Height *= Parent.Scale / ratio;
+            imgObj.Width *= Parent.Scale / oldScale;
+            imgObj.Height *= Parent.Scale / oldScale;
             imgObj.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
             // Reapplies the parent's current image rotation about the center, so a reset clears
             // zoom and pan but keeps the rotation.
@@ -334,10 +334,10 @@ namespace ViewerControlLayout.ROIModels {
             BitmapSource imgSource = null;
             ushort width = 0; //图像宽度    
             ushort rows = 0; // 图像高度
-            double wc = 0; // dicom wc
+            double windowWidth = 0; // dicom ww
             double wl = 0;//dicom wl
             double resInt = 0;
-            double resSlpe = 1;
+            double resSlope = 1;
             ushort pixelRepresentation = 0; //数据是否有符号   
             string photoInterpretation = ""; // MONOCHROME2  
             ushort samplesPerPixel = 1;
@@ -358,13 +358,13 @@ namespace ViewerControlLayout.ROIModels {
                 resInt = v_temp;
 
             if(dicomDataSet.TryGetSingleValue<double>(DicomTag.RescaleSlope, out v_temp))
-                resSlpe = v_temp;
+                resSlope = v_temp;
 
             if(dicomDataSet.TryGetSingleValue<double>(DicomTag.WindowCenter, out v_temp))
                 wl = v_temp;
 
             if(dicomDataSet.TryGetSingleValue<double>(DicomTag.WindowWidth, out v_temp))
-                wc = v_temp;
+                windowWidth = v_temp;
 
             ushort v1_temp;
             if(dicomDataSet.TryGetSingleValue<ushort>(DicomTag.PixelRepresentation, out v1_temp))
@@ -381,13 +381,13 @@ namespace ViewerControlLayout.ROIModels {
                 bitsAllocated = v1_temp;
 
             // Byte count of the frame chosen above.
-            this.pixeSizeInBytes = data.Count();
+            this.pixelSizeInBytes = data.Count();
 
             // Rescale intercept divided by slope gives the stored-value offset of the window. With
-            // intercept -1024, slope 1 and center 40, wl_1 = 40 - (-1024) = 1064 in stored units.
-            double ww = resInt / resSlpe;
-            double wl_1 = wl - ww;
-            this.wwCurrent = wc;
+            // intercept -1024, slope 1 and center 40, storedLevel = 40 - (-1024) = 1064 in stored units.
+            double rescaleOffset = resInt / resSlope;
+            double storedLevel = wl - rescaleOffset;
+            this.wwCurrent = windowWidth;
             this.wlCurrent = wl;
 
             // Pixel Representation 1 means signed samples. They are windowed into an 8-bit grey
@@ -398,7 +398,7 @@ namespace ViewerControlLayout.ROIModels {
                 // Copy at most the smaller of the frame size and the array size, so a short frame
                 // leaves the tail at zero instead of overrunning.
                 Buffer.BlockCopy(data, 0, temp, 0, Math.Min(data.Length, temp.Length * sizeof(short)));
-                imgSource = ImageDataSigned(width, rows, PixelFormats.Gray8, wl_1, wc, temp, IsInvert);
+                imgSource = ImageDataSigned(width, rows, PixelFormats.Gray8, storedLevel, windowWidth, temp, IsInvert);
                 this.OriginalImageSigned = temp;
             }
             else {
@@ -410,7 +410,7 @@ namespace ViewerControlLayout.ROIModels {
                     // 8-bit samples keep their bytes in order in the array and are shown as they
                     // are; 16-bit samples are windowed into 8-bit grey.
                     imgSource = bitsAllocated == 8 ? BitmapSource.Create(width, rows, 96.0, 96.0, PixelFormats.Gray8, null, temp, width * samplesPerPixel)
-                        : ImageDataUnSigned(width, rows, PixelFormats.Gray8, wl_1, wc, temp, IsInvert);
+                        : ImageDataUnSigned(width, rows, PixelFormats.Gray8, storedLevel, windowWidth, temp, IsInvert);
                     this.OriginalImageUnSigned = temp;
                 }
                 else if(samplesPerPixel == 3) {
@@ -440,10 +440,10 @@ namespace ViewerControlLayout.ROIModels {
             BitmapSource imgSource = null;
             ushort width = 0; //图像宽度    
             ushort rows = 0; // 图像高度
-            double wc = 0; // dicom wc
+            double windowWidth = 0; // dicom ww
             double wl = 0;//dicom wl
             double resInt = 0;
-            double resSlpe = 1;
+            double resSlope = 1;
             ushort pixelRepresentation = 0; //数据是否有符号   
             string photoInterpretation = ""; // MONOCHROME2  
             ushort samplesPerPixel = 1;
@@ -462,13 +462,13 @@ namespace ViewerControlLayout.ROIModels {
                 resInt = v_temp;
 
             if(dicomDataSet.TryGetSingleValue(DicomTag.RescaleSlope, out v_temp))
-                resSlpe = v_temp;
+                resSlope = v_temp;
 
             if(dicomDataSet.TryGetSingleValue(DicomTag.WindowCenter, out v_temp))
                 wl = v_temp;
 
             if(dicomDataSet.TryGetSingleValue(DicomTag.WindowWidth, out v_temp))
-                wc = v_temp;
+                windowWidth = v_temp;
 
             ushort v1_temp;
             if(dicomDataSet.TryGetSingleValue(DicomTag.PixelRepresentation, out v1_temp))
@@ -484,18 +484,18 @@ namespace ViewerControlLayout.ROIModels {
             if(dicomDataSet.TryGetSingleValue(DicomTag.BitsAllocated, out v1_temp))
                 bitsAllocated = v1_temp;
 
-            this.pixeSizeInBytes = data.Count();
+            this.pixelSizeInBytes = data.Count();
 
-            double ww = resInt / resSlpe;
-            double wl_1 = wl - ww;
-            this.wwCurrent = wc;
+            double rescaleOffset = resInt / resSlope;
+            double storedLevel = wl - rescaleOffset;
+            this.wwCurrent = windowWidth;
             this.wlCurrent = wl;
 
             if(pixelRepresentation == 1) {
                 short[] temp = new short[width * rows];
 
                 Buffer.BlockCopy(data, 0, temp, 0, Math.Min(data.Length, temp.Length * sizeof(short)));
-                imgSource = ImageDataSigned(width, rows, PixelFormats.Gray8, wl_1, wc, temp, IsInvert);
+                imgSource = ImageDataSigned(width, rows, PixelFormats.Gray8, storedLevel, windowWidth, temp, IsInvert);
                 this.OriginalImageSigned = temp;
             }
             else {
@@ -507,7 +507,7 @@ namespace ViewerControlLayout.ROIModels {
                     // 8-bit samples keep their bytes in order in the array and are shown as they
                     // are; 16-bit samples are windowed into 8-bit grey.
                     imgSource = bitsAllocated == 8 ? BitmapSource.Create(width, rows, 96.0, 96.0, PixelFormats.Gray8, null, temp, width * samplesPerPixel)
-                        : ImageDataUnSigned(width, rows, PixelFormats.Gray8, wl_1, wc, temp, IsInvert);
+                        : ImageDataUnSigned(width, rows, PixelFormats.Gray8, storedLevel, windowWidth, temp, IsInvert);
                     this.OriginalImageUnSigned = temp;
                 }
                 else if(samplesPerPixel == 3) {
@@ -530,7 +530,7 @@ namespace ViewerControlLayout.ROIModels {
         /// <summary>
         /// 3x3 box mean. Border rows and columns keep their original values from the initial copy.
         /// </summary>
-        public Int16[] SmoothSinged(int width, int height, Int16[] original) {
+        public Int16[] SmoothSigned(int width, int height, Int16[] original) {
             Int16[] newImage = new Int16[width * height];
             original.CopyTo(newImage, 0);
             Int16[] template = new Int16[] { 1, 1, 1, 1, 1, 1, 1, 1, 1 };
@@ -552,7 +552,7 @@ namespace ViewerControlLayout.ROIModels {
             }
             return newImage;
         }
-        public ushort[] SmoothUnSinged(int width, int height, ushort[] original) {
+        public ushort[] SmoothUnSigned(int width, int height, ushort[] original) {
             ushort[] newImage = new ushort[width * height];
             original.CopyTo(newImage, 0);
             ushort[] template = new ushort[] { 1, 1, 1, 1, 1, 1, 1, 1, 1 };
@@ -576,7 +576,7 @@ namespace ViewerControlLayout.ROIModels {
         /// Kernel is 9 at the centre minus each of 8 neighbours. A flat area stays unchanged (9v -
         /// 8v = v), and edges are amplified.
         /// </summary>
-        public Int16[] SharperSinged(int width, int height, Int16[] original) {
+        public Int16[] SharperSigned(int width, int height, Int16[] original) {
             Int16[] newImage = new Int16[width * height];
             original.CopyTo(newImage, 0);
             Int16[] template = new Int16[] { -1, -1, -1, -1, 9, -1, -1, -1, -1 };
@@ -597,7 +597,7 @@ namespace ViewerControlLayout.ROIModels {
             }
             return newImage;
         }
-        public ushort[] SharperUnSinged(int width, int height, ushort[] original) {
+        public ushort[] SharperUnSigned(int width, int height, ushort[] original) {
             ushort[] newImage = new ushort[width * height];
             original.CopyTo(newImage, 0);
             Int16[] template = new Int16[] { -1, -1, -1, -1, 9, -1, -1, -1, -1 };
@@ -618,15 +618,14 @@ namespace ViewerControlLayout.ROIModels {
             return newImage;
         }
         public bool TryGetHuValue(Point coordinate, out Int16 res) {
-            // IsPixelOutside returns true when the point lies strictly inside the image bounds,
-            // and the result is kept under that meaning.
-            bool v_isInside = this.IsPixelOutside(coordinate);
+            // True when the point lies strictly inside the image bounds.
+            bool v_isInside = this.IsPixelInside(coordinate);
             res = 0;
             //判断鼠标是否在数据范围内
             if(v_isInside) {
                 var relativeCoordinate = new Vector(coordinate.X, coordinate.Y) - this.GetRotationVertex(Visuals.First().TranslationPoint, this.AngleRotation);
 
-                var imgObj = this.GetUserControl() as System.Windows.Controls.Image;
+                var imgObj = this.GetUserControl();
                 // Source pixels per displayed unit. A 512-pixel source shown 256 wide gives 2, so
                 // a screen offset of 100 maps to column 200.
                 var scaleRate = imgObj.Source.Width / this.Width;
@@ -640,9 +639,9 @@ namespace ViewerControlLayout.ROIModels {
                 ushort width = 0;
                 ushort rows = 0;
                 double resInt = 0;
-                double resSlpe = 0;
+                double resSlope = 0;
                 resInt = this.DicomDataSet.GetSingleValueOrDefault<double>(DicomTag.RescaleIntercept, 0);
-                resSlpe = this.DicomDataSet.GetSingleValueOrDefault<double>(DicomTag.RescaleSlope, 1);
+                resSlope = this.DicomDataSet.GetSingleValueOrDefault<double>(DicomTag.RescaleSlope, 1);
                 width = this.DicomDataSet.GetSingleValue<ushort>(DicomTag.Columns);
                 rows = this.DicomDataSet.GetSingleValue<ushort>(DicomTag.Rows);
                 DicomImage dicomImage = new DicomImage(this.DicomDataSet, 0);
@@ -663,10 +662,10 @@ namespace ViewerControlLayout.ROIModels {
                 }
                 //判断鼠标所对应imgs的index是否超出范围
                 //根据原图的index（v_y，v_x）得到旋转90度以后图的index（v_y_new，v_x_new）
-                var angle = (int)this.ImageAngleRotation;
+                var angle = this.ImageAngleRotation;
                 // The raw buffer is rotated by the display angle so the mouse index, taken from
                 // the rotated view, addresses the right sample.
-                var NeedImageSource = GetRotateImage((int)width, (int)rows, angle, imgs);
+                var rotatedImage = GetRotateImage(width, rows, angle, imgs);
 
                 //根据旋转的角度转置行列
                 if(angle % 180 != 0) {
@@ -682,12 +681,12 @@ namespace ViewerControlLayout.ROIModels {
                 }
                 // The density value is stored value times slope plus intercept. Stored 1064 with
                 // slope 1 and intercept -1024 gives 40.
-                res = (Int16)(NeedImageSource[v_y * width + v_x] * resSlpe + resInt);
+                res = (Int16)(rotatedImage[v_y * width + v_x] * resSlope + resInt);
 
             }
             return v_isInside;
         }
-        public bool IsPixelOutside(Point coordinate) {
+        public bool IsPixelInside(Point coordinate) {
             var imgObj = Visuals.Last().VisualElement as System.Windows.Controls.Image;
             double width = imgObj.Width, height = imgObj.Height;
 
@@ -714,7 +713,6 @@ namespace ViewerControlLayout.ROIModels {
 
             int bytesPerLine = width;
 
-            byte[] iamgeData = new byte[bytesPerLine * height];
             double wl_min, wl_max, v_temp;
             byte[] imageData = new byte[width * height];
 
@@ -741,14 +739,14 @@ namespace ViewerControlLayout.ROIModels {
                 var val = 0;
                 if(_smoothOrSharperFlag > 0) {
                     while(val < _smoothOrSharperFlag) {
-                        originalImage = this.SmoothUnSinged(width, height, originalImage);
+                        originalImage = this.SmoothUnSigned(width, height, originalImage);
                         val++;
                     }
                 }
                 else {
                     int values = -this._smoothOrSharperFlag;
                     while(val < values) {
-                        originalImage = this.SharperUnSinged(width, height, originalImage);
+                        originalImage = this.SharperUnSigned(width, height, originalImage);
                         val++;
                     }
                 }
@@ -756,7 +754,7 @@ namespace ViewerControlLayout.ROIModels {
 
             for(uint y = 0; y < width * height; ++y) {
                 if(originalImage[y] <= wl_min) {
-                    imageData[y] = (byte)0;
+                    imageData[y] = 0;
                 }
                 else if(originalImage[y] >= wl_max) {
                     imageData[y] = 255;
@@ -788,7 +786,6 @@ namespace ViewerControlLayout.ROIModels {
 
             int bytesPerLine = width;
 
-            byte[] iamgeData = new byte[bytesPerLine * height];
             double wl_min, wl_max, v_temp;
             byte[] imageData = new byte[width * height];
 
@@ -817,21 +814,21 @@ namespace ViewerControlLayout.ROIModels {
                 int val = 0;
                 if(_smoothOrSharperFlag > 0) {
                     while(val < _smoothOrSharperFlag) {
-                        originalImageSigned = this.SmoothSinged(width, height, originalImageSigned);
+                        originalImageSigned = this.SmoothSigned(width, height, originalImageSigned);
                         val++;
                     }
                 }
                 else {
                     int values = -this._smoothOrSharperFlag;
                     while(val < values) {
-                        originalImageSigned = this.SharperSinged(width, height, originalImageSigned);
+                        originalImageSigned = this.SharperSigned(width, height, originalImageSigned);
                         val++;
                     }
                 }
             }
             for(uint y = 0; y < width * height; ++y) {
                 if(originalImageSigned[y] <= minTemp) {
-                    imageData[y] = (byte)0;
+                    imageData[y] = 0;
                 }
                 else if(originalImageSigned[y] >= wl_max) {
                     imageData[y] = 255;
@@ -863,7 +860,7 @@ namespace ViewerControlLayout.ROIModels {
             fusionSceneImg.IsMTextBlockMoved = this.IsMTextBlockMoved;
             fusionSceneImg.OriginalImageSigned = this.OriginalImageSigned;
             fusionSceneImg.OriginalImageUnSigned = this.OriginalImageUnSigned;
-            fusionSceneImg.pixeSizeInBytes = this.pixeSizeInBytes;
+            fusionSceneImg.pixelSizeInBytes = this.pixelSizeInBytes;
             fusionSceneImg.SelectedGraphicColor = this.SelectedGraphicColor;
             fusionSceneImg.SelectedGraphicWidth = this.SelectedGraphicWidth;
             fusionSceneImg.wlCurrent = this.wlCurrent;
