@@ -569,10 +569,10 @@ namespace ViewerControlLayout.ViewModels
                 // This indexes the first displayed cell directly. ScrMPR is shown only by MPR(),
                 // and by SelectedMPRMain when it is given a non-null value. Every other view hides
                 // it.
-                var curCell1 = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
-                if (curCell1 != null)
+                var volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
+                if (volumeCell != null)
                 {
-                    ViewerControl viewer = curCell1.GetViewer();
+                    ViewerControl viewer = volumeCell.GetViewer();
                     viewer.ScrMPR.Visibility = Visibility.Collapsed;
                 }
                 // While the CPR or MPR toggle is still checked, the mouse is sent back to Normal
@@ -605,10 +605,10 @@ namespace ViewerControlLayout.ViewModels
                 }
                 _isCheckedMMIP = value;
                 RaisePropertyChanged("IsCheckedMMip");
-                var curCell1 = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
-                if (curCell1 != null)
+                var volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
+                if (volumeCell != null)
                 {
-                    ViewerControl viewer = curCell1.GetViewer();
+                    ViewerControl viewer = volumeCell.GetViewer();
                     viewer.ScrMPR.Visibility = Visibility.Collapsed;
                 }
                 if (IsCheckedCPR || IsCheckedMPR)
@@ -664,10 +664,10 @@ namespace ViewerControlLayout.ViewModels
                 _isCheckedVRT = value;
                 RaisePropertyChanged("IsCheckedVRT");
                 RaisePropertyChanged("IsCheckedVRTorPVR");
-                var curCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
-                if (curCell != null)
+                var volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
+                if (volumeCell != null)
                 {
-                    ViewerControl viewer = curCell.GetViewer();
+                    ViewerControl viewer = volumeCell.GetViewer();
                     viewer.ScrMPR.Visibility = Visibility.Collapsed;
                 }
                 if (IsCheckedCPR || IsCheckedMPR)
@@ -698,10 +698,10 @@ namespace ViewerControlLayout.ViewModels
                     BatchPlane = DicomPlanes.NONE;
                     SelectedVolume3DType = Volume3DType.CPR;
                     InteractorSelectorVM.CurrentInteractor = MouseEventState.Default;
-                    var curCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
-                    if (curCell != null)
+                    var volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
+                    if (volumeCell != null)
                     {
-                        ViewerControl viewer = curCell.GetViewer();
+                        ViewerControl viewer = volumeCell.GetViewer();
                         viewer.ScrMPR.Visibility = Visibility.Collapsed;
                     }
                     LayoutViewModel.ResetCPRSliceThickness();
@@ -749,10 +749,10 @@ namespace ViewerControlLayout.ViewModels
                 }
                 _isCheckedSSD = value;
                 RaisePropertyChanged("IsCheckedSSD");
-                var curCell1 = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
-                if (curCell1 != null)
+                var volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
+                if (volumeCell != null)
                 {
-                    ViewerControl viewer = curCell1.GetViewer();
+                    ViewerControl viewer = volumeCell.GetViewer();
                     viewer.ScrMPR.Visibility = Visibility.Collapsed;
                 }
                 if (IsCheckedCPR || IsCheckedMPR)
@@ -783,10 +783,10 @@ namespace ViewerControlLayout.ViewModels
                 }
                 _isCheckedESP = value;
                 RaisePropertyChanged("IsCheckedESP");
-                var curCell1 = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
-                if (curCell1 != null)
+                var volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
+                if (volumeCell != null)
                 {
-                    ViewerControl viewer = curCell1.GetViewer();
+                    ViewerControl viewer = volumeCell.GetViewer();
                     viewer.ScrMPR.Visibility = Visibility.Collapsed;
                 }
                 if (IsCheckedCPR || IsCheckedMPR)
@@ -871,10 +871,10 @@ namespace ViewerControlLayout.ViewModels
                 _isCheckedPVR = value;
                 RaisePropertyChanged("IsCheckedPVR");
                 RaisePropertyChanged("IsCheckedVRTorPVR");
-                var curCell1 = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
-                if (curCell1 != null)
+                var volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
+                if (volumeCell != null)
                 {
-                    ViewerControl viewer = curCell1.GetViewer();
+                    ViewerControl viewer = volumeCell.GetViewer();
                     viewer.ScrMPR.Visibility = Visibility.Collapsed;
                 }
                 if (IsCheckedCPR || IsCheckedMPR)
@@ -1508,10 +1508,10 @@ namespace ViewerControlLayout.ViewModels
             // A non-null param sends DefaultPVR to the ROI layer.
             UpdateMouseEventState(1, MouseEventState.DefaultPVR);
 
-            var curCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
-            if (curCell != null)
+            var volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
+            if (volumeCell != null)
             {
-                ViewerControl viewer = curCell.GetViewer();
+                ViewerControl viewer = volumeCell.GetViewer();
                 viewer.ScrMPR.Visibility = Visibility.Visible;
             }
         }
@@ -1837,10 +1837,10 @@ namespace ViewerControlLayout.ViewModels
                     this.LayoutViewModel.SelectedMprRectangle = value.PlanTypeIns;
                     LayoutViewModel.ShowCertainRectangle(_selectedMPRMain.RectangleNumber, _selectedMPRMain.MprRectangle, _selectedMPRMain.PlanTypeIns);
 
-                    var curCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
-                    if (curCell != null)
+                    var volumeCell = LayoutViewModel.ViewerLayoutMgr.DisplayedCells[0];
+                    if (volumeCell != null)
                     {
-                        ViewerControl viewer = curCell.GetViewer();
+                        ViewerControl viewer = volumeCell.GetViewer();
                         viewer.ScrMPR.Visibility = Visibility.Visible;
                     }
                 }
