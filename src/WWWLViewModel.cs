@@ -410,72 +410,72 @@ namespace ViewerControlLayout
         {
             try
             {
-                TextBox pTextValue = obj as TextBox;
-                if (pTextValue.Name.Equals("TextBoxWw"))
+                TextBox textBox = obj as TextBox;
+                if (textBox.Name.Equals("TextBoxWw"))
                 {
-                    if (!string.IsNullOrEmpty(pTextValue.Text))
+                    if (!string.IsNullOrEmpty(textBox.Text))
                     {
                         // A width that does not parse as an int falls back to 1, the smallest
                         // allowed width.
-                        if (!int.TryParse(pTextValue.Text, out _))
+                        if (!int.TryParse(textBox.Text, out _))
                         {
-                            pTextValue.Text = "1";
+                            textBox.Text = "1";
                             return;
                         }
                         // int.TryParse accepts leading and trailing spaces, so text such as " 5"
                         // parses; any text that contains a space is reset to 1 here.
-                        if (!pTextValue.Text.Contains(' '))
+                        if (!textBox.Text.Contains(' '))
                         {
                             // Clamps the width to the range 1 to 4096, so "5000" becomes "4096"
                             // and "0" becomes "1".
-                            if (Convert.ToInt32(pTextValue.Text) > 4096)
+                            if (Convert.ToInt32(textBox.Text) > 4096)
                             {
-                                pTextValue.Text = "4096";
+                                textBox.Text = "4096";
                             }
-                            if (Convert.ToInt32(pTextValue.Text) < 1)
+                            if (Convert.ToInt32(textBox.Text) < 1)
                             {
-                                pTextValue.Text = "1";
+                                textBox.Text = "1";
                             }
                         }
                         else
                         {
-                            pTextValue.Text = "1";
+                            textBox.Text = "1";
                         }
                     }
                     else
-                        pTextValue.Text = "1";
+                        textBox.Text = "1";
                 }
                 // Empty or spaced level text resets to 0, not to the minimum.
-                if (pTextValue.Name.Equals("TextBoxWl"))
+                if (textBox.Name.Equals("TextBoxWl"))
                 {
-                    if (!string.IsNullOrEmpty(pTextValue.Text))
+                    if (!string.IsNullOrEmpty(textBox.Text))
                     {
-                        if (!int.TryParse(pTextValue.Text, out _))
+                        if (!int.TryParse(textBox.Text, out _))
                         {
-                            pTextValue.Text = "0";
+                            textBox.Text = "0";
                         }
-                        if (!pTextValue.Text.Contains(' '))
+                        if (!textBox.Text.Contains(' '))
                         {
                             // Clamps the level to the range -8192 to 8192, so "9000" becomes
                             // "8192".
-                            if (Convert.ToInt32(pTextValue.Text) > 8192)
+                            if (Convert.ToInt32(textBox.Text) > 8192)
                             {
-                                pTextValue.Text = "8192";
+                                textBox.Text = "8192";
                             }
-                            if (Convert.ToInt32(pTextValue.Text) < -8192)
+                            if (Convert.ToInt32(textBox.Text) < -8192)
                             {
-                                pTextValue.Text = "-8192";
+                                textBox.Text = "-8192";
                             }
                             // Writes the number back in plain form, so "+05" becomes "5".
-                            pTextValue.Text = Convert.ToInt32(pTextValue.Text).ToString();
+                            textBox.Text = Convert.ToInt32(textBox.Text).ToString();
                         }
                         else
                         {
-                            pTextValue.Text = "0";
+                            textBox.Text = "0";
                         }
                     }
                     else
-                        pTextValue.Text = "0";
+                        textBox.Text = "0";
                 }
 
             }
