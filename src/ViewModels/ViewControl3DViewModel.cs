@@ -2310,17 +2310,17 @@ namespace ViewerControlLayout.ViewModels
                                                 // to the one given to the WPF models below. Both
                                                 // signs must be changed together to keep the volume
                                                 // and the models turning the same way.
-                                                RotateTransform3D rx3 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -(p.Y - hitPoint.Y) / 6.0));
-                                                RotateTransform3D ry3 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
-                                                Transform3DGroup tg3d = new Transform3DGroup();
-                                                tg3d.Children.Add(rx3);
-                                                tg3d.Children.Add(ry3);
+                                                RotateTransform3D rotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -(p.Y - hitPoint.Y) / 6.0));
+                                                RotateTransform3D rotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
+                                                Transform3DGroup transformGroup = new Transform3DGroup();
+                                                transformGroup.Children.Add(rotateTransformX);
+                                                transformGroup.Children.Add(rotateTransformY);
                                                
                                                 // The group applies the X turn first and then the Y
                                                 // turn. Only the change since the last event is
                                                 // sent, because hitPoint moves to p after each
                                                 // applied step.
-                                                renderModelRotate = tg3d.Value;
+                                                renderModelRotate = transformGroup.Value;
                                                 layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
@@ -2345,22 +2345,22 @@ namespace ViewerControlLayout.ViewModels
                                                 Viewport3D vp = viewerCell.GetViewer().GetViewPort3D();
                                                 ProjectionCamera projectionCamera = vp.Camera as ProjectionCamera;
                                                
-                                                RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
-                                                RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
+                                                RotateTransform3D modelRotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
+                                                RotateTransform3D modelRotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
                                                
                                                 // Two children are added to the shared group on
                                                 // every move. The models therefore carry the sum of
                                                 // every step since the group was last cleared, not
                                                 // just this event's step.
-                                                layoutViewModel.TransformGroup.Children.Add(rx2);
-                                                layoutViewModel.TransformGroup.Children.Add(ry2);
-                                                Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
-                                                GeometryModel3D gm3d =mc3[1] as GeometryModel3D;
+                                                layoutViewModel.TransformGroup.Children.Add(modelRotateTransformX);
+                                                layoutViewModel.TransformGroup.Children.Add(modelRotateTransformY);
+                                                Model3DCollection models = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
+                                                GeometryModel3D gm3d =models[1] as GeometryModel3D;
                                                 
                                                 // Every model in the first visual's group gets the
                                                 // same shared group as its transform, so they all
                                                 // turn as one.
-                                                foreach (Model3D item in mc3)
+                                                foreach (Model3D item in models)
                                                 {
                                                     item.Transform = layoutViewModel.TransformGroup;
                                                 }
@@ -2446,13 +2446,13 @@ namespace ViewerControlLayout.ViewModels
                                                 vRotateAxis.Normalize();
                                                 dRotateAngle = Vector3D.AngleBetween(vPreHitPoint, vNewHitPoint);
 
-                                                RotateTransform3D rx3 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -(p.Y - hitPoint.Y) / 6.0));
-                                                RotateTransform3D ry3 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
-                                                Transform3DGroup tg3d = new Transform3DGroup();
-                                                tg3d.Children.Add(rx3);
-                                                tg3d.Children.Add(ry3);
+                                                RotateTransform3D rotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -(p.Y - hitPoint.Y) / 6.0));
+                                                RotateTransform3D rotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
+                                                Transform3DGroup transformGroup = new Transform3DGroup();
+                                                transformGroup.Children.Add(rotateTransformX);
+                                                transformGroup.Children.Add(rotateTransformY);
 
-                                                renderModelRotate = tg3d.Value;
+                                                renderModelRotate = transformGroup.Value;
                                                 layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
@@ -2474,15 +2474,15 @@ namespace ViewerControlLayout.ViewModels
                                                 Viewport3D vp = viewerCell.GetViewer().GetViewPort3D();
                                                 ProjectionCamera projectionCamera = vp.Camera as ProjectionCamera;
 
-                                                RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
-                                                RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
+                                                RotateTransform3D modelRotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
+                                                RotateTransform3D modelRotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel.TransformGroup.Children.Add(rx2);
-                                                layoutViewModel.TransformGroup.Children.Add(ry2);
-                                                Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
-                                                GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
+                                                layoutViewModel.TransformGroup.Children.Add(modelRotateTransformX);
+                                                layoutViewModel.TransformGroup.Children.Add(modelRotateTransformY);
+                                                Model3DCollection models = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
+                                                GeometryModel3D gm3d = models[1] as GeometryModel3D;
 
-                                                foreach (Model3D item in mc3)
+                                                foreach (Model3D item in models)
                                                 {
                                                     item.Transform = layoutViewModel.TransformGroup;
                                                 }
@@ -2565,13 +2565,13 @@ namespace ViewerControlLayout.ViewModels
                                                 vRotateAxis.Normalize();
                                                 dRotateAngle = Vector3D.AngleBetween(vPreHitPoint, vNewHitPoint);
 
-                                                RotateTransform3D rx3 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -(p.Y - hitPoint.Y) / 6.0));
-                                                RotateTransform3D ry3 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
-                                                Transform3DGroup tg3d = new Transform3DGroup();
-                                                tg3d.Children.Add(rx3);
-                                                tg3d.Children.Add(ry3);
+                                                RotateTransform3D rotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -(p.Y - hitPoint.Y) / 6.0));
+                                                RotateTransform3D rotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
+                                                Transform3DGroup transformGroup = new Transform3DGroup();
+                                                transformGroup.Children.Add(rotateTransformX);
+                                                transformGroup.Children.Add(rotateTransformY);
 
-                                                renderModelRotate = tg3d.Value;
+                                                renderModelRotate = transformGroup.Value;
                                                 layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
@@ -2593,15 +2593,15 @@ namespace ViewerControlLayout.ViewModels
                                                 Viewport3D vp = viewerCell.GetViewer().GetViewPort3D();
                                                 ProjectionCamera projectionCamera = vp.Camera as ProjectionCamera;
 
-                                                RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
-                                                RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
+                                                RotateTransform3D modelRotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
+                                                RotateTransform3D modelRotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel.TransformGroup.Children.Add(rx2);
-                                                layoutViewModel.TransformGroup.Children.Add(ry2);
-                                                Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
-                                                GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
+                                                layoutViewModel.TransformGroup.Children.Add(modelRotateTransformX);
+                                                layoutViewModel.TransformGroup.Children.Add(modelRotateTransformY);
+                                                Model3DCollection models = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
+                                                GeometryModel3D gm3d = models[1] as GeometryModel3D;
 
-                                                foreach (Model3D item in mc3)
+                                                foreach (Model3D item in models)
                                                 {
                                                     item.Transform = layoutViewModel.TransformGroup;
                                                 }
@@ -2693,13 +2693,13 @@ namespace ViewerControlLayout.ViewModels
                                                 vRotateAxis.Normalize();
                                                 dRotateAngle = Vector3D.AngleBetween(vPreHitPoint, vNewHitPoint);
 
-                                                RotateTransform3D rx3 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -(p.Y - hitPoint.Y) / 6.0));
-                                                RotateTransform3D ry3 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
-                                                Transform3DGroup tg3d = new Transform3DGroup();
-                                                tg3d.Children.Add(rx3);
-                                                tg3d.Children.Add(ry3);
+                                                RotateTransform3D rotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -(p.Y - hitPoint.Y) / 6.0));
+                                                RotateTransform3D rotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
+                                                Transform3DGroup transformGroup = new Transform3DGroup();
+                                                transformGroup.Children.Add(rotateTransformX);
+                                                transformGroup.Children.Add(rotateTransformY);
 
-                                                renderModelRotate = tg3d.Value;
+                                                renderModelRotate = transformGroup.Value;
                                                 layoutViewModel.Image3D?.Rotate(
                                                     (Single)(renderModelRotate.M11),
                                                     (Single)(renderModelRotate.M12),
@@ -2721,15 +2721,15 @@ namespace ViewerControlLayout.ViewModels
                                                 Viewport3D vp = viewerCell.GetViewer().GetViewPort3D();
                                                 ProjectionCamera projectionCamera = vp.Camera as ProjectionCamera;
 
-                                                RotateTransform3D rx2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
-                                                RotateTransform3D ry2 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
+                                                RotateTransform3D modelRotateTransformX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), (p.Y - hitPoint.Y) / 6.0));
+                                                RotateTransform3D modelRotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (p.X - hitPoint.X) / 6.0));
 
-                                                layoutViewModel.TransformGroup.Children.Add(rx2);
-                                                layoutViewModel.TransformGroup.Children.Add(ry2);
-                                                Model3DCollection mc3 = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
-                                                GeometryModel3D gm3d = mc3[1] as GeometryModel3D;
+                                                layoutViewModel.TransformGroup.Children.Add(modelRotateTransformX);
+                                                layoutViewModel.TransformGroup.Children.Add(modelRotateTransformY);
+                                                Model3DCollection models = ((vp.Children.First() as ModelVisual3D).Content as Model3DGroup).Children;
+                                                GeometryModel3D gm3d = models[1] as GeometryModel3D;
 
-                                                foreach (Model3D item in mc3)
+                                                foreach (Model3D item in models)
                                                 {
                                                     item.Transform = layoutViewModel.TransformGroup;
                                                 }
