@@ -3008,13 +3008,13 @@ namespace ViewerControlLayout.ViewModels
                                 // loop. With 36 frames at 10 degrees it ends at 350.
                                 ang += thisAng;//计算累积旋转角度
                                 
-                                RotateTransform3D ry4 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), thisAng));
-                                Transform3DGroup tg4 = new Transform3DGroup();
+                                RotateTransform3D rotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), thisAng));
+                                Transform3DGroup transformGroup = new Transform3DGroup();
                                
-                                tg4.Children.Add(ry4);
+                                transformGroup.Children.Add(rotateTransformY);
                                 // Only the upper-left 3x3 of the WPF matrix is passed on.
                                 // Translation is sent as zero and the last row as 0, 0, 0, 1.
-                                renderModelRotate = tg4.Value;
+                                renderModelRotate = transformGroup.Value;
                                 _curLayoutViewModel.Image3D?.Rotate((Single)(renderModelRotate.M11),
                                     (Single)(renderModelRotate.M12),
                                     (Single)(renderModelRotate.M13), 0.0f,
@@ -3082,10 +3082,10 @@ namespace ViewerControlLayout.ViewModels
                                 // This undoes the whole batch by turning back the summed angle
                                 // about Y. For 36 frames at 10 degrees, that is -350, which
                                 // returns the volume to the pose it had before the save.
-                                RotateTransform3D ry5 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), -ang));
-                                Transform3DGroup tg5 = new Transform3DGroup();
-                                tg5.Children.Add(ry5);
-                                renderModelRotate = tg5.Value;
+                                RotateTransform3D rotateTransformY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), -ang));
+                                Transform3DGroup transformGroup = new Transform3DGroup();
+                                transformGroup.Children.Add(rotateTransformY);
+                                renderModelRotate = transformGroup.Value;
 
                                 _curLayoutViewModel.Image3D?.Rotate((Single)(renderModelRotate.M11),
                                 (Single)(renderModelRotate.M12),
