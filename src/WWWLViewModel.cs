@@ -221,12 +221,12 @@ namespace ViewerControlLayout
                 WWWLSettings.Add(newModel);
                 // Puts the list in numeric Id order. Convert.ToInt32 throws on an Id that is not a
                 // number, and the catch then shows the failure message.
-                List<WWWLModel> temp = WWWLSettings.OrderBy(x => Convert.ToInt32(x.Id)).ToList();
+                List<WWWLModel> sortedSettings = WWWLSettings.OrderBy(x => Convert.ToInt32(x.Id)).ToList();
                 // Entries are overwritten by index rather than the collection being replaced, so
                 // bindings to this ObservableCollection instance stay attached.
                 for (int i = 0; i < WWWLSettings.Count; i++)
                 {
-                    WWWLSettings[i] = temp[i];
+                    WWWLSettings[i] = sortedSettings[i];
                 }
                 // Resets the edit fields to the empty window, which also disables Modify and
                 // Delete.
@@ -283,10 +283,10 @@ namespace ViewerControlLayout
                 // the edited object together with its older copy.
                 WWWLSettings.Remove(GWwwlModel);
                 WWWLSettings.Add(model);
-                List<WWWLModel> temp = WWWLSettings.OrderBy(x => Convert.ToInt32(x.Id)).ToList();
+                List<WWWLModel> sortedSettings = WWWLSettings.OrderBy(x => Convert.ToInt32(x.Id)).ToList();
                 for (int i = 0; i < WWWLSettings.Count; i++)
                 {
-                    WWWLSettings[i] = temp[i];
+                    WWWLSettings[i] = sortedSettings[i];
                 }
                 customMess.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("SaveSuccessKey").ToString(), TranslationManager.Instance.TranslationProvider.Translate("InformationKey").ToString(), MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 GWwwlModel = WWWLModel.NullWindow;
