@@ -322,8 +322,8 @@ namespace ViewerControlLayout
                     if (gWwwlModel.Id == "-1")
                         return;
                     CustomMessageBox customMess = new CustomMessageBox();
-                    MessageBoxResult mess = customMess.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("RealDelKey").ToString(), TranslationManager.Instance.TranslationProvider.Translate("QuestionKey").ToString(), MessageBoxButton.YesNo, MessageBoxImage.Question);
-                    if (mess == MessageBoxResult.Yes)
+                    MessageBoxResult answer = customMess.ShowMessageBox(Application.Current.MainWindow, TranslationManager.Instance.TranslationProvider.Translate("RealDelKey").ToString(), TranslationManager.Instance.TranslationProvider.Translate("QuestionKey").ToString(), MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    if (answer == MessageBoxResult.Yes)
                     {
                          // The repository entry is deleted first, and the list row is removed only
                          // if that call returns.
