@@ -382,7 +382,7 @@ namespace ViewerControlLayout
             return null;
         }
 
-        public void UpdateDataSet(ushort pixelPresentation, byte[] imageData, int width, int height)
+        public void UpdateDataSet(ushort pixelRepresentation, byte[] imageData, int width, int height)
         {
             // The tags describe 8-bit RGB with three samples per pixel, the layout produced by
             // SaveImageToColorDicomData. imageData is expected to hold width * height * 3 bytes.
@@ -390,7 +390,7 @@ namespace ViewerControlLayout
             DicomDataset dataset = first.imageDataSet;
             dataset.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)width });
             dataset.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)height });
-            dataset.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { pixelPresentation });
+            dataset.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { pixelRepresentation });
             dataset.AddOrUpdate(DicomVR.OB, DicomTag.PixelData, imageData);
             // New UIDs are generated on every call, so the result no longer shares the source
             // image's identity.
