@@ -414,9 +414,6 @@ namespace ViewerControlLayout
             SceneImg sceneImg = this.sceneObjList.FirstOrDefault(s => s is SceneImg) as SceneImg;
 
             sceneImg.ScaleImageBy(vector);
-
-            double scaleX = sceneImg.GetSTF_ScaleX();
-            double scaleY = sceneImg.GetSTF_ScaleY();
         }
 
         //中键缩放
