@@ -17,7 +17,7 @@ namespace ViewerControlLayout
         {
         }
 
-        public void Render(ViewerCell vc)
+        public void Render(ViewerCell cell)
         {
             // Blank frame is a fixed 512x512 image at 16 bits per pixel, independent of the cell
             // size.
@@ -33,11 +33,11 @@ namespace ViewerControlLayout
             // Byte count is 512*512*2, matching the 16-bit MprPixelData buffer allocated above.
             Buffer.BlockCopy(buf, 0, data.Data, 0, buf.Length * sizeof(short));
 
-            vc.ActiveScene.ResetMprImage(data);
+            cell.ActiveScene.ResetMprImage(data);
 
             // The viewer may be absent, so each UI call is null-conditional; the slider and labels
             // are hidden because a blank view has no slices or orientation.
-            var containerControl = vc.GetViewer();
+            var containerControl = cell.GetViewer();
             containerControl?.DisableSlider();
             containerControl?.ShowOrHideModeLabel(false);
             containerControl?.ShowOrHideOrientation(false);
@@ -80,7 +80,7 @@ namespace ViewerControlLayout
         {
         }
 
-        public void SetResolution(Resolution rl)
+        public void SetResolution(Resolution resolution)
         {
         }
 

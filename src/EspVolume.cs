@@ -62,7 +62,7 @@ namespace ViewerControlLayout
             _endoscopy.SetCameraAttributes(px, py, pz, cx, cy, cz, 60f, 0.01f);
         }
 
-        public void Render(ViewerCell vc)
+        public void Render(ViewerCell cell)
         {
             // Frustum is refreshed before reading pixels so a preceding ChangePosition or Move
             // takes effect in this frame.
@@ -71,10 +71,10 @@ namespace ViewerControlLayout
 
             // Stride is width*4 bytes, one Bgra32 row.
             _espWriteBitmap.WritePixels(_rect, _pixelData, (int)_frameWidth * 4, 0);
-            vc.ActiveScene.DisplayImageSource(_espWriteBitmap);
+            cell.ActiveScene.DisplayImageSource(_espWriteBitmap);
         }
 
-        public void SetResolution(Resolution rl)
+        public void SetResolution(Resolution resolution)
         {
 
         }

@@ -11,7 +11,7 @@ namespace ViewerControlLayout
 
         void ApplyWindowing(double windowWidth, double windowLevel);
 
-        void Render(ViewerCell vc);
+        void Render(ViewerCell cell);
 
         void Rotate(float xx, float xy, float xz, float xw,
             float yx, float yy, float yz, float yw,
@@ -23,7 +23,7 @@ namespace ViewerControlLayout
             float zx, float zy, float zz, float zw,
             float wx, float wy, float wz, float ww);
 
-        void SetResolution(Resolution rl);
+        void SetResolution(Resolution resolution);
 
         void SetRotateOrientation(string orientation);
 

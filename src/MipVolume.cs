@@ -37,7 +37,7 @@ namespace ViewerControlLayout
             _windowLevel = windowLevel;
         }
 
-        public void Render(ViewerCell vc)
+        public void Render(ViewerCell cell)
         {
             byte[] raw = new byte[_frameWidth * _frameHeight * 2];
             _mip.GetRawData(ref raw);
@@ -49,9 +49,9 @@ namespace ViewerControlLayout
                 _frame.Data[2 * i] = (byte)value;
                 _frame.Data[2 * i + 1] = (byte)(value >> 8);
             }
-            vc.ActiveScene.ResetMprImage(_frame);
+            cell.ActiveScene.ResetMprImage(_frame);
 
-            var containerControl = vc.GetViewer();
+            var containerControl = cell.GetViewer();
             containerControl?.DisableSlider();
             containerControl?.ShowOrHideModeLabel(true);
             containerControl?.ShowOrHideOrientation(true);
@@ -73,9 +73,9 @@ namespace ViewerControlLayout
             _mip.SetAbsRotateMatrix(xx, xy, xz, xw, yx, yy, yz, yw, zx, zy, zz, zw, wx, wy, wz, ww);
         }
 
-        public void SetResolution(Resolution rl)
+        public void SetResolution(Resolution resolution)
         {
-            _mip.SetResolution(rl);
+            _mip.SetResolution(resolution);
         }
 
         public void SetRotateOrientation(string orientation)

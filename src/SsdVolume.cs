@@ -38,16 +38,16 @@ namespace ViewerControlLayout
         {
         }
 
-        public void Render(ViewerCell vc)
+        public void Render(ViewerCell cell)
         {
             _ssd.GetImageData(ref _pixelData);
 
             _ssdWriteBitmap.WritePixels(_rect, _pixelData, (int)_frameWidth * 4, 0);
-            vc.ActiveScene.DisplayImageSource(_ssdWriteBitmap);
+            cell.ActiveScene.DisplayImageSource(_ssdWriteBitmap);
 
             // Enables the slider and shows the mode and orientation labels that the blank view
             // hides.
-            ViewerControl containerControl = vc.GetViewer();
+            ViewerControl containerControl = cell.GetViewer();
             containerControl?.EnableSlider();
             containerControl?.ShowOrHideModeLabel(true);
             containerControl?.ShowOrHideOrientation(true);
@@ -105,7 +105,7 @@ namespace ViewerControlLayout
             rotateMatrix = _ssd.volume.GetRotateOrientationMatrix(rotateMatrix);
         }
 
-        public void SetResolution(Resolution rl)
+        public void SetResolution(Resolution resolution)
         {
         }
         public void SetPlaneCount(int count)

@@ -45,11 +45,11 @@ namespace ViewerControlLayout
             return _bitmap;
         }
 
-        public void Render(ViewerCell vc)
+        public void Render(ViewerCell cell)
         {
-            vc.ActiveScene.DisplayImageSource(RenderFrame());
+            cell.ActiveScene.DisplayImageSource(RenderFrame());
 
-            var containerControl = vc.GetViewer();
+            var containerControl = cell.GetViewer();
             containerControl?.DisableSlider();
             containerControl?.ShowOrHideModeLabel(true);
             containerControl?.ShowOrHideOrientation(true);
@@ -71,9 +71,9 @@ namespace ViewerControlLayout
             Renderer.SetAbsRotateMatrix(xx, xy, xz, xw, yx, yy, yz, yw, zx, zy, zz, zw, wx, wy, wz, ww);
         }
 
-        public void SetResolution(Resolution rl)
+        public void SetResolution(Resolution resolution)
         {
-            Renderer.SetResolution(rl);
+            Renderer.SetResolution(resolution);
         }
 
         public void SetRotateOrientation(string orientation)
