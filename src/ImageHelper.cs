@@ -41,8 +41,8 @@ namespace ViewerControlLayout
             }
             catch
             {
-                var array = new byte[1600];
-                BitmapSource source = BitmapSource.Create(40, 40, 96, 96, PixelFormats.Gray8, null, array, 40);
+                var pixels = new byte[1600];
+                BitmapSource source = BitmapSource.Create(40, 40, 96, 96, PixelFormats.Gray8, null, pixels, 40);
                 return new WriteableBitmap(source);
             }
         }
@@ -58,8 +58,8 @@ namespace ViewerControlLayout
             }
             catch
             {
-                var array = new byte[1600];
-                BitmapSource source = BitmapSource.Create(40, 40, 96, 96, PixelFormats.Gray8, null, array, 40);
+                var pixels = new byte[1600];
+                BitmapSource source = BitmapSource.Create(40, 40, 96, 96, PixelFormats.Gray8, null, pixels, 40);
                 return new WriteableBitmap(source);
             }
         }
