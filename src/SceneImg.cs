@@ -372,7 +372,7 @@ namespace ViewerControlLayout
     {
       _myDicomRead.UpdateMouseEventState(mouseState);
     }
-    public void UpdataLineDirection(Point start, Point end)
+    public void UpdateLineDirection(Point start, Point end)
     {
       _myDicomRead.UpdataLineDirection(start, end);
     }
@@ -380,7 +380,7 @@ namespace ViewerControlLayout
     {
       _myDicomRead.RemoveLineDirection();
     }
-    public void UpdataLineStartPoint(Point start)
+    public void UpdateLineStartPoint(Point start)
     {
       _myDicomRead.UpdataLineStartPoint(start);
     }
