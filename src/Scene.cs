@@ -102,7 +102,7 @@ namespace ViewerControlLayout
         public SceneImg CreateMyDicomRead(string filePath)
         {
             // Starting a new queue discards any smooth or sharpen steps not yet applied.
-            _sharPixelStates = new List<UCPixelState>();
+            _smoothOrSharperStates = new List<UCPixelState>();
 
             SceneImg sceneImg = new SceneImg(filePath);
 
@@ -125,7 +125,7 @@ namespace ViewerControlLayout
         public SceneImg CreateMyDicomRead(DicomDataset foDicom, bool is3D = false)
         {
             // Starting a new queue discards any smooth or sharpen steps not yet applied.
-            _sharPixelStates=new List<UCPixelState>();
+            _smoothOrSharperStates=new List<UCPixelState>();
             // DicomInfo is loaded before the image is built from the same dataset.
             DicomInfo.LoadFrom(foDicom);
             SceneImg sceneImg = new SceneImg(foDicom, is3D);
@@ -739,7 +739,7 @@ namespace ViewerControlLayout
         {
             // Queued states are replayed in the order they were added. The queue is then emptied
             // so they are not applied twice.
-            _sharPixelStates.ForEach(
+            _smoothOrSharperStates.ForEach(
                 new Action<UCPixelState>(
                     delegate (UCPixelState s)
                     {
@@ -748,7 +748,7 @@ namespace ViewerControlLayout
                     )
                 );
 
-            _sharPixelStates.Clear();
+            _smoothOrSharperStates.Clear();
         }
 
         #endregion
@@ -828,15 +828,15 @@ namespace ViewerControlLayout
         {
             if (isSmooth)
             {
-                _sharPixelStates.Add(UCPixelState.PixelSmoothOrSharper_One);
+                _smoothOrSharperStates.Add(UCPixelState.PixelSmoothOrSharper_One);
             }
             else
             {
-                _sharPixelStates.Add(UCPixelState.PixelSmoothOrSharper_Two);
+                _smoothOrSharperStates.Add(UCPixelState.PixelSmoothOrSharper_Two);
             }
         }
 
-        private List<UCPixelState> _sharPixelStates { get; set; } = new List<UCPixelState>();
+        private List<UCPixelState> _smoothOrSharperStates { get; set; } = new List<UCPixelState>();
 
         //处理平滑与锐化像素
         private void SetSmoothOrSharper(UCPixelState pixelState)
