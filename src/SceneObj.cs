@@ -327,8 +327,7 @@ namespace ViewerControlLayout
         {
             Vector posVector = Parent.ToViewPortPosition(ve);
             Vector rotatePos = Parent.ToRotatePosition(posVector, Parent.IsRotation, Parent.RotateAngle);
-            Vector canvasRotatePos = Parent.ToCanvasPosition(rotatePos);
-            return canvasRotatePos;
+            return Parent.ToCanvasPosition(rotatePos);
         }
 
         protected Vector GetActualPosition(Vector ve)
@@ -339,8 +338,7 @@ namespace ViewerControlLayout
 
             Vector posVector = Parent.ToViewPortPosition(ve);
             Vector rotatePos = Parent.ToRotatePosition(posVector, Parent.IsRotation, inverseAngle);
-            Vector canvasRotatePos = Parent.ToCanvasPosition(rotatePos);
-            return canvasRotatePos;
+            return Parent.ToCanvasPosition(rotatePos);
         }
 
         protected void UpdatePosition(VisualEntity ve, Size newViewPort)
