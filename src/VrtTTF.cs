@@ -38,16 +38,16 @@ namespace ViewerControlLayout
 
                 // Offset of the colour count, which follows the n pairs. For example, with n=3 it
                 // is 7.
-                var idx = (int)(_ttfp[0] * 2) + 1;
-                ret.Add(_ttfp[idx]);
-                for (int i = 0; i < _ttfp[idx]; i++)
+                var colorCountIndex = (int)(_ttfp[0] * 2) + 1;
+                ret.Add(_ttfp[colorCountIndex]);
+                for (int i = 0; i < _ttfp[colorCountIndex]; i++)
                 {
                     var rgb = this.GetRGBAColor(i);
                     var hsv = HSVColor.FromColor(rgb);
                     ret.Add((float)(hsv.Hue / 360));
                     ret.Add((float)(hsv.Saturation / 100));
                     ret.Add((float)(hsv.Value / 100));
-                    ret.Add(_ttfp[i * 5 + 5 + idx] - 1024);
+                    ret.Add(_ttfp[i * 5 + 5 + colorCountIndex] - 1024);
                 }
 
                 return ret;
@@ -65,30 +65,30 @@ namespace ViewerControlLayout
         public List<float> GetRGBAPoint(int idx)
         {
             // Stored pairs are (Y, X): SetPoint writes xy.Y first.
-            var idx2 = (int)(2 * _ttfp[0] + 1);
+            var colorCountIndex = (int)(2 * _ttfp[0] + 1);
             var result = new List<float>();
-            result.Add(_ttfp[idx * 5 + 1 + idx2]);
-            result.Add(_ttfp[idx * 5 + 2 + idx2]);
-            result.Add(_ttfp[idx * 5 + 3 + idx2]);
-            result.Add(_ttfp[idx * 5 + 4 + idx2]);
-            result.Add(_ttfp[idx * 5 + 5 + idx2]);
+            result.Add(_ttfp[idx * 5 + 1 + colorCountIndex]);
+            result.Add(_ttfp[idx * 5 + 2 + colorCountIndex]);
+            result.Add(_ttfp[idx * 5 + 3 + colorCountIndex]);
+            result.Add(_ttfp[idx * 5 + 4 + colorCountIndex]);
+            result.Add(_ttfp[idx * 5 + 5 + colorCountIndex]);
             return result;
         }
 
         public void SetRGBAPoint(int idx, float r, float g, float b, float a, float p)
         {
-            var idx2 = (int)(2 * _ttfp[0] + 1);
-            _ttfp[idx * 5 + 1 + idx2] = r;
-            _ttfp[idx * 5 + 2 + idx2] = g;
-            _ttfp[idx * 5 + 3 + idx2] = b;
-            _ttfp[idx * 5 + 4 + idx2] = a;
-            _ttfp[idx * 5 + 5 + idx2] = p;
+            var colorCountIndex = (int)(2 * _ttfp[0] + 1);
+            _ttfp[idx * 5 + 1 + colorCountIndex] = r;
+            _ttfp[idx * 5 + 2 + colorCountIndex] = g;
+            _ttfp[idx * 5 + 3 + colorCountIndex] = b;
+            _ttfp[idx * 5 + 4 + colorCountIndex] = a;
+            _ttfp[idx * 5 + 5 + colorCountIndex] = p;
         }
 
         public void SetRGBAPoint(int idx,float p)
         {
-            var idx2 = (int)(2 * _ttfp[0] + 1);
-            _ttfp[idx * 5 + 5 + idx2] = p;
+            var colorCountIndex = (int)(2 * _ttfp[0] + 1);
+            _ttfp[idx * 5 + 5 + colorCountIndex] = p;
         }
 
         public Color GetRGBAColor(int idx)
@@ -122,30 +122,30 @@ namespace ViewerControlLayout
         }
 
         /// <summary>
-        /// Must run after any point insert or remove, because idx2 depends on the current pair
-        /// count. Alpha is always inserted as 1.
+        /// Must run after any point insert or remove, because colorCountIndex depends on the current
+        /// pair count. Alpha is always inserted as 1.
         /// </summary>
         public void InsertRgbPoint(int idx, float r, float g, float b, float p)
         {
-            var idx2 = (int)(2 * _ttfp[0] + 1);
-            _ttfp.Insert(idx * 5 + 1 + idx2, r);
-            _ttfp.Insert(idx * 5 + 2 + idx2, g);
-            _ttfp.Insert(idx * 5 + 3 + idx2, b);
-            _ttfp.Insert(idx * 5 + 4 + idx2, 1);
-            _ttfp.Insert(idx * 5 + 5 + idx2, p);
-            _ttfp[idx2]++;
+            var colorCountIndex = (int)(2 * _ttfp[0] + 1);
+            _ttfp.Insert(idx * 5 + 1 + colorCountIndex, r);
+            _ttfp.Insert(idx * 5 + 2 + colorCountIndex, g);
+            _ttfp.Insert(idx * 5 + 3 + colorCountIndex, b);
+            _ttfp.Insert(idx * 5 + 4 + colorCountIndex, 1);
+            _ttfp.Insert(idx * 5 + 5 + colorCountIndex, p);
+            _ttfp[colorCountIndex]++;
         }
 
         public void RemoveAt(int idx)
         {
-            var idx2 = (int)(2 * _ttfp[0] + 1);
+            var colorCountIndex = (int)(2 * _ttfp[0] + 1);
             // Removes from last to first so earlier offsets stay valid.
-            _ttfp.RemoveAt(idx * 5 + 5 + idx2);
-            _ttfp.RemoveAt(idx * 5 + 4 + idx2);
-            _ttfp.RemoveAt(idx * 5 + 3 + idx2);
-            _ttfp.RemoveAt(idx * 5 + 2 + idx2);
-            _ttfp.RemoveAt(idx * 5 + 1 + idx2);
-            _ttfp[idx2]--;
+            _ttfp.RemoveAt(idx * 5 + 5 + colorCountIndex);
+            _ttfp.RemoveAt(idx * 5 + 4 + colorCountIndex);
+            _ttfp.RemoveAt(idx * 5 + 3 + colorCountIndex);
+            _ttfp.RemoveAt(idx * 5 + 2 + colorCountIndex);
+            _ttfp.RemoveAt(idx * 5 + 1 + colorCountIndex);
+            _ttfp[colorCountIndex]--;
         }
 
         /// <summary>
