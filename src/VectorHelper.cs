@@ -189,8 +189,8 @@ out Point intersection, bool considerCollinearOverlapAsIntersect = false)
                 cos = -1;
             }
 
-            var ag = Math.Acos(cos) * 180.0 / Math.PI;
-            return pr < 0 ? -ag : ag;
+            var angle = Math.Acos(cos) * 180.0 / Math.PI;
+            return pr < 0 ? -angle : angle;
         }
 
         /// <summary>
