@@ -15,9 +15,9 @@ namespace ViewerControlLayout
         {
             List<VrtLUT> collection = new List<VrtLUT>();
 
-            foreach (var item in Directory.GetFiles(Application.StartupPath + "/../data/lut/" + lutFolderName, "*jpg"))
+            foreach (var imagePath in Directory.GetFiles(Application.StartupPath + "/../data/lut/" + lutFolderName, "*jpg"))
             {
-                collection.Add(new VrtLUT(item));
+                collection.Add(new VrtLUT(imagePath));
             }
 
             return collection;
@@ -30,9 +30,9 @@ namespace ViewerControlLayout
         {
             List<VrtLUT> collection = new List<VrtLUT>();
 
-            foreach (var item in Directory.GetFiles(Application.StartupPath + "/../data/lut/", "*jpg"))
+            foreach (var imagePath in Directory.GetFiles(Application.StartupPath + "/../data/lut/", "*jpg"))
             {
-                collection.Add(new VrtLUT(item));
+                collection.Add(new VrtLUT(imagePath));
             }
 
             return collection;
