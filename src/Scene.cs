@@ -102,7 +102,7 @@ namespace ViewerControlLayout
         public SceneImg CreateMyDicomRead(string filePath)
         {
             // Starting a new queue discards any smooth or sharpen steps not yet applied.
-            _sharPixelStates = new List<UCPixelState>();
+            _smoothOrSharperStates = new List<UCPixelState>();
 
             SceneImg sceneImg = new SceneImg(filePath);
 
@@ -125,7 +125,7 @@ namespace ViewerControlLayout
         public SceneImg CreateMyDicomRead(DicomDataset foDicom, bool is3D = false)
         {
             // Starting a new queue discards any smooth or sharpen steps not yet applied.
-            _sharPixelStates=new List<UCPixelState>();
+            _smoothOrSharperStates=new List<UCPixelState>();
             // DicomInfo is loaded before the image is built from the same dataset.
             DicomInfo.LoadFrom(foDicom);
             SceneImg sceneImg = new SceneImg(foDicom, is3D);
@@ -382,7 +382,7 @@ namespace ViewerControlLayout
             return null;
         }
 
-        public void UpdateDataSet(ushort pixelPresentation, byte[] imageData, int width, int height)
+        public void UpdateDataSet(ushort pixelRepresentation, byte[] imageData, int width, int height)
         {
             // The tags describe 8-bit RGB with three samples per pixel, the layout produced by
             // SaveImageToColorDicomData. imageData is expected to hold width * height * 3 bytes.
@@ -390,7 +390,7 @@ namespace ViewerControlLayout
             DicomDataset dataset = first.imageDataSet;
             dataset.AddOrUpdate(DicomTag.Columns, new ushort[] { (ushort)width });
             dataset.AddOrUpdate(DicomTag.Rows, new ushort[] { (ushort)height });
-            dataset.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { pixelPresentation });
+            dataset.AddOrUpdate(DicomTag.PixelRepresentation, new ushort[] { pixelRepresentation });
             dataset.AddOrUpdate(DicomVR.OB, DicomTag.PixelData, imageData);
             // New UIDs are generated on every call, so the result no longer shares the source
             // image's identity.
@@ -414,9 +414,6 @@ namespace ViewerControlLayout
             SceneImg sceneImg = this.sceneObjList.FirstOrDefault(s => s is SceneImg) as SceneImg;
 
             sceneImg.ScaleImageBy(vector);
-
-            double scaleX = sceneImg.GetSTF_ScaleX();
-            double scaleY = sceneImg.GetSTF_ScaleY();
         }
 
         //中键缩放
@@ -742,7 +739,7 @@ namespace ViewerControlLayout
         {
             // Queued states are replayed in the order they were added. The queue is then emptied
             // so they are not applied twice.
-            _sharPixelStates.ForEach(
+            _smoothOrSharperStates.ForEach(
                 new Action<UCPixelState>(
                     delegate (UCPixelState s)
                     {
@@ -751,7 +748,7 @@ namespace ViewerControlLayout
                     )
                 );
 
-            _sharPixelStates.Clear();
+            _smoothOrSharperStates.Clear();
         }
 
         #endregion
@@ -831,15 +828,15 @@ namespace ViewerControlLayout
         {
             if (isSmooth)
             {
-                _sharPixelStates.Add(UCPixelState.PixelSmoothOrSharper_One);
+                _smoothOrSharperStates.Add(UCPixelState.PixelSmoothOrSharper_One);
             }
             else
             {
-                _sharPixelStates.Add(UCPixelState.PixelSmoothOrSharper_Two);
+                _smoothOrSharperStates.Add(UCPixelState.PixelSmoothOrSharper_Two);
             }
         }
 
-        private List<UCPixelState> _sharPixelStates { get; set; } = new List<UCPixelState>();
+        private List<UCPixelState> _smoothOrSharperStates { get; set; } = new List<UCPixelState>();
 
         //处理平滑与锐化像素
         private void SetSmoothOrSharper(UCPixelState pixelState)
