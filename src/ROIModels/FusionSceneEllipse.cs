@@ -30,8 +30,8 @@ namespace ViewerControlLayout.ROIModels
         public bool IsDrawing = true;
         private double PerimOfPixelInRectangle = 0;
         private double AreaOfPixelInRectangle = 0;
-        private double MeanValueOfPixelInRectangle = 0;
-        private double SDOfPixelInRectangle = 0;
+        private double MeanValueOfPixelInEllipse = 0;
+        private double SDOfPixelInEllipse = 0;
         private int MaxValueOfPixelInEllipse = -1000000;
         private int MinValueOfPixelInEllipse = 1000000;
 
@@ -646,8 +646,8 @@ namespace ViewerControlLayout.ROIModels
         {
             AreaOfPixelInRectangle = 0;
             PerimOfPixelInRectangle = 0;
-            MeanValueOfPixelInRectangle = 0;
-            SDOfPixelInRectangle = 0;
+            MeanValueOfPixelInEllipse = 0;
+            SDOfPixelInEllipse = 0;
             // Max starts very low and min starts very high so the first real pixel replaces both.
             // If no pixel is sampled, these sentinels stay and are printed after rescaling.
             MaxValueOfPixelInEllipse = -1000000;
@@ -728,8 +728,8 @@ namespace ViewerControlLayout.ROIModels
                 // and min keep their sentinels.
                 if (output.Count() == 0)
                 {
-                    MeanValueOfPixelInRectangle = 0;
-                    SDOfPixelInRectangle = 0;
+                    MeanValueOfPixelInEllipse = 0;
+                    SDOfPixelInEllipse = 0;
                 }
                 else
                 {
@@ -754,10 +754,10 @@ namespace ViewerControlLayout.ROIModels
                 if (pPixelRepresentation == 1)
                 {
                     text = "Area: " + AreaOfPixelInRectangle.ToString("0.00") + "mm²\r\n";
-                    text = text + "SD: " + (SDOfPixelInRectangle * pRescaleSlope).ToString("0.00") + "\r\n";
+                    text = text + "SD: " + (SDOfPixelInEllipse * pRescaleSlope).ToString("0.00") + "\r\n";
                     text = text + "Max: " + (MaxValueOfPixelInEllipse * pRescaleSlope + pRescaleIntercept).ToString("0.00") + "\r\n";
                     text = text + "Min: " + (MinValueOfPixelInEllipse * pRescaleSlope + pRescaleIntercept).ToString("0.00") + "\r\n";
-                    text = text + "Mean: " + (MeanValueOfPixelInRectangle * pRescaleSlope + pRescaleIntercept).ToString("0.00") + "\r\n";
+                    text = text + "Mean: " + (MeanValueOfPixelInEllipse * pRescaleSlope + pRescaleIntercept).ToString("0.00") + "\r\n";
                     TextBlock.Text = text;
                 }
                 else
@@ -774,9 +774,9 @@ namespace ViewerControlLayout.ROIModels
                         MaxValueOfSUEllipse = tmpVal;
                     if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), MinValueOfPixelInEllipse, out tmpVal))
                         MinValueOfSUEllipse = tmpVal;
-                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), MeanValueOfPixelInRectangle, out tmpVal))
+                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), MeanValueOfPixelInEllipse, out tmpVal))
                         MeanValueOfSUEllipse = tmpVal;
-                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), SDOfPixelInRectangle, out tmpVal))
+                    if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(imageScene.GetDatasetByRef()), SDOfPixelInEllipse, out tmpVal))
                         SDOfSUEllipse = tmpVal;
                     text = "Area: " + AreaOfPixelInRectangle.ToString("0.00") + "mm²\r\n";
                     text = text + "SD: " + SDOfSUEllipse.ToString("0.00") + "\r\n";
@@ -968,19 +968,19 @@ double pRatio, int pRows, int pColumns, double pArea)
             {
                 // The mean is rounded to 2 decimals before the variance uses it, so the SD is
                 // measured about the rounded mean.
-                MeanValueOfPixelInRectangle = valuesAdded / ValidValueNumber;//平均数
-                MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
+                MeanValueOfPixelInEllipse = valuesAdded / ValidValueNumber;//平均数
+                MeanValueOfPixelInEllipse = Math.Round(MeanValueOfPixelInEllipse, 2);
                 double variance = 0;
                 for (int i = 0; i < listOfPixValue.Count(); i++)
                 {
-                    variance = variance + (listOfPixValue[i] - MeanValueOfPixelInRectangle)
-                        * (listOfPixValue[i] - MeanValueOfPixelInRectangle);
+                    variance = variance + (listOfPixValue[i] - MeanValueOfPixelInEllipse)
+                        * (listOfPixValue[i] - MeanValueOfPixelInEllipse);
                 }
                 MinValueOfPixelInEllipse = listOfPixValue.Min();
                 MaxValueOfPixelInEllipse = listOfPixValue.Max();
                 // Population SD, dividing by n rather than n−1.
-                SDOfPixelInRectangle = Math.Sqrt(variance / listOfPixValue.Count());//标准差
-                SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
+                SDOfPixelInEllipse = Math.Sqrt(variance / listOfPixValue.Count());//标准差
+                SDOfPixelInEllipse = Math.Round(SDOfPixelInEllipse, 2);
             }
         }
 
@@ -1030,18 +1030,18 @@ double pRatio, int pRows, int pColumns, double pArea)
             }
             if (ValidValueNumber != 0)
             {
-                MeanValueOfPixelInRectangle = valuesAdded / ValidValueNumber;//平均数
-                MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
+                MeanValueOfPixelInEllipse = valuesAdded / ValidValueNumber;//平均数
+                MeanValueOfPixelInEllipse = Math.Round(MeanValueOfPixelInEllipse, 2);
                 double variance = 0;
                 for (int i = 0; i < listOfPixValue.Count(); i++)
                 {
-                    variance = variance + (listOfPixValue[i] - MeanValueOfPixelInRectangle)
-                        * (listOfPixValue[i] - MeanValueOfPixelInRectangle);
+                    variance = variance + (listOfPixValue[i] - MeanValueOfPixelInEllipse)
+                        * (listOfPixValue[i] - MeanValueOfPixelInEllipse);
                 }
                 MinValueOfPixelInEllipse = listOfPixValue.Min();
                 MaxValueOfPixelInEllipse = listOfPixValue.Max();
-                SDOfPixelInRectangle = Math.Sqrt(variance / listOfPixValue.Count());//标准差
-                SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
+                SDOfPixelInEllipse = Math.Sqrt(variance / listOfPixValue.Count());//标准差
+                SDOfPixelInEllipse = Math.Round(SDOfPixelInEllipse, 2);
             }
         }
 

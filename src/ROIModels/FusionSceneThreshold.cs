@@ -86,8 +86,8 @@ namespace ViewerControlLayout.ROIModels
         double y;
         double PerimOfPixelInRectangle = 0;//矩形包围盒的周长
         double AreaOfPixelInRectangle = 0;//矩形包围盒的面积
-        double MeanValueOfPixelInRectangle = 0;//矩形包围盒的均值
-        double SDOfPixelInRectangle = 0;//矩形包围盒的均方差
+        double MeanValueOfPixelInEllipse = 0;//椭圆内像素的均值
+        double SDOfPixelInEllipse = 0;//椭圆内像素的均方差
         int MaxValueOfPixelInEllipse = -1000000;
         int MinValueOfPixelInEllipse = 1000000;
         bool isMove = false;
@@ -638,8 +638,8 @@ namespace ViewerControlLayout.ROIModels
             #region 变量重置
             AreaOfPixelInRectangle = 0;
             PerimOfPixelInRectangle = 0;
-            MeanValueOfPixelInRectangle = 0;
-            SDOfPixelInRectangle = 0;
+            MeanValueOfPixelInEllipse = 0;
+            SDOfPixelInEllipse = 0;
             MaxValueOfPixelInEllipse = -1000000;
             MinValueOfPixelInEllipse = 1000000;
             #endregion
@@ -711,8 +711,8 @@ namespace ViewerControlLayout.ROIModels
             PerimOfPixelInRectangle /= imageScale;
 
             if (solution.Count() == 0) {
-                MeanValueOfPixelInRectangle = 0;
-                SDOfPixelInRectangle = 0;
+                MeanValueOfPixelInEllipse = 0;
+                SDOfPixelInEllipse = 0;
             }
             else
             {
@@ -732,10 +732,10 @@ namespace ViewerControlLayout.ROIModels
             { 
                 // Slope and intercept are applied to every figure but SD. An SD is a spread, so it
                 // takes the slope only. Example: SD 5, slope 1, intercept -1024 shows 5.00.
-                ss += "SD: " + (SDOfPixelInRectangle * RescaleSlope).ToString("0.00") + "\r\n";
+                ss += "SD: " + (SDOfPixelInEllipse * RescaleSlope).ToString("0.00") + "\r\n";
                 ss += "Max: " + (MaxValueOfPixelInEllipse * RescaleSlope + RescaleIntercept) .ToString("0.00")+ "\r\n";
                 ss += "Min: " + (MinValueOfPixelInEllipse * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
-                ss += "Mean: " + (MeanValueOfPixelInRectangle * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
+                ss += "Mean: " + (MeanValueOfPixelInEllipse * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
                 text.Text = ss;
             }
             else
@@ -751,9 +751,9 @@ namespace ViewerControlLayout.ROIModels
                     maxSUV = outSU;
                 if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), MinValueOfPixelInEllipse, out outSU))
                     minSUV = outSU;
-                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), MeanValueOfPixelInRectangle, out outSU))
+                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), MeanValueOfPixelInEllipse, out outSU))
                     meanSUV = outSU;
-                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), SDOfPixelInRectangle, out outSU))
+                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), SDOfPixelInEllipse, out outSU))
                     sdSUV = outSU;
 
                     ss += "SD: " + sdSUV.ToString("0.00") + "\r\n";
@@ -961,26 +961,26 @@ namespace ViewerControlLayout.ROIModels
             {
                 // Mean is rounded to 2 decimals before the SD loop, so the SD is computed against
                 // the rounded mean.
-                MeanValueOfPixelInRectangle = BfCalculate / num;
-                MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
+                MeanValueOfPixelInEllipse = BfCalculate / num;
+                MeanValueOfPixelInEllipse = Math.Round(MeanValueOfPixelInEllipse, 2);
                 double sumOfSquares = 0;
                 for (int i = 0; i < MyUnsignedArray.Count(); i++)
                 {
-                    sumOfSquares += (MyUnsignedArray[i] - MeanValueOfPixelInRectangle) * (MyUnsignedArray[i] - MeanValueOfPixelInRectangle);
+                    sumOfSquares += (MyUnsignedArray[i] - MeanValueOfPixelInEllipse) * (MyUnsignedArray[i] - MeanValueOfPixelInEllipse);
                 }
                 MinValueOfPixelInEllipse = MyUnsignedArray.Min();
                 MaxValueOfPixelInEllipse = MyUnsignedArray.Max();
                 // Population SD, dividing by the count rather than count - 1. Example: values 10
                 // and 20 give mean 15 and SD 5.
-                SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / MyUnsignedArray.Count());
-                SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
+                SDOfPixelInEllipse = Math.Sqrt(sumOfSquares / MyUnsignedArray.Count());
+                SDOfPixelInEllipse = Math.Round(SDOfPixelInEllipse, 2);
             }
             else
             {
                 // With no pixel over the threshold, min and max are forced to 0 so the sentinels
                 // of plus and minus one million are not shown.
                 MinValueOfPixelInEllipse = MaxValueOfPixelInEllipse = 0;
-                SDOfPixelInRectangle = 0;
+                SDOfPixelInEllipse = 0;
             }
         }
         /// <summary>
@@ -1050,17 +1050,17 @@ namespace ViewerControlLayout.ROIModels
             // sentinels of plus and minus one million are not shown; mean and SD stay 0.
             if (num != 0)
             {
-                MeanValueOfPixelInRectangle = BfCalculate / num;
-                MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
+                MeanValueOfPixelInEllipse = BfCalculate / num;
+                MeanValueOfPixelInEllipse = Math.Round(MeanValueOfPixelInEllipse, 2);
                 double sumOfSquares = 0;
                 for (int i = 0; i < MySignedArray.Count(); i++)
                 {
-                    sumOfSquares += (MySignedArray[i] - MeanValueOfPixelInRectangle) * (MySignedArray[i] - MeanValueOfPixelInRectangle);
+                    sumOfSquares += (MySignedArray[i] - MeanValueOfPixelInEllipse) * (MySignedArray[i] - MeanValueOfPixelInEllipse);
                 }
                 MinValueOfPixelInEllipse = MySignedArray.Min();
                 MaxValueOfPixelInEllipse = MySignedArray.Max();
-                SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / MySignedArray.Count());
-                SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
+                SDOfPixelInEllipse = Math.Sqrt(sumOfSquares / MySignedArray.Count());
+                SDOfPixelInEllipse = Math.Round(SDOfPixelInEllipse, 2);
             }
             else
             {
