@@ -880,8 +880,7 @@ namespace ViewerControlLayout.ROIModels
             // the view.
             UInt16[] imageData = new UInt16[width * height];
             Buffer.BlockCopy(pixelData, 0, imageData, 0, pixelData.Length);
-            var rotatePixelData = GetRotateImage(width, height, this.Parent.ImageRotationAngle, imageData);
-            return rotatePixelData;
+            return GetRotateImage(width, height, this.Parent.ImageRotationAngle, imageData);
         }
         private IList<Int16> TransferToSignedImageData(FusionSceneImg imageScene)
         {
@@ -892,8 +891,7 @@ namespace ViewerControlLayout.ROIModels
             // Same byte-to-sample copy as the unsigned version, read as signed 16-bit values.
             Int16[] imageData = new Int16[width * height];
             Buffer.BlockCopy(pixelData, 0, imageData, 0, pixelData.Length);
-            var rotatePixelData = GetRotateImage(width, height, this.Parent.ImageRotationAngle, imageData);
-            return rotatePixelData;
+            return GetRotateImage(width, height, this.Parent.ImageRotationAngle, imageData);
         }
         void Elli_MouseLeave(object sender, MouseEventArgs e)
         {

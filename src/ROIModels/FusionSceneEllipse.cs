@@ -1086,8 +1086,7 @@ double pRatio, int pRows, int pColumns, double pArea)
             // process as little-endian
             Buffer.BlockCopy(pixelData, 0, unsignedPixels, 0, pixelData.Length);
             
-            var result = GetRotateImage(width, height, Parent.ImageRotationAngle, unsignedPixels);
-            return result;
+            return GetRotateImage(width, height, Parent.ImageRotationAngle, unsignedPixels);
         }
 
         private IList<short> TransferToSignedImageData(FusionSceneImg imageScene)
@@ -1101,8 +1100,7 @@ double pRatio, int pRows, int pColumns, double pArea)
             // process as little-endian
             Buffer.BlockCopy(pixelData, 0, signedPixels, 0, pixelData.Length);
 
-            var result = GetRotateImage(width,height,Parent.ImageRotationAngle,signedPixels);
-            return result;
+            return GetRotateImage(width,height,Parent.ImageRotationAngle,signedPixels);
         }
         #region EllipseCorner
         private void Elli_MouseLeave(object sender, MouseEventArgs e)

@@ -1217,8 +1217,7 @@ namespace ViewerControlLayout.ROIModels
             // if the pixel data has more than 2*width*height bytes, and leaves the tail zero if it
             // has fewer.
             Buffer.BlockCopy(data, 0, imageData, 0, data.Length);
-            ushort[] rotateImageData = this.GetRotateImage(width, height, Parent.ImageRotationAngle, imageData);
-            return rotateImageData;
+            return this.GetRotateImage(width, height, Parent.ImageRotationAngle, imageData);
         }
 
         public void Write(string path, byte[] data)
@@ -1262,8 +1261,7 @@ namespace ViewerControlLayout.ROIModels
             // Same byte-to-short reinterpretation as the unsigned path, using the machine's byte
             // order.
             Buffer.BlockCopy(data, 0, imageData, 0, data.Length);
-            short[] rotateImageData = this.GetRotateImage(width, height, Parent.ImageRotationAngle, imageData);
-            return rotateImageData;
+            return this.GetRotateImage(width, height, Parent.ImageRotationAngle, imageData);
         }
         #endregion
 

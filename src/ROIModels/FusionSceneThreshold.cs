@@ -1108,9 +1108,8 @@ namespace ViewerControlLayout.ROIModels
             // Copies the raw bytes into 16-bit values in machine byte order. The array is sized
             // Width*Height, so PixelData must hold at most 2 bytes per pixel or BlockCopy throws.
             Buffer.BlockCopy(OrgArray, 0, MypixelArray, 0, OrgArray.Length);
-            ushort[] xArray = GetRotateImage(xDimension, yDimension, Parent.ImageRotationAngle, MypixelArray);
 
-            return xArray;
+            return GetRotateImage(xDimension, yDimension, Parent.ImageRotationAngle, MypixelArray);
         }
 
         private IList<Int16> TransferToSignedImageData(FusionSceneImg imageScene)
@@ -1123,9 +1122,8 @@ namespace ViewerControlLayout.ROIModels
             int yDimension = originalImageDto.Height;
             short[] MypixelArray = new short[xDimension * yDimension];
             Buffer.BlockCopy(OrgArray, 0, MypixelArray, 0, OrgArray.Length);
-            short[] xArray = GetRotateImage(xDimension, yDimension, Parent.ImageRotationAngle, MypixelArray);
 
-            return xArray;
+            return GetRotateImage(xDimension, yDimension, Parent.ImageRotationAngle, MypixelArray);
         }
         void Elli_MouseLeave(object sender, MouseEventArgs e)
         {
