@@ -884,8 +884,8 @@ namespace ViewerControlLayout.ROIModels
             // The pRatio argument is overwritten, so the pixel grid is always one unit per canvas
             // unit here. The imageScale passed in by the caller is not used.
             pRatio = 1;
-            double BfCalculate = 0;
-            int num = 0;
+            double sumOfValues = 0;
+            int count = 0;
             List<ushort> MyUnsignedArray = new List<ushort>();
             IntPoint leftTopIntPoint = FindLeftTopValue(path);
             IntPoint rightBottomIntPoint = FindRightBottomValue(path);
@@ -904,19 +904,19 @@ namespace ViewerControlLayout.ROIModels
             // assumed to exist, so a missing one would throw here.
             canvasParent.Children.Clear();
 
-            int ellipTemp = (int)Math.Ceiling((rightBottomIntPoint.Y - leftTopIntPoint.Y) / pRatio);//椭圆的长轴
+            int ellipHeight = (int)Math.Ceiling((rightBottomIntPoint.Y - leftTopIntPoint.Y) / pRatio);//椭圆的长轴
             int ellipWidth = (int)Math.Ceiling((rightBottomIntPoint.X - leftTopIntPoint.X) / pRatio);//椭圆的短轴
-            int ellipTempMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
+            int ellipHeightMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
             int ellipWidthMid = (int)Math.Ceiling((rightBottomIntPoint.X + leftTopIntPoint.X) / 2 / pRatio);
             for (int picY = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); picY < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); picY++)
             {
                 for (int picX = (int)Math.Ceiling(leftTopIntPoint.X / pRatio); picX < (int)Math.Ceiling(rightBottomIntPoint.X / pRatio); picX++)
                 {
                     // Pixel-centre test against the ellipse equation, strict "< 1" so border
-                    // pixels are excluded. ellipTemp / 2 and ellipWidth / 2 are integer divisions,
+                    // pixels are excluded. ellipHeight / 2 and ellipWidth / 2 are integer divisions,
                     // so a 7-pixel axis uses semi-axis 3; a 1-pixel axis gives 0 and a zero
                     // denominator, and then no pixel in that row or column passes.
-                    if (Math.Pow((picY - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
+                    if (Math.Pow((picY - ellipHeightMid), 2) / (Math.Pow(ellipHeight / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
                     {
                         double translationY = picY - image.Height * image.Parent.RoiSrcOffset.Y;
                         double TranslationX = picX - image.Width * image.Parent.RoiSrcOffset.X;
@@ -950,18 +950,18 @@ namespace ViewerControlLayout.ROIModels
                             // The sum and the list hold raw stored values. The threshold was
                             // tested on the converted value, but mean, SD, min and max are
                             // converted only afterwards, when the text is built.
-                            BfCalculate += unSignedImageData[p];
+                            sumOfValues += unSignedImageData[p];
                             MyUnsignedArray.Add(unSignedImageData[p]);
-                            num++;
+                            count++;
                         }
                     }
                 }
             }
-            if (num != 0)
+            if (count != 0)
             {
                 // Mean is rounded to 2 decimals before the SD loop, so the SD is computed against
                 // the rounded mean.
-                MeanValueOfPixelInEllipse = BfCalculate / num;
+                MeanValueOfPixelInEllipse = sumOfValues / count;
                 MeanValueOfPixelInEllipse = Math.Round(MeanValueOfPixelInEllipse, 2);
                 double sumOfSquares = 0;
                 for (int i = 0; i < MyUnsignedArray.Count(); i++)
@@ -992,8 +992,8 @@ namespace ViewerControlLayout.ROIModels
         {
             var image = Parent.SceneObjList.OfType<FusionSceneImg>().First();
             pRatio = 1;
-            double BfCalculate = 0;
-            int num = 0;
+            double sumOfValues = 0;
+            int count = 0;
             List<short> MySignedArray = new List<Int16>();
             IntPoint leftTopIntPoint = FindLeftTopValue(path);
             IntPoint rightBottomIntPoint = FindRightBottomValue(path);
@@ -1007,9 +1007,9 @@ namespace ViewerControlLayout.ROIModels
             Canvas canvasParent = (titleElement?.VisualElement as Canvas);
             canvasParent.Children.Clear();
 
-            int ellipTemp = (int)Math.Ceiling((rightBottomIntPoint.Y - leftTopIntPoint.Y) / pRatio);//椭圆的长轴
+            int ellipHeight = (int)Math.Ceiling((rightBottomIntPoint.Y - leftTopIntPoint.Y) / pRatio);//椭圆的长轴
             int ellipWidth = (int)Math.Ceiling((rightBottomIntPoint.X - leftTopIntPoint.X) / pRatio);//椭圆的短轴
-            int ellipTempMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
+            int ellipHeightMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
             int ellipWidthMid = (int)Math.Ceiling((rightBottomIntPoint.X + leftTopIntPoint.X) / 2 / pRatio);
 
             for (int picY = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); picY < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); picY++)
@@ -1018,7 +1018,7 @@ namespace ViewerControlLayout.ROIModels
                 {
                     // Same ellipse membership test as the unsigned path, with the same integer
                     // halving of both axes before squaring.
-                    if (Math.Pow((picY - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
+                    if (Math.Pow((picY - ellipHeightMid), 2) / (Math.Pow(ellipHeight / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
                     {
                         double translationY =picY - image.Height * image.Parent.RoiSrcOffset.Y;
                         double TranslationX =picX - image.Width * image.Parent.RoiSrcOffset.X;
@@ -1039,18 +1039,18 @@ namespace ViewerControlLayout.ROIModels
                             Canvas.SetLeft(ellipse, picX * pRatio + LeftTopPoint.X - Canvas.GetLeft(canvasParent) - ellipse.Width / 2);
                             Canvas.SetTop(ellipse, picY * pRatio + LeftTopPoint.Y - Canvas.GetTop(canvasParent) - ellipse.Height / 2);
                             canvasParent.Children.Add(ellipse);
-                            BfCalculate += SignedImageData[p];
+                            sumOfValues += SignedImageData[p];
                             MySignedArray.Add(SignedImageData[p]);
-                            num++;
+                            count++;
                         }
                     }
                 }
             }
             // As in the unsigned path, with no counted pixel min and max are forced to 0 so the
             // sentinels of plus and minus one million are not shown; mean and SD stay 0.
-            if (num != 0)
+            if (count != 0)
             {
-                MeanValueOfPixelInEllipse = BfCalculate / num;
+                MeanValueOfPixelInEllipse = sumOfValues / count;
                 MeanValueOfPixelInEllipse = Math.Round(MeanValueOfPixelInEllipse, 2);
                 double sumOfSquares = 0;
                 for (int i = 0; i < MySignedArray.Count(); i++)
