@@ -1041,9 +1041,9 @@ namespace ViewerControlLayout.ROIModels
             FusionSceneImg image = Parent.SceneObjList.OfType<FusionSceneImg>().First();
 
             pRatio = 1;
-            double tempValue = 0;
+            double sumOfValues = 0;
             int count = 0;
-            List<ushort> tempList = new List<ushort>();
+            List<ushort> pixelValues = new List<ushort>();
             IntPoint leftTop = this.FindLeftTopValue(path);
             IntPoint rightBottom = this.FindRightBottomValue(path);
             // At 90 or 270 degrees the rotated buffer is indexed with pRows as the stride and has
@@ -1076,8 +1076,8 @@ namespace ViewerControlLayout.ROIModels
                         if (subscript >= 0 && subscript < unSignedImageData.Count())
                         {
                             count++;
-                            tempValue += unSignedImageData[subscript];
-                            tempList.Add(unSignedImageData[subscript]);
+                            sumOfValues += unSignedImageData[subscript];
+                            pixelValues.Add(unSignedImageData[subscript]);
                         }
                         else
                             return false;
@@ -1090,21 +1090,21 @@ namespace ViewerControlLayout.ROIModels
             // -1000000.
             if (count != 0)
             {
-                this.MeanValueOfPixelInRectangle = tempValue / count;
+                this.MeanValueOfPixelInRectangle = sumOfValues / count;
                 this.MeanValueOfPixelInRectangle = Math.Round(this.MeanValueOfPixelInRectangle, 2);
 
                 double sumOfSquares = 0;
-                for (int i = 0; i < tempList.Count(); i++)
+                for (int i = 0; i < pixelValues.Count(); i++)
                 {
-                    sumOfSquares += (tempList[i] - this.MeanValueOfPixelInRectangle) * (tempList[i] - this.MeanValueOfPixelInRectangle);
+                    sumOfSquares += (pixelValues[i] - this.MeanValueOfPixelInRectangle) * (pixelValues[i] - this.MeanValueOfPixelInRectangle);
                 }
 
-                this.MinValueOfPixelInRectangle = tempList.Min();
-                this.MaxValueOfPixelInRectangle = tempList.Max();
+                this.MinValueOfPixelInRectangle = pixelValues.Min();
+                this.MaxValueOfPixelInRectangle = pixelValues.Max();
                 // This is the population SD, divided by N rather than N-1. It is taken about the
                 // mean after rounding to 2 decimals, so it can differ slightly from the SD about
                 // the exact mean.
-                this.SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / tempList.Count);
+                this.SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / pixelValues.Count);
                 this.SDOfPixelInRectangle = Math.Round(this.SDOfPixelInRectangle, 2);
             }
             return true;
@@ -1119,9 +1119,9 @@ namespace ViewerControlLayout.ROIModels
         {
             FusionSceneImg image = Parent.SceneObjList.OfType<FusionSceneImg>().First();
             pRatio = 1;
-            double tempValue = 0;
+            double sumOfValues = 0;
             int count = 0;
-            List<short> tempList = new List<short>();
+            List<short> pixelValues = new List<short>();
             IntPoint leftTop = this.FindLeftTopValue(path);
             IntPoint rightBottom = this.FindRightBottomValue(path);
             if (Parent.ImageRotationAngle % 180 != 0)
@@ -1145,8 +1145,8 @@ namespace ViewerControlLayout.ROIModels
                         if (subscript >= 0 && subscript < SignedImageData.Count())
                         {
                             count++;
-                            tempValue += SignedImageData[subscript];
-                            tempList.Add(SignedImageData[subscript]);
+                            sumOfValues += SignedImageData[subscript];
+                            pixelValues.Add(SignedImageData[subscript]);
                         }
                         else
                             return false;
@@ -1157,18 +1157,18 @@ namespace ViewerControlLayout.ROIModels
 
             if (count != 0)
             {
-                this.MeanValueOfPixelInRectangle = tempValue / count;
+                this.MeanValueOfPixelInRectangle = sumOfValues / count;
                 this.MeanValueOfPixelInRectangle = Math.Round(this.MeanValueOfPixelInRectangle, 2);
 
                 double sumOfSquares = 0;
-                for (int i = 0; i < tempList.Count(); i++)
+                for (int i = 0; i < pixelValues.Count(); i++)
                 {
-                    sumOfSquares += (tempList[i] - this.MeanValueOfPixelInRectangle) * (tempList[i] - this.MeanValueOfPixelInRectangle);
+                    sumOfSquares += (pixelValues[i] - this.MeanValueOfPixelInRectangle) * (pixelValues[i] - this.MeanValueOfPixelInRectangle);
                 }
 
-                this.MinValueOfPixelInRectangle = tempList.Min();
-                this.MaxValueOfPixelInRectangle = tempList.Max();
-                this.SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / tempList.Count);
+                this.MinValueOfPixelInRectangle = pixelValues.Min();
+                this.MaxValueOfPixelInRectangle = pixelValues.Max();
+                this.SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / pixelValues.Count);
                 this.SDOfPixelInRectangle = Math.Round(this.SDOfPixelInRectangle, 2);
             }
             return true;
