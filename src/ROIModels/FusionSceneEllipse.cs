@@ -1268,14 +1268,14 @@ double pRatio, int pRows, int pColumns, double pArea)
             // depends on PointComparer's ordering.
             ellVisuals.Sort(new PointComparer());
 
-            double tmpPosX = 0; double tmpPosY = 0;
+            double width = 0; double height = 0;
             Vector textBoxPosition;
             if (ellVisuals.Count < 4)
                 return null;
             System.String itemMeta;
             System.String MeanText, SDText, areaText;
-            tmpPosX = Math.Abs(ellVisuals[3].X - ellVisuals[0].X);
-            tmpPosY = Math.Abs(ellVisuals[3].Y - ellVisuals[0].Y);
+            width = Math.Abs(ellVisuals[3].X - ellVisuals[0].X);
+            height = Math.Abs(ellVisuals[3].Y - ellVisuals[0].Y);
             textBoxPosition = GetActualPosition(Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().TranslationPoint);
             MeanText = (Visuals.Where(ele => ele.VisualElement is MTextBlock).FirstOrDefault().VisualElement as MTextBlock).Text;
             string[] allText = System.Text.RegularExpressions.Regex.Split(MeanText, "\r\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
@@ -1285,15 +1285,15 @@ double pRatio, int pRows, int pColumns, double pArea)
                 + "\r\n" + allText.Where<string>(item => item.Contains("Area")).FirstOrDefault<string>();
             itemMeta = GetOffsetX(ellVisuals[0].X)
                 + "/" + GetOffsetY(ellVisuals[0].Y)
-                + "/" + ((tmpPosX)*FusionSceneObj.Rate).ToString()
-                + "/" + ((tmpPosY)*FusionSceneObj.Rate).ToString()
-                + "/" + GetOffsetX(ellVisuals[0].X + tmpPosX / 2)
+                + "/" + ((width)*FusionSceneObj.Rate).ToString()
+                + "/" + ((height)*FusionSceneObj.Rate).ToString()
+                + "/" + GetOffsetX(ellVisuals[0].X + width / 2)
                 + "/" + GetOffsetY(ellVisuals[0].Y)
                 + "/" + GetOffsetX(ellVisuals[0].X)
-                + "/" + GetOffsetY(ellVisuals[0].Y + tmpPosY / 2)
+                + "/" + GetOffsetY(ellVisuals[0].Y + height / 2)
                 + "/" + GetOffsetX(ellVisuals[1].X)
-                + "/" + GetOffsetY(ellVisuals[1].Y + tmpPosY / 2)
-                + "/" + GetOffsetX(ellVisuals[2].X + tmpPosX / 2)
+                + "/" + GetOffsetY(ellVisuals[1].Y + height / 2)
+                + "/" + GetOffsetX(ellVisuals[2].X + width / 2)
                 + "/" + GetOffsetY(ellVisuals[3].Y)
                 + "/" + GetOffsetX(textBoxPosition.X)
                 + "/" + GetOffsetY(textBoxPosition.Y)
