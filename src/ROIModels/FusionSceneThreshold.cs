@@ -644,7 +644,7 @@ namespace ViewerControlLayout.ROIModels
             MinValueOfPixelInEllipse = 1000000;
             #endregion
 
-            string ss = "";
+            string labelText = "";
             MTextBlock text = Visuals.Where(en => en.VisualElement is MTextBlock).First().VisualElement as MTextBlock;
             // Uses the first image object in the scene. If there is none, First throws and the
             // caller's catch absorbs it.
@@ -657,11 +657,11 @@ namespace ViewerControlLayout.ROIModels
             // are cleared, instead of computing partial statistics.
             if (IsRectangleOutside(image.Visuals.First(), rect, imageWidth, imageHeight, rectWidth, rectHeight))
             {
-                ss += "SD: ***\r\n";
-                ss += "Max: ***\r\n";
-                ss += "Min: ***\r\n";
-                ss += "Mean: ***\r\n";
-                text.Text = ss;
+                labelText += "SD: ***\r\n";
+                labelText += "Max: ***\r\n";
+                labelText += "Min: ***\r\n";
+                labelText += "Mean: ***\r\n";
+                text.Text = labelText;
                 var titleElement= Visuals.FirstOrDefault(v => v.VisualElement is Canvas);
                 (titleElement?.VisualElement as Canvas)?.Children.Clear();
                 return;
@@ -732,11 +732,11 @@ namespace ViewerControlLayout.ROIModels
             { 
                 // Slope and intercept are applied to every figure but SD. An SD is a spread, so it
                 // takes the slope only. Example: SD 5, slope 1, intercept -1024 shows 5.00.
-                ss += "SD: " + (SDOfPixelInEllipse * RescaleSlope).ToString("0.00") + "\r\n";
-                ss += "Max: " + (MaxValueOfPixelInEllipse * RescaleSlope + RescaleIntercept) .ToString("0.00")+ "\r\n";
-                ss += "Min: " + (MinValueOfPixelInEllipse * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
-                ss += "Mean: " + (MeanValueOfPixelInEllipse * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
-                text.Text = ss;
+                labelText += "SD: " + (SDOfPixelInEllipse * RescaleSlope).ToString("0.00") + "\r\n";
+                labelText += "Max: " + (MaxValueOfPixelInEllipse * RescaleSlope + RescaleIntercept) .ToString("0.00")+ "\r\n";
+                labelText += "Min: " + (MinValueOfPixelInEllipse * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
+                labelText += "Mean: " + (MeanValueOfPixelInEllipse * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
+                text.Text = labelText;
             }
             else
             {
@@ -756,11 +756,11 @@ namespace ViewerControlLayout.ROIModels
                 if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), SDOfPixelInEllipse, out outSU))
                     sdSUV = outSU;
 
-                    ss += "SD: " + sdSUV.ToString("0.00") + "\r\n";
-                    ss += "Max: " + maxSUV.ToString("0.00") + "\r\n";
-                    ss += "Min: " + minSUV.ToString("0.00") + "\r\n";
-                    ss += "Mean: " + meanSUV.ToString("0.00") + "\r\n";
-                    text.Text = ss;
+                    labelText += "SD: " + sdSUV.ToString("0.00") + "\r\n";
+                    labelText += "Max: " + maxSUV.ToString("0.00") + "\r\n";
+                    labelText += "Min: " + minSUV.ToString("0.00") + "\r\n";
+                    labelText += "Mean: " + meanSUV.ToString("0.00") + "\r\n";
+                    text.Text = labelText;
             }
         }
 
