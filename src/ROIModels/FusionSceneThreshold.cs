@@ -86,8 +86,8 @@ namespace ViewerControlLayout.ROIModels
         double y;
         double PerimOfPixelInRectangle = 0;//矩形包围盒的周长
         double AreaOfPixelInRectangle = 0;//矩形包围盒的面积
-        double MeanValueOfPixelInRectangle = 0;//矩形包围盒的均值
-        double SDOfPixelInRectangle = 0;//矩形包围盒的均方差
+        double MeanValueOfPixelInEllipse = 0;//椭圆内像素的均值
+        double SDOfPixelInEllipse = 0;//椭圆内像素的均方差
         int MaxValueOfPixelInEllipse = -1000000;
         int MinValueOfPixelInEllipse = 1000000;
         bool isMove = false;
@@ -638,13 +638,13 @@ namespace ViewerControlLayout.ROIModels
             #region 变量重置
             AreaOfPixelInRectangle = 0;
             PerimOfPixelInRectangle = 0;
-            MeanValueOfPixelInRectangle = 0;
-            SDOfPixelInRectangle = 0;
+            MeanValueOfPixelInEllipse = 0;
+            SDOfPixelInEllipse = 0;
             MaxValueOfPixelInEllipse = -1000000;
             MinValueOfPixelInEllipse = 1000000;
             #endregion
 
-            string ss = "";
+            string labelText = "";
             MTextBlock text = Visuals.Where(en => en.VisualElement is MTextBlock).First().VisualElement as MTextBlock;
             // Uses the first image object in the scene. If there is none, First throws and the
             // caller's catch absorbs it.
@@ -657,11 +657,11 @@ namespace ViewerControlLayout.ROIModels
             // are cleared, instead of computing partial statistics.
             if (IsRectangleOutside(image.Visuals.First(), rect, imageWidth, imageHeight, rectWidth, rectHeight))
             {
-                ss += "SD: ***\r\n";
-                ss += "Max: ***\r\n";
-                ss += "Min: ***\r\n";
-                ss += "Mean: ***\r\n";
-                text.Text = ss;
+                labelText += "SD: ***\r\n";
+                labelText += "Max: ***\r\n";
+                labelText += "Min: ***\r\n";
+                labelText += "Mean: ***\r\n";
+                text.Text = labelText;
                 var titleElement= Visuals.FirstOrDefault(v => v.VisualElement is Canvas);
                 (titleElement?.VisualElement as Canvas)?.Children.Clear();
                 return;
@@ -711,8 +711,8 @@ namespace ViewerControlLayout.ROIModels
             PerimOfPixelInRectangle /= imageScale;
 
             if (solution.Count() == 0) {
-                MeanValueOfPixelInRectangle = 0;
-                SDOfPixelInRectangle = 0;
+                MeanValueOfPixelInEllipse = 0;
+                SDOfPixelInEllipse = 0;
             }
             else
             {
@@ -732,11 +732,11 @@ namespace ViewerControlLayout.ROIModels
             { 
                 // Slope and intercept are applied to every figure but SD. An SD is a spread, so it
                 // takes the slope only. Example: SD 5, slope 1, intercept -1024 shows 5.00.
-                ss += "SD: " + (SDOfPixelInRectangle * RescaleSlope).ToString("0.00") + "\r\n";
-                ss += "Max: " + (MaxValueOfPixelInEllipse * RescaleSlope + RescaleIntercept) .ToString("0.00")+ "\r\n";
-                ss += "Min: " + (MinValueOfPixelInEllipse * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
-                ss += "Mean: " + (MeanValueOfPixelInRectangle * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
-                text.Text = ss;
+                labelText += "SD: " + (SDOfPixelInEllipse * RescaleSlope).ToString("0.00") + "\r\n";
+                labelText += "Max: " + (MaxValueOfPixelInEllipse * RescaleSlope + RescaleIntercept) .ToString("0.00")+ "\r\n";
+                labelText += "Min: " + (MinValueOfPixelInEllipse * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
+                labelText += "Mean: " + (MeanValueOfPixelInEllipse * RescaleSlope + RescaleIntercept).ToString("0.00") + "\r\n";
+                text.Text = labelText;
             }
             else
             {
@@ -751,16 +751,16 @@ namespace ViewerControlLayout.ROIModels
                     maxSUV = outSU;
                 if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), MinValueOfPixelInEllipse, out outSU))
                     minSUV = outSU;
-                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), MeanValueOfPixelInRectangle, out outSU))
+                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), MeanValueOfPixelInEllipse, out outSU))
                     meanSUV = outSU;
-                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), SDOfPixelInRectangle, out outSU))
+                if (FuseStatics.CalculateSUValueFromPixel(new DicomFuserInfo(image.GetDatasetByRef()), SDOfPixelInEllipse, out outSU))
                     sdSUV = outSU;
 
-                    ss += "SD: " + sdSUV.ToString("0.00") + "\r\n";
-                    ss += "Max: " + maxSUV.ToString("0.00") + "\r\n";
-                    ss += "Min: " + minSUV.ToString("0.00") + "\r\n";
-                    ss += "Mean: " + meanSUV.ToString("0.00") + "\r\n";
-                    text.Text = ss;
+                    labelText += "SD: " + sdSUV.ToString("0.00") + "\r\n";
+                    labelText += "Max: " + maxSUV.ToString("0.00") + "\r\n";
+                    labelText += "Min: " + minSUV.ToString("0.00") + "\r\n";
+                    labelText += "Mean: " + meanSUV.ToString("0.00") + "\r\n";
+                    text.Text = labelText;
             }
         }
 
@@ -884,8 +884,8 @@ namespace ViewerControlLayout.ROIModels
             // The pRatio argument is overwritten, so the pixel grid is always one unit per canvas
             // unit here. The imageScale passed in by the caller is not used.
             pRatio = 1;
-            double BfCalculate = 0;
-            int num = 0;
+            double sumOfValues = 0;
+            int count = 0;
             List<ushort> MyUnsignedArray = new List<ushort>();
             IntPoint leftTopIntPoint = FindLeftTopValue(path);
             IntPoint rightBottomIntPoint = FindRightBottomValue(path);
@@ -904,19 +904,19 @@ namespace ViewerControlLayout.ROIModels
             // assumed to exist, so a missing one would throw here.
             canvasParent.Children.Clear();
 
-            int ellipTemp = (int)Math.Ceiling((rightBottomIntPoint.Y - leftTopIntPoint.Y) / pRatio);//椭圆的长轴
+            int ellipHeight = (int)Math.Ceiling((rightBottomIntPoint.Y - leftTopIntPoint.Y) / pRatio);//椭圆的长轴
             int ellipWidth = (int)Math.Ceiling((rightBottomIntPoint.X - leftTopIntPoint.X) / pRatio);//椭圆的短轴
-            int ellipTempMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
+            int ellipHeightMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
             int ellipWidthMid = (int)Math.Ceiling((rightBottomIntPoint.X + leftTopIntPoint.X) / 2 / pRatio);
             for (int picY = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); picY < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); picY++)
             {
                 for (int picX = (int)Math.Ceiling(leftTopIntPoint.X / pRatio); picX < (int)Math.Ceiling(rightBottomIntPoint.X / pRatio); picX++)
                 {
                     // Pixel-centre test against the ellipse equation, strict "< 1" so border
-                    // pixels are excluded. ellipTemp / 2 and ellipWidth / 2 are integer divisions,
+                    // pixels are excluded. ellipHeight / 2 and ellipWidth / 2 are integer divisions,
                     // so a 7-pixel axis uses semi-axis 3; a 1-pixel axis gives 0 and a zero
                     // denominator, and then no pixel in that row or column passes.
-                    if (Math.Pow((picY - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
+                    if (Math.Pow((picY - ellipHeightMid), 2) / (Math.Pow(ellipHeight / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
                     {
                         double translationY = picY - image.Height * image.Parent.RoiSrcOffset.Y;
                         double TranslationX = picX - image.Width * image.Parent.RoiSrcOffset.X;
@@ -950,37 +950,37 @@ namespace ViewerControlLayout.ROIModels
                             // The sum and the list hold raw stored values. The threshold was
                             // tested on the converted value, but mean, SD, min and max are
                             // converted only afterwards, when the text is built.
-                            BfCalculate += unSignedImageData[p];
+                            sumOfValues += unSignedImageData[p];
                             MyUnsignedArray.Add(unSignedImageData[p]);
-                            num++;
+                            count++;
                         }
                     }
                 }
             }
-            if (num != 0)
+            if (count != 0)
             {
                 // Mean is rounded to 2 decimals before the SD loop, so the SD is computed against
                 // the rounded mean.
-                MeanValueOfPixelInRectangle = BfCalculate / num;
-                MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
+                MeanValueOfPixelInEllipse = sumOfValues / count;
+                MeanValueOfPixelInEllipse = Math.Round(MeanValueOfPixelInEllipse, 2);
                 double sumOfSquares = 0;
                 for (int i = 0; i < MyUnsignedArray.Count(); i++)
                 {
-                    sumOfSquares += (MyUnsignedArray[i] - MeanValueOfPixelInRectangle) * (MyUnsignedArray[i] - MeanValueOfPixelInRectangle);
+                    sumOfSquares += (MyUnsignedArray[i] - MeanValueOfPixelInEllipse) * (MyUnsignedArray[i] - MeanValueOfPixelInEllipse);
                 }
                 MinValueOfPixelInEllipse = MyUnsignedArray.Min();
                 MaxValueOfPixelInEllipse = MyUnsignedArray.Max();
                 // Population SD, dividing by the count rather than count - 1. Example: values 10
                 // and 20 give mean 15 and SD 5.
-                SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / MyUnsignedArray.Count());
-                SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
+                SDOfPixelInEllipse = Math.Sqrt(sumOfSquares / MyUnsignedArray.Count());
+                SDOfPixelInEllipse = Math.Round(SDOfPixelInEllipse, 2);
             }
             else
             {
                 // With no pixel over the threshold, min and max are forced to 0 so the sentinels
                 // of plus and minus one million are not shown.
                 MinValueOfPixelInEllipse = MaxValueOfPixelInEllipse = 0;
-                SDOfPixelInRectangle = 0;
+                SDOfPixelInEllipse = 0;
             }
         }
         /// <summary>
@@ -992,8 +992,8 @@ namespace ViewerControlLayout.ROIModels
         {
             var image = Parent.SceneObjList.OfType<FusionSceneImg>().First();
             pRatio = 1;
-            double BfCalculate = 0;
-            int num = 0;
+            double sumOfValues = 0;
+            int count = 0;
             List<short> MySignedArray = new List<Int16>();
             IntPoint leftTopIntPoint = FindLeftTopValue(path);
             IntPoint rightBottomIntPoint = FindRightBottomValue(path);
@@ -1007,9 +1007,9 @@ namespace ViewerControlLayout.ROIModels
             Canvas canvasParent = (titleElement?.VisualElement as Canvas);
             canvasParent.Children.Clear();
 
-            int ellipTemp = (int)Math.Ceiling((rightBottomIntPoint.Y - leftTopIntPoint.Y) / pRatio);//椭圆的长轴
+            int ellipHeight = (int)Math.Ceiling((rightBottomIntPoint.Y - leftTopIntPoint.Y) / pRatio);//椭圆的长轴
             int ellipWidth = (int)Math.Ceiling((rightBottomIntPoint.X - leftTopIntPoint.X) / pRatio);//椭圆的短轴
-            int ellipTempMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
+            int ellipHeightMid = (int)Math.Ceiling((rightBottomIntPoint.Y + leftTopIntPoint.Y) / 2 / pRatio);//椭圆长轴上的中心点
             int ellipWidthMid = (int)Math.Ceiling((rightBottomIntPoint.X + leftTopIntPoint.X) / 2 / pRatio);
 
             for (int picY = (int)Math.Ceiling(leftTopIntPoint.Y / pRatio); picY < (int)Math.Ceiling(rightBottomIntPoint.Y / pRatio); picY++)
@@ -1018,7 +1018,7 @@ namespace ViewerControlLayout.ROIModels
                 {
                     // Same ellipse membership test as the unsigned path, with the same integer
                     // halving of both axes before squaring.
-                    if (Math.Pow((picY - ellipTempMid), 2) / (Math.Pow(ellipTemp / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
+                    if (Math.Pow((picY - ellipHeightMid), 2) / (Math.Pow(ellipHeight / 2, 2)) + Math.Pow(picX - ellipWidthMid, 2) / Math.Pow((ellipWidth / 2), 2) < 1)
                     {
                         double translationY =picY - image.Height * image.Parent.RoiSrcOffset.Y;
                         double TranslationX =picX - image.Width * image.Parent.RoiSrcOffset.X;
@@ -1039,28 +1039,28 @@ namespace ViewerControlLayout.ROIModels
                             Canvas.SetLeft(ellipse, picX * pRatio + LeftTopPoint.X - Canvas.GetLeft(canvasParent) - ellipse.Width / 2);
                             Canvas.SetTop(ellipse, picY * pRatio + LeftTopPoint.Y - Canvas.GetTop(canvasParent) - ellipse.Height / 2);
                             canvasParent.Children.Add(ellipse);
-                            BfCalculate += SignedImageData[p];
+                            sumOfValues += SignedImageData[p];
                             MySignedArray.Add(SignedImageData[p]);
-                            num++;
+                            count++;
                         }
                     }
                 }
             }
             // As in the unsigned path, with no counted pixel min and max are forced to 0 so the
             // sentinels of plus and minus one million are not shown; mean and SD stay 0.
-            if (num != 0)
+            if (count != 0)
             {
-                MeanValueOfPixelInRectangle = BfCalculate / num;
-                MeanValueOfPixelInRectangle = Math.Round(MeanValueOfPixelInRectangle, 2);
+                MeanValueOfPixelInEllipse = sumOfValues / count;
+                MeanValueOfPixelInEllipse = Math.Round(MeanValueOfPixelInEllipse, 2);
                 double sumOfSquares = 0;
                 for (int i = 0; i < MySignedArray.Count(); i++)
                 {
-                    sumOfSquares += (MySignedArray[i] - MeanValueOfPixelInRectangle) * (MySignedArray[i] - MeanValueOfPixelInRectangle);
+                    sumOfSquares += (MySignedArray[i] - MeanValueOfPixelInEllipse) * (MySignedArray[i] - MeanValueOfPixelInEllipse);
                 }
                 MinValueOfPixelInEllipse = MySignedArray.Min();
                 MaxValueOfPixelInEllipse = MySignedArray.Max();
-                SDOfPixelInRectangle = Math.Sqrt(sumOfSquares / MySignedArray.Count());
-                SDOfPixelInRectangle = Math.Round(SDOfPixelInRectangle, 2);
+                SDOfPixelInEllipse = Math.Sqrt(sumOfSquares / MySignedArray.Count());
+                SDOfPixelInEllipse = Math.Round(SDOfPixelInEllipse, 2);
             }
             else
             {
@@ -1108,9 +1108,8 @@ namespace ViewerControlLayout.ROIModels
             // Copies the raw bytes into 16-bit values in machine byte order. The array is sized
             // Width*Height, so PixelData must hold at most 2 bytes per pixel or BlockCopy throws.
             Buffer.BlockCopy(OrgArray, 0, MypixelArray, 0, OrgArray.Length);
-            ushort[] xArray = GetRotateImage(xDimension, yDimension, Parent.ImageRotationAngle, MypixelArray);
 
-            return xArray;
+            return GetRotateImage(xDimension, yDimension, Parent.ImageRotationAngle, MypixelArray);
         }
 
         private IList<Int16> TransferToSignedImageData(FusionSceneImg imageScene)
@@ -1123,9 +1122,8 @@ namespace ViewerControlLayout.ROIModels
             int yDimension = originalImageDto.Height;
             short[] MypixelArray = new short[xDimension * yDimension];
             Buffer.BlockCopy(OrgArray, 0, MypixelArray, 0, OrgArray.Length);
-            short[] xArray = GetRotateImage(xDimension, yDimension, Parent.ImageRotationAngle, MypixelArray);
 
-            return xArray;
+            return GetRotateImage(xDimension, yDimension, Parent.ImageRotationAngle, MypixelArray);
         }
         void Elli_MouseLeave(object sender, MouseEventArgs e)
         {
