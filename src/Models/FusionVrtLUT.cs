@@ -57,17 +57,17 @@ namespace ViewerControlLayout.Models
                     {
                         loadingTask = Task.Run(() =>
                         {
-                            BitmapImage btimg = new BitmapImage();
-                            btimg.BeginInit();
+                            BitmapImage thumbnail = new BitmapImage();
+                            thumbnail.BeginInit();
                             // Decoding at 64 pixels wide keeps preset thumbnails small.
-                            btimg.DecodePixelWidth = 64;
-                            btimg.CacheOption = BitmapCacheOption.OnLoad;
-                            btimg.UriSource = new Uri(_imagePath, UriKind.RelativeOrAbsolute);
-                            btimg.EndInit();
+                            thumbnail.DecodePixelWidth = 64;
+                            thumbnail.CacheOption = BitmapCacheOption.OnLoad;
+                            thumbnail.UriSource = new Uri(_imagePath, UriKind.RelativeOrAbsolute);
+                            thumbnail.EndInit();
                             // Freezing is needed so the bitmap made on a worker thread can be used
                             // on the UI thread.
-                            btimg.Freeze();
-                            return btimg;
+                            thumbnail.Freeze();
+                            return thumbnail;
                         }).ContinueWith(t =>
                         {
                             // ContinueWith runs on the context captured here, so this getter must
@@ -159,27 +159,27 @@ namespace ViewerControlLayout.Models
                     img = ImageHelper.GenerateBitmap(File.ReadAllBytes(_imagePath));
                 // Only an upper-case ".JPG" is stripped here, so "x.jpg" becomes "x.jpg.JPG".
                 fileName = fileName.Replace(".JPG", "");
-                var curPath = Path.GetDirectoryName(_imagePath);
-                var fullFilePath = curPath + "\\" + fileName + @".JPG";
+                var directory = Path.GetDirectoryName(_imagePath);
+                var fullFilePath = directory + "\\" + fileName + @".JPG";
                 // The new preset object only carries the preview and is announced to listeners;
                 // this preset's curve and light are what get written.
-                var newVM = new FusionVrtLUT(fullFilePath);
+                var newLut = new FusionVrtLUT(fullFilePath);
 
                 if (img!=null)
-                    newVM.Image = img;
+                    newLut.Image = img;
                 // NewLUTSaved fires only when no .ttf exists yet, so overwriting an existing
                 // preset does not add it twice.
-                if (!File.Exists(curPath + "\\" + fileName + ".ttf"))
+                if (!File.Exists(directory + "\\" + fileName + ".ttf"))
                 {
                     if (NewLUTSaved != null)
                     {
-                        NewLUTSaved(newVM, newVM);
+                        NewLUTSaved(newLut, newLut);
                     }
                 }
 
-                TTF.Save(curPath + "\\" + fileName + ".ttf");
-                Light.Save(curPath + "\\" + fileName + ".lightp");
-                SaveImage(newVM.Image, curPath + "\\" + fileName + ".JPG");
+                TTF.Save(directory + "\\" + fileName + ".ttf");
+                Light.Save(directory + "\\" + fileName + ".lightp");
+                SaveImage(newLut.Image, directory + "\\" + fileName + ".JPG");
                 if (string.IsNullOrWhiteSpace(FileName))
                 {
 
