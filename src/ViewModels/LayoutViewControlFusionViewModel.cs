@@ -381,7 +381,7 @@ namespace ViewerControlLayout.ViewModels {
                             ViewerSceneMgr.SceneCollection[info.Item1].WindowWidth = pWinWidth;
                             ViewerSceneMgr.SceneCollection[info.Item1].WindowLevel = pWinLevel;
                         }
-                        var tmpImgSrc = _fuser.GetPlaneImageSource(info.Item3, info.Item2, _fuser.GetPlaneCenterIndex(info.Item3), ERefreshType.ALL);
+                        var planeImage = _fuser.GetPlaneImageSource(info.Item3, info.Item2, _fuser.GetPlaneCenterIndex(info.Item3), ERefreshType.ALL);
 
                         //Roi Dataset
                         int width = 0, height = 0; double spacing = 0;
@@ -390,7 +390,7 @@ namespace ViewerControlLayout.ViewModels {
                         // If any plane gives no image or no ROI pixels, the whole method returns
                         // here. Later cells, the volume setup and the reattach step are then
                         // skipped.
-                        if (tmpImgSrc == null || pixelBytes == null) return;
+                        if (planeImage == null || pixelBytes == null) return;
 
                         dispatcher.Invoke(() => {
                             Vector pLeftTop = new Vector(), pScale = new Vector();
@@ -399,7 +399,7 @@ namespace ViewerControlLayout.ViewModels {
                             SceneExtension.UpdateFusionROIDataset(ViewerSceneMgr.SceneCollection[info.Item1], pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(info.Item2 == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
                         });
                         dispatcher.Invoke(() => {
-                            ViewerSceneMgr.SceneCollection[info.Item1].DisplayImageSource(tmpImgSrc);
+                            ViewerSceneMgr.SceneCollection[info.Item1].DisplayImageSource(planeImage);
                         });
                     }
 
@@ -1066,20 +1066,20 @@ namespace ViewerControlLayout.ViewModels {
             for (int i = 0; i < ViewerLayoutMgr.DisplayedCells.Count; i++) {
                 if (ViewerLayoutMgr.DisplayedCells[i].PlanTypeIns == pViewerCell.PlanTypeIns) {
 
-                    var anImgViewer = ViewerLayoutMgr.DisplayedCells[i];
-                    var viewerSceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(anImgViewer.ActiveScene);
-                    var tmpType = LayoutInfoList[viewerSceneIndex].Item2;
+                    var cell = ViewerLayoutMgr.DisplayedCells[i];
+                    var viewerSceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(cell.ActiveScene);
+                    var imagingType = LayoutInfoList[viewerSceneIndex].Item2;
 
-                    var tmpImgSrc = _fuser.GetPlaneImageSource(anImgViewer.PlanTypeIns, tmpType, _fuser.GetCurrentPlaneIndex(anImgViewer.PlanTypeIns), ERefreshType.ALL);
+                    var planeImage = _fuser.GetPlaneImageSource(cell.PlanTypeIns, imagingType, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.ALL);
                     //Roi Dataset
                     int width = 0, height = 0; double spacing = 0;
-                    var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(anImgViewer.PlanTypeIns, tmpType, _fuser.GetCurrentPlaneIndex(anImgViewer.PlanTypeIns), ref width, ref height, ref spacing);
-                    UpdateRoiSceneAndReattach(anImgViewer, viewerSceneIndex, _fuser.GetCurrentPlaneIndex(anImgViewer.PlanTypeIns));
+                    var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(cell.PlanTypeIns, imagingType, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ref width, ref height, ref spacing);
+                    UpdateRoiSceneAndReattach(cell, viewerSceneIndex, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns));
                     Vector pLeftTop = new Vector(), pScale = new Vector();
-                    _fuser.GetRoiLeftTopOffsetScaleLdt(anImgViewer.PlanTypeIns, tmpType, ref pLeftTop, ref pScale);
-                    SceneExtension.UpdateFusionROIDataset(anImgViewer.ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(tmpType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
+                    _fuser.GetRoiLeftTopOffsetScaleLdt(cell.PlanTypeIns, imagingType, ref pLeftTop, ref pScale);
+                    SceneExtension.UpdateFusionROIDataset(cell.ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(imagingType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
 
-                    anImgViewer.ActiveScene.DisplayImageSource(tmpImgSrc);
+                    cell.ActiveScene.DisplayImageSource(planeImage);
 
                     double relativeRatio = _fuser.GetRelativePositionInPlane(ViewerLayoutMgr.DisplayedCells[i].PlanTypeIns);
                     // The scroll bar runs the other way from the relative position, hence 1 minus
@@ -1117,20 +1117,20 @@ namespace ViewerControlLayout.ViewModels {
             for (int i = 0; i < ViewerLayoutMgr.DisplayedCells.Count; i++) {
                 if (ViewerLayoutMgr.DisplayedCells[i].PlanTypeIns == pViewerCell.PlanTypeIns) {
 
-                    var anImgViewer = ViewerLayoutMgr.DisplayedCells[i];
-                    var viewerSceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(anImgViewer.ActiveScene);
-                    var tmpType = LayoutInfoList[viewerSceneIndex].Item2;
+                    var cell = ViewerLayoutMgr.DisplayedCells[i];
+                    var viewerSceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(cell.ActiveScene);
+                    var imagingType = LayoutInfoList[viewerSceneIndex].Item2;
 
-                    var tmpImgSrc = _fuser.GetPlaneImageSource(anImgViewer.PlanTypeIns, tmpType, _fuser.GetCurrentPlaneIndex(anImgViewer.PlanTypeIns), ERefreshType.ALL);
+                    var planeImage = _fuser.GetPlaneImageSource(cell.PlanTypeIns, imagingType, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.ALL);
                     //Roi Dataset
                     int width = 0, height = 0; double spacing = 0;
-                    var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(anImgViewer.PlanTypeIns, tmpType, _fuser.GetCurrentPlaneIndex(anImgViewer.PlanTypeIns), ref width, ref height, ref spacing);
-                    UpdateRoiSceneAndReattach(anImgViewer, viewerSceneIndex, _fuser.GetCurrentPlaneIndex(anImgViewer.PlanTypeIns));
+                    var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(cell.PlanTypeIns, imagingType, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ref width, ref height, ref spacing);
+                    UpdateRoiSceneAndReattach(cell, viewerSceneIndex, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns));
                     Vector pLeftTop = new Vector(), pScale = new Vector();
-                    _fuser.GetRoiLeftTopOffsetScaleLdt(anImgViewer.PlanTypeIns, tmpType, ref pLeftTop, ref pScale);
-                    SceneExtension.UpdateFusionROIDataset(anImgViewer.ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(tmpType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
+                    _fuser.GetRoiLeftTopOffsetScaleLdt(cell.PlanTypeIns, imagingType, ref pLeftTop, ref pScale);
+                    SceneExtension.UpdateFusionROIDataset(cell.ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(imagingType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
 
-                    anImgViewer.ActiveScene.DisplayImageSource(tmpImgSrc);
+                    cell.ActiveScene.DisplayImageSource(planeImage);
                     ViewerLayoutMgr.DisplayedCells[i].ViewerControl.OnFusionViewRatioChangedCallback(pScrollRatio);
                     ShowSliceNumber(ViewerLayoutMgr.DisplayedCells[i]);
                 }
@@ -1287,7 +1287,7 @@ namespace ViewerControlLayout.ViewModels {
                     if (orthoCells[0] != null) {
                         // The horizontal line's Y picks the first plane's slice and the vertical
                         // line's X picks the second.
-                        var tmpImgSrc_0 = _fuser.GetPlaneImageSource(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], relativeY), ERefreshType.ALL);
+                        var planeImage = _fuser.GetPlaneImageSource(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], relativeY), ERefreshType.ALL);
                         //Roi Dataset
                         int width = 0, height = 0; double spacing = 0;
                         var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[0], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[0], relativeY), ref width, ref height, ref spacing);
@@ -1296,11 +1296,11 @@ namespace ViewerControlLayout.ViewModels {
                         Vector pLeftTop = new Vector(), pScale = new Vector();
                         _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[0], imagingType, ref pLeftTop, ref pScale);
                         SceneExtension.UpdateFusionROIDataset(orthoCells[0].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(imagingType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
-                        orthoCells[0].ActiveScene.DisplayImageSource(tmpImgSrc_0);
+                        orthoCells[0].ActiveScene.DisplayImageSource(planeImage);
                         orthoCells[0].ViewerControl.OnFusionViewRatioChangedCallback(1 - relativeY);
                     }
                     if (orthoCells[1] != null) {
-                        var tmpImgSrc_1 = _fuser.GetPlaneImageSource(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], relativeX), ERefreshType.ALL);
+                        var planeImage = _fuser.GetPlaneImageSource(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], relativeX), ERefreshType.ALL);
                         //Roi Dataset
                         int width = 0, height = 0; double spacing = 0;
                         var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(mOrthoPlanes[1], imagingType, _fuser.GetPlaneIndexByRelativePos(mOrthoPlanes[1], relativeX), ref width, ref height, ref spacing);
@@ -1309,7 +1309,7 @@ namespace ViewerControlLayout.ViewModels {
                         Vector pLeftTop = new Vector(), pScale = new Vector();
                         _fuser.GetRoiLeftTopOffsetScaleLdt(mOrthoPlanes[1], imagingType, ref pLeftTop, ref pScale);
                         SceneExtension.UpdateFusionROIDataset(orthoCells[1].ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(imagingType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
-                        orthoCells[1].ActiveScene.DisplayImageSource(tmpImgSrc_1);
+                        orthoCells[1].ActiveScene.DisplayImageSource(planeImage);
                         orthoCells[1].ViewerControl.OnFusionViewRatioChangedCallback(1 - relativeX);
                     }
                 } else {
@@ -1346,8 +1346,8 @@ namespace ViewerControlLayout.ViewModels {
                     var cell = ViewerLayoutMgr.DisplayedCells[i];
                     var sceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(cell.ActiveScene);
                     if (cell.PlanTypeIns != DicomPlanes.PLANE_VOL && LayoutInfoList[sceneIndex].Item2 != ImagingType.MR) {
-                        var tmpImgSrc = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[sceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.SUV_RANGE);
-                        cell.ActiveScene.DisplayImageSource(tmpImgSrc);
+                        var planeImage = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[sceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.SUV_RANGE);
+                        cell.ActiveScene.DisplayImageSource(planeImage);
 
                         if (LayoutInfoList[sceneIndex].Item2 == ImagingType.PT) {
                             double mWinWidth = 0, mWinLevel = 0;
@@ -1396,8 +1396,8 @@ namespace ViewerControlLayout.ViewModels {
                 var sceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(cell.ActiveScene);
 
                 if (cell.PlanTypeIns != DicomPlanes.PLANE_VOL && LayoutInfoList[sceneIndex].Item2 != ImagingType.MR) {
-                    var tmpImgSrc = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[sceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.PALETTE);
-                    cell.ActiveScene.DisplayImageSource(tmpImgSrc);
+                    var planeImage = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[sceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.PALETTE);
+                    cell.ActiveScene.DisplayImageSource(planeImage);
                 }
             }
         }
@@ -1414,8 +1414,8 @@ namespace ViewerControlLayout.ViewModels {
                 var sceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(cell.ActiveScene);
 
                 if (cell.PlanTypeIns != DicomPlanes.PLANE_VOL && LayoutInfoList[sceneIndex].Item2 == ImagingType.PT) {
-                    var tmpImgSrc = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[sceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.PALETTE);
-                    cell.ActiveScene.DisplayImageSource(tmpImgSrc);
+                    var planeImage = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[sceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.PALETTE);
+                    cell.ActiveScene.DisplayImageSource(planeImage);
                 }
             }
         }
@@ -1458,8 +1458,8 @@ namespace ViewerControlLayout.ViewModels {
                             cell.ActiveScene.WindowWidth = pWinWidth;
                             cell.ActiveScene.WindowLevel = pWinLevel;
                             _fuser.SetWWWLOfCT(pWinLevel, pWinWidth);
-                            var tmpImgSrc = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[tmpSceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.BG_IMAGE);
-                            cell.ActiveScene.DisplayImageSource(tmpImgSrc);
+                            var planeImage = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[tmpSceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.BG_IMAGE);
+                            cell.ActiveScene.DisplayImageSource(planeImage);
                         }
 
                         if (LayoutInfoList[sceneCollectionIndex].Item2 == ImagingType.PT
@@ -1474,8 +1474,8 @@ namespace ViewerControlLayout.ViewModels {
                             // conversion fails the range is left alone.
                             if (FuseStatics.CalculateSUValueFromPixel(_fuser.gpFirstSliceInfo, pWinLevel - pWinWidth / 2, out lowVal) && FuseStatics.CalculateSUValueFromPixel(_fuser.gpFirstSliceInfo, pWinLevel + pWinWidth / 2, out highVal)) {
                                 if (_fuser.SetSuvRange(lowVal, highVal)) {
-                                    var tmpImgSrc = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[tmpSceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.SUV_RANGE);
-                                    cell.ActiveScene.DisplayImageSource(tmpImgSrc);
+                                    var planeImage = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[tmpSceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.SUV_RANGE);
+                                    cell.ActiveScene.DisplayImageSource(planeImage);
                                 }
                             }
                         }
@@ -1510,8 +1510,8 @@ namespace ViewerControlLayout.ViewModels {
                             cell.ActiveScene.WindowWidth = pWinWidth;
                             cell.ActiveScene.WindowLevel = pWinLevel;
                             _fuser.SetWWWLOfCT(pWinLevel, pWinWidth);
-                            var tmpImgSrc = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[tmpSceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.BG_IMAGE);
-                            cell.ActiveScene.DisplayImageSource(tmpImgSrc);
+                            var planeImage = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[tmpSceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.BG_IMAGE);
+                            cell.ActiveScene.DisplayImageSource(planeImage);
                         }
                     }
                 }
@@ -1528,8 +1528,8 @@ namespace ViewerControlLayout.ViewModels {
 
                 // Only CT cells are redrawn. They show the blended image.
                 if (cell.PlanTypeIns != DicomPlanes.PLANE_VOL && LayoutInfoList[sceneIndex].Item2 == ImagingType.CT) {
-                    var tmpImgSrc = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[sceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.FUSE_RATIO);
-                    cell.ActiveScene.DisplayImageSource(tmpImgSrc);
+                    var planeImage = _fuser.GetPlaneImageSource(cell.PlanTypeIns, LayoutInfoList[sceneIndex].Item2, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.FUSE_RATIO);
+                    cell.ActiveScene.DisplayImageSource(planeImage);
                 }
             }
         }
@@ -1667,7 +1667,7 @@ namespace ViewerControlLayout.ViewModels {
                 var sceneIndex = ViewerSceneMgr.SceneCollection.IndexOf(cell.ActiveScene);
                 var outputType = LayoutInfoList[sceneIndex].Item2;
 
-                var tmpImgSrc = _fuser.GetPlaneImageSource(cell.PlanTypeIns, outputType, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.ALL);
+                var planeImage = _fuser.GetPlaneImageSource(cell.PlanTypeIns, outputType, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ERefreshType.ALL);
                 //Roi Dataset
                 int width = 0, height = 0; double spacing = 0;
                 var pixelBytes = _fuser.GetRoiPixelBytesByPlaneIndex(cell.PlanTypeIns, outputType, _fuser.GetCurrentPlaneIndex(cell.PlanTypeIns), ref width, ref height, ref spacing);
@@ -1675,7 +1675,7 @@ namespace ViewerControlLayout.ViewModels {
                 Vector pLeftTop = new Vector(), pScale = new Vector();
                 _fuser.GetRoiLeftTopOffsetScaleLdt(cell.PlanTypeIns, outputType, ref pLeftTop, ref pScale);
                 SceneExtension.UpdateFusionROIDataset(cell.ActiveScene, pixelBytes, (ushort)width, (ushort)height, spacing, (ushort)(outputType == ImagingType.MR ? 1 : 0), pLeftTop, pScale);
-                cell.ActiveScene.DisplayImageSource(tmpImgSrc);
+                cell.ActiveScene.DisplayImageSource(planeImage);
 
                 double relativeRatio = _fuser.GetRelativePositionInPlane(cell.PlanTypeIns);
                 cell.ViewerControl.OnFusionViewRatioChangedCallback(1 - relativeRatio);
