@@ -29,8 +29,8 @@ namespace ViewerControlLayout
         public FusionVrtVolume(Volume volume, int frameWidth, int frameHeight, float winLevel, float winWidth, IVrtLUT vrtLut)
         {
             Data = volume;
-            // The LUT array is held by reference, so ApplyWindowing shifts values in the LUT
-            // object itself.
+            // TTFP2 returns a fresh copy, so ApplyWindowing shifts values in this volume's own
+            // array and leaves the LUT object unchanged.
             _tffP = vrtLut.TTFP2;
             _lightP = vrtLut.LightP;
 
