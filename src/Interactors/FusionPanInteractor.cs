@@ -61,23 +61,23 @@ namespace ViewerControlLayout.Interactors
                 (e.Source as FrameworkElement).Cursor = cursor;
                 // GetVM can give null. Then the delta is still computed and hitPoint is advanced,
                 // but nothing is panned.
-                FusionLayoutViewControlViewModel LayoutViewModel = GetVM(sender);
+                FusionLayoutViewControlViewModel layoutViewModel = GetVM(sender);
                 // 计算偏移量
                 Point currentPoint = e.GetPosition(sender as Canvas);
                 // Example: pressed at (100,100) and now at (103,98) gives a delta of (3,-2). The
                 // next move is measured from (103,98).
                 Vector delta = currentPoint - hitPoint;
-                if (LayoutViewModel != null)
+                if (layoutViewModel != null)
                 {
                     // The modes are checked in this order: whole-layout sync, then a selected
                     // series, then the per-image sync type. Only the first that applies is used.
-                    if (LayoutViewModel.IsSynchronize)//多序列
+                    if (layoutViewModel.IsSynchronize)//多序列
                     {
                         // The delta is added to every scene in the collection, including scenes
                         // not on screen. Displayed scenes then pan and have their pending offset
                         // cleared; hidden scenes keep it.
-                        SetDeltaTranslation(LayoutViewModel, delta);
-                        foreach (FusionViewerCell c in LayoutViewModel.ViewerLayoutMgr.DisplayedCells)
+                        SetDeltaTranslation(layoutViewModel, delta);
+                        foreach (FusionViewerCell c in layoutViewModel.ViewerLayoutMgr.DisplayedCells)
                         {
                             if (c.ActiveScene != null)
                             {
@@ -88,15 +88,15 @@ namespace ViewerControlLayout.Interactors
                             }
                         }
                     }
-                    else if (LayoutViewModel.IsSeriesSelected)//单序列
+                    else if (layoutViewModel.IsSeriesSelected)//单序列
                     {
                         // Only scenes grouped under the selected series UID collect the offset.
-                        SetDeltaTranslation(LayoutViewModel, delta, LayoutViewModel.SelectedSeriesInstanceUID);
-                        foreach (FusionViewerCell c in LayoutViewModel.ViewerLayoutMgr.DisplayedCells)
+                        SetDeltaTranslation(layoutViewModel, delta, layoutViewModel.SelectedSeriesInstanceUID);
+                        foreach (FusionViewerCell c in layoutViewModel.ViewerLayoutMgr.DisplayedCells)
                         {
                             // Cells whose scene is not in the selected series are left where they
                             // are.
-                            if (LayoutViewModel.IsViewerCellInSeries(c.ActiveScene))
+                            if (layoutViewModel.IsViewerCellInSeries(c.ActiveScene))
                             {
                                 if (c.ActiveScene != null)
                                 {
@@ -110,14 +110,14 @@ namespace ViewerControlLayout.Interactors
                     {
                         // The offset is added to all scenes even when only some cells end up
                         // panning below.
-                        SetDeltaTranslation(LayoutViewModel, delta);
+                        SetDeltaTranslation(layoutViewModel, delta);
                         // Only the fusion view model pans displayed cells in this mode. Other view
                         // models only gather the offset.
-                        if (LayoutViewModel is LayoutViewControlFusionViewModel)
+                        if (layoutViewModel is LayoutViewControlFusionViewModel)
                         {
-                            if (LayoutViewModel.CurrentActiveScene != null)
+                            if (layoutViewModel.CurrentActiveScene != null)
                             {
-                                var viewModel = (LayoutViewModel as LayoutViewControlFusionViewModel);
+                                var viewModel = (layoutViewModel as LayoutViewControlFusionViewModel);
                                 FusionViewerCell theActiveViewerCell = viewModel.ActiveViewerCell;
                                 // Position of the active scene in SceneCollection. LayoutInfoList
                                 // is read at the same index, so both lists must stay aligned.

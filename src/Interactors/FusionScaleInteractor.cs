@@ -91,15 +91,15 @@ namespace ViewerControlLayout.Interactors
                     // about 1.105.
                     Vector delta = currentPoint - hitPoint;  // 对象内缩放偏移
 
-                    FusionLayoutViewControlViewModel LayoutViewModel = GetVM(sender);
-                    if (LayoutViewModel != null)
+                    FusionLayoutViewControlViewModel layoutViewModel = GetVM(sender);
+                    if (layoutViewModel != null)
                     {
-                        if (LayoutViewModel.IsSynchronize)//多序列联动
+                        if (layoutViewModel.IsSynchronize)//多序列联动
                         {
                             // The step is added to the pending scale of all scenes. The first
                             // displayed cell's scale decides whether a limit has been reached.
-                            SetDeltaScale(LayoutViewModel, LayoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(), delta.Y > 0 ? 0.99 : 1.01);
-                            foreach (FusionViewerCell c in LayoutViewModel.ViewerLayoutMgr.DisplayedCells)
+                            SetDeltaScale(layoutViewModel, layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(), delta.Y > 0 ? 0.99 : 1.01);
+                            foreach (FusionViewerCell c in layoutViewModel.ViewerLayoutMgr.DisplayedCells)
                             {
                                 if (c.ActiveScene != null)
                                 {
@@ -110,14 +110,14 @@ namespace ViewerControlLayout.Interactors
                                 }
                             }
                         }
-                        else if (LayoutViewModel.IsSeriesSelected)//单序列联动
+                        else if (layoutViewModel.IsSeriesSelected)//单序列联动
                         {
                             // The limit is checked on the first displayed cell of the selected
                             // series, and only that series' scenes gather the factor.
-                            SetDeltaScale(LayoutViewModel, LayoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(cell => LayoutViewModel.IsViewerCellInSeries(cell.ActiveScene)), delta.Y > 0 ? 0.99 : 1.01, LayoutViewModel.SelectedSeriesInstanceUID);
-                            foreach (FusionViewerCell c in LayoutViewModel.ViewerLayoutMgr.DisplayedCells)
+                            SetDeltaScale(layoutViewModel, layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(cell => layoutViewModel.IsViewerCellInSeries(cell.ActiveScene)), delta.Y > 0 ? 0.99 : 1.01, layoutViewModel.SelectedSeriesInstanceUID);
+                            foreach (FusionViewerCell c in layoutViewModel.ViewerLayoutMgr.DisplayedCells)
                             {
-                                if (LayoutViewModel.IsViewerCellInSeries(c.ActiveScene))
+                                if (layoutViewModel.IsViewerCellInSeries(c.ActiveScene))
                                 {
                                     if (c.ActiveScene != null)
                                     {
@@ -130,21 +130,21 @@ namespace ViewerControlLayout.Interactors
                         else//多图联动
                         {
                             // The factor is gathered for all scenes even in independent mode.
-                            SetDeltaScale(LayoutViewModel, LayoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(), delta.Y > 0 ? 0.99 : 1.01);
+                            SetDeltaScale(layoutViewModel, layoutViewModel.ViewerLayoutMgr.DisplayedCells.FirstOrDefault(), delta.Y > 0 ? 0.99 : 1.01);
                             // In DICOM and film tabs, the cells that scale are the selected ones
                             // on the current page.
-                            if (LayoutViewModel.CDMType == DisplayTabType.DTT_2D || LayoutViewModel.CDMType == DisplayTabType.DTT_FILM)
+                            if (layoutViewModel.CDMType == DisplayTabType.DTT_2D || layoutViewModel.CDMType == DisplayTabType.DTT_FILM)
                             {
-                                var viewerCells = LayoutViewModel.ViewerLayoutMgr.DisplayedCells;
+                                var viewerCells = layoutViewModel.ViewerLayoutMgr.DisplayedCells;
                                 int cellCount = viewerCells.Count;
                                 for (int i = 0; i < cellCount; i++)
                                 {
                                     // The page index is 1-based. Example: with 4 cells per page,
                                     // page 2 and cell 1 give overall index (2-1)*4+1 = 5.
-                                    if (LayoutViewModel.SelectedIndex.Contains((LayoutViewModel.CurrentPageIndex - 1) * cellCount + i))
+                                    if (layoutViewModel.SelectedIndex.Contains((layoutViewModel.CurrentPageIndex - 1) * cellCount + i))
                                     {
                                         var canvas = viewerCells[i].Host;
-                                        var scene = LayoutViewModel.ViewerLayoutMgr.GetScene(canvas);
+                                        var scene = layoutViewModel.ViewerLayoutMgr.GetScene(canvas);
                                         if (scene != null)
                                         {
                                             scene.DoScale(delta.Y > 0 ? 0.99 : 1.01);
@@ -152,11 +152,11 @@ namespace ViewerControlLayout.Interactors
                                     }
                                 }
                             }
-                            else if (LayoutViewModel is LayoutViewControlFusionViewModel)
+                            else if (layoutViewModel is LayoutViewControlFusionViewModel)
                             {
-                                if (LayoutViewModel.CurrentActiveScene != null)
+                                if (layoutViewModel.CurrentActiveScene != null)
                                 {
-                                    var viewModel = LayoutViewModel as LayoutViewControlFusionViewModel;
+                                    var viewModel = layoutViewModel as LayoutViewControlFusionViewModel;
                                     FusionViewerCell theActiveViewerCell = viewModel.ActiveViewerCell;
                                     // The active scene's position in SceneCollection is used to
                                     // read LayoutInfoList, so both must stay in the same order.
