@@ -50,13 +50,13 @@ namespace ViewerControlLayout.Interactors
 
                     // In this fusion layout, MPR views take no threshold mark, so the click is
                     // ignored before anything is created.
-                    LayoutViewControlFusionViewModel coVM = GetVM(sender) as LayoutViewControlFusionViewModel;
-                    if (coVM != null)
+                    LayoutViewControlFusionViewModel viewModel = GetVM(sender) as LayoutViewControlFusionViewModel;
+                    if (viewModel != null)
                     {
                         // LayoutInfoList is indexed by the scene's position in SceneCollection, so
                         // both lists must stay in the same order.
-                        var index = coVM.ViewerSceneMgr.SceneCollection.IndexOf(scene);
-                        if (coVM.LayoutInfoList[index].Item2.Equals(FusionSubstrate.Models.ImagingType.MPR)) return;
+                        var index = viewModel.ViewerSceneMgr.SceneCollection.IndexOf(scene);
+                        if (viewModel.LayoutInfoList[index].Item2.Equals(FusionSubstrate.Models.ImagingType.MPR)) return;
                     }
                     #endregion
 

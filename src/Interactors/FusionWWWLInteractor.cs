@@ -66,11 +66,11 @@ namespace ViewerControlLayout.Interactors
                 // adjust and the drag is ignored.
                 if (viewerControl != null && viewerControl.ContainsCornerInfoView())
                 {
-                    FusionDicomInformationView oView = viewerControl.GetDicomInfoView();
-                    FusionDicomInformationViewModel oVM = oView.DataContext as FusionDicomInformationViewModel;
+                    FusionDicomInformationView cornerInfoView = viewerControl.GetDicomInfoView();
+                    FusionDicomInformationViewModel cornerInfoViewModel = cornerInfoView.DataContext as FusionDicomInformationViewModel;
 
-                    newWindowLevel = oVM.TextWLValue;
-                    newWindowWidth = oVM.TextWWValue;
+                    newWindowLevel = cornerInfoViewModel.TextWLValue;
+                    newWindowWidth = cornerInfoViewModel.TextWWValue;
 
                     double deltaRate = 1;
                     if (GetVM(sender) is LayoutViewControlFusionViewModel)
