@@ -216,9 +216,9 @@ namespace ViewerControlLayout.Interactors
         {
             // Takes the group whose key equals the series UID and adds the offset only to that
             // group's scenes.
-            var result = layoutViewModel.ViewerSceneMgr.SceneGroupBySeriesUID
+            var seriesScenes = layoutViewModel.ViewerSceneMgr.SceneGroupBySeriesUID
                                      .ToList().FirstOrDefault(x => x.Key == seriesInstanceUID).ToList();
-            foreach (FusionScene scene in result)
+            foreach (FusionScene scene in seriesScenes)
             {
                 scene.DeltaTranslation += delta;
             }

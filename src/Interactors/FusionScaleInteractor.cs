@@ -278,11 +278,11 @@ namespace ViewerControlLayout.Interactors
 
         public static void SetDeltaScale(FusionLayoutViewControlViewModel layoutViewModel, FusionViewerCell cell, double delta, string seriesInstanceUID)
         {
-            var result = layoutViewModel.ViewerSceneMgr.SceneGroupBySeriesUID
+            var seriesGroup = layoutViewModel.ViewerSceneMgr.SceneGroupBySeriesUID
                                      .ToList().FirstOrDefault(x => x.Key == seriesInstanceUID);
             // When no group has the series UID, nothing changes.
-            if (result == null) return;
-            foreach (FusionScene scene in result)
+            if (seriesGroup == null) return;
+            foreach (FusionScene scene in seriesGroup)
             {
                 if (cell != null && cell.ActiveScene != null)
                 {

@@ -144,9 +144,9 @@ namespace ViewerControlLayout.Interactors
             // An unknown series UID leaves every scene unchanged.
             if (seriesGroup == null)
                 return;
-            var queryResult = seriesGroup.ToList();
+            var seriesScenes = seriesGroup.ToList();
 
-            foreach (var seriesScene in queryResult)
+            foreach (var seriesScene in seriesScenes)
             {
                 seriesScene.WindowWidth = newWW;
                 seriesScene.WindowLevel = newWL;
