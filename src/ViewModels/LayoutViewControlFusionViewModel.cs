@@ -1717,7 +1717,7 @@ namespace ViewerControlLayout.ViewModels {
                 barView.progressBar.Maximum = 119;
                 barView.Show();
                 ProcessHitTest(false);
-                ImageSource[] tmpImgSrcArr = new ImageSource[120];
+                ImageSource[] spinFrames = new ImageSource[120];
 
                 for (long i = 0L; i < 120L; i++) {
                     // Each call turns the volume by a further step and does not set an absolute
@@ -1726,7 +1726,7 @@ namespace ViewerControlLayout.ViewModels {
                     _image3D?.Rotate((float)(Math.Cos(currentAngle)), 0, (float)(Math.Sin(currentAngle)), 0, 0, 1, 0, 0, -1.0f * (float)(Math.Sin(currentAngle)), 0, (float)(Math.Cos(currentAngle)), 0, 0, 0, 0, 1);
                     _image3D?.Render(volumeCell);
                     // Cloned because the control's source is overwritten on the next render.
-                    tmpImgSrcArr[i] = volumeCell.ActiveScene.GetSceneImage().GetUserControl().Source.Clone();
+                    spinFrames[i] = volumeCell.ActiveScene.GetSceneImage().GetUserControl().Source.Clone();
                     barView.progressBar.Value = i;
                     ProcessEvents();
                 }
@@ -1736,9 +1736,9 @@ namespace ViewerControlLayout.ViewModels {
                 _VolumeSpinTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(50), DispatcherPriority.Render, (s, e) => {
                     volumeCell = ViewerLayoutMgr.Get3DPlaneViewerCell(DicomPlanes.PLANE_VOL);
                     if (volumeCell == null) return;
-                    var tmpScene = volumeCell.ActiveScene;
-                    if (tmpScene == null) return;
-                    tmpScene.DisplayImageSource((BitmapSource)tmpImgSrcArr[index++]);
+                    var volumeScene = volumeCell.ActiveScene;
+                    if (volumeScene == null) return;
+                    volumeScene.DisplayImageSource((BitmapSource)spinFrames[index++]);
                     // Keeps the index in the range 0 to 119, so playback loops.
                     index %= 120;
                 }, _dispatcher);
