@@ -250,10 +250,10 @@ namespace ViewerControlLayout.ViewModels {
                 newVT = Volume3DType.MIP;
 
             foreach (var item in visual3DModel) {
-                var tmp = item.Transform as Transform3DGroup;
+                var transformGroup = item.Transform as Transform3DGroup;
                 // A bare transform that is not a group is added to the group already stored for
                 // that mode. An existing group replaces the stored one.
-                if (tmp == null) {
+                if (transformGroup == null) {
                     if (_cameraTransform.Keys.Contains(oldVT)) {
                         _cameraTransform[oldVT].Children.Add(item.Transform);
                     } else {
@@ -1564,15 +1564,15 @@ namespace ViewerControlLayout.ViewModels {
                     var viewPort = tmpViewerCell.GetViewer().GetViewPort3D();
                     var visual3DModel = (((viewPort.Children.First() as ModelVisual3D).Content) as Model3DGroup).Children;
                     foreach (var item in visual3DModel) {
-                        var tmp = new Transform3DGroup();
-                        tmp.Children.Add(item.Transform);
-                        tmp.Children.Add(rotTransform);
-                        item.Transform = tmp;
+                        var transformGroup = new Transform3DGroup();
+                        transformGroup.Children.Add(item.Transform);
+                        transformGroup.Children.Add(rotTransform);
+                        item.Transform = transformGroup;
                     }
                     // Only the 3x3 rotation part is kept. The new rotation is multiplied on the
                     // left.
-                    var tmpTransMatrix = new Matrix3F32((float)rotTransform.Value.M11, (float)rotTransform.Value.M12, (float)rotTransform.Value.M13, (float)rotTransform.Value.M21, (float)rotTransform.Value.M22, (float)rotTransform.Value.M23, (float)rotTransform.Value.M31, (float)rotTransform.Value.M32, (float)rotTransform.Value.M33);
-                    RenderRotateProduct = MatrixOperation.Multiply(tmpTransMatrix, RenderRotateProduct);
+                    var rotationMatrix = new Matrix3F32((float)rotTransform.Value.M11, (float)rotTransform.Value.M12, (float)rotTransform.Value.M13, (float)rotTransform.Value.M21, (float)rotTransform.Value.M22, (float)rotTransform.Value.M23, (float)rotTransform.Value.M31, (float)rotTransform.Value.M32, (float)rotTransform.Value.M33);
+                    RenderRotateProduct = MatrixOperation.Multiply(rotationMatrix, RenderRotateProduct);
                 }
             }
         }
