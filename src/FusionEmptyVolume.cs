@@ -23,16 +23,16 @@ namespace ViewerControlLayout
         {
         }        
 
-        public void Render(FusionViewerCell vc)
+        public void Render(FusionViewerCell cell)
         {
             // A zeroed Gray8 buffer is all black; the stride of 512 is one byte per pixel per row.
             byte[] data = new byte[512 * 512];
             var source = BitmapSource.Create(512, 512, 96, 96, PixelFormats.Gray8, null, data, 512);
             // Wrapped in a WriteableBitmap because DisplayImageSource receives that type elsewhere
             // too.
-            vc.ActiveScene.DisplayImageSource(new WriteableBitmap(source));
+            cell.ActiveScene.DisplayImageSource(new WriteableBitmap(source));
 
-            var containerControl = vc.GetViewer();
+            var containerControl = cell.GetViewer();
             containerControl?.DisableViewport3D();
             containerControl?.DisableSlider();
         }
@@ -59,7 +59,7 @@ namespace ViewerControlLayout
         {
         }
 
-        public void SetResolution(Resolution rl)
+        public void SetResolution(Resolution resolution)
         {
         }
     }

@@ -11,13 +11,13 @@ namespace ViewerControlLayout
     {
         void ApplyWindowing(double windowWidth, double windowLevel);
 
-        void Render(FusionViewerCell vc);
+        void Render(FusionViewerCell cell);
 
         void Rotate(float xx, float xy, float xz, float xw,
             float yx, float yy, float yz, float yw,
             float zx, float zy, float zz, float zw,
             float wx, float wy, float wz, float ww);
 
-        void SetResolution(Resolution rl);
+        void SetResolution(Resolution resolution);
     }
 }

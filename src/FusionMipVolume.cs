@@ -39,7 +39,7 @@ namespace ViewerControlLayout
         {
         }
 
-        public void Render(FusionViewerCell vc)
+        public void Render(FusionViewerCell cell)
         {
             // Two bytes per pixel for the 16-bit raw projection; a fresh buffer is allocated every
             // render.
@@ -47,17 +47,17 @@ namespace ViewerControlLayout
             _mip.GetRawData(ref rawPixelData);
             // Bit depth 16 must match the 2-byte-per-pixel raw buffer.
             MprPixelData data = new MprPixelData((int)_frameWidth, (int)_frameHeight, 16) {Data = rawPixelData};
-            vc.ActiveScene.ResetMprImage(data);
+            cell.ActiveScene.ResetMprImage(data);
             // GetImageData gives the projection as the scene has just windowed it into its image.
-            (vc.ActiveScene.GetSceneImage().GetUserControl().Source as BitmapSource).CopyPixels(_rect, _pixelData, (int)_frameWidth * 4, 0);
+            (cell.ActiveScene.GetSceneImage().GetUserControl().Source as BitmapSource).CopyPixels(_rect, _pixelData, (int)_frameWidth * 4, 0);
 
-            var containerControl = vc.GetViewer();
+            var containerControl = cell.GetViewer();
             containerControl?.DisableSlider();
         }
 
-        public void SetResolution(Resolution rl)
+        public void SetResolution(Resolution resolution)
         {
-            _mip.SetResolution(rl);
+            _mip.SetResolution(resolution);
         }
         public void SetPlaneCount(int count)
         {

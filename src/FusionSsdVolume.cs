@@ -35,17 +35,17 @@ namespace ViewerControlLayout
         {
         }
 
-        public void Render(FusionViewerCell vc)
+        public void Render(FusionViewerCell cell)
         {
             // Pixels are read straight into the reusable buffer and copied into the same bitmap
             // each time.
             _ssd.GetImageData(ref _pixelData);
 
             _ssdWriteBitmap.WritePixels(_rect, _pixelData, (int)_frameWidth * 4, 0);
-            vc.ActiveScene.DisplayImageSource(_ssdWriteBitmap);
+            cell.ActiveScene.DisplayImageSource(_ssdWriteBitmap);
 
             // Unlike the VRT view, surface rendering keeps the slider enabled.
-            var containerControl = vc.GetViewer();
+            var containerControl = cell.GetViewer();
             containerControl?.EnableViewport3D();
             containerControl?.EnableSlider();
         }
@@ -76,7 +76,7 @@ namespace ViewerControlLayout
         {
         }
 
-        public void SetResolution(Resolution rl)
+        public void SetResolution(Resolution resolution)
         {
         }
 

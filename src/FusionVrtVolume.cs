@@ -68,7 +68,7 @@ namespace ViewerControlLayout
             _windowLevel = windowLevel;
         }
 
-        public void Render(FusionViewerCell vc)
+        public void Render(FusionViewerCell cell)
         {
             // 构建TFF
             TTF tff = new TTF(_tffP, -32768, (short) (-32768 + 6001), 6001, true); 
@@ -79,16 +79,16 @@ namespace ViewerControlLayout
             _vrt.GetImageData(ref _pixelData);
 
             _vrtWriteBitmap.WritePixels(_rect, _pixelData, (int)_frameWidth * 4, 0);
-            vc.ActiveScene.DisplayImageSource(_vrtWriteBitmap);
+            cell.ActiveScene.DisplayImageSource(_vrtWriteBitmap);
 
-            var containerControl = vc.GetViewer();
+            var containerControl = cell.GetViewer();
             containerControl?.EnableViewport3D();
             containerControl?.DisableSlider();
         }
 
-        public void SetResolution(Resolution rl)
+        public void SetResolution(Resolution resolution)
         {
-            _vrt.SetResolution(rl);
+            _vrt.SetResolution(resolution);
         }
         public void SetPlaneCount(int count)
         {
